@@ -1,0 +1,58 @@
+namespace Utils.Parsing.GenomeRange.FeatureFormat.EnsembleAttributes {
+    /// <summary>
+    /// Same order and values as OldGff Tag, so integer casts between them line up. The last member
+    /// is spelled UpstreamUOrf here and Upstream_UOrf there, so name-based conversion differs for
+    /// it. With no None member, an unset tag reads as Alternative3Utr.
+    /// </summary>
+    public enum TagEnum {
+        Alternative3Utr,
+        Alternative5Utr,
+        ApprisPrincipal,
+        ApprisCandidate,
+        ApprisCandidateCcds,
+        ApprisCandidateHighestScore,
+        ApprisCandidateLongest,
+        ApprisCandidateLongestCcds,
+        ApprisCandidateLongestSeq,
+        Basic,
+        Bicistronic,
+        CageSupportedTss,
+        Ccds,
+        CdsEndNf,
+        CdsStartNf,
+        DotterConfirmed,
+        DownstreamAtg,
+        ExpConf,
+        InferredExonCombination,
+        LowSequenceQuality,
+        MRnaEndNf,
+        MRnaStartNf,
+        NagnagSpliceSite,
+        NcRnaHost,
+        NmdException,
+        NmdLikelyIfExtended,
+        NonAtgStart,
+        NonCanonicalConserved,
+        NonCanonicalGenomeSequenceError,
+        NonCanonicalOther,
+        NonCanonicalPolymorphism,
+        NonCanonicalTec,
+        NonCanonicalU12,
+        NonSubmittedEvidence,
+        NotBestInGenomeEvidence,
+        NotOrganismSupported,
+        OverlappingUOrf,
+        Par,
+        PseudoConsens,
+        ReadthroughTranscript,
+        RetainedIntronCds,
+        RetainedIntronFinal,
+        RetainedIntronFirst,
+        RnaSeqSupportedOnly,
+        RpSupportedTis,
+        Seleno,
+        SequenceError,
+        UpstreamAtg,
+        UpstreamUOrf
+    }
+}

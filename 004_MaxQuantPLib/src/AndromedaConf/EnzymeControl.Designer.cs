@@ -1,0 +1,46 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+namespace MaxQuantPLib.AndromedaConf
+{
+    public partial class EnzymeControl : System.Windows.Forms.UserControl
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        public EnzymeControl()
+        {
+            InitializeComponent();
+            Init();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary> 
+        /// Required method for Designer support - do not modify 
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.SuspendLayout();
+            // 
+            // EnzymeControl
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.Name = "EnzymeControl";
+            this.Size = new System.Drawing.Size(300, 300);
+            this.ResumeLayout(false);
+        }
+
+        #endregion
+    }
+}

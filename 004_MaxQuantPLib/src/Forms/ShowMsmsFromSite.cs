@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+using BaseLib.Param;
+using BaseLib.Util;
+using BaseLibS.Param;
+using BaseLibS.Util;
+using BaseLib.Controls;
+using BaseLib.Forms;
+
+namespace MaxQuantPLib.Forms
+{
+    /// <summary>
+    /// Chooses which MS/MS spectrum, if any, a site shows.
+    /// </summary>
+    public enum ShowMsmsFromSite {None, BestIdentified, BestLocalized}
+}

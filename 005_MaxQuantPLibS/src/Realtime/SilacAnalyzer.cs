@@ -1,0 +1,25 @@
+using BaseLibS.Num;
+using MaxQuantLibS.Realtime;
+
+namespace MaxQuantPLibS.Realtime
+{
+    public class SilacAnalyzer : RealTimeAnalyzer
+    {
+        public SilacAnalyzer(byte multiplicity, string[] labels1, string[] labels2) : base(multiplicity, labels1, labels2)
+        {}
+
+        protected override RealTimePeak[] SequencingLogic(int topx)
+        {
+            var scsAll = GetUnsequencedSilacClusters();
+            var pepsAll = GetBestPeaks(scsAll, out var scs);
+            // Sorting must come before truncation so that the first topx entries are the best
+            // ones. The clusters and peaks are reordered together, which keeps them aligned.
+            SortCandidates(ref scs, ref pepsAll);
+            scs = ArrayUtils.SubArray(scs, topx);
+            var peps = ArrayUtils.SubArray(pepsAll, topx);
+            // Only the selected clusters are flagged.
+            SetSequenced(scs);
+            return peps;
+        }
+    }
+}
