@@ -18,7 +18,7 @@ namespace MqparConverter
             SemVersion v = ReadVersionNumber(rootElement);
 
             // mqpar pre 1.6.2 stored all parameters as attributes, not all tools recognise that
-            if (v < "1.6.2")
+            if (v.ComparePrecedenceTo(SemVersion.Parse("1.6.2", SemVersionStyles.Strict)) < 0)
             {
                 // Only the root and the children of msmsParamsArray are flattened; deeper elements
                 // keep their attributes.
@@ -57,7 +57,7 @@ namespace MqparConverter
             var relevantVer = numbers.Take(3);
 
             var str = string.Join(".", relevantVer);
-            return SemVersion.Parse(str);
+            return SemVersion.Parse(str, SemVersionStyles.Strict);
         }
 
         public static void UpdateVersionNumber(XElement root, string currentVersion)

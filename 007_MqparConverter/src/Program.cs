@@ -98,7 +98,7 @@ namespace MqparConverter
                 Converter.Convert(reader, writer);
             }
 
-            return 1;
+            return 0;
         }
     }
 }

@@ -1,195 +1,152 @@
 using System;
-using System.Linq;
-using BaseLibS.Ms;
+using System.IO;
 using Agilent.MassSpectrometry.DataAnalysis;
 using BaseLibS.Num;
-using System.IO;
+using MsLib.Analyzer;
+using MsLib.Fragment;
 using MsLib.Instrument;
+using MsLib.Raw;
 
 namespace PluginRawAgilent
 {
-    public class AgilentRawFile : RawFile
-    {
-        /// <summary>
-        /// Opened lazily by PreInit; every member that uses it first checks preInitialized.
-        /// </summary>
-        IMsdrDataReader reader; //only ms data, no chromatogram
+	public class AgilentRawFile : RawFile
+	{
+		/// <summary>
+		/// Opened lazily by PreInit; every member that uses it first checks preInitialized.
+		/// </summary>
+		IMsdrDataReader reader; //only ms data, no chromatogram
 
-        protected override void PreInit()
-        {
-            //start raw file
-            reader = new MassSpecDataReader();
-            reader.OpenDataFile(base.Path);
-            preInitialized = true;
-        }
+		protected override void PreInit()
+		{
+			//start raw file
+			reader = new MassSpecDataReader();
+			reader.OpenDataFile(base.Path);
+			preInitialized = true;
+		}
 
-        protected override double MaximumIntensity
-        {
-            get
-            {
-                if (!preInitialized)
-                {
-                    PreInit();
-                }
-                // The highest signal is taken from the total ion chromatogram, so it is the
-                // largest summed scan intensity rather than the largest single peak.
-                return reader.GetTIC().YArray.Max();
-            }
-        }
+		protected override float MaximumIntensity
+		{
+			get
+			{
+				if (!preInitialized)
+				{
+					PreInit();
+				}
 
-        public override string Suffix
-        {
-            get { return ".d"; }
-        }
+				// Returns the largest point of the total ion chromatogram, not the largest single
+				// peak intensity.
+				return ArrayUtils.Max(reader.GetTIC().YArray);
+			}
+		}
 
-        public override string Name
-        {
-            get { return "Agilent folder"; }
-        }
+		public override string Suffix => ".d";
 
-        public override BaseLibS.Ms.MsInstrument DefaultInstrument
-        {
-            get { return MsInstruments.agilentTof; }
-        }
+		public override string Name => "Agilent folder";
 
-        public override bool IsInstalled
-        {
-            get { return true; }
-        }
+		public override MsInstrument DefaultInstrument => MsInstrument.agilentTof;
 
-        public override bool IsFolderBased
-        {
-            get { return true; }
-        }
+		public override bool IsInstalled => true;
 
-        public override bool NeedsGrid
-        {
-            get { return false; }
-        }
+		public override bool IsFolderBased => true;
 
-        public override bool HasIms
-        {
-            get { return false; }
-        }
+		public override bool NeedsGrid => false;
 
-        public override string InstallMessage
-        {
-            get { return "Something went wrong with AgilentRawFile. Should never be accessed since IsInstalled is always true."; }
-        }
+		public override bool HasIms => false;
 
-        public override int FirstScanNumber
-        {
-            get { return 0; }
-        }
+		public override string InstallMessage => "Something went wrong with AgilentRawFile. Should never be accessed since IsInstalled is always true.";
 
-        /// <summary>
-        /// gets the last scan number of the raw file
-        /// </summary>
-        public override int LastScanNumber
-        {
-            get
-            {
-                if (!preInitialized)
-                {
-                    PreInit();
-                }
-                // Scan numbers start at 0, so the last one is the total count minus one; an empty
-                // file gives -1, and a count beyond int range does not fit the cast.
-                return (int)reader.MSScanFileInformation.TotalScansPresent - 1;
-            }
-        }
+		public override int FirstScanNumber => 0;
 
-        /// <summary>
-        /// checks if the path is a data folder containing acquisition data
-        /// </summary>
-        /// <param name="path"></param>
-        /// <returns></returns>
-        public override bool IsSuitableFile(string path)
-        {
-            //quick check the path is valid
-            if (!PathIsValid(path))
-            {
-                return false;
-            }
-            string dataFile = Path.Combine(path, "AcqData");
-            // A folder counts as suitable only when it holds an AcqData subfolder; nothing inside
-            // it is opened here.
-            return Directory.Exists(dataFile);
-        }
+		public override int LastScanNumber
+		{
+			get
+			{
+				if (!preInitialized)
+				{
+					PreInit();
+				}
 
-        protected override void GetSpectrum(int scanNumberMin, int scanNumberMax, int imsIndexMin, int imsIndexMax, bool readCentroids, out double[] masses, out double[] intensities, double resolution, double mzMin, double mzMax)
-        {
-            if (!preInitialized)
-            {
-                PreInit();
-            }
-            // The fallback types still return data when the scan holds only the other storage
-            // form.
-            DesiredMSStorageType type = readCentroids ? DesiredMSStorageType.PeakElseProfile : DesiredMSStorageType.ProfileElsePeak; //so far, requesting a specific type causes crashes with alkanes, it seems
-            try
-            {
-                //scan filters
-                IMsdrPeakFilter peakFilter = new MsdrPeakFilter();
-                IMsdrPeakFilter otherMzFilter = new MsdrPeakFilter();
-                // Only scanNumberMin is read; the max, ion-mobility, resolution and m/z bounds are
-                // not applied to the returned peaks.
-                IBDASpecData spectrum = reader.GetSpectrum(scanNumberMin, peakFilter, otherMzFilter, type);
-                masses = spectrum.XArray;
-                intensities = spectrum.YArray.ToDoubles();
-            }
-            catch (Exception)
-            {
-                // Any failure while reading returns a flat two-point spectrum at 300 and 301 with
-                // zero intensity instead of throwing, so callers always get arrays of equal
-                // length.
-                masses = new double[] {300, 301};
-                intensities = new double[2];
-            }
-        }
+				// Scans are numbered from zero, so the last index is the count minus one; an empty
+				// file gives -1.
+				return (int)reader.MSScanFileInformation.TotalScansPresent - 1;
+			}
+		}
 
-        protected override ScanInfo GetInfoForScanNumber(int scanNumber)
-        {
-            if (!preInitialized)
-            {
-                PreInit();
-            }
-            IBDASpecData spectrum = reader.GetSpectrum(scanNumber, null, null);
-            double[] precMass;
-            int index;
-            precMass = spectrum.GetPrecursorIon(out index);
-            // A non-positive index means the scan has no precursor, so the parent m/z falls back
-            // to 0 and the isolation window below spans -2 to 2.
-            double ms2ParentMz = index > 0 ? precMass[0] : 0;
-            ScanInfo scanInfo = new ScanInfo()
-            {
-                positiveIonMode = spectrum.IonPolarity == IonPolarity.Positive,
-                msLevel = spectrum.MSLevelInfo == MSLevel.MS ? MsLevel.MS : MsLevel.MSn,
-                min = spectrum.MeasuredMassRange.Start,
-                max = spectrum.MeasuredMassRange.End,
-                ms2ParentMz = ms2ParentMz,
-                tic = (float)spectrum.YArray.Sum(),
-                rt = (float)spectrum.AcquiredTimeRange[0].Start,
-                hasProfile = true,
-                hasCentroid = true,
-                isSim = false,
-                ms2IsolationMin = ms2ParentMz - 2,
-                ms2IsolationMax = ms2ParentMz + 2,
-                analyzer = MassAnalyzerEnum.tof, //no other possible for this manufacturer
-                resolution = double.NaN,
-                basepeakIntensity = spectrum.YArray.Max(),
-                intenseCompFactor = double.NaN,
-                emIntenseComp = double.NaN,
-                rawOvFtT = double.NaN,
-                ms2FragType = FragmentationTypeEnum.cid,
-                summations = 1,
-                ionInjectionTime = 1
-            };
-            // Collision energy is set only for MSn scans; MS1 scans keep the default value.
-            if (scanInfo.msLevel != MsLevel.MS)
-            {
-                scanInfo.energy = (float)spectrum.CollisionEnergy;
-            }
-            return scanInfo;
-        }
-    }
+		public override bool IsSuitableFile(string path)
+		{
+			if (!PathIsValid(path))
+			{
+				return false;
+			}
+
+			// A folder counts as suitable only when it holds an AcqData subfolder.
+			string fileName = System.IO.Path.Combine(path, "AcqData");
+			return Directory.Exists(fileName);
+		}
+
+		protected override void GetSpectrum(int scanNumberMin, int scanNumberMax, int imsIndexMin, int imsIndexMax, bool readCentroids, out double[] masses, out float[] intensities, float resolution, double mzMin, double mzMax)
+		{
+			if (!preInitialized)
+			{
+				PreInit();
+			}
+
+			// Only scanNumberMin is read; the other range, IMS, centroid, resolution and m/z
+			// arguments are not applied to the returned arrays.
+			IBDASpecData spec = reader.GetSpectrum(scanNumberMin, null, null);
+
+			masses = spec.XArray;
+			intensities = spec.YArray;
+		}
+
+		protected override ScanInfo GetInfoForScanNumber(int scanNumber)
+		{
+			if (!preInitialized)
+			{
+				PreInit();
+			}
+
+			IBDASpecData spec = reader.GetSpectrum(scanNumber, null, null);
+
+			int precursorLength = 0;
+			double[] precursor = spec.GetPrecursorIon(ref precursorLength);
+
+			// A scan without a precursor reports 0 here, and the isolation window then spans -2 to
+			// 2.
+			double pre = (precursorLength > 0) ? precursor[0] : 0;
+
+			ScanInfo info = new ScanInfo
+			{
+				positiveIonMode = spec.IonPolarity == IonPolarity.Positive,
+				msLevel = spec.MSLevelInfo == MSLevel.MS ? MsLevel.Ms : MsLevel.MsMs,
+				min = spec.MeasuredMassRange.Start,
+				max = spec.MeasuredMassRange.End,
+				ms2ParentMz = pre,
+				tic = (float)ArrayUtils.Sum(spec.YArray),
+				rt = (float)spec.AcquiredTimeRange[0].Start,
+				hasProfile = true,
+				hasCentroid = true,
+				isSim = false,
+				ms2IsolationMin = pre - 2,
+				ms2IsolationMax = pre + 2,
+				analyzer = MsmsMassAnalyzerEnum.Tof,
+				resolution = float.NaN,
+				basepeakIntensity = ArrayUtils.Max(spec.YArray),
+				intenseCompFactor = double.NaN,
+				emIntenseComp = double.NaN,
+				rawOvFtT = double.NaN,
+				ms2FragType = FragmentationTypeEnum.Cid,
+				summations = 1,
+				ionInjectionTime = 1
+			};
+			// Collision energy is only read for scans that are not plain MS; MS scans keep the
+			// default energy.
+			if (info.msLevel != MsLevel.Ms)
+			{
+				info.energy = (float)spec.CollisionEnergy;
+			}
+
+			return info;
+		}
+	}
 }

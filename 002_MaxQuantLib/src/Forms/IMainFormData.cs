@@ -76,7 +76,7 @@ namespace MaxQuantLib.Forms {
         /// Returns an int count; exp names the experiment the files are put under.
         /// </summary>
         int AddRawFiles(string[] sourceList, string exp, bool showError);
-        void SetInstrumentType(BaseLibS.Ms.MsInstrument instrument);
+        void SetInstrumentType(MsLib.Instrument.MsInstrument instrument);
 
         /// <summary>
         /// The group callbacks keep the window's group tabs in line with the groups the added files

@@ -400,7 +400,7 @@ namespace MaxQuantLib.Forms {
                     // The alignment curve of the selected file comes back as x and y arrays. It is
                     // binned into binCount bins between minTime and maxTime.
                     Tuple<double[], double[]> xyRelation = ViewerControl.ServerSession.GetRtCalibrationFunction(ViewerControl.SelectedFileIndex, ViewerControl.Positive);
-                    Data = BaseLibS.Ms.RawFileLayer.CalcBinMinMaxInSpectrum(minTime, maxTime, binCount, xyRelation.Item1, xyRelation.Item2);
+                    Data = MsLib.Raw.RawFileLayer.CalcBinMinMaxInSpectrum(minTime, maxTime, binCount, xyRelation.Item1, xyRelation.Item2);
                     AdjustIntensityAxisTic();
                 }
             }

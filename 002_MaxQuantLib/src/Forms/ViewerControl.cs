@@ -12,7 +12,6 @@ using BaseLib.Graphic;
 using BaseLib.Query;
 using BaseLib.Util;
 
-using BaseLibS.Mass;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Param;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Num;
-using MaxQuantPLibS.Peptides.Property;
 using Utils.Num.OldRegression;
 
 namespace MaxQuantPLibS.Aif

@@ -16,7 +16,6 @@ using BaseLibS.Util;
 using BaseLibS.Param;
 using MsLib;
 using MaxQuantPLibS.Basic;
-using MaxQuantPLibS.Calib;
 using MsLib.Quant;
 using MaxQuantLibS.Quant;
 using BaseLibS.Graph.Base;

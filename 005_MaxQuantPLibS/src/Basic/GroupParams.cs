@@ -13,6 +13,7 @@ using BaseLibS.Ms;
 using MaxQuantLibS.Base;
 using BaseLibS.Util;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 
 namespace MaxQuantPLibS.Basic
 {

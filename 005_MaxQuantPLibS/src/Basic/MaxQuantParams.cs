@@ -328,6 +328,7 @@ namespace MaxQuantPLibS.Basic {
         /// Keyed by FragmentSpectrumSettings.Name; GetFragmentSpectrumSettings looks up by that key
         /// and throws for a name that is not present.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public Dictionary<string, FragmentSpectrumSettings> msmsParams = new Dictionary<string, FragmentSpectrumSettings>();
         /// <summary>
         /// Serialized as text through the VariationMode string property.

@@ -11,6 +11,7 @@ using MaxQuantPLibS.Lfq;
 using MsLib.Instrument;
 using MsLib.Search;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 
 namespace MaxQuantPLibS.Basic
 {

@@ -1,7 +1,4 @@
-using BaseLibS.Num.Ints;
 using BaseLibS.Num.Vector;
-using BaseLibS.Spec.Match;
-using BaseLibS.Spec.Meta;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantLibS.Services;
 using MaxQuantLibS.Spec;

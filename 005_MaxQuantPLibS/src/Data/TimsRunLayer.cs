@@ -5,13 +5,9 @@ using BaseLibS.Param;
 using BaseLibS.Util;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Reporter;
-using MaxQuantPLibS.Quant;
-using MaxQuantPLibS.Util;
 using MaxQuantPLibS.Features;
-using MaxQuantPLibS.Msms;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Matching;
-using MaxQuantPLibS.Msms.Spectrum;
 using MsLib.Search;
 using MsLib.Util;
 

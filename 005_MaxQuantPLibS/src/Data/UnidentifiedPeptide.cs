@@ -181,7 +181,7 @@ namespace MaxQuantPLibS.Data
         /// Adds evidence for one multiplet only if its calibrated retention time lies within
         /// timeTol of matchTime; a NaN time also fails the test and is dropped.
         /// </summary>
-        public void AddMatches(int fileIndex, int multipletId, MaxQuantLibS.Data.Multiplet multiplet, BaseLibS.Ms.RawFileLayer rf, PeakListLayer peakList, byte multiplicity, double matchTime, double timeTol, MaxQuantParams mqpar, ReporterQuantResult rqr, GroupParams param)
+        public void AddMatches(int fileIndex, int multipletId, MaxQuantLibS.Data.Multiplet multiplet, MsLib.Raw.RawFileLayer rf, PeakListLayer peakList, byte multiplicity, double matchTime, double timeTol, MaxQuantParams mqpar, ReporterQuantResult rqr, GroupParams param)
         {
             double calibRt = peakList.GetCalibratedRtFromRt(multiplet.RetentionTime);
             // Written as a negated comparison so a NaN difference is rejected rather than

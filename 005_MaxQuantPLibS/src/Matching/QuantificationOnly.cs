@@ -12,6 +12,7 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 
 using MaxQuantPLibS.Basic;
 

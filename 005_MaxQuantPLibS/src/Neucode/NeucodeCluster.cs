@@ -14,6 +14,7 @@ using MsLib.Ms;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantLibS.Util;
 using System.IO;

@@ -9,7 +9,6 @@ using MaxQuantLibS.Global;
 using MaxQuantLibS.Quant;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Global;
 using MaxQuantPLibS.Table;
 using MsLib.Chem;
 using MsLib.Data;

@@ -178,7 +178,7 @@ namespace MaxQuantPLibS.Realtime
             firstPass = false;
             double[] masses, intensities;
             ConvertSpec(spec, out masses, out intensities);
-            var ms = new BaseLibS.Ms.Spectrum(masses, intensities);
+            var ms = new MsLib.Search.Spectrum(masses, intensities);
             var centroids = PeakDetection.DetectPeaksSimple(ms, centroidPosition, 0);
             cache.Add(new RealTimeCentroidList(centroids));
             ms.Dispose();

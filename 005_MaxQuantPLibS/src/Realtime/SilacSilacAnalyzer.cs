@@ -1,6 +1,5 @@
 using System.Linq;
 using BaseLibS.Graph;
-using BaseLibS.MassSpec;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
 using BaseLibS.Param;

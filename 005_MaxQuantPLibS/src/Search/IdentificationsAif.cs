@@ -7,11 +7,9 @@ using MaxQuantLibS.Data;
 
 using BaseLibS.Mol;
 using BaseLibS.Num;
-using BaseLibS.Num.Table;
 using BaseLibS.Param;
 using BaseLibS.Util;
 using BaseLibS.Parse;
-using BaseLibS.Graph.Image;
 
 using MsLib;
 using MsLib.Annot;

@@ -6,7 +6,6 @@ using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Features;
 using MaxQuantPLibS.Matching;
-using MaxQuantPLibS.Util;
 using MsLib;
 using MsLib.Analyzer;
 using MsLib.Annot;

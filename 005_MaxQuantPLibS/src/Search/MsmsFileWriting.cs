@@ -46,7 +46,7 @@ namespace MaxQuantPLibS.Search
                 // ones, while combined peak lists skip those groups.
                 string andromedaAllSpectraBase = Path.Combine(andromedaFolder, Suffix.AppendAllSpectra(MsUtil.ReplaceBadCharacters(nameMap.Key)));
                 int[] inds = nameMap.Value;
-                string[] rawFileList = inds.SubArray(mqpar.FilePaths);
+                string[] rawFileList = mqpar.FilePaths.SubArray(inds);
                 byte multiplicity = mqpar.GetGroupParamsForFile(inds[0]).Multiplicity;
                 if (multiplicity == 1)
                 {
@@ -82,7 +82,7 @@ namespace MaxQuantPLibS.Search
             {
                 string andromedaAllSpectraBase = Path.Combine(andromedaFolder, Suffix.AppendAllSpectra(MsUtil.ReplaceBadCharacters(nameMap.Key)));
                 int[] inds = nameMap.Value;
-                string[] rawFileList = inds.SubArray(mqpar.FilePaths);
+                string[] rawFileList = mqpar.FilePaths.SubArray(inds);
                 GroupParams groupParams = mqpar.GetGroupParamsForFile(inds[0]);
                 LcmsRunType lcmsType = groupParams.lcmsRunType;
                 // Quantification-only groups are never searched, so no combined peak lists are

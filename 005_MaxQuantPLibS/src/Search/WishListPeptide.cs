@@ -6,7 +6,6 @@ using BaseLibS.Mol;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Param;
 using MaxQuantLibS.Table;
-using MaxQuantPLibS.Param;
 using MsLib.Data;
 using MsLib.Data.Peptide;
 using MsLib.Search;

@@ -10,7 +10,6 @@ using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.View;
 using MsLib.Annot;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;

@@ -113,7 +113,7 @@ namespace MaxQuantPLibS.Table
             timsRun.DeepDispose();
         }
 
-        private static void FillAllPeptideTableRow(int i, BaseLibS.Table.DataRow2 row, MaxQuantPLibS.Data.Plist.PeakListLayerTims peakList, BaseLibS.Ms.RawFileLayer rawFile, string rawFileName)
+        private static void FillAllPeptideTableRow(int i, BaseLibS.Table.DataRow2 row, MaxQuantPLibS.Data.Plist.PeakListLayerTims peakList, MsLib.Raw.RawFileLayer rawFile, string rawFileName)
         {
             var ic = peakList.GetIsotopeCluster(i);
             var mass = ic.Mass;

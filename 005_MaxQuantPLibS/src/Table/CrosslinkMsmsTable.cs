@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BaseLibS.MathUtil;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Ms;

@@ -8,7 +8,6 @@ using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Data.Modifications;
 using MaxQuantPLibS.Data.RunTypes;
 using MsLib.Data;
 using MsLib.Data.Evidence;

@@ -1,11 +1,8 @@
 using System;
 using BaseLibS.Num;
 using MaxQuantLibS.Base;
-using MaxQuantPLibS.Align;
 using MaxQuantPLibS.Basic;
-using MaxQuantPLibS.Chemistry;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Isotopes;
 using MaxQuantPLibS.Matching;
 using BaseLibS.Table;
 

@@ -4,9 +4,7 @@ using BaseLibS.Table;
 using BaseLibS.Util;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Data.Proteins;
 using MaxQuantPLibS.Data.RunTypes;
-using MaxQuantPLibS.Data.PTMs;
 
 namespace MaxQuantPLibS.Table
 {

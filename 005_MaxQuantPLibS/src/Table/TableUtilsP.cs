@@ -17,9 +17,7 @@ using System.Text;
 using System.Threading;
 using Utils.Util;
 using BaseLibS.Num;
-using MaxQuantPLibS.Analysis;
 using Utils.Num;
-using PluginRawBrukerTdf.Features;
 
 namespace MaxQuantPLibS.Table
 {

@@ -1,5 +1,4 @@
 using System;
-using MaxQuantPLibS.Util;
 using MaxQuantLibS.Base;
 using MsLib.Search;
 using MaxQuantLibS.Util;

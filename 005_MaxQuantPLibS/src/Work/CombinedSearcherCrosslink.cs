@@ -1,6 +1,5 @@
 using System;
 using MaxQuantPLibS.Cross;
-using MaxQuantPLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Util;
 

@@ -1,5 +1,4 @@
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Data.Msms;
 using MaxQuantPLibS.Data.Plist;

@@ -1,7 +1,6 @@
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Features;
-using MaxQuantPLibS.Work.Parameters;
 
 namespace MaxQuantPLibS.Work
 {

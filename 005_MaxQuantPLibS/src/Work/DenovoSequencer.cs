@@ -1,6 +1,5 @@
 using System;
 using MaxQuantPLibS.Denovo;
-using MaxQuantPLibS.Work.Parameters;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Util;
 

@@ -1,5 +1,4 @@
 using MaxQuantPLibS.Denovo;
-using MaxQuantPLibS.Work.Parameters;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Util;
 

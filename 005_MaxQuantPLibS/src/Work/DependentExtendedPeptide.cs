@@ -1,5 +1,4 @@
 using MaxQuantPLibS.Dependent;
-using MaxQuantPLibS.Util;
 using MaxQuantLibS.Base;
 
 namespace MaxQuantPLibS.Work

@@ -1,7 +1,5 @@
 using MaxQuantPLibS.Dependent;
-using MaxQuantPLibS.Util;
 using MaxQuantLibS.Base;
-using MaxQuantPLibS.Data.Msms;
 
 namespace MaxQuantPLibS.Work
 {

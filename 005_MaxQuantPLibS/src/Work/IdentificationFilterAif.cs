@@ -1,6 +1,5 @@
 using System;
 using MaxQuantLibS.Base;
-using MaxQuantPLibS.Apl;
 using MaxQuantPLibS.Basic;
 
 namespace MaxQuantPLibS.Work{

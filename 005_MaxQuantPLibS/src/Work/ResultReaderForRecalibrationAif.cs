@@ -1,5 +1,4 @@
 using MaxQuantLibS.Base;
-using MaxQuantPLibS.Apl;
 using MaxQuantPLibS.Search;
 
 namespace MaxQuantPLibS.Work{

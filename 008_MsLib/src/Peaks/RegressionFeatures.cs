@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
-using BaseLibS.Num.Spectra;
 
 namespace MsLib.Peaks
 {

@@ -1,4 +1,3 @@
-using MsLib.Data.SearchParam;
 
 namespace MsLib.Sequence
 {

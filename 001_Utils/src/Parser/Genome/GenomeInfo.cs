@@ -9,13 +9,8 @@ using BaseLibS.Genome;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
 using BaseLibS.Util;
-using Utils.util;
-using Utils.Parser.BedGraph;
 using Utils.Parser.GenomeRange;
 using Utils.Parser.GenomeRange.OldGff;
-using Utils.Parser.Misc;
-using Utils.Parser.Repeats;
-using Utils.Parser.Sam;
 
 namespace Utils.Parser.Genome
 {

@@ -11,6 +11,7 @@ using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 using MaxQuantPLibS.Features;
 using MaxQuantPLibS.Search;
 using MaxQuantPLibS.Data.RunTypes;

@@ -5,6 +5,7 @@ using BaseLibS.Ms;
 using BaseLibS.Mol;
 using MsLib.Raw;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 using System.IO;
 using BaseLibS.Num;
 using BaseLibS.Util;

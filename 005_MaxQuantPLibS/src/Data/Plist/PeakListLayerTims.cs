@@ -13,6 +13,7 @@ using BaseLibS.Num;
 using BaseLibS.Util;
 using MsLib.Raw;
 using MsLib.Util;
+using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 
 namespace MaxQuantPLibS.Data.Plist
 {

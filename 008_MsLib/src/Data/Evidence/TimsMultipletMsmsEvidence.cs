@@ -3,24 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BaseLibS.Num;
-using BaseLibS.Graph.Table;
-using BaseLibS.Num.Vector.Transform;
 using BaseLibS.Param;
-using MsLib.Data.Experiment;
-using MsLib.Data.Feature.Match;
-using MsLib.Data.MsRun;
 using BaseLibS.Mol;
-using MsLib.Data.Annotations;
 using BaseLibS.Util;
-using BaseLibS.Num.Table;
 using MsLib.Data.Psm;
 using System.Xml.Serialization;
-using MsLib.Data.MqDb;
-using MsLib.Data.LabelComposition;
 using MsLib.Data.Peptide;
-using MsLib.Data.Prot;
-using MsLib.Data.Isotope;
-using MsLib.Data.Mol;
 
 namespace MsLib.Data.Evidence {
     /// <summary>

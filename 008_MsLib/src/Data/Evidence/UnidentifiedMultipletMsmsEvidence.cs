@@ -1,4 +1,3 @@
-using MsLib.Params;
 using System.Collections.Generic;
 using System.IO;
 

@@ -557,7 +557,7 @@ namespace MsLib.Data.Sites
                 string[] ids = pg.ProteinIds;
                 foreach (string id in ids)
                 {
-                    Protein protein = proteinSet.Get(id);
+                    Protein.Protein protein = proteinSet.Get(id);
                     // Decoy proteins are never reported.
                     if (!protein.Decoy)
                     {
@@ -1628,7 +1628,7 @@ namespace MsLib.Data.Sites
                 string[] ids = pg.ProteinIds;
                 for (int k = 0; k < ids.Length; k++)
                 {
-                    Protein protein = proteinSet.Get(ids[k]);
+                    Protein.Protein protein = proteinSet.Get(ids[k]);
                     if (!protein.Decoy)
                     {
                         string s = protein.AaSequence;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Calc;
 using Utils.Ngs.Alignment;
 using Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap;
 using Utils.Parser.Ngs.Sam;

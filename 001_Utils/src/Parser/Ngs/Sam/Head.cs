@@ -8,7 +8,7 @@ using Utils.Parser.FastA;
 
 namespace Utils.Parser.Ngs.Sam
 {
-    public class Head : IHead
+    public partial class Head : IHead
     {
         #region Fields
 

@@ -292,9 +292,9 @@ namespace Utils.Parser.Ngs.Sam
 		{
 			Seq = new byte[(tokens[9].Length + 1)>>1];
 			for (var i = 0; i < tokens[9].Length / 2; i++)
-				Seq[i] = (byte)(DnaSam.B2C[tokens[9][2 * i]] << 4 | DnaSam.B2C[tokens[9][2 * i + 1]]);
+				Seq[i] = (byte)(DnaSam.C2B[tokens[9][2 * i]] << 4 | DnaSam.C2B[tokens[9][2 * i + 1]]);
 			if (tokens[9].Length % 2 == 1)
-				Seq[Seq.Length - 1] = (byte)(DnaSam.B2C[tokens[9][tokens[9].Length - 1]] << 4);
+				Seq[Seq.Length - 1] = (byte)(DnaSam.C2B[tokens[9][tokens[9].Length - 1]] << 4);
 			Qual = Encoding.ASCII.GetBytes(tokens[10]);
 		}
 

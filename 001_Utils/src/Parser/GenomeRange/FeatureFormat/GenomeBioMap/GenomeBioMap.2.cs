@@ -74,7 +74,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
                     // Biotype falls back from gene_biotype to gene_type and then to Null; a
                     // missing name or source becomes "".
                     gene.Clear(new GeneMaker(rec.Chr, rec.Strand.IsPositive, tmpStringL.First(),
-                        rec.Attributes.TryGetValue("gene_biotype", out tmpStringL) || rec.Attributes.TryGetValue("gene_type", out tmpStringL) ? new BioType(tmpStringL.First()).Value : BioTypeEnum.Null,
+                        rec.Attributes.TryGetValue("gene_biotype", out tmpStringL) || rec.Attributes.TryGetValue("gene_type", out tmpStringL) ? new BioType(tmpStringL.First()).Value : BioTypeEnum.Unknown,
                         rec.Attributes.TryGetValue("gene_name", out tmpStringL) ? tmpStringL.First() : "",
                         rec.Attributes.TryGetValue("gene_source", out tmpStringL) ? tmpStringL.First() : ""));
                 }
@@ -445,7 +445,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
             _tmpString = _tmpStringL.First();
             if (!Transcripts.ContainsKey(_tmpString))
             {
-                Transcripts.Add(_tmpString, new TranscriptMaker(_tmpString, GeneMaker.Id, rec.Attributes.TryGetValue("transcript_biotype", out _tmpStringL) ? new BioType(_tmpStringL.First()).Value : BioTypeEnum.Null, rec.Attributes.TryGetValue("transcript_name", out _tmpStringL) ? _tmpStringL.First() : ""));
+                Transcripts.Add(_tmpString, new TranscriptMaker(_tmpString, GeneMaker.Id, rec.Attributes.TryGetValue("transcript_biotype", out _tmpStringL) ? new BioType(_tmpStringL.First()).Value : BioTypeEnum.Unknown, rec.Attributes.TryGetValue("transcript_name", out _tmpStringL) ? _tmpStringL.First() : ""));
                 if (rec.Attributes.TryGetValue(nameof(Utils.Parser.GenomeRange.FeatureFormat.EnsembleAttributes.Tag).ToLower(), out _tmpStringL))
                 {
                     foreach (var v2 in _tmpStringL)

@@ -1,0 +1,7 @@
+namespace MaxQuantPLibS.Basic {
+    public interface ITempFolderProvider {
+        bool HasTempFolder();
+        string GetMainTempFolder();
+        string GetNextTempFolder();
+    }
+}

@@ -1,0 +1,7 @@
+namespace MaxQuantPLibS.Data.RunTypes {
+    public enum BoxCarMode {
+        All,
+        Boxcar,
+        Full
+    }
+}

@@ -1,0 +1,42 @@
+using System.IO;
+using BaseLibS.Util;
+
+namespace MaxQuantPLibS.Features {
+    /// <summary>
+    /// Deuterium estimates of one run, one row per MS/MS index (sorted ascending): the estimate
+    /// from the M+1 minus M mass difference and the one from the M+1/M intensity ratio.
+    /// </summary>
+    public class IsotopeCalculationResults {
+        private readonly string filePath;
+        private int[] msmsIndices = new int[0];
+        private double[] deutMass = new double[0];
+        private double[] deutRatio = new double[0];
+
+        public IsotopeCalculationResults(string filePath) {
+            this.filePath = filePath;
+        }
+
+        public void Set(int[] msmsIndices, double[] deutMass, double[] deutRatio) {
+            this.msmsIndices = msmsIndices;
+            this.deutMass = deutMass;
+            this.deutRatio = deutRatio;
+        }
+
+        /// <summary>
+        /// Layout: row count, then per row the MS/MS index and the two estimates.
+        /// </summary>
+        public void Write() {
+            if (File.Exists(filePath)) {
+                File.Delete(filePath);
+            }
+            using (BinaryWriter writer = FileUtils.GetBinaryWriter(filePath)) {
+                writer.Write(msmsIndices.Length);
+                for (int i = 0; i < msmsIndices.Length; i++) {
+                    writer.Write(msmsIndices[i]);
+                    writer.Write(deutMass[i]);
+                    writer.Write(deutRatio[i]);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace MaxQuantPLibS.Lfq {
+    public enum LfqMode {
+        None = 0,
+        Lfq = 1
+    }
+}

@@ -1,0 +1,6 @@
+namespace BaseLibS.Graph.Axis {
+    public enum AxisMouseMode {
+        Zoom,
+        Move
+    }
+}

@@ -1,0 +1,8 @@
+namespace BaseLibS.Graph.Base {
+    public enum ZoomablePlaneMouseMode {
+        Zoom,
+        Move,
+        Select,
+        DefineWindow
+    }
+}

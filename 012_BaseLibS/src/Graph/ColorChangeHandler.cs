@@ -1,0 +1,3 @@
+namespace BaseLibS.Graph {
+    public delegate void ColorChangeHandler();
+}

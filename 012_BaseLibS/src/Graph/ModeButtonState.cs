@@ -1,0 +1,13 @@
+namespace BaseLibS.Graph {
+    public enum ModeButtonState {
+        Neutral,
+        HighlightZoom,
+        PressZoom,
+        HighlightMove,
+        PressMove,
+        HighlightSelect,
+        PressSelect,
+        HighlightDefine,
+        PressDefine
+    }
+}

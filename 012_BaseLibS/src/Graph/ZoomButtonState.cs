@@ -1,0 +1,9 @@
+namespace BaseLibS.Graph {
+    public enum ZoomButtonState {
+        Neutral,
+        HighlightPlus,
+        PressPlus,
+        HighlightMinus,
+        PressMinus
+    }
+}

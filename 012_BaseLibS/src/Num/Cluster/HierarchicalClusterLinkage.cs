@@ -1,0 +1,7 @@
+namespace BaseLibS.Num.Cluster {
+    public enum HierarchicalClusterLinkage {
+        Average,
+        Single,
+        Maximum
+    }
+}

@@ -1,0 +1,7 @@
+namespace BaseLibS.Num.Test {
+    public enum TestSide {
+        Both,
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BaseLibS.Param {
+	/// <summary>
+	/// The labels of each channel of an MS1-labelled experiment: for each channel, the indices of
+	/// its labels in <see cref="Values"/>. As text, channels are separated by ';' and the labels of
+	/// one channel by ','.
+	/// </summary>
+	[Serializable]
+	public class Ms1LabelParam : Parameter<int[][]> {
+		public Ms1LabelParam(string name, int[][] value) : base(name) {
+			Value = value;
+			Default = value.Select(x => (int[]) x.Clone()).ToArray();
+		}
+
+		public IList<string> Values { get; set; } = new string[0];
+
+		public int Multiplicity => Value.Length;
+
+		public string[] GetLabels(int channel) {
+			return Value[channel].Select(i => Values[i]).ToArray();
+		}
+
+		public void SetLabels(string[][] labels) {
+			Value = labels.Select(x => x.Select(l => ChoiceUtils.IndexOf(Values, l)).ToArray()).ToArray();
+		}
+
+		public override string StringValue {
+			get => string.Join(";", Value.Select((x, i) => string.Join(",", GetLabels(i))));
+			set {
+				string[] channels = value.Split(';');
+				SetLabels(channels.Select(c => c.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries)).ToArray());
+			}
+		}
+
+		public override bool IsModified {
+			get {
+				if (Value.Length != Default.Length) {
+					return true;
+				}
+				for (int i = 0; i < Value.Length; i++) {
+					if (!Value[i].SequenceEqual(Default[i])) {
+						return true;
+					}
+				}
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Keeps the number of channels, with no label on any.
+		/// </summary>
+		public override void Clear() {
+			Value = Value.Select(x => new int[0]).ToArray();
+		}
+
+		public override void ResetValue() {
+			Value = Default.Select(x => (int[]) x.Clone()).ToArray();
+		}
+	}
+}

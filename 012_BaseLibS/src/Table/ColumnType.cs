@@ -1,0 +1,31 @@
+namespace BaseLibS.Table {
+	public enum ColumnType {
+		String,
+		LargeString,
+		Text,
+		Text16,
+		StringLong,
+		StringSplit,
+		Sequence,
+		Char,
+		NonEditableString,
+		NonEditableStringList,
+		Categorical,
+		List,
+		OneToNList,
+		Integer,
+		Int,
+		Int32,
+		MultiInteger,
+		Number,
+		Numeric,
+		NonEditableNumeric,
+		Double,
+		Decimal,
+		FormattedDouble,
+		NonEditableFloat,
+		DoubleArray,
+		Boolean,
+		Bool
+	}
+}

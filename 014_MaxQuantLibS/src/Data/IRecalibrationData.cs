@@ -1,0 +1,13 @@
+using BaseLibS.Num;
+
+namespace MaxQuantLibS.Data {
+    /// <summary>
+    /// The mass recalibration of a run: one m/z-dependent correction spline per calibration
+    /// segment, and whether the corrections are in ppm (else in Da). ReadCalibration loads them.
+    /// </summary>
+    public interface IRecalibrationData {
+        CubicSpline[] MzDependentCalibration { get; }
+        bool MassRecalibrationInPpm { get; }
+        void ReadCalibration();
+    }
+}

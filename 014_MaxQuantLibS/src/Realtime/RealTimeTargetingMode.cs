@@ -1,0 +1,6 @@
+namespace MaxQuantLibS.Realtime {
+    public enum RealTimeTargetingMode {
+        None,
+        Sequenced
+    }
+}

@@ -1,0 +1,5 @@
+namespace NumPluginSvm.Svm {
+    public enum SvmType {
+        EpsilonSVR
+    }
+}

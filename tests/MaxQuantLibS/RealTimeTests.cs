@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using MaxQuantLibS.Data;
+using MaxQuantLibS.Realtime;
+using Xunit;
+
+namespace Tests.MaxQuantLibS
+{
+    public class RealTimeTests
+    {
+        /// <summary>
+        /// A peak takes one centroid per scan and refuses a second one from the same scan; its
+        /// center mass is intensity-weighted and its apex time is looked up by scan index.
+        /// </summary>
+        [Fact]
+        public void PeakGrowsOncePerScan()
+        {
+            var scan0 = new RealTimeCentroidList(new[] { 500.0, 400.0 }, new[] { 100.0, 50.0 });
+            var scan1 = new RealTimeCentroidList(new[] { 500.002 }, new[] { 300.0 });
+            Assert.Equal(400.0, scan0.MzCentroid[0]);
+            Assert.Equal(1, scan0.GetClosestIndex(499.9));
+            var peak = new RealTimePeak();
+            Assert.True(peak.Grow(0, 1, scan0));
+            Assert.Same(peak, scan0.Peaks[1]);
+            Assert.False(peak.Grow(0, 0, scan0));
+            Assert.True(peak.Grow(1, 0, scan1));
+            Assert.Equal(2, peak.Count);
+            Assert.Equal((500.0 * 100 + 500.002 * 300) / 400, peak.CenterMass, 9);
+            double max = peak.GetMaxIntensity(new List<double> { 10.0, 10.5 }, out double maxTime);
+            Assert.Equal(300.0, max);
+            Assert.Equal(10.5, maxTime);
+            Assert.Equal(new[] { 0, 1 }, peak.GetScanIndices());
+        }
+
+        /// <summary>
+        /// Linked nodes come out as connected clusters, each only once; unlinked nodes are in none.
+        /// </summary>
+        [Fact]
+        public void NeighbourListYieldsConnectedClusters()
+        {
+            var nl = new NeighbourList();
+            nl.Add(5, 3);
+            nl.Add(3, 9);
+            nl.Add(1, 2);
+            Assert.True(nl.IsEmptyAt(4));
+            Assert.Equal(new[] { 3, 5, 9 }, nl.GetClusterAt(9));
+            Assert.True(nl.IsEmptyAt(5));
+            Assert.Equal(new[] { new[] { 1, 2 } }, nl.GetAllClusters());
+        }
+    }
+}

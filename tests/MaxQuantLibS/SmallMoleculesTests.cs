@@ -1,0 +1,49 @@
+using System.Linq;
+using MaxQuantLibS.Data;
+using MaxQuantLibS.Masses;
+using Xunit;
+
+namespace Tests.MaxQuantLibS
+{
+    public class SmallMoleculesTests
+    {
+        /// <summary>
+        /// All partial tables fill one dictionary without a key clash; a mass listed with no
+        /// candidates keeps its key, and a gap in the table has none.
+        /// </summary>
+        [Fact]
+        public void TableIsBuiltFromAllPartialTables()
+        {
+            var table = SmallMolecules.Compositions;
+            Assert.True(table.ContainsKey(71));
+            Assert.True(table.ContainsKey(974));
+            Assert.Empty(table[77]);
+            Assert.False(table.ContainsKey(410));
+            SmallMoleculeCluster[] at78 = table[78];
+            Assert.Equal(5, at78.Length);
+            Assert.Equal(new[] { "OKNa", "OKxNa" }, at78[3].compositions);
+            Assert.True(at78[4].HasPolarity(false));
+            Assert.False(at78[4].HasPolarity(true));
+        }
+
+        /// <summary>
+        /// A small molecule is shown as its protonated ion in positive mode and as its
+        /// deprotonated ion in negative mode: glycine (C2H5NO2, 75.03203) at m/z 76.03931 with
+        /// charge +1, glycolic acid (C2H4O3, 76.01604) at m/z 75.00877 with charge -1.
+        /// </summary>
+        [Fact]
+        public void SmallMoleculeIonsAreProtonatedOrDeprotonated()
+        {
+            var data = new MassInfoData { mode = MassListMode.smallmolecule };
+            double[] mzs = data.GetSmallMoleculeMzvaluesBetween(76.035, 76.045, true, out string[] comps, out int[] charges);
+            int i = System.Array.FindIndex(mzs, mz => System.Math.Abs(mz - 76.03931) < 1e-4);
+            Assert.True(i >= 0);
+            Assert.Equal(1, charges[i]);
+            Assert.Equal(mzs.Length, comps.Length);
+            double[] neg = data.GetSmallMoleculeMzvaluesBetween(75.005, 75.012, false, out _, out int[] negCharges);
+            Assert.Contains(neg, mz => System.Math.Abs(mz - 75.00877) < 1e-4);
+            Assert.All(negCharges, z => Assert.Equal(-1, z));
+            Assert.True(mzs.Zip(mzs.Skip(1), (a, b) => a <= b).All(x => x));
+        }
+    }
+}

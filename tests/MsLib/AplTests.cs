@@ -1,0 +1,33 @@
+using System.IO;
+using System.Text;
+using MsLib.Search;
+using Xunit;
+
+namespace Tests.MsLib
+{
+	public class AplTests
+	{
+		[Fact]
+		public void ParserReadsEntriesOfAnAplPeakList()
+		{
+			const string apl = "peaklist start\nmz=500.25\nfragmentation=HCD\ncharge=2+\nheader=RawFile: a Index: 7 Precursor: 0\n" +
+				"150.1\t20\n250.2\t35.5\npeaklist end\n\n" +
+				"peaklist start\nmz=700.5\nfragmentation=CID\ncharge=3\nheader=RawFile: a Index: 9 Precursor: 0\n" +
+				"300.3\t10\t1\t2\t0.5\tK1\npeaklist end\n";
+			using (StreamReader reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(apl))))
+			{
+				var entries = new System.Collections.Generic.List<AplEntry>();
+				new AplParser(entries.Add).Parse(reader);
+				Assert.Equal(2, entries.Count);
+				Assert.Equal(500.25, entries[0].Mz);
+				Assert.Equal(2, entries[0].PrecursorCharge);
+				Assert.Equal("HCD", entries[0].Fragmentation);
+				Assert.Equal(new[] {150.1, 250.2}, entries[0].Masses);
+				Assert.Equal(new[] {20f, 35.5f}, entries[0].Intensities);
+				Assert.Equal("RawFile: a Index: 9 Precursor: 0", entries[1].Title);
+				Assert.Equal(new[] {1}, entries[1].Weights);
+				Assert.Equal(new[] {"K1"}, entries[1].Aacounts);
+			}
+		}
+	}
+}

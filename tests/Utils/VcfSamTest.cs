@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using Utils.Parser.Ngs.Positions.VCF;
+using Utils.Parser.Ngs.Positions.VCF.Head;
+using Utils.Parser.Ngs.Sam;
+using Xunit;
+
+namespace Tests.Utils
+{
+    public class VcfSamTest
+    {
+        /// <summary>
+        /// A multi-allelic VCF line yields its first allele and queues one line per further
+        /// allele; a deletion is stored with REF and ALT swapped and ALT marked by '^'.
+        /// </summary>
+        [Fact]
+        public void VcfRecordAndHeadAreParsed()
+        {
+            var head = new VcfHead(new List<string>
+            {
+                "##fileformat=VCFv4.2",
+                "##INFO=<ID=DP,Number=1,Type=Integer,Description=\"Total depth\">",
+                "##contig=<ID=1,length=1000>",
+                "##contig=<ID=2,length=500>"
+            });
+            Assert.Equal(1, head.RefName2Id["2"]);
+
+            var buffer = new List<string>();
+            var rec = new VcfRecord("1\t100\trs7\tA\tG,T\t50\tPASS\tDP=12;SOMATIC", buffer);
+            Assert.Equal("1", rec.Chr);
+            Assert.Equal(100, rec.Pos);
+            Assert.Equal("rs7_G", rec.Id);
+            Assert.Equal("G", rec.Alt);
+            Assert.Equal(50, rec.Qual);
+            Assert.Equal("12", rec.InfoDict["DP"]);
+            Assert.Equal("", rec.InfoDict["SOMATIC"]);
+            var second = Assert.Single(buffer);
+            Assert.Equal("T", new VcfRecord(second).Alt);
+
+            var del = new VcfRecord("2\t7\t.\tACG\tA\t.\tq10\tDP=3");
+            Assert.Equal("A", del.Ref);
+            Assert.Equal("^ACG", del.Alt);
+            Assert.Equal(0, del.Qual);
+        }
+
+        /// <summary>
+        /// A SAM header gives reference ids (without a "chr" prefix), and a record's fields give
+        /// its reference, position, flag, mapping quality and, from the CIGAR, its end.
+        /// </summary>
+        [Fact]
+        public void SamHeaderAndRecordAreParsed()
+        {
+            var head = new Head(new[]
+            {
+                "@HD\tVN:1.6\tSO:coordinate",
+                "@SQ\tSN:chr1\tLN:5000",
+                "@SQ\tSN:chr2\tLN:3000",
+                "@CO\tsmall test"
+            });
+            Assert.Equal(1, head.RefName2Id["2"]);
+            Assert.Equal("1", head.Id2RefName[0]);
+            Assert.Equal("small test", Assert.Single(head.Comments));
+
+            var tokens = "read1\t99\t2\t100\t60\t5M2I10M3D5M\t2\t300\t250\tACGTAGGACGTACGTACGTACG\tIIIIIIIIIIIIIIIIIIIIII".Split('\t');
+            var rec = new Record2(tokens, head.RefName2Id);
+            Assert.Equal(1, rec.RefId);
+            Assert.Equal(100, rec.Pos);
+            Assert.Equal(99, rec.Flag);
+            Assert.Equal(60, rec.Mapq);
+            Assert.Equal(300, rec.Pnext);
+            Assert.Equal(250, rec.Tlen);
+            Assert.True(RecordUtils.CheckFlag(rec.Flag, SamFlagEnum.PairedRead));
+            // 5M 10M 3D 5M cover 23 reference bases; the insertion covers none.
+            Assert.Equal(123, rec.PosEnd);
+            Assert.Equal(22, rec.ReadLen);
+        }
+    }
+}
