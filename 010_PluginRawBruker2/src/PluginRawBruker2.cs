@@ -7,7 +7,10 @@ using System.Collections.Generic;
 using System.IO;
 using BaseLibS.Num;
 using BaseLibS.Ms;
+using MsLib.Analyzer;
+using MsLib.Fragment;
 using MsLib.Instrument;
+using MsLib.Raw;
 using MsLib.Util;
 
 namespace PluginRawBruker2
@@ -89,7 +92,7 @@ namespace PluginRawBruker2
         [DllImport("baf2sql_c", CallingConvention = CallingConvention.Cdecl)]
         public static extern void baf2sql_set_num_threads(UInt32 n);
 
-        protected override void GetSpectrum(int scanNumberMin, int scanNumberMax, int imsIndexMin, int imsIndexMax, bool readCentroids, out double[] masses, out double[] intensities, double resolution, double mzMin, double mzMax)
+        protected override void GetSpectrum(int scanNumberMin, int scanNumberMax, int imsIndexMin, int imsIndexMax, bool readCentroids, out double[] masses, out float[] intensities, float resolution, double mzMin, double mzMax)
         {
             if (!preInitialized)
                 PreInit();
@@ -99,7 +102,7 @@ namespace PluginRawBruker2
             if (readCentroids)
             {
                 masses = GetBafDoubleArray(handle, lineMzIds[index]);
-                intensities = GetBafDoubleArray(handle, lineIntensityIds[index]);
+                intensities = Array.ConvertAll(GetBafDoubleArray(handle, lineIntensityIds[index]), x => (float) x);
             }
             else
             {
@@ -108,7 +111,7 @@ namespace PluginRawBruker2
                 // that axis and match its length; the per-scan mz array is read only when no scan
                 // has a profile.
                 masses = profileMassTemplate ?? GetBafDoubleArray(handle, profileMzIds[index]);
-                intensities = GetBafDoubleArray(handle, profileIntensityIds[index]);
+                intensities = Array.ConvertAll(GetBafDoubleArray(handle, profileIntensityIds[index]), x => (float) x);
             }
         }
 
@@ -173,9 +176,9 @@ namespace PluginRawBruker2
             return values;
         }
 
-        protected override double MaximumIntensity
+        protected override float MaximumIntensity
         {
-            get { return maxIntensity; }
+            get { return (float) maxIntensity; }
         }
 
         public override bool IsSuitableFile(string path)
@@ -538,27 +541,27 @@ namespace PluginRawBruker2
                 min = minMz,
                 max = maxMz,
                 ms2ParentMz = parentMzs[index],
-                tic = sumIntensities[index],
-                rt = rts[index],
+                tic = (float) sumIntensities[index],
+                rt = (float) rts[index],
                 hasProfile = true,
                 hasCentroid = true,
                 isSim = false,
                 ms2IsolationMin = isolationMzsMin[index],
                 ms2IsolationMax = isolationMzsMax[index],
-                analyzer = MassAnalyzerEnum.tof,
+                analyzer = MsmsMassAnalyzerEnum.tof,
                 resolution = double.NaN,
-                basepeakIntensity = maxIntensities[index],
+                basepeakIntensity = (float) maxIntensities[index],
                 intenseCompFactor = double.NaN,
                 emIntenseComp = double.NaN,
                 rawOvFtT = double.NaN,
                 ms2FragType = FragmentationTypeEnum.none,
-                summations = digitSummations[index],
+                summations = (int) digitSummations[index],
                 ionInjectionTime = 1,
             };
             // Collision energy is set only for MS/MS scans; for other scans the field keeps its
             // default.
             if (info.msLevel == MsLevel.msn)
-                info.energy = collisionEnergies[index];
+                info.energy = (float) collisionEnergies[index];
             return info;
         }
     }

@@ -103,7 +103,7 @@ namespace PluginRawThermo2 {
 
                 info.msLevel = msLevel;
                 info.isSim = IsSim(filter);
-                if (signalType == SignalType.profile) {
+                if (signalType == SignalType.Profile) {
                     info.hasProfile = true; // high-mass accuracy MS2 flag (Note that we overwrite this later if MS1)
                     info.hasCentroid = false; // could actually check values here
                 } else {
@@ -430,8 +430,8 @@ namespace PluginRawThermo2 {
 
         private static SignalType GetSignalType(IScanFilter filter) {
             switch (filter.ScanData) {
-            case ScanDataType.Centroid: return SignalType.centroid;
-            case ScanDataType.Profile: return SignalType.profile;
+            case ScanDataType.Centroid: return SignalType.Centroid;
+            case ScanDataType.Profile: return SignalType.Profile;
             default: throw new Exception("Unknown spectrum type: " + filter);
             }
         }

@@ -1,4 +1,4 @@
-using MaxQuantPLibS.Search.Results;
+using MaxQuantPLibS.Neucode;
 using Xunit;
 
 namespace Tests.MaxQuantPLibS

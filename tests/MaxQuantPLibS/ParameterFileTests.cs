@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using BaseLibS.Mol;
 using MaxQuantPLibS.Basic;
+using MatchType = MaxQuantPLibS.Basic.MatchType;
 using Xunit;
 
 namespace Tests.MaxQuantPLibS

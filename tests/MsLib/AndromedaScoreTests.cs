@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BaseLibS.Mol;
 using MsLib.Fragment;
@@ -9,10 +8,21 @@ namespace Tests.MsLib
 {
 	public class AndromedaScoreTests
 	{
-		private static int[] CountMatches(double[] theoretical, double[] spectrum, int depths)
+		private const double tolerance = 20;
+		private const bool isPpm = true;
+
+		// The first-commit scorer on a centroid spectrum given by its masses (equal intensities).
+		private static double Score(string sequence, double[] masses)
 		{
-			int k = theoretical.Count(m => spectrum.Any(p => Math.Abs(p - m) < 0.01));
-			return Enumerable.Repeat(k, depths).ToArray();
+			float[] intensities = Enumerable.Repeat(100f, masses.Length).ToArray();
+			int[] specTopx = AndromedaScorePositioning.CalcSpecTopx(masses, intensities, 100);
+			bool[] bins = AndromedaScorePositioning.CalcBins(out double f, masses, tolerance, isPpm);
+			double mass = AminoAcids.CalcMonoisotopicMass(sequence);
+			return AndromedaScore.CalcAndromedaScore(tolerance, isPpm, 12, 100, sequence, 0, new Modification2[0],
+				new Modification2[0], new int[0], masses, specTopx, null, null, null, null, null, 2,
+				out PeptideModificationState _, FragmentationType.hcd, false, false, null, false, false, false, 100,
+				null, mass, 0, false, false, null, new double[0], new char[0], null, null, bins, f, false, 0, 0, 0,
+				false, false);
 		}
 
 		[Fact]
@@ -25,12 +35,10 @@ namespace Tests.MsLib
 				new double[0], new char[0], null, null, null);
 			// The matching spectrum holds the y and b ions of the peptide, the other one the same
 			// number of peaks shifted by 0.5 Da.
-			double[] matching = theoretical.OrderBy(m => m).ToArray();
+			double[] matching = theoretical.Distinct().OrderBy(m => m).ToArray();
 			double[] unrelated = matching.Select(m => m + 0.5).ToArray();
-			CachedAndromedaScoreDynamic score = new CachedAndromedaScoreDynamic(100, 500);
-			double mass = AminoAcids.CalcMonoisotopicMass(sequence);
-			double good = score.ScoreFunc(theoretical.Length, CountMatches(theoretical, matching, 10), mass);
-			double bad = score.ScoreFunc(theoretical.Length, CountMatches(theoretical, unrelated, 10), mass);
+			double good = Score(sequence, matching);
+			double bad = Score(sequence, unrelated);
 			Assert.True(good > 50, "score of the matching spectrum: " + good);
 			Assert.Equal(0, bad);
 		}

@@ -151,10 +151,10 @@ namespace MaxQuantPLib.Forms
             SpectrumPanel.Graph = null;
             SpectrumPanel.HorizontalGrid = BaseLibS.Graph.Base.GridType.None;
             SpectrumPanel.HorizontalGridColor = BaseLibS.Graph.Color2.Empty;
-            SpectrumPanel.HorizontalGridWidth = 0F;
+            SpectrumPanel.HorizontalGridWidth = 0;
             SpectrumPanel.HorizontalZeroColor = BaseLibS.Graph.Color2.Empty;
             SpectrumPanel.HorizontalZeroVisible = false;
-            SpectrumPanel.HorizontalZeroWidth = 0F;
+            SpectrumPanel.HorizontalZeroWidth = 0;
             SpectrumPanel.Location = new Point(0, 0);
             SpectrumPanel.Name = "spectrumPanel";
             SpectrumPanel.ShowSecondPeptide = false;
@@ -162,10 +162,10 @@ namespace MaxQuantPLib.Forms
             SpectrumPanel.TabIndex = 3;
             SpectrumPanel.VerticalGrid = BaseLibS.Graph.Base.GridType.None;
             SpectrumPanel.VerticalGridColor = BaseLibS.Graph.Color2.Empty;
-            SpectrumPanel.VerticalGridWidth = 0F;
+            SpectrumPanel.VerticalGridWidth = 0;
             SpectrumPanel.VerticalZeroColor = BaseLibS.Graph.Color2.Empty;
             SpectrumPanel.VerticalZeroVisible = false;
-            SpectrumPanel.VerticalZeroWidth = 0F;
+            SpectrumPanel.VerticalZeroWidth = 0;
             tableLayoutPanel2.ResumeLayout(false);
             ResumeLayout(false);
         }

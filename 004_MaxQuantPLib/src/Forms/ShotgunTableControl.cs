@@ -24,6 +24,7 @@ namespace MaxQuantPLib.Forms
     using MsLib;
     using MsLib.Data.Evidence;
     using MsLib.Data.Protein;
+    using MsLib.Fragment;
     using MsLib.Sequence;
     using MsLib.Search;
 

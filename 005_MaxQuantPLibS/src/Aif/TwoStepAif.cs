@@ -5,7 +5,6 @@ using System.IO;
 
 using BaseLibS.Mol;
 using BaseLibS.Num;
-using MsLib.Basic;
 using MsLib.Annot;
 using MsLib.Fragment;
 using MsLib.Search;
@@ -16,26 +15,20 @@ using BaseLibS.Util;
 using BaseLibS.Param;
 using MsLib;
 using MaxQuantPLibS.Basic;
-using MsLib.Quant;
-using MaxQuantLibS.Quant;
 using BaseLibS.Graph.Base;
 using BaseLibS.Graph;
 using BaseLibS.Data;
-using MsLib.Modif;
 using BaseLibS.Api;
 using MsLib.Data;
-using MsLib.Msms;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Search;
 using MsLib.Raw;
 using Utils;
-using MsLib.Mpi;
 using MsLib.Util;
-using MsLib.Masses;
-using MsLib.Ptms;
 using MaxQuantLibS;
+using MaxQuantLibS.Data;
 
 namespace MaxQuantPLibS.Aif
 {

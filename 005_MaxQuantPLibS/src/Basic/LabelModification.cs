@@ -17,6 +17,15 @@ namespace MaxQuantPLibS.Basic {
         public double DeltaMass { get; }
 
         /// <summary>
+        /// The modification of the given label name, or null if there is none.
+        /// </summary>
+        public static Modification GetLabelByName(string label) {
+            return !string.IsNullOrEmpty(label) && Tables.Modifications.ContainsKey(label)
+                ? Tables.Modifications[label]
+                : null;
+        }
+
+        /// <summary>
         /// The amino acid that a label modification acts on, or null if the label is unknown or
         /// terminal.
         /// </summary>

@@ -623,6 +623,21 @@ namespace MaxQuantPLibS.Basic {
         }
 
         /// <summary>
+        /// The mass shift per residue of the fixed modifications all groups share (none when the
+        /// groups differ).
+        /// </summary>
+        public Dictionary<char, double> GetFixedModificationMasses() {
+            Dictionary<char, double> massDict = new Dictionary<char, double>();
+            foreach (string name in GetCanonicalFixedMods()) {
+                Modification mod = Tables.Modifications[name];
+                for (int k = 0; k < mod.AaCount; k++) {
+                    massDict[mod.GetAaAt(k)] = mod.DeltaMass;
+                }
+            }
+            return massDict;
+        }
+
+        /// <summary>
         /// The index counts only groups with lfqMode not 0, in group order; an index beyond that
         /// count throws. In combined mode, files flagged in Ptms are excluded, and a null Ptms
         /// means all files are used.
@@ -750,7 +765,7 @@ namespace MaxQuantPLibS.Basic {
         /// check and the create are separate steps, so two concurrent callers could pick the same
         /// name.
         /// </summary>
-        public string GetNextTempFolder() {
+        public override string GetNextTempFolder() {
             if (!HasTempFolder()) {
                 return null;
             }

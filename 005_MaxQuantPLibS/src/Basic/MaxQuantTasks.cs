@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using BaseLibS.Data;
 using BaseLibS.Graph;
-using BaseLibS.IO;
 using BaseLibS.Mol;
 using BaseLibS.Ms;
 using BaseLibS.Num;
@@ -14,11 +13,8 @@ using BaseLibS.Util;
 using MaxQuantPLibS.Data.Files;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Data.RunTypes;
-using MaxQuantPLibS.Feature;
 using MaxQuantPLibS.Matching;
-using MaxQuantPLibS.MqPar;
 using MsLib.Decoy;
-using MsLib.Num;
 using MaxQuantLibS.Data;
 using MsLib.Raw;
 using MsLib.Search;
@@ -26,8 +22,6 @@ using MsLib.Util;
 using Utils;
 using MsLib.Data.Protein;
 using MaxQuantPLibS.Data;
-using MsLib.Inference;
-using MaxQuantLibS.Data.Plist;
 using AminoAcid = BaseLibS.Mol.AminoAcid;
 
 namespace MaxQuantPLibS.Basic {

@@ -1,6 +1,5 @@
 using BaseLibS.Param;
 using BaseLibS.Mol;
-using MsLib.Chemistry;
 using MsLib.Analyzer;
 using MsLib.Fragment;
 using MsLib.Data.Protein;

@@ -1,12 +1,13 @@
 namespace MaxQuantPLibS.Data {
     /// <summary>
-    /// Which DIA identification set a step works on: all (A), the library-free DIA search, or
-    /// the identifications with and without an assigned precursor.
+    /// Which DIA identification set a step works on: the library-free DIA search, or the
+    /// identifications with (A) and without (A1) an assigned precursor.
     /// </summary>
     public enum DiaSpecType {
-        A,
         Dia,
         Precursor,
-        NoPrecursor
+        NoPrecursor,
+        A = Precursor,
+        A1 = NoPrecursor
     }
 }

@@ -22,6 +22,7 @@ using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Data.RunTypes;
 using MaxQuantPLibS.Basic;
 using BaseLibS.Mol;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Data
 {

@@ -17,6 +17,7 @@ using MsLib.Search;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Util;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Data
 {

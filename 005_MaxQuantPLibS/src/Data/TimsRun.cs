@@ -1,8 +1,5 @@
 using BaseLibS.Num.Vector;
 using MaxQuantPLibS.Data.Plist;
-using MaxQuantLibS.Services;
-using MaxQuantLibS.Spec;
-using MaxQuantLibS.Tasks;
 
 namespace MaxQuantPLibS.Data {
     public class TimsRun: GenericRun

@@ -10,6 +10,7 @@ using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Matching;
 using MsLib.Search;
 using MsLib.Util;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Data
 {

@@ -12,6 +12,7 @@ using MaxQuantPLibS.Search;
 using MsLib.Data.Evidence;
 using MsLib.Data.Protein;
 using MsLib.Data.Psm;
+using MsLib.Util;
 
 
 namespace MaxQuantPLibS.Data

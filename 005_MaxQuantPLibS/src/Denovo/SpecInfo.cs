@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Ms;
 using BaseLibS.Num;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Denovo
 {

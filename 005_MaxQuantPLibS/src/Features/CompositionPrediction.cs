@@ -21,6 +21,7 @@ using MsLib.Data;
 using MsLib.Data.Features;
 using MsLib.Peaks;
 using MsLib.Search;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Features {
 

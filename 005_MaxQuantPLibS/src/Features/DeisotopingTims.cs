@@ -10,7 +10,6 @@ using MsLib.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MsLib.Ms.Raw;
 using MaxQuantPLibS.Features;
 
 namespace MaxQuantPLibS.Features

@@ -19,12 +19,12 @@ using MaxQuantPLibS.Work;
 using MsLib.Analyzer;
 using MsLib.Fragment;
 using MsLib.Instrument;
-using MsLib.Io;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
 using Peak = MaxQuantLibS.Data.Peak;
 using TimsPeak = MaxQuantLibS.Data.TimsPeak;
+using CentroidApproach = MsLib.Instrument.MsInstrument.CentroidApproach;
 
 namespace MaxQuantPLibS.Features
 {

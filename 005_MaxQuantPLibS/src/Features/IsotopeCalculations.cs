@@ -7,6 +7,7 @@ using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MsLib.Search;
 using MsLib.Util;
+using RunTypes = MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Features
 {

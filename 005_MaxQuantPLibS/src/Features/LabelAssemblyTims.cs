@@ -11,7 +11,7 @@ using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
 using MaxQuantLibS.Data;
-using static MaxQuantPLibS.Data.RunTypes;
+using MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Features
 {

@@ -9,6 +9,8 @@ using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Features;
 using MsLib.Raw;
+using MsLib.Util;
+using RunTypes = MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Features
 {

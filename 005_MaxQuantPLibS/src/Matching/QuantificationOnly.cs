@@ -15,6 +15,7 @@ using MsLib.Util;
 using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 
 using MaxQuantPLibS.Basic;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Matching
 {

@@ -10,6 +10,7 @@ using BaseLibS.Num;
 using BaseLibS.Ms;
 using BaseLibS.Util;
 using BaseLibS.Mol;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Matching
 {

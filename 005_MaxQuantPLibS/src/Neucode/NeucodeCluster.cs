@@ -9,16 +9,12 @@ using MaxQuantLibS.Data;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Matching;
 using MaxQuantPLibS.Data;
-using MaxQuantPLibS.Search.Results;
-using MsLib.Ms;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
 using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 using MaxQuantPLibS.Data.Plist;
-using MaxQuantLibS.Util;
 using System.IO;
-using MsLib.Search.Results;
 using BaseLibS.Mol;
 
 namespace MaxQuantPLibS.Neucode{

@@ -8,15 +8,13 @@ using BaseLibS.Data;
 using BaseLibS.Mol;
 using MsLib.Raw;
 using MaxQuantLibS.Data;
-using MsLib.Ms;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Matching;
-using MaxQuantPLibS.Search.Results;
 using MaxQuantPLibS.Data.Plist;
 using MsLib.Search;
-using MsLib.Search.Results;
 using MsLib.Util;
+using RunTypes = MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Neucode {
     public static partial class NeucodeQuant {

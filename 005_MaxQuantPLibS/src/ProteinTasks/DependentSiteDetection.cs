@@ -1,27 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BaseLibS.Data.Fragments;
 using BaseLibS.Mol;
 using BaseLibS.Parse;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Global;
-using MaxQuantLibS.Quant;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Table;
-using MsLib.Chem;
 using MsLib.Data;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
-using MsLib.Data.Peptide.ProticBuilding;
 using MsLib.Data.Protein;
-using MsLib.Data.Search;
 using MsLib.Data.Sites;
-using MsLib.Sites;
-using MsLib.Sites.Info;
-using PeptideState = MsLib.State.PeptideState;
 
 #pragma warning disable 162
 

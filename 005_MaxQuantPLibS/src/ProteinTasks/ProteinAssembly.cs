@@ -21,6 +21,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BaseLibS.Mol;
+using RunTypes = MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.ProteinTasks
 {

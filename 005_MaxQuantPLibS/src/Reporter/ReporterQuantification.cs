@@ -12,6 +12,7 @@ using MsLib.Search;
 using MsLib.Fragment;
 using MsLib.Util;
 using Utils.Num;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Reporter {
     /// <summary>

@@ -10,6 +10,7 @@ using System.Linq;
 using System.IO;
 using System;
 using Ms = BaseLibS.Ms;
+using MsLib.Data.Peptide;
 
 namespace MaxQuantPLibS.Search
 {
@@ -323,19 +324,19 @@ namespace MaxQuantPLibS.Search
         /// delta score, and the log of its peptide length. Each key must have been seen while
         /// collecting data, otherwise the dictionary lookup throws.
         /// </summary>
-        private static void SetPep(Ms.RawFileLayer rfl, Identifications identifications,
-            IDictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, bool useDeltaScore, bool isTims)
+        private static void SetPep(MsLib.Raw.RawFileLayer rfl, Identifications identifications,
+            IDictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, bool useDeltaScore, bool isTims)
         {
             for (var i = 0; i < identifications.Count; i++)
             {
                 var pep = identifications.GetPeptidesAt(i)[0];
                 var prec = identifications.ScanNumbers[i];
-                Ms.Ms2Key ms2key;
+                Ms2Key ms2key;
                 // TIMS data is always keyed as TOF, CID and profile, so all its spectra share a
                 // single model regardless of what the raw file reports.
                 if (isTims)
                 {
-                    ms2key = new Ms.Ms2Key(Ms.MassAnalyzerEnum.TOF, Ms.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION, Ms.SignalType.Profile);
+                    ms2key = new Ms2Key(Ms.MassAnalyzerEnum.TOF, MsLib.Fragment.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION, SignalType.Profile);
                 }
                 else
                 {
@@ -343,7 +344,7 @@ namespace MaxQuantPLibS.Search
                     // Hits whose scan has no MS2 index are skipped here and keep their previous
                     // PEP, which matches the skip used while collecting the data.
                     if (index < 0) continue;
-                    ms2key = new Ms.Ms2Key(rfl.GetMs2MassAnalyzer(index), rfl.GetMs2FragmentationType(index), rfl.HasMs2Profile(index) ? Ms.SignalType.Profile : Ms.SignalType.Centroid);
+                    ms2key = new Ms2Key(rfl.GetMs2MassAnalyzer(index), rfl.GetMs2FragmentationType(index), rfl.HasMs2Profile(index) ? SignalType.Profile : SignalType.Centroid);
                 }
                 var inv = inversions[ms2key];
                 // The second coordinate is the log of the sequence length, the same transform used
@@ -358,23 +359,23 @@ namespace MaxQuantPLibS.Search
         /// Sp twin of SetPep. Here a missing MS2 index is not skipped; the lookup result is passed
         /// on directly.
         /// </summary>
-        private static void SetPepSp(Ms.RawFileLayer rfl, IdentificationsSp identifications,
-            IDictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, bool useDeltaScore, bool hasTims)
+        private static void SetPepSp(MsLib.Raw.RawFileLayer rfl, IdentificationsSp identifications,
+            IDictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, bool useDeltaScore, bool hasTims)
         {
             for (var i = 0; i < identifications.Count; i++)
             {
                 var pep = identifications.GetPeptidesAt(i)[0];
-                Ms.Ms2Key ms2key;
+                Ms2Key ms2key;
                 if (hasTims)
                 {
-                    ms2key = new Ms.Ms2Key(Ms.MassAnalyzerEnum.TOF, Ms.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
-                        Ms.SignalType.Profile);
+                    ms2key = new Ms2Key(Ms.MassAnalyzerEnum.TOF, MsLib.Fragment.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
+                        SignalType.Profile);
                 }
                 else
                 {
                     var index = rfl.GetMs2IndexFromScanNumber(identifications.ScanNumbers[i]);
-                    ms2key = new Ms.Ms2Key(rfl.GetMs2MassAnalyzer(index), rfl.GetMs2FragmentationType(index),
-                        rfl.HasMs2Profile(index) ? Ms.SignalType.Profile : Ms.SignalType.Centroid);
+                    ms2key = new Ms2Key(rfl.GetMs2MassAnalyzer(index), rfl.GetMs2FragmentationType(index),
+                        rfl.HasMs2Profile(index) ? SignalType.Profile : SignalType.Centroid);
                 }
                 var inv = inversions[ms2key];
                 pep.Pep = inv.GetValue(useDeltaScore ? identifications.GetDeltaScore(i) : pep.Score,
@@ -521,18 +522,18 @@ namespace MaxQuantPLibS.Search
         {
             var useDeltaScore = mqpar.useDeltaScore;
             var num = fileInds.Count;
-            var dicts = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>[num];
+            var dicts = new Dictionary<Ms2Key, MsLib.Search.DataCollector>[num];
             var ccs = new MsLib.Search.CovarianceCollector[num];
             for (var i = 0; i < num; i++)
             {
-                dicts[i] = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
+                dicts[i] = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
                 ccs[i] = new MsLib.Search.CovarianceCollector();
             }
             // Uses half the threads, but at least one, with a short start delay between workers.
             // Each worker opens two layers of its run.
             var td1 = new ThreadDistributor(Math.Max(nthreads / 2, 1), fileInds.Count, i => CountPepDataNormal1(type, useDeltaScore, dicts[i], ccs[i], mqpar.FilePaths[fileInds[i]], mqpar.HasTims)) { DelayMs = 5 };
             td1.Start();
-            var dict = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
+            var dict = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
             // When the same key appears in several files, the first file's collector object
             // becomes the merged one and the others are added into it.
             foreach (var currDict in dicts)
@@ -571,7 +572,7 @@ namespace MaxQuantPLibS.Search
         /// index, add nothing to the collector or the covariance.
         /// </summary>
         private static void CountPepDataNormal1(QueryType type, bool useDeltaScore,
-            IDictionary<Ms.Ms2Key, MsLib.Search.DataCollector> dict, MsLib.Search.CovarianceCollector cc,
+            IDictionary<Ms2Key, MsLib.Search.DataCollector> dict, MsLib.Search.CovarianceCollector cc,
             string filename, bool hasTims)
         {
             var rfl = new Data.Run(filename).GetPosLayer();
@@ -587,17 +588,17 @@ namespace MaxQuantPLibS.Search
                 if (double.IsNaN(score) || double.IsInfinity(score)) continue;
                 var scanNumber = identifications.ScanNumbers[i];
 
-                Ms.Ms2Key ms2key;
+                Ms2Key ms2key;
                 if (hasTims)
                 {
-                    ms2key = new Ms.Ms2Key(Ms.MassAnalyzerEnum.TOF, Ms.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
-                        Ms.SignalType.Profile);
+                    ms2key = new Ms2Key(Ms.MassAnalyzerEnum.TOF, MsLib.Fragment.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
+                        SignalType.Profile);
                 }
                 else
                 {
                     var index = raw.GetMs2IndexFromScanNumber(scanNumber);
                     if (index < 0) continue;
-                    ms2key = new Ms.Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? Ms.SignalType.Profile : Ms.SignalType.Centroid);
+                    ms2key = new Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? SignalType.Profile : SignalType.Centroid);
                 }
                 if (!dict.ContainsKey(ms2key)) dict.Add(ms2key, new MsLib.Search.DataCollector());
                 dict[ms2key].Add(highestCorrect, score, lenVal);
@@ -616,10 +617,10 @@ namespace MaxQuantPLibS.Search
             int nthreads, int ndata, double[,] cov)
         {
             var useDeltaScore = mqpar.useDeltaScore;
-            var acc = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
-            Dictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions;
-            var dict1 = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>[fileInds.Count];
-            for (int i = 0; i < fileInds.Count; i++) dict1[i] = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
+            var acc = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
+            Dictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions;
+            var dict1 = new Dictionary<Ms2Key, MsLib.Search.DataCollector>[fileInds.Count];
+            for (int i = 0; i < fileInds.Count; i++) dict1[i] = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
             var td1 = new ThreadDistributor(nthreads, fileInds.Count, (int i) => PepCalc(type, useDeltaScore,
                 dict1[i], mqpar.FilePaths[fileInds[i]], mqpar.HasTims));
             td1.Start();
@@ -638,7 +639,7 @@ namespace MaxQuantPLibS.Search
             {
                 return 1.0;
             }
-            inversions = new Dictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D>();
+            inversions = new Dictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D>();
             foreach (var key in acc.Keys)
             {
                 inversions.Add(key, acc[key].GetResult(nthreads, ndata, cov, Utils.BuildType.debug));
@@ -652,7 +653,7 @@ namespace MaxQuantPLibS.Search
             return GetLimitPep(mqpar, fileInds, type, nthreads);
         }
 
-        private static void SetPep1(bool useDeltaScore, QueryType type, IDictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, string filename, bool hasTims)
+        private static void SetPep1(bool useDeltaScore, QueryType type, IDictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, string filename, bool hasTims)
         {
             var rfl = new Data.Run(filename).GetPosLayer();
             var identifications = rfl.GetIdentifications(type);
@@ -666,7 +667,7 @@ namespace MaxQuantPLibS.Search
         /// Data collection for the fit. Its skip rules must match those of SetPep, so that every
         /// key SetPep looks up has a model.
         /// </summary>
-        private static void PepCalc(QueryType type, bool useDeltaScore, IDictionary<Ms.Ms2Key, MsLib.Search.DataCollector> dict, string filename, bool hasTims)
+        private static void PepCalc(QueryType type, bool useDeltaScore, IDictionary<Ms2Key, MsLib.Search.DataCollector> dict, string filename, bool hasTims)
         {
             var rfl = new Data.Run(filename).GetPosLayer();
             var identifications = rfl.GetIdentifications(type);
@@ -681,17 +682,17 @@ namespace MaxQuantPLibS.Search
                 if (double.IsNaN(score) || double.IsInfinity(score)) continue;
                 var scanNumber = identifications.ScanNumbers[i];
 
-                Ms.Ms2Key ms2key;
+                Ms2Key ms2key;
                 if (hasTims)
                 {
-                    ms2key = new Ms.Ms2Key(Ms.MassAnalyzerEnum.TOF, Ms.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
-                        Ms.SignalType.Profile);
+                    ms2key = new Ms2Key(Ms.MassAnalyzerEnum.TOF, MsLib.Fragment.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
+                        SignalType.Profile);
                 }
                 else
                 {
                     var index = raw.GetMs2IndexFromScanNumber(scanNumber);
                     if (index < 0) continue;
-                    ms2key = new Ms.Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? Ms.SignalType.Profile : Ms.SignalType.Centroid);
+                    ms2key = new Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? SignalType.Profile : SignalType.Centroid);
                 }
                 if (!dict.ContainsKey(ms2key)) dict.Add(ms2key, new MsLib.Search.DataCollector());
                 dict[ms2key].Add(highestCorrect, score, lenVal);
@@ -757,7 +758,7 @@ namespace MaxQuantPLibS.Search
                 {
                     string seq = psm.Peptide1.Sequence;
                     bool consecutiveCleave;
-                    var ncleave = MsLib.Search.DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
+                    var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
                         out consecutiveCleave);
                     ncleaveStored = (short)CalcNcleaveStored(ncleave, consecutiveCleave);
                 }
@@ -798,7 +799,7 @@ namespace MaxQuantPLibS.Search
                 if (mode == EnzymeMode.SingleDigest)
                 {
                     bool consecutiveCleave;
-                    var ncleave = MsLib.Search.DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
+                    var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
                         out consecutiveCleave);
                     ncleaveStored = (short)CalcNcleaveStored(ncleave, consecutiveCleave);
                 }
@@ -824,14 +825,14 @@ namespace MaxQuantPLibS.Search
         {
             var useDeltaScore = mqpar.useDeltaScore;
             var ncurr = fileInds.Count;
-            var dicts = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>[ncurr];
-            for (var i = 0; i < ncurr; i++) dicts[i] = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
+            var dicts = new Dictionary<Ms2Key, MsLib.Search.DataCollector>[ncurr];
+            for (var i = 0; i < ncurr; i++) dicts[i] = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
             var td1 = new ThreadDistributor(nthreads, fileInds.Count, (int i) =>
             {
                 CalcPepSp1(useDeltaScore, dicts[i], mqpar.FilePaths[fileInds[i]], mqpar.HasTims);
             });
             td1.Start();
-            var dict = new Dictionary<Ms.Ms2Key, MsLib.Search.DataCollector>();
+            var dict = new Dictionary<Ms2Key, MsLib.Search.DataCollector>();
             foreach (var currDict in dicts)
             {
                 foreach (var curr in currDict)
@@ -850,7 +851,7 @@ namespace MaxQuantPLibS.Search
             {
                 return 1.0;
             }
-            var inversions = new Dictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D>();
+            var inversions = new Dictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D>();
             foreach (var key in dict.Keys)
             {
                 inversions.Add(key, dict[key].GetResult(nthreads, ndata, cov,
@@ -863,7 +864,7 @@ namespace MaxQuantPLibS.Search
             return GetLimitPepSp(mqpar, fileInds, nthreads);
         }
 
-        private static void CalcPepSp2(IDictionary<Ms.Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions,
+        private static void CalcPepSp2(IDictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions,
             string filename, bool useDeltaScore, bool hasTims)
         {
             var rfl = new Data.Run(filename).GetPosLayer();
@@ -877,7 +878,7 @@ namespace MaxQuantPLibS.Search
         /// <summary>
         /// Unlike the standard collector, this one does not skip hits without an MS2 index.
         /// </summary>
-        private static void CalcPepSp1(bool useDeltaScore, IDictionary<Ms.Ms2Key, MsLib.Search.DataCollector> dict,
+        private static void CalcPepSp1(bool useDeltaScore, IDictionary<Ms2Key, MsLib.Search.DataCollector> dict,
             string filename, bool hasTims)
         {
             var rfl = new Data.Run(filename).GetPosLayer();
@@ -893,16 +894,16 @@ namespace MaxQuantPLibS.Search
                 if (double.IsNaN(score) || double.IsInfinity(score)) continue;
                 var scanNumber = identifications.ScanNumbers[i];
 
-                Ms.Ms2Key ms2key;
+                Ms2Key ms2key;
                 if (hasTims)
                 {
-                    ms2key = new Ms.Ms2Key(Ms.MassAnalyzerEnum.TOF, Ms.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
-                        Ms.SignalType.Profile);
+                    ms2key = new Ms2Key(Ms.MassAnalyzerEnum.TOF, MsLib.Fragment.FragmentationTypeEnum.COLLISIONINDUCEDDISSOCIATION,
+                        SignalType.Profile);
                 }
                 else
                 {
                     var index = raw.GetMs2IndexFromScanNumber(scanNumber);
-                    ms2key = new Ms.Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? Ms.SignalType.Profile : Ms.SignalType.Centroid);
+                    ms2key = new Ms2Key(raw.GetMs2MassAnalyzer(index), raw.GetMs2FragmentationType(index), raw.HasMs2Profile(index) ? SignalType.Profile : SignalType.Centroid);
                 }
                 if (!dict.ContainsKey(ms2key)) dict.Add(ms2key, new MsLib.Search.DataCollector());
                 dict[ms2key].Add(highestCorrect, score, lenVal);
@@ -963,7 +964,7 @@ namespace MaxQuantPLibS.Search
                 {
                     string seq = pep.Peptide1.Sequence;
                     bool consecutiveCleave;
-                    var ncleave = MsLib.Search.DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
+                    var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
                         out consecutiveCleave);
                     ncleaveStored = (short)CalcNcleaveStored(ncleave, consecutiveCleave);
                 }
@@ -1001,7 +1002,7 @@ namespace MaxQuantPLibS.Search
                 {
                     string seq = psm.Peptide1.Sequence;
                     bool consecutiveCleave;
-                    var ncleave = MsLib.Search.DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
+                    var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq,
                         out consecutiveCleave);
                     ncleaveStored = (short)CalcNcleaveStored(ncleave, consecutiveCleave);
                 }

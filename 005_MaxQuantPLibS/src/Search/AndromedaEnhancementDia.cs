@@ -10,6 +10,8 @@ using MaxQuantPLibS.Basic;
 using MsLib.Search;
 using MsLib.Util;
 using BaseLibS.Mol;
+using MsLib.Raw;
+using MsLib.Data.Peptide;
 
 namespace MaxQuantPLibS.Search
 {

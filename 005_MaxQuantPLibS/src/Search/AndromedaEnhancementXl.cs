@@ -14,6 +14,8 @@ using MsLib.Data.Protein;
 using MsLib.Search;
 using MsLib.Util;
 using BaseLibS.Num;
+using MsLib.Data.Peptide;
+using MsLib.Raw;
 
 
 namespace MaxQuantPLibS.Search

@@ -13,6 +13,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Utils;
+using MsLib.Raw;
+using MsLib.Fragment;
+using MsLib.Data.Peptide;
 
 namespace MaxQuantPLibS.Search {
     public class AndromedaEnhancementXl2 {

@@ -37,6 +37,15 @@ namespace MaxQuantPLibS.Search
             FixedMods = TransformFixedMods(fixedMods);
         }
         
+        /// <summary>
+        /// The query of a result file's header line (without its '>'); fixedMods are the names
+        /// listed in the file's first line.
+        /// </summary>
+        public static AndromedaQuerySp FromString(string line, string[] fixedMods)
+        {
+            return new AndromedaQuerySp(line, fixedMods);
+        }
+
         public override AndromedaPeptide GetBestPeptide()
         {
             // Callers must use GetPeptides for this query type.

@@ -50,6 +50,15 @@ namespace MaxQuantPLibS.Search
             this.FixedMods = TransformFixedMods(fixedMods);
         }
 
+        /// <summary>
+        /// The query of a result file's header line (without its '>'); fixedMods are the names
+        /// listed in the file's first line.
+        /// </summary>
+        public static AndromedaQueryStandard FromString(string line, string[] fixedMods)
+        {
+            return new AndromedaQueryStandard(line, fixedMods);
+        }
+
         public override int Count { get { return peptides.Count; } }
 
         public override AndromedaPeptide[] GetPeptides()

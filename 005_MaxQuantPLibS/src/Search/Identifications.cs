@@ -24,6 +24,7 @@ using MsLib.Predict;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
+using MaxQuantPLibS.Reporter;
 
 namespace MaxQuantPLibS.Search {
     /// <summary>
@@ -200,6 +201,47 @@ namespace MaxQuantPLibS.Search {
             for (int i = 0; i < n; i++) {
                 isHighestScoringCorrect[i] = peptides[i][0].IsForward(proteinSet);
             }
+        }
+
+        /// <summary>
+        /// The fixed modifications the peptides of the entry were searched with (stored as
+        /// modification index arrays).
+        /// </summary>
+        public Modification2[] GetFixedModifications(int index) {
+            ushort[] mods = FixedModifications[index] as ushort[] ?? new ushort[0];
+            Modification2[] result = new Modification2[mods.Length];
+            for (int i = 0; i < mods.Length; i++) {
+                result[i] = new Modification2(Tables.ModificationList[mods[i]]);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The reporter result of the MS/MS scan with the given index: its reporter intensities
+        /// and mass deviations from the reporter quantification, its precursor intensity fraction
+        /// (PIF) and base peak fraction from the peak list.
+        /// </summary>
+        public static ReporterResult GetReporterResultMs2(GenericPeakListLayer peakList, ReporterQuantResult rqr,
+            int ms2Index) {
+            double[] intens = rqr.GetIntensitiesFromScanIndex(ms2Index);
+            return new ReporterResult(intens ?? new double[0],
+                rqr.GetIntensitiesNotCorrectedFromScanIndex(ms2Index) ?? new double[0],
+                rqr.GetMassDevsFromScanIndex(ms2Index) ?? new double[0],
+                peakList.GetMs2ParentIntensityFractionWindow(ms2Index),
+                intens == null ? double.NaN : rqr.GetReporterFractionFromScanIndex(ms2Index),
+                peakList.GetMs2ParentBasePeakFraction(ms2Index));
+        }
+
+        /// <summary>
+        /// The reporter result of the MS3 scan with the given index; MS3 scans have no precursor
+        /// intensity or base peak fraction (NaN).
+        /// </summary>
+        public static ReporterResult GetReporterResultMs3(ReporterQuantResult rqr, int ms3Index) {
+            double[] intens = rqr.GetIntensitiesFromScanIndex(ms3Index);
+            return new ReporterResult(intens ?? new double[0],
+                rqr.GetIntensitiesNotCorrectedFromScanIndex(ms3Index) ?? new double[0],
+                rqr.GetMassDevsFromScanIndex(ms3Index) ?? new double[0], double.NaN,
+                intens == null ? double.NaN : rqr.GetReporterFractionFromScanIndex(ms3Index), double.NaN);
         }
 
         /// <summary>

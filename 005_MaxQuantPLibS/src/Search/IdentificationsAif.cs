@@ -19,7 +19,6 @@ using MsLib.Data.Psm;
 using MsLib.Fragment;
 using MsLib.Search;
 using MsLib.Util;
-using MsLib.ModCounts;
 using MsLib.Data.ModPep;
 using MsLib.Data.Evidence;
 

@@ -22,6 +22,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using NUMERICS = BaseLibS.Num;
+using MsLib.Raw;
 
 
 namespace MaxQuantPLibS.Search

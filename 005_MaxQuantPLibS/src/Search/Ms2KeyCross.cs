@@ -2,6 +2,7 @@ using System;
 using BaseLibS.Ms;
 using MsLib.Search;
 using MsLib.Util;
+using MsLib.Fragment;
 
 namespace MaxQuantPLibS.Search {
     /// <summary>

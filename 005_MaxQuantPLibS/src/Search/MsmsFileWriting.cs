@@ -17,6 +17,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MsLib.Raw;
+using CentroidApproach = MsLib.Instrument.MsInstrument.CentroidApproach;
 
 namespace MaxQuantPLibS.Search
 {

@@ -15,6 +15,7 @@ using MsLib.Data;
 using MsLib.Data.Protein;
 using MsLib.Search;
 using MsLib.Util;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Search {
     /// <summary>

@@ -1,5 +1,4 @@
 using BaseLibS.Num;
-using MaxQuantLibS.GlobalParams;
 using MaxQuantPLibS.Dia;
 using MsLib.Data.Protein;
 using MsLib.Search;

@@ -19,6 +19,7 @@ using MsLib.Fragment;
 using MsLib.Analyzer;
 using MsLib.Util;
 using MaxQuantLibS.Spectrometry;
+using RunTypes = MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Search
 {

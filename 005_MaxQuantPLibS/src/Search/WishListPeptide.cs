@@ -4,8 +4,6 @@ using BaseLibS.Param;
 using BaseLibS.Parse;
 using BaseLibS.Mol;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Param;
-using MaxQuantLibS.Table;
 using MsLib.Data;
 using MsLib.Data.Peptide;
 using MsLib.Search;

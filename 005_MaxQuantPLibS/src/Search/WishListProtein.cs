@@ -1,7 +1,6 @@
 using System;
 using BaseLibS.Num;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Param;
 using MsLib.Data.Peptide;
 using MsLib.Decoy;
 using BaseLibS.Data;

@@ -16,7 +16,6 @@ using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Psm;
 using MsLib.Util;
-using Utils.Collections;
 using Utils.Num;
 
 namespace MaxQuantPLibS.Table{

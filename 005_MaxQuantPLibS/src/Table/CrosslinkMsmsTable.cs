@@ -9,7 +9,6 @@ using BaseLibS.Table;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
-using MaxQuantLibS.MathUtil;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Search;
@@ -20,6 +19,7 @@ using MsLib.Fragment;
 using MsLib.Predict;
 using MsLib.Search;
 using MsLib.Util;
+using BaseLibS.Data;
 using static MsLib.Data.Psm.MsmsHit;
 
 namespace MaxQuantPLibS.Table

@@ -10,7 +10,6 @@ using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MsLib.Data.Evidence;
-using MsLib.Data.IdSum;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;

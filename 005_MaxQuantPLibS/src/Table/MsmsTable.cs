@@ -8,30 +8,18 @@ using BaseLibS.Table;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
-using MaxQuantLibS.Data.Raw.File;
-using MaxQuantLibS.Data.Raw.Summing;
-using MaxQuantLibS.Data.SummedMs;
-using MaxQuantLibS.Search.parameter;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MsLib;
 using MsLib.Annot;
 using MsLib.Data.Evidence;
-using MsLib.Data.Mol;
-using MsLib.Data.Msms;
-using MsLib.Data.Mz;
 using MsLib.Data.Peptide;
-using MsLib.Data.Ptm;
 using MsLib.Data.Psm;
-using MsLib.Data.Spec;
 using Utils;
 using BaseLibS.Num.Vector;
-using MaxQuantLibS.Data.PeptideModification;
 using MsLib.Data.ModPep;
-using MsLib.Table;
 using MsLib.Util;
 using Utils.Num;
-using Utils.Num.Spectra;
 
 namespace MaxQuantPLibS.Table {
     /// <summary>

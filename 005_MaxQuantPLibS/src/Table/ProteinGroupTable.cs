@@ -14,6 +14,7 @@ using BaseLibS.Table;
 using MsLib.Search;
 using MaxQuantPLibS.Lfq;
 using MaxQuantPLibS.Table;
+using MsLib.Util;
 
 namespace MaxQuantPLibS.Table
 {

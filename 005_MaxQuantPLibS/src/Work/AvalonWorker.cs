@@ -1,5 +1,4 @@
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Util;
 using MaxQuantPLibS.Lfq;
 
 namespace MaxQuantPLibS.Work

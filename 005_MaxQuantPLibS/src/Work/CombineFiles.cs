@@ -1,6 +1,5 @@
 using MaxQuantPLibS.Search;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Util;
 
 namespace MaxQuantPLibS.Work
 {

@@ -1,7 +1,6 @@
 using System;
 using MaxQuantLibS.Base;
 using MsLib.Search;
-using MaxQuantLibS.Util;
 
 namespace MaxQuantPLibS.Work
 {

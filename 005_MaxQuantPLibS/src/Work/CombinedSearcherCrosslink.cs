@@ -1,7 +1,6 @@
 using System;
 using MaxQuantPLibS.Cross;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Util;
 
 namespace MaxQuantPLibS.Work
 {

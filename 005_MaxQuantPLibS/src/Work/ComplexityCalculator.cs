@@ -1,9 +1,7 @@
 using MaxQuantPLibS.Data;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Data.Msms;
 using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Dependent;
-using MaxQuantLibS.Features;
 
 namespace MaxQuantPLibS.Work
 {

@@ -1,7 +1,6 @@
 using System;
 using MaxQuantPLibS.Denovo;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Util;
 
 namespace MaxQuantPLibS.Work
 {

@@ -1,6 +1,5 @@
 using MaxQuantPLibS.Features;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Features;
 
 namespace MaxQuantPLibS.Work
 {

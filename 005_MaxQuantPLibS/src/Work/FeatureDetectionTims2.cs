@@ -1,6 +1,5 @@
 using MaxQuantPLibS.Features;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Util;
 
 namespace MaxQuantPLibS.Work
 {

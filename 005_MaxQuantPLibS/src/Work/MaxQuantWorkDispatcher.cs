@@ -146,6 +146,14 @@ namespace MaxQuantPLibS.Work
         }
 
         /// <summary>
+        /// Steps of the all-ion fragmentation workflow: run as separate task processes.
+        /// </summary>
+        protected MaxQuantWorkDispatcher(int nThreads, int nTasks, string infoFolder) : this(nThreads, nTasks,
+            infoFolder, CalculationType.ExternalProcess, false)
+        {
+        }
+
+        /// <summary>
         /// The task process started when the calculation type runs steps as separate processes.
         /// </summary>
         protected override string Executable { get { return "MaxQuantTask.exe"; } }

@@ -74,7 +74,7 @@ namespace MsLib.Analyzer
 
 		public static MsmsMassAnalyzer FromEnum(BaseLibS.Ms.MassAnalyzerEnum e) => FromEnum((MsmsMassAnalyzerEnum)e);
 
-		public static MsmsMassAnalyzerEnum ToEnum(MsmsMassAnalyzer a) => a?.Type ?? MsmsMassAnalyzerEnum.unknown;
+		public static BaseLibS.Ms.MassAnalyzerEnum ToEnum(MsmsMassAnalyzer a) => (BaseLibS.Ms.MassAnalyzerEnum)(a?.Type ?? MsmsMassAnalyzerEnum.unknown);
 
 		/// <summary>
 		/// The analyzer with the given name (case-insensitive), or null.

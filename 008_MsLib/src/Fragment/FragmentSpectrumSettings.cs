@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Util;
+using MsLib.Util;
 
 namespace MsLib.Fragment
 {
@@ -86,6 +87,20 @@ namespace MsLib.Fragment
 		public bool IncludeAmmonia { get; set; }
 		public bool DependentLosses { get; set; }
 		public bool Recalibration { get; set; }
+
+		/// <summary>
+		/// Whether two fragment masses agree within the match tolerance.
+		/// </summary>
+		public bool MassMatch(double m1, double m2) => MolUtil.MassMatch(m1, m2, MatchTolerance, MatchToleranceInPpm);
+
+		/// <summary>
+		/// Whether two masses agree within the de novo tolerance; where an interfering peak is near
+		/// (potentialInterference) the tolerance is halved.
+		/// </summary>
+		public bool DeNovoMassMatch(double m1, double m2, bool potentialInterference) =>
+			MolUtil.MassMatch(m1, m2, potentialInterference ? DeNovoTolerance / 2 : DeNovoTolerance, DeNovoToleranceInPpm);
+
+		public FragmentSpectrumSettings Clone() => (FragmentSpectrumSettings)MemberwiseClone();
 
 		public override string ToString() => Name;
 	}

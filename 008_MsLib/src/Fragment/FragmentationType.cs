@@ -12,7 +12,7 @@ namespace MsLib.Fragment
 	/// link neighbouring peaks of the same ion series (-1 at a series end).
 	/// </summary>
 	[Serializable]
-	public abstract class FragmentationType
+	public abstract partial class FragmentationType
 	{
 		public static readonly FragmentationType cid = new FragmentationTypeCid(0);
 		public static readonly FragmentationType hcd = new FragmentationTypeHcd(1);

@@ -34,6 +34,9 @@ namespace MsLib.Fragment
 		ETHCD = Ethcd,
 		ETCID = Etcid,
 		UVPD = Uvpd,
-		MPD = Mpd
+		MPD = Mpd,
+		// Descriptive spellings: collision-induced dissociation, higher-energy (collisional) dissociation.
+		COLLISIONINDUCEDDISSOCIATION = Cid,
+		DissociationHigh = Hcd
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using BaseLibS.Ms;
 using MsLib.Instrument;
 using MsLib.Search;
 
@@ -131,6 +132,35 @@ namespace MsLib.Raw
 				}
 			}
 		}
+
+		public RawFileLayer GetPosLayer() => GetLayer(true);
+
+		internal void RemoveLayer(RawFileLayer layer)
+		{
+			lock (layers)
+			{
+				if (layers.TryGetValue(layer.Positive, out RawFileLayer l) && l == layer)
+				{
+					layers.Remove(layer.Positive);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Number of PASEF MS/MS events (ion-mobility windows fragmented per frame); 0 for files
+		/// without PASEF acquisition. Readers of PASEF data override the three members.
+		/// </summary>
+		public virtual int PasefMsmsCount => 0;
+
+		public virtual PasefFrameMsMsInfo GetPasefMsmsInfo(int index)
+		{
+			throw new ArgumentOutOfRangeException(nameof(index), "The file has no PASEF MS/MS events.");
+		}
+
+		/// <summary>
+		/// The PASEF precursor with the given id, or null if there is none.
+		/// </summary>
+		public virtual PasefPrecursorInfo GetPasefPrecursorInfo(int precursorId) => null;
 
 		public virtual void Dispose()
 		{

@@ -14,7 +14,7 @@ namespace MsLib.Raw
 	/// in acquisition order; a scan is addressed by its index within its level ("Ms1 index",
 	/// "Ms2 index", ...), and the arrays below are parallel to these indices.
 	/// </summary>
-	public class RawFileLayer
+	public class RawFileLayer : IDisposable
 	{
 		private readonly RawFile rawFile;
 		public bool Positive { get; }
@@ -521,6 +521,22 @@ namespace MsLib.Raw
 		public void GetMs3SpectrumArray(int ms3Ind, bool readCentroids, ref double[] masses, ref double[] intensities)
 		{
 			ReadArrays(Ms3ScanNumbers[ms3Ind], readCentroids, ref masses, ref intensities);
+		}
+
+		public int PasefMsmsCount => rawFile.PasefMsmsCount;
+
+		public PasefFrameMsMsInfo GetPasefMsmsInfo(int index) => rawFile.GetPasefMsmsInfo(index);
+
+		public PasefPrecursorInfo GetPasefPrecursorInfo(int precursorId) => rawFile.GetPasefPrecursorInfo(precursorId);
+
+		/// <summary>
+		/// Releases the scan descriptions; the raw file builds a new layer on the next GetLayer.
+		/// </summary>
+		public void Dispose()
+		{
+			rawFile.RemoveLayer(this);
+			ms1Infos = null;
+			ms2Infos = null;
 		}
 
 		private void ReadArrays(int scanNumber, bool readCentroids, ref double[] masses, ref double[] intensities)

@@ -14,7 +14,7 @@ using MsLib.Util;
 
 namespace MsLib.Search
 {
-    public static class AndromedaAnalysis
+    public static partial class AndromedaAnalysis
     {
         public static int andromedaVersion = 23;
         public static int andromedaCacheSize = 350000;

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using BaseLibS.Mol;
 using MsLib.Data.Protein;
+using MsLib.Util;
 
 namespace MsLib.Search
 {
@@ -94,6 +96,193 @@ namespace MsLib.Search
 		public string GetProteinIds(ProteinSet proteinSet)
 		{
 			return string.Join(";", Peptide1.ProteinIndex.Select(proteinSet.GetName));
+		}
+
+		/// <summary>
+		/// The modifications of the (first) peptide without the label modifications.
+		/// </summary>
+		public PeptideModificationState GetTrueModifications() => Peptide1.Modifications.GetTrueModifications();
+
+		/// <summary>
+		/// For two peptides: one comes from a target protein and the other only from decoys.
+		/// </summary>
+		public bool IsHalfDecoy(ProteinSet proteinSet)
+		{
+			if (Peptide2 == null)
+			{
+				return false;
+			}
+			bool forward1 = Peptide1.ProteinIndex.Any(i => !proteinSet.GetIsDecoy(i));
+			bool forward2 = Peptide2.ProteinIndex.Any(i => !proteinSet.GetIsDecoy(i));
+			return forward1 != forward2;
+		}
+
+		/// <summary>
+		/// The second dimension of the score model for posterior error probabilities: the
+		/// natural logarithm of the number of residues (of both peptides).
+		/// </summary>
+		public double GetSecondDimension() => Math.Log(Peptide1.Sequence.Length + (Peptide2?.Sequence.Length ?? 0));
+
+		/// <summary>
+		/// True when every modification is a known one placed where it may sit: residue
+		/// modifications on a residue of their sites, terminal ones at the terminus.
+		/// </summary>
+		public bool ValidModifications() => ValidModifications(Peptide1) && (Peptide2 == null || ValidModifications(Peptide2));
+
+		private static bool ValidModifications(AndromedaSinglePeptide p)
+		{
+			PeptideModificationState mods = p.Modifications;
+			for (int i = 0; i < mods.Length && i < p.Sequence.Length; i++)
+			{
+				ushort m = mods.GetModificationAt(i);
+				if (m == PeptideModificationState.unmodified)
+				{
+					continue;
+				}
+				if (m >= Tables.ModificationList.Length)
+				{
+					return false;
+				}
+				Modification mod = Tables.ModificationList[m];
+				if (!mod.HasAa(p.Sequence[i]) ||
+				    (mod.Position == ModificationPosition.notNterm || mod.Position == ModificationPosition.notTerm) && i == 0 ||
+				    (mod.Position == ModificationPosition.notCterm || mod.Position == ModificationPosition.notTerm) && i == p.Sequence.Length - 1)
+				{
+					return false;
+				}
+			}
+			return ValidTerminal(mods.NTermModification, true) && ValidTerminal(mods.CTermModification, false);
+		}
+
+		private static bool ValidTerminal(ushort m, bool nterm)
+		{
+			if (m == PeptideModificationState.unmodified)
+			{
+				return true;
+			}
+			return m < Tables.ModificationList.Length &&
+			       (nterm ? Tables.ModificationList[m].IsNterminal : Tables.ModificationList[m].IsCterminal);
+		}
+
+		/// <summary>
+		/// Whether the residue counts fit the counts of labelled residues that the isotope
+		/// pattern pair gave: aaCounts[i] is the count of singleLetters[i] (negative: unknown).
+		/// Residues in conflicts (labels of equal mass shift) are compared by their summed count.
+		/// </summary>
+		public bool FitsAaCounts(char[] singleLetters, int[] aaCounts, char[] conflicts)
+		{
+			if (aaCounts == null || singleLetters == null)
+			{
+				return true;
+			}
+			string seq = Peptide1.Sequence + (Peptide2?.Sequence ?? "");
+			HashSet<char> conflicting = new HashSet<char>(conflicts ?? new char[0]);
+			int expectedConflict = 0, foundConflict = 0;
+			bool anyConflict = false;
+			for (int i = 0; i < singleLetters.Length && i < aaCounts.Length; i++)
+			{
+				if (aaCounts[i] < 0)
+				{
+					continue;
+				}
+				int count = MolUtil.CountAas(seq, singleLetters[i]);
+				if (conflicting.Contains(singleLetters[i]))
+				{
+					anyConflict = true;
+					expectedConflict += aaCounts[i];
+					foundConflict += count;
+				}
+				else if (count != aaCounts[i])
+				{
+					return false;
+				}
+			}
+			return !anyConflict || expectedConflict == foundConflict;
+		}
+
+		/// <summary>
+		/// The elemental composition of the peptide(s): residues and water, the fixed
+		/// modifications on the residues (and termini) they apply to and the modifications of the
+		/// modification state.
+		/// </summary>
+		public Molecule CalcComposition(IList<Modification> fixedModifications)
+		{
+			Molecule result = CalcComposition(Peptide1, fixedModifications);
+			return Peptide2 == null ? result : Molecule.Sum(result, CalcComposition(Peptide2, fixedModifications));
+		}
+
+		private static Molecule CalcComposition(AndromedaSinglePeptide p, IList<Modification> fixedModifications)
+		{
+			Molecule result = MolUtil.GetPeptideMolecule(p.Sequence);
+			foreach (Modification mod in fixedModifications ?? new Modification[0])
+			{
+				int n = mod.IsInternal ? p.Sequence.Count(mod.HasAa) : mod.IsNterminal || mod.IsCterminal ? 1 : 0;
+				for (int k = 0; k < n; k++)
+				{
+					result = Molecule.Sum(result, mod.GetMolecule());
+				}
+			}
+			foreach (ushort m in AllModifications(p.Modifications))
+			{
+				if (m < Tables.ModificationList.Length)
+				{
+					result = Molecule.Sum(result, Tables.ModificationList[m].GetMolecule());
+				}
+			}
+			return result;
+		}
+
+		private static IEnumerable<ushort> AllModifications(PeptideModificationState mods)
+		{
+			yield return mods.NTermModification;
+			foreach (ushort m in mods.Modifications)
+			{
+				yield return m;
+			}
+			yield return mods.CTermModification;
+		}
+
+		/// <summary>
+		/// The label state (index into labels, labels[state] = the label modification names of
+		/// the state) whose labels the peptide carries on all its residues of aas, or -1.
+		/// </summary>
+		public int CalcLabelIndex(char[] aas, byte multiplicity, string[][] labels)
+		{
+			string seq = Peptide1.Sequence;
+			PeptideModificationState mods = Peptide1.Modifications;
+			for (int s = 0; s < multiplicity && s < labels.Length; s++)
+			{
+				Dictionary<char, string> labelOfAa = new Dictionary<char, string>();
+				foreach (string name in labels[s] ?? new string[0])
+				{
+					if (name != null && Tables.Modifications.TryGetValue(name, out Modification mod))
+					{
+						for (int k = 0; k < mod.AaCount; k++)
+						{
+							labelOfAa[mod.GetAaAt(k)] = name;
+						}
+					}
+				}
+				bool fits = true;
+				for (int i = 0; i < seq.Length && i < mods.Length && fits; i++)
+				{
+					if (Array.IndexOf(aas, seq[i]) < 0)
+					{
+						continue;
+					}
+					ushort m = mods.GetModificationAt(i);
+					string found = m < Tables.ModificationList.Length && Tables.ModificationList[m].IsLabel
+						? Tables.ModificationList[m].Name
+						: null;
+					labelOfAa.TryGetValue(seq[i], out string expected);
+					fits = found == expected;
+				}
+				if (fits)
+				{
+					return s;
+				}
+			}
+			return -1;
 		}
 
 		public void Dispose()

@@ -136,10 +136,10 @@ namespace MsLib.Search
 
                 foreach (var varMod in varMods)
                 {
-                    var score = ScoreSearchEngineAif(nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence1, fixedModifications1, tolerance, isPpm,
+                    var score = AndromedaScore.ScoreSearchEngineAif(nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence1, -1, fixedModifications1, tolerance, isPpm,
                         charge, topx, valids, valids2, varMod.Item1, fragType, higherCharges,
-                        lmodShifts, includeWater, includeAmmonia, dependentLosses, hasNeutralLosses, mass, varMod.Item1.CountNonlabel, ncleave, consecutiveCleave, useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod,
-                        f);
+                        lmodShifts, includeWater, includeAmmonia, dependentLosses, hasNeutralLosses, false, null, mass, varMod.Item1.CountNonlabel, ncleave, consecutiveCleave, useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod,
+                        specialMods, topxWindow);
 
                     if (score > maxScore)
                     {

@@ -116,9 +116,9 @@ namespace MsLib.Search
                 var nspec = specMasses.Length;
                 foreach (var pms in varModifications1AndModifications2)
                 {
-                    var score = ScoreSearchEngineAif(nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence1, fixedModifications1, tolerance, isPpm, charge, topx, ks, ns,
-                        pms.Item1, fragType, higherCharges, lmodShifts, includeWater, includeAmmonia, dependentLosses, hasNeutralLosses, mass, pms.Item1.CountNonlabel,
-                        ncleave, consecutiveCleave, useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, f);
+                    var score = AndromedaScore.ScoreSearchEngineAif(nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence1, -1, fixedModifications1, tolerance, isPpm, charge, topx, ks, ns,
+                        pms.Item1, fragType, higherCharges, lmodShifts, includeWater, includeAmmonia, dependentLosses, hasNeutralLosses, false, null, mass, pms.Item1.CountNonlabel,
+                        ncleave, consecutiveCleave, useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, specialMods, topxWindow);
                     if (score > bestScore)
                     {
                         bestScore = score;

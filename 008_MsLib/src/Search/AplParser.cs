@@ -7,7 +7,7 @@ using BaseLibS.Num;
 
 namespace MsLib.Search; 
 
-public class AplParser {
+public partial class AplParser {
     public AplParser() { }
 
     /// <summary>

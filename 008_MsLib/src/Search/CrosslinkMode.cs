@@ -10,6 +10,20 @@ namespace MsLib.Search
         PeptidesWithModXAllProteins,
         IdentifiedProteinsXIdentifiedProteins,
         IdentifiedProteinsXAllProteins,
-        AllProteinsXAllProteins
+        AllProteinsXAllProteins,
+        // The names the parameter pages use (in the order of the "Mode" choice).
+        PeptideXPeptide = PeptidesWithModXPeptidesWithMod,
+        PeptideXIdentifiedProtein = PeptidesWithModXIdentifiedProteins,
+        PeptideXAllProtein = PeptidesWithModXAllProteins,
+        IdentifiedProteins = IdentifiedProteinsXIdentifiedProteins,
+        AllProteinsXCol = IdentifiedProteinsXAllProteins,
+        AllProteins = AllProteinsXAllProteins,
+        // The names the crosslink database preparation uses.
+        DimersOnly = PeptidesWithModXPeptidesWithMod,
+        ModPepsAndDimers = PeptidesWithModXIdentifiedProteins,
+        ModPepsAndAll = PeptidesWithModXAllProteins,
+        AllAndDimers = IdentifiedProteinsXIdentifiedProteins,
+        AllAndAll = IdentifiedProteinsXAllProteins,
+        NoEnzymeSearch = AllProteinsXAllProteins
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BaseLibS.Num;
 
 namespace MsLib.Search
 {
@@ -26,6 +27,12 @@ namespace MsLib.Search
 		public float[] Intensities => intensities;
 		public double GetMass(int i) => masses[i];
 		public float GetIntensity(int i) => intensities[i];
+		/// <summary>
+		/// The index of the peak with the m/z closest to the given one (masses ascending), -1 if
+		/// the spectrum has no peaks.
+		/// </summary>
+		public int GetClosestIndex(double mz) => masses.Length == 0 ? -1 : masses.ClosestIndex(mz);
+
 		public double[] CopyMasses() => (double[])masses.Clone();
 		public float[] CopyIntensities() => (float[])intensities.Clone();
 

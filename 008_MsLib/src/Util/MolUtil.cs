@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Mol;
+using BaseLibS.Num;
 
 namespace MsLib.Util
 {
@@ -128,6 +129,151 @@ namespace MsLib.Util
 				intensities.Add(normalize ? dist[1][i] / max : dist[1][i]);
 			}
 			return new[] {masses.ToArray(), intensities.ToArray()};
+		}
+			public static Dictionary<char, double> GetConflictingModMasses(IEnumerable<Modification> fixedModifications)
+		{
+			return GetConflictingModMasses(Modification.ToStrings(fixedModifications ?? new Modification[0]));
+		}
+
+		public static void GetTerminalModifications(IEnumerable<Modification> fixedModifications, out Modification nterm,
+			out Modification cterm)
+		{
+			GetTerminalModifications(Modification.ToStrings(fixedModifications ?? new Modification[0]), out nterm, out cterm);
+		}
+
+		/// <summary>
+		/// The modifications (indices into Tables.ModificationList) that sit on residues inside
+		/// the peptide, i.e. the ones that can be localized; terminal ones are left out.
+		/// </summary>
+		public static ushort[] GetInternalModifications(IEnumerable<ushort> modifications)
+		{
+			return modifications.Where(m => m < Tables.ModificationList.Length && Tables.ModificationList[m].IsInternal).ToArray();
+		}
+
+		/// <summary>
+		/// The residues whose counts cannot be told apart by label mass shifts: a residue
+		/// conflicts when a label on another residue has the same mass shift (within 0.005 Da) as
+		/// one of its labels (e.g. Lys6 and Arg6). Sorted.
+		/// </summary>
+		public static char[] GetConflictingAas(IEnumerable<string> labels)
+		{
+			List<Tuple<char, double>> shifts = new List<Tuple<char, double>>();
+			foreach (Modification mod in Tables.FromStrings(labels.Where(l => !string.IsNullOrEmpty(l) && Tables.Modifications.ContainsKey(l))))
+			{
+				for (int i = 0; i < mod.AaCount; i++)
+				{
+					shifts.Add(new Tuple<char, double>(mod.GetAaAt(i), mod.DeltaMass));
+				}
+			}
+			HashSet<char> result = new HashSet<char>();
+			for (int i = 0; i < shifts.Count; i++)
+			{
+				for (int j = i + 1; j < shifts.Count; j++)
+				{
+					if (shifts[i].Item1 != shifts[j].Item1 && Math.Abs(shifts[i].Item2 - shifts[j].Item2) < 0.005)
+					{
+						result.Add(shifts[i].Item1);
+						result.Add(shifts[j].Item1);
+					}
+				}
+			}
+			char[] r = result.ToArray();
+			Array.Sort(r);
+			return r;
+		}
+
+		/// <summary>
+		/// The amino acids that carry a label in any of the label states (labels[state] holds the
+		/// label names of one state), in the order of AminoAcids.aminoAcids.
+		/// </summary>
+		public static AminoAcid[] CalcAllAas(string[][] labels)
+		{
+			HashSet<char> aas = new HashSet<char>();
+			foreach (string[] state in labels)
+			{
+				foreach (Modification mod in Tables.FromStrings((state ?? new string[0]).Where(l => !string.IsNullOrEmpty(l) && Tables.Modifications.ContainsKey(l))))
+				{
+					if (!mod.IsInternal)
+					{
+						continue;
+					}
+					for (int i = 0; i < mod.AaCount; i++)
+					{
+						aas.Add(mod.GetAaAt(i));
+					}
+				}
+			}
+			return AminoAcids.aminoAcids.Where(a => aas.Contains(a.Letter)).ToArray();
+		}
+
+		/// <summary>
+		/// The elemental composition of the unmodified peptide: its residues plus one water.
+		/// </summary>
+		public static Molecule GetPeptideMolecule(string sequence)
+		{
+			Molecule result = new Molecule("H2O");
+			foreach (char c in sequence)
+			{
+				AminoAcid aa = AminoAcids.FromLetter(c);
+				if (aa != null)
+				{
+					result = Molecule.Sum(result, aa);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The mass shift that a label modification adds.
+		/// </summary>
+		public static double GetLabelingMassDiff(Modification label)
+		{
+			return label?.DeltaMass ?? 0;
+		}
+
+		/// <summary>
+		/// The monoisotopic m/z of an isotope cluster estimated from all its peaks: each peak
+		/// (cluster[j], isotope number j + startInd) is shifted down by its number of isotope
+		/// spacings, and the shifted m/z values are averaged with the intensities as weights.
+		/// </summary>
+		public static double GetFullIsotopePatternMzEstimate(IList<double> masses, IList<double> intensities, IList<int> cluster,
+			int startInd, int charge)
+		{
+			double sum = 0, weight = 0;
+			for (int j = 0; j < cluster.Count; j++)
+			{
+				double w = intensities[cluster[j]];
+				sum += w * (masses[cluster[j]] - (j + startInd) * isotopePatternDiff / charge);
+				weight += w;
+			}
+			if (weight > 0)
+			{
+				return sum / weight;
+			}
+			return masses[cluster[0]] - startInd * isotopePatternDiff / charge;
+		}
+
+		/// <summary>
+		/// The relative m/z correction (to be applied as mz * (1 + value)) that the m/z dependent
+		/// calibration gives: the spline of the mass range (or the first one) holds the measured
+		/// error at m/z, in ppm if isPpm, otherwise in Th; the error is subtracted. No calibration
+		/// gives 0.
+		/// </summary>
+		public static double RelativeCorrectionSpline(double mz, IList<CubicSpline> calibration, int massRangeIndex, bool isPpm)
+		{
+			if (calibration == null || calibration.Count == 0)
+			{
+				return 0;
+			}
+			CubicSpline spline = massRangeIndex >= 0 && massRangeIndex < calibration.Count && calibration[massRangeIndex] != null
+				? calibration[massRangeIndex]
+				: calibration[0];
+			if (spline == null)
+			{
+				return 0;
+			}
+			double error = spline.Interpolate(mz);
+			return isPpm ? -1e-6 * error : -error / mz;
 		}
 	}
 }

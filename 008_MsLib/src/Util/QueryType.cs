@@ -7,6 +7,37 @@ namespace MsLib.Util
     {
         Multiplet,
         Isotope,
-        Peak
+        Peak,
+        // Kinds of queries, scores and result files used by the search and FDR steps; appended
+        // so that the values above keep their numbers.
+        target,
+        reverse,
+        halfdecoy,
+        Peptide,
+        PSM,
+        Protein,
+        Hcd,
+        Ead,
+        Ms,
+        Ms2,
+        Msms,
+        MsmsAll,
+        MassCalibration,
+        PeakIntegration,
+        Cross,
+        cross,
+        normal,
+        secpep,
+        Query,
+        Multi,
+        Features,
+        Deeps,
+        MS,
+        MSMS,
+        MSMS_SCANS,
+        MS3,
+        MS4,
+        STANDARD,
+        Default
     }
 }

@@ -6,6 +6,7 @@ namespace MsLib.Util
     public enum SignalType
     {
         Centroid,
-        Profile
+        Profile,
+        Peaks
     }
 }

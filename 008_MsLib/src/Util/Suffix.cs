@@ -6,11 +6,7 @@ namespace MsLib.Util
 	/// </summary>
 	public static class Suffix
 	{
-		public const string AppendAllSpectra = ".AppendAllSpectra";
-		public const string Dep = ".Dep";
 		public const string I = ".I";
-		public const string Iden = ".Iden";
-		public const string IdenCross = ".IdenCross";
 		public const string If = ".If";
 		public const string analysisBaf = "analysis.baf";
 		public const string apar = ".apar";
@@ -104,5 +100,27 @@ namespace MsLib.Util
 		public const string tmpMassLists = ".tmpMassLists";
 		public const string underscore = "_";
 		public const string ver = ".ver";
+	
+
+		/// <summary>
+		/// The base name of the files that hold all spectra of a group of raw files, e.g.
+		/// "exp1" gives "exp1.allSpectra".
+		/// </summary>
+		public static string AppendAllSpectra(string baseName) => baseName + ".allSpectra";
+
+		/// <summary>
+		/// The suffix of the identification files of one query type, e.g. ".idenMultiplet".
+		/// </summary>
+		public static string Iden(QueryType type) => ".iden" + type;
+
+		/// <summary>
+		/// The suffix of the cross-link identification files of one query type.
+		/// </summary>
+		public static string IdenCross(QueryType type) => ".idenCross" + type;
+
+		/// <summary>
+		/// The suffix of the dependent-peptide files of one query type.
+		/// </summary>
+		public static string Dep(QueryType type) => ".dep" + type;
 	}
 }

@@ -6,6 +6,10 @@ namespace MsLib.Util
     public enum Unit
     {
         Ppm,
-        Dalton
+        Dalton,
+        ppm = Ppm,
+        PartsPerMillion = Ppm,
+        Th = Dalton,
+        Thomson = Dalton
     }
 }

@@ -43,6 +43,16 @@ namespace BaseLibS.Data {
 			order.Clear();
 		}
 
+		/// <summary>
+		/// Disposes the values that are disposable and empties the cache.
+		/// </summary>
+		public void Dispose() {
+			foreach (TValue v in map.Values) {
+				(v as System.IDisposable)?.Dispose();
+			}
+			Clear();
+		}
+
 		private void Trim() {
 			while (map.Count > maxEntries && order.Count > 0) {
 				map.Remove(order.Dequeue());

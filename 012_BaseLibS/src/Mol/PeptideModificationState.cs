@@ -108,6 +108,18 @@ namespace BaseLibS.Mol {
             return result;
         }
 
+        // The modifications that are not labels (what was really modified in the peptide).
+        public PeptideModificationState GetTrueModifications() {
+            return RemoveLabelModifications();
+        }
+
+        // "nterm;m0,m1,...;cterm" with modification indices, empty where unmodified.
+        public override string ToString() {
+            string Str(ushort m) => m == unmodified ? "" : m.ToString();
+            return Str(NTermModification) + ";" + string.Join(",", Modifications.Select(Str)) + ";" +
+                   Str(CTermModification);
+        }
+
         private static bool IsLabel(ushort m) {
             return m != unmodified && m < Tables.ModificationList.Length && Tables.ModificationList[m].IsLabel;
         }

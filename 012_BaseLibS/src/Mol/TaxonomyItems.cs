@@ -108,8 +108,9 @@ namespace BaseLibS.Mol {
             return parent?.TaxId ?? -1;
         }
 
-        public static int GetTaxonomyIdOfRank(string taxId, TaxonomyRank rank) {
-            return int.TryParse(taxId, out int id) ? GetTaxonomyIdOfRank(id, rank) : -1;
+        // As above for a textual id; "-1" if unknown or absent.
+        public static string GetTaxonomyIdOfRank(string taxId, TaxonomyRank rank) {
+            return (int.TryParse(taxId, out int id) ? GetTaxonomyIdOfRank(id, rank) : -1).ToString();
         }
     }
 }

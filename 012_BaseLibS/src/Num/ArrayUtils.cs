@@ -40,6 +40,10 @@ namespace BaseLibS.Num {
             return result;
         }
 
+        public static T[] Concat<T>(this T[] a, T[] b) {
+            return Concat((IList<T>) a, b);
+        }
+
         public static T[] Concat<T>(IList<T> a, T b) {
             T[] result = new T[a.Count + 1];
             a.CopyTo(result, 0);
@@ -61,7 +65,7 @@ namespace BaseLibS.Num {
             return result.ToArray();
         }
 
-        public static T[] Concat<T>(IList<T[]> arrays) {
+        public static T[] Concat<T>(this IList<T[]> arrays) {
             return Concat((IEnumerable<IList<T>>) arrays);
         }
 
@@ -124,10 +128,10 @@ namespace BaseLibS.Num {
             }
         }
 
-        /// <summary>For a permutation p, the array q with q[p[i]] = i.</summary>
-        public static int[] InverseMap(this IList<int> map) {
-            int[] result = new int[map.Count];
-            for (int i = 0; i < result.Length; i++) {
+        /// <summary>Maps each value map[i] to its position i (for a permutation or a subset of indices).</summary>
+        public static Dictionary<int, int> InverseMap(this IList<int> map) {
+            Dictionary<int, int> result = new Dictionary<int, int>(map.Count);
+            for (int i = 0; i < map.Count; i++) {
                 result[map[i]] = i;
             }
             return result;

@@ -21,6 +21,16 @@ namespace BaseLibS.Param {
 				.ToArray();
 		}
 
+		/// <summary>
+		/// Whether the files' settings offer a parse rule for sequence variation data.
+		/// </summary>
+		public bool HasVariationData { get; set; }
+
+		/// <summary>
+		/// Whether the files' settings offer a parse rule for modifications.
+		/// </summary>
+		public bool HasModifications { get; set; }
+
 		public string[] FilePaths => Value.Select(x => x.Length > 0 ? x[0] : "").ToArray();
 
 		public override bool IsModified {

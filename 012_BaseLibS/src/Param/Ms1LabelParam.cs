@@ -17,7 +17,25 @@ namespace BaseLibS.Param {
 
 		public IList<string> Values { get; set; } = new string[0];
 
-		public int Multiplicity => Value.Length;
+		/// <summary>
+		/// The number of channels; setting it keeps the labels of the first channels and adds
+		/// channels with no label (also to the default).
+		/// </summary>
+		public int Multiplicity {
+			get => Value.Length;
+			set {
+				Value = Resize(Value, value);
+				Default = Resize(Default, value);
+			}
+		}
+
+		private static int[][] Resize(int[][] x, int n) {
+			int[][] result = new int[n][];
+			for (int i = 0; i < n; i++) {
+				result[i] = x != null && i < x.Length ? x[i] : new int[0];
+			}
+			return result;
+		}
 
 		public string[] GetLabels(int channel) {
 			return Value[channel].Select(i => Values[i]).ToArray();

@@ -19,6 +19,13 @@ namespace BaseLibS.Param {
 			AddParameterGroup(parameters, null, false);
 		}
 
+		/// <summary>
+		/// The parameters as one group with the given heading.
+		/// </summary>
+		public Parameters(IEnumerable<Parameter> parameters, string name) {
+			AddParameterGroup(parameters, name, false);
+		}
+
 		public void AddParameterGroup(IEnumerable<Parameter> parameters, string name, bool collapsed) {
 			groups.Add(new ParameterGroup(parameters, name, collapsed));
 		}
@@ -47,6 +54,13 @@ namespace BaseLibS.Param {
 				}
 			}
 			throw new ArgumentException("No parameter named '" + name + "'.");
+		}
+
+		/// <summary>
+		/// The parameter with the name, or null if there is none.
+		/// </summary>
+		public Parameter FindParameter(string name) {
+			return GetAllParameters().FirstOrDefault(p => p.Name == name);
 		}
 
 		public Parameter<T> GetParam<T>(string name) {

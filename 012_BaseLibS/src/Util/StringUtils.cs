@@ -139,7 +139,7 @@ namespace BaseLibS.Util {
 		/// <summary>
 		/// All start positions of the pattern in the text, overlapping ones included.
 		/// </summary>
-		public static int[] AllIndicesOf(string s, string pattern) {
+		public static int[] AllIndicesOf(this string s, string pattern) {
 			List<int> result = new List<int>();
 			if (string.IsNullOrEmpty(pattern)) {
 				return result.ToArray();

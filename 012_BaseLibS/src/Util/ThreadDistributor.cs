@@ -25,6 +25,12 @@ namespace BaseLibS.Util {
 		}
 
 		/// <summary>
+		/// Pause in milliseconds between the starts of the threads (0: none), so that they do not all
+		/// read their first data at the same moment.
+		/// </summary>
+		public int DelayMs { get; set; }
+
+		/// <summary>
 		/// Runs all tasks. An exception thrown by a task stops the distribution of further tasks and
 		/// is thrown here once the running tasks have ended.
 		/// </summary>
@@ -55,6 +61,9 @@ namespace BaseLibS.Util {
 					}
 				}) {IsBackground = true};
 				threads[t].Start();
+				if (DelayMs > 0 && t < nthreads - 1) {
+					Thread.Sleep(DelayMs);
+				}
 			}
 			foreach (Thread thread in threads) {
 				thread.Join();

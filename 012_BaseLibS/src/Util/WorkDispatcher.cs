@@ -39,6 +39,8 @@ namespace BaseLibS.Util {
 		}
 
 		public int NThreads { get; }
+		/// <summary>Same as <see cref="NThreads"/> (the spelling the task classes use).</summary>
+		protected int Nthreads => NThreads;
 		public int NTasks { get; }
 		public string InfoFolder { get; }
 		public CalculationType CalculationType { get; }

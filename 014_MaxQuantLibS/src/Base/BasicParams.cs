@@ -29,6 +29,8 @@ namespace MaxQuantLibS.Base {
         public abstract string GetFileNameWithoutExtension(int index);
         public abstract string IndexFilePath(int fileIndex);
         public abstract string TempIndexFilePath(int fileIndex);
+        /// <summary>Creates a new, unused folder in the temporary folder and returns its path.</summary>
+        public abstract string GetNextTempFolder();
 
         public abstract string GlobalBaseFolder { get; }
         public abstract string CombinedFolder { get; }

@@ -118,7 +118,7 @@ namespace MaxQuantLibS.Base {
         /// 1 for Da.
         /// </summary>
         public static Parameters[] CreateInstrumentSubParams() {
-            MsInstrument[] instruments = MsInstruments.GetAllInstruments(Utils.BuildType.versionType != Utils.VersionType.Release);
+            MsInstrument[] instruments = MsInstruments.GetAllInstruments(global::Utils.BuildType.versionType != global::Utils.VersionType.Release);
             Parameters[] result = new Parameters[instruments.Length];
             for (int i = 0; i < instruments.Length; i++) {
                 result[i] = CreateInstrumentParams(instruments[i], MsDataType.Peptides);

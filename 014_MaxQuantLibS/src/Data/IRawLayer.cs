@@ -10,6 +10,8 @@ namespace MaxQuantLibS.Data {
         Spectrum GetSpectrum(int index, bool readCentroids);
         bool HasProfile(int index);
         /// <summary>Start and end retention time covered by the scan.</summary>
-        float[] GetTimeSpan(int index);
+        double[] GetTimeSpan(int index);
+        /// <summary>Retention time of the scan.</summary>
+        double GetTime(int index);
     }
 }

@@ -23,6 +23,9 @@ namespace MaxQuantLibS.Data {
             return set;
         }
 
+        /// <summary>The nodes that still have links, in ascending order.</summary>
+        public int[] Nodes => neighbours.Keys.OrderBy(k => k).ToArray();
+
         /// <summary>True when node i has no links left (none added, or its cluster was taken out).</summary>
         public bool IsEmptyAt(int i) {
             return !neighbours.ContainsKey(i);

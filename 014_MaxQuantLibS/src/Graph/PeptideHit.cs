@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BaseLibS.Mol;
+using MsLib.Data.Psm;
 using MsLib.Search;
 
 namespace MaxQuantLibS.Graph {

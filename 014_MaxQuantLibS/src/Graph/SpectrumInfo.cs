@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using MsLib.Search;
 using MsLib.Analyzer;
 using MsLib.Fragment;
@@ -20,6 +21,8 @@ namespace MaxQuantLibS.Graph {
         public string[] FixedModifications { get; set; }
         public PeptideHit MainHit { get; set; }
         public PeptideHit SecondPeptideHit { get; set; }
+        /// <summary>The fragment annotations of BestHit for the current annotation style.</summary>
+        public List<Annotation> AllAnnotations { get; } = new List<Annotation>();
 
         /// <summary>The hit to annotate the spectrum with: the main hit, else the second peptide.</summary>
         public PeptideHit BestHit => MainHit ?? SecondPeptideHit;

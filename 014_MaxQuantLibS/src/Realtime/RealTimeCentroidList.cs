@@ -25,6 +25,11 @@ namespace MaxQuantLibS.Realtime {
             Peaks = new RealTimePeak[mz.Length];
         }
 
+        /// <summary>The centroids found by peak detection in one scan.</summary>
+        public RealTimeCentroidList(MaxQuantLibS.Data.CentroidList centroids) : this(centroids.mzCentroid,
+            centroids.PeakIntensity) {
+        }
+
         public int Count => MzCentroid.Length;
 
         /// <summary>Index of the centroid closest in m/z, or -1 when the list is empty.</summary>

@@ -15,6 +15,7 @@ using IntensityDetermination = BaseLibS.Ms.IntensityDetermination;
 using MaxQuantPLibS.Features;
 using MaxQuantPLibS.Search;
 using MaxQuantPLibS.Data.RunTypes;
+using MsLib.Raw;
 
 namespace MaxQuantPLibS.Data.Plist {
     /// <summary>
@@ -2217,7 +2218,7 @@ out double[] highestPeakMzs) {
                 sc.Nscans = nscans;
                 // Resolution is the monoisotopic m/z divided by FWHM. For example, mass 998.985 at
                 // charge 2 gives m/z about 500.5. With an FWHM of 0.005 that is about 100,100.
-                sc.Resolution = ((sc.Mass / charge + BaseLibS.Mol.Molecule.massProton) / fwhm);
+                sc.Resolution = (float)((sc.Mass / charge + BaseLibS.Mol.Molecule.massProton) / fwhm);
                 sc.HighestPeakMzs = highestMzs;
             }
         }
@@ -2470,7 +2471,7 @@ Func<int, IsotopeCluster> getIsotopeCluster) {
                 // The factor is exp(-curve) divided by charge. A multiplet whose log-intensity
                 // curve sits 0.5 above the mean at charge 2 gets 1 / e^0.5 / 2, about 0.303.
                 double factor = 1.0 / Math.Exp(li.Get(thisMassNorm)) / thisCharge;
-                sc.IntensityCorrection = factor;
+                sc.IntensityCorrection = (float)factor;
             }
             //call again because we need the first intensity correction
             //rt correction only works for single species with many data points
@@ -2519,7 +2520,7 @@ Func<int, IsotopeCluster> getIsotopeCluster) {
                 double add = 1.0 / Math.Exp(linRt.Get(thisRt));
                 // The time factor multiplies into the existing correction and does not replace it.
                 // The final factor is the product of the m/z and time terms.
-                sc.IntensityCorrection *= add;
+                sc.IntensityCorrection *= (float)add;
             }
             // Only the m/z curve is returned. The retention-time curve leaves through the out
             // parameter linRt.

@@ -12,7 +12,6 @@ using BaseLibS.Util;
 using MaxQuantLibS.Data;
 using System.Collections.Generic;
 using MaxQuantLibS.Base;
-using MaxQuantLibS.Features;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data.RunTypes;
 using MaxQuantPLibS.Features;

@@ -28,7 +28,7 @@ namespace MaxQuantPLibS.Dia.Data
         {
         }
 
-        public FragmentPeakProfile(MaxQuantLibS.Data.IsotopeCluster ic, int icInd, MaxQuantPLibS.Data.Plist.IPeakListLayer pl) : base(ic, icInd, pl)
+        public FragmentPeakProfile(MaxQuantLibS.Data.IsotopeCluster ic, int icInd, MaxQuantLibS.Data.IPeakListLayer pl) : base(ic, icInd, pl)
         {
         }
 
@@ -59,7 +59,7 @@ namespace MaxQuantPLibS.Dia.Data
         {
         }
 
-        public PrecursorPeakProfile(MaxQuantLibS.Data.IsotopeCluster ic, int icInd, MaxQuantPLibS.Data.Plist.IPeakListLayer pl) : base(ic, icInd, pl)
+        public PrecursorPeakProfile(MaxQuantLibS.Data.IsotopeCluster ic, int icInd, MaxQuantLibS.Data.IPeakListLayer pl) : base(ic, icInd, pl)
         {
         }
 

@@ -19,6 +19,11 @@ namespace MsLib.Data.Evidence
 		public float RetentionTimeMax { get; set; }
 		public float CalibratedRetentionTime { get; set; }
 		public int Charge { get; set; }
+		/// <summary>
+		/// The id of the modification-specific peptide the evidence belongs to (-1 before the
+		/// peptides are assembled).
+		/// </summary>
+		public int ModifiedPeptideId { get; set; } = -1;
 		public List<MsmsHit> MsmsHits { get; } = new List<MsmsHit>();
 
 		protected AbstractEvidence(int rawFileIndex, float retentionTime, float retentionTimeMin, float retentionTimeMax,
@@ -41,6 +46,7 @@ namespace MsLib.Data.Evidence
 			RetentionTimeMax = reader.ReadSingle();
 			CalibratedRetentionTime = reader.ReadSingle();
 			Charge = reader.ReadInt32();
+			ModifiedPeptideId = reader.ReadInt32();
 			int n = reader.ReadInt32();
 			for (int i = 0; i < n; i++)
 			{
@@ -59,6 +65,68 @@ namespace MsLib.Data.Evidence
 		public abstract string Type { get; }
 
 		public float RetentionLength => RetentionTimeMax - RetentionTimeMin;
+		public float RetentionTimeLength => RetentionLength;
+
+		/// <summary>
+		/// The MS/MS hit with the highest delta score, or null without hits.
+		/// </summary>
+		public MsmsHit GetBestDeltaScoreMsmsHit()
+		{
+			return MsmsHits.Count == 0 ? null : MsmsHits.OrderByDescending(h => h.DeltaScore).First();
+		}
+
+		/// <summary>
+		/// The delta score of the best MS/MS hit, NaN without hits.
+		/// </summary>
+		public double GetDeltaScore() => GetBestMsmsHit()?.DeltaScore ?? double.NaN;
+
+		/// <summary>
+		/// The precursor mass error of the best MS/MS hit in ppm, NaN without hits.
+		/// </summary>
+		public double GetMassErrorPpm() => GetBestMsmsHit()?.MassErrorPpm ?? double.NaN;
+
+		/// <summary>
+		/// The precursor mass error of the best MS/MS hit in Th (m/z units), NaN without hits.
+		/// </summary>
+		public double GetMassErrorDa()
+		{
+			MsmsHit hit = GetBestMsmsHit();
+			return hit == null ? double.NaN : hit.MassErrorPpm * hit.Mz * 1e-6;
+		}
+
+		/// <summary>
+		/// The number of modification placements scored for the best MS/MS hit, NaN without hits.
+		/// </summary>
+		public double GetScoreCombinatorics() => GetBestMsmsHit()?.Combinatorics ?? double.NaN;
+
+		/// <summary>
+		/// The isobaric reporter intensities (per channel, the sum over the MS/MS hits that pass
+		/// the filters) as ProteinRatiosAndSignificance.GetReporterIntensities gives them for the
+		/// MS/MS hits of this evidence. complementary (complementary reporter ions quantified)
+		/// changes nothing here: the hits' reporter results hold whichever ions were quantified.
+		/// </summary>
+		public void GetReporterIntensities(int mult, out double[] intens, out double[] intensNotCorrected, out int[] counts,
+			bool filterPif, double reporterPif, double repFracThreshold, double bpfThreshold, bool complementary)
+		{
+			Protein.ProteinRatiosAndSignificance.GetReporterIntensities(filterPif, reporterPif, repFracThreshold,
+				bpfThreshold, mult, new IMsmsEvidence[] {new HitReporters(this)}, out intens, out intensNotCorrected,
+				out counts);
+		}
+
+		private sealed class HitReporters : IMsmsEvidence
+		{
+			private readonly AbstractEvidence evidence;
+
+			public HitReporters(AbstractEvidence evidence)
+			{
+				this.evidence = evidence;
+			}
+
+			public int RawFileIndex => evidence.RawFileIndex;
+
+			public ReporterResult[] GetReporterResults() =>
+				evidence.MsmsHits.SelectMany(h => h.GetReporterResults()).ToArray();
+		}
 
 		public void AddMsmsHit(MsmsHit hit)
 		{
@@ -135,6 +203,7 @@ namespace MsLib.Data.Evidence
 			writer.Write(RetentionTimeMax);
 			writer.Write(CalibratedRetentionTime);
 			writer.Write(Charge);
+			writer.Write(ModifiedPeptideId);
 			writer.Write(MsmsHits.Count);
 			foreach (MsmsHit hit in MsmsHits)
 			{

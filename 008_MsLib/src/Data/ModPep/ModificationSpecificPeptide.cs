@@ -20,6 +20,7 @@ namespace MsLib.Data.ModPep
         public int PeptideId { get; set; }
         public double Mass { get; }
         public PeptideModificationCounts Counts { get; }
+        public double DeltaMass => Counts.DeltaMass;
         public List<AbstractEvidence> Evidence { get; }
         public bool Reverse { get; set; }
 

@@ -20,6 +20,35 @@ namespace MsLib.Data.Peptide
 			return groups.Select(g => Sites(sequence, g)).ToArray();
 		}
 
+		/// <summary>
+		/// Whether the sequence consists of amino acid letters only (no X, B, Z, stop, ...).
+		/// </summary>
+		public static bool ValidPeptide(string sequence) => !string.IsNullOrEmpty(sequence) && AminoAcids.ValidSequence(sequence);
+
+		/// <summary>
+		/// The number of distinct peptides without missed cleavages and with a length between
+		/// minLength and maxLength that the enzymes cut out of the protein sequence (with
+		/// independent enzymes the peptides of each enzyme's digest together).
+		/// </summary>
+		public static int CountPeptides(string sequence, Enzyme[] enzymes, bool independentEnzymes, int minLength, int maxLength)
+		{
+			HashSet<string> peptides = new HashSet<string>();
+			foreach (int[] sites in CleavageIndices(sequence, enzymes, independentEnzymes))
+			{
+				int start = 0;
+				foreach (int end in sites.Concat(new[] {sequence.Length}))
+				{
+					int len = end - start;
+					if (len >= minLength && len <= maxLength)
+					{
+						peptides.Add(sequence.Substring(start, len));
+					}
+					start = end;
+				}
+			}
+			return peptides.Count;
+		}
+
 		private static int[] Sites(string sequence, Enzyme[] enzymes)
 		{
 			List<int> result = new List<int>();

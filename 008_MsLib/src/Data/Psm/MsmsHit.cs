@@ -1,10 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BaseLibS.Mol;
 using BaseLibS.Util;
+using MsLib.Analyzer;
 using MsLib.Annot;
 using MsLib.Data.Evidence;
+using MsLib.Data.Peptide;
+using MsLib.Fragment;
+using MsLib.Predict;
+using MsLib.Search;
+using MsLib.Util;
 
 namespace MsLib.Data.Psm
 {
@@ -54,6 +61,62 @@ namespace MsLib.Data.Psm
 		/// </summary>
 		public int[] MultipletIndexArray { get; set; } = new int[0];
 		public int MultipletIndex => MultipletIndexArray.Length > 0 ? MultipletIndexArray[0] : 0;
+		/// <summary>
+		/// The candidate peptides of the spectrum as the search returned them, best first.
+		/// </summary>
+		public AndromedaPeptide[] Peptides { get; private set; } = new AndromedaPeptide[0];
+		public QueryType Type { get; set; }
+		public int EvidenceId { get; set; } = -1;
+		public int Ms2Ind { get; set; } = -1;
+		public int ScanEventIndex => ScanEventNumber;
+		/// <summary>
+		/// The monoisotopic m/z of the precursor as the instrument reported it (Mz is the
+		/// precursor m/z after peak detection).
+		/// </summary>
+		public double MonoisotopicMz { get; set; } = double.NaN;
+		/// <summary>
+		/// Precursor intensity fraction in the isolation window (PIF), of the total spectrum, and
+		/// relative to the base peak.
+		/// </summary>
+		public double IntensityFractionWindow { get; set; } = double.NaN;
+		public double IntensityFractionTotal { get; set; } = double.NaN;
+		public double BasePeakFraction { get; set; } = double.NaN;
+		public int PrecursorIsolationPeaks { get; set; } = -1;
+		/// <summary>
+		/// Intensity of the precursor's monoisotopic peak and its ratio to the isotope pattern.
+		/// </summary>
+		public double PrecursorIntensity { get; set; } = double.NaN;
+		public double PrecursorIntensityRatio { get; set; } = double.NaN;
+		public int PrecursorPeaks { get; set; } = -1;
+		public double PrecursorMsMsIntensity { get; set; } = double.NaN;
+		/// <summary>
+		/// Full scan of the precursor's elution apex and how far the MS/MS scan lies from it
+		/// (scans, minutes, fraction of the apex intensity); -1/NaN where not determined.
+		/// </summary>
+		public int PrecursorFullScanNumber { get; set; } = -1;
+		public double PrecursorApexFraction { get; set; } = double.NaN;
+		public int PrecursorApexOffset { get; set; } = -1;
+		public double PrecursorApexOffsetTime { get; set; } = double.NaN;
+		/// <summary>
+		/// The Andromeda scores of the candidates, best first.
+		/// </summary>
+		public float[] scoresArray = new float[0];
+		/// <summary>
+		/// Score of the best placement of the modifications minus that of the second best.
+		/// </summary>
+		public double ScoreDiff { get; set; } = double.NaN;
+		/// <summary>
+		/// The localization probability of the hit: over the modification types, the smallest of
+		/// their highest positional probability (1 without variable modifications).
+		/// </summary>
+		public double LocalizationProb { get; set; } = double.NaN;
+		public double[] MassDiffs { get; set; } = new double[0];
+		public float IntensityCoverage { get; set; } = float.NaN;
+		public float PeakCoverage { get; set; } = float.NaN;
+		public int Nloss { get; set; }
+		public EtdSeriesType EtdType { get; set; }
+		public double[] Masses => AnnotationMasses;
+		public double[] Intensities => Array.ConvertAll(AnnotationIntensities, x => (double) x);
 		private readonly Dictionary<ushort, float[]> modProbabilities = new Dictionary<ushort, float[]>();
 		private readonly Dictionary<ushort, float[]> modScoreDiffs = new Dictionary<ushort, float[]>();
 
@@ -66,6 +129,171 @@ namespace MsLib.Data.Psm
 			Mz = mz;
 			Sequence = sequence;
 			TrueModifications = trueModifications ?? new PeptideModificationState(sequence?.Length ?? 0);
+		}
+
+		/// <summary>
+		/// The hit of a spectrum from its candidate peptides (best first): sequence, charge,
+		/// score and true modifications from the best one, the delta score to the best candidate
+		/// of another sequence (its score if there is none), and the label state that the
+		/// labels (labels[state]) of the best candidate give. fixedModifications are the fixed
+		/// modification indices (ushort[]) or names (string[]) of the peptide's parameter group.
+		/// </summary>
+		public MsmsHit(AndromedaPeptide[] peptides, int scanNumber, int scanEventNumber, int rawFileIndex, QueryType type,
+			int evidenceId, double retentionTime, double mz, double monoisotopicMz, object fixedModifications,
+			int multiplicity, string[][] labels, int fragmentationTypeIndex, int massAnalyzerIndex,
+			double intensityFractionWindow, double intensityFractionTotal, double basePeakFraction,
+			int precursorIsolationPeaks, double precursorIntensity, double precursorIntensityRatio, int precursorPeaks,
+			double precursorMsMsIntensity, int ms2Ind, ReporterResult reporterResult)
+		{
+			Peptides = peptides;
+			AndromedaPeptide best = peptides[0];
+			ScanNumber = scanNumber;
+			ScanEventNumber = scanEventNumber;
+			RawFileIndex = rawFileIndex;
+			Type = type;
+			EvidenceId = evidenceId;
+			RetentionTime = (float) retentionTime;
+			Mz = mz;
+			MonoisotopicMz = monoisotopicMz;
+			FixedModifications = fixedModifications;
+			FragmentationTypeIndex = fragmentationTypeIndex;
+			MassAnalyzerIndex = massAnalyzerIndex;
+			IntensityFractionWindow = intensityFractionWindow;
+			IntensityFractionTotal = intensityFractionTotal;
+			BasePeakFraction = basePeakFraction;
+			PrecursorIsolationPeaks = precursorIsolationPeaks;
+			PrecursorIntensity = precursorIntensity;
+			PrecursorIntensityRatio = precursorIntensityRatio;
+			PrecursorPeaks = precursorPeaks;
+			PrecursorMsMsIntensity = precursorMsMsIntensity;
+			Ms2Ind = ms2Ind;
+			ReporterResult = reporterResult;
+			Sequence = best.Peptide1.Sequence;
+			Charge = best.Charge;
+			Pep = best.Pep;
+			Score = best.Score;
+			MassErrorPpm = best.MassErrorPpm;
+			TrueModifications = best.GetTrueModifications();
+			scoresArray = peptides.Select(p => p.Score).ToArray();
+			AndromedaPeptide other = peptides.FirstOrDefault(p => p.Peptide1.Sequence != Sequence);
+			DeltaScore = other == null ? Score : Score - other.Score;
+			if (multiplicity > 1 && labels != null)
+			{
+				char[] aas = AminoAcids.GetSingleLetters(MolUtil.CalcAllAas(labels));
+				int state = best.CalcLabelIndex(aas, (byte) multiplicity, labels);
+				MultipletIndexArray = state >= 0 ? new[] {state} : new int[0];
+			}
+		}
+
+		/// <summary>
+		/// The fixed modifications the hit was constructed with (ushort[] indices or string[]
+		/// names); not stored.
+		/// </summary>
+		public object FixedModifications { get; private set; }
+
+		public FragmentationType GetFragmentationType() =>
+			FragmentationTypeIndex >= 0 && FragmentationTypeIndex < FragmentationType.AllTypes.Length
+				? FragmentationType.AllTypes[FragmentationTypeIndex]
+				: null;
+
+		public MsmsMassAnalyzer GetMassAnalyzer() =>
+			MsmsMassAnalyzer.AllMassAnalyzers.FirstOrDefault(a => a.Index == MassAnalyzerIndex) ?? MsmsMassAnalyzer.unknown;
+
+		/// <summary>
+		/// Whether a diagnostic peak of the modification on the residue was matched.
+		/// </summary>
+		public bool HasDiagnosticPeak(ushort modification, char aa) =>
+			Annotation.OfType<DiagnosticPeakAnnotation>().Any(d => d.ModInd == modification && d.Aa == aa);
+
+		/// <summary>
+		/// Scores the candidates (at most maxCandidates, best first) against the spectrum with the
+		/// placement of their variable modifications free (AndromedaScorePositioning): sets Score
+		/// and the true modifications of the best, DeltaScore to the best candidate of another
+		/// sequence, the matched peaks, localization probabilities and score differences per
+		/// modification type, coverages and the series type. topx peaks are kept per window of
+		/// cachedScore.TopxWindow; enzymes give the missed cleavages of specific digestion.
+		/// modelL and topIntens are accepted for the intensity-prediction variant of the score
+		/// and are not used by this scorer.
+		/// </summary>
+		public void CalcAndromedaScore(IntensityPredictionModel modelL, double tolerance, bool inPpm, int topx,
+			ICachedAndromedaScore cachedScore, string[] fixedModifications, double[] specMasses, double[] specIntensities,
+			FragmentationType fragType, bool higherCharges, bool includeWater, bool includeAmmonia, bool dependentLosses,
+			Enzyme[] enzymes, EnzymeMode mode, bool independentEnzymes, int maxCandidates,
+			Dictionary<ushort, Modification2> specialMods, bool connected, float connectedScore0, float connectedScore1,
+			float connectedScore2, bool etdIncludeB, int[] topIntens)
+		{
+			Modification[] fixedMods = Tables.FromStrings((fixedModifications ?? new string[0]).Where(Tables.Modifications.ContainsKey));
+			Modification2[] fixedMods2 = fixedMods.Select(m => new Modification2(m)).ToArray();
+			Dictionary<char, double> conflicting = MolUtil.GetConflictingModMasses(fixedMods);
+			char[] conflictingAas = conflicting.Keys.OrderBy(c => c).ToArray();
+			double[] conflictingMasses = conflictingAas.Select(c => conflicting[c]).ToArray();
+			MolUtil.GetTerminalModifications(fixedMods, out Modification nterm, out Modification cterm);
+			int[] order = Enumerable.Range(0, specMasses.Length).OrderBy(i => specMasses[i]).ToArray();
+			double[] masses = order.Select(i => specMasses[i]).ToArray();
+			float[] intensities = order.Select(i => (float) specIntensities[i]).ToArray();
+			double topxWindow = cachedScore?.TopxWindow ?? 100;
+			List<Tuple<double, AndromedaPeptide, PeptideModificationState>> scored =
+				new List<Tuple<double, AndromedaPeptide, PeptideModificationState>>();
+			double bestScore = double.NegativeInfinity;
+			foreach (AndromedaPeptide candidate in Peptides.Take(Math.Max(1, maxCandidates)))
+			{
+				string seq = candidate.Peptide1.Sequence;
+				PeptideModificationCounts counts = candidate.Peptide1.Modifications.ProjectToCounts();
+				Modification2[] varMods = counts.ModificationTypes
+					.Select(t => specialMods != null && specialMods.TryGetValue(t, out Modification2 sm) ? sm : new Modification2(Tables.ModificationList[t]))
+					.ToArray();
+				int[] modCount = counts.ModificationCounts.Select(c => (int) c).ToArray();
+				bool consecutive = false;
+				int ncleave = mode == EnzymeMode.Specific && enzymes != null
+					? DigestionUtil.GetNcleave(enzymes, independentEnzymes, seq, out consecutive)
+					: 0;
+				double score = AndromedaScorePositioning.CalcAndromedaScore(tolerance, inPpm, topx, topxWindow, seq,
+					fixedMods2, varMods, modCount, masses, intensities, null, null, null, null, null, candidate.Charge,
+					candidate.IsAlwaysMutated, out bool _, out PeptideModificationState mods, out int _, out float delta,
+					out PeakAnnotation[] annotation, out float[] matchedIntensities, out float[] massDiffs,
+					out double[] matchedMasses, out float[] _, out Dictionary<ushort, float[]> probabilities,
+					out Dictionary<ushort, float[]> scoreDiffs, fragType, higherCharges, includeWater, includeAmmonia,
+					dependentLosses, null, false, candidate.Mass, ncleave, consecutive, out int nloss, false, null,
+					out float intensityCoverage, out float peakCoverage, conflictingMasses, conflictingAas, nterm, cterm,
+					out EtdSeriesType etdType, out EthcdSeriesType _, connected, connectedScore0, connectedScore1,
+					connectedScore2, etdIncludeB);
+				scored.Add(new Tuple<double, AndromedaPeptide, PeptideModificationState>(score, candidate, mods));
+				if (score <= bestScore)
+				{
+					continue;
+				}
+				bestScore = score;
+				Sequence = seq;
+				Charge = candidate.Charge;
+				Score = (float) score;
+				ScoreDiff = delta;
+				TrueModifications = (mods ?? candidate.Peptide1.Modifications).GetTrueModifications();
+				Annotation = annotation ?? new PeakAnnotation[0];
+				AnnotationMasses = matchedMasses ?? new double[0];
+				AnnotationIntensities = matchedIntensities ?? new float[0];
+				MassDiffs = massDiffs == null ? new double[0] : Array.ConvertAll(massDiffs, x => (double) x);
+				IntensityCoverage = intensityCoverage;
+				PeakCoverage = peakCoverage;
+				Nloss = nloss;
+				EtdType = etdType;
+				modProbabilities.Clear();
+				modScoreDiffs.Clear();
+				foreach (KeyValuePair<ushort, float[]> kv in probabilities ?? new Dictionary<ushort, float[]>())
+				{
+					modProbabilities[kv.Key] = kv.Value;
+				}
+				foreach (KeyValuePair<ushort, float[]> kv in scoreDiffs ?? new Dictionary<ushort, float[]>())
+				{
+					modScoreDiffs[kv.Key] = kv.Value;
+				}
+			}
+			scoresArray = scored.Select(t => (float) t.Item1).OrderByDescending(x => x).ToArray();
+			double other = scored.Where(t => t.Item2.Peptide1.Sequence != Sequence).Select(t => t.Item1)
+				.DefaultIfEmpty(0).Max();
+			DeltaScore = (float) (Score - other);
+			LocalizationProb = modProbabilities.Count == 0
+				? 1
+				: modProbabilities.Values.Select(p => p.Max()).DefaultIfEmpty(1).Min();
 		}
 
 		public MsmsHit(BinaryReader reader)
@@ -105,6 +333,35 @@ namespace MsLib.Data.Psm
 			MultipletIndexArray = FileUtils.ReadInt32Array(reader);
 			ReadDictionary(reader, modProbabilities);
 			ReadDictionary(reader, modScoreDiffs);
+			Peptides = new AndromedaPeptide[reader.ReadInt32()];
+			for (int i = 0; i < Peptides.Length; i++)
+			{
+				Peptides[i] = new AndromedaPeptide(reader);
+			}
+			Type = (QueryType) reader.ReadInt32();
+			EvidenceId = reader.ReadInt32();
+			Ms2Ind = reader.ReadInt32();
+			MonoisotopicMz = reader.ReadDouble();
+			IntensityFractionWindow = reader.ReadDouble();
+			IntensityFractionTotal = reader.ReadDouble();
+			BasePeakFraction = reader.ReadDouble();
+			PrecursorIsolationPeaks = reader.ReadInt32();
+			PrecursorIntensity = reader.ReadDouble();
+			PrecursorIntensityRatio = reader.ReadDouble();
+			PrecursorPeaks = reader.ReadInt32();
+			PrecursorMsMsIntensity = reader.ReadDouble();
+			PrecursorFullScanNumber = reader.ReadInt32();
+			PrecursorApexFraction = reader.ReadDouble();
+			PrecursorApexOffset = reader.ReadInt32();
+			PrecursorApexOffsetTime = reader.ReadDouble();
+			scoresArray = FileUtils.ReadFloatArray(reader);
+			ScoreDiff = reader.ReadDouble();
+			LocalizationProb = reader.ReadDouble();
+			MassDiffs = FileUtils.ReadDoubleArray(reader);
+			IntensityCoverage = reader.ReadSingle();
+			PeakCoverage = reader.ReadSingle();
+			Nloss = reader.ReadInt32();
+			EtdType = (EtdSeriesType) reader.ReadInt32();
 		}
 
 		public virtual void Write(BinaryWriter writer)
@@ -142,6 +399,35 @@ namespace MsLib.Data.Psm
 			FileUtils.Write(MultipletIndexArray, writer);
 			WriteDictionary(writer, modProbabilities);
 			WriteDictionary(writer, modScoreDiffs);
+			writer.Write(Peptides.Length);
+			foreach (AndromedaPeptide p in Peptides)
+			{
+				p.Write(writer);
+			}
+			writer.Write((int) Type);
+			writer.Write(EvidenceId);
+			writer.Write(Ms2Ind);
+			writer.Write(MonoisotopicMz);
+			writer.Write(IntensityFractionWindow);
+			writer.Write(IntensityFractionTotal);
+			writer.Write(BasePeakFraction);
+			writer.Write(PrecursorIsolationPeaks);
+			writer.Write(PrecursorIntensity);
+			writer.Write(PrecursorIntensityRatio);
+			writer.Write(PrecursorPeaks);
+			writer.Write(PrecursorMsMsIntensity);
+			writer.Write(PrecursorFullScanNumber);
+			writer.Write(PrecursorApexFraction);
+			writer.Write(PrecursorApexOffset);
+			writer.Write(PrecursorApexOffsetTime);
+			FileUtils.Write(scoresArray, writer);
+			writer.Write(ScoreDiff);
+			writer.Write(LocalizationProb);
+			FileUtils.Write(MassDiffs, writer);
+			writer.Write(IntensityCoverage);
+			writer.Write(PeakCoverage);
+			writer.Write(Nloss);
+			writer.Write((int) EtdType);
 		}
 
 		private static void ReadDictionary(BinaryReader reader, Dictionary<ushort, float[]> d)

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace MaxQuantPLibS.Search.Results {
+namespace MaxQuantPLibS.Neucode {
     /// <summary>
     /// Links between the nodes of two sets (left and right, each numbered on its own). The
     /// clusters are the connected components of the bipartite graph; only nodes with at least

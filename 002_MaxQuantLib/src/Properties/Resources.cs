@@ -1,0 +1,158 @@
+using System.Drawing;
+
+namespace MaxQuantLib.Properties {
+    /// <summary>
+    /// The texts and button images the windows show. Images are blank placeholders (transparent 16x16).
+    /// </summary>
+    public static class Resources {
+        public static string HeatMapControlMs_HeatMapControlMs_Tab_Separated_Files____txt____txt => "Tab separated files (*.txt)|*.txt";
+        public static string HeatMap_AddPointList_No_column_called__Mass__found_ => "No column called \"Mass\" found.";
+        public static string HeatMap_AddPointList_No_column_called__Time__found_ => "No column called \"Time\" found.";
+        public static Bitmap Letter_H_icon => Blank();
+        public static Bitmap Letter_L_icon => Blank();
+        public static string MaxQuantMainForm_CreateExpressParametersTab_Parameters => "Parameters";
+        public static string MaxQuantMainForm_CreateGlobalParametersTab_ => "Parameters that apply to all raw files together, independent of the parameter group they belong to.";
+        public static string MaxQuantMainForm_CreateGlobalParametersTab_Parameter_section => "Parameter section";
+        public static string MaxQuantMainForm_CreateGroupSpecificParametersTab_ => "Parameters that are specified separately for each parameter group. Each raw file belongs to one parameter group.";
+        public static string MaxQuantMainForm_CreateGroupSpecificParametersTab_Parameter_group => "Parameter group";
+        public static string MaxQuantMainForm_CreatePerformanceTab_Here_you_can_monitor_the_progress_of_the_calculations_ => "Here you can monitor the progress of the calculations.";
+        public static string MaxQuantMainForm_CreatePerformanceTab_Show_all_activities => "Show all activities";
+        public static string MaxQuantMainForm_CreateQcTab_Quality_control => "Quality control";
+        public static string MaxQuantMainForm_CreateRawFilesTab_Edit_exp__design => "Edit exp. design";
+        public static string MaxQuantMainForm_CreateRawFilesTab_Exp__design_file => "Exp. design file";
+        public static string MaxQuantMainForm_CreateRawFilesTab_Input_data => "Input data";
+        public static string MaxQuantMainForm_CreateRawFilesTab_The_Raw_files_tab_displays_information => "The raw files tab displays information on the loaded raw files and lets you define the experimental design: experiment, fraction and parameter group of each file.";
+        public static string MaxQuantMainForm_CreateRibbonButton1_Group => "Group";
+        public static string MaxQuantMainForm_CreateServerTab_Server => "Server";
+        public static string MaxQuantMainForm_CreateViewerTab_The_integrated_viewer_tool_allows_to_visualize_LC_MS_data_in_many_ways_ => "The integrated viewer tool allows to visualize LC-MS data in many ways.";
+        public static string MaxQuantMainForm_LoadParametersMenuItem_OnClick_MaxQuant_parameter_file____xml____xml___XML => "Parameter file (*.xml)|*.xml";
+        public static string MaxQuantUtil_GetForm_Error => "Error";
+        public static string ViewerControl_Create3DViewerTabPage__3D => "3D";
+        public static string ViewerControl_CreateChromatogramDisplayTypeButton_Display_type => "Display type";
+        public static string ViewerControl_CreateChromatogramDisplayTypeButton_Mass_traces => "Mass traces";
+        public static string ViewerControl_CreateChromatogramDisplayTypeButton_TIC => "TIC";
+        public static string ViewerControl_CreateChromatogramRefreshButton_Refresh => "Refresh";
+        public static string ViewerControl_CreateChromatogramViewerTabPage_Chromatogram => "Chromatogram";
+        public static string ViewerControl_CreateChromatogramViewerTabPage_Export_graphics => "Export graphics";
+        public static string ViewerControl_CreateColorPeaksButton_Charge_pair => "Charge pair";
+        public static string ViewerControl_CreateColorPeaksButton_Isotope_pattern => "Isotope pattern";
+        public static string ViewerControl_CreateColorPeaksButton_Multiplet => "Multiplet";
+        public static string ViewerControl_CreateColorPeaksButton_Peak => "Peak";
+        public static string ViewerControl_CreateColorPeaksButton_Peaks_are_colored_by => "Peaks are colored by";
+        public static string ViewerControl_CreateFitAllButton_Fit_all => "Fit all";
+        public static string ViewerControl_CreateFitHeightButton_Fit_height => "Fit height";
+        public static string ViewerControl_CreateFitWidthButton_Fit_width => "Fit width";
+        public static string ViewerControl_CreateHeightButton_Plot_height => "Plot height";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Charge => "Charge";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Composition => "Composition";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Isotope_simulation => "Isotope simulation";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Please_specify_an_elemental_composition_ => "Please specify an elemental composition.";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Properties => "Properties";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Resolution => "Resolution";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage_Show_in_map => "Show in map";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage__is_not_a_valid_charge_ => " is not a valid charge.";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage__is_not_a_valid_composition_ => " is not a valid composition.";
+        public static string ViewerControl_CreateIsotopeSimulationTabPage__is_not_a_valid_resolution_ => " is not a valid resolution.";
+        public static string ViewerControl_CreateLineWidthMultiButton_Line_width => "Line width";
+        public static string ViewerControl_CreateMassCalibrationTabPage_Mass_calibration => "Mass calibration";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_First => "First";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Fixed_y_axis => "Fixed y-axis";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Full_ranges => "Full ranges";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Go => "Go";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Last => "Last";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Log => "Log";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_MS_spectra => "MS spectra";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Move_left => "Move left";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Move_right => "Move right";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Next => "Next";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Previous => "Previous";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Scan_number => "Scan number";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Zoom_in => "Zoom in";
+        public static string ViewerControl_CreateMs1SpectrumViewerTabPage_Zoom_out => "Zoom out";
+        public static string ViewerControl_CreateMs2SpectrumViewerTabPage_MS_MS_spectra => "MS/MS spectra";
+        public static string ViewerControl_CreateMsmsMapTabPage_MS_MS_map => "MS/MS map";
+        public static string ViewerControl_CreateMultiMapTabPage_Multi_map => "Multi map";
+        public static string ViewerControl_CreateMultiMapVisibleDataButton_Data => "Data";
+        public static string ViewerControl_CreateMultiMapVisibleDataButton_MS => "MS";
+        public static string ViewerControl_CreateMultiMapVisibleDataButton_MS_MS => "MS/MS";
+        public static string ViewerControl_CreateMultiResolutionButton_High_res => "High res.";
+        public static string ViewerControl_CreateMultiResolutionButton_Low_res => "Low res.";
+        public static string ViewerControl_CreatePolarityButton_Negative => "Negative";
+        public static string ViewerControl_CreatePolarityButton_Polarity => "Polarity";
+        public static string ViewerControl_CreatePolarityButton_Positive => "Positive";
+        public static string ViewerControl_CreateRowsButton__Number_of_rows => "Number of rows";
+        public static string ViewerControl_CreateRtAlignmentTabPage_RT_alignment => "RT alignment";
+        public static string ViewerControl_CreateSaveImageButton_Save_image => "Save image";
+        public static string ViewerControl_CreateSelectFilesButton_Select_files => "Select files";
+        public static string ViewerControl_CreateShowPeaksButton_All => "All";
+        public static string ViewerControl_CreateShowPeaksButton_Charge_pairs => "Charge pairs";
+        public static string ViewerControl_CreateShowPeaksButton_Isotope_patterns => "Isotope patterns";
+        public static string ViewerControl_CreateShowPeaksButton_Multiplets => "Multiplets";
+        public static string ViewerControl_CreateShowPeaksButton_No_peaks => "No peaks";
+        public static string ViewerControl_CreateShowPeaksButton_Which_peaks_to_show => "Which peaks to show";
+        public static string ViewerControl_CreateSpecTypeButton_Centroid => "Centroid";
+        public static string ViewerControl_CreateSpecTypeButton_Profile => "Profile";
+        public static string ViewerControl_CreateSpecTypeButton_Type_of_spectra => "Type of spectra";
+        public static string ViewerControl_CreateWidthButton_Plot_width => "Plot width";
+        public static string ViewerControl_FillMapButtons_File_list => "File list";
+        public static string ViewerControl_FillMapButtons_Realtime_simulation => "Realtime simulation";
+        public static string ViewerControl_FillMapButtons_Recalibrated_masses => "Recalibrated masses";
+        public static string ViewerControl_FillMapButtons_Recalibrated_times => "Recalibrated times";
+        public static string ViewerControl_FillMapButtons_Show_only_selected_MS_MS => "Show only selected MS/MS";
+        public static string ViewerControl_GetDisplayStyleButton_Display_style => "Display style";
+        public static string ViewerControl_GetDisplayStyleButton_Lines => "Lines";
+        public static string ViewerControl_SetDisplayStyleLinesAndPoints_Lines_and_points => "Lines and points";
+        public static string ViewerControl_SetDisplayStyleSticks_Sticks => "Sticks";
+        public static string ViewerControl_SetSizeMs_Size => "Size";
+
+        public static Bitmap addButton => Blank();
+        public static Bitmap blue => Blank();
+        public static Bitmap centroidButton => Blank();
+        public static Bitmap clearTracesButton => Blank();
+        public static Bitmap colorzc => Blank();
+        public static Bitmap dataTypeDownButton_Image => Blank();
+        public static Bitmap exit => Blank();
+        public static Bitmap filesButton => Blank();
+        public static Bitmap firstButton => Blank();
+        public static Bitmap fitAllButton => Blank();
+        public static Bitmap fitHeightButton => Blank();
+        public static Bitmap fitWidthButton => Blank();
+        public static Bitmap fullRangesButton => Blank();
+        public static Bitmap goButton => Blank();
+        public static Bitmap help => Blank();
+        public static Bitmap lastButton => Blank();
+        public static Bitmap loadFromFileButton => Blank();
+        public static Bitmap loadPointsButton => Blank();
+        public static Bitmap logButton => Blank();
+        public static Bitmap massInfoButton_Image => Blank();
+        public static Bitmap monitors => Blank();
+        public static Bitmap moveLeftButton => Blank();
+        public static Bitmap moveRightButton => Blank();
+        public static Bitmap msmsButton_Image => Blank();
+        public static Bitmap nextButton => Blank();
+        public static Bitmap pdf_icon_small => Blank();
+        public static Bitmap previousButton => Blank();
+        public static Bitmap profileButton => Blank();
+        public static Bitmap propertiesButton_Image => Blank();
+        public static Bitmap realtimeButton => Blank();
+        public static Bitmap recalibratedMassesButton => Blank();
+        public static Bitmap recalibratedTimesButton => Blank();
+        public static Bitmap refreshButton => Blank();
+        public static Bitmap removeButton => Blank();
+        public static Bitmap rotate => Blank();
+        public static Bitmap save => Blank();
+        public static Bitmap showOnlySelectedMs2Button_Image => Blank();
+        public static Bitmap showTracesButton => Blank();
+        public static Bitmap windowButton => Blank();
+        public static Bitmap zoomInButton => Blank();
+        public static Bitmap zoomOutButton => Blank();
+
+        private static Bitmap Blank() {
+            Bitmap bm = new Bitmap(16, 16);
+            using (Graphics g = Graphics.FromImage(bm)) {
+                g.Clear(Color.Transparent);
+            }
+            return bm;
+        }
+    }
+}

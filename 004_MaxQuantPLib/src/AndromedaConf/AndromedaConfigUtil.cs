@@ -1,0 +1,522 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BaseLibS.Mol;
+using BaseLibS.Param;
+using BaseLibS.Table;
+using BaseLibS.Util;
+
+namespace MaxQuantPLib.AndromedaConf {
+	/// <summary>
+	/// Reads, writes and edits the four search-engine configuration tables (modifications, proteases,
+	/// sequence databases, cross-linkers). Each table is kept as a tab-separated text file with a
+	/// header line in the "andromeda" folder of the configuration path. While no file has been saved
+	/// yet, a table starts from the built-in definitions of <see cref="Tables"/>.
+	/// </summary>
+	public static class AndromedaConfigUtil {
+		private enum Kind {
+			Text,
+			Choice,
+			Bool,
+			Integer,
+			Number,
+			Date,
+			Computed
+		}
+
+		private class Column {
+			public readonly string name;
+			public readonly Kind kind;
+			public readonly int width;
+			public readonly string[] choices;
+
+			public Column(string name, Kind kind, int width, params string[] choices) {
+				this.name = name;
+				this.kind = kind;
+				this.width = width;
+				this.choices = choices;
+			}
+
+			public bool Editable => kind != Kind.Date && kind != Kind.Computed;
+
+			public ColumnType ColumnType {
+				get {
+					switch (kind) {
+						case Kind.Bool: return ColumnType.Boolean;
+						case Kind.Integer: return ColumnType.Integer;
+						case Kind.Number:
+						case Kind.Computed: return ColumnType.Double;
+						default: return ColumnType.String;
+					}
+				}
+			}
+		}
+
+		private const string creationDate = "Creation date";
+		private const string lastModified = "Last modified";
+		private const string user = "User";
+		private const string dateFormat = "yyyy-MM-dd HH:mm:ss";
+
+		private static readonly Column[] audit = {
+			new Column(creationDate, Kind.Date, 120), new Column(lastModified, Kind.Date, 120), new Column(user, Kind.Text, 80)
+		};
+
+		private static readonly string[] positions = {
+			ModificationPosition.anywhere.ToString(), ModificationPosition.proteinNterm.ToString(),
+			ModificationPosition.proteinCterm.ToString(), ModificationPosition.anyNterm.ToString(),
+			ModificationPosition.anyCterm.ToString(), ModificationPosition.notNterm.ToString(),
+			ModificationPosition.notCterm.ToString(), ModificationPosition.notTerm.ToString()
+		};
+
+		private static readonly string[] modTypes = Enum.GetValues(typeof(ModificationType)).Cast<ModificationType>()
+			.Select(t => t.ToString()).Distinct().ToArray();
+
+		private static readonly Column[] modificationColumns = {
+			new Column("Name", Kind.Text, 180), new Column("Description", Kind.Text, 180),
+			new Column("Composition", Kind.Text, 140), new Column("Delta mass", Kind.Computed, 90),
+			new Column("Position", Kind.Choice, 90, positions), new Column("Type", Kind.Choice, 90, modTypes),
+			new Column("Amino acids", Kind.Text, 80), new Column("Neutral losses", Kind.Text, 140),
+			new Column("Diagnostic peaks", Kind.Text, 140)
+		};
+
+		private static readonly Column[] proteaseColumns = {
+			new Column("Name", Kind.Text, 120), new Column("Description", Kind.Text, 220),
+			new Column("Cleave after", Kind.Text, 70), new Column("Not before", Kind.Text, 70),
+			new Column("Cleave before", Kind.Text, 70), new Column("Not after", Kind.Text, 70)
+		};
+
+		private static readonly Column[] databaseColumns = {
+			new Column("Name", Kind.Text, 180), new Column("Identifier parse rule", Kind.Text, 120),
+			new Column("Description parse rule", Kind.Text, 120), new Column("Taxonomy parse rule", Kind.Text, 120),
+			new Column("Variation parse rule", Kind.Text, 120), new Column("Modification parse rule", Kind.Text, 120),
+			new Column("Taxonomy ID", Kind.Text, 80), new Column("Source", Kind.Text, 120)
+		};
+
+		private static readonly Column[] crosslinkColumns = {
+			new Column("Name", Kind.Text, 100), new Column("Specificity 1", Kind.Text, 70),
+			new Column("Protein N-term 1", Kind.Bool, 60), new Column("Protein C-term 1", Kind.Bool, 60),
+			new Column("Specificity 2", Kind.Text, 70), new Column("Protein N-term 2", Kind.Bool, 60),
+			new Column("Protein C-term 2", Kind.Bool, 60), new Column("Linked composition", Kind.Text, 120),
+			new Column("Saturated composition", Kind.Text, 120), new Column("Unsaturated composition", Kind.Text, 120),
+			new Column("Cleavable", Kind.Bool, 60), new Column("Cleaved composition short", Kind.Text, 120),
+			new Column("Cleaved composition long", Kind.Text, 120), new Column("Linked mass", Kind.Computed, 80)
+		};
+
+		public static string ConfigFolder => Path.Combine(FileUtils.GetConfigPath(), "andromeda");
+
+		private static string GetFile(string name) {
+			return Path.Combine(ConfigFolder, name + ".txt");
+		}
+
+		//------------------------------------------------------ reading
+
+		public static DataTable2 ReadModificationsTable() {
+			return Read("Modifications", modificationColumns, table => {
+				foreach (Modification m in Tables.ModificationList) {
+					DataRow2 row = NewDefaultRow(table);
+					row["Name"] = m.Name;
+					row["Description"] = m.Description ?? m.Name;
+					row["Composition"] = m.Composition;
+					row["Position"] = m.Position.ToString();
+					row["Type"] = m.ModificationType.ToString();
+					row["Amino acids"] = new string(m.Sites.Select(s => s.Aa).ToArray());
+					row["Neutral losses"] = string.Join(";", m.Sites.Where(s => s.HasNeutralLoss)
+						.SelectMany(s => s.neutralloss_collection.Select(l => s.Aa + ":" + l.Composition)));
+					row["Diagnostic peaks"] = string.Join(";", m.Sites.Where(s => s.HasDiagnosticPeak)
+						.SelectMany(s => s.diagnostic_collection.Select(p => s.Aa + ":" + p.Composition)));
+					Recalculate(row, modificationColumns);
+					table.AddRow(row);
+				}
+			});
+		}
+
+		public static DataTable2 ReadProteasesTable() {
+			return Read("Proteases", proteaseColumns, table => {
+				foreach (Enzyme e in Tables.Enzymes.Values) {
+					DataRow2 row = NewDefaultRow(table);
+					row["Name"] = e.Name;
+					row["Description"] = e.Description;
+					row["Cleave after"] = e.CleaveAfter;
+					row["Not before"] = e.NotBefore;
+					row["Cleave before"] = e.CleaveBefore;
+					row["Not after"] = e.NotAfter;
+					table.AddRow(row);
+				}
+			});
+		}
+
+		public static DataTable2 ReadDatabaseTable() {
+			return Read("Databases", databaseColumns, table => {
+				DataRow2 row = NewDefaultRow(table);
+				row["Name"] = "contaminants.fasta";
+				row["Identifier parse rule"] = FileUtils.GetContaminantParseRule();
+				row["Description parse rule"] = FastaFileInfo.defaultDescriptionParseRule;
+				row["Source"] = "Common contaminants";
+				table.AddRow(row);
+			});
+		}
+
+		public static DataTable2 ReadCrosslinkTable() {
+			return Read("Crosslinks", crosslinkColumns, table => {
+				foreach (CrossLinker c in Tables.CrossLinkers.Values) {
+					DataRow2 row = NewDefaultRow(table);
+					row["Name"] = c.Name;
+					row["Specificity 1"] = c.Specificity1;
+					row["Protein N-term 1"] = c.DoesCrosslinkProteinNterm1;
+					row["Protein C-term 1"] = c.DoesCrosslinkProteinCterm1;
+					row["Specificity 2"] = c.Specificity2;
+					row["Protein N-term 2"] = c.DoesCrosslinkProteinNterm2;
+					row["Protein C-term 2"] = c.DoesCrosslinkProteinCterm2;
+					row["Linked composition"] = c.LinkedComposition;
+					row["Saturated composition"] = c.SaturatedComposition;
+					row["Unsaturated composition"] = c.UnsaturatedComposition;
+					row["Cleavable"] = c.IsCleavable;
+					row["Cleaved composition short"] = c.CleavedCompositionShort ?? "";
+					row["Cleaved composition long"] = c.CleavedCompositionLong ?? "";
+					Recalculate(row, crosslinkColumns);
+					table.AddRow(row);
+				}
+			});
+		}
+
+		private static DataTable2 CreateTable(string name, Column[] columns) {
+			DataTable2 table = new DataTable2(name);
+			foreach (Column c in columns.Concat(audit)) {
+				table.AddColumn(c.name, c.width, c.ColumnType);
+			}
+			return table;
+		}
+
+		/// <summary>
+		/// The saved file where there is one, else the built-in rows that fillDefaults adds.
+		/// </summary>
+		private static DataTable2 Read(string name, Column[] columns, Action<DataTable2> fillDefaults) {
+			DataTable2 table = CreateTable(name, columns);
+			string file = GetFile(name);
+			if (!File.Exists(file)) {
+				fillDefaults(table);
+				return table;
+			}
+			Column[] all = columns.Concat(audit).ToArray();
+			using (StreamReader reader = new StreamReader(file, Encoding.UTF8)) {
+				string[] header = (reader.ReadLine() ?? "").Split('\t');
+				string line;
+				while ((line = reader.ReadLine()) != null) {
+					if (line.Length == 0) {
+						continue;
+					}
+					string[] items = line.Split('\t');
+					DataRow2 row = NewDefaultRow(table);
+					for (int i = 0; i < header.Length && i < items.Length; i++) {
+						Column c = all.FirstOrDefault(x => x.name == header[i]);
+						if (c != null) {
+							row[c.name] = Parse(c, Unescape(items[i]));
+						}
+					}
+					Recalculate(row, columns);
+					table.AddRow(row);
+				}
+			}
+			return table;
+		}
+
+		//------------------------------------------------------ saving
+
+		public static void SaveModificationsTable(DataTable2 table) {
+			Save("Modifications", modificationColumns, table);
+		}
+
+		public static void SaveProteasesTable(DataTable2 table) {
+			Save("Proteases", proteaseColumns, table);
+		}
+
+		public static void SaveDatabaseTable(DataTable2 table) {
+			Save("Databases", databaseColumns, table);
+		}
+
+		public static void SaveCrosslinkTable(DataTable2 table) {
+			Save("Crosslinks", crosslinkColumns, table);
+		}
+
+		private static void Save(string name, Column[] columns, DataTable2 table) {
+			Directory.CreateDirectory(ConfigFolder);
+			Column[] all = columns.Concat(audit).ToArray();
+			using (StreamWriter writer = new StreamWriter(GetFile(name), false, new UTF8Encoding(false))) {
+				writer.WriteLine(string.Join("\t", all.Select(c => c.name)));
+				foreach (DataRow2 row in table.Rows) {
+					writer.WriteLine(string.Join("\t", all.Select(c => Escape(Format(row[c.name])))));
+				}
+			}
+		}
+
+		private static string Format(object value) {
+			switch (value) {
+				case null: return "";
+				case DateTime d: return d.ToString(dateFormat, CultureInfo.InvariantCulture);
+				case double x: return x.ToString("R", CultureInfo.InvariantCulture);
+				case bool b: return b ? "True" : "False";
+				case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
+				default: return value.ToString();
+			}
+		}
+
+		private static object Parse(Column c, string s) {
+			switch (c.kind) {
+				case Kind.Bool:
+					return s.Equals("true", StringComparison.OrdinalIgnoreCase) || s == "1";
+				case Kind.Integer:
+					return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;
+				case Kind.Number:
+				case Kind.Computed:
+					return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : double.NaN;
+				case Kind.Date:
+					return DateTime.TryParseExact(s, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d)
+						? d
+						: DateTime.Now;
+				default:
+					return s;
+			}
+		}
+
+		// Tabs and line breaks inside a cell would break the line-per-row format.
+		private static string Escape(string s) {
+			return s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "");
+		}
+
+		private static string Unescape(string s) {
+			StringBuilder sb = new StringBuilder(s.Length);
+			for (int i = 0; i < s.Length; i++) {
+				if (s[i] == '\\' && i + 1 < s.Length) {
+					char n = s[++i];
+					sb.Append(n == 't' ? '\t' : n == 'n' ? '\n' : n);
+				} else {
+					sb.Append(s[i]);
+				}
+			}
+			return sb.ToString();
+		}
+
+		//------------------------------------------------------ new rows
+
+		/// <summary>
+		/// Every cell gets the empty value of its column's kind, so that no cell is null.
+		/// </summary>
+		private static DataRow2 NewDefaultRow(DataTable2 table) {
+			DataRow2 row = table.NewRow();
+			for (int i = 0; i < table.ColumnCount; i++) {
+				switch (table.GetColumnType(i)) {
+					case ColumnType.Boolean:
+						row[i] = false;
+						break;
+					case ColumnType.Integer:
+						row[i] = 0;
+						break;
+					case ColumnType.Double:
+						row[i] = 0.0;
+						break;
+					default:
+						row[i] = "";
+						break;
+				}
+			}
+			row[creationDate] = DateTime.Now;
+			row[lastModified] = DateTime.Now;
+			row[user] = Environment.UserName;
+			return row;
+		}
+
+		private static void Fill(DataRow2 row, Column[] columns) {
+			foreach (Column c in columns) {
+				switch (c.kind) {
+					case Kind.Bool:
+						row[c.name] = false;
+						break;
+					case Kind.Integer:
+						row[c.name] = 0;
+						break;
+					case Kind.Number:
+					case Kind.Computed:
+						row[c.name] = 0.0;
+						break;
+					case Kind.Choice:
+						row[c.name] = c.choices[0];
+						break;
+					default:
+						row[c.name] = "";
+						break;
+				}
+			}
+		}
+
+		public static void NewModificationRow(DataRow2 row) {
+			Fill(row, modificationColumns);
+			row["Name"] = "New modification";
+			row["Description"] = "New modification";
+			row["Composition"] = "H";
+			Recalculate(row, modificationColumns);
+		}
+
+		public static void NewProteaseRow(DataRow2 row) {
+			Fill(row, proteaseColumns);
+			row["Name"] = "New protease";
+			row["Description"] = "New protease";
+		}
+
+		public static void NewDatabaseRow(DataRow2 row) {
+			Fill(row, databaseColumns);
+			row["Name"] = "New database";
+			row["Identifier parse rule"] = FastaFileInfo.defaultIdentifierParseRule;
+			row["Description parse rule"] = FastaFileInfo.defaultDescriptionParseRule;
+		}
+
+		public static void NewCrosslinkRow(DataRow2 row) {
+			Fill(row, crosslinkColumns);
+			row["Name"] = "New crosslinker";
+			Recalculate(row, crosslinkColumns);
+		}
+
+		/// <summary>
+		/// The mass columns follow from the compositions; a composition that does not parse gives NaN.
+		/// </summary>
+		private static void Recalculate(DataRow2 row, Column[] columns) {
+			if (columns == modificationColumns) {
+				row["Delta mass"] = MassOf(row["Composition"] as string);
+			} else if (columns == crosslinkColumns) {
+				row["Linked mass"] = MassOf(row["Linked composition"] as string);
+			}
+		}
+
+		private static double MassOf(string composition) {
+			if (string.IsNullOrWhiteSpace(composition)) {
+				return 0;
+			}
+			try {
+				return ChemElements.GetMassFromComposition(composition);
+			} catch (Exception) {
+				return double.NaN;
+			}
+		}
+
+		//------------------------------------------------------ side panel
+
+		public static Parameters CreateModificationParamPanel(DataRow2 row) {
+			return CreateParameters(row, modificationColumns, "Modification");
+		}
+
+		public static Parameters CreateProteaseParamPanel(DataRow2 row) {
+			return CreateParameters(row, proteaseColumns, "Protease");
+		}
+
+		public static Parameters CreateDatabasesParamPanel(DataRow2 row) {
+			return CreateParameters(row, databaseColumns, "Sequence database");
+		}
+
+		public static Parameters CreateCrosslinksParamPanel(DataRow2 row) {
+			return CreateParameters(row, crosslinkColumns, "Crosslinker");
+		}
+
+		/// <summary>
+		/// One parameter per editable column, named like the column and holding the row's value.
+		/// </summary>
+		private static Parameters CreateParameters(DataRow2 row, Column[] columns, string heading) {
+			List<Parameter> list = new List<Parameter>();
+			foreach (Column c in columns.Where(c => c.Editable)) {
+				object value = row[c.name];
+				switch (c.kind) {
+					case Kind.Bool:
+						list.Add(new BoolParam(c.name, value is bool b && b));
+						break;
+					case Kind.Integer:
+						list.Add(new IntParam(c.name, value is int i ? i : 0));
+						break;
+					case Kind.Number:
+						list.Add(new DoubleParam(c.name, value is double x ? x : 0));
+						break;
+					case Kind.Choice:
+						int index = Array.IndexOf(c.choices, value as string);
+						list.Add(new SingleChoiceParam(c.name, Math.Max(0, index)) {Values = c.choices});
+						break;
+					default:
+						list.Add(new StringParam(c.name, value as string ?? ""));
+						break;
+				}
+			}
+			Parameters result = new Parameters();
+			result.AddParameterGroup(list, heading, false);
+			return result;
+		}
+
+		public static void UpdateModificationTable(Parameters parameters, DataRow2[] rows) {
+			Update(parameters, rows, modificationColumns);
+		}
+
+		public static void UpdateProteaseTable(Parameters parameters, DataRow2[] rows) {
+			Update(parameters, rows, proteaseColumns);
+		}
+
+		public static void UpdateDatabaseTable(Parameters parameters, DataRow2[] rows) {
+			Update(parameters, rows, databaseColumns);
+		}
+
+		public static void UpdateCrosslinkTable(Parameters parameters, DataRow2[] rows) {
+			Update(parameters, rows, crosslinkColumns);
+		}
+
+		/// <summary>
+		/// Writes the values shown in the side panel into the rows and stamps them as modified.
+		/// </summary>
+		private static void Update(Parameters parameters, DataRow2[] rows, Column[] columns) {
+			foreach (DataRow2 row in rows) {
+				foreach (Column c in columns.Where(c => c.Editable && parameters.HasParam(c.name))) {
+					switch (c.kind) {
+						case Kind.Bool:
+							row[c.name] = parameters.GetParam<bool>(c.name).Value2;
+							break;
+						case Kind.Integer:
+							row[c.name] = parameters.GetParam<int>(c.name).Value2;
+							break;
+						case Kind.Number:
+							row[c.name] = parameters.GetParam<double>(c.name).Value2;
+							break;
+						case Kind.Choice:
+							int index = parameters.GetParam<int>(c.name).Value2;
+							row[c.name] = index >= 0 && index < c.choices.Length ? c.choices[index] : c.choices[0];
+							break;
+						default:
+							row[c.name] = parameters.GetParam<string>(c.name).Value2 ?? "";
+							break;
+					}
+				}
+				Recalculate(row, columns);
+				row[lastModified] = DateTime.Now;
+				row[user] = Environment.UserName;
+			}
+		}
+
+		//------------------------------------------------------ moving rows
+
+		/// <summary>
+		/// The rows that move one step up: the whole block from the first to the last selected row,
+		/// ascending, so that the row above the block can be rotated to its end.
+		/// </summary>
+		public static int[] ToBeMovedUp(int[] selected) {
+			return Block(selected);
+		}
+
+		/// <summary>
+		/// The rows that move one step down: the block from the first to the last selected row.
+		/// </summary>
+		public static int[] ToBeMovedDown(int[] selected) {
+			return Block(selected);
+		}
+
+		private static int[] Block(int[] selected) {
+			int min = selected.Min();
+			int max = selected.Max();
+			return Enumerable.Range(min, max - min + 1).ToArray();
+		}
+	}
+}

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.Linq;
+using BaseLibS.Util;
+using MaxQuantLibS.Base;
+using MaxQuantPLibS.Basic;
+
+namespace MaxQuantPLibS.Work
+{
+    /// <summary>
+    /// The steps of an analysis of data-dependent runs, in the order they run, for the given
+    /// parameters. Each step reads the parameter file of epar and what the steps before it wrote.
+    /// Runs with ion mobility take the TIMS variants of feature detection, file combination and
+    /// table writing.
+    /// </summary>
+    public static class MaxQuantWorkflow
+    {
+        /// <summary>Number of table groups WriteTables writes (task indices 0..17).</summary>
+        public const int tableCount = 18;
+
+        /// <summary>Number of table groups WriteTablesTims writes (task indices 0..8).</summary>
+        public const int tableCountTims = 9;
+
+        public static List<WorkDispatcher> GetJobs(MaxQuantParams mqpar, ExecutionParams epar)
+        {
+            bool tims = MaxQuantTasks.CheckHasIonMobilityFiles(mqpar);
+            string searchFolder = mqpar.GetSearchFolder();
+            List<WorkDispatcher> jobs = new List<WorkDispatcher>
+            {
+                new InitializeWorkflow(epar),
+                new RawFileTester(epar)
+            };
+            if (tims)
+            {
+                jobs.Add(new FeatureDetectionTims(epar));
+                jobs.Add(new FeatureClusteringTims(epar));
+                jobs.Add(new DeisotopingTims(epar));
+            }
+            else
+            {
+                jobs.Add(new FeatureDetection(epar));
+                jobs.Add(new MassCalculator(epar));
+            }
+            if (mqpar.calcPeakProperties)
+            {
+                jobs.Add(new CalcPeakProperties(epar));
+            }
+            jobs.Add(new ConfigureCombinedFolder(epar));
+            jobs.Add(new SearchPreparation(epar));
+            // First search, on which the masses are recalibrated, then the main search.
+            jobs.Add(tims ? (WorkDispatcher)new CombineFilesTims(epar, true) : new CombineFiles(epar, true));
+            jobs.Add(new CombinedSearcher(epar, searchFolder, true));
+            jobs.Add(new ResultReaderForRecalibration(epar));
+            jobs.Add(new MassRecalibration(epar));
+            jobs.Add(new MsmsPreparationForMainSearch(epar));
+            jobs.Add(tims ? (WorkDispatcher)new CombineFilesTims(epar, false) : new CombineFiles(epar, false));
+            jobs.Add(new CombinedSearcher(epar, searchFolder, false));
+            jobs.Add(new ResultsReader(epar));
+            jobs.Add(new ResultsReaderFinish(epar));
+            jobs.Add(new RtAlign(epar));
+            if (mqpar.matchBetweenRuns)
+            {
+                jobs.Add(new MatchBetweenRunsWorker(epar));
+            }
+            if (mqpar.groups != null && mqpar.groups.Any(g => g != null && g.reQuantify))
+            {
+                jobs.Add(new ReQuantifier(epar));
+            }
+            jobs.Add(new IdentificationFilter(epar, tims));
+            jobs.Add(new FdrFilter(epar));
+            jobs.Add(new PrepareProteinAssembly(epar));
+            jobs.Add(new ProteinAssembler(epar));
+            jobs.Add(new FinishProteinAssembly(epar));
+            if (mqpar.HasLfq)
+            {
+                for (int i = 0; i < mqpar.LfqGroupCount; i++)
+                {
+                    jobs.Add(new LfqCollect(epar, i, false));
+                    jobs.Add(new LfqNorm(epar, i));
+                    jobs.Add(new LfqQuant(epar, i, false));
+                }
+            }
+            if (mqpar.ibaq)
+            {
+                jobs.Add(new IbaqWorker(epar));
+            }
+            if (tims)
+            {
+                jobs.Add(new PrepareTableTims(epar));
+                jobs.Add(new WriteTableTims(epar, tableCountTims));
+                jobs.Add(new FinishTableTims(epar));
+            }
+            else
+            {
+                jobs.Add(new PrepareTable(epar));
+                jobs.Add(new WriteTable(epar, tableCount));
+                jobs.Add(new FinishTable(epar));
+            }
+            jobs.Add(new TmpFileCleanup(epar));
+            return jobs;
+        }
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+
+namespace MaxQuantLibS.Data {
+    /// <summary>
+    /// One peptide seen in several label states (SILAC multiplet): per label state the isotope
+    /// cluster (-1 where the state was not found), its isotope pattern start, its mass offset
+    /// from the first (lightest) state and its intensity. Ratios, NormalizedRatios and Shifts
+    /// hold one entry per pair of states (i, j), i > j, at i * (i - 1) / 2 + j, e.g. M/L, H/L,
+    /// H/M for a triplet. AaCounts are the labelled amino acid counts explaining the offsets.
+    /// A single-state multiplet stands for one isotope cluster.
+    /// </summary>
+    public class Multiplet : IDisposable {
+        public int[] IsotopeClusterIndices { get; private set; }
+        public int[] IsotopePatternStarts { get; private set; }
+        public double[] MassDiffs { get; private set; }
+        public float[] Intensities { get; private set; }
+        public float[] Ratios { get; set; }
+        public float[] NormalizedRatios { get; set; }
+        public int[] Shifts { get; set; }
+        public int[] AaCounts { get; set; }
+        public float IntensityCorrection { get; set; } = 1;
+        public double TheorIsotopeCorr { get; set; } = double.NaN;
+        /// <summary>Bootstrap standard error of the mass in Da.</summary>
+        public double MassError { get; set; } = double.NaN;
+        public double UncalibratedMass { get; set; } = double.NaN;
+        public float Resolution { get; set; } = float.NaN;
+        public double[] HighestPeakMzs { get; set; } = new double[0];
+        public int Npoints { get; set; }
+        public int Niso { get; set; }
+        public int Nscans { get; set; }
+        public float RetentionTime { get; set; } = float.NaN;
+        public float RetentionTimeMin { get; set; } = float.NaN;
+        public float RetentionTimeMax { get; set; } = float.NaN;
+        public float RetentionTimeFwhm { get; set; } = float.NaN;
+        /// <summary>Elution profile (intensity per scan over the multiplet's scan range) of each label state.</summary>
+        public float[][] Profiles { get; set; } = new float[0][];
+        /// <summary>Measured isotope pattern (intensity per isotope) of each label state.</summary>
+        public float[][] IsotopePatterns { get; set; } = new float[0][];
+        private double mass = double.NaN;
+
+        public Multiplet(int isotopeClusterIndex) : this(new[] {isotopeClusterIndex}, new int[1], new double[1],
+            new int[0]) {
+        }
+
+        public Multiplet(int[] isotopeClusterIndices, int[] isotopePatternStarts, double[] massDiffs, int[] aaCounts) {
+            int n = isotopeClusterIndices.Length;
+            IsotopeClusterIndices = isotopeClusterIndices;
+            IsotopePatternStarts = isotopePatternStarts;
+            MassDiffs = massDiffs;
+            AaCounts = aaCounts;
+            Intensities = new float[n];
+            int npairs = n * (n - 1) / 2;
+            Ratios = new float[npairs];
+            NormalizedRatios = new float[npairs];
+            for (int i = 0; i < npairs; i++) {
+                Ratios[i] = float.NaN;
+                NormalizedRatios[i] = float.NaN;
+            }
+            Shifts = new int[npairs];
+        }
+
+        public Multiplet(BinaryReader reader) {
+            IsotopeClusterIndices = ReadInts(reader);
+            IsotopePatternStarts = ReadInts(reader);
+            MassDiffs = ReadDoubles(reader);
+            Intensities = ReadFloats(reader);
+            Ratios = ReadFloats(reader);
+            NormalizedRatios = ReadFloats(reader);
+            Shifts = ReadInts(reader);
+            AaCounts = ReadInts(reader);
+            IntensityCorrection = reader.ReadSingle();
+            TheorIsotopeCorr = reader.ReadDouble();
+            MassError = reader.ReadDouble();
+            mass = reader.ReadDouble();
+            UncalibratedMass = reader.ReadDouble();
+            Resolution = reader.ReadSingle();
+            HighestPeakMzs = ReadDoubles(reader);
+            Npoints = reader.ReadInt32();
+            Niso = reader.ReadInt32();
+            Nscans = reader.ReadInt32();
+            RetentionTime = reader.ReadSingle();
+            RetentionTimeMin = reader.ReadSingle();
+            RetentionTimeMax = reader.ReadSingle();
+            RetentionTimeFwhm = reader.ReadSingle();
+            Profiles = new float[reader.ReadInt32()][];
+            for (int i = 0; i < Profiles.Length; i++) {
+                Profiles[i] = ReadFloats(reader);
+            }
+            IsotopePatterns = new float[reader.ReadInt32()][];
+            for (int i = 0; i < IsotopePatterns.Length; i++) {
+                IsotopePatterns[i] = ReadFloats(reader);
+            }
+        }
+
+        public void Write(BinaryWriter writer) {
+            WriteArr(writer, IsotopeClusterIndices);
+            WriteArr(writer, IsotopePatternStarts);
+            WriteArr(writer, MassDiffs);
+            WriteArr(writer, Intensities);
+            WriteArr(writer, Ratios);
+            WriteArr(writer, NormalizedRatios);
+            WriteArr(writer, Shifts);
+            WriteArr(writer, AaCounts);
+            writer.Write(IntensityCorrection);
+            writer.Write(TheorIsotopeCorr);
+            writer.Write(MassError);
+            writer.Write(mass);
+            writer.Write(UncalibratedMass);
+            writer.Write(Resolution);
+            WriteArr(writer, HighestPeakMzs);
+            writer.Write(Npoints);
+            writer.Write(Niso);
+            writer.Write(Nscans);
+            writer.Write(RetentionTime);
+            writer.Write(RetentionTimeMin);
+            writer.Write(RetentionTimeMax);
+            writer.Write(RetentionTimeFwhm);
+            writer.Write(Profiles.Length);
+            foreach (float[] p in Profiles) {
+                WriteArr(writer, p);
+            }
+            writer.Write(IsotopePatterns.Length);
+            foreach (float[] p in IsotopePatterns) {
+                WriteArr(writer, p);
+            }
+        }
+
+        public int Multiplicity => IsotopeClusterIndices.Length;
+
+        /// <summary>The calibrated mass of the lightest label state; NaN until set.</summary>
+        public double Mass => mass;
+        /// <summary>The stored mass, whether or not it has been set.</summary>
+        public double MassUnchecked => mass;
+        public void SetMass(double m) {
+            mass = m;
+        }
+
+        public float RetentionTimeLength => RetentionTimeMax - RetentionTimeMin;
+
+        public static int PairIndex(int i, int j) => i * (i - 1) / 2 + j;
+
+        /// <summary>Ratio of label state i to label state j (i > j); the inverse for i &lt; j.</summary>
+        public double GetRatio(int i, int j) {
+            return i > j ? Ratios[PairIndex(i, j)] : 1.0 / Ratios[PairIndex(j, i)];
+        }
+
+        public double GetNormalizedRatio(int i, int j) {
+            return i > j ? NormalizedRatios[PairIndex(i, j)] : 1.0 / NormalizedRatios[PairIndex(j, i)];
+        }
+
+        public double GetMassError(AutocorrFitfunc normalization) => GetMassError(normalization, mass);
+
+        public double GetMassError(AutocorrFitfunc normalization, double m) {
+            return normalization == null ? MassError : normalization.GetMassError(MassError, m);
+        }
+
+        public void Dispose() {
+            Profiles = new float[0][];
+            IsotopePatterns = new float[0][];
+            HighestPeakMzs = new double[0];
+        }
+
+        private static int[] ReadInts(BinaryReader r) {
+            int[] x = new int[r.ReadInt32()];
+            for (int i = 0; i < x.Length; i++) {
+                x[i] = r.ReadInt32();
+            }
+            return x;
+        }
+
+        private static float[] ReadFloats(BinaryReader r) {
+            float[] x = new float[r.ReadInt32()];
+            for (int i = 0; i < x.Length; i++) {
+                x[i] = r.ReadSingle();
+            }
+            return x;
+        }
+
+        private static double[] ReadDoubles(BinaryReader r) {
+            double[] x = new double[r.ReadInt32()];
+            for (int i = 0; i < x.Length; i++) {
+                x[i] = r.ReadDouble();
+            }
+            return x;
+        }
+
+        private static void WriteArr(BinaryWriter w, int[] x) {
+            w.Write(x.Length);
+            foreach (int v in x) {
+                w.Write(v);
+            }
+        }
+
+        private static void WriteArr(BinaryWriter w, float[] x) {
+            w.Write(x.Length);
+            foreach (float v in x) {
+                w.Write(v);
+            }
+        }
+
+        private static void WriteArr(BinaryWriter w, double[] x) {
+            w.Write(x.Length);
+            foreach (double v in x) {
+                w.Write(v);
+            }
+        }
+    }
+}
