@@ -5,7 +5,6 @@ using Color = System.Drawing.Color;
 using System.Windows.Forms;
 using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
-using MaxQuantLibS.SubTypes;
 
 namespace MaxQuantLib.Forms
 {   

@@ -4,7 +4,6 @@ using MaxQuantLib.Data;
 using MaxQuantLibS.Data;
 using BaseLibS.Graph.Axis;
 using BaseLibS.Graph.Base;
-using MaxQuantLibS.Graph.Planes;
 using BaseLibS.Graph;
 using BaseLib.Forms.Base;
 using BaseLib.Forms;

@@ -10,7 +10,6 @@ using BaseLib.Forms;
 using BaseLib.Forms.Table;
 using BaseLib.Graphic;
 using BaseLib.Query;
-using BaseLib.Util;
 
 using BaseLibS.Mol;
 using BaseLibS.Num;
@@ -22,9 +21,7 @@ using MaxQuantLibS.Base;
 using MaxQuantLibS.Data;
 using MaxQuantLibS.Graph;
 using MaxQuantLibS.Masses;
-using MaxQuantLibS.MsmsMap;
 using MaxQuantLibS.Realtime;
-using MaxQuantLibS.Util;
 using Utils.Mol;
 using Color = System.Drawing.Color;
 using Graphics = System.Drawing.Graphics;

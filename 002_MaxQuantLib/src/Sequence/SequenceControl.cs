@@ -10,7 +10,6 @@ using BaseLibS.Util;
 using BaseLibS.Graph;
 using MsLib.Data.Protein;
 using MsLib.Sequence;
-using MaxQuantLibS.View;
 using BaseLib.Forms.Scroll;
 using MsLib;
 

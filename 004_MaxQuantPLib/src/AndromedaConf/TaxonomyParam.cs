@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using BaseLib.Param;
-using BaseLib.Util;
 using BaseLibS.Param;
 using BaseLibS.Util;
 

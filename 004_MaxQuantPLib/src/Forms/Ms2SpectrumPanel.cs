@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using BaseLib.Forms.Base;
 using BaseLib.Graphic;
-using BaseLib.Num;
-using BaseLib.Num.Vector;
 using BaseLibS.Graph;
 using BaseLibS.Graph.Base;
 using BaseLibS.Mol;

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using BaseLibS.Param;
 using BaseLib.Forms;
 using BaseLib.Param;
-using BaseLib.Util;
 using BaseLibS.Util;
 using MaxQuantLib;
 using MaxQuantPLib.MaxQb;

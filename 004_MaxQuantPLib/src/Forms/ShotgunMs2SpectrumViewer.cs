@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using BaseLib.Forms;
-using BaseLib.Forms.Plot;
 using BaseLib.Graphic;
 using MaxQuantLib.Forms;
 using MaxQuantLibS.Graph;
@@ -12,7 +11,6 @@ using BaseLibS.Num.Vector;
 using MaxQuantLib;
 using BaseLib.Forms.Base;
 using BaseLibS.Util;
-using BaseLib.Extensions;
 using Utils;
 
 namespace MaxQuantPLib.Forms

@@ -1,9 +1,7 @@
 using System.Windows.Forms;
 using BaseLib.Param;
-using BaseLib.Util;
 using BaseLibS.Param;
 using BaseLibS.Util;
-using BaseLib.Controls;
 using BaseLib.Forms;
 
 namespace MaxQuantPLib.Forms

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using BaseLib.Util;
 using BaseLib.Forms;
 using BaseLib.Param;
 using MaxQuantLib;

@@ -2141,6 +2141,25 @@ namespace MaxQuantPLibS.Data
             sites = new Site[0][];
         }
 
+        /// <summary>
+        /// The sites of the dependent peptides, one array per mass-shift cluster.
+        /// </summary>
+        public DependentSite[][] DependentSites { get; private set; }
+
+        public void SetDependentSites(DependentSite[] s, int icluster, int nclusters)
+        {
+            if (DependentSites == null || DependentSites.Length != nclusters)
+            {
+                DependentSites = new DependentSite[nclusters][];
+            }
+            DependentSites[icluster] = s;
+        }
+
+        public void InitDependentSites()
+        {
+            DependentSites = new DependentSite[0][];
+        }
+
         public int GetParametersTableCount()
         {
             return ParametersTableFilePos.Length;

@@ -177,7 +177,7 @@ namespace MaxQuantPLibS.Dependent
 		public static void CalcMassHistogram(string mqparFile, int nThreads)
 		{
 			var mqpar = MaxQuantParams.Read(mqparFile);
-			var rawFiles = mqpar.FilePaths;
+			IList<string> rawFiles = mqpar.FilePaths;
 			var dpiMassBin = mqpar.dependentPeptideMassBin;
 
 			var pos1 = new List<int>[rawFiles.Count];
@@ -428,7 +428,7 @@ namespace MaxQuantPLibS.Dependent
 		public static void CalcAndFilterFdr(string mqparFile, int nThreads)
 		{
 			var mqpar = MaxQuantParams.Read(mqparFile);
-			var rawFiles = mqpar.FilePaths;
+			IList<string> rawFiles = mqpar.FilePaths;
 			var fdrThreshold = mqpar.dependentPeptideFdr;
 
 			var correct1 = new List<bool>[rawFiles.Count];

@@ -30,6 +30,7 @@ using System.Text.RegularExpressions;
 
 namespace MaxQuantPLibS.Dia
 {
+    using Utils = MaxQuantPLibS.Dia.Lib.Utils;
     public static class DiaUtils
     {
         private const double tolPpm = 2;

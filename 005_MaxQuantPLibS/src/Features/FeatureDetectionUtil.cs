@@ -86,7 +86,7 @@ namespace MaxQuantPLibS.Features
         /// difference), and the peaks are averaged weighted by their intensity.
         /// </summary>
         public static double GetUncalibratedMultipletMass(Multiplet multiplet, Func<int, IsotopeCluster> getIsotopeCluster,
-            double[] centerMz, double[] intensities)
+            IList<double> centerMz, IList<double> intensities)
         {
             double sumW = 0;
             double sumWm = 0;

@@ -11,7 +11,7 @@ namespace MaxQuantPLibS.Realtime
         protected override RealTimePeak[] SequencingLogic(int topx)
         {
             var scsAll = GetUnsequencedSilacClusters();
-            var pepsAll = GetBestPeaks(scsAll, out var scs);
+            var pepsAll = GetBestPeaks(scsAll, out RealTimeSilacCluster[] scs);
             // Sorting must come before truncation so that the first topx entries are the best
             // ones. The clusters and peaks are reordered together, which keeps them aligned.
             SortCandidates(ref scs, ref pepsAll);

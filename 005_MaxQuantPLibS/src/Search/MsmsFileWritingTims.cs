@@ -61,7 +61,7 @@ namespace MaxQuantPLibS.Search {
         /// <param name="nthreads">Maximal number of threads.</param>
         /// <returns>Links of the written combined files.</returns>
         private static IDictionary<string, string> WriteCombinedFiles(IDictionary<string, int[]> nameMapping, string andromedaFolder, MaxQuantParams mqpar, int nthreads) {
-            var allWriteData = new List<MsLib.Search.CombinedAplWriteData>();
+            var allWriteData = new List<CombinedAplWriteData>();
             foreach (var nameMappingEl in nameMapping) {
                 var andromedaAllSpectraBase = Path.Combine(andromedaFolder, MsLib.Util.Suffix.AppendAllSpectra(MsUtil.ReplaceBadCharacters(nameMappingEl.Key)));
                 var indices = nameMappingEl.Value;
@@ -83,7 +83,7 @@ namespace MaxQuantPLibS.Search {
                 // combined spectra data.
                 long maxSize = param.enzymeMode != BaseLibS.Mol.EnzymeMode.Specific ? 5L << 20 : 50L << 20;
                 var prepareAndromedaCombinedData =
-                    new List<MsLib.Search.CombinedAplWriteData>
+                    new List<CombinedAplWriteData>
                     {
                     GetCombinedFilesNoLabel(rawFileList, andromedaAllSpectraBase, maxSize)
                     };

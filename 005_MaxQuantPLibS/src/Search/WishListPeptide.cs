@@ -58,6 +58,19 @@ namespace MaxQuantPLibS.Search
         }
 
         /// <summary>
+        /// The fasta files count by their paths.
+        /// </summary>
+        internal WishListPeptide(FastaFileInfo[] fastaFiles, FastaFileInfo[] fastaFilesPg, DecoyStrategy decoyStrategy,
+            bool includeContamiants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes,
+            int maxMissedCleavages, string[] fixedModifications, int minPepLenNoEnzyme, int maxPepLenNoEnzyme,
+            VariationMode variationMode, string variationParseRule, bool disableMd5) : this(
+            FastaFileInfo.ToPaths(fastaFiles), FastaFileInfo.ToPaths(fastaFilesPg), decoyStrategy, includeContamiants,
+            enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedModifications, minPepLenNoEnzyme,
+            maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5)
+        {
+        }
+
+        /// <summary>
         /// Requires the exact type, so a subclass instance never equals a WishListPeptide even with
         /// the same settings.
         /// </summary>
@@ -121,6 +134,20 @@ namespace MaxQuantPLibS.Search
         /// Builds the peptide set in a fresh temporary folder from mqpar and marks the build as
         /// external calculations; nCores sets the parallelism.
         /// </summary>
+        /// <summary>
+        /// As the other CreateFile, with the build running as separate processes when the
+        /// calculation type says so.
+        /// </summary>
+        public void CreateFile(PeptideListController plc, BasicParams mqpar, int nCores, string searchFolder,
+            string infoFolder, bool dotNetCore, BaseLibS.Util.CalculationType calculationType)
+        {
+            plc.GetPeptideSet(searchFolder, fastaFiles, fastaFilesPg, decoyStrategy, includeContamiants, enzymes,
+                enzymeMode, independentEnzymes, maxMissedCleavages, fixedModifications, minPepLenNoEnzyme,
+                maxPepLenNoEnzyme, mqpar.GetNextTempFolder(), nCores, infoFolder,
+                calculationType == BaseLibS.Util.CalculationType.ExternalProcess, variationMode, variationParseRule,
+                disableMd5);
+        }
+
         public void CreateFile(PeptideListController plc, BasicParams mqpar, int nCores, string searchFolder, string infoFolder)
         {
             plc.GetPeptideSet(searchFolder, fastaFiles, fastaFilesPg, decoyStrategy, includeContamiants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedModifications, minPepLenNoEnzyme, maxPepLenNoEnzyme, mqpar.GetNextTempFolder(), nCores, infoFolder, BuildType.externalCalculations, variationMode, variationParseRule, disableMd5);

@@ -33,6 +33,16 @@ namespace MaxQuantPLibS.Search
         }
 
         /// <summary>
+        /// The fasta files count by their paths.
+        /// </summary>
+        internal WishListProtein(BaseLibS.Mol.FastaFileInfo[] fastaFiles, BaseLibS.Mol.FastaFileInfo[] fastaFilesPg,
+            DecoyStrategy decoyStrategy, bool includeContamiants, bool disableMd5) : this(
+            BaseLibS.Mol.FastaFileInfo.ToPaths(fastaFiles), BaseLibS.Mol.FastaFileInfo.ToPaths(fastaFilesPg),
+            decoyStrategy, includeContamiants, disableMd5)
+        {
+        }
+
+        /// <summary>
         /// Requires the exact runtime type before comparing settings.
         /// </summary>
         public override bool Equals(Object obj)

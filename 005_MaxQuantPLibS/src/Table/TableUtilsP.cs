@@ -780,8 +780,8 @@ namespace MaxQuantPLibS.Table
             };
             document.Add(paragraph);
             document.Add(new Paragraph(" "));
-            var font = new Font(Font.FontFamily.HELVETICA, 8);
-            var headerFont = new Font(Font.FontFamily.HELVETICA, 8, Font.BOLD);
+            var font = new Font(Font.HELVETICA, 8);
+            var headerFont = new Font(Font.HELVETICA, 8, Font.BOLD);
             var pdfTable = new PdfPTable(3) {TotalWidth = 250};
             // The relative widths 1.75 : 0.75 : 3.0 give the description column about 54% of the
             // table width and the separator column about 14%.
@@ -1214,7 +1214,7 @@ namespace MaxQuantPLibS.Table
         /// reporter-ion run nor a timsDda run with isobaric labels, so a single unlabeled file
         /// disables reporter columns for the whole set. Also returns -1 when no file matches.
         /// </summary>
-        internal static int GetMaxReporterMultiplicity(MaxQuantParams mqpar, string exp)
+        internal static int GetMaxReporterMultiplicity(MaxQuantParams mqpar, string exp = null)
         {
             HashSet<int> expFileindices = null;
             if (exp != null)

@@ -33,7 +33,7 @@ namespace MsLib.Fragment
 			new InputParameter<bool>("Recalibration", "Recalibration", false)
 		};
 
-		public readonly Dictionary<string, InputParameter> map;
+		[System.Xml.Serialization.XmlIgnore] public readonly Dictionary<string, InputParameter> map;
 
 		public FragmentSpectrumSettings()
 		{

@@ -12,7 +12,7 @@ namespace MsLib.Search
     /// <summary>
     /// Search engine parameters.
     /// </summary>
-    public class AndromedaParams
+    public partial class AndromedaParams
     {
         /// <summary>
         /// Topx.

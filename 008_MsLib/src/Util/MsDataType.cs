@@ -8,6 +8,12 @@ namespace MsLib.Util
         Peptides,
         Proteins,
         Metabolites,
-        Unknown
+        Unknown,
+        // The kinds of data the peptide workflow asks instrument defaults (tolerances) for; they
+        // take the defaults of peptide data.
+        Raw = Peptides,
+        Peaks = Peptides,
+        Ms = Peptides,
+        PeakList = Peptides
     }
 }

@@ -29,7 +29,7 @@ namespace BaseLibS.Mol {
             new InputParameter<string>("taxonomyId", "taxonomyId", "")
         };
 
-        public readonly Dictionary<string, InputParameter> map = new Dictionary<string, InputParameter>();
+        [System.Xml.Serialization.XmlIgnore] public readonly Dictionary<string, InputParameter> map = new Dictionary<string, InputParameter>();
 
         public FastaFileInfo() {
             foreach (InputParameter v in vals) {

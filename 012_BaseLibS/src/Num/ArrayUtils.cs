@@ -33,7 +33,7 @@ namespace BaseLibS.Num {
             return result;
         }
 
-        public static T[] Concat<T>(IList<T> a, IList<T> b) {
+        public static T[] Concat<T>(this IList<T> a, IList<T> b) {
             T[] result = new T[a.Count + b.Count];
             a.CopyTo(result, 0);
             b.CopyTo(result, a.Count);
@@ -269,7 +269,7 @@ namespace BaseLibS.Num {
             return true;
         }
 
-        public static int IndexOf<T>(IList<T> array, T value) {
+        public static int IndexOf<T>(this IList<T> array, T value) {
             EqualityComparer<T> eq = EqualityComparer<T>.Default;
             for (int i = 0; i < array.Count; i++) {
                 if (eq.Equals(array[i], value)) {

@@ -11,6 +11,8 @@ namespace BaseLibS.Num {
         private double[] y;
         private double constant;
         private bool flatEnds;
+        // Position of each (sorted) point in the lists the interpolator was built from.
+        private int[] order;
 
         public LinearInterpolator(double constant) {
             x = new double[0];
@@ -22,6 +24,7 @@ namespace BaseLibS.Num {
             int[] o = ArrayUtils.Order(x);
             this.x = ArrayUtils.SubArray(x, o);
             this.y = ArrayUtils.SubArray(y, o);
+            order = o;
         }
 
         public LinearInterpolator(BinaryReader reader) {
@@ -57,7 +60,8 @@ namespace BaseLibS.Num {
             LinearInterpolator result = new LinearInterpolator(-constant) {
                 x = (double[]) x.Clone(),
                 y = new double[y.Length],
-                flatEnds = flatEnds
+                flatEnds = flatEnds,
+                order = order
             };
             for (int i = 0; i < y.Length; i++) {
                 result.y[i] = -y[i];
@@ -85,6 +89,46 @@ namespace BaseLibS.Num {
             }
             return Line(i, xval);
         }
+
+        /// <summary>
+        /// The value at xval, and its derivative with respect to each y value (indexed like the
+        /// points the interpolator was built from): the weights of the two points interpolated
+        /// between (or extrapolated from).
+        /// </summary>
+        public double Get(double xval, out double[] weights) {
+            int n = x.Length;
+            weights = new double[n];
+            if (n == 0) {
+                return constant;
+            }
+            if (n == 1) {
+                weights[Orig(0)] = 1;
+                return y[0];
+            }
+            int i;
+            if (xval <= x[0]) {
+                if (flatEnds) {
+                    weights[Orig(0)] = 1;
+                    return y[0];
+                }
+                i = 0;
+            } else if (xval >= x[n - 1]) {
+                if (flatEnds) {
+                    weights[Orig(n - 1)] = 1;
+                    return y[n - 1];
+                }
+                i = n - 2;
+            } else {
+                i = Math.Min(ArrayUtils.FloorIndex(x, xval), n - 2);
+            }
+            double dx = x[i + 1] - x[i];
+            double t = dx == 0 ? 0.5 : (xval - x[i]) / dx;
+            weights[Orig(i)] += 1 - t;
+            weights[Orig(i + 1)] += t;
+            return (1 - t) * y[i] + t * y[i + 1];
+        }
+
+        private int Orig(int k) => order == null ? k : order[k];
 
         private double Line(int i, double xval) {
             double dx = x[i + 1] - x[i];

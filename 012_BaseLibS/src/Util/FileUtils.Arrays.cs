@@ -20,6 +20,14 @@ namespace BaseLibS.Util {
 			}
 		}
 
+		/// <summary>Same layout as <see cref="Write(long[],BinaryWriter)"/>, from any list.</summary>
+		public static void Write(IList<long> x, BinaryWriter writer) {
+			writer.Write(x.Count);
+			foreach (long v in x) {
+				writer.Write(v);
+			}
+		}
+
 		public static void Write(double[] x, BinaryWriter writer) {
 			writer.Write(x.Length);
 			foreach (double v in x) {

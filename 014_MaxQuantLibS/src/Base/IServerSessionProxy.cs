@@ -140,6 +140,8 @@ namespace MaxQuantLibS.Base {
         object[] GetShotgunMzRangeTableRow(long row);
         long GetShotgunParametersTableCount();
         object[] GetShotgunParametersTableRow(long row);
+        long GetShotgunSummaryTableCount();
+        object[] GetShotgunSummaryTableRow(long row);
         long GetShotgunSiteTableCount(int imod);
         object[] GetShotgunSiteTableRow(long row, string modName, int imod);
     }

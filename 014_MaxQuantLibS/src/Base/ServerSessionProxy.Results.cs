@@ -103,6 +103,9 @@ namespace MaxQuantLibS.Base {
         public long GetShotgunMzRangeTableCount() => Shotgun?.GetMzRangeTableCount() ?? 0;
         public object[] GetShotgunMzRangeTableRow(long row) => Results.GetMzRangeTableRow(row);
 
+        public long GetShotgunSummaryTableCount() => Shotgun?.GetSummaryTableCount() ?? 0;
+        public object[] GetShotgunSummaryTableRow(long row) => Results.GetSummaryTableRow(row);
+
         public long GetShotgunParametersTableCount() => Shotgun?.GetParametersTableCount() ?? 0;
         public object[] GetShotgunParametersTableRow(long row) => Results.GetParametersTableRow(row);
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using BaseLibS.Genome;
 using BaseLibS.Num;
-using BaseLibS.Parse.Misc;
 using BaseLibS.Util;
 using Utils.Parsing.GenomeRange.OldGff;
 

@@ -673,6 +673,13 @@ namespace MaxQuantPLibS.Data.Plist {
             return GetMzDia(peakIndex, out npoints, out _, out firstScanInd, out lastScanInd, intensity, diaInd);
         }
 
+        /// <summary>
+        /// The calibrated m/z of the peak at its own intensity.
+        /// </summary>
+        public double GetMz(int peakIndex) {
+            return GetMz(peakIndex, Intensities[peakIndex]);
+        }
+
         public double GetMz(int peakIndex, double intensity) {
             if (MzDependentCalibration == null)
                 ReadCalibration();

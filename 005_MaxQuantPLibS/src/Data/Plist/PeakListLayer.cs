@@ -109,6 +109,10 @@ namespace MaxQuantPLibS.Data.Plist {
 			return LabelAssembly.GetIsotopeClusterIntensity(ic, GetIntensitiesDia(index), getPeak);
 		}
 
+		public override int GetIsotopeClusterChargeDia(int i, int diaInd) {
+			return GetIsotopeClusterDia(i, diaInd).Charge;
+		}
+
 		public override int GetIsotopeClusterCharge(int index) {
 			return GetIsotopeCluster(index).Charge;
 		}

@@ -136,7 +136,7 @@ namespace MaxQuantPLibS.Dia.Lib
         /// sharing any node with a kept one is dropped.
         /// </summary>
         public static IEnumerable<TEntry>
-            NonOverlapping<TEntry, TNode>(IEnumerable<TEntry> entries,
+            NonOverlapping<TEntry, TNode>(this IEnumerable<TEntry> entries,
                 Func<TEntry, TNode[]> key)
         {
             var visited = new HashSet<TNode>();
