@@ -200,7 +200,6 @@ namespace MaxQuantLib.Forms {
                 }
                 MainForm?.SetTitle();
             });
-            viewerFirstTime = true;
         }
 
         /// <summary>
@@ -228,6 +227,7 @@ namespace MaxQuantLib.Forms {
             }
             HashSet<string> present = new HashSet<string>(RawFileTable.GetFilePaths(table));
             List<string> rejected = new List<string>();
+            List<string> addedPaths = new List<string>();
             int count = 0;
             int group = groupParameters.ContainsKey(parameterGroupIndex) ? parameterGroupIndex : GetGroupParameterKeys().FirstOrDefault();
             foreach (string path in sourceList) {
@@ -238,10 +238,15 @@ namespace MaxQuantLib.Forms {
                 }
                 RawFileTable.AddRow(table, full, group, exp, RawFileTable.NoFraction, false);
                 present.Add(full);
+                addedPaths.Add(full);
                 count++;
             }
             if (count > 0) {
                 AfterTableChange(true);
+                // Once the viewer shows the runs, new runs are loaded into it right away.
+                if (!viewerFirstTime && viewerControl != null) {
+                    viewerControl.LoadRawFiles(addedPaths);
+                }
             }
             if (showError && rejected.Count > 0) {
                 MessageErrorDispatched("These files are already in the list or do not exist:\n" +
@@ -1007,8 +1012,10 @@ namespace MaxQuantLib.Forms {
             }
         }
 
+        /// <summary>
+        /// Clears the result tables of the viewer. The runs it shows stay loaded.
+        /// </summary>
         public void ClearViewer() {
-            viewerFirstTime = true;
             if (viewerControl != null) {
                 OnUi(viewerControl.Clear);
             }

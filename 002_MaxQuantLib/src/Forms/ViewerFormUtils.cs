@@ -38,6 +38,12 @@ namespace MaxQuantLib.Forms {
             height = Math.Max(1, height);
             Bitmap2 bm = new Bitmap2(width, height);
             bm.FillRectangle(Color2.White, 0, 0, width, height);
+            bool ranges = zoomXMax > zoomXMin && zoomYMax > zoomYMin;
+            if (ranges && !overview) {
+                PaintGrid(bm, width, height, xTics, verticalGrid, verticalGridColor, verticalGridWidth, true, modelToViewX);
+                PaintGrid(bm, width, height, yTics, horizontalGrid, horizontalGridColor, horizontalGridWidth, false,
+                    modelToViewY);
+            }
             if (values != null && values.GetLength(0) > 0 && values.GetLength(1) > 0) {
                 int nx = values.GetLength(0);
                 int ny = values.GetLength(1);
@@ -53,13 +59,10 @@ namespace MaxQuantLib.Forms {
                     }
                 }
             }
-            if (zoomXMax <= zoomXMin || zoomYMax <= zoomYMin) {
+            if (!ranges) {
                 return bm;
             }
             if (!overview) {
-                PaintGrid(bm, width, height, xTics, verticalGrid, verticalGridColor, verticalGridWidth, true, modelToViewX);
-                PaintGrid(bm, width, height, yTics, horizontalGrid, horizontalGridColor, horizontalGridWidth, false,
-                    modelToViewY);
                 if (verticalZeroVisible && zoomXMin <= 0 && zoomXMax >= 0) {
                     int x0 = modelToViewX(0, width);
                     bm.DrawLine(verticalZeroColor, x0, 0, x0, height - 1, false, Math.Max(1, verticalZeroWidth));

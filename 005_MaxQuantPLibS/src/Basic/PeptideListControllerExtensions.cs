@@ -2,6 +2,8 @@ using BaseLibS.Mol;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Decoy;
+using MsLib.Search;
+using BaseLibS.Util;
 
 namespace MaxQuantPLibS.Basic {
     /// <summary>
@@ -20,6 +22,22 @@ namespace MaxQuantPLibS.Basic {
             bool keepInTmpFolder, bool disableMd5) {
             return c.GetProteinSet(FastaFileInfo.ToPaths(fastaFiles), FastaFileInfo.ToPaths(fastaFilesPg), decoyStrategy,
                 includeContaminants, tmpFolder, keepInTmpFolder, disableMd5);
+        }
+
+        /// <summary>
+        /// The peptide set of the fasta files; its build runs as separate processes when the
+        /// calculation type says so.
+        /// </summary>
+        public static PeptideSet GetPeptideSet(this PeptideListController c, string searchFolder,
+            FastaFileInfo[] fastaFiles, FastaFileInfo[] fastaFilesPg, DecoyStrategy decoyStrategy,
+            bool includeContaminants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes,
+            int maxMissedCleavages, string[] fixedMods, int minPepLenNoEnzyme, int maxPepLenNoEnzyme, int nCores,
+            string infoFolder, CalculationType calculationType, bool dotNetCore, VariationMode variationMode,
+            string variationParseRule, bool disableMd5) {
+            return c.GetPeptideSet(searchFolder, FastaFileInfo.ToPaths(fastaFiles), FastaFileInfo.ToPaths(fastaFilesPg),
+                decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages,
+                fixedMods, minPepLenNoEnzyme, maxPepLenNoEnzyme, nCores, infoFolder,
+                calculationType == CalculationType.ExternalProcess, variationMode, variationParseRule, disableMd5);
         }
     }
 }

@@ -23,7 +23,7 @@ using MaxQuantLibS.Base;
 
 namespace MaxQuantPLibS.Data
 {
-    public class CombinedData : BasicCombinedData, IProteinQuantData, ICombinedDataProvider
+    public partial class CombinedData : BasicCombinedData, IProteinQuantData, ICombinedDataProvider
     {
         private Dictionary<string, int> protId2Pg;
         public ProteinGroup[] proteinGroups;
@@ -2326,7 +2326,7 @@ namespace MaxQuantPLibS.Data
             for (int i = 0; i < proteinGroups.Length; i++)
             {
                 ProteinGroup pg = proteinGroups[i];
-                pg.QValue = qvals[i];
+                pg.QValue = (float) qvals[i];
                 pg.Score = -Math.Log10(Math.Max(scores[i], double.Epsilon));
             }
             foreach (Site[] ss in sites)

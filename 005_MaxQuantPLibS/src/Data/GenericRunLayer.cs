@@ -616,7 +616,7 @@ namespace MaxQuantPLibS.Data
             PeptideModificationCounts projection = varMods.ProjectToCounts();
             if (!ip.modifiedPeptides.ContainsKey(projection))
             {
-                ModificationSpecificPeptide msp = new ModificationSpecificPeptide(projection);
+                ModificationSpecificPeptide msp = new ModificationSpecificPeptide(ip.Mass, projection);
                 ip.modifiedPeptides.Add(projection, msp);
             }
             AddMatches(ip.modifiedPeptides[projection], fileIndex, labelId, labelCluster, peakList, modProbabilities, matchMass, matchTime, varMods, matchedScore, qvalue, ip.Sequence);
@@ -629,8 +629,8 @@ namespace MaxQuantPLibS.Data
             // group.
             double calibratedRetentionTime = peakList.GetCalibratedRtFromRt(multiplet.RetentionTime);
             MultipletMatchEvidence depe = new MultipletMatchEvidence(multipletId, fileIndex,
-                peakList.GetMultipletCharge(multipletId), calibratedRetentionTime,
-                modProbabilities, matchMass, matchTime, varMods, matchedScore, multiplet.RetentionTime, multiplet.RetentionTimeMin,
+                peakList.GetMultipletCharge(multipletId), (float) calibratedRetentionTime,
+                modProbabilities?.ToDictionary(p => p.Key, p => Array.ConvertAll(p.Value, v => (float) v)), matchMass, matchTime, varMods, (float) matchedScore, multiplet.RetentionTime, multiplet.RetentionTimeMin,
                 multiplet.RetentionTimeMax, multiplet.Ratios, multiplet.Shifts, multiplet.NormalizedRatios, multiplet.Intensities,
                 multiplet.IntensityCorrection, multiplet.Mass, multiplet.UncalibratedMass, multiplet.Resolution, multiplet.HighestPeakMzs, multiplet.Npoints, multiplet.Niso, multiplet.Nscans, qvalue, sequence);
             msp.Evidence.Add(depe);
@@ -1051,9 +1051,9 @@ namespace MaxQuantPLibS.Data
         protected abstract int[] GetMsmsIdsForMultiplet(int mid);
 
 
-        public double[] Ms1Rt { get { return RawFileLayer.Ms1Rt; } }
-        public double[] Ms2Rt { get { return RawFileLayer.Ms2Rt; } }
-        public double[] Ms3Rt { get { return RawFileLayer.Ms3Rt; } }
+        public double[] Ms1Rt { get { return Array.ConvertAll(RawFileLayer.Ms1Rt, t => (double) t); } }
+        public double[] Ms2Rt { get { return Array.ConvertAll(RawFileLayer.Ms2Rt, t => (double) t); } }
+        public double[] Ms3Rt { get { return Array.ConvertAll(RawFileLayer.Ms3Rt, t => (double) t); } }
 
         public bool HasLibraryMatch { get { return File.Exists(BasePath + Suffix.libMatch); } }
 

@@ -197,7 +197,7 @@ namespace MaxQuantPLibS.Data
             if (ids.Length > 0)
             {
                 var e = new UnidentifiedMultipletMsmsEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId),
-                    calibRt, matchTime, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax, multiplet.Ratios,
+                    (float) calibRt, matchTime, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax, multiplet.Ratios,
                     multiplet.Shifts, multiplet.NormalizedRatios, multiplet.Intensities, multiplet.IntensityCorrection,
                     multiplet.Mass, multiplet.UncalibratedMass, multiplet.Resolution, multiplet.HighestPeakMzs, multiplet.Npoints, multiplet.Niso, multiplet.Nscans);
                 if (param.lcmsRunType is ReporterIon) {
@@ -226,7 +226,7 @@ namespace MaxQuantPLibS.Data
             else
             {
                 Evidence.Add(new UnidentifiedMultipletOnlyEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId),
-                    calibRt, matchTime, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax, multiplet.Ratios,
+                    (float) calibRt, matchTime, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax, multiplet.Ratios,
                     multiplet.Shifts, multiplet.NormalizedRatios, multiplet.Intensities, multiplet.IntensityCorrection,
                     multiplet.Mass, multiplet.UncalibratedMass, multiplet.Resolution, multiplet.HighestPeakMzs, multiplet.Npoints, multiplet.Niso, multiplet.Nscans));
             }

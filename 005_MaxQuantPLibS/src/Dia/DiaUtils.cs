@@ -181,7 +181,7 @@ namespace MaxQuantPLibS.Dia
                 // order on every run and ties resolve the same way.
                 var allMatches = Partitioner.Create(andromedaForPeptides).AsParallel().AsOrdered().Select(andromedaForPeptide =>
                             andromedaForPeptide.ScoreAll(cliqueSpectra, specTopXandBins)
-                                .Select(match => (match.score, match.matchType, adbPeptide: andromedaForPeptide))
+                                .Select(match => (match.score, matchType: match.bestPeptideModificationState, adbPeptide: andromedaForPeptide))
                                 .ToArray())
                         ;
                 foreach (var matches in allMatches)
@@ -457,7 +457,7 @@ namespace MaxQuantPLibS.Dia
 
             // Peaks that belong to any tag become tag profiles; every other peak is returned as a
             // single, sorted by m/z.
-            var singles = GetSinglePeaks(msmsPeaks, tags.Select(tag => tag.inds));
+            var singles = GetSinglePeaks(msmsPeaks, tags.Select(tag => tag.path));
             return new DiaData(precursors, singles, tagProfiles, mzMin, mzMax);
         }
 

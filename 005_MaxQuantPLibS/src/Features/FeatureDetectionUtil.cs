@@ -148,8 +148,9 @@ namespace MaxQuantPLibS.Features
         /// MS1 feature detection of one raw file (one task per file): peak detection (for NeuCode
         /// runs also on the high-resolution scans, followed by merging into NeuCode clusters; for
         /// DIA runs also in each isolation window), isotope clusters, assignment of the MS/MS
-        /// scans to the peaks at their precursor m/z, label partners, charge pairs and intensity
-        /// correction. Everything is written to the run's folder, which is emptied first.
+        /// scans to the peaks at their precursor m/z, label partners, the MS/MS scans of each
+        /// peak, isotope cluster and multiplet, charge pairs and intensity correction. Everything
+        /// is written to the run's folder, which is emptied first.
         /// </summary>
         public static void DetectFeatures(string mqparFile, int fileIndex)
         {
@@ -207,16 +208,19 @@ namespace MaxQuantPLibS.Features
                 peakList.SetIndexDataDiaCount(diaWindows.Length);
             }
             peakList.FindIsotopeClusters(param, neucode, rawFile);
+            MatchMsmsToPeaks(peakList, rawFile);
+            // Partners may lie up to one isotope off per additional MS1 mass range.
+            int maxTolerance = (Math.Max(1, rawFile.Ms1MassRangeCount) - 1) * 2 + 1;
+            peakList.FindLabelPartners(runType, mqpar, param, maxTolerance, rawFile, basePath);
+            // Label assembly sets the multiplet of each isotope cluster, so the clusters are
+            // written after it.
             peakList.WriteIsotopeClusters();
             for (int i = 0; i < diaWindows.Length; i++)
             {
                 peakList.WriteIsotopeClustersDia(i);
             }
-            MatchMsmsToPeaks(peakList, rawFile);
-            // Partners may lie up to one isotope off per additional MS1 mass range.
-            int maxTolerance = (Math.Max(1, rawFile.Ms1MassRangeCount) - 1) * 2 + 1;
-            peakList.FindLabelPartners(runType, mqpar, param, maxTolerance, rawFile, basePath);
             peakList.WriteMultiplets();
+            peakList.CreateMsmsScanInfo(rawFile.Ms2ScanNumbers);
             peakList.SetRawInfo(rawFile.Ms2ScanNumbers, ToDoubles(rawFile.Ms1Rt), ToDoubles(rawFile.Ms2Rt));
             peakList.WriteMzrtInfo();
             peakList.FindChargePairs(param);

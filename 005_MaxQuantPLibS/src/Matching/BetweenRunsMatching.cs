@@ -16,6 +16,7 @@ using MsLib.Predict;
 using MsLib.Search;
 using MsLib.Util;
 using Thread = System.Threading.Thread;
+using System.Linq;
 
 
 namespace MaxQuantPLibS.Matching
@@ -458,9 +459,10 @@ namespace MaxQuantPLibS.Matching
                 var multiplet = runPos.PeakListLayer.GetMultiplet(multipletIndex);
                 float total = (float)ArrayUtils.Sum(multiplet.Intensities);
 
-                ushort[] topHitIndex;
+                object fixedModsOfHit;
                 int scanNum;
-                var best = runPos.GetBestHitForMultiplet(multipletIndex, out topHitIndex, out scanNum);
+                var best = runPos.GetBestHitForMultiplet(multipletIndex, out fixedModsOfHit, out scanNum);
+                ushort[] topHitIndex = fixedModsOfHit == null ? new ushort[0] : Neucode.NeucodeQuant.GetFixedModifications(fixedModsOfHit).Select(m => m.Index).ToArray();
                 MassListPeptideInfo massListPeptideInfo = null;
                 if (best != null)
                 {

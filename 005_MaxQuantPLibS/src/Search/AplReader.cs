@@ -31,6 +31,15 @@ namespace MaxQuantPLibS.Search
             }
             return null;
         }
+
+        /// <summary>
+        /// Closes the file.
+        /// </summary>
+        public void Dispose()
+        {
+            reader?.Close();
+            reader = null;
+        }
     }
 
     internal class CombinedAplWriteData

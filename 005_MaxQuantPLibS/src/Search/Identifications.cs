@@ -405,7 +405,7 @@ namespace MaxQuantPLibS.Search {
                 IdentifiedPeptide ip = identifiedPeptides[seqInd];
                 PeptideModificationCounts modCount = pi[0].Peptide1.Modifications.GetTrueModifications().ProjectToCounts();
                 if (!ip.modifiedPeptides.ContainsKey(modCount)) {
-                    ip.modifiedPeptides.Add(modCount, new ModificationSpecificPeptide(modCount));
+                    ip.modifiedPeptides.Add(modCount, new ModificationSpecificPeptide(ip.Mass, modCount));
                 }
                 ip.modifiedPeptides[modCount].Evidence.Add(evidence);
                 HashSet<int> groups = new HashSet<int>();

@@ -1205,9 +1205,9 @@ namespace MaxQuantPLibS.Table
             {
                 // Entry 0 of the scan's multiplet info is the multiplet index.
                 Multiplet multiplet = peakList.GetMultiplet(multiplicityInfo[0]);
-                ratios = multiplet.Ratios;
-                normalizedRatios = multiplet.NormalizedRatios;
-                return multiplet.Intensities;
+                ratios = Array.ConvertAll(multiplet.Ratios, x => (double) x);
+                normalizedRatios = Array.ConvertAll(multiplet.NormalizedRatios, x => (double) x);
+                return Array.ConvertAll(multiplet.Intensities, x => (double) x);
             }
             var isotopeIndex = peakList.GetIsotopeIndexForMsmsScanNumber(baseScanNumber);
             if (isotopeIndex != -1)
@@ -1218,7 +1218,7 @@ namespace MaxQuantPLibS.Table
                     var intensity = peakList.GetIsotopeCluster(isotopeIndex).Intensity;
                     ratios = new double[0];
                     normalizedRatios = new double[0];
-                    return new[] { intensity };
+                    return new double[] { intensity };
                 }
                 if (multiplicity == 2)
                 {

@@ -383,8 +383,8 @@ namespace MaxQuantPLibS.Table {
                         throw new Exception("Never get here.");
                 }
                 row["Type"] = typeString;
-                row["Fragmentation"] = FragmentationType.AllTypes[ms2FragTypes[scanIndex]].Name;
-                row["Mass analyzer"] = MsmsMassAnalyzer.AllMassAnalyzers[ms2MassAnalyzers[scanIndex]].Name;
+                row["Fragmentation"] = FragmentationType.FromEnum(ms2FragTypes[scanIndex]).Name;
+                row["Mass analyzer"] = MsmsMassAnalyzer.FromEnum(ms2MassAnalyzers[scanIndex]).Name;
                 row["Collision energy"] = ms2Energies[scanIndex];
                 row["Summations"] = ms2Summations[scanIndex];
                 string s = "";

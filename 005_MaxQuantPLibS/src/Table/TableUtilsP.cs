@@ -1166,7 +1166,7 @@ namespace MaxQuantPLibS.Table
         /// is left out, so the residue stands bare. Returns null when no residue carries a
         /// probability, which means an empty cell rather than the plain sequence.
         /// </summary>
-        internal static string GetProbabilitySequence(string sequence, MsmsHit msmsHit, UInt16 mod)
+        internal static string GetProbabilitySequence(string sequence, IMsmsHit msmsHit, UInt16 mod)
         {
             var sb = new StringBuilder();
             var positionalProbs = 0;
@@ -1191,7 +1191,7 @@ namespace MaxQuantPLibS.Table
         /// version, zero and negative differences are written. Returns null when every position is
         /// NaN.
         /// </summary>
-        internal static string GetScoreDiffSequence(string sequence, MsmsHit msmsHit, UInt16 mod)
+        internal static string GetScoreDiffSequence(string sequence, IMsmsHit msmsHit, UInt16 mod)
         {
             var sb = new StringBuilder();
             var scoreDiffs = 0;

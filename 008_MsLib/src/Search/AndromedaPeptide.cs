@@ -26,6 +26,10 @@ namespace MsLib.Search
 		public double DeltaMass { get; }
 		public int Charge { get; }
 		public double Pep { get; set; } = double.NaN;
+		/// <summary>
+		/// The cross-link pattern of a cross-link search candidate (null for other searches).
+		/// </summary>
+		public LinkPatternData LinkPatternData { get; set; }
 
 		/// <summary>
 		/// Parses a line of a search result file (columns: sequence, score, theoretical mass,
@@ -58,6 +62,10 @@ namespace MsLib.Search
 			DeltaMass = reader.ReadDouble();
 			Charge = reader.ReadInt32();
 			Pep = reader.ReadDouble();
+			if (reader.ReadBoolean())
+			{
+				LinkPatternData = LinkPatternData.Read(reader);
+			}
 		}
 
 		public void Write(BinaryWriter writer)
@@ -70,10 +78,25 @@ namespace MsLib.Search
 			writer.Write(DeltaMass);
 			writer.Write(Charge);
 			writer.Write(Pep);
+			writer.Write(LinkPatternData != null);
+			LinkPatternData?.Write(writer);
 		}
 
 		public double MassErrorPpm => Mass == 0 ? double.NaN : DeltaMass / Mass * 1e6;
 		public bool IsDipeptide => Peptide2 != null;
+		/// <summary>
+		/// A single peptide carrying a dead-end (unsaturated) cross-linker.
+		/// </summary>
+		public bool IsMonolinkedPeptide => Peptide2 == null && LinkPatternData != null && LinkPatternData.DeadEnds1 != LinkPatternData.none;
+		/// <summary>
+		/// A single peptide whose cross-linker links two of its own residues.
+		/// </summary>
+		public bool IsLooplinkedPeptide => Peptide2 == null && LinkPatternData != null && LinkPatternData.IntraLinks1 != LinkPatternData.none;
+		/// <summary>
+		/// The smaller of the numbers of matched fragment ions of the peptides (of peptide 1 alone
+		/// for a single peptide); cross-link hits need at least the minimum number on each peptide.
+		/// </summary>
+		public int MinCountCross => Peptide2 == null ? Peptide1.Nmatches : Math.Min(Peptide1.Nmatches, Peptide2.Nmatches);
 		public bool Proteogenomic => Peptide1.Proteogenomic || (Peptide2?.Proteogenomic ?? false);
 
 		/// <summary>
@@ -91,11 +114,11 @@ namespace MsLib.Search
 		}
 
 		/// <summary>
-		/// The accessions of the proteins, ';'-separated.
+		/// The accessions of the proteins of the (first) peptide.
 		/// </summary>
-		public string GetProteinIds(ProteinSet proteinSet)
+		public string[] GetProteinIds(ProteinSet proteinSet)
 		{
-			return string.Join(";", Peptide1.ProteinIndex.Select(proteinSet.GetName));
+			return Peptide1.ProteinIndex.Select(proteinSet.GetName).ToArray();
 		}
 
 		/// <summary>

@@ -15,7 +15,7 @@ using BaseLibS.Data;
 using MsLib.Fragment;
 
 namespace MsLib.Search {
-    public static class AndromedaScore {
+    public static partial class AndromedaScore {
         internal const double massMatchTol = 1e-10;
 
         internal static float GetDeltaScoreMut() {

@@ -8,7 +8,7 @@ namespace MsLib.Search
 {
     using Data = BaseLibS.Data;
 
-    public static class AndromedaScorePositioning
+    public static partial class AndromedaScorePositioning
     {
         internal const bool pvalue = true;
         private const bool newScore = true;
@@ -1851,7 +1851,7 @@ namespace MsLib.Search
             return bins;
         }
 
-        internal static double CalcF(double tolerance, bool isPpm)
+        public static double CalcF(double tolerance, bool isPpm)
         {
             // In Da mode each bin is one tolerance wide, so 0.5 Da gives f = 2. In ppm mode the
             // bins are equal steps in log mass of width ln(1/(1 - tol·1e-6)), so they widen in

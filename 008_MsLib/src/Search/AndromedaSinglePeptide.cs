@@ -19,6 +19,14 @@ namespace MsLib.Search
 		public byte[] IsMutated { get; }
 		public string[] BasePeptides { get; }
 		public bool Proteogenomic { get; }
+		/// <summary>
+		/// Number of fragment ions of this peptide matched in the spectrum (cross-link search).
+		/// </summary>
+		public int Nmatches { get; set; }
+		/// <summary>
+		/// The part of the candidate's score that the fragments of this peptide give (cross-link search).
+		/// </summary>
+		public double PartialScore { get; set; }
 
 		public AndromedaSinglePeptide(string sequence, PeptideModificationState modifications, int[] proteinIndex,
 			byte[] isMutated, string[] basePeptides, bool proteogenomic)
@@ -111,6 +119,8 @@ namespace MsLib.Search
 			IsMutated = reader.ReadBytes(reader.ReadInt32());
 			BasePeptides = FileUtils.ReadStringArray(reader);
 			Proteogenomic = reader.ReadBoolean();
+			Nmatches = reader.ReadInt32();
+			PartialScore = reader.ReadDouble();
 		}
 
 		public void Write(BinaryWriter writer)
@@ -122,6 +132,8 @@ namespace MsLib.Search
 			writer.Write(IsMutated);
 			FileUtils.Write(BasePeptides.Select(b => b ?? "").ToArray(), writer);
 			writer.Write(Proteogenomic);
+			writer.Write(Nmatches);
+			writer.Write(PartialScore);
 		}
 	}
 }

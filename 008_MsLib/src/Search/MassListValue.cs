@@ -68,7 +68,7 @@ namespace MsLib.Search
         /// Each index depends on isPpm and f, so the bins must be recomputed when the tolerance
         /// settings change.
         /// </summary>
-        internal static int[] CalcBinInds(double[] masses, int massesLen, bool isPpm, double f)
+        public static int[] CalcBinInds(double[] masses, int massesLen, bool isPpm, double f)
         {
             var ret = new int[massesLen];
             for (int i = 0; i < massesLen; i++)

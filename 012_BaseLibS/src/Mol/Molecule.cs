@@ -7,7 +7,7 @@ namespace BaseLibS.Mol {
     public class Molecule {
         public const double massProton = 1.007276466812;
         // Mass subtracted per charge when an m/z is turned into a neutral mass.
-        public const double massProtonM = massProton;
+        public const decimal massProtonM = 1.007276466812m;
         public const double massElectron = 0.00054857990946;
         public const double massH = 1.00782503207;
         public const double massD = 2.0141017778;

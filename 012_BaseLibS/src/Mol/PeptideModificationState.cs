@@ -108,6 +108,36 @@ namespace BaseLibS.Mol {
             return result;
         }
 
+        // The label modifications of the peptide that are not among the fixed modifications; a
+        // residue label counts only where the residue of the sequence is one it acts on.
+        public PeptideModificationState GetLabelModifications(ushort[] fixedMods, string sequence) {
+            bool Keep(ushort m) => IsLabel(m) && (fixedMods == null || Array.IndexOf(fixedMods, m) < 0);
+            PeptideModificationState result = Clone();
+            for (int i = 0; i < result.Modifications.Length; i++) {
+                ushort m = result.Modifications[i];
+                if (!Keep(m) || (sequence != null && i < sequence.Length &&
+                                 Tables.ModificationList[m].IsInternal && !ActsOn(Tables.ModificationList[m], sequence[i]))) {
+                    result.Modifications[i] = unmodified;
+                }
+            }
+            if (!Keep(result.NTermModification)) {
+                result.NTermModification = unmodified;
+            }
+            if (!Keep(result.CTermModification)) {
+                result.CTermModification = unmodified;
+            }
+            return result;
+        }
+
+        private static bool ActsOn(Modification mod, char aa) {
+            for (int k = 0; k < mod.AaCount; k++) {
+                if (mod.GetAaAt(k) == aa) {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         // The modifications that are not labels (what was really modified in the peptide).
         public PeptideModificationState GetTrueModifications() {
             return RemoveLabelModifications();

@@ -208,7 +208,7 @@ namespace BaseLibS.Mol {
             return indices == null ? new Modification[0] : indices.Select(i => ModificationList[i]).ToArray();
         }
 
-        public static Enzyme[] ToEnzymes(IEnumerable<string> names) {
+        public static Enzyme[] ToEnzymes(this IEnumerable<string> names) {
             return names == null ? new Enzyme[0] : names.Select(n => Enzymes[n]).ToArray();
         }
 

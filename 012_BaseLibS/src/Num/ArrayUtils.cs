@@ -44,7 +44,7 @@ namespace BaseLibS.Num {
             return Concat((IList<T>) a, b);
         }
 
-        public static T[] Concat<T>(IList<T> a, T b) {
+        public static T[] Concat<T>(this IList<T> a, T b) {
             T[] result = new T[a.Count + 1];
             a.CopyTo(result, 0);
             result[a.Count] = b;
@@ -285,6 +285,18 @@ namespace BaseLibS.Num {
             for (int i = 0; i < array.Count; i++) {
                 if (eq.Equals(array[i], value)) {
                     result.Add(i);
+                }
+            }
+            return result.ToArray();
+        }
+
+        /// <summary>The elements at the positions not in indices, in their order.</summary>
+        public static T[] Remove<T>(this IList<T> array, IList<int> indices) {
+            HashSet<int> remove = new HashSet<int>(indices);
+            List<T> result = new List<T>();
+            for (int i = 0; i < array.Count; i++) {
+                if (!remove.Contains(i)) {
+                    result.Add(array[i]);
                 }
             }
             return result.ToArray();

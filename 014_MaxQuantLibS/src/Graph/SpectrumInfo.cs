@@ -10,7 +10,7 @@ namespace MaxQuantLibS.Graph {
     /// measured, the fragment matching settings, and the peptides identified for it.
     /// </summary>
     public class SpectrumInfo : IDisposable {
-        public Spectrum spectrum;
+        public MsmsSpectrum spectrum;
         public int ScanNumber { get; set; }
         public string RawFileName { get; set; }
         public string RawFilePath { get; set; }

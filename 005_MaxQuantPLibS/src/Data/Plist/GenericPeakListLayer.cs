@@ -768,6 +768,49 @@ namespace MaxQuantPLibS.Data.Plist {
             }
             read.Close();
         }
+        /// <summary>
+        /// Derives from the MS/MS matches of the peaks (MsmsMatches, MS/MS indices per peak) which
+        /// MS/MS scan belongs to which peak, isotope cluster and multiplet (with the label state of
+        /// the cluster in it), and the MS/MS matches per multiplet, and writes them. Needs the
+        /// isotope clusters with their multiplet indices and the multiplets.
+        /// </summary>
+        public void CreateMsmsScanInfo(int[] ms2ScanNumbers) {
+            msmsScanNumberToPeakIndex = new Dictionary<int, int>();
+            msmsScanNumberToIsotopeIndex = new Dictionary<int, int>();
+            msmsScanNumberToMultipletInfo = new Dictionary<int, int[]>();
+            List<int>[] perMultiplet = new List<int>[Math.Max(0, MultipletCount)];
+            int[] isoIndices = IsotopeClusterIndices;
+            for (int p = 0; p < MsmsMatches.Length; p++) {
+                if (MsmsMatches[p] == null) {
+                    continue;
+                }
+                int icInd = isoIndices != null && p < isoIndices.Length ? isoIndices[p] : -1;
+                foreach (int ms2Ind in MsmsMatches[p]) {
+                    int scanNumber = ms2ScanNumbers[ms2Ind];
+                    msmsScanNumberToPeakIndex[scanNumber] = p;
+                    if (icInd < 0) {
+                        continue;
+                    }
+                    msmsScanNumberToIsotopeIndex[scanNumber] = icInd;
+                    int m = GetGenericIsotopeCluster(icInd).MultipletIndex;
+                    if (m < 0 || m >= perMultiplet.Length) {
+                        continue;
+                    }
+                    int layer = Math.Max(0, Array.IndexOf(GetMultiplet(m).IsotopeClusterIndices, icInd));
+                    msmsScanNumberToMultipletInfo[scanNumber] = new[] {m, layer, 0};
+                    if (perMultiplet[m] == null) {
+                        perMultiplet[m] = new List<int>();
+                    }
+                    perMultiplet[m].Add(ms2Ind);
+                }
+            }
+            MsmsMatchesMultiplet = perMultiplet.Select(l => l?.ToArray()).ToArray();
+            WriteScanInfoPeak();
+            WriteScanInfoIso();
+            WriteScanInfoMulti();
+            WriteMsmsMatchesMulti();
+        }
+
         public void WriteMsmsMatchesMulti() {
             BinaryWriter writer = BaseLibS.Util.FileUtils.GetBinaryWriter(msmsMatchesMultiPath);
             writer.Write(MsmsMatchesMultiplet.Length);

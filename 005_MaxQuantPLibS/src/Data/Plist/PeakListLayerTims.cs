@@ -502,6 +502,52 @@ namespace MaxQuantPLibS.Data.Plist
             
         }
 
+        #region DIA windows (ion-mobility peak lists have none)
+        public override void EnsureIsotopeClustersDia(int index)
+        {
+            throw NoDiaWindow(index);
+        }
+
+        /// <summary>
+        /// Nothing to release: there are no DIA window clusters.
+        /// </summary>
+        public override void ClearIsotopeClustersDia()
+        {
+        }
+
+        public override int GetIsotopeClusterCountDia(int index)
+        {
+            return 0;
+        }
+
+        public override int GetIsotopeClusterChargeDia(int i, int diaInd)
+        {
+            throw NoDiaWindow(diaInd);
+        }
+
+        public override double GetIsotopeClusterIntensityDia(int ind, Func<int, GenericPeak> getPeak, int diaIndex)
+        {
+            throw NoDiaWindow(diaIndex);
+        }
+
+        public override double GetMzDia(int peakIndex, out int npoints, out double fwhm, out int firstScanInd,
+            out int lastScanInd, double intensity, int diaInd)
+        {
+            throw NoDiaWindow(diaInd);
+        }
+
+        public override double GetFullIsotopePatternMassEstimateNoBootstrapDia(int isotopeClusterIndex,
+            int isotopePatternStart, out double intensity, out int npoints, int diaInd)
+        {
+            throw NoDiaWindow(diaInd);
+        }
+
+        private static ArgumentOutOfRangeException NoDiaWindow(int index)
+        {
+            return new ArgumentOutOfRangeException(nameof(index), index, "Ion-mobility peak lists have no DIA windows.");
+        }
+        #endregion
+
         public override int GetIsotopeClusterCharge(int index)
         {
             return GetIsotopeCluster(index).Charge;

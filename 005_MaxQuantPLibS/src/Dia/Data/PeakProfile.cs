@@ -23,7 +23,7 @@ namespace MaxQuantPLibS.Dia.Data
     public int MinInd { get; private set; }
     public double[] Profile { get; private set; }
 
-    public abstract (double, double)[] FragmentPeaks { get; }
+    public abstract (double mz, double intensity)[] FragmentPeaks { get; }
     public abstract (double,double) PrecursorPeak {get;}
 
     protected (double,double) Peak {
@@ -122,7 +122,7 @@ namespace MaxQuantPLibS.Dia.Data
       }
     }
 
-    internal static (List<(int,int)> matches, List<int> misMatches) Union((double mz, int scanInd, double[] profile)[] profiles, (double mz, int scanInd, double[] profile)[] others, double tolPpm, double corrThreshold) {
+    internal static (List<(int,int)> unionPx, List<int> distinctOthers) Union((double mz, int scanInd, double[] profile)[] profiles, (double mz, int scanInd, double[] profile)[] others, double tolPpm, double corrThreshold) {
       var matches = new List<(int, int)>();
       var misMatches = new List<int>();
       for (var i=0;i<others.Length;i++) {

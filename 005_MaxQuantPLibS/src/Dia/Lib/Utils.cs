@@ -178,7 +178,7 @@ namespace MaxQuantPLibS.Dia.Lib
             // fixed order.
             Array.Sort(scores, indices);
 
-            var result = indices.Reverse().Select(index =>
+            var result = Enumerable.Reverse(indices).Select(index =>
                 (index, element: element[index]));
 
             return result;

@@ -37,10 +37,10 @@ namespace MaxQuantPLibS.Dia.Search
 
         private readonly (char[], double[], Modification, Modification) _fixedMasses;
         private readonly Modification[] _varMods;
-        private readonly ((Modification2[] modifications, double massDiff)[][][] modifications, bool anyUnimod) _dependentModifications;
+        private readonly (Modification2[][][] modifications, bool anyUnimod) _dependentModifications;
         private readonly bool _hasAddVmods;
         private readonly Modification[] _allVmods;
-        private readonly ((Modification2[] modifications, double massDiff)[][][] modifications, bool anyUnimod) _allDependentModifications;
+        private readonly (Modification2[][][] modifications, bool anyUnimod) _allDependentModifications;
 
         public Andromeda(AndromedaParams sp)
         {
@@ -169,7 +169,7 @@ namespace MaxQuantPLibS.Dia.Search
             for (int i = 0; i < modificationTypes.Length; i++)
             {
                 specialModifications[i] = AndromedaScore.GetMod(modificationTypes[i], labelMods);
-                ushort modificationCount = modificationCounts.GetModificationCount(modificationTypes[i]);
+                int modificationCount = modificationCounts.GetModificationCount(modificationTypes[i]);
                 variableModifications[i] = modificationCount;
             }
             return (specialModifications, variableModifications);

@@ -14,7 +14,7 @@ using MsLib.Work;
 using BaseLibS;
 
 namespace MsLib.Data.ModPep {
-    public static class ModPepUtil {
+    public static partial class ModPepUtil {
 
 
         private const int maxPep = 4000000;

@@ -14,7 +14,7 @@ namespace MsLib.Data.ModPep
 	using MsLib.Search;
 
 
-	public class ModificationSpecificPeptide
+	public partial class ModificationSpecificPeptide
     {
         public int Id { get; set; }
         public int PeptideId { get; set; }

@@ -14,7 +14,7 @@ namespace MsLib.Data.ModPep {
     /// index of bins lets range queries seek straight to a bin. Bin start masses are searched with
     /// FloorIndex, so records are expected in ascending mass order within and across files.
     /// </summary>
-    public class ModifiedPeptideSet : IDisposable {
+    public partial class ModifiedPeptideSet : IDisposable {
         /// <summary>
         /// Upper bound on index entries. Above it, binSize grows so each bin holds several records.
         /// </summary>

@@ -16,7 +16,7 @@ namespace MsLib.Data.Peptide {
     /// A peptide sequence with its protein groups, per-enzyme missed cleavages and modified forms;
     /// the binary layout is fixed by Write and must match the reader constructor field for field.
     /// </summary>
-    public class IdentifiedPeptide {
+    public partial class IdentifiedPeptide {
         public string Sequence { get; private set; }
         public int[] ProteinGroupIds { get; set; }
         public byte[] Mutated { get; set; }

@@ -16,7 +16,7 @@ using MsLib.Data.Peptide;
 using MsLib.Util;
 
 namespace MsLib.Data.Peptide {
-    public class PeptideListController {        
+    public partial class PeptideListController {        
         private readonly string baseFolder;
 
         public PeptideListController(string baseFolder) {

@@ -16,7 +16,7 @@ namespace MsLib.Data.Peptide
     /// files, then merges them into one peptide file plus a sparse index of file pointers for
     /// random access.
     /// </summary>
-    public class PeptideSet : IDisposable
+    public partial class PeptideSet : IDisposable
     {
         /// <summary>
         /// Once the in-memory dictionary holds this many keys it is written out as a sorted

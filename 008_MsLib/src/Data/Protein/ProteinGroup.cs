@@ -17,7 +17,7 @@ using MsLib.Search;
 namespace MsLib.Data.Protein
 {
     [Serializable]
-    public class ProteinGroup
+    public partial class ProteinGroup
     {
         public int[][] siteIds;
         public int[][] dependentSiteIds;

@@ -6,7 +6,7 @@ using System.Linq;
 using BaseLibS.Num.Test;
 
 namespace MsLib.Data.Protein {
-    public static class ProteinRatiosAndSignificance {
+    public static partial class ProteinRatiosAndSignificance {
         
         /// <summary>
         /// Sums reporter intensities per channel over all reporter results that pass the PIF,

@@ -449,6 +449,47 @@ namespace MsLib.Data.Psm
 			}
 		}
 
+		/// <summary>
+		/// The fixed (and fixed label) modifications placed on the sequence: a residue modification
+		/// on every residue it acts on, an N- or C-terminal one on the terminus (when it names
+		/// residues, only if the terminal residue is one of them). Unknown names are skipped.
+		/// </summary>
+		public static PeptideModificationState GetFixedAndLabelModifications(string[] fixedModifications, string sequence)
+		{
+			PeptideModificationState result = new PeptideModificationState(sequence.Length);
+			foreach (string name in fixedModifications ?? new string[0])
+			{
+				if (!Tables.Modifications.TryGetValue(name, out Modification mod))
+				{
+					continue;
+				}
+				if (mod.IsNterminal)
+				{
+					if (sequence.Length > 0 && (mod.AaCount == 0 || mod.HasAa(sequence[0])))
+					{
+						result.NTermModification = mod.Index;
+					}
+					continue;
+				}
+				if (mod.IsCterminal)
+				{
+					if (sequence.Length > 0 && (mod.AaCount == 0 || mod.HasAa(sequence[sequence.Length - 1])))
+					{
+						result.CTermModification = mod.Index;
+					}
+					continue;
+				}
+				for (int i = 0; i < sequence.Length; i++)
+				{
+					if (mod.HasAa(sequence[i]))
+					{
+						result.SetModificationAt(i, mod.Index);
+					}
+				}
+			}
+			return result;
+		}
+
 		public static int GetAnnotType(PeakAnnotation annotation) => PeakAnnotation.GetAnnotType(annotation);
 
 		public static PeakAnnotation ReadAnnotation(int type, BinaryReader reader) => PeakAnnotation.Read(type, reader);

@@ -20,7 +20,7 @@ namespace MsLib.Data.Sites
     /// and must be kept the same length and in step; Write and the reading constructor rely on that
     /// pairing.
     /// </summary>
-    public class Site
+    public partial class Site
     {
         /// <summary>
         /// Localization probability needed when evidence must be localized to this residue.
