@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using MaxQuantPLibS.Data.Files;
 using MsLib.Raw;
 using PluginRawAgilent;
@@ -23,7 +24,7 @@ namespace Tests.RawPlugins
 				AssertPeaks(raw.ReadSpectrum(raw.FirstScanNumber + 2, true), new[] {300.0, 400.0, 500.0}, new[] {20f, 60f, 5f});
 				RawFileLayer layer = raw.GetLayer(true);
 				Assert.Equal(new[] {40.0, 85.0}, layer.Ms1Tic);
-				Assert.Equal(new[] {0.5f, 0.7f}, layer.Ms1Rt);
+				Assert.Equal(new[] {0.5f, 0.7f}, layer.Ms1Rt.Select(t => (float) t));
 				Assert.Equal(400.0, layer.Ms2Mz[0]);
 			}
 		}

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using MaxQuantPLibS.Data.Files;
 using MsLib.Instrument;
 using MsLib.Raw;
@@ -33,7 +34,7 @@ namespace Tests.RawPlugins
 				Assert.Equal(25f, ms2.energy);
 				RawFileLayer layer = raw.GetLayer(true);
 				Assert.Equal(new[] {200.0, 400.0}, layer.Ms1Tic);
-				Assert.Equal(new[] {1.0f, 1.5f}, layer.Ms1Rt);
+				Assert.Equal(new[] {1.0f, 1.5f}, layer.Ms1Rt.Select(t => (float) t));
 				Assert.Equal(500.3, layer.Ms2Mz[0], 6);
 			}
 			Assert.True(File.Exists(Path.Combine(path, "analysis.sqlite")));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using MsLib.Search;
 using Xunit;
 
@@ -27,7 +28,7 @@ namespace Tests.RawPlugins
 		protected static void AssertPeaks(Spectrum s, double[] masses, float[] intensities)
 		{
 			Assert.Equal(masses, s.Masses);
-			Assert.Equal(intensities, s.Intensities);
+			Assert.Equal(intensities.Select(x => (double) x), s.Intensities.Select(x => (double) x));
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using MaxQuantPLibS.Data.Files;
 using MsLib.Raw;
 using PluginRawThermo2;
@@ -22,7 +23,7 @@ namespace Tests.RawPlugins
 				AssertPeaks(raw.ReadSpectrum(2, true), new[] {150.1, 250.2}, new[] {50f, 80f});
 				RawFileLayer layer = raw.GetLayer(true);
 				Assert.Equal(new[] {4000.0, 2500.0}, layer.Ms1Tic);
-				Assert.Equal(new[] {1.0f, 1.2f}, layer.Ms1Rt);
+				Assert.Equal(new[] {1.0f, 1.2f}, layer.Ms1Rt.Select(t => (float) t));
 				Assert.Equal(500.25, layer.Ms2Mz[0], 6);
 			}
 		}

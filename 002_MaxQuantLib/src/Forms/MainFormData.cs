@@ -444,7 +444,8 @@ namespace MaxQuantLib.Forms {
         public void SetSelectedFraction(int value1, int value2) {
             int[] sel = SelectedRowsOrMessage();
             for (int k = 0; k < sel.Length; k++) {
-                FileTable.SetEntry(sel[k], RawFileTable.Fraction, (short) Math.Min(short.MaxValue, value1 + k * value2));
+                FileTable.SetEntry(sel[k], RawFileTable.Fraction,
+                    RawFileTable.FractionEntry((short) Math.Max(short.MinValue, Math.Min(short.MaxValue, value1 + k * value2))));
             }
             if (sel.Length > 0) {
                 AfterTableChange(false);
@@ -526,7 +527,7 @@ namespace MaxQuantLib.Forms {
         public void NoFractionsButton_OnClick() {
             DataTable2 table = FileTable;
             for (int row = 0; row < table.RowCount; row++) {
-                table.SetEntry(row, RawFileTable.Fraction, RawFileTable.NoFraction);
+                table.SetEntry(row, RawFileTable.Fraction, null);
             }
             AfterTableChange(false);
         }
@@ -640,7 +641,7 @@ namespace MaxQuantLib.Forms {
                     }
                     if (fracCol >= 0 && fracCol < w.Length) {
                         table.SetEntry(row, RawFileTable.Fraction,
-                            short.TryParse(w[fracCol].Trim(), out short f) ? f : RawFileTable.NoFraction);
+                            RawFileTable.FractionEntry(short.TryParse(w[fracCol].Trim(), out short f) ? f : RawFileTable.NoFraction));
                     }
                     if (expCol >= 0 && expCol < w.Length) {
                         table.SetEntry(row, RawFileTable.Experiment, w[expCol].Trim());

@@ -15,6 +15,7 @@ using BaseLibS.Ms;
 using BaseLibS.Param;
 using BaseLibS.Table;
 using MaxQuantLibS.Base;
+using MsLib.Util;
 using BaseLibS.Util;
 
 namespace MaxQuantLib.Forms

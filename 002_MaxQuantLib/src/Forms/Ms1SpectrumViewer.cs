@@ -314,9 +314,10 @@ namespace MaxQuantLib.Forms {
             int bins = Math.Max(1, paneControl.Width);
             double rt = vc.ServerSession.GetMs1Rt(fileIndex, vc.Positive, ms1Index);
             const double halfWindow = 1e-4;
+            VisibleData visibleData = vc.HeatMapMs?.VisibleData ?? VisibleData.Ms;
             double[,] values = vc.ServerSession.GetValues(bins, 1, minX, maxX, rt - halfWindow, rt + halfWindow,
                 0, vc.RecalMasses, vc.RecalTimes, vc.ReadCentroids(VisibleData.Ms), 1, fileIndex, vc.Positive,
-                vc.Iresolution, VisibleData.Ms, vc.ZIndMin, vc.ZIndMax, vc.Resolution,
+                vc.Iresolution, visibleData, vc.ZIndMin, vc.ZIndMax, vc.Resolution,
                 vc.Wmodel.BasicParams.UseDotNetCore, 0);
             if (values == null) {
                 return;

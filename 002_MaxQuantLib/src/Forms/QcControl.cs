@@ -1,19 +1,17 @@
 using System.Drawing;
 using System.Windows.Forms;
 using BaseLib.Forms.Table;
-using BaseLibS.Table;
 
 namespace MaxQuantLib.Forms {
     /// <summary>
-    /// The quality control tab: a table of quality measures (one row per raw file) with a title.
+    /// The quality control tab: a titled table view for the quality measures of the runs (one row per
+    /// raw file); its TableView takes the table model.
     /// </summary>
     public class QcControl : UserControl {
-        private readonly Label titleLabel;
-
         public TableView TableView { get; }
 
         public QcControl() {
-            titleLabel = new Label {
+            Label titleLabel = new Label {
                 Dock = DockStyle.Top,
                 Height = 24,
                 Text = "Quality control",
@@ -24,12 +22,6 @@ namespace MaxQuantLib.Forms {
             Controls.Add(TableView);
             Controls.Add(titleLabel);
             BackColor = Color.White;
-        }
-
-        public void SetTable(ITableModel table) {
-            TableView.TableModel = table;
-            titleLabel.Text = table == null ? "Quality control" : "Quality control: " + table.Name;
-            TableView.Invalidate(true);
         }
     }
 }

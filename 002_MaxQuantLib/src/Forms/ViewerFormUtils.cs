@@ -79,7 +79,8 @@ namespace MaxQuantLib.Forms {
                 }
             }
             if (!overview && serverSession != null && selectedFileIndex >= 0 && peakLineWidth > 0 &&
-                (visibleData == VisibleData.MS1 || visibleData == VisibleData.Ms || visibleData == VisibleData.MsHeatMap) &&
+                (visibleData == VisibleData.MS1 || visibleData == VisibleData.Ms || visibleData == VisibleData.MsHeatMap ||
+                 visibleData == VisibleData.ms) &&
                 serverSession.IsInitialized()) {
                 List<int> ms2 = serverSession.GetMs2InRectangle(selectedFileIndex, positive, zoomXMin, zoomXMax, zoomYMin,
                     zoomYMax, 0);

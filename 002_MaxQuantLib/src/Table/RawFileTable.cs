@@ -5,7 +5,7 @@ using MaxQuantLib.Data;
 namespace MaxQuantLib.Table {
     /// <summary>
     /// The layout of the raw file table of the main window (one row per raw file) and the reading and
-    /// writing of its rows. A fraction of NoFraction means the file has no fraction.
+    /// writing of its rows. A fraction of NoFraction means the file has no fraction (an empty cell).
     /// </summary>
     public static class RawFileTable {
         public const string File = "File";
@@ -53,9 +53,16 @@ namespace MaxQuantLib.Table {
             row[DataFormat] = info.Format;
             row[ParameterGroup] = group;
             row[Experiment] = experiment ?? "";
-            row[Fraction] = fraction;
+            row[Fraction] = FractionEntry(fraction);
             row[Ptm] = ptm;
             table.AddRow(row);
+        }
+
+        /// <summary>
+        /// The table entry for a fraction: empty for NoFraction.
+        /// </summary>
+        public static object FractionEntry(short fraction) {
+            return fraction == NoFraction ? null : (object) fraction;
         }
 
         public static string[] GetFilePaths(ITableModel table) {

@@ -132,7 +132,7 @@ namespace MaxQuantPLibS.Features {
 				return;
 			}
 			double output = reg.Predict(input);
-			output = features.DenormalizeOutputS(output, norm);
+			output = features.DenormalizeOutputS((float) output, norm);
 			// The continuous model output is turned into an integer count relative to the
 			// pattern's centre mass. The interval is then looked up for that count, charge,
 			// element and resolution.
@@ -170,7 +170,7 @@ namespace MaxQuantPLibS.Features {
 				return;
 			}
 			double output = reg.Predict(input);
-			output = features.DenormalizeOutputO(output, norm);
+			output = features.DenormalizeOutputO((float) output, norm);
 			int predictedAtomCount = PredictionInterpretation.PredictionToAtomCount(features.centerMassPm, output);
 			PredictionInterpretation.GetPredictionInterval(predictedAtomCount, charge, "O", resolution, out int lowerInterval, out int upperInterval);
 
@@ -203,7 +203,7 @@ namespace MaxQuantPLibS.Features {
 				return;
 			}
 			double output = reg.Predict(input);
-			output = features.DenormalizeOutputH(output, norm);
+			output = features.DenormalizeOutputH((float) output, norm);
 			int predictedAtomCount = PredictionInterpretation.PredictionToAtomCount(features.centerMassPm, output);
 			PredictionInterpretation.GetPredictionInterval(predictedAtomCount, charge, "H", resolution, out int lowerInterval, out int upperInterval);
 

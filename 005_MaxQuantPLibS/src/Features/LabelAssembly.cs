@@ -533,13 +533,13 @@ namespace MaxQuantPLibS.Features {
         private static double Score(LabelPair p) => p.IsotopeCosine * p.TimeCorrelation;
 
         /// <summary>
-        /// Triplets (light, medium, heavy cluster per row) whose three pairs are all found,
-        /// best summed score first, each cluster used once. Their clusters are added to twins
-        /// and the pairs touching them removed from the three lists.
+        /// Triplets whose three pairs are all found, best summed score first, each cluster used
+        /// once; a row holds the light-medium, light-heavy and medium-heavy pair. Their clusters
+        /// are added to twins and the pairs touching them removed from the three lists.
         /// </summary>
-        public static int[,] FindFullTriangles(ref LabelPair[] pairs01, ref LabelPair[] pairs02,
+        public static LabelPair[,] FindFullTriangles(ref LabelPair[] pairs01, ref LabelPair[] pairs02,
             ref LabelPair[] pairs12, HashSet<int> twins) {
-            List<Tuple<int, int, int, double>> found = new List<Tuple<int, int, int, double>>();
+            List<Triangle> found = new List<Triangle>();
             foreach (LabelPair p01 in pairs01) {
                 foreach (LabelPair p02 in pairs02) {
                     if (p02.Index1 != p01.Index1) {
@@ -547,8 +547,7 @@ namespace MaxQuantPLibS.Features {
                     }
                     foreach (LabelPair p12 in pairs12) {
                         if (p12.Index1 == p01.Index2 && p12.Index2 == p02.Index2) {
-                            found.Add(new Tuple<int, int, int, double>(p01.Index1, p01.Index2, p02.Index2,
-                                Score(p01) + Score(p02) + Score(p12)));
+                            found.Add(new Triangle(p01, p02, p12));
                         }
                     }
                 }
@@ -558,56 +557,72 @@ namespace MaxQuantPLibS.Features {
 
         /// <summary>
         /// Triplets of which two pairs are found (light-medium and light-heavy, light-medium and
-        /// medium-heavy, or light-heavy and medium-heavy), as FindFullTriangles; the clusters of
-        /// twins are left out.
+        /// medium-heavy, or light-heavy and medium-heavy; the missing pair is null in the row), as
+        /// FindFullTriangles; the clusters of twins are left out.
         /// </summary>
-        public static int[,] FindTwoSidedTriangles(ref LabelPair[] pairs01, ref LabelPair[] pairs02,
+        public static LabelPair[,] FindTwoSidedTriangles(ref LabelPair[] pairs01, ref LabelPair[] pairs02,
             ref LabelPair[] pairs12, HashSet<int> twins) {
-            List<Tuple<int, int, int, double>> found = new List<Tuple<int, int, int, double>>();
+            List<Triangle> found = new List<Triangle>();
             foreach (LabelPair p01 in pairs01) {
                 foreach (LabelPair p02 in pairs02) {
                     if (p01.Index1 == p02.Index1 && p01.Index2 != p02.Index2) {
-                        found.Add(new Tuple<int, int, int, double>(p01.Index1, p01.Index2, p02.Index2, Score(p01) + Score(p02)));
+                        found.Add(new Triangle(p01, p02, null));
                     }
                 }
                 foreach (LabelPair p12 in pairs12) {
                     if (p12.Index1 == p01.Index2 && p12.Index2 != p01.Index1) {
-                        found.Add(new Tuple<int, int, int, double>(p01.Index1, p01.Index2, p12.Index2, Score(p01) + Score(p12)));
+                        found.Add(new Triangle(p01, null, p12));
                     }
                 }
             }
             foreach (LabelPair p02 in pairs02) {
                 foreach (LabelPair p12 in pairs12) {
                     if (p02.Index2 == p12.Index2 && p02.Index1 != p12.Index1) {
-                        found.Add(new Tuple<int, int, int, double>(p02.Index1, p12.Index1, p02.Index2, Score(p02) + Score(p12)));
+                        found.Add(new Triangle(null, p02, p12));
                     }
                 }
             }
-            found.RemoveAll(t => twins.Contains(t.Item1) || twins.Contains(t.Item2) || twins.Contains(t.Item3));
+            found.RemoveAll(t => t.Clusters.Any(twins.Contains));
             return Select(found, ref pairs01, ref pairs02, ref pairs12, twins);
         }
 
-        private static int[,] Select(List<Tuple<int, int, int, double>> found, ref LabelPair[] pairs01,
+        /// <summary>The pairs 01, 02, 12 of a triplet (one may be null) and their summed score.</summary>
+        private class Triangle {
+            public readonly LabelPair[] Pairs;
+            public readonly int[] Clusters;
+            public readonly double Score;
+
+            public Triangle(LabelPair p01, LabelPair p02, LabelPair p12) {
+                Pairs = new[] {p01, p02, p12};
+                int light = p01?.Index1 ?? p02.Index1;
+                int medium = p01?.Index2 ?? p12.Index1;
+                int heavy = p02?.Index2 ?? p12.Index2;
+                Clusters = new[] {light, medium, heavy};
+                Score = Pairs.Where(p => p != null).Sum(LabelAssembly.Score);
+            }
+        }
+
+        private static LabelPair[,] Select(List<Triangle> found, ref LabelPair[] pairs01,
             ref LabelPair[] pairs02, ref LabelPair[] pairs12, HashSet<int> twins) {
-            List<Tuple<int, int, int, double>> chosen = new List<Tuple<int, int, int, double>>();
-            foreach (Tuple<int, int, int, double> t in found.OrderByDescending(t => t.Item4)) {
-                if (twins.Contains(t.Item1) || twins.Contains(t.Item2) || twins.Contains(t.Item3)) {
+            List<Triangle> chosen = new List<Triangle>();
+            foreach (Triangle t in found.OrderByDescending(t => t.Score)) {
+                if (t.Clusters.Any(twins.Contains)) {
                     continue;
                 }
-                twins.Add(t.Item1);
-                twins.Add(t.Item2);
-                twins.Add(t.Item3);
+                foreach (int c in t.Clusters) {
+                    twins.Add(c);
+                }
                 chosen.Add(t);
             }
             HashSet<int> used = twins;
             pairs01 = pairs01.Where(p => !used.Contains(p.Index1) && !used.Contains(p.Index2)).ToArray();
             pairs02 = pairs02.Where(p => !used.Contains(p.Index1) && !used.Contains(p.Index2)).ToArray();
             pairs12 = pairs12.Where(p => !used.Contains(p.Index1) && !used.Contains(p.Index2)).ToArray();
-            int[,] result = new int[chosen.Count, 3];
+            LabelPair[,] result = new LabelPair[chosen.Count, 3];
             for (int i = 0; i < chosen.Count; i++) {
-                result[i, 0] = chosen[i].Item1;
-                result[i, 1] = chosen[i].Item2;
-                result[i, 2] = chosen[i].Item3;
+                for (int k = 0; k < 3; k++) {
+                    result[i, k] = chosen[i].Pairs[k];
+                }
             }
             return result;
         }

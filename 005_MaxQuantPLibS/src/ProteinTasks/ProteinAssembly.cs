@@ -1472,7 +1472,7 @@ namespace MaxQuantPLibS.ProteinTasks
             {
                 string seq = pepSeqs[i];
                 var pgIdsAndMutationStatus = pepSeq2PgIdsAndMutationStatus[seq].ToArray();
-                peptides[i] = new IdentifiedPeptide(seq, pgIdsAndMutationStatus, enzymes, mqpar.independentEnzymes);
+                peptides[i] = new IdentifiedPeptide(seq, pgIdsAndMutationStatus, Tables.FromStrings(mqpar.GetCanonicalFixedMods()), enzymes, mqpar.independentEnzymes);
             }
             return peptides;
         }

@@ -1,6 +1,5 @@
 using MaxQuantLibS.Base;
 using System;
-using System.Linq;
 
 using BaseLibS.Table;
 using MaxQuantPLibS.Basic;
@@ -68,8 +67,8 @@ namespace MaxQuantPLibS.Table
                 return;
             var rawFileLayer = layer.RawFileLayer;
 
-            double minMass = Enumerable.Concat(rawFileLayer.Ms1MassMin, rawFileLayer.Ms2MassMin).Min();
-            double maxMass = Enumerable.Concat(rawFileLayer.Ms1MassMax, rawFileLayer.Ms2MassMax).Max();
+            double minMass = Math.Min(rawFileLayer.Ms1MassMin, rawFileLayer.Ms2MassMin);
+            double maxMass = Math.Max(rawFileLayer.Ms1MassMax, rawFileLayer.Ms2MassMax);
 
             string rawFileName = layer.RawFileName;
             var lcmsRunType = param.lcmsRunType;

@@ -63,6 +63,12 @@ namespace MsLib.Instrument
 		public abstract int GetMinPeakLengthDefault(MsDataType dataType);
 		public abstract float[] SmoothIntensityProfile(float[] origProfile);
 
+		public double[] SmoothIntensityProfile(double[] origProfile)
+		{
+			float[] smooth = SmoothIntensityProfile(Array.ConvertAll(origProfile, x => (float)x));
+			return Array.ConvertAll(smooth, x => (double)x);
+		}
+
 		public override string ToString() => Name;
 	}
 }

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using BaseLibS.Api;
+using BaseLibS.Util;
 
 namespace MsLib.Peaks
 {
@@ -64,6 +67,26 @@ namespace MsLib.Peaks
 				result.Add(kv.Key, Tuple.Create(lower, upper, sorted.Length));
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// The trained regression model that predicts the atom count of the element (normalized
+		/// output, see RegressionFeatures.DenormalizeOutputS/O/H) for precursors of this charge at
+		/// this resolution. The models lie beside the feature min-max files
+		/// (Normalization.GetFeaturesMinMaxDict) in the "isotopicFineStructure" config folder, one
+		/// binary-serialized RegressionModel per file
+		/// "charge{charge}_{element}_{resolution}_RegressionModel.bin".
+		/// </summary>
+		public static RegressionModel GetRegressionModel(int charge, string element, int resolution)
+		{
+			string fileName = Path.Combine(FileUtils.GetConfigPath(), "isotopicFineStructure",
+				"charge" + charge + "_" + element + "_" + resolution + "_RegressionModel.bin");
+			using (FileStream stream = File.OpenRead(fileName))
+			{
+#pragma warning disable SYSLIB0011
+				return (RegressionModel)new BinaryFormatter().Deserialize(stream);
+#pragma warning restore SYSLIB0011
+			}
 		}
 	}
 }

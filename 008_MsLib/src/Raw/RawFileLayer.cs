@@ -20,10 +20,15 @@ namespace MsLib.Raw
 		public bool Positive { get; }
 
 		public int[] Ms1ScanNumbers { get; private set; }
-		public float[] Ms1Rt { get; private set; }
+		public double[] Ms1Rt { get; private set; }
 		public double[] Ms1Tic { get; private set; }
-		public double[] Ms1MassMin { get; private set; }
-		public double[] Ms1MassMax { get; private set; }
+		/// <summary>
+		/// Lowest and highest m/z scanned over all MS1 scans (Ms2MassMin/Max: over all MS2 scans) of the layer.
+		/// </summary>
+		public double Ms1MassMin { get; private set; }
+		public double Ms1MassMax { get; private set; }
+		private double[] ms1MassMins;
+		private double[] ms1MassMaxs;
 		public double[] Ms1BasepeakIntensities { get; private set; }
 		public double[] Ms1IonInjectionTimes { get; private set; }
 		public double[] Ms1ElapsedTimes { get; private set; }
@@ -33,10 +38,12 @@ namespace MsLib.Raw
 		private ScanInfo[] ms1Infos;
 
 		public int[] Ms2ScanNumbers { get; private set; }
-		public float[] Ms2Rt { get; private set; }
+		public double[] Ms2Rt { get; private set; }
 		public double[] Ms2Tic { get; private set; }
-		public double[] Ms2MassMin { get; private set; }
-		public double[] Ms2MassMax { get; private set; }
+		public double Ms2MassMin { get; private set; }
+		public double Ms2MassMax { get; private set; }
+		private double[] ms2MassMins;
+		private double[] ms2MassMaxs;
 		public double[] Ms2BasepeakIntensities { get; private set; }
 		public double[] Ms2IonInjectionTimes { get; private set; }
 		public double[] Ms2ElapsedTimes { get; private set; }
@@ -59,7 +66,7 @@ namespace MsLib.Raw
 		public int[][] Ms2DependentMs3Inds { get; private set; }
 
 		public int[] Ms3ScanNumbers { get; private set; }
-		public float[] Ms3Rt { get; private set; }
+		public double[] Ms3Rt { get; private set; }
 		public double[] Ms3Tic { get; private set; }
 		public double[] Ms3IonInjectionTimes { get; private set; }
 		public double[] Ms3ParentMz1 { get; private set; }
@@ -114,10 +121,12 @@ namespace MsLib.Raw
 			}
 			ms1Infos = ms1.Select(p => p.Value).ToArray();
 			Ms1ScanNumbers = ms1.Select(p => p.Key).ToArray();
-			Ms1Rt = ms1Infos.Select(s => s.rt).ToArray();
+			Ms1Rt = ms1Infos.Select(s => (double)s.rt).ToArray();
 			Ms1Tic = ms1Infos.Select(s => (double)s.tic).ToArray();
-			Ms1MassMin = ms1Infos.Select(s => s.min).ToArray();
-			Ms1MassMax = ms1Infos.Select(s => s.max).ToArray();
+			ms1MassMins = ms1Infos.Select(s => s.min).ToArray();
+			ms1MassMaxs = ms1Infos.Select(s => s.max).ToArray();
+			Ms1MassMin = WholeRange(ms1MassMins, true);
+			Ms1MassMax = WholeRange(ms1MassMaxs, false);
 			Ms1BasepeakIntensities = ms1Infos.Select(s => (double)s.basepeakIntensity).ToArray();
 			Ms1IonInjectionTimes = ms1Infos.Select(s => (double)s.ionInjectionTime).ToArray();
 			Ms1ElapsedTimes = ms1Infos.Select(s => (double)s.elapsedTime).ToArray();
@@ -129,11 +138,11 @@ namespace MsLib.Raw
 			ms1MassRangeIndex = new byte[ms1Infos.Length];
 			for (int i = 0; i < ms1Infos.Length; i++)
 			{
-				int ind = ranges.FindIndex(r => r[0] == Ms1MassMin[i] && r[1] == Ms1MassMax[i]);
+				int ind = ranges.FindIndex(r => r[0] == ms1MassMins[i] && r[1] == ms1MassMaxs[i]);
 				if (ind < 0)
 				{
 					ind = ranges.Count;
-					ranges.Add(new[] {Ms1MassMin[i], Ms1MassMax[i]});
+					ranges.Add(new[] {ms1MassMins[i], ms1MassMaxs[i]});
 				}
 				ms1MassRangeIndex[i] = (byte)Math.Min(ind, byte.MaxValue);
 			}
@@ -145,10 +154,12 @@ namespace MsLib.Raw
 			{
 				ms2IndexOfScanNumber[Ms2ScanNumbers[i]] = i;
 			}
-			Ms2Rt = ms2Infos.Select(s => s.rt).ToArray();
+			Ms2Rt = ms2Infos.Select(s => (double)s.rt).ToArray();
 			Ms2Tic = ms2Infos.Select(s => (double)s.tic).ToArray();
-			Ms2MassMin = ms2Infos.Select(s => s.min).ToArray();
-			Ms2MassMax = ms2Infos.Select(s => s.max).ToArray();
+			ms2MassMins = ms2Infos.Select(s => s.min).ToArray();
+			ms2MassMaxs = ms2Infos.Select(s => s.max).ToArray();
+			Ms2MassMin = WholeRange(ms2MassMins, true);
+			Ms2MassMax = WholeRange(ms2MassMaxs, false);
 			Ms2BasepeakIntensities = ms2Infos.Select(s => (double)s.basepeakIntensity).ToArray();
 			Ms2IonInjectionTimes = ms2Infos.Select(s => (double)s.ionInjectionTime).ToArray();
 			Ms2ElapsedTimes = ms2Infos.Select(s => (double)s.elapsedTime).ToArray();
@@ -168,7 +179,7 @@ namespace MsLib.Raw
 
 			ScanInfo[] ms3Infos = ms3.Select(p => p.Value).ToArray();
 			Ms3ScanNumbers = ms3.Select(p => p.Key).ToArray();
-			Ms3Rt = ms3Infos.Select(s => s.rt).ToArray();
+			Ms3Rt = ms3Infos.Select(s => (double)s.rt).ToArray();
 			Ms3Tic = ms3Infos.Select(s => (double)s.tic).ToArray();
 			Ms3IonInjectionTimes = ms3Infos.Select(s => (double)s.ionInjectionTime).ToArray();
 			Ms3ParentMz1 = ms3Infos.Select(s => s.ms2ParentMz).ToArray();
@@ -212,13 +223,13 @@ namespace MsLib.Raw
 		public int Ms1MaxNumIms => 1;
 		public int Ms1MassRangeCount => ms1MassRanges.Length;
 
-		public float GetMs1Time(int ms1Ind) => Ms1Rt[ms1Ind];
-		public float GetMs2Time(int ms2Ind) => Ms2Rt[ms2Ind];
+		public double GetMs1Time(int ms1Ind) => Ms1Rt[ms1Ind];
+		public double GetMs2Time(int ms2Ind) => Ms2Rt[ms2Ind];
 
-		public float[] GetTimeSpan(int ms1Ind)
+		public double[] GetTimeSpan(int ms1Ind)
 		{
-			float start = ms1Ind > 0 ? (Ms1Rt[ms1Ind - 1] + Ms1Rt[ms1Ind]) / 2 : Ms1Rt[ms1Ind];
-			float end = ms1Ind < Ms1Count - 1 ? (Ms1Rt[ms1Ind] + Ms1Rt[ms1Ind + 1]) / 2 : Ms1Rt[ms1Ind];
+			double start = ms1Ind > 0 ? (Ms1Rt[ms1Ind - 1] + Ms1Rt[ms1Ind]) / 2 : Ms1Rt[ms1Ind];
+			double end = ms1Ind < Ms1Count - 1 ? (Ms1Rt[ms1Ind] + Ms1Rt[ms1Ind + 1]) / 2 : Ms1Rt[ms1Ind];
 			return new[] {start, end};
 		}
 
@@ -231,7 +242,7 @@ namespace MsLib.Raw
 			{
 				return -1;
 			}
-			int ind = Array.BinarySearch(Ms1Rt, (float)rt);
+			int ind = Array.BinarySearch(Ms1Rt, rt);
 			if (ind >= 0)
 			{
 				return ind;
@@ -418,16 +429,22 @@ namespace MsLib.Raw
 			return result.ToArray();
 		}
 
+		private static double WholeRange(double[] x, bool min)
+		{
+			double[] valid = x.Where(v => !double.IsNaN(v)).ToArray();
+			return valid.Length == 0 ? double.NaN : min ? valid.Min() : valid.Max();
+		}
+
 		public void GetMs1MassRange(int ms1Ind, out double min, out double max)
 		{
-			min = Ms1MassMin[ms1Ind];
-			max = Ms1MassMax[ms1Ind];
+			min = ms1MassMins[ms1Ind];
+			max = ms1MassMaxs[ms1Ind];
 		}
 
 		public void GetMs2MassRange(int ms2Ind, out double min, out double max)
 		{
-			min = Ms2MassMin[ms2Ind];
-			max = Ms2MassMax[ms2Ind];
+			min = ms2MassMins[ms2Ind];
+			max = ms2MassMaxs[ms2Ind];
 		}
 
 		/// <summary>
@@ -502,10 +519,10 @@ namespace MsLib.Raw
 		}
 
 		public Spectrum GetMs2Spectrum(int ms2IndMin, int ms2IndMax, int imsIndexMin, int imsIndexMax,
-			bool readCentroids, float resolution, double mzMin, double mzMax)
+			bool readCentroids, double resolution, double mzMin, double mzMax)
 		{
 			return rawFile.ReadSpectrum(Ms2ScanNumbers[ms2IndMin], Ms2ScanNumbers[ms2IndMax], imsIndexMin,
-				imsIndexMax, readCentroids, resolution, mzMin, mzMax);
+				imsIndexMax, readCentroids, (float)resolution, mzMin, mzMax);
 		}
 
 		public void GetMs1SpectrumArray(int ms1Ind, bool readCentroids, ref double[] masses, ref double[] intensities)

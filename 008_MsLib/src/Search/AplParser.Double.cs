@@ -11,4 +11,12 @@ public partial class AplParser {
         double[] masses, double[] intensities) {
         WriteBlock(writer, mz, fragmentation, ch, title, masses, Array.ConvertAll(intensities, x => (float) x));
     }
+
+    /// <summary>
+    /// As the overload with float intensities that appends the block to a buffer.
+    /// </summary>
+    public static void WriteBlock(AplBuffer writer, double mz, Fragment.FragmentationTypeEnum fragmentation, int ch, string title,
+        double[] masses, double[] intensities) {
+        WriteBlock(writer, mz, fragmentation, ch, title, masses, Array.ConvertAll(intensities, x => (float) x));
+    }
 }

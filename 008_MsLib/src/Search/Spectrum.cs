@@ -24,7 +24,7 @@ namespace MsLib.Search
 
 		public int Count => masses.Length;
 		public double[] Masses => masses;
-		public float[] Intensities => intensities;
+		public double[] Intensities => Array.ConvertAll(intensities, x => (double)x);
 		public double GetMass(int i) => masses[i];
 		public float GetIntensity(int i) => intensities[i];
 		/// <summary>

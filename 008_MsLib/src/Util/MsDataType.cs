@@ -14,6 +14,8 @@ namespace MsLib.Util
         Raw = Peptides,
         Peaks = Peptides,
         Ms = Peptides,
-        PeakList = Peptides
+        PeakList = Peptides,
+        // The workflow of labelled peptides that the main window asks about.
+        Silac = Peptides
     }
 }

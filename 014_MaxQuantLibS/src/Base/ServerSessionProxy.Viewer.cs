@@ -107,15 +107,13 @@ namespace MaxQuantLibS.Base {
             }
             Tuple<double, double> ms1 = Range(layer.Ms1MassMin, layer.Ms1MassMax);
             Tuple<double, double> ms2 = layer.Ms2Count > 0 ? Range(layer.Ms2MassMin, layer.Ms2MassMax) : ms1;
-            float[] times = layer.Ms1Rt.Concat(layer.Ms2Rt).ToArray();
+            double[] times = layer.Ms1Rt.Concat(layer.Ms2Rt).ToArray();
             return new Tuple<double, double, double, double, double, double, double>(ms1.Item1, ms1.Item2, ms2.Item1,
                 ms2.Item2, times.Min(), times.Max(), raw.MaxIntensity);
         }
 
-        private static Tuple<double, double> Range(double[] mins, double[] maxs) {
-            double[] lo = mins.Where(x => !double.IsNaN(x)).ToArray();
-            double[] hi = maxs.Where(x => !double.IsNaN(x)).ToArray();
-            return lo.Length == 0 || hi.Length == 0 ? new Tuple<double, double>(0, 1) : new Tuple<double, double>(lo.Min(), hi.Max());
+        private static Tuple<double, double> Range(double min, double max) {
+            return double.IsNaN(min) || double.IsNaN(max) ? new Tuple<double, double>(0, 1) : new Tuple<double, double>(min, max);
         }
 
         public Tuple<double[], double[]> GetRtCalibrationFunction(int fileIndex, bool positive) {
@@ -194,8 +192,8 @@ namespace MaxQuantLibS.Base {
             if (n == 0) {
                 return Enumerable.Repeat(-1, count).ToArray();
             }
-            float first = ms2 ? layer.Ms2Rt.Min() : layer.Ms1Rt[0];
-            float last = ms2 ? layer.Ms2Rt.Max() : layer.Ms1Rt[n - 1];
+            double first = ms2 ? layer.Ms2Rt.Min() : layer.Ms1Rt[0];
+            double last = ms2 ? layer.Ms2Rt.Max() : layer.Ms1Rt[n - 1];
             for (int i = 0; i < count; i++) {
                 double t = zoomMin + (i + 0.5) * (zoomMax - zoomMin) / count;
                 result[i] = t < first || t > last ? -1 : ms2 ? ClosestMs2(layer, t) : layer.GetMs1IndexFromRt(t);

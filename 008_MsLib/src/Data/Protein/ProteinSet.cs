@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BaseLibS.Mol;
 using MsLib.Decoy;
 
 namespace MsLib.Data.Protein
@@ -35,6 +36,12 @@ namespace MsLib.Data.Protein
 					Add(Protein.Read(reader));
 				}
 			}
+		}
+
+		public ProteinSet(string folder, FastaFileInfo[] fastaFiles, FastaFileInfo[] fastaFilesPg,
+			DecoyStrategy decoyStrategy, bool includeContaminants) : this(folder, FastaFileInfo.ToPaths(fastaFiles),
+			FastaFileInfo.ToPaths(fastaFilesPg), decoyStrategy, includeContaminants)
+		{
 		}
 
 		/// <summary>

@@ -219,8 +219,8 @@ namespace MsLib.Data.Psm
 			ICachedAndromedaScore cachedScore, string[] fixedModifications, double[] specMasses, double[] specIntensities,
 			FragmentationType fragType, bool higherCharges, bool includeWater, bool includeAmmonia, bool dependentLosses,
 			Enzyme[] enzymes, EnzymeMode mode, bool independentEnzymes, int maxCandidates,
-			Dictionary<ushort, Modification2> specialMods, bool connected, float connectedScore0, float connectedScore1,
-			float connectedScore2, bool etdIncludeB, int[] topIntens)
+			Dictionary<ushort, Modification2> specialMods, bool connected, double connectedScore0, double connectedScore1,
+			double connectedScore2, bool etdIncludeB, int[] topIntens)
 		{
 			Modification[] fixedMods = Tables.FromStrings((fixedModifications ?? new string[0]).Where(Tables.Modifications.ContainsKey));
 			Modification2[] fixedMods2 = fixedMods.Select(m => new Modification2(m)).ToArray();
@@ -255,8 +255,8 @@ namespace MsLib.Data.Psm
 					out Dictionary<ushort, float[]> scoreDiffs, fragType, higherCharges, includeWater, includeAmmonia,
 					dependentLosses, null, false, candidate.Mass, ncleave, consecutive, out int nloss, false, null,
 					out float intensityCoverage, out float peakCoverage, conflictingMasses, conflictingAas, nterm, cterm,
-					out EtdSeriesType etdType, out EthcdSeriesType _, connected, connectedScore0, connectedScore1,
-					connectedScore2, etdIncludeB);
+					out EtdSeriesType etdType, out EthcdSeriesType _, connected, (float) connectedScore0,
+					(float) connectedScore1, (float) connectedScore2, etdIncludeB);
 				scored.Add(new Tuple<double, AndromedaPeptide, PeptideModificationState>(score, candidate, mods));
 				if (score <= bestScore)
 				{
