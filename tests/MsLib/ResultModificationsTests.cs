@@ -17,7 +17,7 @@ namespace Tests.MsLib
 			state.SetModificationAt(2, oxidation);
 			string text = state.ToString();
 			Assert.Equal(acetyl + ";,," + oxidation + ",,,;", text);
-			Assert.Equal(state, AndromedaSinglePeptide.ParseModifications(text, 6));
+			Assert.Equal(state, AndromedaMonoPeptide.ParseModifications(text, 6));
 		}
 	}
 }

@@ -132,7 +132,7 @@ namespace MaxQuantPLibS.Reporter {
                     // fragments of the identified peptide, and the intensities are rebuilt from
                     // the median log ratios.
                     if (reporterType != ComplementaryReporterType.None && useSeriesReporters && apep != null) {
-                        AndromedaSinglePeptide apepm = apep.Peptide1;
+                        AndromedaMonoPeptide apepm = apep.Peptide1;
                         var fixedMods = new Modification2[fixedMod.Length];
                         for (int i = 0; i < fixedMod.Length; i++) {
                             fixedMods[i] = new Modification2(fixedMod[i]);

@@ -219,7 +219,7 @@ namespace MaxQuantPLibS.Search {
                 IdentifiedPeptide idPep = identifiedPeptides[index];
                 var modifiedPeptide = peptide.Peptide1.Modifications.GetTrueModifications().ProjectToCounts();
                 if (!idPep.modifiedPeptides.ContainsKey(modifiedPeptide)) {
-                    idPep.modifiedPeptides.Add(modifiedPeptide, new ModificationSpecificPeptide(modifiedPeptide));
+                    idPep.modifiedPeptides.Add(modifiedPeptide, new ModificationSpecificPeptide(idPep.Mass, modifiedPeptide));
                 }
                 ModificationSpecificPeptide modPep = idPep.modifiedPeptides[modifiedPeptide];
                 // Evidence is built from these constant indices and charge, not from values read

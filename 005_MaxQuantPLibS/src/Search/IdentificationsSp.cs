@@ -621,7 +621,7 @@ namespace MaxQuantPLibS.Search
             PeptideModificationCounts modCount = p[0].Peptide1.Modifications.GetTrueModifications().ProjectToCounts();
             if (!ip.modifiedPeptides.ContainsKey(modCount))
             {
-                ModificationSpecificPeptide specificPeptide = new ModificationSpecificPeptide(modCount);
+                ModificationSpecificPeptide specificPeptide = new ModificationSpecificPeptide(ip.Mass, modCount);
                 ip.modifiedPeptides.Add(modCount, specificPeptide);
             }
             AddSecondPeptideHit(ip.modifiedPeptides[modCount], msmsHit, fileIndex, multipletId, multiplet, peakList, 
@@ -644,11 +644,11 @@ namespace MaxQuantPLibS.Search
             }
             //ms evidence contains connections to iso
             MultipletSecpepEvidence msEv = new MultipletSecpepEvidence(multipletId, fileIndex, 
-                peakList.GetMultipletCharge(multiplet), calibratedRetentionTime, multiplet.RetentionTime, 
+                peakList.GetMultipletCharge(multiplet), (float) calibratedRetentionTime, multiplet.RetentionTime, 
                 multiplet.RetentionTimeMin, multiplet.RetentionTimeMax, multiplet.Ratios, multiplet.Shifts, 
                 multiplet.NormalizedRatios, multiplet.Intensities, multiplet.IntensityCorrection, multiplet.Mass, 
                 multiplet.UncalibratedMass, multiplet.Resolution, multiplet.HighestPeakMzs, multiplet.Npoints, 
-                multiplet.Niso, multiplet.Nscans, neucodeIntensities);
+                multiplet.Niso, multiplet.Nscans, neucodeIntensities == null ? null : Array.ConvertAll(neucodeIntensities, x => (float) x));
             msp.Evidence.Add(msEv);
             msEv.AddMsmsHit(msmsHit);
         }

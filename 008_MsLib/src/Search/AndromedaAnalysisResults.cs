@@ -11,7 +11,7 @@ namespace MsLib.Search
         /// <summary>
         /// The protein column: each protein as "name:N", or "name:M&lt;flag&gt;!&lt;base peptide&gt;"
         /// when its mutation flag is non-zero, quoted and joined with ';' (read back by
-        /// AndromedaSinglePeptide.Parse).
+        /// AndromedaMonoPeptide.Parse).
         /// </summary>
         public static string CombinedProteinNames(IList<string> protNames, IList<byte> isMutated, IList<string> basePeptides)
         {

@@ -16,8 +16,8 @@ namespace MsLib.Search
 	/// </summary>
 	public class AndromedaPeptide : IDisposable
 	{
-		public AndromedaSinglePeptide Peptide1 { get; private set; }
-		public AndromedaSinglePeptide Peptide2 { get; private set; }
+		public AndromedaMonoPeptide Peptide1 { get; private set; }
+		public AndromedaMonoPeptide Peptide2 { get; private set; }
 		public float Score { get; set; }
 		public double Mass { get; }
 		/// <summary>
@@ -43,19 +43,19 @@ namespace MsLib.Search
 			Mass = double.Parse(w[2], CultureInfo.InvariantCulture);
 			DeltaMass = double.Parse(w[3], CultureInfo.InvariantCulture);
 			Charge = int.Parse(w[6], CultureInfo.InvariantCulture);
-			Peptide1 = AndromedaSinglePeptide.Parse(w[0], w[4], w[5], w[7], proteinSet);
+			Peptide1 = AndromedaMonoPeptide.Parse(w[0], w[4], w[5], w[7], proteinSet);
 			if (w.Length > 11)
 			{
-				Peptide2 = AndromedaSinglePeptide.Parse(w[8], w[9], w[10], w[11], proteinSet);
+				Peptide2 = AndromedaMonoPeptide.Parse(w[8], w[9], w[10], w[11], proteinSet);
 			}
 		}
 
 		public AndromedaPeptide(BinaryReader reader)
 		{
-			Peptide1 = new AndromedaSinglePeptide(reader);
+			Peptide1 = new AndromedaMonoPeptide(reader);
 			if (reader.ReadBoolean())
 			{
-				Peptide2 = new AndromedaSinglePeptide(reader);
+				Peptide2 = new AndromedaMonoPeptide(reader);
 			}
 			Score = reader.ReadSingle();
 			Mass = reader.ReadDouble();
@@ -84,6 +84,11 @@ namespace MsLib.Search
 
 		public double MassErrorPpm => Mass == 0 ? double.NaN : DeltaMass / Mass * 1e6;
 		public bool IsDipeptide => Peptide2 != null;
+		/// <summary>
+		/// A candidate of the cross-link search: two linked peptides, or a single peptide with its
+		/// link pattern (mono-linked, loop-linked, or without any link: the "single" type).
+		/// </summary>
+		public bool IsDipeptide2 => IsDipeptide || LinkPatternData != null;
 		/// <summary>
 		/// A single peptide carrying a dead-end (unsaturated) cross-linker.
 		/// </summary>
@@ -152,7 +157,7 @@ namespace MsLib.Search
 		/// </summary>
 		public bool ValidModifications() => ValidModifications(Peptide1) && (Peptide2 == null || ValidModifications(Peptide2));
 
-		private static bool ValidModifications(AndromedaSinglePeptide p)
+		private static bool ValidModifications(AndromedaMonoPeptide p)
 		{
 			PeptideModificationState mods = p.Modifications;
 			for (int i = 0; i < mods.Length && i < p.Sequence.Length; i++)
@@ -234,7 +239,7 @@ namespace MsLib.Search
 			return Peptide2 == null ? result : Molecule.Sum(result, CalcComposition(Peptide2, fixedModifications));
 		}
 
-		private static Molecule CalcComposition(AndromedaSinglePeptide p, IList<Modification> fixedModifications)
+		private static Molecule CalcComposition(AndromedaMonoPeptide p, IList<Modification> fixedModifications)
 		{
 			Molecule result = MolUtil.GetPeptideMolecule(p.Sequence);
 			foreach (Modification mod in fixedModifications ?? new Modification[0])

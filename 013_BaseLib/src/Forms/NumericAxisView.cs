@@ -100,14 +100,14 @@ namespace BaseLib.Forms {
         }
 
         /// <summary>
-        /// Extends the total range to include [min, max]; with full the zoom shows all of it.
+        /// Extends the total range to include [min, max]; with full, or while no zoom is set yet, the zoom
+        /// shows all of it and listeners hear of it.
         /// </summary>
         public void WidenRange(double min, double max, bool full) {
             TotalMin = double.IsNaN(TotalMin) ? min : Math.Min(TotalMin, min);
             TotalMax = double.IsNaN(TotalMax) ? max : Math.Max(TotalMax, max);
             if (full || double.IsNaN(ZoomMin) || double.IsNaN(ZoomMax)) {
-                ZoomMin = TotalMin;
-                ZoomMax = TotalMax;
+                SetZoom(TotalMin, TotalMax);
             }
             Invalidate();
         }

@@ -231,6 +231,7 @@ namespace MsLib.Data.Evidence
 				case 9: return new MultipletDependentEvidence(reader);
 				case 10: return new IsotopeDependentEvidence(reader);
 				case 11: return new TimsMultipletMsmsEvidence(reader);
+				case 12: return new DiaEvidence(reader);
 				default: throw new IOException("Unknown evidence type " + tag + ".");
 			}
 		}

@@ -24,7 +24,7 @@ namespace BaseLib.Forms.Base {
         }
 
         public static BasicControl CreateControl(BasicView view) {
-            BasicControl result = new BasicControl();
+            BasicControl result = new BasicControl {Dock = DockStyle.Fill, Margin = new Padding(0)};
             result.Activate(view);
             return result;
         }

@@ -11,7 +11,7 @@ namespace MsLib.Search
 	/// One peptide of a search result: sequence, variable modifications and the proteins it
 	/// occurs in, with per protein a mutation flag and, for mutated occurrences, the base peptide.
 	/// </summary>
-	public class AndromedaSinglePeptide
+	public class AndromedaMonoPeptide
 	{
 		public string Sequence { get; }
 		public PeptideModificationState Modifications { get; }
@@ -28,7 +28,7 @@ namespace MsLib.Search
 		/// </summary>
 		public double PartialScore { get; set; }
 
-		public AndromedaSinglePeptide(string sequence, PeptideModificationState modifications, int[] proteinIndex,
+		public AndromedaMonoPeptide(string sequence, PeptideModificationState modifications, int[] proteinIndex,
 			byte[] isMutated, string[] basePeptides, bool proteogenomic)
 		{
 			Sequence = sequence;
@@ -44,7 +44,7 @@ namespace MsLib.Search
 		/// ("name:N" or "name:M&lt;flag&gt;!&lt;base peptide&gt;", quoted, ';'-separated) and the
 		/// proteogenomic flag. Proteins not in the protein set are left out.
 		/// </summary>
-		public static AndromedaSinglePeptide Parse(string sequence, string mods, string proteins, string proteogenomic,
+		public static AndromedaMonoPeptide Parse(string sequence, string mods, string proteins, string proteogenomic,
 			ProteinSet proteinSet)
 		{
 			List<int> inds = new List<int>();
@@ -76,7 +76,7 @@ namespace MsLib.Search
 				mutated.Add(m);
 				bases.Add(basePeptide);
 			}
-			return new AndromedaSinglePeptide(sequence, ParseModifications(mods, sequence.Length), inds.ToArray(),
+			return new AndromedaMonoPeptide(sequence, ParseModifications(mods, sequence.Length), inds.ToArray(),
 				mutated.ToArray(), bases.ToArray(), bool.TryParse(proteogenomic, out bool pg) && pg);
 		}
 
@@ -111,7 +111,7 @@ namespace MsLib.Search
 			return state;
 		}
 
-		public AndromedaSinglePeptide(BinaryReader reader)
+		public AndromedaMonoPeptide(BinaryReader reader)
 		{
 			Sequence = reader.ReadString();
 			Modifications = PeptideModificationState.Read(reader);
