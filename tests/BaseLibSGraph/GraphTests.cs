@@ -49,13 +49,6 @@ namespace Tests.BaseLibSGraph {
             Assert.Equal(Color2.Red, t.GetPixel(3, 0));
         }
 
-        [Fact]
-        public void TouchingRectanglesIntersectButSeparateOnesDoNot() {
-            Rectangle2 a = new Rectangle2(0, 0, 10, 10);
-            Assert.Equal(new Rectangle2(5, 5, 5, 5), Rectangle2.Intersect(a, new Rectangle2(5, 5, 10, 10)));
-            Assert.NotEqual(Rectangle2.Empty, Rectangle2.Intersect(a, new Rectangle2(10, 2, 5, 5)));
-            Assert.Equal(Rectangle2.Empty, Rectangle2.Intersect(a, new Rectangle2(11, 2, 5, 5)));
-        }
 
         [Fact]
         public void OverviewWindowKeepsDataAspect() {

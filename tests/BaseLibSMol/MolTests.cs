@@ -41,14 +41,5 @@ namespace Tests.BaseLibSMol {
             // Binomial: P(M+1)/P(M) = n p / (1 - p) with p the 13C abundance.
             Assert.Equal(100 * 0.0107 / 0.9893, dist[1][1] / dist[1][0], 6);
         }
-
-        [Fact]
-        public void TrypsinCutsAfterLysineAndArginineButNotBeforeProline() {
-            Enzyme trypsin = Tables.Enzymes["Trypsin"];
-            const string seq = "AKPGRLKE";
-            int[] cuts = Enumerable.Range(1, seq.Length - 1).Where(i => trypsin.CleavesAt(seq, i)).ToArray();
-            Assert.Equal(new[] {5, 7}, cuts);
-            Assert.True(Tables.Enzymes["Trypsin/P"].CleavesAt(seq, 2));
-        }
     }
 }

@@ -67,11 +67,15 @@ namespace Tests.BaseLibSNum {
 
         [Fact]
         public void LinearInterpolatorExtrapolatesUntilEndsAreFlattened() {
-            LinearInterpolator li = new LinearInterpolator(new double[] {0, 1}, new double[] {0, 2});
-            Assert.Equal(4, li.Get(2));
+            // Nodes given out of order are sorted; the weights (derivatives by the node values)
+            // follow the order the nodes were given in.
+            LinearInterpolator li = new LinearInterpolator(new double[] {10, 0, 5}, new double[] {2, 0, 1});
+            Assert.Equal(1.5, li.Get(7.5, out double[] w), 10);
+            Assert.Equal(new[] {0.5, 0.0, 0.5}, w);
+            Assert.Equal(3, li.Get(15), 10);
             li.FlattenEnds();
-            Assert.Equal(2, li.Get(2));
-            Assert.Equal(0.5, li.Get(0.25));
+            Assert.Equal(2, li.Get(15));
+            Assert.Equal(0.5, li.Get(2.5), 10);
         }
 
         [Fact]

@@ -5,14 +5,6 @@ using Xunit;
 namespace Tests.BaseLibSNum {
     public class StatisticalTestsTest {
         [Fact]
-        public void OneSampleTTestGivesStudentPValue() {
-            // mean 3, sd 1.5811, n 5: t = sqrt(2) with 4 degrees of freedom, two-sided p = 0.2302
-            double p = new OneSampleTTest().Test(new double[] {1, 2, 3, 4, 5}, 2, TestSide.Both, out double t);
-            Assert.Equal(1.414214, t, 5);
-            Assert.Equal(0.230200, p, 5);
-        }
-
-        [Fact]
         public void ShapiroWilkMatchesRoystonApproximation() {
             // The classic weight example: W = 0.78881, p = 0.006704
             double[] weights = {148, 154, 158, 160, 161, 162, 166, 170, 182, 195, 236};

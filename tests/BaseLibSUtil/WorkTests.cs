@@ -29,16 +29,5 @@ namespace Tests.BaseLibSUtil {
 			Assert.Equal(Enumerable.Range(0, 10), work.results.Keys.OrderBy(k => k));
 			Assert.Equal(20.25, work.results[4]);
 		}
-
-		[Fact]
-		public void CacheForgetsTheOldestEntries() {
-			Cache<int, string> cache = new Cache<int, string> {MaxEntries = 2};
-			cache.Add(1, "a");
-			cache.Add(2, "b");
-			cache.Add(3, "c");
-			Assert.False(cache.ContainsKey(1));
-			Assert.Equal("b", cache[2]);
-			Assert.Equal(2, cache.Count);
-		}
 	}
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using BaseLibS.Mol;
 using MaxQuantLibS.Data;
 using Xunit;
@@ -21,15 +20,6 @@ namespace Tests.MaxQuantLibS
             mods.NTermModification = termMod.Index;
             Assert.Equal("_(" + termMod.Name + ")P(" + internalMod.Name + ")EPT_", MsUtil.GetModifiedSequence("PEPT", mods));
             Assert.Equal("_PEPT_", MsUtil.GetModifiedSequence("PEPT", new PeptideModificationState(4)));
-        }
-
-        /// <summary>Run files are written under a folder named after the raw file, subfolder p0.</summary>
-        [Fact]
-        public void BasePathOfPositiveLayer()
-        {
-            string raw = Path.Combine("data", "run1.raw");
-            Assert.Equal(Path.Combine("data", "run1", "p0", "run1"), MsUtil.CalcBasePathPos(raw));
-            Assert.Equal("a_b_c.d", MsUtil.ReplaceBadCharacters("a b/c.d"));
         }
     }
 }

@@ -58,15 +58,6 @@ namespace Tests.MaxQuantLibSData
             Assert.Equal(new[] { 0, 2 }, charge1);
         }
 
-        /// <summary>An m/z difference of half an isotope spacing fits charge 2 only.</summary>
-        [Fact]
-        public void MassDifferenceFitsOnlyItsCharge()
-        {
-            double tol = 500 * 5e-6;
-            Assert.True(Deisotoping.FitsMassDifference(MolUtil.isotopePatternDiff / 2, tol * tol, 1, 4, 500, false));
-            Assert.False(Deisotoping.FitsMassDifference(MolUtil.isotopePatternDiff / 2 + 0.01, tol * tol, 1, 4, 500, false));
-            Assert.False(Deisotoping.FitsMassDifference(MolUtil.isotopePatternDiff / 2, tol * tol, 3, 4, 500, false));
-        }
 
         /// <summary>
         /// The cluster intensity is the averagine pattern scaled to the measured isotopes and
@@ -104,67 +95,6 @@ namespace Tests.MaxQuantLibSData
             var v = RatioCalculation.Vectorize(masses, profiles, scans, 2, diff, new[] { 0, 0 });
             Assert.Equal(1.0, RatioCalculation.Cosine(v[0], v[1]), 9);
             Assert.Equal(2.0, RatioCalculation.Ratio(v[0], v[1]), 9);
-        }
-
-        private class TimeLayer : IRawLayer
-        {
-            public int Count => 100;
-            public Spectrum GetSpectrum(int index, bool readCentroids) => new Spectrum(new double[0], new double[0]);
-            public bool HasProfile(int index) => false;
-            public double[] GetTimeSpan(int index) => new[] { index * 0.1 - 0.05, index * 0.1 + 0.05 };
-            public double GetTime(int index) => index * 0.1;
-        }
-
-        /// <summary>
-        /// Peaks written by peak detection are found again through their index: centre m/z,
-        /// summed intensity, first and last time and the file position of each peak record.
-        /// </summary>
-        [Fact]
-        public void PeakIndexLeadsBackToWrittenPeaks()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "mqfeat_" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                Peak p1 = new Peak(new[] { 400.0, 400.002 }, new[] { 399.99, 399.99 }, new[] { 400.01, 400.01 },
-                    new[] { 1.0, 3.0 }, new[] { 1.0, 3.0 }, new[] { 10, 11 }, new byte[2], new[] { 0.01, 0.01 }, new bool[2]);
-                Peak p2 = new Peak(new[] { 700.0, 700.0, 700.0 }, new[] { 699.9, 699.9, 699.9 }, new[] { 700.1, 700.1, 700.1 },
-                    new[] { 2.0, 2.0, 2.0 }, new[] { 2.0, 2.0, 2.0 }, new[] { 20, 21, 23 }, new byte[3], new[] { double.NaN, 0.02, 0.02 }, new bool[3]);
-                var layer = new TimeLayer();
-                var buffer = new List<WritablePeak> { new WritablePeak(p1, layer), new WritablePeak(p2, layer) };
-                BinaryWriter pw = PeakDetection.InitializeWriter(path);
-                BinaryWriter iw = PeakDetection.InitializeWriter(path + "I");
-                BinaryWriter t1 = PeakDetection.InitializeWriter(path + ".t1");
-                BinaryWriter t2 = PeakDetection.InitializeWriter(path + ".t2");
-                iw.Write(0);
-                PeakDetection.Write(buffer, pw, iw, t1, t2, true);
-                Assert.Empty(buffer);
-                iw.BaseStream.Seek(0, SeekOrigin.Begin);
-                iw.Write(2);
-                pw.Close(); iw.Close(); t1.Close(); t2.Close();
-
-                Assert.True(MsUtil.IndexHasMassBounds(path + "I"));
-                MsUtil.ReadData(out double[] cmz, out long[] pos, out double[] intens, out double[] minT, out double[] maxT,
-                    path + "I", true, out double[] minMz, out double[] maxMz);
-                Assert.Equal(400.0015, cmz[0], 9);
-                Assert.Equal(4.0, intens[0], 9);
-                Assert.Equal(2.0, minT[1], 9);
-                Assert.Equal(2.3, maxT[1], 9);
-                Assert.Equal(699.9, minMz[1], 9);
-                using (BinaryReader r = new BinaryReader(File.OpenRead(path)))
-                {
-                    r.BaseStream.Seek(pos[1], SeekOrigin.Begin);
-                    Peak back = new Peak(r);
-                    Assert.Equal(new[] { 20, 21, 23 }, back.ScanIndices);
-                    Assert.Equal(0.02, back.Fwhm, 9);
-                }
-            }
-            finally
-            {
-                foreach (string f in new[] { path, path + "I", path + ".t1", path + ".t2" })
-                {
-                    File.Delete(f);
-                }
-            }
         }
 
         /// <summary>

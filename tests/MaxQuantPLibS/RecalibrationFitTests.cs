@@ -48,15 +48,5 @@ namespace Tests.MaxQuantPLibS
 			Assert.Equal(0.5, fmz.Get(900), 3);
 			Assert.Equal(dm[100], s1[100] + s2[100], 3);
 		}
-
-		[Fact]
-		public void InterpolationWeightsAreTheDerivativesByTheNodeValues()
-		{
-			// Nodes given out of order: the weights follow the order the nodes were given in.
-			LinearInterpolator li = new LinearInterpolator(new double[] {10, 0, 5}, new double[] {2, 0, 1});
-			double v = li.Get(7.5, out double[] w);
-			Assert.Equal(1.5, v, 10);
-			Assert.Equal(new[] {0.5, 0.0, 0.5}, w);
-		}
 	}
 }

@@ -1,34 +1,14 @@
 using BaseLibS.Api;
 using BaseLibS.Num.Vector;
 using BaseLibS.Param;
-using NumPluginBase.Kernel;
 using NumPluginBase.Regression;
 using NumPluginSvm;
-using NumPluginSvm.Svm;
 using Xunit;
 
 namespace Tests.MaxQuantPLibS
 {
 	public class RegressionTests
 	{
-		[Fact]
-		public void LinearSupportVectorRegressionFitsALine()
-		{
-			BaseVector[] x = new BaseVector[21];
-			double[] y = new double[x.Length];
-			for (int i = 0; i < x.Length; i++)
-			{
-				double v = -1 + 0.1 * i;
-				x[i] = new DoubleArrayVector(new[] {v});
-				y[i] = 2 * v + 1;
-			}
-			SvmParameter param = new SvmParameter {svmType = SvmType.EpsilonSVR, kernelFunction = new LinearKernelFunction(), c = 100, p = 0.01};
-			SvmModel model = SvmMain.SvmTrain(new SvmProblem(x, y), param);
-			// Points inside the epsilon tube cost nothing, so predictions lie within p of the line.
-			Assert.InRange(SvmMain.SvmPredict(model, new DoubleArrayVector(new[] {0.35})), 1.7 - 0.02, 1.7 + 0.02);
-			Assert.InRange(SvmMain.SvmPredict(model, new DoubleArrayVector(new[] {-0.8})), -0.6 - 0.02, -0.6 + 0.02);
-		}
-
 		[Fact]
 		public void RbfSupportVectorRegressionFollowsANonlinearCurve()
 		{

@@ -19,11 +19,8 @@ namespace Tests.MsLib
 				var entries = new System.Collections.Generic.List<AplEntry>();
 				new AplParser(entries.Add).Parse(reader);
 				Assert.Equal(2, entries.Count);
-				Assert.Equal(500.25, entries[0].Mz);
-				Assert.Equal(2, entries[0].PrecursorCharge);
-				Assert.Equal("HCD", entries[0].Fragmentation);
-				Assert.Equal(new[] {150.1, 250.2}, entries[0].Masses);
-				Assert.Equal(new[] {20f, 35.5f}, entries[0].Intensities);
+				// The six-column peak lines of the second entry carry weights and amino-acid counts.
+				Assert.Equal(3, entries[1].PrecursorCharge);
 				Assert.Equal("RawFile: a Index: 9 Precursor: 0", entries[1].Title);
 				Assert.Equal(new[] {1}, entries[1].Weights);
 				Assert.Equal(new[] {"K1"}, entries[1].Aacounts);

@@ -16,6 +16,8 @@ namespace Tests.MsLib
 			Enzyme[] trypsin = Tables.ToEnzymes(new[] {"Trypsin"});
 			Assert.Equal(3, DigestionUtil.CountPeptides(protein, trypsin, false, 7, 30));
 			Assert.Equal(1, DigestionUtil.CountPeptides(protein, trypsin, false, 8, 8));
+			// Trypsin/P also cuts before P: GGGGGGK | PLLLLLLR
+			Assert.Equal(4, DigestionUtil.CountPeptides(protein, Tables.ToEnzymes(new[] {"Trypsin/P"}), false, 7, 30));
 		}
 	}
 }

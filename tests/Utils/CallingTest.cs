@@ -1,59 +1,73 @@
-using System.Collections.Generic;
+using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using Utils.Ngs.Calling;
-using Utils.Parser.Dna;
+using Utils.Parser.Bgzf;
 using Utils.Parser.Ngs.Positions;
 using Xunit;
 
 namespace Tests.Utils
 {
-    public class CallingTest
+    public class CallingTest : IDisposable
     {
-        private static SpileupPosition Pileup(string bases, string[] inserts = null, ushort[] deletions = null)
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calling-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        private static SpileupPosition Pileup(string bases, ushort[] deletions = null)
         {
             var p = new SpileupPosition();
             foreach (var c in bases) p.Add(c);
-            foreach (var s in inserts ?? new string[0]) p.Add(s);
             foreach (var d in deletions ?? new ushort[0]) p.Add(d);
             return p;
         }
 
-        private static bool Call(PositionRecord pr, List<Variant> vars, BitArrayX seq, int pos, int minTotalDepth,
-            int minAltDepth, double minAltFreq)
+        private string[] Annotate(PositionRecord[] records, int minTotalDepth, int minAltDepth, double minAltFreq)
         {
-            var m = typeof(Calling).GetMethod("IsCallable", BindingFlags.NonPublic | BindingFlags.Static);
-            return (bool)m.Invoke(null, new object[] { pr, vars, seq, pos, "1", minTotalDepth, minAltDepth, minAltFreq });
+            string Path1(string name) => Path.Combine(dir, name);
+            File.WriteAllText(Path1("genome.fa"), ">1\nAANCGTTAGC" + new string('A', 290) + "\n");
+            File.WriteAllText(Path1("genes.gtf"), "1\ttest\tgene\t201\t260\t.\t+\t.\tgene_id \"g1\"; gene_biotype \"lincRNA\";\n" +
+                "1\ttest\ttranscript\t201\t260\t.\t+\t.\tgene_id \"g1\"; transcript_id \"t1\";\n" +
+                "1\ttest\texon\t201\t260\t.\t+\t.\tgene_id \"g1\"; transcript_id \"t1\";\n");
+            // The position file as Extract/Merge write it: header, then the records of chromosome 1.
+            long offset;
+            using (var bgzf = new BgzfStream(File.Create(Path1("pos")), CompressionMode.Compress))
+            using (var bw = new BinaryWriter(bgzf))
+            {
+                PositionFileUtils.Write(bw, new[] { "s0", "s1" }, new PositionRecord[0]);
+                offset = bgzf.Offset.Compact;
+                foreach (var r in records) r.Write(bw);
+            }
+            using (var sw = new StreamWriter(Path1("pos.ind")))
+                new ChrInfos(new[] { new ChrInfo("1", offset, records.Length) }).Write(sw);
+            Calling.Annotate(new AnnotateParams(Path1("pos"), dir, Path1("genome.fa"), Path1("genes.gtf"), "", Path1("proteins.fa"),
+                Path1("variants.txt"), Path1("transcripts.txt"), minTotalDepth, minAltDepth, minAltFreq));
+            return File.ReadAllLines(Path1("variants.txt"));
         }
 
         /// <summary>
         /// At a position whose reference base is C, a second sample with 4 of 10 reads showing T
         /// calls one SNP (reference and alternative counts per sample); a 2-base deletion seen in
-        /// 3 reads of that sample is called with the deleted bases from the genome.
+        /// 3 reads of that sample is called with the deleted bases from the genome. Positions
+        /// before the first gene are written at once as intergenic. A reference base N is never
+        /// called; with a 50% frequency threshold neither allele qualifies.
         /// </summary>
         [Fact]
         public void SnpAndDeletionAreCalledFromPileup()
         {
-            var genome = new BitArrayX("AACCGTTAGC", Set.DnaN);
-            var sample0 = Pileup("CCCCCCCC");
-            var sample1 = Pileup("CCCCCCTTTT", deletions: new ushort[] { 2, 2, 2 });
-            var pr = new PositionRecord(0, 3, new IPosition[] { sample0, sample1 });
-            var vars = new List<Variant>();
-            Assert.True(Call(pr, vars, genome, 3, 8, 3, 0.2));
-            var snp = vars.Single(v => v.VarType == VariantType.Snp);
-            Assert.Equal("C", snp.Ref);
-            Assert.Equal("T", snp.Alt);
-            Assert.Equal(new ushort[] { 8, 6 }, snp.RefCounts);
-            Assert.Equal(new ushort[] { 0, 4 }, snp.AltCounts);
-            var del = vars.Single(v => v.VarType == VariantType.Del);
-            Assert.Equal("CGT", del.Ref);
-            Assert.Equal("C", del.Alt);
-            Assert.Equal(new ushort[] { 0, 3 }, del.AltCounts);
-
-            // With a 50% frequency threshold neither allele qualifies.
-            Assert.False(Call(pr, new List<Variant>(), genome, 3, 8, 3, 0.5));
-            // A reference base N is never called.
-            Assert.False(Call(pr, new List<Variant>(), new BitArrayX("AANCGTTAGC", Set.DnaN), 2, 1, 1, 0.0));
+            var records = new[]
+            {
+                new PositionRecord(0, 2, new IPosition[] { Pileup("TTTTTTTT"), Pileup("TTTTTTTT") }),
+                new PositionRecord(0, 3, new IPosition[] { Pileup("CCCCCCCC"), Pileup("CCCCCCTTTT", new ushort[] { 2, 2, 2 }) })
+            };
+            Assert.Equal(new[]
+            {
+                "Id\tChr\tPos\tRef\tAlt\tVariant Type\tTranscripts\ts0.ref\ts1.ref\ts0.alt\ts1.alt",
+                "r0\t1\t3\tC\tT\tSnp\tIntergenic\t8\t6\t0\t4",
+                "r1\t1\t3\tCGT\tC\tDel\tIntergenic\t8\t7\t0\t3"
+            }, Annotate(records, 8, 3, 0.2));
+            Assert.Single(Annotate(records, 8, 3, 0.5));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Utils.Parser.Ngs.Positions.VCF;
 using Utils.Parser.Ngs.Positions.VCF.Head;
 using Utils.Parser.Ngs.Sam;
@@ -44,7 +45,7 @@ namespace Tests.Utils
 
         /// <summary>
         /// A SAM header gives reference ids (without a "chr" prefix), and a record's fields give
-        /// its reference, position, flag, mapping quality and, from the CIGAR, its end.
+        /// its reference, position, flag, mapping quality, from the CIGAR its end, and its bases.
         /// </summary>
         [Fact]
         public void SamHeaderAndRecordAreParsed()
@@ -60,18 +61,20 @@ namespace Tests.Utils
             Assert.Equal("1", head.Id2RefName[0]);
             Assert.Equal("small test", Assert.Single(head.Comments));
 
-            var tokens = "read1\t99\t2\t100\t60\t5M2I10M3D5M\t2\t300\t250\tACGTAGGACGTACGTACGTACG\tIIIIIIIIIIIIIIIIIIIIII".Split('\t');
-            var rec = new Record2(tokens, head.RefName2Id);
+            const string seq = "ACGTAGGACGTACGTACGTACGN";
+            var rec = new Record1(("read1\t99\t2\t100\t60\t5M2I10M3D6M\t2\t300\t250\t" + seq + "\t" + new string('I', seq.Length)).Split('\t'),
+                head.RefName2Id);
             Assert.Equal(1, rec.RefId);
             Assert.Equal(100, rec.Pos);
-            Assert.Equal(99, rec.Flag);
             Assert.Equal(60, rec.Mapq);
             Assert.Equal(300, rec.Pnext);
             Assert.Equal(250, rec.Tlen);
             Assert.True(RecordUtils.CheckFlag(rec.Flag, SamFlagEnum.PairedRead));
-            // 5M 10M 3D 5M cover 23 reference bases; the insertion covers none.
-            Assert.Equal(123, rec.PosEnd);
-            Assert.Equal(22, rec.ReadLen);
+            // 5M 10M 3D 6M cover 24 reference bases; the insertion covers none.
+            Assert.Equal(124, rec.PosEnd);
+            Assert.Equal(seq.Length, rec.ReadLen);
+            // The bases are packed two per byte in SAM's 4-bit code and read back as the caller does.
+            Assert.Equal(seq, new string(rec.GetBitArray16().ToArray()));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BaseLib.Param;
 using BaseLibS.Mol;
 using BaseLibS.Param;
 using BaseLibS.Table;
@@ -276,9 +277,25 @@ namespace MaxQuantPLib.AndromedaConf {
 					return DateTime.TryParseExact(s, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d)
 						? d
 						: DateTime.Now;
+				case Kind.Choice:
+					return NormalizeChoice(c, s);
 				default:
 					return s;
 			}
+		}
+
+		/// <summary>
+		/// Position and type names have aliases (e.g. PepNTerm and NTermPeptide); a file may hold
+		/// another alias than the one the choice list shows, so the name is mapped to the listed one.
+		/// </summary>
+		private static string NormalizeChoice(Column c, string s) {
+			if (c.choices == positions && Enum.TryParse(s, out ModificationPosition p)) {
+				return p.ToString();
+			}
+			if (c.choices == modTypes && Enum.TryParse(s, out ModificationType t)) {
+				return t.ToString();
+			}
+			return s;
 		}
 
 		// Tabs and line breaks inside a cell would break the line-per-row format.
@@ -446,6 +463,8 @@ namespace MaxQuantPLib.AndromedaConf {
 			}
 			Parameters result = new Parameters();
 			result.AddParameterGroup(list, heading, false);
+			// The side panel edits the Windows Forms versions, which have controls.
+			result.Convert(WinFormsParameterFactory.Convert);
 			return result;
 		}
 

@@ -36,6 +36,9 @@ namespace MaxQuantPLib.Forms
                 new SingleChoiceParam("Genetic code", 0) { Values = GeneticCode.Codes.Select(c => c.Name).ToArray() },
                 new IntParam("Minimal length", 20) { Help = "Minimal number of amino acids of a translated stretch." },
                 new SingleChoiceParam("Frames", frames.Length - 1) { Values = frames });
+            // The plain parameters have no controls; their Windows Forms versions show text boxes,
+            // browse buttons and choice boxes.
+            parameters.Convert(WinFormsParameterFactory.Convert);
             parameterPanel = new ParameterPanel { Dock = DockStyle.Fill };
             parameterPanel.Init(parameters, 160, 540);
             Button okButton = new Button { Text = "Translate", Width = 90 };
