@@ -54,10 +54,9 @@ namespace PluginRawBrukerTdf {
                 List<int> numScans = new List<int>();
                 List<double> maxInt = new List<double>();
                 List<double> sumInt = new List<double>();
-                using (SQLiteCommand cmd = new SQLiteCommand(
-                    "SELECT Id, Time, Polarity, MsMsType, NumScans, MaxIntensity, SummedIntensities FROM Frames ORDER BY Id", conn))
-                using (SQLiteDataReader r = cmd.ExecuteReader()) {
-                    while (r.Read()) {
+                ForEachRow(conn,
+                    "SELECT Id, Time, Polarity, MsMsType, NumScans, MaxIntensity, SummedIntensities FROM Frames ORDER BY Id",
+                    r => {
                         ids.Add(Convert.ToInt32(r.GetValue(0)));
                         times.Add(Convert.ToDouble(r.GetValue(1), CultureInfo.InvariantCulture));
                         positive.Add(!"-".Equals(Convert.ToString(r.GetValue(2), CultureInfo.InvariantCulture)));
@@ -65,8 +64,7 @@ namespace PluginRawBrukerTdf {
                         numScans.Add(Convert.ToInt32(r.GetValue(4)));
                         maxInt.Add(ToDouble(r.GetValue(5)));
                         sumInt.Add(ToDouble(r.GetValue(6)));
-                    }
-                }
+                    });
                 result.frameIds = ids.ToArray();
                 result.frameTimes = times.ToArray();
                 result.framePositive = positive.ToArray();
@@ -75,58 +73,48 @@ namespace PluginRawBrukerTdf {
                 result.frameMaxIntensities = maxInt.ToArray();
                 result.frameSummedIntensities = sumInt.ToArray();
                 if (HasTable(conn, "GlobalMetadata")) {
-                    using (SQLiteCommand cmd = new SQLiteCommand(
-                        "SELECT Key, Value FROM GlobalMetadata WHERE Key IN ('MzAcqRangeLower', 'MzAcqRangeUpper')", conn))
-                    using (SQLiteDataReader r = cmd.ExecuteReader()) {
-                        while (r.Read()) {
+                    ForEachRow(conn,
+                        "SELECT Key, Value FROM GlobalMetadata WHERE Key IN ('MzAcqRangeLower', 'MzAcqRangeUpper')",
+                        r => {
                             double v = ToDouble(r.GetValue(1));
                             if (r.GetString(0) == "MzAcqRangeLower") {
                                 result.mzAcqRangeLower = v;
                             } else {
                                 result.mzAcqRangeUpper = v;
                             }
-                        }
-                    }
+                        });
                 }
                 if (HasTable(conn, "PasefFrameMsMsInfo")) {
                     List<PasefFrameMsMsInfo> infos = new List<PasefFrameMsMsInfo>();
-                    using (SQLiteCommand cmd = new SQLiteCommand(
+                    ForEachRow(conn,
                         "SELECT Frame, ScanNumBegin, ScanNumEnd, IsolationMz, IsolationWidth, CollisionEnergy, Precursor " +
-                        "FROM PasefFrameMsMsInfo ORDER BY Frame, ScanNumBegin", conn))
-                    using (SQLiteDataReader r = cmd.ExecuteReader()) {
-                        while (r.Read()) {
-                            infos.Add(new PasefFrameMsMsInfo {
-                                Frame = Convert.ToInt32(r.GetValue(0)),
-                                ScanNumBegin = Convert.ToInt32(r.GetValue(1)),
-                                ScanNumEnd = Convert.ToInt32(r.GetValue(2)),
-                                TriggerMass = ToDouble(r.GetValue(3)),
-                                IsolationWidth = ToDouble(r.GetValue(4)),
-                                CollisionEnergy = ToDouble(r.GetValue(5)),
-                                Precursor = r.IsDBNull(6) ? -1 : Convert.ToInt32(r.GetValue(6))
-                            });
-                        }
-                    }
+                        "FROM PasefFrameMsMsInfo ORDER BY Frame, ScanNumBegin",
+                        r => infos.Add(new PasefFrameMsMsInfo {
+                            Frame = Convert.ToInt32(r.GetValue(0)),
+                            ScanNumBegin = Convert.ToInt32(r.GetValue(1)),
+                            ScanNumEnd = Convert.ToInt32(r.GetValue(2)),
+                            TriggerMass = ToDouble(r.GetValue(3)),
+                            IsolationWidth = ToDouble(r.GetValue(4)),
+                            CollisionEnergy = ToDouble(r.GetValue(5)),
+                            Precursor = r.IsDBNull(6) ? -1 : Convert.ToInt32(r.GetValue(6))
+                        }));
                     result.pasefFrameMsMsInfos = infos.ToArray();
                 }
                 if (HasTable(conn, "Precursors")) {
                     List<PasefPrecursorInfo> precursors = new List<PasefPrecursorInfo>();
-                    using (SQLiteCommand cmd = new SQLiteCommand(
+                    ForEachRow(conn,
                         "SELECT Id, LargestPeakMz, AverageMz, MonoisotopicMz, Charge, ScanNumber, Intensity, Parent " +
-                        "FROM Precursors ORDER BY Id", conn))
-                    using (SQLiteDataReader r = cmd.ExecuteReader()) {
-                        while (r.Read()) {
-                            precursors.Add(new PasefPrecursorInfo {
-                                Id = Convert.ToInt32(r.GetValue(0)),
-                                LargestPeakMz = ToDouble(r.GetValue(1)),
-                                AverageMz = ToDouble(r.GetValue(2)),
-                                MonoisotopicMz = ToDouble(r.GetValue(3)),
-                                Charge = r.IsDBNull(4) ? 0 : Convert.ToInt32(r.GetValue(4)),
-                                ScanNumber = ToDouble(r.GetValue(5)),
-                                Intensity = ToDouble(r.GetValue(6)),
-                                Parent = r.IsDBNull(7) ? -1 : Convert.ToInt32(r.GetValue(7))
-                            });
-                        }
-                    }
+                        "FROM Precursors ORDER BY Id",
+                        r => precursors.Add(new PasefPrecursorInfo {
+                            Id = Convert.ToInt32(r.GetValue(0)),
+                            LargestPeakMz = ToDouble(r.GetValue(1)),
+                            AverageMz = ToDouble(r.GetValue(2)),
+                            MonoisotopicMz = ToDouble(r.GetValue(3)),
+                            Charge = r.IsDBNull(4) ? 0 : Convert.ToInt32(r.GetValue(4)),
+                            ScanNumber = ToDouble(r.GetValue(5)),
+                            Intensity = ToDouble(r.GetValue(6)),
+                            Parent = r.IsDBNull(7) ? -1 : Convert.ToInt32(r.GetValue(7))
+                        }));
                     result.pasefPrecursorInfos = precursors.ToArray();
                 }
             }
@@ -135,6 +123,16 @@ namespace PluginRawBrukerTdf {
 
         private static double ToDouble(object o) {
             return o == null || o is DBNull ? double.NaN : Convert.ToDouble(o, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Runs the query and hands each row of its result to row.</summary>
+        private static void ForEachRow(SQLiteConnection conn, string sql, Action<SQLiteDataReader> row) {
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
+            using (SQLiteDataReader r = cmd.ExecuteReader()) {
+                while (r.Read()) {
+                    row(r);
+                }
+            }
         }
 
         private static bool HasTable(SQLiteConnection conn, string table) {

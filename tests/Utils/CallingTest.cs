@@ -50,7 +50,8 @@ namespace Tests.Utils
         /// At a position whose reference base is C, a second sample with 4 of 10 reads showing T
         /// calls one SNP (reference and alternative counts per sample); a 2-base deletion seen in
         /// 3 reads of that sample is called with the deleted bases from the genome. Positions
-        /// before the first gene are written at once as intergenic. A reference base N is never
+        /// before the first gene are written at once as intergenic; one inside the gene is written with
+        /// its transcript when the gene's cluster is flushed. A reference base N is never
         /// called; with a 50% frequency threshold neither allele qualifies.
         /// </summary>
         [Fact]
@@ -59,13 +60,15 @@ namespace Tests.Utils
             var records = new[]
             {
                 new PositionRecord(0, 2, new IPosition[] { Pileup("TTTTTTTT"), Pileup("TTTTTTTT") }),
-                new PositionRecord(0, 3, new IPosition[] { Pileup("CCCCCCCC"), Pileup("CCCCCCTTTT", new ushort[] { 2, 2, 2 }) })
+                new PositionRecord(0, 3, new IPosition[] { Pileup("CCCCCCCC"), Pileup("CCCCCCTTTT", new ushort[] { 2, 2, 2 }) }),
+                new PositionRecord(0, 209, new IPosition[] { Pileup("AAAAAAAA"), Pileup("AAAAAACCCC") })
             };
             Assert.Equal(new[]
             {
                 "Id\tChr\tPos\tRef\tAlt\tVariant Type\tTranscripts\ts0.ref\ts1.ref\ts0.alt\ts1.alt",
                 "r0\t1\t3\tC\tT\tSnp\tIntergenic\t8\t6\t0\t4",
-                "r1\t1\t3\tCGT\tC\tDel\tIntergenic\t8\t7\t0\t3"
+                "r1\t1\t3\tCGT\tC\tDel\tIntergenic\t8\t7\t0\t3",
+                "r2\t1\t209\tA\tC\tSnp\tRNA:g1:t1\t8\t6\t0\t4"
             }, Annotate(records, 8, 3, 0.2));
             Assert.Single(Annotate(records, 8, 3, 0.5));
         }

@@ -26,12 +26,9 @@ namespace MaxQuantLib.Forms {
         private readonly Dictionary<int, Parameters> groupParameters = new Dictionary<int, Parameters>();
         private CheckBox emailToggleButton;
         private Button stopButton;
-        private Thread performanceThread;
-        private Thread checkDoneThread;
-        private Thread checkMessageThread;
-        private volatile bool performanceRunning;
-        private volatile bool checkDoneRunning;
-        private volatile bool checkMessageRunning;
+        private readonly BackgroundLoop performanceLoop = new BackgroundLoop();
+        private readonly BackgroundLoop checkDoneLoop = new BackgroundLoop();
+        private readonly BackgroundLoop checkMessageLoop = new BackgroundLoop();
         private bool disabled;
 
         public IMaxQuantMainForm MainForm { get; set; }
@@ -872,27 +869,34 @@ namespace MaxQuantLib.Forms {
             return true;
         }
 
-        public void StartButton_OnClick(object sender, EventArgs e) {
+        /// <summary>
+        /// The jobs of the run, after the checks and with the parameters taken from the window; null when
+        /// a check fails or there is nothing to do (the user has been told).
+        /// </summary>
+        private List<WorkDispatcher> JobsToRun() {
             if (!CheckBeforeRun()) {
-                return;
+                return null;
             }
             UpdateParameters();
             List<WorkDispatcher> jobs = Runner.GetJobs();
             if (jobs == null || jobs.Count == 0) {
                 Message("There is nothing to do.");
+                return null;
+            }
+            return jobs;
+        }
+
+        public void StartButton_OnClick(object sender, EventArgs e) {
+            List<WorkDispatcher> jobs = JobsToRun();
+            if (jobs == null) {
                 return;
             }
             StartRun(0, jobs.Count - 1);
         }
 
         public void PartialProcessingButton_OnClick(object sender, EventArgs e) {
-            if (!CheckBeforeRun()) {
-                return;
-            }
-            UpdateParameters();
-            List<WorkDispatcher> jobs = Runner.GetJobs();
-            if (jobs == null || jobs.Count == 0) {
-                Message("There is nothing to do.");
+            List<WorkDispatcher> jobs = JobsToRun();
+            if (jobs == null) {
                 return;
             }
             Tuple<bool, int[]> choice = PartialProcessing(jobs);
@@ -978,18 +982,7 @@ namespace MaxQuantLib.Forms {
             disabled = true;
             MainForm?.DisableForm();
             DisableParameterPanels();
-            if (startButton != null) {
-                startButton.Enabled = false;
-            }
-            if (partialProcessingButton != null) {
-                partialProcessingButton.Enabled = false;
-            }
-            if (numUpDown != null) {
-                numUpDown.Enabled = false;
-            }
-            if (stopButton != null) {
-                stopButton.Enabled = true;
-            }
+            SetStartControlsEnabled(false);
         }
 
         public void Enable() {
@@ -999,17 +992,22 @@ namespace MaxQuantLib.Forms {
             disabled = false;
             MainForm?.EnableForm();
             EnableParameterPanels();
+            SetStartControlsEnabled(true);
+        }
+
+        /// <summary>The controls that start a run follow enabled; the stop button does the opposite.</summary>
+        private void SetStartControlsEnabled(bool enabled) {
             if (startButton != null) {
-                startButton.Enabled = true;
+                startButton.Enabled = enabled;
             }
             if (partialProcessingButton != null) {
-                partialProcessingButton.Enabled = true;
+                partialProcessingButton.Enabled = enabled;
             }
             if (numUpDown != null) {
-                numUpDown.Enabled = true;
+                numUpDown.Enabled = enabled;
             }
             if (stopButton != null) {
-                stopButton.Enabled = false;
+                stopButton.Enabled = !enabled;
             }
         }
 
@@ -1024,56 +1022,37 @@ namespace MaxQuantLib.Forms {
 
         // ---- background loops
 
-        private static Thread StartLoop(ThreadStart loop, string name) {
-            Thread t = new Thread(loop) {IsBackground = true, Name = name};
-            t.Start();
-            return t;
-        }
+        /// <summary>
+        /// A loop on a background thread that runs while Running is set; Start does nothing while it runs.
+        /// </summary>
+        private sealed class BackgroundLoop {
+            public volatile bool Running;
 
-        public void StartPerformanceTable() {
-            if (performanceRunning) {
-                return;
+            public void Start(ThreadStart loop, string name) {
+                if (Running) {
+                    return;
+                }
+                Running = true;
+                new Thread(loop) {IsBackground = true, Name = name}.Start();
             }
-            performanceRunning = true;
-            performanceThread = StartLoop(UpdatePerformanceTableLoop, "performance table");
-        }
 
-        public void StopPerformanceTable() {
-            performanceRunning = false;
-            performanceThread = null;
-        }
-
-        public void StartCheckDoneThread() {
-            if (checkDoneRunning) {
-                return;
+            public void Stop() {
+                Running = false;
             }
-            checkDoneRunning = true;
-            checkDoneThread = StartLoop(CheckDoneLoop, "check done");
         }
 
-        public void StopCheckDoneThread() {
-            checkDoneRunning = false;
-            checkDoneThread = null;
-        }
-
-        public void StartCheckMessageThread() {
-            if (checkMessageRunning) {
-                return;
-            }
-            checkMessageRunning = true;
-            checkMessageThread = StartLoop(CheckMessageLoop, "check messages");
-        }
-
-        public void StopCheckMessageThread() {
-            checkMessageRunning = false;
-            checkMessageThread = null;
-        }
+        public void StartPerformanceTable() => performanceLoop.Start(UpdatePerformanceTableLoop, "performance table");
+        public void StopPerformanceTable() => performanceLoop.Stop();
+        public void StartCheckDoneThread() => checkDoneLoop.Start(CheckDoneLoop, "check done");
+        public void StopCheckDoneThread() => checkDoneLoop.Stop();
+        public void StartCheckMessageThread() => checkMessageLoop.Start(CheckMessageLoop, "check messages");
+        public void StopCheckMessageThread() => checkMessageLoop.Stop();
 
         /// <summary>
         /// Redraws the process table once a second while it runs.
         /// </summary>
         public void UpdatePerformanceTableLoop() {
-            while (performanceRunning) {
+            while (performanceLoop.Running) {
                 try {
                     OnUi(() => processTableView?.Invalidate(true));
                 } catch (Exception) {
@@ -1088,13 +1067,13 @@ namespace MaxQuantLib.Forms {
         /// Waits for the end of the run, then gives the window back to the user.
         /// </summary>
         public void CheckDoneLoop() {
-            while (checkDoneRunning) {
+            while (checkDoneLoop.Running) {
                 Thread.Sleep(500);
                 IWorkflowRunner runner = Runner;
                 if (runner == null || runner.IsProcessing) {
                     continue;
                 }
-                checkDoneRunning = false;
+                checkDoneLoop.Running = false;
                 try {
                     OnUi(() => {
                         StopPerformanceTable();
@@ -1114,7 +1093,7 @@ namespace MaxQuantLib.Forms {
         /// Shows the messages of the run as they come.
         /// </summary>
         public void CheckMessageLoop() {
-            while (checkMessageRunning) {
+            while (checkMessageLoop.Running) {
                 string message = Runner?.PollMessage();
                 if (string.IsNullOrEmpty(message)) {
                     Thread.Sleep(500);

@@ -109,66 +109,44 @@ namespace MaxQuantLib.Forms {
         public Color2 LineColor {
             get => bottomAxis.ForeColor;
             set {
-                bottomAxis.ForeColor = value;
-                leftAxis.ForeColor = value;
+                SetOnAxes(a => a.ForeColor = value);
                 pane.ForeColor = value;
             }
         }
 
         public float LineWidth {
             get => bottomAxis.LineWidth;
-            set {
-                bottomAxis.LineWidth = value;
-                leftAxis.LineWidth = value;
-            }
+            set => SetOnAxes(a => a.LineWidth = value);
         }
 
         public int MajorTickLength {
             get => bottomAxis.MajorTickLength;
-            set {
-                bottomAxis.MajorTickLength = value;
-                leftAxis.MajorTickLength = value;
-            }
+            set => SetOnAxes(a => a.MajorTickLength = value);
         }
 
         public int MinorTickLength {
             get => bottomAxis.MinorTickLength;
-            set {
-                bottomAxis.MinorTickLength = value;
-                leftAxis.MinorTickLength = value;
-            }
+            set => SetOnAxes(a => a.MinorTickLength = value);
         }
 
         public float MajorTickLineWidth {
             get => bottomAxis.MajorTickLineWidth;
-            set {
-                bottomAxis.MajorTickLineWidth = value;
-                leftAxis.MajorTickLineWidth = value;
-            }
+            set => SetOnAxes(a => a.MajorTickLineWidth = value);
         }
 
         public float MinorTickLineWidth {
             get => bottomAxis.MinorTickLineWidth;
-            set {
-                bottomAxis.MinorTickLineWidth = value;
-                leftAxis.MinorTickLineWidth = value;
-            }
+            set => SetOnAxes(a => a.MinorTickLineWidth = value);
         }
 
         public Font2 NumbersFont {
             get => bottomAxis.numbersFont;
-            set {
-                bottomAxis.numbersFont = value;
-                leftAxis.numbersFont = value;
-            }
+            set => SetOnAxes(a => a.numbersFont = value);
         }
 
         public Font2 LabelFont {
             get => bottomAxis.labelFont;
-            set {
-                bottomAxis.labelFont = value;
-                leftAxis.labelFont = value;
-            }
+            set => SetOnAxes(a => a.labelFont = value);
         }
 
         public string XLabel {
@@ -181,19 +159,19 @@ namespace MaxQuantLib.Forms {
             set => leftAxis.Text = value;
         }
 
-        public void SelectStyleSticks() {
-            style = Style.Sticks;
+        public void SelectStyleSticks() => SelectStyle(Style.Sticks);
+        public void SelectStyleLines() => SelectStyle(Style.Lines);
+        public void SelectStyleLinesAndPoints() => SelectStyle(Style.LinesAndPoints);
+
+        private void SelectStyle(Style s) {
+            style = s;
             InvalidatePlot();
         }
 
-        public void SelectStyleLines() {
-            style = Style.Lines;
-            InvalidatePlot();
-        }
-
-        public void SelectStyleLinesAndPoints() {
-            style = Style.LinesAndPoints;
-            InvalidatePlot();
+        /// <summary>Applies a setting to both axes alike.</summary>
+        private void SetOnAxes(Action<NumericAxisView> set) {
+            set(bottomAxis);
+            set(leftAxis);
         }
 
         public double GetMinX() => bottomAxis.ZoomMin;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Text;
 using BaseLib.Param;
 using BaseLibS.Mol;
 using BaseLibS.Param;
@@ -14,8 +12,9 @@ namespace MaxQuantPLib.AndromedaConf {
 	/// <summary>
 	/// Reads, writes and edits the four search-engine configuration tables (modifications, proteases,
 	/// sequence databases, cross-linkers). Each table is kept as a tab-separated text file with a
-	/// header line in the "andromeda" folder of the configuration path. While no file has been saved
-	/// yet, a table starts from the built-in definitions of <see cref="Tables"/>.
+	/// header line in the "andromeda" folder of the configuration path (<see cref="SearchTableFiles"/>,
+	/// which <see cref="Tables"/> reads too). While no file has been saved yet, a table starts from
+	/// the current entries of <see cref="Tables"/>, i.e. the built-in definitions.
 	/// </summary>
 	public static class AndromedaConfigUtil {
 		private enum Kind {
@@ -80,7 +79,7 @@ namespace MaxQuantPLib.AndromedaConf {
 			new Column("Composition", Kind.Text, 140), new Column("Delta mass", Kind.Computed, 90),
 			new Column("Position", Kind.Choice, 90, positions), new Column("Type", Kind.Choice, 90, modTypes),
 			new Column("Amino acids", Kind.Text, 80), new Column("Neutral losses", Kind.Text, 140),
-			new Column("Diagnostic peaks", Kind.Text, 140)
+			new Column("Diagnostic peaks", Kind.Text, 140), new Column("TMT-like correction", Kind.Bool, 60)
 		};
 
 		private static readonly Column[] proteaseColumns = {
@@ -106,81 +105,31 @@ namespace MaxQuantPLib.AndromedaConf {
 			new Column("Cleaved composition long", Kind.Text, 120), new Column("Linked mass", Kind.Computed, 80)
 		};
 
-		public static string ConfigFolder => Path.Combine(FileUtils.GetConfigPath(), "andromeda");
-
-		private static string GetFile(string name) {
-			return Path.Combine(ConfigFolder, name + ".txt");
-		}
-
 		//------------------------------------------------------ reading
 
 		public static DataTable2 ReadModificationsTable() {
-			return Read("Modifications", modificationColumns, table => {
-				foreach (Modification m in Tables.ModificationList) {
-					DataRow2 row = NewDefaultRow(table);
-					row["Name"] = m.Name;
-					row["Description"] = m.Description ?? m.Name;
-					row["Composition"] = m.Composition;
-					row["Position"] = m.Position.ToString();
-					row["Type"] = m.ModificationType.ToString();
-					row["Amino acids"] = new string(m.Sites.Select(s => s.Aa).ToArray());
-					row["Neutral losses"] = string.Join(";", m.Sites.Where(s => s.HasNeutralLoss)
-						.SelectMany(s => s.neutralloss_collection.Select(l => s.Aa + ":" + l.Composition)));
-					row["Diagnostic peaks"] = string.Join(";", m.Sites.Where(s => s.HasDiagnosticPeak)
-						.SelectMany(s => s.diagnostic_collection.Select(p => s.Aa + ":" + p.Composition)));
-					Recalculate(row, modificationColumns);
-					table.AddRow(row);
-				}
-			});
+			return Read(SearchTableFiles.modifications, modificationColumns,
+				() => Tables.ModificationList.Select(SearchTableFiles.ToRow));
 		}
 
 		public static DataTable2 ReadProteasesTable() {
-			return Read("Proteases", proteaseColumns, table => {
-				foreach (Enzyme e in Tables.Enzymes.Values) {
-					DataRow2 row = NewDefaultRow(table);
-					row["Name"] = e.Name;
-					row["Description"] = e.Description;
-					row["Cleave after"] = e.CleaveAfter;
-					row["Not before"] = e.NotBefore;
-					row["Cleave before"] = e.CleaveBefore;
-					row["Not after"] = e.NotAfter;
-					table.AddRow(row);
-				}
-			});
+			return Read(SearchTableFiles.proteases, proteaseColumns, () => Tables.Enzymes.Values.Select(SearchTableFiles.ToRow));
 		}
 
 		public static DataTable2 ReadDatabaseTable() {
-			return Read("Databases", databaseColumns, table => {
-				DataRow2 row = NewDefaultRow(table);
-				row["Name"] = "contaminants.fasta";
-				row["Identifier parse rule"] = FileUtils.GetContaminantParseRule();
-				row["Description parse rule"] = FastaFileInfo.defaultDescriptionParseRule;
-				row["Source"] = "Common contaminants";
-				table.AddRow(row);
+			return Read(SearchTableFiles.databases, databaseColumns, () => new[] {
+				new Dictionary<string, string> {
+					{"Name", "contaminants.fasta"},
+					{"Identifier parse rule", FileUtils.GetContaminantParseRule()},
+					{"Description parse rule", FastaFileInfo.defaultDescriptionParseRule},
+					{"Source", "Common contaminants"}
+				}
 			});
 		}
 
 		public static DataTable2 ReadCrosslinkTable() {
-			return Read("Crosslinks", crosslinkColumns, table => {
-				foreach (CrossLinker c in Tables.CrossLinkers.Values) {
-					DataRow2 row = NewDefaultRow(table);
-					row["Name"] = c.Name;
-					row["Specificity 1"] = c.Specificity1;
-					row["Protein N-term 1"] = c.DoesCrosslinkProteinNterm1;
-					row["Protein C-term 1"] = c.DoesCrosslinkProteinCterm1;
-					row["Specificity 2"] = c.Specificity2;
-					row["Protein N-term 2"] = c.DoesCrosslinkProteinNterm2;
-					row["Protein C-term 2"] = c.DoesCrosslinkProteinCterm2;
-					row["Linked composition"] = c.LinkedComposition;
-					row["Saturated composition"] = c.SaturatedComposition;
-					row["Unsaturated composition"] = c.UnsaturatedComposition;
-					row["Cleavable"] = c.IsCleavable;
-					row["Cleaved composition short"] = c.CleavedCompositionShort ?? "";
-					row["Cleaved composition long"] = c.CleavedCompositionLong ?? "";
-					Recalculate(row, crosslinkColumns);
-					table.AddRow(row);
-				}
-			});
+			return Read(SearchTableFiles.crosslinks, crosslinkColumns,
+				() => Tables.CrossLinkers.Values.Select(SearchTableFiles.ToRow));
 		}
 
 		private static DataTable2 CreateTable(string name, Column[] columns) {
@@ -192,34 +141,22 @@ namespace MaxQuantPLib.AndromedaConf {
 		}
 
 		/// <summary>
-		/// The saved file where there is one, else the built-in rows that fillDefaults adds.
+		/// The saved file where there is one, else the built-in rows that defaults gives.
 		/// </summary>
-		private static DataTable2 Read(string name, Column[] columns, Action<DataTable2> fillDefaults) {
+		private static DataTable2 Read(string name, Column[] columns,
+			Func<IEnumerable<Dictionary<string, string>>> defaults) {
 			DataTable2 table = CreateTable(name, columns);
-			string file = GetFile(name);
-			if (!File.Exists(file)) {
-				fillDefaults(table);
-				return table;
-			}
 			Column[] all = columns.Concat(audit).ToArray();
-			using (StreamReader reader = new StreamReader(file, Encoding.UTF8)) {
-				string[] header = (reader.ReadLine() ?? "").Split('\t');
-				string line;
-				while ((line = reader.ReadLine()) != null) {
-					if (line.Length == 0) {
-						continue;
+			IEnumerable<Dictionary<string, string>> rows = SearchTableFiles.Read(name) ?? defaults();
+			foreach (Dictionary<string, string> cells in rows) {
+				DataRow2 row = NewDefaultRow(table);
+				foreach (Column c in all) {
+					if (cells.TryGetValue(c.name, out string s)) {
+						row[c.name] = Parse(c, s);
 					}
-					string[] items = line.Split('\t');
-					DataRow2 row = NewDefaultRow(table);
-					for (int i = 0; i < header.Length && i < items.Length; i++) {
-						Column c = all.FirstOrDefault(x => x.name == header[i]);
-						if (c != null) {
-							row[c.name] = Parse(c, Unescape(items[i]));
-						}
-					}
-					Recalculate(row, columns);
-					table.AddRow(row);
 				}
+				Recalculate(row, columns);
+				table.AddRow(row);
 			}
 			return table;
 		}
@@ -227,30 +164,30 @@ namespace MaxQuantPLib.AndromedaConf {
 		//------------------------------------------------------ saving
 
 		public static void SaveModificationsTable(DataTable2 table) {
-			Save("Modifications", modificationColumns, table);
+			Save(SearchTableFiles.modifications, modificationColumns, table);
 		}
 
 		public static void SaveProteasesTable(DataTable2 table) {
-			Save("Proteases", proteaseColumns, table);
+			Save(SearchTableFiles.proteases, proteaseColumns, table);
 		}
 
 		public static void SaveDatabaseTable(DataTable2 table) {
-			Save("Databases", databaseColumns, table);
+			Save(SearchTableFiles.databases, databaseColumns, table);
 		}
 
 		public static void SaveCrosslinkTable(DataTable2 table) {
-			Save("Crosslinks", crosslinkColumns, table);
+			Save(SearchTableFiles.crosslinks, crosslinkColumns, table);
 		}
 
+		/// <summary>
+		/// Writes the table and makes <see cref="Tables"/> take up the saved modifications, proteases
+		/// and cross-linkers.
+		/// </summary>
 		private static void Save(string name, Column[] columns, DataTable2 table) {
-			Directory.CreateDirectory(ConfigFolder);
 			Column[] all = columns.Concat(audit).ToArray();
-			using (StreamWriter writer = new StreamWriter(GetFile(name), false, new UTF8Encoding(false))) {
-				writer.WriteLine(string.Join("\t", all.Select(c => c.name)));
-				foreach (DataRow2 row in table.Rows) {
-					writer.WriteLine(string.Join("\t", all.Select(c => Escape(Format(row[c.name])))));
-				}
-			}
+			SearchTableFiles.Write(name, all.Select(c => c.name).ToArray(),
+				table.Rows.Select(row => all.Select(c => Format(row[c.name])).ToArray()));
+			Tables.Reload();
 		}
 
 		private static string Format(object value) {
@@ -267,7 +204,7 @@ namespace MaxQuantPLib.AndromedaConf {
 		private static object Parse(Column c, string s) {
 			switch (c.kind) {
 				case Kind.Bool:
-					return s.Equals("true", StringComparison.OrdinalIgnoreCase) || s == "1";
+					return SearchTableFiles.ParseBool(s);
 				case Kind.Integer:
 					return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;
 				case Kind.Number:
@@ -296,24 +233,6 @@ namespace MaxQuantPLib.AndromedaConf {
 				return t.ToString();
 			}
 			return s;
-		}
-
-		// Tabs and line breaks inside a cell would break the line-per-row format.
-		private static string Escape(string s) {
-			return s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "");
-		}
-
-		private static string Unescape(string s) {
-			StringBuilder sb = new StringBuilder(s.Length);
-			for (int i = 0; i < s.Length; i++) {
-				if (s[i] == '\\' && i + 1 < s.Length) {
-					char n = s[++i];
-					sb.Append(n == 't' ? '\t' : n == 'n' ? '\n' : n);
-				} else {
-					sb.Append(s[i]);
-				}
-			}
-			return sb.ToString();
 		}
 
 		//------------------------------------------------------ new rows

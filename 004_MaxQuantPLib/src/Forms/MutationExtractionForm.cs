@@ -1086,7 +1086,8 @@ namespace MaxQuantPLib.Forms
             this.Controls.Add(this.StartButton);
             this.Controls.Add(this.NumberOfThreadsGroupBox);
             this.Controls.Add(this.menuStrip);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            // The form's .resx with its icon is not part of the sources; the library's icon is used.
+            this.Icon = MaxQuantPLib.Properties.Resources.Icon;
             this.MainMenuStrip = this.menuStrip;
             this.MaximizeBox = false;
             this.MaximumSize = new System.Drawing.Size(497, 475);

@@ -243,7 +243,7 @@ namespace MaxQuantPLibS.Features {
                         for (int p = 0; p < lc.PartitionCount; p++) {
                             for (int iso = -maxTolerance; iso <= maxTolerance; iso++) {
                                 double target = mass[a] + lc.GetMassDiff(p) + nterm + iso * isoDiff;
-                                int lo = LowerBound(sortedMass, target - tol);
+                                int lo = ArrayUtils.LowerBound(sortedMass, target - tol);
                                 for (int q = lo; q < n && sortedMass[q] <= target + tol; q++) {
                                     int b = order[q];
                                     if (b == a) {
@@ -287,7 +287,7 @@ namespace MaxQuantPLibS.Features {
                 bool hasB = clusterToGroup.TryGetValue(c.b, out int gb);
                 int bStart = getIsotopeCluster(ids[c.b]).IsotopePatternStart + c.isoShift;
                 if (!hasA && !hasB) {
-                    int[] members = Fill(nstates, -1);
+                    int[] members = ArrayUtils.FillArray(-1, nstates);
                     int[] starts = new int[nstates];
                     int[] shifts = new int[nstates];
                     members[c.sa] = c.a;
@@ -352,27 +352,6 @@ namespace MaxQuantPLibS.Features {
             LabelCombinations lc = pairs[s][0];
             return lc.CalcDiff2(counts).MonoIsotopicMass - lc.CalcDiff1(counts).MonoIsotopicMass + ntermDelta[s] -
                    ntermDelta[0];
-        }
-
-        private static int[] Fill(int n, int value) {
-            int[] x = new int[n];
-            for (int i = 0; i < n; i++) {
-                x[i] = value;
-            }
-            return x;
-        }
-
-        private static int LowerBound(double[] x, double v) {
-            int lo = 0, hi = x.Length;
-            while (lo < hi) {
-                int mid = (lo + hi) / 2;
-                if (x[mid] < v) {
-                    lo = mid + 1;
-                } else {
-                    hi = mid;
-                }
-            }
-            return lo;
         }
 
         /// <summary>Cosine of the two clusters' intensities at equal isotope numbers (member j is isotope j + start).</summary>

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using BaseLibS.Util;
 
 namespace MaxQuantPLibS.ProteinTasks {
     /// <summary>
@@ -21,11 +22,11 @@ namespace MaxQuantPLibS.ProteinTasks {
         }
 
         public TmpProteinGroup(BinaryReader reader) {
-            ProteinIds = ReadStrings(reader);
-            PeptideSequences = ReadStrings(reader);
+            ProteinIds = FileUtils.ReadStringArray(reader);
+            PeptideSequences = FileUtils.ReadStringArray(reader);
             Mutated = reader.ReadBytes(reader.ReadInt32());
-            MutationNames = ReadStrings(reader);
-            foreach (string s in ReadStrings(reader)) {
+            MutationNames = FileUtils.ReadStringArray(reader);
+            foreach (string s in FileUtils.ReadStringArray(reader)) {
                 razorPeptides.Add(s);
             }
         }
@@ -55,27 +56,12 @@ namespace MaxQuantPLibS.ProteinTasks {
         }
 
         public void Write(BinaryWriter writer) {
-            WriteStrings(ProteinIds, writer);
-            WriteStrings(PeptideSequences, writer);
+            FileUtils.Write(ProteinIds, writer);
+            FileUtils.Write(PeptideSequences, writer);
             writer.Write(Mutated.Length);
             writer.Write(Mutated);
-            WriteStrings(MutationNames, writer);
-            WriteStrings(new List<string>(razorPeptides).ToArray(), writer);
-        }
-
-        private static void WriteStrings(string[] s, BinaryWriter writer) {
-            writer.Write(s.Length);
-            foreach (string x in s) {
-                writer.Write(x ?? "");
-            }
-        }
-
-        private static string[] ReadStrings(BinaryReader reader) {
-            string[] result = new string[reader.ReadInt32()];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = reader.ReadString();
-            }
-            return result;
+            FileUtils.Write(MutationNames, writer);
+            FileUtils.Write(new List<string>(razorPeptides).ToArray(), writer);
         }
     }
 }

@@ -4,51 +4,15 @@ using BaseLibS.Util;
 
 namespace BaseLibS.Data {
 	/// <summary>
-	/// An array kept in a file of its own: setting <see cref="Data"/> writes the file, reading it
-	/// loads the file on first use. <see cref="Dispose"/> drops the copy in memory. Element types:
+	/// An array kept in a file of its own (see <see cref="PersistentArrayBase{T}"/>). Element types:
 	/// int, long, float, double, bool, byte, string and int[].
 	/// </summary>
-	public class PersistentArray<T> : IDisposable {
-		private T[] data;
-
+	public class PersistentArray<T> : PersistentArrayBase<T> {
 		/// <param name="name">The file name; <see cref="PrependPath"/> puts the folder or path prefix before it.</param>
-		public PersistentArray(string name) {
-			Path = name;
+		public PersistentArray(string name) : base(name) {
 		}
 
-		public string Path { get; private set; }
-
-		public void PrependPath(string prefix) {
-			Path = prefix + Path;
-		}
-
-		public bool Exists => data != null || File.Exists(Path);
-
-		public T[] Data {
-			get {
-				if (data == null && File.Exists(Path)) {
-					using (BinaryReader reader = FileUtils.GetBinaryReader(Path)) {
-						data = Read(reader);
-					}
-				}
-				return data;
-			}
-			set {
-				data = value;
-				if (value == null) {
-					return;
-				}
-				using (BinaryWriter writer = FileUtils.GetBinaryWriter(Path)) {
-					Write(value, writer);
-				}
-			}
-		}
-
-		public void Dispose() {
-			data = null;
-		}
-
-		private static void Write(T[] x, BinaryWriter writer) {
+		protected override void WriteData(T[] x, BinaryWriter writer) {
 			switch (x) {
 				case int[] a:
 					FileUtils.Write(a, writer);
@@ -79,7 +43,7 @@ namespace BaseLibS.Data {
 			}
 		}
 
-		private static T[] Read(BinaryReader reader) {
+		protected override T[] ReadData(BinaryReader reader) {
 			Type t = typeof(T);
 			object result;
 			if (t == typeof(int)) {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using BaseLibS.Num;
 using BaseLibS.Util;
 
 namespace BaseLibS.Data {
@@ -8,44 +9,12 @@ namespace BaseLibS.Data {
 	/// the values as floats where every value survives that exactly (half the size), else as doubles:
 	/// a flag byte (1 = floats, 0 = doubles) followed by the array.
 	/// </summary>
-	public class PersistentHybridArray : IDisposable {
-		private double[] data;
-
-		public PersistentHybridArray(string name) {
-			Path = name;
+	public class PersistentHybridArray : PersistentArrayBase<double> {
+		public PersistentHybridArray(string name) : base(name) {
 		}
 
-		public string Path { get; private set; }
-
-		public void PrependPath(string prefix) {
-			Path = prefix + Path;
-		}
-
-		public bool Exists => data != null || File.Exists(Path);
-
-		public double[] Data {
-			get {
-				if (data == null && File.Exists(Path)) {
-					using (BinaryReader reader = FileUtils.GetBinaryReader(Path)) {
-						data = Read(reader);
-					}
-				}
-				return data;
-			}
-			set {
-				data = value;
-				if (value == null) {
-					return;
-				}
-				using (BinaryWriter writer = FileUtils.GetBinaryWriter(Path)) {
-					Write(value, writer);
-				}
-			}
-		}
-
-		public void Dispose() {
-			data = null;
-		}
+		protected override double[] ReadData(BinaryReader reader) => Read(reader);
+		protected override void WriteData(double[] x, BinaryWriter writer) => Write(x, writer);
 
 		public static void Write(double[] x, BinaryWriter writer) {
 			bool asFloat = true;
@@ -57,11 +26,7 @@ namespace BaseLibS.Data {
 			}
 			writer.Write(asFloat);
 			if (asFloat) {
-				float[] f = new float[x.Length];
-				for (int i = 0; i < x.Length; i++) {
-					f[i] = (float) x[i];
-				}
-				FileUtils.Write(f, writer);
+				FileUtils.Write(ArrayUtils.ToFloats(x), writer);
 			} else {
 				FileUtils.Write(x, writer);
 			}
@@ -71,12 +36,7 @@ namespace BaseLibS.Data {
 			if (!reader.ReadBoolean()) {
 				return FileUtils.ReadDoubleArray(reader);
 			}
-			float[] f = FileUtils.ReadFloatArray(reader);
-			double[] result = new double[f.Length];
-			for (int i = 0; i < f.Length; i++) {
-				result[i] = f[i];
-			}
-			return result;
+			return FileUtils.ReadFloatArray(reader).ToDoubles();
 		}
 	}
 }

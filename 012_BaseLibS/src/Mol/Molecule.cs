@@ -33,24 +33,16 @@ namespace BaseLibS.Mol {
             AtomCount = atomCount;
         }
 
-        public double MonoIsotopicMass {
-            get {
-                double m = 0;
-                for (int i = 0; i < AtomCount.Length; i++) {
-                    m += AtomCount[i] * ChemElements.Elements[i].MonoIsotopicMass;
-                }
-                return m;
-            }
-        }
+        public double MonoIsotopicMass => SumOverAtoms(e => e.MonoIsotopicMass);
+        public double AverageMass => SumOverAtoms(e => e.AverageMass);
 
-        public double AverageMass {
-            get {
-                double m = 0;
-                for (int i = 0; i < AtomCount.Length; i++) {
-                    m += AtomCount[i] * ChemElements.Elements[i].AverageMass;
-                }
-                return m;
+        /// <summary>Sum over the atoms of the given mass of each atom's element.</summary>
+        private double SumOverAtoms(Func<ChemElement, double> mass) {
+            double m = 0;
+            for (int i = 0; i < AtomCount.Length; i++) {
+                m += AtomCount[i] * mass(ChemElements.Elements[i]);
             }
+            return m;
         }
 
         public int CountAtoms(string symbol) {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using BaseLibS.Parse.Uniprot;
+using BaseLibS.Util;
 
 namespace BaseLibS.Mol {
     // What is known about one protein beyond its sequence. Names come from the fasta header
@@ -64,12 +65,12 @@ namespace BaseLibS.Mol {
             ProteinName = reader.ReadString();
             GeneName = reader.ReadString();
             IsReviewed = reader.ReadBoolean();
-            ModTypesPsp = ReadStrings(reader);
-            ModPosPsp = ReadInts(reader);
-            PfamIds = ReadStrings(reader);
-            PfamNames = ReadStrings(reader);
-            PfamStart = ReadInts(reader);
-            PfamEnd = ReadInts(reader);
+            ModTypesPsp = FileUtils.ReadStringArray(reader);
+            ModPosPsp = FileUtils.ReadInt32Array(reader);
+            PfamIds = FileUtils.ReadStringArray(reader);
+            PfamNames = FileUtils.ReadStringArray(reader);
+            PfamStart = FileUtils.ReadInt32Array(reader);
+            PfamEnd = FileUtils.ReadInt32Array(reader);
         }
 
         // Features are not written; they are re-attached from the annotation source.
@@ -80,44 +81,21 @@ namespace BaseLibS.Mol {
             writer.Write(GeneName);
             writer.Write(IsReviewed);
             WriteStrings(writer, ModTypesPsp);
-            WriteInts(writer, ModPosPsp);
+            FileUtils.Write(ModPosPsp, writer);
             WriteStrings(writer, PfamIds);
             WriteStrings(writer, PfamNames);
-            WriteInts(writer, PfamStart);
-            WriteInts(writer, PfamEnd);
+            FileUtils.Write(PfamStart, writer);
+            FileUtils.Write(PfamEnd, writer);
         }
 
         public bool HasProteinNames => !string.IsNullOrEmpty(ProteinName);
         public bool HasGeneNames => !string.IsNullOrEmpty(GeneName);
         public bool HasKnownMods => ModPosPsp.Length > 0;
 
-        private static string[] ReadStrings(BinaryReader reader) {
-            string[] result = new string[reader.ReadInt32()];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = reader.ReadString();
-            }
-            return result;
-        }
-
-        private static int[] ReadInts(BinaryReader reader) {
-            int[] result = new int[reader.ReadInt32()];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = reader.ReadInt32();
-            }
-            return result;
-        }
-
         private static void WriteStrings(BinaryWriter writer, string[] x) {
             writer.Write(x.Length);
             foreach (string s in x) {
                 writer.Write(s);
-            }
-        }
-
-        private static void WriteInts(BinaryWriter writer, int[] x) {
-            writer.Write(x.Length);
-            foreach (int i in x) {
-                writer.Write(i);
             }
         }
     }

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
-    // The built-in tables of modifications, proteases and cross-linkers. Compositions are
-    // deltas in the element notation of ChemElements; masses follow from them.
+    // The tables of modifications, proteases and cross-linkers: the saved configuration tables
+    // where there are any, else the built-in ones. Compositions are deltas in the element
+    // notation of ChemElements; masses follow from them.
     public static class Tables {
         private const ModificationPosition anywhere = ModificationPosition.anywhere;
         private const ModificationPosition anyNterm = ModificationPosition.anyNterm;
@@ -15,44 +16,81 @@ namespace BaseLibS.Mol {
         private static readonly NeutralLoss phosphoLoss = new NeutralLoss("H3PO4", "p", "H(3) O(4) P");
         private static readonly NeutralLoss oxidationLoss = new NeutralLoss("CH4SO", "ox", "C H(4) O S");
 
-        public static readonly Modification[] ModificationList = CreateModifications();
+        public static Modification[] ModificationList { get; private set; }
+        public static Dictionary<string, Modification> Modifications { get; private set; }
+        public static Dictionary<string, Modification> IsobaricLabelModifications { get; private set; }
+        public static Dictionary<string, Enzyme> Enzymes { get; private set; }
+        public static Dictionary<string, CrossLinker> CrossLinkers { get; private set; }
 
-        public static readonly Dictionary<string, Modification> Modifications =
-            ModificationList.ToDictionary(m => m.Name, m => m);
+        static Tables() {
+            Reload();
+        }
 
-        public static readonly Dictionary<string, Modification> IsobaricLabelModifications = ModificationList
-            .Where(m => m.ModificationType == ModificationType.IsobaricLabel).ToDictionary(m => m.Name, m => m);
+        // Takes each table from its saved file in the configuration folder (SearchTableFiles)
+        // where there is one, else from the built-in definitions. Called again when the
+        // configuration tab saves a table.
+        public static void Reload() {
+            Modification[] mods = SearchTableFiles.Read(SearchTableFiles.modifications)
+                ?.Select(SearchTableFiles.ToModification).ToArray() ?? CreateModifications();
+            for (int i = 0; i < mods.Length; i++) {
+                mods[i].Index = (ushort)i;
+            }
+            Enzyme[] enzymes = SearchTableFiles.Read(SearchTableFiles.proteases)
+                ?.Select(SearchTableFiles.ToEnzyme).ToArray() ?? CreateEnzymes();
+            CrossLinker[] crossLinkers = SearchTableFiles.Read(SearchTableFiles.crosslinks)
+                ?.Select(SearchTableFiles.ToCrossLinker).ToArray() ?? CreateCrossLinkers();
+            ModificationList = mods;
+            Modifications = ByName(mods, m => m.Name);
+            IsobaricLabelModifications = ByName(mods.Where(m => m.ModificationType == ModificationType.IsobaricLabel),
+                m => m.Name);
+            Enzymes = ByName(enzymes, e => e.Name);
+            CrossLinkers = ByName(crossLinkers, c => c.Name);
+        }
 
-        public static readonly Dictionary<string, Enzyme> Enzymes = new[] {
-            new Enzyme("Trypsin/P", "C-terminal to K and R", "KR", "", "", ""),
-            new Enzyme("Trypsin", "C-terminal to K and R, not before P", "KR", "P", "", ""),
-            new Enzyme("LysC/P", "C-terminal to K", "K", "", "", ""),
-            new Enzyme("LysC", "C-terminal to K, not before P", "K", "P", "", ""),
-            new Enzyme("LysN", "N-terminal to K", "", "", "K", ""),
-            new Enzyme("ArgC", "C-terminal to R, not before P", "R", "P", "", ""),
-            new Enzyme("AspC", "C-terminal to D", "D", "", "", ""),
-            new Enzyme("AspN", "N-terminal to D", "", "", "D", ""),
-            new Enzyme("GluC", "C-terminal to E", "E", "", "", ""),
-            new Enzyme("GluN", "N-terminal to E", "", "", "E", ""),
-            new Enzyme("Chymotrypsin", "C-terminal to F, Y, W and L, not before P", "FYWL", "P", "", ""),
-            new Enzyme("Chymotrypsin+", "C-terminal to F, Y, W, L and M", "FYWLM", "", "", ""),
-            new Enzyme("CNBr", "C-terminal to M", "M", "", "", ""),
-            new Enzyme("Pepsin", "C-terminal to F and L", "FL", "", "", ""),
-        }.ToDictionary(e => e.Name, e => e);
+        // A name saved twice keeps its last entry.
+        private static Dictionary<string, T> ByName<T>(IEnumerable<T> items, Func<T, string> name) {
+            Dictionary<string, T> result = new Dictionary<string, T>();
+            foreach (T item in items) {
+                result[name(item)] = item;
+            }
+            return result;
+        }
 
-        public static readonly Dictionary<string, CrossLinker> CrossLinkers = new[] {
-            new CrossLinker("DSS", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
-                "C(8) H(10) O(2)"),
-            new CrossLinker("BS3", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
-                "C(8) H(10) O(2)"),
-            new CrossLinker("DSSO", "KSTY", true, false, "KSTY", true, false, "C(6) H(6) O(3) S", "C(6) H(8) O(4) S",
-                "C(6) H(6) O(3) S", "C(3) H(2) O", "C(3) H(4) O(2) S"),
-            new CrossLinker("DSBU", "KSTY", true, false, "KSTY", true, false, "C(9) H(14) N(2) O(3)",
-                "C(9) H(16) N(2) O(4)", "C(9) H(14) N(2) O(3)", "C(4) H(7) N O", "C(5) H(5) N O(2)"),
-            new CrossLinker("PhoX", "K", true, false, "K", true, false, "C(8) H(3) O(5) P", "C(8) H(5) O(6) P",
-                "C(8) H(3) O(5) P"),
-        }.ToDictionary(c => c.Name, c => c);
+        private static Enzyme[] CreateEnzymes() {
+            return new[] {
+                new Enzyme("Trypsin/P", "C-terminal to K and R", "KR", "", "", ""),
+                new Enzyme("Trypsin", "C-terminal to K and R, not before P", "KR", "P", "", ""),
+                new Enzyme("LysC/P", "C-terminal to K", "K", "", "", ""),
+                new Enzyme("LysC", "C-terminal to K, not before P", "K", "P", "", ""),
+                new Enzyme("LysN", "N-terminal to K", "", "", "K", ""),
+                new Enzyme("ArgC", "C-terminal to R, not before P", "R", "P", "", ""),
+                new Enzyme("AspC", "C-terminal to D", "D", "", "", ""),
+                new Enzyme("AspN", "N-terminal to D", "", "", "D", ""),
+                new Enzyme("GluC", "C-terminal to E", "E", "", "", ""),
+                new Enzyme("GluN", "N-terminal to E", "", "", "E", ""),
+                new Enzyme("Chymotrypsin", "C-terminal to F, Y, W and L, not before P", "FYWL", "P", "", ""),
+                new Enzyme("Chymotrypsin+", "C-terminal to F, Y, W, L and M", "FYWLM", "", "", ""),
+                new Enzyme("CNBr", "C-terminal to M", "M", "", "", ""),
+                new Enzyme("Pepsin", "C-terminal to F and L", "FL", "", "", ""),
+            };
+        }
 
+        private static CrossLinker[] CreateCrossLinkers() {
+            return new[] {
+                new CrossLinker("DSS", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
+                    "C(8) H(10) O(2)"),
+                new CrossLinker("BS3", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
+                    "C(8) H(10) O(2)"),
+                new CrossLinker("DSSO", "KSTY", true, false, "KSTY", true, false, "C(6) H(6) O(3) S", "C(6) H(8) O(4) S",
+                    "C(6) H(6) O(3) S", "C(3) H(2) O", "C(3) H(4) O(2) S"),
+                new CrossLinker("DSBU", "KSTY", true, false, "KSTY", true, false, "C(9) H(14) N(2) O(3)",
+                    "C(9) H(16) N(2) O(4)", "C(9) H(14) N(2) O(3)", "C(4) H(7) N O", "C(5) H(5) N O(2)"),
+                new CrossLinker("PhoX", "K", true, false, "K", true, false, "C(8) H(3) O(5) P", "C(8) H(5) O(6) P",
+                    "C(8) H(3) O(5) P"),
+            };
+        }
+
+        // The built-in modifications.
         private static Modification[] CreateModifications() {
             List<Modification> list = new List<Modification> {
                 new Modification("Acetyl (Protein N-term)", "C(2) H(2) O", proteinNterm, "-"),
@@ -153,9 +191,6 @@ namespace BaseLibS.Mol {
             AddIsobaric(list, "iTRAQ4plex", "C(4) Cx(3) H(12) N Nx O", itraqReporters, itraq4, itraq4, false);
             string[] itraq8 = {"113", "114", "115", "116", "117", "118", "119", "121"};
             AddIsobaric(list, "iTRAQ8plex", "C(7) Cx(7) H(24) N(3) Nx O(3)", itraqReporters, itraq8, itraq8, false);
-            for (int i = 0; i < list.Count; i++) {
-                list[i].Index = (ushort)i;
-            }
             return list.ToArray();
         }
 

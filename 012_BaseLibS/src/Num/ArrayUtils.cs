@@ -5,11 +5,7 @@ using System.Linq;
 namespace BaseLibS.Num {
     public static class ArrayUtils {
         public static T[] SubArray<T>(this IList<T> array, IList<int> indices) {
-            T[] result = new T[indices.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = array[indices[i]];
-            }
-            return result;
+            return FillArray(i => array[indices[i]], indices.Count);
         }
 
         public static T[] SubArray<T>(this IList<T> array, int length) {
@@ -18,11 +14,7 @@ namespace BaseLibS.Num {
 
         /// <summary>Elements from start (inclusive) to end (exclusive).</summary>
         public static T[] SubArray<T>(this IList<T> array, int start, int end) {
-            T[] result = new T[end - start];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = array[start + i];
-            }
-            return result;
+            return FillArray(i => array[start + i], end - start);
         }
 
         public static List<T> SubList<T>(this IList<T> list, IList<int> indices) {
@@ -75,10 +67,7 @@ namespace BaseLibS.Num {
 
         /// <summary>Indices that sort the array ascendingly; ties keep their original order.</summary>
         public static int[] Order<T>(this IList<T> x) {
-            int[] order = ConsecutiveInts(x.Count);
-            int[] tmp = new int[order.Length];
-            MergeSort(x, order, tmp, 0, order.Length, GetComparer<T>());
-            return order;
+            return Order(x, GetComparer<T>());
         }
 
         private static int Cmp<T>(T a, T b) {
@@ -143,11 +132,7 @@ namespace BaseLibS.Num {
 
         /// <summary>from, from + 1, ..., to - 1.</summary>
         public static int[] ConsecutiveInts(int from, int to) {
-            int[] result = new int[Math.Max(0, to - from)];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = from + i;
-            }
-            return result;
+            return FillArray(i => from + i, Math.Max(0, to - from));
         }
 
         public static long[] ConsecutiveLongs(long from, long to) {
@@ -179,51 +164,27 @@ namespace BaseLibS.Num {
         }
 
         public static string[] ToStrings<T>(IList<T> x) {
-            string[] result = new string[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = x[i]?.ToString();
-            }
-            return result;
+            return FillArray(i => x[i]?.ToString(), x.Count);
         }
 
         public static int[] ToInts(IList<double> x) {
-            int[] result = new int[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = (int) Math.Round(x[i]);
-            }
-            return result;
+            return FillArray(i => (int) Math.Round(x[i]), x.Count);
         }
 
         public static int[] ToInts(IList<float> x) {
-            int[] result = new int[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = (int) Math.Round(x[i]);
-            }
-            return result;
+            return FillArray(i => (int) Math.Round(x[i]), x.Count);
         }
 
         public static float[] ToFloats(IList<double> x) {
-            float[] result = new float[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = (float) x[i];
-            }
-            return result;
+            return FillArray(i => (float) x[i], x.Count);
         }
 
         public static double[] ToDoubles(this IList<int> x) {
-            double[] result = new double[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = x[i];
-            }
-            return result;
+            return FillArray(i => (double) x[i], x.Count);
         }
 
         public static double[] ToDoubles(this IList<float> x) {
-            double[] result = new double[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = x[i];
-            }
-            return result;
+            return FillArray(i => (double) x[i], x.Count);
         }
 
         /// <summary>The distinct values, sorted ascendingly.</summary>
@@ -309,11 +270,7 @@ namespace BaseLibS.Num {
 
         /// <summary>The elements at 0, n, 2n, ...</summary>
         public static T[] EveryNth<T>(this IList<T> x, int n) {
-            T[] result = new T[(x.Count + n - 1) / n];
-            for (int i = 0; i < result.Length; i++) {
-                result[i] = x[i * n];
-            }
-            return result;
+            return FillArray(i => x[i * n], (x.Count + n - 1) / n);
         }
 
         /// <summary>Splits the list into consecutive pieces of at most n elements.</summary>
@@ -381,6 +338,20 @@ namespace BaseLibS.Num {
             return hi;
         }
 
+        /// <summary>Index of the first element that is not less than value (by &lt;); array.Length if there is none.</summary>
+        public static int LowerBound(double[] array, double value) {
+            int lo = 0, hi = array.Length;
+            while (lo < hi) {
+                int mid = (lo + hi) / 2;
+                if (array[mid] < value) {
+                    lo = mid + 1;
+                } else {
+                    hi = mid;
+                }
+            }
+            return lo;
+        }
+
         /// <summary>Index of the element nearest to value, -1 for an empty array.</summary>
         public static int ClosestIndex(this IList<double> array, double value) {
             int n = array.Count;
@@ -437,25 +408,20 @@ namespace BaseLibS.Num {
 
         /// <summary>Index of the (first) largest element; NaN values are skipped. -1 if there is none.</summary>
         public static int MaxInd<T>(this IList<T> x) {
-            int ind = -1;
-            for (int i = 0; i < x.Count; i++) {
-                if (IsNaN(x[i])) {
-                    continue;
-                }
-                if (ind == -1 || Cmp(x[i], x[ind]) > 0) {
-                    ind = i;
-                }
-            }
-            return ind;
+            return ExtremeInd(x, true);
         }
 
         public static int MinInd<T>(this IList<T> x) {
+            return ExtremeInd(x, false);
+        }
+
+        private static int ExtremeInd<T>(IList<T> x, bool max) {
             int ind = -1;
             for (int i = 0; i < x.Count; i++) {
                 if (IsNaN(x[i])) {
                     continue;
                 }
-                if (ind == -1 || Cmp(x[i], x[ind]) < 0) {
+                if (ind == -1 || (max ? Cmp(x[i], x[ind]) > 0 : Cmp(x[i], x[ind]) < 0)) {
                     ind = i;
                 }
             }
@@ -717,51 +683,32 @@ namespace BaseLibS.Num {
 
         /// <summary>Moving average over a window of width 2 * w + 1, truncated at the ends.</summary>
         public static float[] SmoothMean(this IList<float> x, int w) {
-            float[] result = new float[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                int from = Math.Max(0, i - w);
-                int to = Math.Min(x.Count - 1, i + w);
-                double s = 0;
-                for (int j = from; j <= to; j++) {
-                    s += x[j];
-                }
-                result[i] = (float) (s / (to - from + 1));
-            }
-            return result;
+            // the sums are taken in double either way
+            return ToFloats(SmoothMean(x.ToDoubles(), w));
         }
 
         public static double[] SmoothMean(this IList<double> x, int w) {
-            double[] result = new double[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                int from = Math.Max(0, i - w);
-                int to = Math.Min(x.Count - 1, i + w);
+            return SlidingWindow(x.Count, w, (from, to) => {
                 double s = 0;
                 for (int j = from; j <= to; j++) {
                     s += x[j];
                 }
-                result[i] = s / (to - from + 1);
-            }
-            return result;
+                return s / (to - from + 1);
+            });
         }
-            /// <summary>Running median over a window of width 2 * w + 1, truncated at the ends.</summary>
+
+        /// <summary>Running median over a window of width 2 * w + 1, truncated at the ends.</summary>
         public static float[] SmoothMedian(this IList<float> x, int w) {
-            float[] result = new float[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                int from = Math.Max(0, i - w);
-                int to = Math.Min(x.Count - 1, i + w);
-                result[i] = Median(SubArray(x, from, to + 1));
-            }
-            return result;
+            return SlidingWindow(x.Count, w, (from, to) => Median(SubArray(x, from, to + 1)));
         }
 
         public static double[] SmoothMedian(this IList<double> x, int w) {
-            double[] result = new double[x.Count];
-            for (int i = 0; i < result.Length; i++) {
-                int from = Math.Max(0, i - w);
-                int to = Math.Min(x.Count - 1, i + w);
-                result[i] = Median(SubArray(x, from, to + 1));
-            }
-            return result;
+            return SlidingWindow(x.Count, w, (from, to) => Median(SubArray(x, from, to + 1)));
+        }
+
+        /// <summary>f(from, to) for each i of 0..n-1, [from, to] being [i - w, i + w] truncated to 0..n-1.</summary>
+        private static T[] SlidingWindow<T>(int n, int w, Func<int, int, T> f) {
+            return FillArray(i => f(Math.Max(0, i - w), Math.Min(n - 1, i + w)), n);
         }
 
         /// <summary>Ranks starting at 0; tied values get the mean of their ranks.</summary>

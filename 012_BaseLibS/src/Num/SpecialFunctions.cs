@@ -48,29 +48,23 @@ namespace BaseLibS.Num {
             }
             d = 1.0 / d;
             double h = d;
+            // one step of the modified Lentz method with the coefficient aa
+            void Step(double aa) {
+                d = 1.0 + aa * d;
+                if (Math.Abs(d) < fpmin) {
+                    d = fpmin;
+                }
+                c = 1.0 + aa / c;
+                if (Math.Abs(c) < fpmin) {
+                    c = fpmin;
+                }
+                d = 1.0 / d;
+            }
             for (int m = 1; m < 10000; m++) {
                 int m2 = 2 * m;
-                double aa = m * (b - m) * x / ((qam + m2) * (a + m2));
-                d = 1.0 + aa * d;
-                if (Math.Abs(d) < fpmin) {
-                    d = fpmin;
-                }
-                c = 1.0 + aa / c;
-                if (Math.Abs(c) < fpmin) {
-                    c = fpmin;
-                }
-                d = 1.0 / d;
+                Step(m * (b - m) * x / ((qam + m2) * (a + m2)));
                 h *= d * c;
-                aa = -(a + m) * (qab + m) * x / ((a + m2) * (qap + m2));
-                d = 1.0 + aa * d;
-                if (Math.Abs(d) < fpmin) {
-                    d = fpmin;
-                }
-                c = 1.0 + aa / c;
-                if (Math.Abs(c) < fpmin) {
-                    c = fpmin;
-                }
-                d = 1.0 / d;
+                Step(-(a + m) * (qab + m) * x / ((a + m2) * (qap + m2)));
                 double del = d * c;
                 h *= del;
                 if (Math.Abs(del - 1.0) <= eps) {

@@ -7,13 +7,10 @@ namespace BaseLibS.Param {
 	/// is the path. As text, files are separated by ';' and the entries of one file by '\t'.
 	/// </summary>
 	[Serializable]
-	public class FastaFilesParam : Parameter<string[][]> {
+	public class FastaFilesParam : JaggedArrayParam<string> {
 		public FastaFilesParam(string name) : this(name, new string[0][]) { }
 
-		public FastaFilesParam(string name, string[][] value) : base(name) {
-			Value = value;
-			Default = value.Select(x => (string[]) x.Clone()).ToArray();
-		}
+		public FastaFilesParam(string name, string[][] value) : base(name, value) { }
 
 		public override string StringValue {
 			get => string.Join(";", Value.Select(x => string.Join("\t", x)));
@@ -33,26 +30,8 @@ namespace BaseLibS.Param {
 
 		public string[] FilePaths => Value.Select(x => x.Length > 0 ? x[0] : "").ToArray();
 
-		public override bool IsModified {
-			get {
-				if (Value.Length != Default.Length) {
-					return true;
-				}
-				for (int i = 0; i < Value.Length; i++) {
-					if (!Value[i].SequenceEqual(Default[i])) {
-						return true;
-					}
-				}
-				return false;
-			}
-		}
-
 		public override void Clear() {
 			Value = new string[0][];
-		}
-
-		public override void ResetValue() {
-			Value = Default.Select(x => (string[]) x.Clone()).ToArray();
 		}
 	}
 }

@@ -9,11 +9,8 @@ namespace BaseLibS.Param {
 	/// one channel by ','.
 	/// </summary>
 	[Serializable]
-	public class Ms1LabelParam : Parameter<int[][]> {
-		public Ms1LabelParam(string name, int[][] value) : base(name) {
-			Value = value;
-			Default = value.Select(x => (int[]) x.Clone()).ToArray();
-		}
+	public class Ms1LabelParam : JaggedArrayParam<int> {
+		public Ms1LabelParam(string name, int[][] value) : base(name, value) { }
 
 		public IList<string> Values { get; set; } = new string[0];
 
@@ -53,29 +50,11 @@ namespace BaseLibS.Param {
 			}
 		}
 
-		public override bool IsModified {
-			get {
-				if (Value.Length != Default.Length) {
-					return true;
-				}
-				for (int i = 0; i < Value.Length; i++) {
-					if (!Value[i].SequenceEqual(Default[i])) {
-						return true;
-					}
-				}
-				return false;
-			}
-		}
-
 		/// <summary>
 		/// Keeps the number of channels, with no label on any.
 		/// </summary>
 		public override void Clear() {
 			Value = Value.Select(x => new int[0]).ToArray();
-		}
-
-		public override void ResetValue() {
-			Value = Default.Select(x => (int[]) x.Clone()).ToArray();
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using BaseLibS.Util;
 
 namespace BaseLibS.Table {
 	/// <summary>
@@ -180,24 +181,15 @@ namespace BaseLibS.Table {
 						break;
 					case string[] x:
 						writer.Write((byte) EntryKind.StringArray);
-						writer.Write(x.Length);
-						foreach (string s in x) {
-							writer.Write(s ?? "");
-						}
+						FileUtils.Write(x, writer);
 						break;
 					case int[] x:
 						writer.Write((byte) EntryKind.IntArray);
-						writer.Write(x.Length);
-						foreach (int v in x) {
-							writer.Write(v);
-						}
+						FileUtils.Write(x, writer);
 						break;
 					case double[] x:
 						writer.Write((byte) EntryKind.DoubleArray);
-						writer.Write(x.Length);
-						foreach (double v in x) {
-							writer.Write(v);
-						}
+						FileUtils.Write(x, writer);
 						break;
 					case string x:
 						writer.Write((byte) EntryKind.String);
@@ -236,24 +228,15 @@ namespace BaseLibS.Table {
 					case EntryKind.Bool:
 						result[i] = reader.ReadBoolean();
 						break;
-					case EntryKind.StringArray: {
-						string[] x = new string[reader.ReadInt32()];
-						for (int j = 0; j < x.Length; j++) x[j] = reader.ReadString();
-						result[i] = x;
+					case EntryKind.StringArray:
+						result[i] = FileUtils.ReadStringArray(reader);
 						break;
-					}
-					case EntryKind.IntArray: {
-						int[] x = new int[reader.ReadInt32()];
-						for (int j = 0; j < x.Length; j++) x[j] = reader.ReadInt32();
-						result[i] = x;
+					case EntryKind.IntArray:
+						result[i] = FileUtils.ReadInt32Array(reader);
 						break;
-					}
-					case EntryKind.DoubleArray: {
-						double[] x = new double[reader.ReadInt32()];
-						for (int j = 0; j < x.Length; j++) x[j] = reader.ReadDouble();
-						result[i] = x;
+					case EntryKind.DoubleArray:
+						result[i] = FileUtils.ReadDoubleArray(reader);
 						break;
-					}
 					default:
 						throw new InvalidDataException("Unknown entry kind in serialized row.");
 				}

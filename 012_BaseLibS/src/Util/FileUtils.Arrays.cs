@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -7,17 +8,11 @@ namespace BaseLibS.Util {
 	/// </summary>
 	public static partial class FileUtils {
 		public static void Write(int[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (int v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(long[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (long v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		/// <summary>Same layout as <see cref="Write(long[],BinaryWriter)"/>, from any list.</summary>
@@ -29,181 +24,91 @@ namespace BaseLibS.Util {
 		}
 
 		public static void Write(double[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (double v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(float[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (float v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(bool[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (bool v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(byte[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (byte v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(short[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (short v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(ushort[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (ushort v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(uint[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (uint v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(sbyte[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (sbyte v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static void Write(char[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (char v in x) {
-				writer.Write(v);
-			}
+			WriteAll(x, writer, (w, v) => w.Write(v));
 		}
 
 		public static int[] ReadInt32Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			int[] result = new int[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadInt32();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadInt32());
 		}
 
 		public static long[] ReadInt64Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			long[] result = new long[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadInt64();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadInt64());
 		}
 
 		public static double[] ReadDoubleArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			double[] result = new double[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadDouble();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadDouble());
 		}
 
 		public static float[] ReadFloatArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			float[] result = new float[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadSingle();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadSingle());
 		}
 
 		public static bool[] ReadBooleanArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			bool[] result = new bool[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadBoolean();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadBoolean());
 		}
 
 		public static byte[] ReadByteArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			byte[] result = new byte[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadByte();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadByte());
 		}
 
 		public static short[] ReadInt16Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			short[] result = new short[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadInt16();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadInt16());
 		}
 
 		public static ushort[] ReadUInt16Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			ushort[] result = new ushort[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadUInt16();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadUInt16());
 		}
 
 		public static uint[] ReadUInt32Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			uint[] result = new uint[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadUInt32();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadUInt32());
 		}
 
 		public static sbyte[] ReadSByteArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			sbyte[] result = new sbyte[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadSByte();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadSByte());
 		}
 
 		public static char[] ReadCharArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			char[] result = new char[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = reader.ReadChar();
-			}
-			return result;
+			return ReadAll(reader, r => r.ReadChar());
 		}
 
 		public static void Write(string[] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (string v in x) {
-				WriteString(v, writer);
-			}
+			WriteAll(x, writer, (w, v) => WriteString(v, w));
 		}
 
 		public static string[] ReadStringArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			string[] result = new string[n];
-			for (int i = 0; i < n; i++) {
-				result[i] = ReadString(reader);
-			}
-			return result;
+			return ReadAll(reader, r => ReadString(r));
 		}
 
 		/// <summary>
@@ -218,35 +123,19 @@ namespace BaseLibS.Util {
 		}
 
 		public static void Write(int[][] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (int[] v in x) {
-				Write(v, writer);
-			}
+			WriteAll(x, writer, (w, v) => Write(v, w));
 		}
 
 		public static int[][] Read2DInt32Array(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			int[][] result = new int[n][];
-			for (int i = 0; i < n; i++) {
-				result[i] = ReadInt32Array(reader);
-			}
-			return result;
+			return ReadAll(reader, r => ReadInt32Array(r));
 		}
 
 		public static void Write(double[][] x, BinaryWriter writer) {
-			writer.Write(x.Length);
-			foreach (double[] v in x) {
-				Write(v, writer);
-			}
+			WriteAll(x, writer, (w, v) => Write(v, w));
 		}
 
 		public static double[][] Read2DDoubleArray(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			double[][] result = new double[n][];
-			for (int i = 0; i < n; i++) {
-				result[i] = ReadDoubleArray(reader);
-			}
-			return result;
+			return ReadAll(reader, r => ReadDoubleArray(r));
 		}
 
 		public static void Write(IDictionary<int, int> x, BinaryWriter writer) {
@@ -263,6 +152,24 @@ namespace BaseLibS.Util {
 			for (int i = 0; i < n; i++) {
 				int key = reader.ReadInt32();
 				result[key] = reader.ReadInt32();
+			}
+			return result;
+		}
+
+		/// <summary>The length followed by each element as write puts it.</summary>
+		private static void WriteAll<T>(T[] x, BinaryWriter writer, Action<BinaryWriter, T> write) {
+			writer.Write(x.Length);
+			foreach (T v in x) {
+				write(writer, v);
+			}
+		}
+
+		/// <summary>Reads what <see cref="WriteAll{T}"/> wrote: the count, then each element with read.</summary>
+		private static T[] ReadAll<T>(BinaryReader reader, Func<BinaryReader, T> read) {
+			int n = reader.ReadInt32();
+			T[] result = new T[n];
+			for (int i = 0; i < n; i++) {
+				result[i] = read(reader);
 			}
 			return result;
 		}

@@ -183,7 +183,7 @@ namespace BaseLib.Forms {
             if (IsLogarithmic) {
                 v = Math.Pow(10, v);
             }
-            return Math.Abs(v) >= 1e6 || (Math.Abs(v) < 1e-3 && v != 0) ? v.ToString("0.##E0") : v.ToString("0.######");
+            return Math.Abs(v) >= 1e5 || (Math.Abs(v) < 1e-3 && v != 0) ? v.ToString("0.##E0") : v.ToString("0.######");
         }
 
         public override void OnPaint(IGraphics g, int width, int height) {
@@ -295,7 +295,7 @@ namespace BaseLib.Forms {
                     }
                     if (!string.IsNullOrEmpty(Text)) {
                         Size2 ts = g.MeasureString(Text, labelFont);
-                        float x = Math.Min(width - ts.Height, MajorTickLength + numbersExtent + 2 + ts.Height);
+                        float x = Math.Min(width, MajorTickLength + numbersExtent + 2 + ts.Height);
                         float y = (height - ts.Width) / 2;
                         g.TranslateTransform(x, y);
                         g.RotateTransform(90);

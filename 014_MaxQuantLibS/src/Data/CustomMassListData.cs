@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using BaseLibS.Num;
 
 namespace MaxQuantLibS.Data {
     /// <summary>
@@ -80,26 +81,13 @@ namespace MaxQuantLibS.Data {
 
         /// <summary>Indices of the masses in [start, end).</summary>
         public int[] GetIndicesBetween(double start, double end) {
-            int first = LowerBound(start);
-            int last = LowerBound(end);
+            int first = ArrayUtils.LowerBound(mzs, start);
+            int last = ArrayUtils.LowerBound(mzs, end);
             int[] result = new int[last - first];
             for (int i = 0; i < result.Length; i++) {
                 result[i] = first + i;
             }
             return result;
-        }
-
-        private int LowerBound(double x) {
-            int lo = 0, hi = mzs.Length;
-            while (lo < hi) {
-                int mid = (lo + hi) / 2;
-                if (mzs[mid] < x) {
-                    lo = mid + 1;
-                } else {
-                    hi = mid;
-                }
-            }
-            return lo;
         }
     }
 }

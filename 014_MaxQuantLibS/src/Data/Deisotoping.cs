@@ -427,10 +427,7 @@ namespace MaxQuantLibS.Data {
                     }
                     continue;
                 }
-                writer.Write(cluster.Length);
-                foreach (int p in cluster) {
-                    writer.Write(p);
-                }
+                FileUtils.Write(cluster, writer);
                 nclusters++;
             }
         }
@@ -439,11 +436,7 @@ namespace MaxQuantLibS.Data {
             List<int[]> result = new List<int[]>(nclusters);
             BinaryReader reader = FileUtils.GetBinaryReader(path);
             for (int i = 0; i < nclusters; i++) {
-                int[] c = new int[reader.ReadInt32()];
-                for (int j = 0; j < c.Length; j++) {
-                    c[j] = reader.ReadInt32();
-                }
-                result.Add(c);
+                result.Add(FileUtils.ReadInt32Array(reader));
             }
             reader.Close();
             return result;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BaseLibS.Mol;
+using BaseLibS.Num;
 using MaxQuantLibS.Masses;
 
 namespace MaxQuantLibS.Data {
@@ -106,18 +107,7 @@ namespace MaxQuantLibS.Data {
                 Array.Sort(mzs, compositions);
             }
 
-            public int LowerBound(double x) {
-                int lo = 0, hi = mzs.Length;
-                while (lo < hi) {
-                    int mid = (lo + hi) / 2;
-                    if (mzs[mid] < x) {
-                        lo = mid + 1;
-                    } else {
-                        hi = mid;
-                    }
-                }
-                return lo;
-            }
+            public int LowerBound(double x) => ArrayUtils.LowerBound(mzs, x);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using BaseLibS.Util;
 
 namespace MaxQuantLibS.Data {
     /// <summary>
@@ -61,21 +62,21 @@ namespace MaxQuantLibS.Data {
         }
 
         public Multiplet(BinaryReader reader) {
-            IsotopeClusterIndices = ReadInts(reader);
-            IsotopePatternStarts = ReadInts(reader);
-            MassDiffs = ReadDoubles(reader);
-            Intensities = ReadFloats(reader);
-            Ratios = ReadFloats(reader);
-            NormalizedRatios = ReadFloats(reader);
-            Shifts = ReadInts(reader);
-            AaCounts = ReadInts(reader);
+            IsotopeClusterIndices = FileUtils.ReadInt32Array(reader);
+            IsotopePatternStarts = FileUtils.ReadInt32Array(reader);
+            MassDiffs = FileUtils.ReadDoubleArray(reader);
+            Intensities = FileUtils.ReadFloatArray(reader);
+            Ratios = FileUtils.ReadFloatArray(reader);
+            NormalizedRatios = FileUtils.ReadFloatArray(reader);
+            Shifts = FileUtils.ReadInt32Array(reader);
+            AaCounts = FileUtils.ReadInt32Array(reader);
             IntensityCorrection = reader.ReadSingle();
             TheorIsotopeCorr = reader.ReadDouble();
             MassError = reader.ReadDouble();
             mass = reader.ReadDouble();
             UncalibratedMass = reader.ReadDouble();
             Resolution = reader.ReadSingle();
-            HighestPeakMzs = ReadDoubles(reader);
+            HighestPeakMzs = FileUtils.ReadDoubleArray(reader);
             Npoints = reader.ReadInt32();
             Niso = reader.ReadInt32();
             Nscans = reader.ReadInt32();
@@ -85,30 +86,30 @@ namespace MaxQuantLibS.Data {
             RetentionTimeFwhm = reader.ReadSingle();
             Profiles = new float[reader.ReadInt32()][];
             for (int i = 0; i < Profiles.Length; i++) {
-                Profiles[i] = ReadFloats(reader);
+                Profiles[i] = FileUtils.ReadFloatArray(reader);
             }
             IsotopePatterns = new float[reader.ReadInt32()][];
             for (int i = 0; i < IsotopePatterns.Length; i++) {
-                IsotopePatterns[i] = ReadFloats(reader);
+                IsotopePatterns[i] = FileUtils.ReadFloatArray(reader);
             }
         }
 
         public void Write(BinaryWriter writer) {
-            WriteArr(writer, IsotopeClusterIndices);
-            WriteArr(writer, IsotopePatternStarts);
-            WriteArr(writer, MassDiffs);
-            WriteArr(writer, Intensities);
-            WriteArr(writer, Ratios);
-            WriteArr(writer, NormalizedRatios);
-            WriteArr(writer, Shifts);
-            WriteArr(writer, AaCounts);
+            FileUtils.Write(IsotopeClusterIndices, writer);
+            FileUtils.Write(IsotopePatternStarts, writer);
+            FileUtils.Write(MassDiffs, writer);
+            FileUtils.Write(Intensities, writer);
+            FileUtils.Write(Ratios, writer);
+            FileUtils.Write(NormalizedRatios, writer);
+            FileUtils.Write(Shifts, writer);
+            FileUtils.Write(AaCounts, writer);
             writer.Write(IntensityCorrection);
             writer.Write(TheorIsotopeCorr);
             writer.Write(MassError);
             writer.Write(mass);
             writer.Write(UncalibratedMass);
             writer.Write(Resolution);
-            WriteArr(writer, HighestPeakMzs);
+            FileUtils.Write(HighestPeakMzs, writer);
             writer.Write(Npoints);
             writer.Write(Niso);
             writer.Write(Nscans);
@@ -118,11 +119,11 @@ namespace MaxQuantLibS.Data {
             writer.Write(RetentionTimeFwhm);
             writer.Write(Profiles.Length);
             foreach (float[] p in Profiles) {
-                WriteArr(writer, p);
+                FileUtils.Write(p, writer);
             }
             writer.Write(IsotopePatterns.Length);
             foreach (float[] p in IsotopePatterns) {
-                WriteArr(writer, p);
+                FileUtils.Write(p, writer);
             }
         }
 
@@ -159,51 +160,6 @@ namespace MaxQuantLibS.Data {
             Profiles = new float[0][];
             IsotopePatterns = new float[0][];
             HighestPeakMzs = new double[0];
-        }
-
-        private static int[] ReadInts(BinaryReader r) {
-            int[] x = new int[r.ReadInt32()];
-            for (int i = 0; i < x.Length; i++) {
-                x[i] = r.ReadInt32();
-            }
-            return x;
-        }
-
-        private static float[] ReadFloats(BinaryReader r) {
-            float[] x = new float[r.ReadInt32()];
-            for (int i = 0; i < x.Length; i++) {
-                x[i] = r.ReadSingle();
-            }
-            return x;
-        }
-
-        private static double[] ReadDoubles(BinaryReader r) {
-            double[] x = new double[r.ReadInt32()];
-            for (int i = 0; i < x.Length; i++) {
-                x[i] = r.ReadDouble();
-            }
-            return x;
-        }
-
-        private static void WriteArr(BinaryWriter w, int[] x) {
-            w.Write(x.Length);
-            foreach (int v in x) {
-                w.Write(v);
-            }
-        }
-
-        private static void WriteArr(BinaryWriter w, float[] x) {
-            w.Write(x.Length);
-            foreach (float v in x) {
-                w.Write(v);
-            }
-        }
-
-        private static void WriteArr(BinaryWriter w, double[] x) {
-            w.Write(x.Length);
-            foreach (double v in x) {
-                w.Write(v);
-            }
         }
     }
 }

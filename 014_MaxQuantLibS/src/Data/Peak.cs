@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BaseLibS.Ms;
 using BaseLibS.Num;
 
@@ -53,15 +54,7 @@ namespace MaxQuantLibS.Data {
                 }
             }
             int n = byScan.Count;
-            MzCentroid = new double[n];
-            MinMz = new double[n];
-            MaxMz = new double[n];
-            SmoothIntensities = new double[n];
-            OrigIntensityProfile = new double[n];
-            ScanIndices = new int[n];
-            IsotopeClusterIndices = new byte[n];
-            Fwhms = new double[n];
-            IsSatellite = new bool[n];
+            Allocate(n);
             int i = 0;
             bool max = intensityDetermination == IntensityDetermination.Apex;
             foreach (KeyValuePair<int, List<(Peak p, int k)>> e in byScan) {
@@ -96,15 +89,7 @@ namespace MaxQuantLibS.Data {
 
         public Peak(BinaryReader reader) {
             int n = reader.ReadInt32();
-            MzCentroid = new double[n];
-            MinMz = new double[n];
-            MaxMz = new double[n];
-            SmoothIntensities = new double[n];
-            OrigIntensityProfile = new double[n];
-            ScanIndices = new int[n];
-            IsotopeClusterIndices = new byte[n];
-            Fwhms = new double[n];
-            IsSatellite = new bool[n];
+            Allocate(n);
             for (int i = 0; i < n; i++) {
                 MzCentroid[i] = reader.ReadDouble();
                 MinMz[i] = reader.ReadDouble();
@@ -122,6 +107,19 @@ namespace MaxQuantLibS.Data {
                 calib[i] = reader.ReadDouble();
             }
             calibMz = corrected ? calib : null;
+        }
+
+        /// <summary>Empty per-point arrays for n points.</summary>
+        private void Allocate(int n) {
+            MzCentroid = new double[n];
+            MinMz = new double[n];
+            MaxMz = new double[n];
+            SmoothIntensities = new double[n];
+            OrigIntensityProfile = new double[n];
+            ScanIndices = new int[n];
+            IsotopeClusterIndices = new byte[n];
+            Fwhms = new double[n];
+            IsSatellite = new bool[n];
         }
 
         public override void Write(BinaryWriter writer) {
@@ -149,56 +147,16 @@ namespace MaxQuantLibS.Data {
         public override int Count => ScanIndices.Length;
 
         /// <summary>Median of the centroid widths; NaN when no width is known.</summary>
-        public override double Fwhm {
-            get {
-                List<double> valid = new List<double>();
-                foreach (double f in Fwhms) {
-                    if (!double.IsNaN(f) && f > 0) {
-                        valid.Add(f);
-                    }
-                }
-                if (valid.Count == 0) {
-                    return double.NaN;
-                }
-                valid.Sort();
-                int m = valid.Count / 2;
-                return valid.Count % 2 == 1 ? valid[m] : 0.5 * (valid[m - 1] + valid[m]);
-            }
-        }
+        public override double Fwhm => ArrayUtils.Median(Fwhms.Where(f => !double.IsNaN(f) && f > 0).ToArray());
 
         /// <summary>Sum of the measured intensities over the scans (the peak volume).</summary>
-        public double Intensity {
-            get {
-                double s = 0;
-                foreach (double x in OrigIntensityProfile) {
-                    s += x;
-                }
-                return s;
-            }
-        }
+        public double Intensity => ArrayUtils.Sum(OrigIntensityProfile);
 
         /// <summary>Intensity-weighted mean of the (time-calibrated, if corrected) centroid m/z values.</summary>
         public double MzCentroidAvg => WeightedMean(calibMz ?? MzCentroid, OrigIntensityProfile);
 
-        public double MzMinMin {
-            get {
-                double m = double.MaxValue;
-                foreach (double x in MinMz) {
-                    m = Math.Min(m, x);
-                }
-                return m;
-            }
-        }
-
-        public double MzMaxMax {
-            get {
-                double m = double.MinValue;
-                foreach (double x in MaxMz) {
-                    m = Math.Max(m, x);
-                }
-                return m;
-            }
-        }
+        public double MzMinMin => MinMz.Aggregate(double.MaxValue, Math.Min);
+        public double MzMaxMax => MaxMz.Aggregate(double.MinValue, Math.Max);
 
         public int GetScanIndex(int j) => ScanIndices[j];
         public double GetCenterMz(int j) => MzCentroid[j];
@@ -245,10 +203,7 @@ namespace MaxQuantLibS.Data {
                 return;
             }
             double mean = CalcAverageMzUncalibrated();
-            double sw = 0;
-            foreach (double w in OrigIntensityProfile) {
-                sw += w;
-            }
+            double sw = Intensity;
             if (sw <= 0 || double.IsNaN(mean)) {
                 return;
             }

@@ -99,7 +99,7 @@ namespace MaxQuantLibS.Data {
                 }
                 double mz = cl.mzCentroid[c];
                 double dm = tolInPpm ? mz * tol * 1e-6 : tol;
-                int lo = LowerBound(lastMz, mz - dm);
+                int lo = ArrayUtils.LowerBound(lastMz, mz - dm);
                 int best = -1;
                 for (int i = lo; i < lastMz.Length && lastMz[i] <= mz + dm; i++) {
                     if (!taken[i] && (best < 0 || Math.Abs(lastMz[i] - mz) < Math.Abs(lastMz[best] - mz))) {
@@ -116,19 +116,6 @@ namespace MaxQuantLibS.Data {
                 }
             }
             active.AddRange(started);
-        }
-
-        private static int LowerBound(double[] x, double v) {
-            int lo = 0, hi = x.Length;
-            while (lo < hi) {
-                int mid = (lo + hi) / 2;
-                if (x[mid] < v) {
-                    lo = mid + 1;
-                } else {
-                    hi = mid;
-                }
-            }
-            return lo;
         }
 
         /// <summary>The centroids of one species collected over the scans, in scan order.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BaseLibS.Num;
 using MsLib.Raw;
 using MsLib.Search;
 
@@ -10,23 +11,13 @@ namespace MaxQuantLibS.Data {
     /// covers the MS1 frames minFrames[j] to maxFrames[j] (see Prepare) and has the retention
     /// time rts[j].
     /// </summary>
-    public class RawLayerMs1TimsWindowSummedFrames : BufferedRawLayer {
-        private readonly RawFileLayer layer;
-        private readonly int imsIndMin, imsIndMax;
-        private readonly float resolution;
-        private readonly double minMz, maxMz;
+    public class RawLayerMs1TimsWindowSummedFrames : RawLayerIm {
         private readonly int[] minFrames;
         private readonly int[] maxFrames;
         public readonly double[] rts;
 
         public RawLayerMs1TimsWindowSummedFrames(RawFileLayer layer, int imsIndMin, int imsIndMax, double resolution,
-            double minMz, double maxMz) {
-            this.layer = layer;
-            this.imsIndMin = imsIndMin;
-            this.imsIndMax = imsIndMax;
-            this.resolution = (float)resolution;
-            this.minMz = minMz;
-            this.maxMz = maxMz;
+            double minMz, double maxMz) : base(layer, imsIndMin, imsIndMax, resolution, minMz, maxMz) {
             Prepare(layer.Ms1ScanNumbers, layer.Ms1Rt, out minFrames, out maxFrames, out rts);
         }
 
@@ -60,11 +51,7 @@ namespace MaxQuantLibS.Data {
 
         public static void Prepare(IList<int> ms1ScanNumbers, IList<float> ms1Rts, out int[] minFrames,
             out int[] maxFrames, out double[] centerRts) {
-            double[] rts = new double[ms1Rts.Count];
-            for (int i = 0; i < rts.Length; i++) {
-                rts[i] = ms1Rts[i];
-            }
-            Prepare(ms1ScanNumbers, rts, out minFrames, out maxFrames, out centerRts);
+            Prepare(ms1ScanNumbers, ms1Rts.ToDoubles(), out minFrames, out maxFrames, out centerRts);
         }
 
         public override int Count => rts.Length;

@@ -6,20 +6,9 @@ namespace MaxQuantLibS.Data {
     /// The MS2 frames of an ion-mobility run, each summed over the mobility scans imsIndMin to
     /// imsIndMax, within [minMz, maxMz] and at the given resolution.
     /// </summary>
-    public class RawLayerMs2Im : BufferedRawLayer {
-        private readonly RawFileLayer layer;
-        private readonly int imsIndMin, imsIndMax;
-        private readonly float resolution;
-        private readonly double minMz, maxMz;
-
+    public class RawLayerMs2Im : RawLayerIm {
         public RawLayerMs2Im(RawFileLayer layer, int imsIndMin, int imsIndMax, double resolution, double minMz,
-            double maxMz) {
-            this.layer = layer;
-            this.imsIndMin = imsIndMin;
-            this.imsIndMax = imsIndMax;
-            this.resolution = (float)resolution;
-            this.minMz = minMz;
-            this.maxMz = maxMz;
+            double maxMz) : base(layer, imsIndMin, imsIndMax, resolution, minMz, maxMz) {
         }
 
         public override int Count => layer.Ms2Count;

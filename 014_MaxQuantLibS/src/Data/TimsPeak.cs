@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BaseLibS.Ms;
 using BaseLibS.Num;
 
@@ -84,57 +85,13 @@ namespace MaxQuantLibS.Data {
             }
         }
 
-        public override double Fwhm {
-            get {
-                List<double> f = new List<double>(Fwhms);
-                if (f.Count == 0) {
-                    return double.NaN;
-                }
-                f.Sort();
-                int m = f.Count / 2;
-                return f.Count % 2 == 1 ? f[m] : 0.5 * (f[m - 1] + f[m]);
-            }
-        }
+        /// <summary>Median of the centroid widths of all slices; NaN when no width is known.</summary>
+        public override double Fwhm => ArrayUtils.Median(Fwhms.ToArray());
 
-        public int MinTimsScanInd {
-            get {
-                int m = int.MaxValue;
-                foreach (int s in SliceInds) {
-                    m = Math.Min(m, s);
-                }
-                return m;
-            }
-        }
-
-        public int MaxTimsScanInd {
-            get {
-                int m = int.MinValue;
-                foreach (int s in SliceInds) {
-                    m = Math.Max(m, s);
-                }
-                return m;
-            }
-        }
-
-        public int MinFrameInd {
-            get {
-                int m = int.MaxValue;
-                foreach (Peak p in Peaks) {
-                    m = Math.Min(m, p.FirstScanIndex);
-                }
-                return m;
-            }
-        }
-
-        public int MaxFrameInd {
-            get {
-                int m = int.MinValue;
-                foreach (Peak p in Peaks) {
-                    m = Math.Max(m, p.LastScanIndex);
-                }
-                return m;
-            }
-        }
+        public int MinTimsScanInd => SliceInds.Aggregate(int.MaxValue, Math.Min);
+        public int MaxTimsScanInd => SliceInds.Aggregate(int.MinValue, Math.Max);
+        public int MinFrameInd => Peaks.Aggregate(int.MaxValue, (m, p) => Math.Min(m, p.FirstScanIndex));
+        public int MaxFrameInd => Peaks.Aggregate(int.MinValue, (m, p) => Math.Max(m, p.LastScanIndex));
 
         /// <summary>The k-th data point over all slices, in slice order.</summary>
         private (Peak p, int j) Point(int k) {

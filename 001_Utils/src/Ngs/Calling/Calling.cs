@@ -84,6 +84,8 @@ namespace Utils.Ngs.Calling
                     {
                         // Seeks to the chromosome's first record. Exactly Count records follow for
                         // it.
+                        if (chr.TranscriptsClusters.Length != 0)
+                            AnnotateCluster(transcripts, proteins, seq, map, chr, chr.TranscriptsClusters[0]);
                         positionBgzf.Seek(new Offset(chrInfo.Offset));
                         for (var i = 0; i != chrInfo.Count; i++)
                         {
@@ -141,7 +143,7 @@ namespace Utils.Ngs.Calling
                         }
 
                         if (n != chr.TranscriptsClusters.Length)
-                            AnnotateCluster(transcripts, proteins, seq, map, chr, chr.TranscriptsClusters[n]);
+                            WriteCluster(variantsOut, proteinFastaOut, transcriptsOut, annotatedVars, transcripts, proteins, ref rec);
                     }
             }
         }

@@ -76,12 +76,6 @@ namespace BaseLib.Forms.Base {
             view.OnPaint(g, Width, Height);
         }
 
-        protected override void OnPaintBackground(PaintEventArgs e) {
-            if (view == null) {
-                base.OnPaintBackground(e);
-            }
-        }
-
         protected override void OnPaint(PaintEventArgs e) {
             if (view == null) {
                 base.OnPaint(e);
