@@ -300,14 +300,14 @@ namespace MaxQuantLib.Forms {
             if (values == null) {
                 return;
             }
-            int n = values.GetLength(0);
-            int m = values.GetLength(1);
+            int n = values.GetLength(1);
+            int m = values.GetLength(0);
             double[] mz = new double[n];
             double[] intensity = new double[n];
             for (int i = 0; i < n; i++) {
                 mz[i] = minX + (i + 0.5) * (maxX - minX) / n;
                 for (int j = 0; j < m; j++) {
-                    double v = values[i, j];
+                    double v = values[j, i];
                     if (!double.IsNaN(v)) {
                         intensity[i] += v;
                     }

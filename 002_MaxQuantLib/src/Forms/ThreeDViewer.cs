@@ -81,8 +81,8 @@ namespace MaxQuantLib.Forms {
                 return;
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            int nx = values.GetLength(0);
-            int ny = values.GetLength(1);
+            int nx = values.GetLength(1);
+            int ny = values.GetLength(0);
             double ca = Math.Cos(azimuth);
             double sa = Math.Sin(azimuth);
             double ce = Math.Cos(elevation);
@@ -118,7 +118,7 @@ namespace MaxQuantLib.Forms {
                 PointF[] poly = new PointF[nx + 2];
                 for (int i = 0; i < nx; i++) {
                     double u = 2.0 * i / Math.Max(1, nx - 1) - 1;
-                    double val = values[i, j];
+                    double val = values[j, i];
                     double h = maxValue > 0 && !double.IsNaN(val) ? val / maxValue : 0;
                     poly[i + 1] = Project(u, v, h);
                 }
@@ -128,7 +128,7 @@ namespace MaxQuantLib.Forms {
                     g.FillPolygon(white, poly);
                 }
                 for (int i = 1; i < nx; i++) {
-                    double val = Math.Max(values[i - 1, j], values[i, j]);
+                    double val = Math.Max(values[j, i - 1], values[j, i]);
                     Color2 c = double.IsNaN(val) || val <= 0 ? Color2.LightGray : MapModel.GetColor(val);
                     using (Pen pen = new Pen(c.ToColor())) {
                         g.DrawLine(pen, poly[i], poly[i + 1]);

@@ -20,7 +20,7 @@ namespace MaxQuantLib.Forms {
         public static int pointSymbol = 3;
 
         /// <summary>
-        /// Paints the grid of values (values[x, y], x along m/z, y along time from the bottom up) with the
+        /// Paints the grid of values (values[row, column]: rows along time from the bottom up, columns along m/z) with the
         /// colours of getColor, the grid and zero lines at the given tics, the overlay points (masses and
         /// times) and, on the main (non-overview) MS map, the MS/MS precursor positions of the selected run.
         /// </summary>
@@ -45,13 +45,13 @@ namespace MaxQuantLib.Forms {
                     modelToViewY);
             }
             if (values != null && values.GetLength(0) > 0 && values.GetLength(1) > 0) {
-                int nx = values.GetLength(0);
-                int ny = values.GetLength(1);
+                int nx = values.GetLength(1);
+                int ny = values.GetLength(0);
                 for (int x = 0; x < width; x++) {
                     int i = Math.Min(nx - 1, (int) ((long) x * nx / width));
                     for (int y = 0; y < height; y++) {
                         int j = Math.Min(ny - 1, (int) ((long) (height - 1 - y) * ny / height));
-                        double v = values[i, j];
+                        double v = values[j, i];
                         if (double.IsNaN(v) || v <= 0) {
                             continue;
                         }

@@ -254,7 +254,9 @@ namespace MaxQuantPLibS.Features
 
         /// <summary>
         /// Mass estimates of the multiplets of one raw file from all their peaks (calibrated when a
-        /// calibration exists), written with the multiplets.
+        /// calibration exists), written with the multiplets. With these precursor masses the MS/MS
+        /// spectra of the file are then written as peak lists for the first search (the main
+        /// search's are rewritten from them by MS/MS preparation for main search).
         /// </summary>
         public static void PrecalcMasses(string mqparFile, int fileIndex)
         {
@@ -264,9 +266,11 @@ namespace MaxQuantPLibS.Features
                 return;
             }
             Run run = new Run(mqpar.RawFilePath(fileIndex));
-            PeakListLayer peakList = run.GetPosLayer().PeakListLayer;
+            RunLayer layer = run.GetPosLayer();
+            PeakListLayer peakList = layer.PeakListLayer;
             peakList.PrecalcMasses(100000);
             peakList.WriteMultiplets();
+            MsmsFileWriting.PrepareMsms(layer, layer.RawFileLayer, peakList, mqpar.GetGroupParamsForFile(fileIndex), true, mqpar);
             run.DeepDispose();
         }
 

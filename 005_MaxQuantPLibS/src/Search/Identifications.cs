@@ -401,13 +401,20 @@ namespace MaxQuantPLibS.Search {
                 if (evidence == null) {
                     continue;
                 }
-                evidence.AddMsmsHit(msmsHit);
                 IdentifiedPeptide ip = identifiedPeptides[seqInd];
                 PeptideModificationCounts modCount = pi[0].Peptide1.Modifications.GetTrueModifications().ProjectToCounts();
                 if (!ip.modifiedPeptides.ContainsKey(modCount)) {
                     ip.modifiedPeptides.Add(modCount, new ModificationSpecificPeptide(ip.Mass, modCount));
                 }
-                ip.modifiedPeptides[modCount].Evidence.Add(evidence);
+                // Several MS/MS scans of one multiplet or isotope cluster are one evidence with
+                // several MS/MS hits.
+                AbstractEvidence same = FindSameFeature(ip.modifiedPeptides[modCount].Evidence, evidence);
+                if (same != null) {
+                    same.AddMsmsHit(msmsHit);
+                } else {
+                    evidence.AddMsmsHit(msmsHit);
+                    ip.modifiedPeptides[modCount].Evidence.Add(evidence);
+                }
                 HashSet<int> groups = new HashSet<int>();
                 foreach (int protInd in pi[0].Peptide1.ProteinIndex) {
                     if (proteinIdToGroupIndex.TryGetValue(proteinSet.GetName(protInd), out int g)) {
@@ -417,6 +424,25 @@ namespace MaxQuantPLibS.Search {
                 ip.UniqueProtein = pi[0].Peptide1.ProteinIndex.Length == 1;
                 ip.UniqueGroup = groups.Count == 1;
             }
+        }
+
+        /// <summary>
+        /// The evidence among those given that stands for the same multiplet or isotope cluster of
+        /// the same raw file as the new one; null if there is none or the new one is a single peak.
+        /// </summary>
+        private static AbstractEvidence FindSameFeature(IEnumerable<AbstractEvidence> evidences, AbstractEvidence evidence) {
+            foreach (AbstractEvidence e in evidences) {
+                if (e.GetType() != evidence.GetType() || e.RawFileIndex != evidence.RawFileIndex) {
+                    continue;
+                }
+                if (e is MultipletEvidence m && m.MultipletId == ((MultipletEvidence) evidence).MultipletId) {
+                    return e;
+                }
+                if (e is IsotopeEvidence ie && ie.IsotopeId == ((IsotopeEvidence) evidence).IsotopeId) {
+                    return e;
+                }
+            }
+            return null;
         }
 
         private AbstractEvidence CreateEvidence(int scanNumber, int fileIndex, GenericPeakListLayer peakList,

@@ -46,7 +46,7 @@ namespace MaxQuantPLibS.Search
             {
                 // One file is written for each raw file and each QueryType value, including types
                 // that have no queries.
-                foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
+                foreach (QueryType type in Enum.GetValues(typeof(QueryType)).Cast<QueryType>().Distinct())
                 {
                     ProcessQueries(queriesList, type, rawFile, splitIndex);
                 }
@@ -73,7 +73,7 @@ namespace MaxQuantPLibS.Search
             var queriesList = ParseResCross(rawFiles, resFile, minPepLen, proteinSet);
             foreach (var rawFile in rawFiles)
             {
-                foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
+                foreach (QueryType type in Enum.GetValues(typeof(QueryType)).Cast<QueryType>().Distinct())
                 {
                     ProcessQueriesCross(queriesList, type, rawFile, splitIndex);
                 }

@@ -20,6 +20,15 @@ namespace MaxQuantPLibS.Work
         /// <summary>Number of table groups WriteTablesTims writes (task indices 0..8).</summary>
         public const int tableCountTims = 9;
 
+        /// <summary>
+        /// Tables written in parts, one task per table and raw file after the table groups
+        /// (msmsScans, ms3Scans, msScans, allPeptides, mzRange; with TIMS allPeptides and the two
+        /// PASEF scan tables), which the finishing step joins.
+        /// </summary>
+        public const int perFileTableCount = 5;
+
+        public const int perFileTableCountTims = 3;
+
         public static List<WorkDispatcher> GetJobs(MaxQuantParams mqpar, ExecutionParams epar)
         {
             bool tims = MaxQuantTasks.CheckHasIonMobilityFiles(mqpar);
@@ -34,6 +43,7 @@ namespace MaxQuantPLibS.Work
                 jobs.Add(new FeatureDetectionTims(epar));
                 jobs.Add(new FeatureClusteringTims(epar));
                 jobs.Add(new DeisotopingTims(epar));
+                jobs.Add(new MsmsPreparationTims(epar, true));
             }
             else
             {
@@ -51,11 +61,22 @@ namespace MaxQuantPLibS.Work
             jobs.Add(new CombinedSearcher(epar, searchFolder, true));
             jobs.Add(new ResultReaderForRecalibration(epar));
             jobs.Add(new MassRecalibration(epar));
-            jobs.Add(new MsmsPreparationForMainSearch(epar));
+            jobs.Add(tims ? (WorkDispatcher)new MsmsPreparationTims(epar, false) : new MsmsPreparationForMainSearch(epar));
             jobs.Add(tims ? (WorkDispatcher)new CombineFilesTims(epar, false) : new CombineFiles(epar, false));
             jobs.Add(new CombinedSearcher(epar, searchFolder, false));
             jobs.Add(new ResultsReader(epar));
             jobs.Add(new ResultsReaderFinish(epar));
+            // The second peptide search: the spectra of unidentified multiplets are searched
+            // again for co-fragmented peptides.
+            bool secpep = mqpar.secondPeptide && !tims;
+            if (secpep)
+            {
+                jobs.Add(new SecPepMsmsGenerator(epar));
+                jobs.Add(new SecpepCombineFiles(epar));
+                jobs.Add(new SecpepSearcher(epar, searchFolder));
+                jobs.Add(new ResultsReaderSp(epar));
+                jobs.Add(new ResultsReaderSpFinish(epar));
+            }
             jobs.Add(new RtAlign(epar));
             if (mqpar.matchBetweenRuns)
             {
@@ -66,7 +87,15 @@ namespace MaxQuantPLibS.Work
                 jobs.Add(new ReQuantifier(epar));
             }
             jobs.Add(new IdentificationFilter(epar, tims));
+            if (secpep)
+            {
+                jobs.Add(new IdentificationFilterSp(epar));
+            }
             jobs.Add(new FdrFilter(epar));
+            if (secpep)
+            {
+                jobs.Add(new FdrFilterSp(epar));
+            }
             jobs.Add(new PrepareProteinAssembly(epar));
             jobs.Add(new ProteinAssembler(epar));
             jobs.Add(new FinishProteinAssembly(epar));
@@ -74,9 +103,11 @@ namespace MaxQuantPLibS.Work
             {
                 for (int i = 0; i < mqpar.LfqGroupCount; i++)
                 {
-                    jobs.Add(new LfqCollect(epar, i, false));
+                    // Normalization coefficients, then the protein intensities in parallel parts,
+                    // which the collection merges.
                     jobs.Add(new LfqNorm(epar, i));
                     jobs.Add(new LfqQuant(epar, i, false));
+                    jobs.Add(new LfqCollect(epar, i, false));
                 }
             }
             if (mqpar.ibaq)
@@ -86,13 +117,16 @@ namespace MaxQuantPLibS.Work
             if (tims)
             {
                 jobs.Add(new PrepareTableTims(epar));
-                jobs.Add(new WriteTableTims(epar, tableCountTims));
+                jobs.Add(new WriteTableTims(epar, tableCountTims + perFileTableCountTims * mqpar.FileCount));
                 jobs.Add(new FinishTableTims(epar));
             }
             else
             {
+                // The densities of features, identifications and MS/MS over time and m/z that the
+                // msScans and mzRange tables show.
+                jobs.Add(new ComplexityCalculator(epar));
                 jobs.Add(new PrepareTable(epar));
-                jobs.Add(new WriteTable(epar, tableCount));
+                jobs.Add(new WriteTable(epar, tableCount + perFileTableCount * mqpar.FileCount));
                 jobs.Add(new FinishTable(epar));
             }
             jobs.Add(new TmpFileCleanup(epar));

@@ -82,6 +82,22 @@ namespace MsLib.Search
 			LinkPatternData?.Write(writer);
 		}
 
+		/// <summary>
+		/// An independent copy (through the binary form), for holders that outlive the
+		/// identifications the candidate was read with.
+		/// </summary>
+		public AndromedaPeptide Copy()
+		{
+			using (MemoryStream stream = new MemoryStream())
+			{
+				BinaryWriter writer = new BinaryWriter(stream);
+				Write(writer);
+				writer.Flush();
+				stream.Position = 0;
+				return new AndromedaPeptide(new BinaryReader(stream));
+			}
+		}
+
 		public double MassErrorPpm => Mass == 0 ? double.NaN : DeltaMass / Mass * 1e6;
 		public bool IsDipeptide => Peptide2 != null;
 		/// <summary>

@@ -6,25 +6,24 @@ namespace MsLib.Util
 {
 	/// <summary>
 	/// A lock on a folder shared between processes: a file "folder.lock" created exclusively.
-	/// Lock waits until no other holder has it; Release deletes it.
+	/// Lock makes the folder (the holder fills it) and waits until no other holder has the lock;
+	/// Release deletes the lock file.
 	/// </summary>
 	public class LockFile
 	{
+		private readonly string folder;
 		private readonly string path;
 		private FileStream stream;
 
 		public LockFile(string folder)
 		{
+			this.folder = folder;
 			path = folder.TrimEnd('/', '\\') + ".lock";
 		}
 
 		public void Lock()
 		{
-			string dir = Path.GetDirectoryName(Path.GetFullPath(path));
-			if (!string.IsNullOrEmpty(dir))
-			{
-				Directory.CreateDirectory(dir);
-			}
+			Directory.CreateDirectory(folder);
 			while (true)
 			{
 				try

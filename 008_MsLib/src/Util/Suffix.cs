@@ -13,7 +13,7 @@ namespace MsLib.Util
 		public const string apl = ".apl";
 		public const string aplBin = ".aplBin";
 		public const string aplBin3 = ".aplBin3";
-		public const string aplFiles = ".aplFiles";
+		public const string aplFiles = "aplfiles";
 		public const string aplInd = ".aplInd";
 		public const string aplInd3 = ".aplInd3";
 		public const string cPairs = ".cPairs";
@@ -82,7 +82,7 @@ namespace MsLib.Util
 		public const string peptidesShort = ".peptidesShort";
 		public const string peptidesStat = ".peptidesStat";
 		public const string quart = ".quart";
-		public const string recal = ".recal";
+		public const string recal = "recal.txt";
 		public const string repQuant = ".repQuant";
 		public const string requant = ".requant";
 		public const string res = ".res";
@@ -111,16 +111,30 @@ namespace MsLib.Util
 		/// <summary>
 		/// The suffix of the identification files of one query type, e.g. ".idenMultiplet".
 		/// </summary>
-		public static string Iden(QueryType type) => ".iden" + type;
+		public static string Iden(QueryType type) => ".iden" + Name(type);
 
 		/// <summary>
 		/// The suffix of the cross-link identification files of one query type.
 		/// </summary>
-		public static string IdenCross(QueryType type) => ".idenCross" + type;
+		public static string IdenCross(QueryType type) => ".idenCross" + Name(type);
 
 		/// <summary>
 		/// The suffix of the dependent-peptide files of one query type.
 		/// </summary>
-		public static string Dep(QueryType type) => ".dep" + type;
+		public static string Dep(QueryType type) => ".dep" + Name(type);
+
+		/// <summary>
+		/// The kind of query in file names: one name per value, whichever alias the caller used.
+		/// </summary>
+		private static string Name(QueryType type)
+		{
+			switch (type)
+			{
+				case QueryType.Multi: return "Multi";
+				case QueryType.Isotope: return "Isotope";
+				case QueryType.Peak: return "Peak";
+				default: return ((int) type).ToString();
+			}
+		}
 	}
 }

@@ -11,10 +11,13 @@ namespace BaseLibS.Mol {
         Full = Specific,
         Normal = Specific,
         SingleDigest = Specific,
-        single = Specific,
         Semispecific_FreeNterm = SemiSpecificN,
         Semispecific_FreeCterm = SemiSpecificC,
         Semispecific = SemiSpecific,
-        No_Digestion = None
+        No_Digestion = None,
+        // No digestion: each protein is a single peptide. (Groups in any other mode have their
+        // enzymes counted among all enzymes of the analysis, which iBAQ looks up for specific
+        // digestion.)
+        single = None
     }
 }

@@ -354,21 +354,15 @@ namespace BaseLibS.Num {
 
         /// <summary>Index of the element nearest to value, -1 for an empty array.</summary>
         public static int ClosestIndex(this IList<double> array, double value) {
-            int n = array.Count;
-            if (n == 0) {
-                return -1;
-            }
-            int f = FloorIndex(array, value);
-            if (f == -1) {
-                return 0;
-            }
-            if (f == n - 1) {
-                return f;
-            }
-            return value - array[f] <= array[f + 1] - value ? f : f + 1;
+            return ClosestIndex(array, value, f => value - array[f] <= array[f + 1] - value);
         }
 
         public static int ClosestIndex(this IList<float> array, float value) {
+            return ClosestIndex(array, value, f => value - array[f] <= array[f + 1] - value);
+        }
+
+        /// <summary>floorIsCloser(f) tells whether value is at least as close to array[f] as to array[f + 1].</summary>
+        private static int ClosestIndex<T>(IList<T> array, T value, Func<int, bool> floorIsCloser) {
             int n = array.Count;
             if (n == 0) {
                 return -1;
@@ -380,7 +374,7 @@ namespace BaseLibS.Num {
             if (f == n - 1) {
                 return f;
             }
-            return value - array[f] <= array[f + 1] - value ? f : f + 1;
+            return floorIsCloser(f) ? f : f + 1;
         }
 
         /// <summary>Looks for value in a sorted array that may hold runs of equal values. first and last bound

@@ -56,9 +56,13 @@ namespace BaseLibS.Util {
 
 		/// <summary>
 		/// The inverse of the two-level <see cref="Concat{T}(string, string, IEnumerable{IEnumerable{T}})"/>.
-		/// An empty text gives no lists; an empty part gives an empty inner list.
+		/// An empty text gives no lists; an empty part gives an empty inner list. The text "null",
+		/// which parameter files hold for an absent list, gives null.
 		/// </summary>
 		public static string[][] Split(char outerSeparator, char innerSeparator, string s) {
+			if (s == "null") {
+				return null;
+			}
 			if (string.IsNullOrEmpty(s)) {
 				return new string[0][];
 			}

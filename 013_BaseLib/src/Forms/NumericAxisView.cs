@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using BaseLibS.Graph;
 using BaseLibS.Graph.Axis;
 using BaseLibS.Graph.Base;
@@ -31,6 +32,10 @@ namespace BaseLib.Forms {
         public float LineWidth { get; set; } = 1;
         public Color2 IndicatorColor { get; set; } = Color2.FromArgb(80, 70, 130, 200);
         public event ZoomChangeHandler OnZoomChange;
+        // The axis is created on the UI thread; zoom changes made from other threads (e.g. ranges set
+        // while files load) raise OnZoomChange there, since its listeners update controls.
+        private readonly Thread uiThread = Thread.CurrentThread;
+        private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
         private int dragStart = -1;
         private int dragCurrent = -1;
         private double dragZoomMin;
@@ -122,7 +127,11 @@ namespace BaseLib.Forms {
             ZoomMin = min;
             ZoomMax = max;
             Invalidate();
-            OnZoomChange?.Invoke(this, ZoomMin, ZoomMax);
+            if (uiContext != null && Thread.CurrentThread != uiThread) {
+                uiContext.Post(_ => OnZoomChange?.Invoke(this, min, max), null);
+            } else {
+                OnZoomChange?.Invoke(this, min, max);
+            }
         }
 
         /// <summary>

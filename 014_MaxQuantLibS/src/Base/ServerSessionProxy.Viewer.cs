@@ -120,6 +120,28 @@ namespace MaxQuantLibS.Base {
             return heatMapData?.GetRtCalibrationFunction(fileIndex, positive);
         }
 
+        /// <summary>
+        /// The viewer names its panes (Ms, MsHeatMap, MS1; MS2, MsmsHeatMap; HE_MS2), the data source
+        /// the kinds of data it computes on (ms, msms, msmsdia). Everything the session hands to the
+        /// data source with a VisibleData goes through this, so that the pane's mass traces and
+        /// display settings are kept under the name its computations look them up by.
+        /// </summary>
+        private static VisibleData ToData(VisibleData v) {
+            switch (v) {
+                case VisibleData.Ms:
+                case VisibleData.MsHeatMap:
+                case VisibleData.MS1:
+                    return VisibleData.ms;
+                case VisibleData.MS2:
+                case VisibleData.MsmsHeatMap:
+                    return VisibleData.msms;
+                case VisibleData.HE_MS2:
+                    return VisibleData.msmsdia;
+                default:
+                    return v;
+            }
+        }
+
         private static bool IsMs2(VisibleData v) {
             return v == VisibleData.MS2 || v == VisibleData.HE_MS2 || v == VisibleData.MsmsHeatMap || v == VisibleData.msms ||
                    v == VisibleData.msmsdia || v == VisibleData.dia;
@@ -131,7 +153,7 @@ namespace MaxQuantLibS.Base {
             double imsIndMax, double resolution, bool dotNetCore, int diaIndex) {
             return IsInitialized()
                 ? heatMapData.GetValues(width, height, zoomXMin, zoomXMax, zoomYMin, zoomYMax, blur, recalMasses,
-                    recalTimes, readCentroids, calcInd, selectedFileIndex, positive, iresolution, visibleData, imsIndMin,
+                    recalTimes, readCentroids, calcInd, selectedFileIndex, positive, iresolution, ToData(visibleData), imsIndMin,
                     imsIndMax, resolution, dotNetCore, diaIndex)
                 : null;
         }
@@ -142,7 +164,7 @@ namespace MaxQuantLibS.Base {
             double resolution, bool dotNetCore, int diaIndex) {
             return IsInitialized()
                 ? heatMapData.GetValuesAt(width, height, zoomXMin, zoomXMax, zoomYMin, zoomYMax, blur, recalMasses,
-                    recalTimes, readCentroids, runIndex, positive, iresolution, visibleData, imsIndMin, imsIndMax,
+                    recalTimes, readCentroids, runIndex, positive, iresolution, ToData(visibleData), imsIndMin, imsIndMax,
                     resolution, dotNetCore, diaIndex)
                 : null;
         }
@@ -152,7 +174,7 @@ namespace MaxQuantLibS.Base {
             double imsIndMin, double imsIndMax, double resolution, bool dotNetCore) {
             return IsInitialized()
                 ? heatMapData.GetChromatogramValues(blur, recalTimes, readCentroids, minTime, maxTime, bins,
-                    selectedFileIndex, positive, visibleData, imsIndMin, imsIndMax, resolution, dotNetCore)
+                    selectedFileIndex, positive, ToData(visibleData), imsIndMin, imsIndMax, resolution, dotNetCore)
                 : null;
         }
 
@@ -444,31 +466,31 @@ namespace MaxQuantLibS.Base {
         }
 
         public List<double> GetMassTraces(VisibleData visibleData) {
-            return Data?.GetMassTraces(visibleData) ?? new List<double>();
+            return Data?.GetMassTraces(ToData(visibleData)) ?? new List<double>();
         }
 
         public List<Color2> GetMassTraceColors(VisibleData visibleData) {
-            return Data?.GetMassTraceColors(visibleData) ?? new List<Color2>();
+            return Data?.GetMassTraceColors(ToData(visibleData)) ?? new List<Color2>();
         }
 
         public void SetMassTraces(VisibleData visibleData, IList<double> masses) {
-            Data?.SetMassTraces(visibleData, masses ?? new List<double>());
+            Data?.SetMassTraces(ToData(visibleData), masses ?? new List<double>());
         }
 
         public int GetPeakLineWidth(VisibleData visibleData) {
-            return Data?.GetPeakLineWidth(visibleData) ?? 1;
+            return Data?.GetPeakLineWidth(ToData(visibleData)) ?? 1;
         }
 
         public void SetPeakLineWidth(int value, VisibleData visibleData) {
-            Data?.SetPeakLineWidth(value, visibleData);
+            Data?.SetPeakLineWidth(value, ToData(visibleData));
         }
 
         public void SetShowPeakMode(ShowPeakMode mode, VisibleData visibleData) {
-            Data?.SetShowPeakMode(mode, visibleData);
+            Data?.SetShowPeakMode(mode, ToData(visibleData));
         }
 
         public void SetPeakColorMode(PeakColorMode mode, VisibleData visibleData) {
-            Data?.SetPeakColorMode(mode, visibleData);
+            Data?.SetPeakColorMode(mode, ToData(visibleData));
         }
     }
 }

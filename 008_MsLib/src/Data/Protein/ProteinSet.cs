@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BaseLibS.Mol;
+using BaseLibS.Util;
 using MsLib.Decoy;
 
 namespace MsLib.Data.Protein
@@ -46,8 +47,8 @@ namespace MsLib.Data.Protein
 
 		/// <summary>
 		/// Builds the set from fasta files (fastaFilesPg hold proteogenomic entries) and stores it
-		/// in the folder. Contaminants are read from a file contaminants.fasta beside the first
-		/// fasta file when includeContaminants is set. A protein whose accession is already in the
+		/// in the folder. Contaminants are read from the program's contaminant file (conf folder)
+		/// when includeContaminants is set. A protein whose accession is already in the
 		/// set is left out.
 		/// </summary>
 		public ProteinSet(string folder, string[] fastaFiles, string[] fastaFilesPg, DecoyStrategy decoyStrategy,
@@ -65,7 +66,7 @@ namespace MsLib.Data.Protein
 			}
 			if (includeContaminants && fastaFiles != null && fastaFiles.Length > 0)
 			{
-				string con = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(fastaFiles[0])) ?? "", "contaminants.fasta");
+				string con = FileUtils.GetContaminantFilePath();
 				if (File.Exists(con))
 				{
 					AddFasta(con, false, true);

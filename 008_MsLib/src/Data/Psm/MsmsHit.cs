@@ -145,7 +145,9 @@ namespace MsLib.Data.Psm
 			int precursorIsolationPeaks, double precursorIntensity, double precursorIntensityRatio, int precursorPeaks,
 			double precursorMsMsIntensity, int ms2Ind, ReporterResult reporterResult)
 		{
-			Peptides = peptides;
+			// The hit keeps its own candidates: the identifications they come from dispose theirs
+			// when their run is closed.
+			Peptides = Array.ConvertAll(peptides, p => p.Copy());
 			AndromedaPeptide best = peptides[0];
 			ScanNumber = scanNumber;
 			ScanEventNumber = scanEventNumber;
@@ -177,12 +179,14 @@ namespace MsLib.Data.Psm
 			scoresArray = peptides.Select(p => p.Score).ToArray();
 			AndromedaPeptide other = peptides.FirstOrDefault(p => p.Peptide1.Sequence != Sequence);
 			DeltaScore = other == null ? Score : Score - other.Score;
+			// The label state of the hit: 0 without labels, -1 where the sequence fits none.
+			int state = 0;
 			if (multiplicity > 1 && labels != null)
 			{
 				char[] aas = AminoAcids.GetSingleLetters(MolUtil.CalcAllAas(labels));
-				int state = best.CalcLabelIndex(aas, (byte) multiplicity, labels);
-				MultipletIndexArray = state >= 0 ? new[] {state} : new int[0];
+				state = best.CalcLabelIndex(aas, (byte) multiplicity, labels);
 			}
+			MultipletIndexArray = new[] {state < 0 ? -1 : state};
 		}
 
 		/// <summary>
