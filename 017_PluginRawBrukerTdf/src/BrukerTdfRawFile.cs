@@ -180,7 +180,7 @@ namespace PluginRawBrukerTdf {
 
         /// <summary>
         /// Sums the peaks of the frames scanNumberMin..scanNumberMax over the mobility scans
-        /// imsIndexMin..imsIndexMax (the whole frame when imsIndexMax is not above 0) per TOF
+        /// imsIndexMin..imsIndexMax (0-based, inclusive; the whole frame when imsIndexMax is negative) per TOF
         /// index and converts the indices to m/z with the calibration of the first frame.
         /// </summary>
         protected override void GetSpectrum(int scanNumberMin, int scanNumberMax, int imsIndexMin, int imsIndexMax,
@@ -195,8 +195,8 @@ namespace PluginRawBrukerTdf {
                     continue;
                 }
                 int numScans = data.frameNumScans[frameInd];
-                uint scanBegin = imsIndexMax > 0 ? (uint) Math.Max(0, imsIndexMin) : 0;
-                uint scanEnd = imsIndexMax > 0 ? (uint) Math.Min(numScans, imsIndexMax + 1) : (uint) numScans;
+                uint scanBegin = imsIndexMax >= 0 ? (uint) Math.Max(0, imsIndexMin) : 0;
+                uint scanEnd = imsIndexMax >= 0 ? (uint) Math.Min(numScans, imsIndexMax + 1L) : (uint) numScans;
                 if (scanEnd <= scanBegin) {
                     continue;
                 }

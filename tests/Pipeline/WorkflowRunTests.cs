@@ -60,7 +60,11 @@ namespace Tests.Pipeline
 			window.BasicParams.Ptms = new[] {false};
 			window.BasicParams.ParamGroupIndices = new[] {0};
 			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
-			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta)};
+			// The accession between the bars is the protein's identifier.
+			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
+			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
+			// theoretical peptides, uncalibrated.
+			window.Params.ibaq = true;
 			string parameterFile = Path.Combine(folder, "mqpar.xml");
 			window.SaveParameters(parameterFile);
 
@@ -93,13 +97,18 @@ namespace Tests.Pipeline
 				Assert.Contains(p, features);
 				int row = Array.IndexOf(peptideSequences, p);
 				Assert.True(row >= 0, p + " is not in peptides.txt");
-				Assert.Equal("sp|P0TST1|TST1_HUMAN", peptideProteins[row]);
+				Assert.Equal("P0TST1", peptideProteins[row]);
 			}
 			string[] proteinIds = Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs");
 			string[] peptideCounts = Column(Path.Combine(txt, "proteinGroups.txt"), "Peptides");
-			int group = Array.IndexOf(proteinIds, "sp|P0TST1|TST1_HUMAN");
+			int group = Array.IndexOf(proteinIds, "P0TST1");
 			Assert.True(group >= 0, "The protein is not in proteinGroups.txt");
 			Assert.Equal("3", peptideCounts[group]);
+			// Five tryptic peptides of 7 to 30 residues: MSAGLDEVIK, the three above and LAGTEYHDQSVR.
+			double intensity = double.Parse(Column(Path.Combine(txt, "proteinGroups.txt"), "Intensity")[group], CultureInfo.InvariantCulture);
+			double ibaq = double.Parse(Column(Path.Combine(txt, "proteinGroups.txt"), "iBAQ")[group], CultureInfo.InvariantCulture);
+			Assert.True(intensity > 0);
+			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
 		private static string[] Column(string file, string name)

@@ -52,6 +52,8 @@ namespace Tests.RawPlugins
 				// Mobility scans 2..3 of frame 1 only.
 				AssertPeaks(raw.ReadSpectrum(1, 1, 2, 3, true, float.NaN, double.NaN, double.NaN), new[] {400.0, 900.0},
 					new[] {5f, 20f});
+				// Mobility scan 0 alone, as the ion-mobility layers ask for it.
+				AssertPeaks(raw.ReadSpectrum(1, 1, 0, 0, true, float.NaN, double.NaN, double.NaN), new[] {400.0}, new[] {10f});
 				ScanInfo ms2 = raw.GetScanInfo(2);
 				Assert.Equal(MsLevel.ms2, ms2.msLevel);
 				Assert.Equal(399.0, ms2.ms2IsolationMin, 6);

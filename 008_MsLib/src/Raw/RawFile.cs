@@ -93,7 +93,7 @@ namespace MsLib.Raw
 
 		public Spectrum ReadSpectrum(int scanNumber, bool readCentroids)
 		{
-			return ReadSpectrum(scanNumber, scanNumber, 0, 0, readCentroids, float.NaN, double.NaN, double.NaN);
+			return ReadSpectrum(scanNumber, scanNumber, 0, -1, readCentroids, float.NaN, double.NaN, double.NaN);
 		}
 
 		/// <summary>

@@ -592,13 +592,13 @@ namespace MsLib.Search
             // scorer.
             char[] aas = ToCounts(currentAplEntry.Aacount, out ints);
             int[] bestProtMods;
-            AndromedaScore.GetBestN(mps, peptideSet, modifiedPeptideSet, proteinSet, sp, currentAplEntry.Masses, currentAplEntry.Intensities, currentAplEntry.Weights, currentAplEntry.SilInds, currentAplEntry.Aacounts, null, currentAplEntry.Correlation, currentAplEntry.PrecursorCharge, out scores, out sequence1Array, out names, out proteogenomic1, out proteogenomic2, out starts, out lens, out theorMasses, out mods1, out mods2, out protNameArray, out protName2Array, out isMutatedArray, out isMutated2Array, out pepArray, out pep2Array, sp.NumberOfCandidates, lMods, hasDependentMods, dependentMods, vmods, lmodShifts, aas, ints, peptideCache, massListCache, Int32.MaxValue, currentAplEntryMass, out bestProtMods, enzymes, enzymeMode, independentEnzymes, hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, empiricalCorrection, AndromedaScore.Correction, minMasses, maxMasses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, nthreads, crossLinker, connected, connectedScore0, connectedScore1, connectedScore2, cacheBinInds, etdIncludeB);
-            WriteResult(buffer, currentAplEntry, scores, sequence1Array, theorMasses, mods1, protNameArray, isMutatedArray, pepArray, proteogenomic1, names, mods2, protName2Array, isMutated2Array, pep2Array, proteogenomic2);
+            AndromedaScore.GetBestN(mps, peptideSet, modifiedPeptideSet, proteinSet, sp, currentAplEntry.Masses, currentAplEntry.Intensities, currentAplEntry.Weights, currentAplEntry.SilInds, currentAplEntry.Aacounts, null, currentAplEntry.Correlation, currentAplEntry.PrecursorCharge, out scores, out sequence1Array, out names, out proteogenomic1, out proteogenomic2, out starts, out lens, out theorMasses, out mods1, out mods2, out protNameArray, out protName2Array, out isMutatedArray, out isMutated2Array, out pepArray, out pep2Array, out string[] linkInfo, sp.NumberOfCandidates, lMods, hasDependentMods, dependentMods, vmods, lmodShifts, aas, ints, peptideCache, massListCache, Int32.MaxValue, currentAplEntryMass, out bestProtMods, enzymes, enzymeMode, independentEnzymes, hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, empiricalCorrection, AndromedaScore.Correction, minMasses, maxMasses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, nthreads, crossLinker, connected, connectedScore0, connectedScore1, connectedScore2, cacheBinInds, etdIncludeB);
+            WriteResult(buffer, currentAplEntry, scores, sequence1Array, theorMasses, mods1, protNameArray, isMutatedArray, pepArray, proteogenomic1, names, mods2, protName2Array, isMutated2Array, pep2Array, proteogenomic2, linkInfo);
         }
 
         private static void WriteResult(ICollection<string> buffer, AplEntry entry, IList<float> scores,
                 IList<string> sequences1, IList<double> theorMasses, IList<PeptideModificationState> mods1, IList<string[]> protNames1, IList<byte[]> isMutated1, IList<string[]> basePeptides1, bool[] proteogenomic1,
-                IList<string> sequences2, IList<PeptideModificationState> mods2, IList<string[]> protNames2, IList<byte[]> isMutated2, IList<string[]> basePeptides2, bool[] proteogenomic2)
+                IList<string> sequences2, IList<PeptideModificationState> mods2, IList<string[]> protNames2, IList<byte[]> isMutated2, IList<string[]> basePeptides2, bool[] proteogenomic2, IList<string> linkInfo)
         {
             // Each spectrum block starts with ">" and its title, followed by one line per returned
             // candidate.
@@ -613,6 +613,12 @@ namespace MsLib.Search
                 if (sequences2 != null && sequences2[i] != null)
                 {
                     line += "\t" + sequences2[i] + "\t" + mods2[i] + "\t" + GetCombinedString(protNames2[i], isMutated2[i], basePeptides2[i]) + "\t" + proteogenomic2[i];
+                }
+                // A scored cross-link candidate adds, after the (possibly empty) second peptide, the
+                // matches and partial scores of both peptides and its link pattern.
+                if (linkInfo?[i] != null)
+                {
+                    line += (sequences2[i] == null ? "\t\t\t\t" : "") + "\t" + linkInfo[i];
                 }
                 buffer.Add(line);
             }

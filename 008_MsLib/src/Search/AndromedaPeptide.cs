@@ -34,7 +34,9 @@ namespace MsLib.Search
 		/// <summary>
 		/// Parses a line of a search result file (columns: sequence, score, theoretical mass,
 		/// mass deviation in Da, modifications, proteins, charge, proteogenomic flag, then for a
-		/// second peptide sequence, modifications, proteins and proteogenomic flag).
+		/// second peptide sequence, modifications, proteins and proteogenomic flag, empty for a
+		/// cross-link candidate without one, then for cross-link candidates matches and partial
+		/// score of peptide 1 and of peptide 2 and the five link pattern fields).
 		/// </summary>
 		public AndromedaPeptide(string line, ProteinSet proteinSet)
 		{
@@ -44,9 +46,21 @@ namespace MsLib.Search
 			DeltaMass = double.Parse(w[3], CultureInfo.InvariantCulture);
 			Charge = int.Parse(w[6], CultureInfo.InvariantCulture);
 			Peptide1 = AndromedaMonoPeptide.Parse(w[0], w[4], w[5], w[7], proteinSet);
-			if (w.Length > 11)
+			if (w.Length > 11 && w[8].Length > 0)
 			{
 				Peptide2 = AndromedaMonoPeptide.Parse(w[8], w[9], w[10], w[11], proteinSet);
+			}
+			// Cross-link candidates: matches and partial score of each peptide, then the link pattern.
+			if (w.Length > 16)
+			{
+				Peptide1.Nmatches = int.Parse(w[12], CultureInfo.InvariantCulture);
+				Peptide1.PartialScore = double.Parse(w[13], CultureInfo.InvariantCulture);
+				if (Peptide2 != null)
+				{
+					Peptide2.Nmatches = int.Parse(w[14], CultureInfo.InvariantCulture);
+					Peptide2.PartialScore = double.Parse(w[15], CultureInfo.InvariantCulture);
+				}
+				LinkPatternData = LinkPatternData.Parse(string.Join("\t", w, 16, w.Length - 16));
 			}
 		}
 

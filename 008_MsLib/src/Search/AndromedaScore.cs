@@ -638,7 +638,7 @@ namespace MsLib.Search {
         /// null unless at least one candidate is cross-linked.
         /// </summary>
         internal static void GetBestN(IList<DatabaseModifiedPeptidePair> modPeptides, PeptideSet peptideSet, ModifiedPeptideSet modifiedPeptideSet, ProteinSet proteinSet, AndromedaParams sp, double[] fragMasses, float[] fragIntensities, int[] fragWeights,
-           int[] fragSilInds, string[] fragAacounts, bool[] fragIsSinglyCharged, float[] fragCorrelation, int charge, out float[] scores, out string[] sequences1, out string[] sequences2, out bool[] proteogenomic1, out bool[] proteogenomic2, out ushort[] satLinkCount, out ushort[] unsatLinkCount, out double[] theorMasses, out PeptideModificationState[] mods1, out PeptideModificationState[] mods2, out string[][] protNames1, out string[][] protNames2, out byte[][] isMutated1, out byte[][] isMutated2, out string[][] basePeptides1, out string[][] basePeptides2, int n, Modification2[][] labelMods, bool hasDependentMods, Modification2[][][] dependentMods, Modification[] vmods, Dictionary<char, double>[] lmodShifts, char[] aa, int[] aac, Cache<long, DatabasePeptidePair> peptideCache, ICache<MassListKey, MassListValue> massListCache, int maxMods, double mass, out int[] bestInd, Enzyme[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, bool hasAddVmods, Modification[] allVmods, bool hasAllDependentMods, Modification2[][][] allDependentMods, bool useCorrection, Func<double, int, int, bool, double> correction, double[] minMasses, double[] maxMasses, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod, int nthreads, CrossLinker crossLinker, bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool cacheBinInds, bool etdIncludeB) {
+           int[] fragSilInds, string[] fragAacounts, bool[] fragIsSinglyCharged, float[] fragCorrelation, int charge, out float[] scores, out string[] sequences1, out string[] sequences2, out bool[] proteogenomic1, out bool[] proteogenomic2, out ushort[] satLinkCount, out ushort[] unsatLinkCount, out double[] theorMasses, out PeptideModificationState[] mods1, out PeptideModificationState[] mods2, out string[][] protNames1, out string[][] protNames2, out byte[][] isMutated1, out byte[][] isMutated2, out string[][] basePeptides1, out string[][] basePeptides2, out string[] linkInfo, int n, Modification2[][] labelMods, bool hasDependentMods, Modification2[][][] dependentMods, Modification[] vmods, Dictionary<char, double>[] lmodShifts, char[] aa, int[] aac, Cache<long, DatabasePeptidePair> peptideCache, ICache<MassListKey, MassListValue> massListCache, int maxMods, double mass, out int[] bestInd, Enzyme[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, bool hasAddVmods, Modification[] allVmods, bool hasAllDependentMods, Modification2[][][] allDependentMods, bool useCorrection, Func<double, int, int, bool, double> correction, double[] minMasses, double[] maxMasses, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod, int nthreads, CrossLinker crossLinker, bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool cacheBinInds, bool etdIncludeB) {
             int m = modPeptides.Count;
             scores = new float[m];
             sequences1 = new string[m];
@@ -651,6 +651,7 @@ namespace MsLib.Search {
             mods1 = new PeptideModificationState[m];
             mods2 = null;
             protNames2 = null;
+            linkInfo = null;
 
             long[] peptideIndices = new long[m];
 
@@ -709,6 +710,7 @@ namespace MsLib.Search {
                         unsatLinkCount = new ushort[modPeptides.Count];
                         proteogenomic2 = new bool[modPeptides.Count];
                         mods2 = new PeptideModificationState[m];
+                        linkInfo = new string[m];
                     }
                     ProcessPeptidePair(dmp, scores, sequences1, sequences2, satLinkCount, unsatLinkCount, theorMasses, labelMods, hasDependentMods, dependentMods, vmods, aa, aac, maxMods, enzymes, enzymeMode, independentEnzymes, hasAddVmods, allVmods, hasAllDependentMods,
                         allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, sameMassPeptide, peptideIndices, dp, i, consecutiveCleavage, ncleave, varMods, tcounts, valids);
@@ -721,7 +723,7 @@ namespace MsLib.Search {
             // Only indices in valids are scored. The others keep -1, or 0 if they were never set.
             CalcScores(nthreads, valids, scores, tolerance, isPpm, sp, sequences1, sequences2, peptideIndices, satLinkCount, unsatLinkCount, fixedModifications, varMods, tcounts, fragMasses, specTopx, fragWeights, fragSilInds, fragAacounts,
                 fragIsSinglyCharged, fragCorrelation, charge, mods1, mods2, lmodShifts, massListCache, mass, useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, fragType, ncleave, consecutiveCleavage, bins, f, linked,
-                crossLinker,
+                crossLinker, linkInfo,
                 connected, connectedScore0, connectedScore1, connectedScore2, cacheBinInds, etdIncludeB);
 
             // ORDER OF SCORES DESCENDING
@@ -752,6 +754,7 @@ namespace MsLib.Search {
                 satLinkCount = satLinkCount.SubArray(ordered);
                 unsatLinkCount = unsatLinkCount.SubArray(ordered);
                 mods2 = mods2.SubArray(ordered);
+                linkInfo = linkInfo.SubArray(ordered);
             }
 
             theorMasses = theorMasses.SubArray(ordered);
@@ -848,6 +851,7 @@ namespace MsLib.Search {
                     protNames2 = protNames2.SubArray(ordered);
                     isMutated2 = isMutated2.SubArray(ordered);
                     basePeptides2 = basePeptides2.SubArray(ordered);
+                    linkInfo = linkInfo.SubArray(ordered);
                 }
                 theorMasses = theorMasses.SubArray(ordered);
                 mods1 = mods1.SubArray(ordered);
@@ -875,11 +879,11 @@ namespace MsLib.Search {
         /// lock.
         /// </summary>
         private static void CalcScores(int nthreads, IList<int> valids, float[] scores, double tolerance, bool isPpm, AndromedaParams sp, string[] sequences1, string[] sequences2, long[] peptideIndices, ushort[] satLinkCount, ushort[] unsatLinkCount,
-                Modification2[] fixedModifications, IList<Modification2[]> varMods, IList<int[]> tcounts, double[] fragMasses, int[] specTopx, int[] fragWeights, int[] fragSilInds, string[] fragAacounts, bool[] fragIsSinglyCharged, float[] fragCorrelation, int charge, PeptideModificationState[] mods1, PeptideModificationState[] mods2, Dictionary<char, double>[] lmodShifts, ICache<MassListKey, MassListValue> massListCache, double mass, bool useCorrection, Func<double, int, int, bool, double> correction, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod, FragmentationType fragType, IList<int> ncleave, IList<bool> consecutiveCleavage, bool[] bins, double f, IList<bool> linked, CrossLinker crossLinker, bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool cacheBinInds, bool etdIncludeB) {
+                Modification2[] fixedModifications, IList<Modification2[]> varMods, IList<int[]> tcounts, double[] fragMasses, int[] specTopx, int[] fragWeights, int[] fragSilInds, string[] fragAacounts, bool[] fragIsSinglyCharged, float[] fragCorrelation, int charge, PeptideModificationState[] mods1, PeptideModificationState[] mods2, Dictionary<char, double>[] lmodShifts, ICache<MassListKey, MassListValue> massListCache, double mass, bool useCorrection, Func<double, int, int, bool, double> correction, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod, FragmentationType fragType, IList<int> ncleave, IList<bool> consecutiveCleavage, bool[] bins, double f, IList<bool> linked, CrossLinker crossLinker, string[] linkInfo, bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool cacheBinInds, bool etdIncludeB) {
             if (nthreads <= 1) {
                 foreach (int e in valids) {
                     scores[e] = linked[e] ? (float)AndromedaScoreLinked.CalcAndromedaScore(tolerance, isPpm, sp.Topx, sp.TopxWindow, sequences1[e], sequences2[e], satLinkCount[e], unsatLinkCount[e], fixedModifications, varMods[e], tcounts[e], fragMasses, specTopx, fragWeights, fragSilInds, fragAacounts, fragIsSinglyCharged, fragCorrelation,
-                         charge, out mods1[e], out mods2[e], fragType, sp.HigherCharges, sp.AllIonFragmentation, lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f, crossLinker, etdIncludeB)
+                         charge, out mods1[e], out mods2[e], fragType, sp.HigherCharges, sp.AllIonFragmentation, lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f, crossLinker, etdIncludeB, out linkInfo[e])
                          : (float)CalcAndromedaScore(tolerance, isPpm, sp.Topx, sp.TopxWindow, sequences1[e], peptideIndices[e], fixedModifications, varMods[e], tcounts[e], fragMasses, specTopx, fragWeights, fragSilInds, fragAacounts, fragIsSinglyCharged, fragCorrelation, charge, out mods1[e], fragType, sp.HigherCharges, sp.AllIonFragmentation,
                          lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, massListCache, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f,
                          connected, connectedScore0, connectedScore1, connectedScore2, cacheBinInds, etdIncludeB);
@@ -894,7 +898,7 @@ namespace MsLib.Search {
                 ThreadDistributor th = new ThreadDistributor(nthreads, valids.Count, delegate (int i) {
                     int e = valids[i];
                     scoresC[e] = linked[e] ? (float)AndromedaScoreLinked.CalcAndromedaScore(tolerance, isPpm, sp.Topx, sp.TopxWindow, sequences1C[e], sequences2C[e], satLinkCountC[e], unsatLinkCountC[e], fixedModifications, varMods[e], tcounts[e], fragMasses, specTopx, fragWeights, fragSilInds, fragAacounts, fragIsSinglyCharged, fragCorrelation,
-                        charge, out mods1C[e], out mods2C[e], fragType, sp.HigherCharges, sp.AllIonFragmentation, lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f, crossLinker, etdIncludeB)
+                        charge, out mods1C[e], out mods2C[e], fragType, sp.HigherCharges, sp.AllIonFragmentation, lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f, crossLinker, etdIncludeB, out linkInfo[e])
                         : (float)CalcAndromedaScore(tolerance, isPpm, sp.Topx, sp.TopxWindow, sequences1C[e], peptideIndicesC[e], fixedModifications, varMods[e], tcounts[e], fragMasses, specTopx, fragWeights, fragSilInds, fragAacounts, fragIsSinglyCharged, fragCorrelation, charge, out mods1C[e], fragType, sp.HigherCharges, sp.AllIonFragmentation, 
                         lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses, sp.MaxCombinations, massListCache, mass, ncleave[e], consecutiveCleavage[e], useCorrection, correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, bins, f, connected, connectedScore0, connectedScore1, connectedScore2, cacheBinInds, etdIncludeB);
                 });

@@ -19,7 +19,7 @@ namespace MsLib.Search
         internal static double CalcAndromedaScore(double tolerance, bool isPpm, int topx, double topXWindow, string sequence1, string sequence2, ushort satLinkCount, ushort unsatLinkCount, Modification2[] fixedMods, Modification2[] variableMods, int[] modCount, double[] specMasses,
             int[] specTopx, int[] specWeights, int[] specSilInds, string[] specAacounts, bool[] specIsSinglyCharged, float[] specCorrelation, int charge, out PeptideModificationState outMods1, out PeptideModificationState outMods2, FragmentationType fragType, bool higherCharges, bool allIonFrag,
             Dictionary<char, double>[] lmodShifts, bool includeWater, bool includeAmmonia, bool dependentLosses, int ncombinations, double mass, int ncleave, bool consecutiveCleave, bool useCorrection, Func<double, int, int, bool, double> correction, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod,
-			bool[] bins, double f, CrossLinker crossLinker, bool etdIncludeB)
+			bool[] bins, double f, CrossLinker crossLinker, bool etdIncludeB, out string linkInfo)
         {
             // The special modifications are looked up once from fixed and variable modifications
             // together. Every pattern and modification state then shares the result.
@@ -62,12 +62,15 @@ namespace MsLib.Search
             {
                 outMods1 = outsMods1[topInd];
                 outMods2 = outsMods2[topInd];
+                linkInfo = GetLinkInfo(allLinkPatterns[topInd], sequence1, sequence2, fixedModifications1, fixedModifications2, outMods1, outMods2, m1, m2, crossLinker, fragType, charge, higherCharges,
+                    includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, specialMods, specMasses, specTopx, tolerance, isPpm, topx, bins, f, mass, ncleave, consecutiveCleave, useCorrection, correction, topXWindow);
                 return scores[topInd];
             }
             else
             {
                 outMods1 = null;
                 outMods2 = null;
+                linkInfo = null;
                 return 0;
             }
         }

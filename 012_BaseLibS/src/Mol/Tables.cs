@@ -280,10 +280,25 @@ namespace BaseLibS.Mol {
             return GetNames(m => !m.IsLabel && m.ModificationType != ModificationType.CleavedCrosslink);
         }
 
+        // The identifier parse rules of the analysis' fasta files by path, as their FastaFileInfo
+        // entries give them (jobs that know only the paths look them up here).
+        private static readonly Dictionary<string, string> identifierParseRules = new Dictionary<string, string>();
+
+        public static void SetIdentifierParseRules(IEnumerable<FastaFileInfo> fastaFiles) {
+            lock (identifierParseRules) {
+                foreach (FastaFileInfo f in fastaFiles ?? new FastaFileInfo[0]) {
+                    identifierParseRules[f.fastaFilePath] = f.identifierParseRule;
+                }
+            }
+        }
+
         // The rule that extracts the protein identifier from a fasta header line, one per file:
-        // the header up to the first white space.
+        // the file's own rule where one was set, else the header up to the first white space.
         public static string[] GetIdentifierParseRules(IEnumerable<string> fastaFiles) {
-            return fastaFiles == null ? new string[0] : fastaFiles.Select(f => @">([^\s]*)").ToArray();
+            lock (identifierParseRules) {
+                return fastaFiles == null ? new string[0] : fastaFiles.Select(f =>
+                    identifierParseRules.TryGetValue(f, out string r) ? r : FastaFileInfo.defaultIdentifierParseRule).ToArray();
+            }
         }
     }
 }

@@ -53,10 +53,10 @@ namespace MaxQuantLibS.Data {
 
         protected override Spectrum ReadSpectrum(int index, bool readCentroids) {
             if (double.IsNaN(lowResolution)) {
-                return layer.GetMs1Spectrum(inds[index], inds[index], 0, 0, readCentroids, float.NaN, double.NaN,
+                return layer.GetMs1Spectrum(inds[index], inds[index], 0, -1, readCentroids, float.NaN, double.NaN,
                     double.NaN);
             }
-            Spectrum s = layer.GetMs1Spectrum(inds[index], inds[index], 0, 0, true, float.NaN, double.NaN, double.NaN);
+            Spectrum s = layer.GetMs1Spectrum(inds[index], inds[index], 0, -1, true, float.NaN, double.NaN, double.NaN);
             return ReduceResolution(s.masses, s.intensities, lowResolution, lowResolutionInMda);
         }
 

@@ -41,7 +41,7 @@ namespace MaxQuantLibS.Data {
             List<double> m = new List<double>();
             List<float> y = new List<float>();
             foreach (int i in groups[index]) {
-                Spectrum s = layer.GetMs1Spectrum(i, i, 0, 0, readCentroids, float.NaN, double.NaN, double.NaN);
+                Spectrum s = layer.GetMs1Spectrum(i, i, 0, -1, readCentroids, float.NaN, double.NaN, double.NaN);
                 m.AddRange(s.masses);
                 y.AddRange(s.intensities);
             }

@@ -21,7 +21,7 @@ namespace MaxQuantLibS.Data {
         public override double GetTime(int index) => layer.Ms2Rt[inds[index]];
 
         protected override Spectrum ReadSpectrum(int index, bool readCentroids) {
-            return layer.GetMs2Spectrum(inds[index], inds[index], 0, 0, readCentroids, float.NaN, double.NaN,
+            return layer.GetMs2Spectrum(inds[index], inds[index], 0, -1, readCentroids, float.NaN, double.NaN,
                 double.NaN);
         }
     }

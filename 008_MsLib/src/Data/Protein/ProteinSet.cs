@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using BaseLibS.Mol;
 using BaseLibS.Util;
 using MsLib.Decoy;
@@ -40,9 +41,16 @@ namespace MsLib.Data.Protein
 		}
 
 		public ProteinSet(string folder, FastaFileInfo[] fastaFiles, FastaFileInfo[] fastaFilesPg,
-			DecoyStrategy decoyStrategy, bool includeContaminants) : this(folder, FastaFileInfo.ToPaths(fastaFiles),
-			FastaFileInfo.ToPaths(fastaFilesPg), decoyStrategy, includeContaminants)
+			DecoyStrategy decoyStrategy, bool includeContaminants) : this(folder, Paths(fastaFiles),
+			Paths(fastaFilesPg), decoyStrategy, includeContaminants)
 		{
+		}
+
+		// The files' identifier parse rules are kept for the jobs that get only their paths.
+		private static string[] Paths(FastaFileInfo[] fastaFiles)
+		{
+			Tables.SetIdentifierParseRules(fastaFiles);
+			return FastaFileInfo.ToPaths(fastaFiles);
 		}
 
 		/// <summary>
@@ -58,18 +66,18 @@ namespace MsLib.Data.Protein
 			Directory.CreateDirectory(folder);
 			foreach (string f in fastaFiles ?? new string[0])
 			{
-				AddFasta(f, false, false);
+				AddFasta(f, false, false, Tables.GetIdentifierParseRules(new[] {f})[0]);
 			}
 			foreach (string f in fastaFilesPg ?? new string[0])
 			{
-				AddFasta(f, true, false);
+				AddFasta(f, true, false, Tables.GetIdentifierParseRules(new[] {f})[0]);
 			}
 			if (includeContaminants && fastaFiles != null && fastaFiles.Length > 0)
 			{
 				string con = FileUtils.GetContaminantFilePath();
 				if (File.Exists(con))
 				{
-					AddFasta(con, false, true);
+					AddFasta(con, false, true, FileUtils.GetContaminantParseRule());
 				}
 			}
 			if (decoyStrategy != null)
@@ -113,11 +121,13 @@ namespace MsLib.Data.Protein
 		}
 
 		/// <summary>
-		/// Reads a fasta file: the accession is the first word of the header line (after '>'),
-		/// the description the rest; a header "OX=n" gives the taxonomy id.
+		/// Reads a fasta file: the accession is the first group that the identifier parse rule
+		/// matches in the header line (the first word after '>' where it matches nothing), the
+		/// description what follows the first word; a header "OX=n" gives the taxonomy id.
 		/// </summary>
-		private void AddFasta(string path, bool proteogenomic, bool contaminant)
+		private void AddFasta(string path, bool proteogenomic, bool contaminant, string identifierParseRule)
 		{
+			Regex idRule = new Regex(identifierParseRule);
 			string header = null;
 			StringBuilder seq = new StringBuilder();
 			void Flush()
@@ -128,7 +138,8 @@ namespace MsLib.Data.Protein
 				}
 				string h = header.Trim();
 				int sp = h.IndexOfAny(new[] {' ', '\t'});
-				string acc = sp < 0 ? h : h.Substring(0, sp);
+				string id = idRule.Match(">" + h).Groups[1].Value;
+				string acc = id.Length > 0 ? id : sp < 0 ? h : h.Substring(0, sp);
 				string desc = sp < 0 ? "" : h.Substring(sp + 1).Trim();
 				string taxId = "";
 				int ox = desc.IndexOf("OX=", StringComparison.Ordinal);

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BaseLibS.Mol;
+using MsLib.Fragment;
+using MsLib.Search;
+using Xunit;
+
+namespace Tests.MsLib
+{
+	public class CrosslinkResultTests
+	{
+		private const double proton = 1.00727646688;
+
+		// Singly charged b and y ions of the residues before and after the linked residue at 'link',
+		// i.e. the fragments that do not carry the link.
+		private static IEnumerable<double> UnlinkedIons(string seq, int link)
+		{
+			for (int i = 1; i <= link; i++)
+			{
+				yield return AminoAcids.CalcMonoisotopicMass(seq.Substring(0, i)) - Molecule.massWater + proton;
+			}
+			for (int i = link + 1; i < seq.Length; i++)
+			{
+				yield return AminoAcids.CalcMonoisotopicMass(seq.Substring(i)) + proton;
+			}
+		}
+
+		// The cross-link scorer's result for a spectrum of two K-K linked peptides, written as the
+		// search writes a result line and read back as the identification filters see it: each
+		// peptide has its own matched fragments (b2.., y1..; minMatchXl defaults to 2) and the link sits
+		// on the Ks.
+		[Fact]
+		public void LinkedCandidateCarriesMatchesOfEachPeptideAndItsPattern()
+		{
+			const string seq1 = "ELVISKLIVESR", seq2 = "AGLDEKVIR";
+			CrossLinker linker = new CrossLinker("DSS", "K", false, false, "K", false, false, "C8H10O2", "C8H12O3", "C8H10O2");
+			double[] masses = UnlinkedIons(seq1, 5).Concat(UnlinkedIons(seq2, 5)).Distinct().OrderBy(m => m).ToArray();
+			float[] intensities = Enumerable.Repeat(100f, masses.Length).ToArray();
+			int[] specTopx = AndromedaScorePositioning.CalcSpecTopx(masses, intensities, 100);
+			bool[] bins = AndromedaScorePositioning.CalcBins(out double f, masses, 20, true);
+			double mass = AminoAcids.CalcMonoisotopicMass(seq1) + AminoAcids.CalcMonoisotopicMass(seq2) + linker.LinkedMass;
+			MethodInfo calc = typeof(AndromedaScoreLinked).GetMethod("CalcAndromedaScore", BindingFlags.Static | BindingFlags.NonPublic);
+			object[] args =
+			{
+				20.0, true, 12, 100.0, seq1, seq2, (ushort)1, (ushort)0, new Modification2[0], new Modification2[0], new int[0],
+				masses, specTopx, null, null, null, null, null, 2, null, null, FragmentationType.hcd, false, false, null, false, false,
+				false, 100, mass, 1, false, false, null, new double[0], new char[0], null, null, bins, f, linker, false, null
+			};
+			double score = (double)calc.Invoke(null, args);
+			string line = seq1 + "\t" + score + "\t" + mass + "\t0\t\t\t3\tFalse\t" + seq2 + "\t\t\tFalse\t" + args[args.Length - 1];
+			AndromedaPeptide peptide = new AndromedaPeptide(line, null);
+			Assert.Equal(new[] {10, 7}, new[] {peptide.Peptide1.Nmatches, peptide.Peptide2.Nmatches});
+			Assert.True(peptide.Peptide1.PartialScore > 0 && peptide.Peptide2.PartialScore > 0, line);
+			Assert.Equal("5:5;", peptide.LinkPatternData.InterLinks);
+		}
+	}
+}
