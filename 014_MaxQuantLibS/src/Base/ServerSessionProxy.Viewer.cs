@@ -116,8 +116,13 @@ namespace MaxQuantLibS.Base {
             return double.IsNaN(min) || double.IsNaN(max) ? new Tuple<double, double>(0, 1) : new Tuple<double, double>(min, max);
         }
 
+        /// <summary>
+        /// Retention times and their alignment shifts; without a computed alignment, no points (never
+        /// null: the viewer bins the arrays directly).
+        /// </summary>
         public Tuple<double[], double[]> GetRtCalibrationFunction(int fileIndex, bool positive) {
-            return heatMapData?.GetRtCalibrationFunction(fileIndex, positive);
+            Tuple<double[], double[]> f = heatMapData?.GetRtCalibrationFunction(fileIndex, positive);
+            return f?.Item1 != null && f.Item2 != null ? f : new Tuple<double[], double[]>(new double[0], new double[0]);
         }
 
         /// <summary>
