@@ -75,6 +75,10 @@ namespace Tests.Utils
             Assert.Equal(seq.Length, rec.ReadLen);
             // The bases are packed two per byte in SAM's 4-bit code and read back as the caller does.
             Assert.Equal(seq, new string(rec.GetBitArray16().ToArray()));
+            // A read name's lane and tile ids; a name whose only ':' comes first has none.
+            Assert.True(RecordUtils.TryGetQnameId("M1:3:17", out int id));
+            Assert.Equal(3 << 16 | 17, id);
+            Assert.False(RecordUtils.TryGetQnameId(":17", out id));
         }
     }
 }

@@ -274,15 +274,15 @@ namespace MaxQuantPLibS.Basic {
         private static void RemoveOldFiles(string rawFile) {
             RunLayer layer = new Run(rawFile).GetPosLayer();
             string basePath = layer.BasePath;
-            FileUtils.DeleteFile(basePath + Suffix.Dep(QueryType.Features));
-            FileUtils.DeleteFile(basePath + Suffix.Dep(QueryType.Query));
+            FileUtils.DeleteFile(basePath + Suffix.Dep(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Suffix.Dep(QueryType.Isotope));
             FileUtils.DeleteFile(basePath + Suffix.requant);
-            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Features));
-            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Query));
-            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Deeps));
-            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Features));
-            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Query));
-            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Deeps));
+            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Isotope));
+            FileUtils.DeleteFile(basePath + Suffix.Iden(QueryType.Peak));
+            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Isotope));
+            FileUtils.DeleteFile(basePath + Suffix.IdenCross(QueryType.Peak));
             FileUtils.DeleteFile(basePath + Suffix.idenSp);
             layer.Dispose();
         }

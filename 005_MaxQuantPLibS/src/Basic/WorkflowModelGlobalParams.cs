@@ -957,7 +957,7 @@ namespace MaxQuantPLibS.Basic
                     parseRule = "";
                     break;
                 case 1:
-                    mode = VariationMode.Read;
+                    mode = VariationMode.KnownMutations;
                     varMode.SetValueFromControl();
                     var subparams = varMode.GetSubParameters();
                     // The parse rule is read only when "Define subset" is checked. Otherwise it is
@@ -970,7 +970,7 @@ namespace MaxQuantPLibS.Basic
                     }
                     break;
                 case 2:
-                    mode = VariationMode.Codons;
+                    mode = VariationMode.AllCodonChanges;
                     parseRule = "";
                     break;
                 default:
@@ -1039,7 +1039,7 @@ namespace MaxQuantPLibS.Basic
                 case VariationMode.None:
                     varMode.Value = 0;
                     break;
-                case VariationMode.Read:
+                case VariationMode.KnownMutations:
                     varMode.Value = 1;
                     var subparams = varMode.GetSubParameters();
                     var subset = !string.IsNullOrEmpty(parseRule);
@@ -1050,7 +1050,7 @@ namespace MaxQuantPLibS.Basic
                         subsetParam.GetSubParameters().GetParam<string>("Subset parse rule").Value = parseRule;
                     }
                     break;
-                case VariationMode.Codons:
+                case VariationMode.AllCodonChanges:
                     varMode.Value = 2;
                     break;
                 default:

@@ -750,22 +750,22 @@ namespace MaxQuantPLibS.Basic
             var cm = parameters.GetParam<int>("Mode");
             switch (value)
             {
-                case CrosslinkMode.PeptideXPeptide:
+                case CrosslinkMode.PeptidesWithModXPeptidesWithMod:
                     cm.Value = 0;
                     break;
-                case CrosslinkMode.PeptideXIdentifiedProtein:
+                case CrosslinkMode.PeptidesWithModXIdentifiedProteins:
                     cm.Value = 1;
                     break;
-                case CrosslinkMode.PeptideXAllProtein:
+                case CrosslinkMode.PeptidesWithModXAllProteins:
                     cm.Value = 2;
                     break;
-                case CrosslinkMode.IdentifiedProteins:
+                case CrosslinkMode.IdentifiedProteinsXIdentifiedProteins:
                     cm.Value = 3;
                     break;
-                case CrosslinkMode.AllProteinsXCol:
+                case CrosslinkMode.IdentifiedProteinsXAllProteins:
                     cm.Value = 4;
                     break;
-                case CrosslinkMode.AllProteins:
+                case CrosslinkMode.AllProteinsXAllProteins:
                     cm.Value = 5;
                     break;
                 default:
@@ -1034,11 +1034,11 @@ namespace MaxQuantPLibS.Basic
             {
                 case ComplementaryReporterType.None:
                     return 0;
-                case ComplementaryReporterType.Nterm:
+                case ComplementaryReporterType.ChargedLoss:
                     return 1;
-                case ComplementaryReporterType.Cterm:
+                case ComplementaryReporterType.NeutralLoss:
                     return 2;
-                case ComplementaryReporterType.Both:
+                case ComplementaryReporterType.NeutralLoss2:
                     return 3;
                 default:
                     throw new Exception("Never get here.");
@@ -1641,17 +1641,17 @@ namespace MaxQuantPLibS.Basic
             switch (k.Value)
             {
                 case 0:
-                    return CrosslinkMode.PeptideXPeptide;
+                    return CrosslinkMode.PeptidesWithModXPeptidesWithMod;
                 case 1:
-                    return CrosslinkMode.PeptideXIdentifiedProtein;
+                    return CrosslinkMode.PeptidesWithModXIdentifiedProteins;
                 case 2:
-                    return CrosslinkMode.PeptideXAllProtein;
+                    return CrosslinkMode.PeptidesWithModXAllProteins;
                 case 3:
-                    return CrosslinkMode.IdentifiedProteins;
+                    return CrosslinkMode.IdentifiedProteinsXIdentifiedProteins;
                 case 4:
-                    return CrosslinkMode.AllProteinsXCol;
+                    return CrosslinkMode.IdentifiedProteinsXAllProteins;
                 case 5:
-                    return CrosslinkMode.AllProteins;
+                    return CrosslinkMode.AllProteinsXAllProteins;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -1934,11 +1934,11 @@ namespace MaxQuantPLibS.Basic
                 case 0:
                     return ComplementaryReporterType.None;
                 case 1:
-                    return ComplementaryReporterType.Nterm;
+                    return ComplementaryReporterType.ChargedLoss;
                 case 2:
-                    return ComplementaryReporterType.Cterm;
+                    return ComplementaryReporterType.NeutralLoss;
                 case 3:
-                    return ComplementaryReporterType.Both;
+                    return ComplementaryReporterType.NeutralLoss2;
                 default:
                     throw new Exception("Never get here.");
             }

@@ -283,8 +283,8 @@ namespace MaxQuantPLibS.Cross
         private static DatabasePeptide[] GetModPeps(GroupParams gp, CombinedData combinedData, MaxQuantParams mqpar, int nCores, string infoFolder)
         {
             var mode = gp.CrosslinkMode;
-            var hasMod = mode == CrosslinkMode.DimersOnly || mode == CrosslinkMode.ModPepsAndDimers ||
-                         mode == CrosslinkMode.ModPepsAndAll;
+            var hasMod = mode == CrosslinkMode.PeptidesWithModXPeptidesWithMod || mode == CrosslinkMode.PeptidesWithModXIdentifiedProteins ||
+                         mode == CrosslinkMode.PeptidesWithModXAllProteins;
             DatabasePeptide[] modPeps = null;
             if (hasMod)
             {
@@ -332,8 +332,8 @@ namespace MaxQuantPLibS.Cross
         {
             // Identified proteins are loaded only for modes that may restrict to them. Otherwise
             // the set is null, and the flags passed below keep it unread.
-            var hasAll = mode == CrosslinkMode.AllAndDimers || mode == CrosslinkMode.AllAndAll ||
-                         mode == CrosslinkMode.ModPepsAndDimers;
+            var hasAll = mode == CrosslinkMode.IdentifiedProteinsXAllProteins || mode == CrosslinkMode.IdentifiedProteinsXIdentifiedProteins ||
+                         mode == CrosslinkMode.PeptidesWithModXIdentifiedProteins;
             HashSet<int> identifiedProteins = null;
             if (hasAll)
             {
@@ -346,22 +346,22 @@ namespace MaxQuantPLibS.Cross
                 nCores, infoFolder, mqpar.CalculationType, mqpar.useDotNetCore, mqpar.variationMode, mqpar.variationParseRule, mqpar.disableMd5);
             switch (mode)
             {
-                case CrosslinkMode.DimersOnly: //only peptide dimers
+                case CrosslinkMode.PeptidesWithModXPeptidesWithMod: //only peptide dimers
                     ProcessModPepsVsModPeps(ps, modPeps, gp);
                     break;
-                case CrosslinkMode.ModPepsAndDimers:
+                case CrosslinkMode.PeptidesWithModXIdentifiedProteins:
                     ProcessModPepsVsAll(ps, modPeps, identifiedProteins, true, mqpar, gp, nCores, infoFolder);
                     break;
-                case CrosslinkMode.ModPepsAndAll:
+                case CrosslinkMode.PeptidesWithModXAllProteins:
                     ProcessModPepsVsAll(ps, modPeps, identifiedProteins, false, mqpar, gp, nCores, infoFolder);
                     break;
-                case CrosslinkMode.AllAndAll:
+                case CrosslinkMode.IdentifiedProteinsXIdentifiedProteins:
                     ProcessAllVsAll(mqpar, gp, ps, identifiedProteins, true, true, nCores, infoFolder);
                     break;
-                case CrosslinkMode.AllAndDimers:
+                case CrosslinkMode.IdentifiedProteinsXAllProteins:
                     ProcessAllVsAll(mqpar, gp, ps, identifiedProteins, true, false, nCores, infoFolder);
                     break;
-                case CrosslinkMode.NoEnzymeSearch:
+                case CrosslinkMode.AllProteinsXAllProteins:
                     ProcessAllVsAll(mqpar, gp, ps, identifiedProteins, false, false, nCores, infoFolder);
                     break;
                 default:

@@ -79,19 +79,19 @@ namespace MaxQuantPLibS.Data
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(BasePath));
             }
-            MultiIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Ms2));
-            IsotopeIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.MassCalibration));
-            PeakIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.PeakIntegration));
-            MultiIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Ms2));
-            IsotopeIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.MassCalibration));
-            PeakIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.PeakIntegration));
+            MultiIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Multiplet));
+            IsotopeIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Isotope));
+            PeakIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Peak));
+            MultiIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Multiplet));
+            IsotopeIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Isotope));
+            PeakIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Peak));
             MultiIdentificationsSp = new IdentificationsSp(BasePath + Suffix.idenSp);
             // Both DIA sets come from a static factory rather than a constructor like the other
             // sets.
             IdentificationsDiaPrec = IdentificationsDia.FromFile(BasePath + Suffix.idenDiaPrec);
             IdentificationsDiaNoPrec = IdentificationsDia.FromFile(BasePath + Suffix.idenDiaNoPrec);
-            MultiDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.Ms2));
-            IsoDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.MassCalibration));
+            MultiDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.Multiplet));
+            IsoDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.Isotope));
             DenovoIdentifications = new DenovoIdentifications(BasePath + Suffix.tags);
             MassDiffIdentifications = new MassDiffIdentifications(BasePath + Suffix.mDiff);
             this.Results = new Results(BasePath + Suffix.res);
@@ -534,11 +534,11 @@ namespace MaxQuantPLibS.Data
         {
             switch (type)
             {
-                case QueryType.Ms2:
+                case QueryType.Multiplet:
                     return MultiIdentifications;
-                case QueryType.MassCalibration:
+                case QueryType.Isotope:
                     return IsotopeIdentifications;
-                case QueryType.PeakIntegration:
+                case QueryType.Peak:
                     return PeakIdentifications;
             }
             return null;
@@ -561,11 +561,11 @@ namespace MaxQuantPLibS.Data
         {
             switch (type)
             {
-                case QueryType.Ms2:
+                case QueryType.Multiplet:
                     return MultiIdentificationsCross;
-                case QueryType.MassCalibration:
+                case QueryType.Isotope:
                     return IsotopeIdentificationsCross;
-                case QueryType.PeakIntegration:
+                case QueryType.Peak:
                     return PeakIdentificationsCross;
             }
             return null;
@@ -1061,11 +1061,11 @@ namespace MaxQuantPLibS.Data
         {
             switch (type)
             {
-                case QueryType.Ms2:
+                case QueryType.Multiplet:
                     return MultiIdentifications.GetPeptidesByScanNumber(scanNumber);
-                case QueryType.MassCalibration:
+                case QueryType.Isotope:
                     return IsotopeIdentifications.GetPeptidesByScanNumber(scanNumber);
-                case QueryType.PeakIntegration:
+                case QueryType.Peak:
                     return PeakIdentifications.GetPeptidesByScanNumber(scanNumber);
             }
             return null;

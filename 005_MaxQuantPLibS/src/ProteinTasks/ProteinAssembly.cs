@@ -76,7 +76,7 @@ namespace MaxQuantPLibS.ProteinTasks
             CreateProteinAndPeptideList(out proteinNames, out peptideSequences, out isMutated, proteinSet, mqpar, mqpar.HasCrosslink);
             var tmpProteinGroups = new TmpProteinGroup[proteinNames.Length];
             for (int i = 0; i < tmpProteinGroups.Length; i++) tmpProteinGroups[i] = new TmpProteinGroup(proteinNames[i], peptideSequences[i], isMutated[i]);
-            if (mqpar.variationMode == VariationMode.intact) SetVariationNames(tmpProteinGroups, proteinSet, mqpar, nthreads);
+            if (mqpar.variationMode == VariationMode.KnownMutations) SetVariationNames(tmpProteinGroups, proteinSet, mqpar, nthreads);
             var peptides = CreatePeptides(tmpProteinGroups, mqpar, cdata);
             // Peptides are written in chunks of nPeptideSplit. Worker jobs read the chunk count
             // from the nsplits file and then each chunk file.

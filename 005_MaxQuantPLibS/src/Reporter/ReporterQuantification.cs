@@ -117,7 +117,7 @@ namespace MaxQuantPLibS.Reporter {
                     result.Add(snum, new double[allMassesMin.Count], new double[allMassesMin.Count], new double[allMassesMin.Count], 0, 0);
                 }
                 else {
-                    if (reporterType == ComplementaryReporterType.Neutral) {
+                    if (reporterType == ComplementaryReporterType.NeutralLoss) {
                         // A neutral complementary ion carries one charge fewer than the precursor.
                         charge -= 1;
                     }
@@ -248,7 +248,7 @@ namespace MaxQuantPLibS.Reporter {
                     // distinguish between comp and reporter here
                     double dx = complementaryIonPpm * mass / charge * 1e-6;
                     double rm = allMasses[j] - (isEtd ? 12 : 0);
-                    if (reporterType == ComplementaryReporterType.Complementary) {
+                    if (reporterType == ComplementaryReporterType.NeutralLoss2) {
                         rm += allMasses[j];
                     }
                     min = (mass - rm + Molecule.massProton) / charge + Molecule.massProton - dx;

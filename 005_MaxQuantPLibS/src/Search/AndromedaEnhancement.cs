@@ -141,9 +141,9 @@ namespace MaxQuantPLibS.Search
 
         private static void CorrectPepNormal(BasicParams mqpar, IList<int> fileInds, double factor, int nthreads)
         {
-            CorrectPep(mqpar, fileInds, QueryType.PSM, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.Peptide, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.Protein, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Isotope, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads);
         }
 
         /// <summary>
@@ -151,9 +151,9 @@ namespace MaxQuantPLibS.Search
         /// </summary>
         public static void CountPepNormal(BasicParams mqpar, ref double sumPep, ref double count, double pepLimit, int nthreads)
         {
-            CountPep(mqpar, QueryType.PSM, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.Peptide, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.Protein, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads);
         }
 
         /// <summary>
@@ -1204,20 +1204,20 @@ namespace MaxQuantPLibS.Search
             if (recalFiles.Count > 0)
             {
                 pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles,
-                    QueryType.PSM, nthreads, ndata, cov), recalFiles, QueryType.PSM));
+                    QueryType.Multiplet, nthreads, ndata, cov), recalFiles, QueryType.Multiplet));
                 pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles,
-                    QueryType.Peptide, nthreads, ndata, cov), recalFiles, QueryType.Peptide));
+                    QueryType.Isotope, nthreads, ndata, cov), recalFiles, QueryType.Isotope));
             }
             if (nonRecalFiles.Count > 0)
             {
                 pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles,
-                    QueryType.PSM, nthreads, ndata, cov), nonRecalFiles, QueryType.PSM));
+                    QueryType.Multiplet, nthreads, ndata, cov), nonRecalFiles, QueryType.Multiplet));
                 pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles,
-                    QueryType.Peptide, nthreads, ndata, cov), nonRecalFiles, QueryType.Peptide));
+                    QueryType.Isotope, nthreads, ndata, cov), nonRecalFiles, QueryType.Isotope));
             }
             var all = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
             pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, all,
-                QueryType.Protein, nthreads, ndata, cov), all, QueryType.Protein));
+                QueryType.Peak, nthreads, ndata, cov), all, QueryType.Peak));
             // Set PEP for experiments with lower PEP threshold
             for (var i = 1; i < pepLimits.Count; i++) CorrectPep(mqpar, pepLimits[i].Item2, pepLimits[i].Item3,
                 pepLimits[0].Item1 / pepLimits[i].Item1, nthreads);
@@ -1234,15 +1234,15 @@ namespace MaxQuantPLibS.Search
             var nsigmas = new List<int>();
             if (recalFiles.Count > 0)
             {
-                nsigmas.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.PSM, cc, nthreads));
-                nsigmas.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Peptide, cc, nthreads));
+                nsigmas.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads));
+                nsigmas.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Isotope, cc, nthreads));
             }
             var all = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            nsigmas.AddRange(CountPepDataNormal(mqpar, all, QueryType.Protein, cc, nthreads));
+            nsigmas.AddRange(CountPepDataNormal(mqpar, all, QueryType.Peak, cc, nthreads));
             if (nonRecalFiles.Count > 0)
             {
-                nsigmas.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.PSM, cc, nthreads));
-                nsigmas.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Peptide, cc, nthreads));
+                nsigmas.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads));
+                nsigmas.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads));
             }
             if (nsigmas.Count == 0) return int.MinValue;
             return (int)Math.Round((double)ArrayUtils.Median(nsigmas));
@@ -1369,16 +1369,16 @@ namespace MaxQuantPLibS.Search
         {
             if (recalFiles.Count > 0)
             {
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.PSM, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Peptide, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             if (nonRecalFiles.Count > 0)
             {
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.PSM, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Peptide, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             var all = ArrayUtils.Concat(recalFiles, nonRecalFiles);
-            FdrThresholdingNormal(mqpar, all, QueryType.Protein, perFileThreshold, nthreads);
+            FdrThresholdingNormal(mqpar, all, QueryType.Peak, perFileThreshold, nthreads);
         }
 
         /// <summary>

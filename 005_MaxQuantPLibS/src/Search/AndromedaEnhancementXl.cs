@@ -150,18 +150,18 @@ namespace MaxQuantPLibS.Search
             var falseIds = new List<int>();
             if (recalFiles.Count > 0)
             {
-                falseIds.AddRange(GetMedianOfFalseIds(mqpar, recalFiles, QueryType.target, cc, nthreads, type));
-                falseIds.AddRange(GetMedianOfFalseIds(mqpar, recalFiles, QueryType.reverse, cc, nthreads, type));
+                falseIds.AddRange(GetMedianOfFalseIds(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads, type));
+                falseIds.AddRange(GetMedianOfFalseIds(mqpar, recalFiles, QueryType.Isotope, cc, nthreads, type));
             }
             var allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length); //all files could contain recal and non-recal raw file
             // Half-decoys are counted over all files, so each experiment group's median includes
             // every file's half-decoy counts.
-            falseIds.AddRange(GetMedianOfFalseIds(mqpar, allFiles, QueryType.halfdecoy, cc, nthreads, type));
+            falseIds.AddRange(GetMedianOfFalseIds(mqpar, allFiles, QueryType.Peak, cc, nthreads, type));
 
             if (nonRecalFiles.Count > 0)
             {
-                falseIds.AddRange(GetMedianOfFalseIds(mqpar, nonRecalFiles, QueryType.target, cc, nthreads, type));
-                falseIds.AddRange(GetMedianOfFalseIds(mqpar, nonRecalFiles, QueryType.reverse, cc, nthreads, type));
+                falseIds.AddRange(GetMedianOfFalseIds(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads, type));
+                falseIds.AddRange(GetMedianOfFalseIds(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads, type));
             }
             
             if (falseIds.Count == 0) return int.MinValue;
@@ -355,20 +355,20 @@ namespace MaxQuantPLibS.Search
             var peps = new List<Tuple<double, IList<int>, QueryType>>();
             if (recalFiles.Count > 0)
             {                                        
-                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, recalFiles, QueryType.target, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), recalFiles, QueryType.target));
-                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, recalFiles, QueryType.reverse, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), recalFiles, QueryType.reverse));
+                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, recalFiles, QueryType.Multiplet, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), recalFiles, QueryType.Multiplet));
+                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, recalFiles, QueryType.Isotope, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), recalFiles, QueryType.Isotope));
             }
             
             if (nonRecalFiles.Count > 0)
             {                                        
-                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, nonRecalFiles, QueryType.target, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), nonRecalFiles, QueryType.target));
-                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, nonRecalFiles, QueryType.reverse, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), nonRecalFiles, QueryType.reverse));
+                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), nonRecalFiles, QueryType.Multiplet));
+                peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, nonRecalFiles, QueryType.Isotope, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), nonRecalFiles, QueryType.Isotope));
             }
 
             var allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
             // Half-decoys are always calibrated over every file of the run, not only this
             // experiment's files.
-            peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, allFiles, QueryType.halfdecoy, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), allFiles, QueryType.halfdecoy));
+            peps.Add(new Tuple<double, IList<int>, QueryType>(CalcPepAndReturnPeplimit(mqpar, allFiles, QueryType.Peak, nthreads, numberOfFalseIds, cov, crosslinkIdentificationType), allFiles, QueryType.Peak));
             
             //Applying pep correction for not first values
             for (int i = 1; i < peps.Count; i++)
@@ -386,9 +386,9 @@ namespace MaxQuantPLibS.Search
 
         private static void CorrectPepWithGivenFactor(BasicParams mqpar, IList<int> fileInds, double factor, int nthreads, CrosslinkIdentificationType crosslinkIdentificationType)
         {    
-            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.target, factor, nthreads, crosslinkIdentificationType);
-            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.reverse, factor, nthreads, crosslinkIdentificationType);            
-            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.halfdecoy, factor, nthreads, crosslinkIdentificationType);
+            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.Multiplet, factor, nthreads, crosslinkIdentificationType);
+            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.Isotope, factor, nthreads, crosslinkIdentificationType);            
+            CorrectPepWithQueryTypeAndGivenFactor(mqpar, fileInds, QueryType.Peak, factor, nthreads, crosslinkIdentificationType);
         }
 
         private static void CorrectPepWithQueryTypeAndGivenFactor(BasicParams mqpar, IList<int> fileInds, QueryType type, double factor, int nthreads, CrosslinkIdentificationType crosslinkIdentificationType)
@@ -745,9 +745,9 @@ namespace MaxQuantPLibS.Search
         private static double GlobalPepCalibrationXl(MaxQuantParams mqpar, double pepLimit, int nthreads, CrosslinkIdentificationType crosslinkIdentificationType)
         {
             double sumPep = 0.0, count = 0.0;
-            SumAndCountPep(mqpar, QueryType.target, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
-            SumAndCountPep(mqpar, QueryType.reverse, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
-            SumAndCountPep(mqpar, QueryType.halfdecoy, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
+            SumAndCountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
+            SumAndCountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
+            SumAndCountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads, crosslinkIdentificationType);
             // If no PEP lies at or below pepLimit, count is 0 and pep becomes NaN, which spreads
             // through the factor.
             double pep = sumPep / count;
@@ -822,16 +822,16 @@ namespace MaxQuantPLibS.Search
         {
             if (recalFiles.Count > 0)
             {
-                FdrThresholdingNormalXl(mqpar, recalFiles, QueryType.target, usePerFileThreshold, nthreads);
-                FdrThresholdingNormalXl(mqpar, recalFiles, QueryType.reverse, usePerFileThreshold, nthreads);
+                FdrThresholdingNormalXl(mqpar, recalFiles, QueryType.Multiplet, usePerFileThreshold, nthreads);
+                FdrThresholdingNormalXl(mqpar, recalFiles, QueryType.Isotope, usePerFileThreshold, nthreads);
             }
             if (nonRecalFiles.Count > 0)
             {
-                FdrThresholdingNormalXl(mqpar, nonRecalFiles, QueryType.target, usePerFileThreshold, nthreads);
-                FdrThresholdingNormalXl(mqpar, nonRecalFiles, QueryType.reverse, usePerFileThreshold, nthreads);
+                FdrThresholdingNormalXl(mqpar, nonRecalFiles, QueryType.Multiplet, usePerFileThreshold, nthreads);
+                FdrThresholdingNormalXl(mqpar, nonRecalFiles, QueryType.Isotope, usePerFileThreshold, nthreads);
             }
             int[] all = ArrayUtils.Concat(recalFiles, nonRecalFiles);
-            FdrThresholdingNormalXl(mqpar, all, QueryType.halfdecoy, usePerFileThreshold, nthreads);
+            FdrThresholdingNormalXl(mqpar, all, QueryType.Peak, usePerFileThreshold, nthreads);
         }
 
         private static void FdrThresholdingNormalXl(MaxQuantParams mqpar, IList<int> fileInds, QueryType queryType,

@@ -70,14 +70,14 @@ namespace MaxQuantPLibS.Search {
             return factor;
         }
         private static void CorrectPepNormal(BasicParams mqpar, IList<int> fileInds, double factor, int nthreads) {
-            CorrectPep(mqpar, fileInds, QueryType.Hcd, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.Ead, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.Cross, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Isotope, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads);
         }
         private static void CountPepNormal(BasicParams mqpar, ref double sumPep, ref double count, double pepLimit, int nthreads) {
-            CountPep(mqpar, QueryType.Hcd, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.Ead, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.Cross, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads);
         }
         private static double CalcPep2Normal(MaxQuantParams mqpar, IEnumerable<int> fileInds, int nthreads, IList<bool> isRecal, int ndata, CovarianceCollectorCross cc) {
             List<int> recalFiles = new List<int>();
@@ -575,15 +575,15 @@ namespace MaxQuantPLibS.Search {
         private static double CalcPepNormal(MaxQuantParams mqpar, IList<int> recalFiles, IList<int> nonRecalFiles, int nthreads, int ndata, CovarianceCollectorCross cc) {
             var pepLimits = new List<Tuple<double, IList<int>, QueryType>>();
             if (recalFiles.Count > 0) {
-                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Hcd, nthreads, ndata, cc), recalFiles, QueryType.Hcd));
-                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Ead, nthreads, ndata, cc), recalFiles, QueryType.Ead));
+                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, cc), recalFiles, QueryType.Multiplet));
+                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Isotope, nthreads, ndata, cc), recalFiles, QueryType.Isotope));
             }
             if (nonRecalFiles.Count > 0) {
-                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Hcd, nthreads, ndata, cc), nonRecalFiles, QueryType.Hcd));
-                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Ead, nthreads, ndata, cc), nonRecalFiles, QueryType.Ead));
+                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, cc), nonRecalFiles, QueryType.Multiplet));
+                pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Isotope, nthreads, ndata, cc), nonRecalFiles, QueryType.Isotope));
             }
             var fileInds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, fileInds , QueryType.Cross, nthreads, ndata, cc), fileInds, QueryType.Cross));
+            pepLimits.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, fileInds , QueryType.Peak, nthreads, ndata, cc), fileInds, QueryType.Peak));
             
             for (int i = 1; i < pepLimits.Count; i++) {
                 // When a limit is 1 because the query had no data, the factor equals the reference
@@ -596,14 +596,14 @@ namespace MaxQuantPLibS.Search {
             var ndata = new List<int>();
 
             if (recalFiles.Count > 0) {
-                ndata.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Hcd, cc, nthreads));
-                ndata.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Ead, cc, nthreads));
+                ndata.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads));
+                ndata.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Isotope, cc, nthreads));
             }
             var fileInds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            ndata.AddRange(CountPepDataNormal(mqpar, fileInds, QueryType.Cross, cc, nthreads));
+            ndata.AddRange(CountPepDataNormal(mqpar, fileInds, QueryType.Peak, cc, nthreads));
             if (nonRecalFiles.Count > 0) {
-                ndata.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Hcd, cc, nthreads));
-                ndata.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Ead, cc, nthreads));
+                ndata.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads));
+                ndata.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads));
             }
 
             // int.MinValue marks that no key had any targets.
@@ -663,15 +663,15 @@ namespace MaxQuantPLibS.Search {
         /// </summary>
         private static void FdrThresholdingNormal(MaxQuantParams mqpar, IList<int> recalFiles, IList<int> nonRecalFiles, bool perFileThreshold, int nthreads) {
             if (recalFiles.Count > 0) {
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Hcd, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Ead, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             if (nonRecalFiles.Count > 0) {
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Hcd, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Ead, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             var fileInds = ArrayUtils.Concat(recalFiles, nonRecalFiles);
-            FdrThresholdingNormal(mqpar, fileInds, QueryType.Cross, perFileThreshold, nthreads);
+            FdrThresholdingNormal(mqpar, fileInds, QueryType.Peak, perFileThreshold, nthreads);
         }
     }
 }

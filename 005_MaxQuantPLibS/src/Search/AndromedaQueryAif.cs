@@ -29,7 +29,7 @@ namespace MaxQuantPLibS.Search
             Index = int.Parse(regex0.Match(line).Groups[2].Value);
             switch (regex0.Match(line).Groups[3].Value)
             {
-                case "_multi_": QueryType = QueryType.Multi; break;
+                case "_multi_": QueryType = QueryType.Multiplet; break;
                 case "_iso_": QueryType = QueryType.Isotope; break;
                 case "_peak_": QueryType = QueryType.Peak; break;
             }

@@ -33,7 +33,7 @@ namespace MaxQuantPLibS.Search
             switch (type)
             {
                 case "_multi_":
-                    this.QueryType = QueryType.Multi;
+                    this.QueryType = QueryType.Multiplet;
                     break;				
                 case "_iso_":
                     this.QueryType = QueryType.Isotope;                        

@@ -35,7 +35,7 @@ namespace MaxQuantPLibS.Search
             string type = regex0.Match(line).Groups[4].Value;
             switch(type) {
                 case "_multi_":
-                    this.QueryType = QueryType.Multi;
+                    this.QueryType = QueryType.Multiplet;
                     break;                
                 case "_iso_":
                     this.QueryType = QueryType.Isotope;                        

@@ -241,7 +241,7 @@ namespace MaxQuantPLibS.Search
                 foreach (string[] modList in gp.GetLabels())
                 {
                     this.AddPeptideSet(mqpar.FastaFilesFirstSearch, new FastaFileInfo[0], ProteinUtil.GetDecoyStrategy(DecoyMode.Revert, mqpar.SpecialAas), mqpar.includeContamiants, enzymesFirstSearch, enzymeModeFirstSearch, mqpar.independentEnzymes, gp.maxMissedCleavages, //decoy
-                        ArrayUtils.Concat(gp.fixedModifications, modList), mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch, MsLib.Search.VariationMode.NoVariations, "", mqpar.disableMd5);
+                        ArrayUtils.Concat(gp.fixedModifications, modList), mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch, MsLib.Search.VariationMode.None, "", mqpar.disableMd5);
                 }
                 foreach (string[] modList in gp.GetLabels())
                 {
@@ -251,7 +251,7 @@ namespace MaxQuantPLibS.Search
                     this.AddModPeptideSet(mqpar.FastaFilesFirstSearch, new FastaFileInfo[0], ProteinUtil.GetDecoyStrategy(DecoyMode.Revert, mqpar.SpecialAas), mqpar.includeContamiants, enzymesFirstSearch, enzymeModeFirstSearch, mqpar.independentEnzymes, gp.maxMissedCleavages,//decoy
                         ArrayUtils.Concat(gp.fixedModifications, modList), varModsFirst, new string[0], new string[0][], 
                         false, new string[0][], new string[0][],
-                        Math.Min(4000, mqpar.maxPeptideMass), Math.Min(gp.maxNmods, 2), mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch, MsLib.Search.VariationMode.NoVariations, "", mqpar.disableMd5);
+                        Math.Min(4000, mqpar.maxPeptideMass), Math.Min(gp.maxNmods, 2), mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch, MsLib.Search.VariationMode.None, "", mqpar.disableMd5);
                 }
             }
         }

@@ -448,7 +448,7 @@ namespace MaxQuantPLibS.Search {
         private AbstractEvidence CreateEvidence(int scanNumber, int fileIndex, GenericPeakListLayer peakList,
             byte multiplicity, AndromedaPeptide top, double rt, NeucodeQuantResult ncQuantResult) {
             switch (type) {
-                case QueryType.Ms2: {
+                case QueryType.Multiplet: {
                     int[] info = peakList.GetMultipletInfoForMsmsScanNumber(scanNumber);
                     if (info == null) {
                         return null;
@@ -465,7 +465,7 @@ namespace MaxQuantPLibS.Search {
                         m.RetentionTimeMax, m.Ratios, m.Shifts, m.NormalizedRatios, m.Intensities, m.IntensityCorrection, m.Mass,
                         m.UncalibratedMass, m.Resolution, m.HighestPeakMzs, m.Npoints, m.Niso, m.Nscans, ncIntens);
                 }
-                case QueryType.MassCalibration: {
+                case QueryType.Isotope: {
                     int isotopeId = peakList.GetIsotopeIndexForMsmsScanNumber(scanNumber);
                     if (isotopeId < 0) {
                         return null;
@@ -482,7 +482,7 @@ namespace MaxQuantPLibS.Search {
                         (float) peakList.GetCalibratedRtFromRt(ic.RetentionTime), ic.RetentionTime, ic.RetentionTimeMin,
                         ic.RetentionTimeMax, ic.Charge, ratios, shifts, normRatios, intensities);
                 }
-                case QueryType.PeakIntegration: {
+                case QueryType.Peak: {
                     if (peakList.GetPeakIndexForMsmsScanNumber(scanNumber) < 0 || double.IsNaN(rt)) {
                         return null;
                     }

@@ -274,9 +274,9 @@ namespace MaxQuantPLibS.Search
                 // An unknown type byte leaves type unchanged.
                 switch (reader.ReadByte())
                 {
-                    case 0: type = QueryType.MSMS; break;
-                    case 1: type = QueryType.MSMS_SCANS; break;
-                    case 2: type = QueryType.MS; break;
+                    case 0: type = QueryType.Multiplet; break;
+                    case 1: type = QueryType.Isotope; break;
+                    case 2: type = QueryType.Peak; break;
                 }
                 reader.Close();
             }
@@ -304,9 +304,9 @@ namespace MaxQuantPLibS.Search
                 // ReadByte.
                 switch (type)
                 {
-                    case QueryType.MSMS: writer.Write((byte)0); break;
-                    case QueryType.MSMS_SCANS: writer.Write((byte)1); break;
-                    case QueryType.MS: writer.Write((byte)2); break;
+                    case QueryType.Multiplet: writer.Write((byte)0); break;
+                    case QueryType.Isotope: writer.Write((byte)1); break;
+                    case QueryType.Peak: writer.Write((byte)2); break;
                 }
                 writer.Flush();
                 writer.Close();
@@ -561,12 +561,12 @@ namespace MaxQuantPLibS.Search
                 // cluster stay null.
                 switch (type)
                 {
-                    case QueryType.MSMS:
+                    case QueryType.Multiplet:
                         multipletId = scanIndex;
                         multiplet = peakList.GetMultiplet(multipletId);
                         charge = peakList.GetMultipletCharge(multipletId);
                         break;
-                    case QueryType.MSMS_SCANS:
+                    case QueryType.Isotope:
                         isotopeId = scanIndex;
                         isotopeCluster = peakList.GetGenericIsotopeCluster(isotopeId);
                         charge = isotopeCluster.Charge;
@@ -650,7 +650,7 @@ namespace MaxQuantPLibS.Search
         {
             switch (type)
             {
-                case QueryType.MSMS:
+                case QueryType.Multiplet:
                     {
                         float rt = peakList.GetCalibratedRtFromRt(multiplet.RetentionTime);
                         MultipletAifEvidence msmsEv = new MultipletAifEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId),
@@ -661,7 +661,7 @@ namespace MaxQuantPLibS.Search
                         msp.Evidence.Add(msmsEv);
                     }
                     break;
-                case QueryType.MSMS_SCANS:
+                case QueryType.Isotope:
                     {
                         float intensity = isotopeCluster.Intensity;
                         float rt = peakList.GetCalibratedRtFromRt(isotopeCluster.RetentionTime);

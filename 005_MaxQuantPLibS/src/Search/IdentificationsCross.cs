@@ -278,13 +278,13 @@ namespace MaxQuantPLibS.Search
 				switch (binaryReader.ReadByte())
 				{
 					case 0:
-						type = QueryType.STANDARD;
+						type = QueryType.Multiplet;
 						break;
 					case 1:
-						type = QueryType.MS3;
+						type = QueryType.Isotope;
 						break;
 					case 2:
-						type = QueryType.MS4;
+						type = QueryType.Peak;
 						break;
 				}
 				binaryReader.Close();
@@ -330,13 +330,13 @@ namespace MaxQuantPLibS.Search
 				// end of the stream when it tries to read the type.
 				switch (type)
 				{
-					case QueryType.STANDARD:
+					case QueryType.Multiplet:
 						binaryWriter.Write((byte)0);
 						break;
-					case QueryType.MS3:
+					case QueryType.Isotope:
 						binaryWriter.Write((byte)1);
 						break;
-					case QueryType.MS4:
+					case QueryType.Peak:
 						binaryWriter.Write((byte)2);
 						break;
 				}

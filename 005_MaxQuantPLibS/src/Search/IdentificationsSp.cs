@@ -541,7 +541,7 @@ namespace MaxQuantPLibS.Search
                 #endregion matching masses
 
                 MsmsMassAnalyzer msmsMassAnalyzer = MsmsMassAnalyzer.FromName(massAnalyzerString);
-                MsmsHit msmsHit = new MsmsHit(pi, ii, scanEventNumber, fileIndex, QueryType.Default, -1,
+                MsmsHit msmsHit = new MsmsHit(pi, ii, scanEventNumber, fileIndex, QueryType.Multiplet, -1,
                     retentionTimePrecursor, precursorMzPurged, precursorMzUnpurged, FixedModifications[i],
                     param.Multiplicity, param.GetLabels(), fragType.Index, msmsMassAnalyzer.Index,
                     isolationRatioWindow, isolationRatioTotal, isolationRatioBasePeak, precursorIsolationPeaks,

@@ -1295,7 +1295,7 @@ namespace MaxQuantPLibS.Search
             {
                 return null;
             }
-            if (reporterType == ComplementaryReporterType.Z)
+            if (reporterType == ComplementaryReporterType.NeutralLoss)
             {
                 charge--;
             }
@@ -1306,7 +1306,7 @@ namespace MaxQuantPLibS.Search
                 // the Z reporter type the charge was reduced by one before this.
                 double tol = complementaryIonPpm * mass / charge * 1e-6;
                 double allMass = allMass1 - (isEtd ? 12 : 0);
-                if (reporterType == ComplementaryReporterType.DiMethyl)
+                if (reporterType == ComplementaryReporterType.NeutralLoss2)
                 {
                     allMass += allMass1;
                 }

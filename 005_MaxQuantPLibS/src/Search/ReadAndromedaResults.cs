@@ -39,13 +39,13 @@ namespace MaxQuantPLibS.Search {
             // A null or empty setting means no peptide lists for spectra are written, only the
             // merged identifications.
             if (string.IsNullOrEmpty(writePeptidesForSpectrumFile)) {
-                CollectFiles(rawFile, QueryType.normal, nfiles, proteinSet);
-                CollectFiles(rawFile, QueryType.cross, nfiles, proteinSet);
-                CollectFiles(rawFile, QueryType.secpep, nfiles, proteinSet);
+                CollectFiles(rawFile, QueryType.Multiplet, nfiles, proteinSet);
+                CollectFiles(rawFile, QueryType.Isotope, nfiles, proteinSet);
+                CollectFiles(rawFile, QueryType.Peak, nfiles, proteinSet);
             } else {
-                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.normal, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
-                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.cross, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
-                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.secpep, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
+                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Multiplet, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
+                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Isotope, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
+                CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Peak, nfiles, proteinSet, writePeptidesForSpectrumFile, combinedFolder);
             }
         }
 
@@ -366,7 +366,7 @@ namespace MaxQuantPLibS.Search {
                 foreach (AndromedaQueryStandard query in queries) {
                     // Queries without peptides, and types other than normal and cross, give no
                     // mass error.
-                    if (query.Count <= 0 || (query.QueryType != QueryType.normal && query.QueryType != QueryType.cross)) {
+                    if (query.Count <= 0 || (query.QueryType != QueryType.Multiplet && query.QueryType != QueryType.Isotope)) {
                         continue;
                     }
                     var peptide = query.GetBestPeptide();

@@ -42,9 +42,9 @@ namespace MaxQuantPLibS.Search {
             var nfiles = resFilesSplit.Length;
             var rawFile = mqpar.FilePaths[index];
             var proteinSet = mqpar.GetProteinSet();
-            CollectFiles(rawFile, QueryType.normal, nfiles, proteinSet);
-            CollectFiles(rawFile, QueryType.cross, nfiles, proteinSet);
-            CollectFiles(rawFile, QueryType.secpep, nfiles, proteinSet);
+            CollectFiles(rawFile, QueryType.Multiplet, nfiles, proteinSet);
+            CollectFiles(rawFile, QueryType.Isotope, nfiles, proteinSet);
+            CollectFiles(rawFile, QueryType.Peak, nfiles, proteinSet);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace MaxQuantPLibS.Search
             {
                 // One file is written for each raw file and each QueryType value, including types
                 // that have no queries.
-                foreach (QueryType type in Enum.GetValues(typeof(QueryType)).Cast<QueryType>().Distinct())
+                foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
                 {
                     ProcessQueries(queriesList, type, rawFile, splitIndex);
                 }
@@ -73,7 +73,7 @@ namespace MaxQuantPLibS.Search
             var queriesList = ParseResCross(rawFiles, resFile, minPepLen, proteinSet);
             foreach (var rawFile in rawFiles)
             {
-                foreach (QueryType type in Enum.GetValues(typeof(QueryType)).Cast<QueryType>().Distinct())
+                foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
                 {
                     ProcessQueriesCross(queriesList, type, rawFile, splitIndex);
                 }
@@ -141,17 +141,17 @@ namespace MaxQuantPLibS.Search
             IEnumerable<string> resFiles, int minPepLen, ProteinSet proteinSet)
         {
             var queries = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>>() {
-                { QueryType.Ms,   new Dictionary<string,List<AndromedaQueryStandard>>() },
-                { QueryType.Msms, new Dictionary<string,List<AndromedaQueryStandard>>() },
-                { QueryType.MsmsAll, new Dictionary<string,List<AndromedaQueryStandard>>() }
+                { QueryType.Multiplet,   new Dictionary<string,List<AndromedaQueryStandard>>() },
+                { QueryType.Isotope, new Dictionary<string,List<AndromedaQueryStandard>>() },
+                { QueryType.Peak, new Dictionary<string,List<AndromedaQueryStandard>>() }
             };
             // Every raw file gets an empty list for each of the three query types before any
             // result file is read. Two raw files with the same base name make Add throw.
             foreach (string rawFile in rawFiles.Select(GetBaseName))
             {
-                queries[QueryType.Ms].Add(rawFile, new List<AndromedaQueryStandard>());
-                queries[QueryType.Msms].Add(rawFile, new List<AndromedaQueryStandard>());
-                queries[QueryType.MsmsAll].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Multiplet].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Isotope].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Peak].Add(rawFile, new List<AndromedaQueryStandard>());
             }
 
             foreach (var andromedaQueries in resFiles.Select(resFile => ParseRes(resFile, minPepLen, proteinSet)))
@@ -174,15 +174,15 @@ namespace MaxQuantPLibS.Search
             IEnumerable<string> resFiles, int minPepLen, ProteinSet proteinSet)
         {
             var queries = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>> {
-                { QueryType.Ms,   new Dictionary<string,List<AndromedaQueryStandard>>() },
-                { QueryType.Msms, new Dictionary<string,List<AndromedaQueryStandard>>() },
-                { QueryType.MsmsAll, new Dictionary<string,List<AndromedaQueryStandard>>() }
+                { QueryType.Multiplet,   new Dictionary<string,List<AndromedaQueryStandard>>() },
+                { QueryType.Isotope, new Dictionary<string,List<AndromedaQueryStandard>>() },
+                { QueryType.Peak, new Dictionary<string,List<AndromedaQueryStandard>>() }
             };
             foreach (string rawFile in rawFiles.Select(GetBaseName))
             {
-                queries[QueryType.Ms].Add(rawFile, new List<AndromedaQueryStandard>());
-                queries[QueryType.Msms].Add(rawFile, new List<AndromedaQueryStandard>());
-                queries[QueryType.MsmsAll].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Multiplet].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Isotope].Add(rawFile, new List<AndromedaQueryStandard>());
+                queries[QueryType.Peak].Add(rawFile, new List<AndromedaQueryStandard>());
             }
 
             foreach (var andromedaQueries in resFiles.Select(resFile => ParseResCross(resFile, minPepLen, proteinSet)))

@@ -909,7 +909,7 @@ namespace MaxQuantPLibS.Table
             double[] intensNotCorrected;
             int[] counts;
             // The last argument is true when a complementary reporter type is set.
-            GetReporterIntensities(peptide, mult, cdata, out intens, out intensNotCorrected, out counts, mqpar.restrictProteinQuantification, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, gp.complementaryReporterType != MultipletComplementaryReporterType.NotSet);
+            GetReporterIntensities(peptide, mult, cdata, out intens, out intensNotCorrected, out counts, mqpar.restrictProteinQuantification, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, gp.complementaryReporterType != ComplementaryReporterType.None);
             // The intens, intensNotCorrected and counts arrays are read for indices 0 to mult-1.
             for (int iRep = 0; iRep < mult; iRep++)
             {
@@ -925,7 +925,7 @@ namespace MaxQuantPLibS.Table
             double[] intens;
             double[] intensNotCorrected;
             int[] counts;
-            GetReporterIntensities(peptide, mult, indices, cdata, out intens, out intensNotCorrected, out counts, mqpar.restrictProteinQuantification, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, gp.complementaryReporterType != MultipletComplementaryReporterType.NotSet);
+            GetReporterIntensities(peptide, mult, indices, cdata, out intens, out intensNotCorrected, out counts, mqpar.restrictProteinQuantification, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, gp.complementaryReporterType != ComplementaryReporterType.None);
             for (int iRep = 0; iRep < mult; iRep++)
             {
                 MaxQuantUtils.SetDouble(row, "Reporter intensity corrected " + iRep + " " + exp, intens[iRep], 5);

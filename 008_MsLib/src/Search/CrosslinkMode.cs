@@ -10,20 +10,6 @@ namespace MsLib.Search
         PeptidesWithModXAllProteins,
         IdentifiedProteinsXIdentifiedProteins,
         IdentifiedProteinsXAllProteins,
-        AllProteinsXAllProteins,
-        // The names the parameter pages use (in the order of the "Mode" choice).
-        PeptideXPeptide = PeptidesWithModXPeptidesWithMod,
-        PeptideXIdentifiedProtein = PeptidesWithModXIdentifiedProteins,
-        PeptideXAllProtein = PeptidesWithModXAllProteins,
-        IdentifiedProteins = IdentifiedProteinsXIdentifiedProteins,
-        AllProteinsXCol = IdentifiedProteinsXAllProteins,
-        AllProteins = AllProteinsXAllProteins,
-        // The names the crosslink database preparation uses.
-        DimersOnly = PeptidesWithModXPeptidesWithMod,
-        ModPepsAndDimers = PeptidesWithModXIdentifiedProteins,
-        ModPepsAndAll = PeptidesWithModXAllProteins,
-        AllAndDimers = IdentifiedProteinsXIdentifiedProteins,
-        AllAndAll = IdentifiedProteinsXAllProteins,
-        NoEnzymeSearch = AllProteinsXAllProteins
+        AllProteinsXAllProteins
     }
 }

@@ -7,12 +7,6 @@ namespace MsLib.Search
     {
         None,
         AllCodonChanges,
-        KnownMutations,
-        // The names the parameter pages use: no variation, variations read from the fasta
-        // files, all single codon changes.
-        NoVariations = None,
-        Read = KnownMutations,
-        intact = KnownMutations,
-        Codons = AllCodonChanges
+        KnownMutations
     }
 }

@@ -130,7 +130,7 @@ namespace MsLib.Util
 		{
 			switch (type)
 			{
-				case QueryType.Multi: return "Multi";
+				case QueryType.Multiplet: return "Multi";
 				case QueryType.Isotope: return "Isotope";
 				case QueryType.Peak: return "Peak";
 				default: return ((int) type).ToString();

@@ -41,7 +41,7 @@ namespace Utils.Parser.Ngs.Sam
         public static bool TryGetQnameId(string qname, out int value)
         {
             int blockPosition = qname.LastIndexOf(':');
-            if (blockPosition != -1)
+            if (blockPosition != -1 && blockPosition != 0)
             {
                 int lanePosition = qname.LastIndexOf(':', blockPosition - 1);
                 if (lanePosition != -1)
@@ -240,12 +240,23 @@ namespace Utils.Parser.Ngs.Sam
 
         #endregion       
 
+        private static int ReadBlockSize(byte[] buffer)
+        {
+            int size = BitConverter.ToInt32(buffer, 0);
+            if (size < 0 || size > int.MaxValue - 4)
+                throw new InvalidDataException(string.Format("Invalid block size {0}.", size));
+            return size;
+        }
+
         public static IEnumerable<byte[]> GetBlocks(Stream stream)
         {
             var hold = new byte[4];
             while (stream.Read(hold, 0, 4) == 4)
             {
-                var blockBytes = new byte[BitConverter.ToInt32(hold, 0) + 4];
+                int size = ReadBlockSize(hold);
+                if (stream.CanSeek && size > stream.Length - stream.Position)
+                    throw new InvalidDataException(string.Format("Block size {0} exceeds the remaining stream length.", size));
+                var blockBytes = new byte[size + 4];
                 Array.Copy(hold, blockBytes, 4);
                 stream.Read(blockBytes, 4, blockBytes.Length - 4);
                 yield return blockBytes;
@@ -258,7 +269,9 @@ namespace Utils.Parser.Ngs.Sam
                 return 0;
             else
             {
-                int recordLength = BitConverter.ToInt32(buffer, 0);
+                int recordLength = ReadBlockSize(buffer);
+                if (recordLength > buffer.Length - 4)
+                    throw new InvalidDataException(string.Format("Block size {0} exceeds the buffer length.", recordLength));
                 var length = stream.Read(buffer, 4, recordLength) + 4;
                 return length;
             }
@@ -278,7 +291,7 @@ namespace Utils.Parser.Ngs.Sam
             var buffer = new byte[4];
             while (stream.Read(buffer, 0, 4) > 0)
             {
-                int recordLength = BitConverter.ToInt32(buffer, 0);
+                int recordLength = ReadBlockSize(buffer);
                 var block = new byte[recordLength + 4];
                 Array.Copy(buffer, 0, block, 0, 4);
                 stream.Read(block, 4, recordLength);
