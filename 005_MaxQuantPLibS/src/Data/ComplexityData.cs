@@ -124,7 +124,7 @@ namespace MaxQuantPLibS.Data
             for (int i = 0; i < rawFile.Ms2Count; i++)
             {
                 double time = rawFile.Ms2Rt[i];
-                double mz = rawFile.Ms2MonoisotopicMz[i];
+                double mz = double.IsNaN(rawFile.Ms2MonoisotopicMz[i]) ? rawFile.GetMs2ParentMz(i, 0) : rawFile.Ms2MonoisotopicMz[i];
                 msms.Add(time, mz, 0);
                 if (layer.IsIdentified(rawFile.Ms2ScanNumbers[i]))
                 {

@@ -248,8 +248,51 @@ namespace MaxQuantPLibS.Features
                 msmsMatchInterval, true);
             FeatureDetectionTimsUtil.MatchInterval(peakList, matches, order, sortedMs2Mz, ms2Mz, ms2Times, taken,
                 msmsMatchInterval, false);
+            MatchIsolationWindows(peakList, rawFile, matches, ms2Mz, ms2Times, taken);
             peakList.MsmsMatches = matches;
             peakList.WriteMsmsMatches();
+        }
+
+        /// <summary>
+        /// MS/MS scans without a monoisotopic precursor m/z (formats that give only the parent m/z
+        /// and the isolation window) go to the peak in their isolation window that elutes at their
+        /// time: a peak of an isotope cluster first, and among these the one nearest the parent m/z.
+        /// </summary>
+        private static void MatchIsolationWindows(GenericPeakListLayer peakList, RawFileLayer rawFile, int[][] matches,
+            double[] ms2Mz, double[] ms2Times, HashSet<int> taken)
+        {
+            double[] centerMz = peakList.CenterMz;
+            int[] order = ArrayUtils.Order(centerMz);
+            double[] sortedMz = ArrayUtils.SubArray(centerMz, order);
+            for (int i = 0; i < ms2Mz.Length; i++)
+            {
+                if (taken.Contains(i) || ms2Mz[i] > 0)
+                {
+                    continue;
+                }
+                double parentMz = rawFile.GetMs2ParentMz(i, 0);
+                int best = -1;
+                int j = Array.BinarySearch(sortedMz, rawFile.GetMs2IsolationMin(i));
+                for (j = j < 0 ? ~j : j; j < sortedMz.Length && sortedMz[j] <= rawFile.GetMs2IsolationMax(i); j++)
+                {
+                    int p = order[j];
+                    if (ms2Times[i] < peakList.MinTimes[p] || ms2Times[i] > peakList.MaxTimes[p])
+                    {
+                        continue;
+                    }
+                    bool iso = peakList.IsotopeClusterIndices[p] >= 0;
+                    if (best < 0 || (iso != peakList.IsotopeClusterIndices[best] >= 0
+                        ? iso : Math.Abs(centerMz[p] - parentMz) < Math.Abs(centerMz[best] - parentMz)))
+                    {
+                        best = p;
+                    }
+                }
+                if (best >= 0)
+                {
+                    matches[best] = matches[best] == null ? new[] {i} : matches[best].Concat(new[] {i}).OrderBy(x => x).ToArray();
+                    taken.Add(i);
+                }
+            }
         }
 
         /// <summary>

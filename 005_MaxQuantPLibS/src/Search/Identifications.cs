@@ -378,11 +378,24 @@ namespace MaxQuantPLibS.Search {
                 double mzPurged = double.NaN;
                 double mzUnpurged = double.NaN;
                 int scanEventNumber = -1;
+                double fractionWindow = double.NaN;
+                double fractionTotal = double.NaN;
+                double basePeakFraction = double.NaN;
+                double precIntensity = double.NaN;
+                double apexFraction = double.NaN;
+                double apexOffsetTime = double.NaN;
+                int fullScanNumber = -1;
+                int apexOffset = -1;
                 if (ms2Ind >= 0) {
                     scanEventNumber = rf.GetScanEventNumberForMs2Ind(ms2Ind);
                     rt = rf.GetMs2Time(ms2Ind);
                     mzPurged = rf.GetMs2ParentMz(ms2Ind, mqpar.ms2PrecursorShift);
                     mzUnpurged = rf.Ms2MonoisotopicMz[ms2Ind];
+                    fractionWindow = peakList.GetMs2ParentIntensityFractionWindow(ms2Ind);
+                    fractionTotal = peakList.GetMs2ParentIntensityFractionTotal(ms2Ind);
+                    basePeakFraction = peakList.GetMs2ParentBasePeakFraction(ms2Ind);
+                    peakList.GetMs2PrecursorData(ms2Ind, out fullScanNumber, out precIntensity, out apexFraction,
+                        out apexOffset, out apexOffsetTime);
                 }
                 MsmsSpectrum spectrum = msmsData.GetSpectrumFromScanNumber(scanNumber);
                 if (spectrum == null || spectrum.massAnalyzer == null) {
@@ -392,7 +405,23 @@ namespace MaxQuantPLibS.Search {
                 MsmsMassAnalyzer analyzer = MsmsMassAnalyzer.FromName(spectrum.massAnalyzer);
                 MsmsHit msmsHit = new MsmsHit(pi, scanNumber, scanEventNumber, fileIndex, type, -1, rt, mzPurged, mzUnpurged,
                     fixedModifications[i], param.Multiplicity, param.GetLabels(), fragType.Index, analyzer.Index,
-                    double.NaN, double.NaN, double.NaN, -1, double.NaN, double.NaN, -1, double.NaN, ms2Ind, null);
+                    fractionWindow, fractionTotal, basePeakFraction, -1, precIntensity, double.NaN, -1, double.NaN, ms2Ind,
+                    null) {
+                    PrecursorFullScanNumber = fullScanNumber, PrecursorApexFraction = apexFraction,
+                    PrecursorApexOffset = apexOffset, PrecursorApexOffsetTime = apexOffsetTime
+                };
+                // The matched peaks and localization of the hit, with one score cache per mass
+                // analyzer as in IdentificationsSp.
+                FragmentSpectrumSettings settings = mqpar.msmsParams[spectrum.massAnalyzer];
+                if (!cachedAndromedaScoresForMassAnalyzer.TryGetValue(spectrum.massAnalyzer, out ICachedAndromedaScore cas)) {
+                    cas = new CachedAndromedaScoreDynamic(settings.TopxInterval, 500);
+                    cachedAndromedaScoresForMassAnalyzer[spectrum.massAnalyzer] = cas;
+                }
+                msmsHit.CalcAndromedaScore(ipm, settings.MatchTolerance, settings.MatchToleranceInPpm, settings.Topx, cas,
+                    param.fixedModifications, spectrum.masses, spectrum.intensities, fragType, settings.HigherCharges,
+                    settings.IncludeWater, settings.IncludeAmmonia, settings.DependentLosses, Tables.ToEnzymes(param.enzymes),
+                    param.enzymeMode, mqpar.independentEnzymes, 3, param.GetSpecialMods(), mqpar.connected,
+                    mqpar.connectedScore0, mqpar.connectedScore1, mqpar.connectedScore2, mqpar.etdIncludeB, topIntens);
                 if (!ValidMatch(msmsHit, mqpar)) {
                     continue;
                 }

@@ -303,11 +303,9 @@ namespace MaxQuantPLibS.Search
 
             try
             {
-                // The first line is a header. Its value after '=' is a comma-separated list of MS1
-                // replicate names, and an empty value gives no names.
+                // The first line is a header. Its value after '=' is the comma-separated list of
+                // fixed modifications, and an empty value gives none.
                 string line = reader.ReadLine();
-                // This is the same header format as in the standard result files: replicate names
-                // after '=', separated by commas.
                 string ms1Reps = line.Substring(line.IndexOf('=') + 1).Trim();
                 string[] ms1RepNames = ms1Reps.Length > 0 ? ms1Reps.Split(',') : new string[0];
 

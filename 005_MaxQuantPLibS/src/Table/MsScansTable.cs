@@ -216,7 +216,7 @@ namespace MaxQuantPLibS.Table
                 if (Equals(param.lcmsRunType, LcmsRunTypes.standard) && data.HasMsms)
                 {
                     double msms = complexityInfo.msmsHistTInt.Get(getTime);
-                    double identifiedMsms = complexityInfo.msmsIdenHistTInt.Get(getTime);
+                    double identifiedMsms = complexityInfo.msmsIdenHistTInt?.Get(getTime) ?? double.NaN;
                     row["MS/MS / s"] = NumUtils.RoundSignificantDigits(msms, 4);
                     row["Identified MS/MS / s"] = NumUtils.RoundSignificantDigits(identifiedMsms, 4);
                     // A guard against a zero rate denominator. With 5 MS/MS per second and 4

@@ -104,7 +104,7 @@ namespace MaxQuantPLibS.Table
                 if (Equals(lcmsRunType, LcmsRunTypes.standard))
                 {
                     double msms = complexityInfo.msmsHistMInt.Get(mz);
-                    double identifiedMsms = complexityInfo.msmsIdenHistMInt.Get(mz);
+                    double identifiedMsms = complexityInfo.msmsIdenHistMInt?.Get(mz) ?? double.NaN;
                     row["MS/MS / Da"] = NumUtils.RoundSignificantDigits(msms, 4);
                     row["Identified MS/MS / Da"] = NumUtils.RoundSignificantDigits(identifiedMsms, 4);
                     // The rate is only written when there are MS/MS events at this m/z.

@@ -168,9 +168,10 @@ namespace MsLib.Search
             try
             {
                 // These two header lines are skipped by FillP2PTable when results are read back,
-                // so their prefixes must stay as they are.
-                writer.WriteLine("AllIonFrag=" + sp.AllIonFragmentation);
+                // so their prefixes must stay as they are. ResParser takes the fixed modifications
+                // from the first line.
                 writer.WriteLine("FixedMods=" + StringUtils.Concat(",", sp.FixedModifications));
+                writer.WriteLine("AllIonFrag=" + sp.AllIonFragmentation);
 
                 string[][] labelModsStr = sp.LabelModifications;
                 // A null label list means no label sets. Each inner array is one label state of

@@ -1107,6 +1107,8 @@ namespace MaxQuantPLibS.Data.Plist {
             read.Close();
         }
         internal void ReadIntensityFractions() {
+            if (!File.Exists(intensityFractionPath))
+                return;
             BinaryReader read = FileUtils.GetBinaryReader(intensityFractionPath);
             IntensityFractionsWindow = FileUtils.ReadDoubleArray(read);
             IntensityFractionsTotal = FileUtils.ReadDoubleArray(read);

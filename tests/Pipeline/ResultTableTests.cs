@@ -1,0 +1,62 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Tests.Pipeline
+{
+	/// <summary>
+	/// Faults seen in the result tables of workflow runs on stand-in data (StandInRun).
+	/// </summary>
+	public class ResultTableTests : IDisposable
+	{
+		private const string protein = "MADLSGEFTVPQHKYLGTNPEVASDWFRELQCAGNPYFVDTKGHVSEMLPTAYNDRAVTDLFQGNESWIPKNGSDR";
+		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "tables-" + Guid.NewGuid().ToString("N"));
+		private readonly string fasta;
+
+		public ResultTableTests()
+		{
+			Directory.CreateDirectory(folder);
+			fasta = Path.Combine(folder, "wb.fasta");
+			File.WriteAllText(fasta, ">sp|Q9WBT1|WBT1_TEST Workbench test protein one OS=Homo sapiens OX=9606\n" + protein + "\n" +
+				">sp|Q9WBT2|WBT2_TEST Workbench noise protein two\n" + otherProtein + "\n");
+		}
+
+		public void Dispose()
+		{
+			if (Environment.GetEnvironmentVariable("KEEP") == null) Directory.Delete(folder, true);
+		}
+
+		private static StandInRun.Ion[] Targets(bool heavy = false) => new[] {"YLGTNPEVASDWFR", "GHVSEM+15.994915LPTAYNDR", "AVTDLFQGNESWIPK"}
+			.Select(p => StandInRun.Peptide(p, heavy)).ToArray();
+
+		[Fact]
+		public void MsmsHitsCarryTheirMatchedPeaksAndLocalization()
+		{
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] sequences = StandInRun.Column(msms, "Sequence");
+			string[] matches = StandInRun.Column(msms, "Number of Matches");
+			Assert.All(sequences.Select((s, i) => s == "YLGTNPEVASDWFR" ? matches[i] : "1"), m => Assert.NotEqual("0", m));
+			Assert.All(StandInRun.Column(msms, "Localization prob"), p => Assert.NotEqual("NaN", p));
+			Assert.NotEmpty(File.ReadAllLines(Path.Combine(txt, "Oxidation (M)Sites.txt")).Skip(1));
+		}
+
+		[Fact]
+		public void AgilentAndBafProfileRunsAreIdentifiedWithSecondPeptides()
+		{
+			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);
+			string baf = StandInRun.Write(folder, "brukerA.d", "baf", StandInRun.Ions(Targets(), otherProtein), true);
+			string txt = StandInRun.Run(folder, new[] {agilent, baf}, fasta, w => w.Params.secondPeptide = true);
+			string[] files = StandInRun.Column(Path.Combine(txt, "evidence.txt"), "Raw file");
+			string[] sequences = StandInRun.Column(Path.Combine(txt, "evidence.txt"), "Sequence");
+			foreach (string file in new[] {"agilentA", "brukerA"})
+			{
+				Assert.Contains("YLGTNPEVASDWFR", sequences.Where((s, i) => files[i] == file));
+			}
+		}
+	}
+}
