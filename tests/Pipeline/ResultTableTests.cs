@@ -46,6 +46,15 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void RunWithoutIdentificationsWritesItsTables()
+		{
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
+			File.WriteAllText(fasta, ">sp|P0TST9|TST9_TEST Unrelated\nMWKQSTGGLHPVNNEFIQCTRAAAWDEYSGLPNHMK\n");
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
+			Assert.True(File.Exists(Path.Combine(txt, "msScans.txt")));
+		}
+
+		[Fact]
 		public void AgilentAndBafProfileRunsAreIdentifiedWithSecondPeptides()
 		{
 			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);

@@ -283,12 +283,30 @@ namespace BaseLibS.Mol {
         // The identifier parse rules of the analysis' fasta files by path, as their FastaFileInfo
         // entries give them (jobs that know only the paths look them up here).
         private static readonly Dictionary<string, string> identifierParseRules = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> descriptionParseRules = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> taxonomyParseRules = new Dictionary<string, string>();
 
         public static void SetIdentifierParseRules(IEnumerable<FastaFileInfo> fastaFiles) {
             lock (identifierParseRules) {
                 foreach (FastaFileInfo f in fastaFiles ?? new FastaFileInfo[0]) {
                     identifierParseRules[f.fastaFilePath] = f.identifierParseRule;
+                    descriptionParseRules[f.fastaFilePath] = f.descriptionParseRule;
+                    taxonomyParseRules[f.fastaFilePath] = f.taxonomyParseRule;
                 }
+            }
+        }
+
+        // The file's description and taxonomy parse rules as set with its identifier rule; null
+        // where none was set.
+        public static string GetDescriptionParseRule(string fastaFile) {
+            lock (identifierParseRules) {
+                return descriptionParseRules.TryGetValue(fastaFile, out string r) ? r : null;
+            }
+        }
+
+        public static string GetTaxonomyParseRule(string fastaFile) {
+            lock (identifierParseRules) {
+                return taxonomyParseRules.TryGetValue(fastaFile, out string r) ? r : null;
             }
         }
 

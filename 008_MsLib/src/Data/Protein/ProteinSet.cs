@@ -66,18 +66,18 @@ namespace MsLib.Data.Protein
 			Directory.CreateDirectory(folder);
 			foreach (string f in fastaFiles ?? new string[0])
 			{
-				AddFasta(f, false, false, Tables.GetIdentifierParseRules(new[] {f})[0]);
+				AddFasta(f, false, false, Tables.GetIdentifierParseRules(new[] {f})[0], Tables.GetDescriptionParseRule(f), Tables.GetTaxonomyParseRule(f));
 			}
 			foreach (string f in fastaFilesPg ?? new string[0])
 			{
-				AddFasta(f, true, false, Tables.GetIdentifierParseRules(new[] {f})[0]);
+				AddFasta(f, true, false, Tables.GetIdentifierParseRules(new[] {f})[0], Tables.GetDescriptionParseRule(f), Tables.GetTaxonomyParseRule(f));
 			}
 			if (includeContaminants && fastaFiles != null && fastaFiles.Length > 0)
 			{
 				string con = FileUtils.GetContaminantFilePath();
 				if (File.Exists(con))
 				{
-					AddFasta(con, false, true, FileUtils.GetContaminantParseRule());
+					AddFasta(con, false, true, FileUtils.GetContaminantParseRule(), null, null);
 				}
 			}
 			if (decoyStrategy != null)
@@ -123,11 +123,15 @@ namespace MsLib.Data.Protein
 		/// <summary>
 		/// Reads a fasta file: the accession is the first group that the identifier parse rule
 		/// matches in the header line (the first word after '>' where it matches nothing), the
-		/// description what follows the first word; a header "OX=n" gives the taxonomy id.
+		/// description and taxonomy id likewise the first group of their rules (where a rule is
+		/// set and matches; else what follows the first word and a header's "OX=n").
 		/// </summary>
-		private void AddFasta(string path, bool proteogenomic, bool contaminant, string identifierParseRule)
+		private void AddFasta(string path, bool proteogenomic, bool contaminant, string identifierParseRule,
+			string descriptionParseRule, string taxonomyParseRule)
 		{
 			Regex idRule = new Regex(identifierParseRule);
+			Regex descRule = string.IsNullOrEmpty(descriptionParseRule) ? null : new Regex(descriptionParseRule);
+			Regex taxRule = string.IsNullOrEmpty(taxonomyParseRule) ? null : new Regex(taxonomyParseRule);
 			string header = null;
 			StringBuilder seq = new StringBuilder();
 			void Flush()
@@ -141,11 +145,21 @@ namespace MsLib.Data.Protein
 				string id = idRule.Match(">" + h).Groups[1].Value;
 				string acc = id.Length > 0 ? id : sp < 0 ? h : h.Substring(0, sp);
 				string desc = sp < 0 ? "" : h.Substring(sp + 1).Trim();
+				Match d = descRule?.Match(">" + h);
+				if (d != null && d.Success)
+				{
+					desc = d.Groups[1].Value;
+				}
 				string taxId = "";
 				int ox = desc.IndexOf("OX=", StringComparison.Ordinal);
 				if (ox >= 0)
 				{
 					taxId = new string(desc.Substring(ox + 3).TakeWhile(char.IsDigit).ToArray());
+				}
+				Match t = taxRule?.Match(">" + h);
+				if (t != null && t.Success)
+				{
+					taxId = t.Groups[1].Value;
 				}
 				Add(new Protein(contaminant ? contaminantPrefix + acc : acc, desc, seq.ToString().ToUpperInvariant())
 				{
