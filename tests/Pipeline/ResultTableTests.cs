@@ -26,7 +26,7 @@ namespace Tests.Pipeline
 
 		public void Dispose()
 		{
-			if (Environment.GetEnvironmentVariable("KEEP") == null) Directory.Delete(folder, true);
+			Directory.Delete(folder, true);
 		}
 
 		private static StandInRun.Ion[] Targets(bool heavy = false) => new[] {"YLGTNPEVASDWFR", "GHVSEM+15.994915LPTAYNDR", "AVTDLFQGNESWIPK"}
