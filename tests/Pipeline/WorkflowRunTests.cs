@@ -28,7 +28,7 @@ namespace Tests.Pipeline
 	public class WorkflowRunTests : IDisposable
 	{
 		private const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
-		private static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
+		internal static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
 		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
 		private readonly ITestOutputHelper output;
@@ -47,46 +47,9 @@ namespace Tests.Pipeline
 		[Fact]
 		public void WorkflowIdentifiesTheProteinAndItsPeptides()
 		{
-			string raw = Path.Combine(folder, "tiny.raw");
-			File.WriteAllText(raw, RawText());
-			string fasta = Path.Combine(folder, "tiny.fasta");
-			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
-				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
-			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
-			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = new[] {raw};
-			window.BasicParams.Experiments = new[] {"tiny"};
-			window.BasicParams.Fractions = new[] {short.MaxValue};
-			window.BasicParams.Ptms = new[] {false};
-			window.BasicParams.ParamGroupIndices = new[] {0};
-			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
-			// The accession between the bars is the protein's identifier.
-			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
 			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
 			// theoretical peptides, uncalibrated.
-			window.Params.ibaq = true;
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
-			window.SaveParameters(parameterFile);
-
-			// Loaded into a new window's model and run the way its Start button runs it: the local
-			// session makes the jobs and runs them one after another in the background.
-			WorkflowModel model = new WorkflowModel();
-			model.LoadParameters(parameterFile);
-			ServerSessionProxy session = new ServerSessionProxy();
-			session.Init(model, false);
-			List<WorkDispatcher> jobs = session.GetJobs();
-			session.StartProcessing(0, jobs.Count - 1);
-			DateTime end = DateTime.Now.AddSeconds(120);
-			while (session.IsProcessing && DateTime.Now < end)
-			{
-				Thread.Sleep(100);
-			}
-			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
-			string message = session.PollMessage();
-			Assert.True(message == null, message);
-			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
-
-			string txt = Path.Combine(folder, "combined", "txt");
+			string txt = Run(folder, output, RawText(), p => p.ibaq = true);
 			string[] evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
 			string[] features = Column(Path.Combine(txt, "allPeptides.txt"), "Sequence");
 			string[] peptideSequences = Column(Path.Combine(txt, "peptides.txt"), "Sequence");
@@ -111,7 +74,53 @@ namespace Tests.Pipeline
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
-		private static string[] Column(string file, string name)
+		/// <summary>
+		/// Runs the raw text in folder with the panels' default parameters, changed by setUp, the way
+		/// the window's Start button runs it, and returns the folder of the result tables.
+		/// </summary>
+		internal static string Run(string folder, ITestOutputHelper output, string rawText, Action<MaxQuantParams> setUp)
+		{
+			string raw = Path.Combine(folder, "tiny.raw");
+			File.WriteAllText(raw, rawText);
+			string fasta = Path.Combine(folder, "tiny.fasta");
+			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
+				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
+			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
+			WorkflowModel window = new WorkflowModel();
+			window.BasicParams.FilePaths = new[] {raw};
+			window.BasicParams.Experiments = new[] {"tiny"};
+			window.BasicParams.Fractions = new[] {short.MaxValue};
+			window.BasicParams.Ptms = new[] {false};
+			window.BasicParams.ParamGroupIndices = new[] {0};
+			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
+			// The accession between the bars is the protein's identifier.
+			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
+			setUp(window.Params);
+			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			window.SaveParameters(parameterFile);
+
+			// Loaded into a new window's model and run the way its Start button runs it: the local
+			// session makes the jobs and runs them one after another in the background.
+			WorkflowModel model = new WorkflowModel();
+			model.LoadParameters(parameterFile);
+			ServerSessionProxy session = new ServerSessionProxy();
+			session.Init(model, false);
+			List<WorkDispatcher> jobs = session.GetJobs();
+			session.StartProcessing(0, jobs.Count - 1);
+			DateTime end = DateTime.Now.AddSeconds(120);
+			while (session.IsProcessing && DateTime.Now < end)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
+			string message = session.PollMessage();
+			Assert.True(message == null, message);
+			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+
+			return Path.Combine(folder, "combined", "txt");
+		}
+
+		internal static string[] Column(string file, string name)
 		{
 			string[] lines = File.ReadAllLines(file);
 			int col = Array.IndexOf(lines[0].Split('\t'), name);
@@ -126,9 +135,11 @@ namespace Tests.Pipeline
 		/// the file also has MS2 scans that explain nothing: their precursors have the masses of
 		/// tryptic peptides of the second protein and of the reversed ones, their fragments are a
 		/// few of these peptides' b and y ions amid random peaks. Their chance hits give the
-		/// target-decoy statistics the FDR estimate rests on.
+		/// target-decoy statistics the FDR estimate rests on. The mods (fixed modifications, e.g.
+		/// isobaric ones) shift all precursor and fragment masses; the reporter peaks (m/z and
+		/// intensity) are added to every MS2 scan of the three peptides.
 		/// </summary>
-		private static string RawText()
+		internal static string RawText(Modification[] mods = null, double[][] reporters = null)
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
@@ -153,7 +164,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(AminoAcids.CalcMonoisotopicMass(ions[i]), true);
+					double[][] pattern = MolUtil.GetAverageIsotopePattern(Mass(ions[i], mods), true);
 					for (int k = 0; k < pattern[0].Length && k < 5; k++)
 					{
 						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
@@ -173,7 +184,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double monoMz = AminoAcids.CalcMonoisotopicMass(ions[i]) / 2 + Molecule.massProton;
+					double monoMz = Mass(ions[i], mods) / 2 + Molecule.massProton;
 					sb.AppendLine("scan " + scan++ + " rt=" + (rt + 0.01).ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" +
 						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
 					sb.AppendLine("trailer Charge State:\t2");
@@ -181,7 +192,8 @@ namespace Tests.Pipeline
 					// The peptides' spectra hold all their b and y ions; the others a few of them amid
 					// noise.
 					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-						new PeptideModificationInfo(ions[i].Length), new PeptideModificationState(ions[i].Length), 2,
+						mods == null ? new PeptideModificationInfo(ions[i].Length) : new PeptideModificationInfo(mods, ions[i], false, false),
+						new PeptideModificationState(ions[i].Length), 2,
 						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
 						false, new double[0], new char[0], null, null, null);
 					string[] labels = PeakAnnotation.ToStrings(annotation);
@@ -192,6 +204,10 @@ namespace Tests.Pipeline
 						{
 							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
 						}
+					}
+					for (int j = 0; reporters != null && i < peptides.Length && j < reporters[0].Length; j++)
+					{
+						fragments.Add(Tuple.Create(reporters[0][j], reporters[1][j]));
 					}
 					for (int j = 0; i >= peptides.Length && j < 20; j++)
 					{
@@ -204,6 +220,12 @@ namespace Tests.Pipeline
 				}
 			}
 			return sb.ToString();
+		}
+
+		private static double Mass(string sequence, Modification[] labels)
+		{
+			return AminoAcids.CalcMonoisotopicMass(sequence) + (labels ?? new Modification[0]).Sum(m =>
+				m.Position == ModificationPosition.anyNterm ? m.DeltaMass : m.DeltaMass * sequence.Count(m.HasAa));
 		}
 	}
 }

@@ -279,7 +279,7 @@ namespace MaxQuantPLibS.Reporter {
                 // intensity, divided by 1000. NaN inputs, as from timsDda, fail the test below, so
                 // the intensities stay unscaled.
                 double c = iit * tic / sumIntens / 1000.0;
-                if (c <= 0) continue;
+                if (!(c > 0)) continue;
                 intensNotCorrected[i] *= c;
             }
             // Reporter fraction is the summed reporter intensity over the whole spectrum

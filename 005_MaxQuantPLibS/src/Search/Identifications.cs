@@ -9,6 +9,7 @@ using MaxQuantLibS.Data;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
 using MaxQuantPLibS.Data.Plist;
+using MaxQuantPLibS.Data.RunTypes;
 using MaxQuantPLibS.Features;
 using MaxQuantPLibS.Matching;
 using MsLib;
@@ -232,6 +233,15 @@ namespace MaxQuantPLibS.Search {
                 peakList.GetMs2ParentBasePeakFraction(ms2Index));
         }
 
+        private static ReporterResult GetReporterResult(GroupParams param, GenericPeakListLayer peakList, RawFileLayer rf,
+            ReporterQuantResult rqr, int ms2Index) {
+            if (!param.lcmsRunType.Equals(LcmsRunTypes.reporterIonMs3)) {
+                return GetReporterResultMs2(peakList, rqr, ms2Index);
+            }
+            int[] ms3Inds = rf.Ms2DependentMs3Inds[ms2Index];
+            return ms3Inds.Length == 0 ? null : GetReporterResultMs3(rqr, ms3Inds[0]);
+        }
+
         /// <summary>
         /// The reporter result of the MS3 scan with the given index; MS3 scans have no precursor
         /// intensity or base peak fraction (NaN).
@@ -366,6 +376,11 @@ namespace MaxQuantPLibS.Search {
             }
             GroupParams param = mqpar.GetGroupParamsForFile(fileIndex);
             bool hasTims = mqpar.HasTims;
+            // The reporter intensities of the MS/MS scans (of their MS3 scans in MS3 runs).
+            ReporterQuantResult rqr = param.IsReporterIon() ? new ReporterQuantResult(basePath + Suffix.repQuant) : null;
+            if (rqr != null && !rqr.Read()) {
+                rqr = null;
+            }
             for (int i = 0; i < peptides.Length; i++) {
                 AndromedaPeptide[] pi = peptides[i];
                 int seqInd = Array.BinarySearch(peptideSequences, pi[0].Peptide1.Sequence);
@@ -392,7 +407,8 @@ namespace MaxQuantPLibS.Search {
                 MsmsMassAnalyzer analyzer = MsmsMassAnalyzer.FromName(spectrum.massAnalyzer);
                 MsmsHit msmsHit = new MsmsHit(pi, scanNumber, scanEventNumber, fileIndex, type, -1, rt, mzPurged, mzUnpurged,
                     fixedModifications[i], param.Multiplicity, param.GetLabels(), fragType.Index, analyzer.Index,
-                    double.NaN, double.NaN, double.NaN, -1, double.NaN, double.NaN, -1, double.NaN, ms2Ind, null);
+                    double.NaN, double.NaN, double.NaN, -1, double.NaN, double.NaN, -1, double.NaN, ms2Ind,
+                    rqr == null || ms2Ind < 0 ? null : GetReporterResult(param, peakList, rf, rqr, ms2Ind));
                 if (!ValidMatch(msmsHit, mqpar)) {
                     continue;
                 }

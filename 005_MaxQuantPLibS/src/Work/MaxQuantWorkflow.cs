@@ -3,6 +3,7 @@ using System.Linq;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
+using MaxQuantPLibS.Data.RunTypes;
 
 namespace MaxQuantPLibS.Work
 {
@@ -50,7 +51,8 @@ namespace MaxQuantPLibS.Work
                 jobs.Add(new FeatureDetection(epar));
                 jobs.Add(new MassCalculator(epar));
             }
-            if (mqpar.calcPeakProperties)
+            // Reporter-ion runs need the precursor intensity fractions of their MS/MS scans.
+            if (mqpar.calcPeakProperties || mqpar.groups.Any(g => g.lcmsRunType is ReporterIon))
             {
                 jobs.Add(new CalcPeakProperties(epar));
             }
@@ -61,11 +63,39 @@ namespace MaxQuantPLibS.Work
             jobs.Add(new CombinedSearcher(epar, searchFolder, true));
             jobs.Add(new ResultReaderForRecalibration(epar));
             jobs.Add(new MassRecalibration(epar));
+            if (mqpar.groups.Any(g => Equals(g.lcmsRunType, LcmsRunTypes.quantificationOnly)))
+            {
+                jobs.Add(new QuantOnlyRecalibration(epar));
+            }
             jobs.Add(tims ? (WorkDispatcher)new MsmsPreparationTims(epar, false) : new MsmsPreparationForMainSearch(epar));
             jobs.Add(tims ? (WorkDispatcher)new CombineFilesTims(epar, false) : new CombineFiles(epar, false));
             jobs.Add(new CombinedSearcher(epar, searchFolder, false));
             jobs.Add(new ResultsReader(epar));
             jobs.Add(new ResultsReaderFinish(epar));
+            // Quantification of labels in the spectra of identified features, which the protein
+            // assembly reads.
+            if (mqpar.HasNeuCode)
+            {
+                jobs.Add(new NeucodeRecalibration(epar));
+                jobs.Add(new NeucodeQuantification(epar));
+            }
+            if (mqpar.groups.Any(g => g.IsReporterIon()))
+            {
+                jobs.Add(new ReporterIonQuant(epar));
+            }
+            if (mqpar.isotopeCalc)
+            {
+                jobs.Add(new IsotopeCalc(epar));
+            }
+            if (mqpar.msmsConnection)
+            {
+                jobs.Add(new MsmsConnector(epar));
+            }
+            // The mass error normalization that de novo sequencing reads.
+            if (mqpar.deNovoSequencing)
+            {
+                jobs.Add(new ErrorCorrection(epar));
+            }
             // The second peptide search: the spectra of unidentified multiplets are searched
             // again for co-fragmented peptides.
             bool secpep = mqpar.secondPeptide && !tims;
@@ -81,6 +111,10 @@ namespace MaxQuantPLibS.Work
             if (mqpar.matchBetweenRuns)
             {
                 jobs.Add(new MatchBetweenRunsWorker(epar));
+                if (mqpar.matchBetweenRunsFdr)
+                {
+                    jobs.Add(new MatchingBetweenRunsFdr(epar));
+                }
             }
             if (mqpar.groups != null && mqpar.groups.Any(g => g != null && g.reQuantify))
             {
@@ -98,7 +132,17 @@ namespace MaxQuantPLibS.Work
             }
             jobs.Add(new PrepareProteinAssembly(epar));
             jobs.Add(new ProteinAssembler(epar));
+            if (mqpar.matchBetweenRuns && mqpar.matchUnidentifiedFeatures)
+            {
+                jobs.Add(new UPeptideAssembler(epar));
+            }
             jobs.Add(new FinishProteinAssembly(epar));
+            // Dependent peptides are searched among the spectra whose identifications survive the
+            // filtering.
+            if (mqpar.dependentPeptides)
+            {
+                jobs.Add(new UpdateIdentifications(epar));
+            }
             if (mqpar.HasLfq)
             {
                 for (int i = 0; i < mqpar.LfqGroupCount; i++)
@@ -113,6 +157,14 @@ namespace MaxQuantPLibS.Work
             if (mqpar.ibaq)
             {
                 jobs.Add(new IbaqWorker(epar));
+            }
+            if (mqpar.top3)
+            {
+                jobs.Add(new Top3Worker(epar));
+            }
+            if (mqpar.avalon)
+            {
+                jobs.Add(new AvalonWorker(epar));
             }
             if (tims)
             {
