@@ -1238,10 +1238,10 @@ namespace MaxQuantPLibS.Basic
             {
                 string specificity = GetSpecificity(label);
                 double mass = GetReporterMass(label);
-                // BinarySearch finds each cell because UniqueValues returns sorted arrays. Both
-                // lookups use the same values that were read from each label above.
+                // BinarySearch finds each cell because UniqueValues returns sorted arrays (strings
+                // ordinally, as searched here). Both lookups use the values read from each label above.
                 int i = Array.BinarySearch(allMasses, mass);
-                int j = Array.BinarySearch(allSpecificities, specificity);
+                int j = Array.BinarySearch(allSpecificities, specificity, StringComparer.Ordinal);
                 labels2[i, j] = label;
             }
             for (int i = 0; i < labels2.GetLength(1); i++)
