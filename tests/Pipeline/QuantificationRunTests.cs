@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BaseLibS.Mol;
+using MsLib.Util;
 using MaxQuantPLibS.Data.RunTypes;
 using Xunit;
 using Xunit.Abstractions;
@@ -39,12 +41,12 @@ namespace Tests.Pipeline
 			double[] mz = channels.Select(c => Tables.Modifications["TMT6plex-Lys" + c].Sites[0].diagnostic_collection[0].Mass + Molecule.massProton).ToArray();
 			double[] intensity = mz.Select((m, i) => 1e4 * (i + 1)).ToArray();
 			string raw = WorkflowRunTests.RawText(Tables.ToModifications(labels.Take(2)), new[] {mz, intensity});
-			string txt = WorkflowRunTests.Run(folder, output, raw, p =>
+			string txt = WorkflowRunTests.Run(folder, output, p =>
 			{
 				p.groups[0].lcmsRunType = LcmsRunTypes.reporterIonMs2;
 				p.groups[0].isobaricLabels = labels;
 				p.groups[0].reporterMassTolerance = 0.003;
-			});
+			}, raw);
 			string evidence = Path.Combine(txt, "evidence.txt");
 			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
 			string[] msmsCounts = WorkflowRunTests.Column(evidence, "MS/MS count");
@@ -67,6 +69,30 @@ namespace Tests.Pipeline
 				double reporter = double.Parse(WorkflowRunTests.Column(proteinGroups, "Reporter intensity " + i)[group], CultureInfo.InvariantCulture);
 				Assert.Equal(intensity[i] * scans, reporter, 1.0);
 			}
+		}
+
+		[Fact]
+		public void MatchingBetweenRunsWithFdrTransfersThePeptideWithoutMsms()
+		{
+			// The second run lacks the MS2 scans of the first peptide; matching between runs finds
+			// its feature, with the error rate of the transfer.
+			string raw = WorkflowRunTests.RawText();
+			string mz = (AminoAcids.CalcMonoisotopicMass(WorkflowRunTests.peptides[0]) / 2 + Molecule.massProton).ToString("F5", CultureInfo.InvariantCulture);
+			string raw1 = Regex.Replace(raw, "scan \\d+ [^\n]*precursor=" + mz + "[^\n]*\n(?:(?!scan )[^\n]*\n)*", "");
+			string txt = WorkflowRunTests.Run(folder, output, p =>
+			{
+				p.matchBetweenRuns = true;
+				p.matchBetweenRunsFdr = true;
+				p.matchUnidentifiedFeatures = true;
+			}, raw, raw1);
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
+			string[] files = WorkflowRunTests.Column(evidence, "Raw file");
+			string[] types = WorkflowRunTests.Column(evidence, "Type");
+			Assert.Contains(Enumerable.Range(0, sequences.Length), i =>
+				sequences[i] == WorkflowRunTests.peptides[0] && files[i] == "tiny1" && types[i] == "MULTI-MATCH");
+			// The error rates of the matches into the second run.
+			Assert.True(File.Exists(Path.Combine(folder, "tiny1", "p0", "tiny1" + Suffix.mbrFdr)));
 		}
 	}
 }

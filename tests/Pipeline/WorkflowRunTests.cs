@@ -49,7 +49,7 @@ namespace Tests.Pipeline
 		{
 			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
 			// theoretical peptides, uncalibrated.
-			string txt = Run(folder, output, RawText(), p => p.ibaq = true);
+			string txt = Run(folder, output, p => p.ibaq = true, RawText());
 			string[] evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
 			string[] features = Column(Path.Combine(txt, "allPeptides.txt"), "Sequence");
 			string[] peptideSequences = Column(Path.Combine(txt, "peptides.txt"), "Sequence");
@@ -75,23 +75,27 @@ namespace Tests.Pipeline
 		}
 
 		/// <summary>
-		/// Runs the raw text in folder with the panels' default parameters, changed by setUp, the way
-		/// the window's Start button runs it, and returns the folder of the result tables.
+		/// Runs the raw texts in folder (tiny, tiny1, ... each its own experiment) with the panels'
+		/// default parameters, changed by setUp, the way the window's Start button runs it, and
+		/// returns the folder of the result tables.
 		/// </summary>
-		internal static string Run(string folder, ITestOutputHelper output, string rawText, Action<MaxQuantParams> setUp)
+		internal static string Run(string folder, ITestOutputHelper output, Action<MaxQuantParams> setUp, params string[] rawTexts)
 		{
-			string raw = Path.Combine(folder, "tiny.raw");
-			File.WriteAllText(raw, rawText);
+			string[] names = rawTexts.Select((r, i) => i == 0 ? "tiny" : "tiny" + i).ToArray();
+			for (int i = 0; i < rawTexts.Length; i++)
+			{
+				File.WriteAllText(Path.Combine(folder, names[i] + ".raw"), rawTexts[i]);
+			}
 			string fasta = Path.Combine(folder, "tiny.fasta");
 			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
 				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
 			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
 			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = new[] {raw};
-			window.BasicParams.Experiments = new[] {"tiny"};
-			window.BasicParams.Fractions = new[] {short.MaxValue};
-			window.BasicParams.Ptms = new[] {false};
-			window.BasicParams.ParamGroupIndices = new[] {0};
+			window.BasicParams.FilePaths = names.Select(n => Path.Combine(folder, n + ".raw")).ToArray();
+			window.BasicParams.Experiments = names;
+			window.BasicParams.Fractions = names.Select(n => short.MaxValue).ToArray();
+			window.BasicParams.Ptms = names.Select(n => false).ToArray();
+			window.BasicParams.ParamGroupIndices = names.Select(n => 0).ToArray();
 			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
 			// The accession between the bars is the protein's identifier.
 			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};

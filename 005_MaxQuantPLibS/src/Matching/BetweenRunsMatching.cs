@@ -632,12 +632,12 @@ namespace MaxQuantPLibS.Matching
             }
             File.Move(tmpFileName + "_", tmpFileName);
             // The position file is overwritten to list only identified groups; unidentified groups
-            // get their own file with a "U" suffix.
+            // get their own file, matchesFilePosU.
             var writer2 = FileUtils.GetBinaryWriter(matchFileNameCompressed);
             FileUtils.Write(nextWriteFilepos, writer2);
             writer2.Close();
 
-            var writer5 = FileUtils.GetBinaryWriter(matchFileNameCompressed + "U");
+            var writer5 = FileUtils.GetBinaryWriter(Path.Combine(combinedFolder, "matchesFilePosU"));
             FileUtils.Write(nextUnidentifiedWriteFilepos, writer5);
             writer5.Close();
         }
