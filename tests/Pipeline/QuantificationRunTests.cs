@@ -1,0 +1,98 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BaseLibS.Mol;
+using MsLib.Util;
+using MaxQuantPLibS.Data.RunTypes;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Tests.Pipeline
+{
+	/// <summary>
+	/// Runs of the tiny dataset of WorkflowRunTests with the quantification options on, each checked
+	/// in the result tables.
+	/// </summary>
+	public class QuantificationRunTests : IDisposable
+	{
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
+		private readonly ITestOutputHelper output;
+
+		public QuantificationRunTests(ITestOutputHelper output)
+		{
+			this.output = output;
+			Directory.CreateDirectory(folder);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void ReporterIntensitiesOfTheMs2ScansReachEvidenceAndProteinGroups()
+		{
+			// TMT6plex on N-termini and lysines; each MS2 scan of the three peptides carries the six
+			// reporter ions with intensities 1:2:...:6.
+			string[] channels = {"126", "127", "128", "129", "130", "131"};
+			string[] labels = channels.SelectMany(c => new[] {"TMT6plex-Nter" + c, "TMT6plex-Lys" + c}).ToArray();
+			double[] mz = channels.Select(c => Tables.Modifications["TMT6plex-Lys" + c].Sites[0].diagnostic_collection[0].Mass + Molecule.massProton).ToArray();
+			double[] intensity = mz.Select((m, i) => 1e4 * (i + 1)).ToArray();
+			string raw = WorkflowRunTests.RawText(Tables.ToModifications(labels.Take(2)), new[] {mz, intensity});
+			string txt = WorkflowRunTests.Run(folder, output, p =>
+			{
+				p.groups[0].lcmsRunType = LcmsRunTypes.reporterIonMs2;
+				p.groups[0].isobaricLabels = labels;
+				p.groups[0].reporterMassTolerance = 0.003;
+			}, raw);
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
+			string[] msmsCounts = WorkflowRunTests.Column(evidence, "MS/MS count");
+			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
+			int group = Array.IndexOf(WorkflowRunTests.Column(proteinGroups, "Protein IDs"), "P0TST1");
+			double scans = 0;
+			foreach (string p in WorkflowRunTests.peptides)
+			{
+				int row = Array.IndexOf(sequences, p);
+				Assert.True(row >= 0, p + " is not in evidence.txt");
+				scans += double.Parse(msmsCounts[row], CultureInfo.InvariantCulture);
+				for (int i = 0; i < channels.Length; i++)
+				{
+					double reporter = double.Parse(WorkflowRunTests.Column(evidence, "Reporter intensity " + i)[row], CultureInfo.InvariantCulture);
+					Assert.Equal(intensity[i] * double.Parse(msmsCounts[row], CultureInfo.InvariantCulture), reporter, 1.0);
+				}
+			}
+			for (int i = 0; i < channels.Length; i++)
+			{
+				double reporter = double.Parse(WorkflowRunTests.Column(proteinGroups, "Reporter intensity " + i)[group], CultureInfo.InvariantCulture);
+				Assert.Equal(intensity[i] * scans, reporter, 1.0);
+			}
+		}
+
+		[Fact]
+		public void MatchingBetweenRunsWithFdrTransfersThePeptideWithoutMsms()
+		{
+			// The second run lacks the MS2 scans of the first peptide; matching between runs finds
+			// its feature, with the error rate of the transfer.
+			string raw = WorkflowRunTests.RawText();
+			string mz = (AminoAcids.CalcMonoisotopicMass(WorkflowRunTests.peptides[0]) / 2 + Molecule.massProton).ToString("F5", CultureInfo.InvariantCulture);
+			string raw1 = Regex.Replace(raw, "scan \\d+ [^\n]*precursor=" + mz + "[^\n]*\n(?:(?!scan )[^\n]*\n)*", "");
+			string txt = WorkflowRunTests.Run(folder, output, p =>
+			{
+				p.matchBetweenRuns = true;
+				p.matchBetweenRunsFdr = true;
+				p.matchUnidentifiedFeatures = true;
+			}, raw, raw1);
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
+			string[] files = WorkflowRunTests.Column(evidence, "Raw file");
+			string[] types = WorkflowRunTests.Column(evidence, "Type");
+			Assert.Contains(Enumerable.Range(0, sequences.Length), i =>
+				sequences[i] == WorkflowRunTests.peptides[0] && files[i] == "tiny1" && types[i] == "MULTI-MATCH");
+			// The error rates of the matches into the second run.
+			Assert.True(File.Exists(Path.Combine(folder, "tiny1", "p0", "tiny1" + Suffix.mbrFdr)));
+		}
+	}
+}
