@@ -44,7 +44,7 @@ namespace MaxQuantPLibS.Dia
         /// </summary>
         internal static void ProcessDiaMsms(RawFileLayer rawFile, PeakListLayer peakList, GroupParams param, MaxQuantParams mqpar)
         {
-            AndromedaParams engineParams = param.GetAifSearchEngineParams(false, mqpar);
+            AndromedaParams engineParams = param.GetSearchEngineParams(false, mqpar);
             // The AIF search uses the same 20 ppm fragment tolerance that tag assembly uses, so
             // the grouping and the search agree on what counts as a mass match.
             engineParams.SetForAllIonFragmentation(ppmMatchTag, "ppm", 20, 100.0);
@@ -243,12 +243,12 @@ namespace MaxQuantPLibS.Dia
         private static MsmsSpectrum CreateSpectrum(DiaFragmentPeak[] peaks)
         {
             double[] masses = new double[peaks.Length];
-            float[] intensities = new float[peaks.Length];
+            double[] intensities = new double[peaks.Length];
             int[] charges = new int[peaks.Length];
             for (int i = 0; i < masses.Length; i++)
             {
                 masses[i] = peaks[i].mz;
-                intensities[i] = (float)ArrayUtils.Sum(peaks[i].profile);
+                intensities[i] = ArrayUtils.Sum(peaks[i].profile);
                 charges[i] = peaks[i].charges.Count > 0 ? 1 : 0;
             }
 
@@ -634,13 +634,13 @@ namespace MaxQuantPLibS.Dia
         // extend profile between first and last scan
         // set missing values to (fwd+bwd)/2. multiple missing
         // values in a row are not supported
-        private static float[] ExtendProfile(int[] scanIndices, float[] intensities)
+        private static float[] ExtendProfile(int[] scanIndices, double[] intensities)
         {
             int lenFull = scanIndices[scanIndices.Length - 1] - scanIndices[0] + 1;
             float[] profile = new float[lenFull];
             for (int i = 0; i < scanIndices.Length; i++)
             {
-                profile[scanIndices[i] - scanIndices[0]] = intensities[i];
+                profile[scanIndices[i] - scanIndices[0]] = (float)intensities[i];
             }
             for (int i = 1; i < profile.Length - 1; i++)
             {
