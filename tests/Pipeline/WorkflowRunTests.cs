@@ -27,9 +27,9 @@ namespace Tests.Pipeline
 	/// </summary>
 	public class WorkflowRunTests : IDisposable
 	{
-		private const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
-		private static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
-		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
+		internal const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
+		internal static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
+		internal const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
 		private readonly ITestOutputHelper output;
 
@@ -47,44 +47,11 @@ namespace Tests.Pipeline
 		[Fact]
 		public void WorkflowIdentifiesTheProteinAndItsPeptides()
 		{
-			string raw = Path.Combine(folder, "tiny.raw");
-			File.WriteAllText(raw, RawText());
-			string fasta = Path.Combine(folder, "tiny.fasta");
-			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
-				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
-			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
-			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = new[] {raw};
-			window.BasicParams.Experiments = new[] {"tiny"};
-			window.BasicParams.Fractions = new[] {short.MaxValue};
-			window.BasicParams.Ptms = new[] {false};
-			window.BasicParams.ParamGroupIndices = new[] {0};
-			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
-			// The accession between the bars is the protein's identifier.
-			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
+			WorkflowModel window = Window(folder, RawText());
 			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
 			// theoretical peptides, uncalibrated.
 			window.Params.ibaq = true;
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
-			window.SaveParameters(parameterFile);
-
-			// Loaded into a new window's model and run the way its Start button runs it: the local
-			// session makes the jobs and runs them one after another in the background.
-			WorkflowModel model = new WorkflowModel();
-			model.LoadParameters(parameterFile);
-			ServerSessionProxy session = new ServerSessionProxy();
-			session.Init(model, false);
-			List<WorkDispatcher> jobs = session.GetJobs();
-			session.StartProcessing(0, jobs.Count - 1);
-			DateTime end = DateTime.Now.AddSeconds(120);
-			while (session.IsProcessing && DateTime.Now < end)
-			{
-				Thread.Sleep(100);
-			}
-			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
-			string message = session.PollMessage();
-			Assert.True(message == null, message);
-			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+			Run(window, folder, output);
 
 			string txt = Path.Combine(folder, "combined", "txt");
 			string[] evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
@@ -111,7 +78,56 @@ namespace Tests.Pipeline
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
-		private static string[] Column(string file, string name)
+		/// <summary>
+		/// The parameters as the window makes them: the panels' defaults, the raw file tiny.raw with
+		/// the given text, the database of the two proteins.
+		/// </summary>
+		internal static WorkflowModel Window(string folder, string rawText)
+		{
+			string raw = Path.Combine(folder, "tiny.raw");
+			File.WriteAllText(raw, rawText);
+			string fasta = Path.Combine(folder, "tiny.fasta");
+			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
+				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
+			WorkflowModel window = new WorkflowModel();
+			window.BasicParams.FilePaths = new[] {raw};
+			window.BasicParams.Experiments = new[] {"tiny"};
+			window.BasicParams.Fractions = new[] {short.MaxValue};
+			window.BasicParams.Ptms = new[] {false};
+			window.BasicParams.ParamGroupIndices = new[] {0};
+			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
+			// The accession between the bars is the protein's identifier.
+			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
+			return window;
+		}
+
+		/// <summary>
+		/// Saves the window's parameters, loads them into a new window's model and runs the steps the
+		/// way its Start button runs them: the local session makes the jobs and runs them one after
+		/// another in the background.
+		/// </summary>
+		internal static void Run(WorkflowModel window, string folder, ITestOutputHelper output)
+		{
+			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			window.SaveParameters(parameterFile);
+			WorkflowModel model = new WorkflowModel();
+			model.LoadParameters(parameterFile);
+			ServerSessionProxy session = new ServerSessionProxy();
+			session.Init(model, false);
+			List<WorkDispatcher> jobs = session.GetJobs();
+			session.StartProcessing(0, jobs.Count - 1);
+			DateTime end = DateTime.Now.AddSeconds(120);
+			while (session.IsProcessing && DateTime.Now < end)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
+			string message = session.PollMessage();
+			Assert.True(message == null, message);
+			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+		}
+
+		internal static string[] Column(string file, string name)
 		{
 			string[] lines = File.ReadAllLines(file);
 			int col = Array.IndexOf(lines[0].Split('\t'), name);
@@ -128,7 +144,7 @@ namespace Tests.Pipeline
 		/// few of these peptides' b and y ions amid random peaks. Their chance hits give the
 		/// target-decoy statistics the FDR estimate rests on.
 		/// </summary>
-		private static string RawText()
+		internal static string RawText()
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;

@@ -55,8 +55,7 @@ namespace MaxQuantPLibS.Matching
 			double[] mzs = TabSep.GetDoubleColumn(colNames[mzInd], libFile, '\t');
 			int[] chs = TabSep.GetIntColumn(colNames[chargeInd], libFile, '\t');
 			string[] fns = TabSep.GetColumn(colNames[runInd], libFile, '\t');
-			// Null is returned when either cross-linker column is absent, and the index below then
-			// fails for every kept row.
+			// Null when either cross-linker column is absent: no label difference.
 			double[] labelMassDiffs = GetLabelMassDiff(colNames, libFile);
 			Dictionary<string, LibraryMatchData> lmds = new Dictionary<string, LibraryMatchData>();
 			for (int i = 0; i < fns.Length; i++)
@@ -70,7 +69,7 @@ namespace MaxQuantPLibS.Matching
 					int ind = f2I[fn];
 					lmds.Add(fn, new LibraryMatchData(ind));
 				}
-				lmds[fn].Add(mzs[i], rts[i], chs[i], labelMassDiffs[i]);
+				lmds[fn].Add(mzs[i], rts[i], chs[i], labelMassDiffs?[i] ?? 0);
 			}
 			return lmds;
 		}

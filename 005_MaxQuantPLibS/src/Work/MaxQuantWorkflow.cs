@@ -66,6 +66,18 @@ namespace MaxQuantPLibS.Work
             jobs.Add(new CombinedSearcher(epar, searchFolder, false));
             jobs.Add(new ResultsReader(epar));
             jobs.Add(new ResultsReaderFinish(epar));
+            // DIA runs: the fragments of each isolation window are grouped and searched against
+            // the peptides in its mass range, then read into identifications of their own.
+            if (mqpar.HasDia)
+            {
+                jobs.Add(new DiaPreparation(epar));
+                jobs.Add(new ResultsReaderDia(epar));
+                jobs.Add(new ResultsReaderDiaFinish(epar));
+            }
+            if (mqpar.groups != null && mqpar.groups.Any(g => g != null && g.matchLibraryFromFile))
+            {
+                jobs.Add(new LibraryFileMatch(epar));
+            }
             // The second peptide search: the spectra of unidentified multiplets are searched
             // again for co-fragmented peptides.
             bool secpep = mqpar.secondPeptide && !tims;
@@ -92,6 +104,10 @@ namespace MaxQuantPLibS.Work
                 jobs.Add(new IdentificationFilterSp(epar));
             }
             jobs.Add(new FdrFilter(epar));
+            if (mqpar.HasDia)
+            {
+                jobs.Add(new FdrFilterDia(epar));
+            }
             if (secpep)
             {
                 jobs.Add(new FdrFilterSp(epar));

@@ -1,0 +1,63 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BaseLibS.Mol;
+using MaxQuantPLibS.Basic;
+using MsLib.Util;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Tests.Pipeline
+{
+	/// <summary>
+	/// The workflow's library matching and DIA steps on the tiny runs of <see cref="WorkflowRunTests"/>.
+	/// </summary>
+	public class DiaWorkflowTests : IDisposable
+	{
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
+		private readonly ITestOutputHelper output;
+
+		public DiaWorkflowTests(ITestOutputHelper output)
+		{
+			this.output = output;
+			Directory.CreateDirectory(folder);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		/// <summary>
+		/// A library of the three peptides' doubly charged precursors at their apex times, and one
+		/// precursor the run does not hold, matched to the run's features.
+		/// </summary>
+		[Fact]
+		public void LibraryMatchFindsThePlantedPrecursors()
+		{
+			CultureInfo inv = CultureInfo.InvariantCulture;
+			double[] mzs = WorkflowRunTests.peptides.Select(p => AminoAcids.CalcMonoisotopicMass(p) / 2 + Molecule.massProton).ToArray();
+			string library = Path.Combine(folder, "library.txt");
+			File.WriteAllLines(library, new[] {"precursor_mz\tMS2 retention time\tprecursor_charge\trun_name"}
+				.Concat(mzs.Select((mz, i) => mz.ToString("F5", inv) + "\t" + (10.5 + 0.25 * i).ToString(inv) + "\t2\ttiny"))
+				.Concat(new[] {"777.77700\t10.6\t2\ttiny"}));
+			WorkflowModel window = WorkflowRunTests.Window(folder, WorkflowRunTests.RawText());
+			window.Params.groups[0].matchLibraryFromFile = true;
+			window.Params.groups[0].libraryFile = library;
+			window.Params.groups[0].matchLibraryMassTolPpm = 20;
+			window.Params.groups[0].matchLibraryTimeTolMin = 1;
+			WorkflowRunTests.Run(window, folder, output);
+
+			string table = Path.Combine(folder, "combined", "txt", "libraryMatch.txt");
+			double[] found = WorkflowRunTests.Column(table, "m/z").Select(x => double.Parse(x, inv)).ToArray();
+			double[] errors = WorkflowRunTests.Column(table, "Mass error [ppm]").Select(x => double.Parse(x, inv)).ToArray();
+			Assert.Equal(mzs.Length, found.Length);
+			foreach (double mz in mzs)
+			{
+				Assert.Contains(found, f => Math.Abs(f - mz) < 1e-4);
+			}
+			Assert.All(errors, e => Assert.True(Math.Abs(e) < 20, e + " ppm"));
+		}
+	}
+}
