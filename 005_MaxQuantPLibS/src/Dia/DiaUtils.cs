@@ -155,7 +155,10 @@ namespace MaxQuantPLibS.Dia
 
             var data = CreateDiaData(slice, runLayer.PeakListLayer, tolPpm, corrThreshold, groupParams, mzMin[slice],
                 mzMax[slice], deltaMWindow);
-            var peptides = modifiedPeptideSet.GetPeptidesInRange(data.MzMin, data.MzMax);
+            // The window is in m/z: the peptides are those whose precursor at some charge falls in
+            // it, in ascending mass, since the ranges of higher charges lie above.
+            var peptides = Enumerable.Range(1, groupParams.maxCharge).SelectMany(z =>
+                modifiedPeptideSet.GetPeptidesInRange((data.MzMin - Molecule.massProton) * z, (data.MzMax - Molecule.massProton) * z)).ToArray();
             var nodes = data.Nodes().OrderBy(node => node.MinInd).ToArray();
             // Built once from the initial node order and never rebuilt, so it keeps the original
             // index of every node even after explained nodes are removed in later rounds.
@@ -338,6 +341,8 @@ namespace MaxQuantPLibS.Dia
             // An existing file for the same window is overwritten.
             using (var writer = new StreamWriter(ResFilePath(folder, slice)))
             {
+                // The header line the parser reads first; DIA queries carry no fixed modifications.
+                writer.WriteLine("FixedMods=");
                 foreach (var (clique, (score, state, dbPeptide)) in peptideMatches)
                 {
                     string header = AplEntryTitle(rawFile, slice, clique);
@@ -347,8 +352,10 @@ namespace MaxQuantPLibS.Dia
                     var proteins = pepPep.ProteinIndices.Select(proteinSet.GetName).ToArray();
                     var combinedName =
                         AndromedaAnalysisResults.CombinedProteinNames(proteins, pepPep.IsMutated, pepPep.BasePeptideArray);
-                    var joined = string.Join("\t", pepPep.Sequence, score1, pepPep.MonoisotopicMass, state1, combinedName,
-                        DiaSpecType.Dia);
+                    // The columns of a search result line: no precursor mass to deviate from, and the
+                    // charge the fragments were scored with; not proteogenomic.
+                    var joined = string.Join("\t", pepPep.Sequence, score1, pepPep.MonoisotopicMass, 0, state1, combinedName,
+                        1, false, DiaSpecType.Dia);
                     writer.WriteLine(joined);
                 }
             }

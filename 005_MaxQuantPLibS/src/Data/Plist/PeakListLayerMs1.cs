@@ -46,6 +46,11 @@ namespace MaxQuantPLibS.Data.Plist
 
         public int[][] GetIsoClusterIdsByCharge(int minCharge, int maxCharge)
         {
+            // Deisotoping sets them in memory only; a peak list read back from disk sorts them anew.
+            if (peakList.IsoClusterIdsByCharge == null)
+            {
+                peakList.IsoClusterIdsByCharge = Deisotoping.SortIsotopeClusterIndicesByCharge(minCharge, maxCharge, this);
+            }
             return peakList.IsoClusterIdsByCharge;
         }
 
