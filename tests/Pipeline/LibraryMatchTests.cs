@@ -11,14 +11,14 @@ using Xunit.Abstractions;
 namespace Tests.Pipeline
 {
 	/// <summary>
-	/// The workflow's library matching and DIA steps on the tiny runs of <see cref="WorkflowRunTests"/>.
+	/// The workflow's library matching on the tiny run of <see cref="WorkflowRunTests"/>.
 	/// </summary>
-	public class DiaWorkflowTests : IDisposable
+	public class LibraryMatchTests : IDisposable
 	{
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
 		private readonly ITestOutputHelper output;
 
-		public DiaWorkflowTests(ITestOutputHelper output)
+		public LibraryMatchTests(ITestOutputHelper output)
 		{
 			this.output = output;
 			Directory.CreateDirectory(folder);
