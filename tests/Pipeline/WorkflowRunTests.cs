@@ -27,9 +27,9 @@ namespace Tests.Pipeline
 	/// </summary>
 	public class WorkflowRunTests : IDisposable
 	{
-		private const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
-		private static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
-		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
+		internal const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
+		internal static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
+		internal const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
 		private readonly ITestOutputHelper output;
 
@@ -111,7 +111,7 @@ namespace Tests.Pipeline
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
-		private static string[] Column(string file, string name)
+		internal static string[] Column(string file, string name)
 		{
 			string[] lines = File.ReadAllLines(file);
 			int col = Array.IndexOf(lines[0].Split('\t'), name);
@@ -126,16 +126,24 @@ namespace Tests.Pipeline
 		/// the file also has MS2 scans that explain nothing: their precursors have the masses of
 		/// tryptic peptides of the second protein and of the reversed ones, their fragments are a
 		/// few of these peptides' b and y ions amid random peaks. Their chance hits give the
-		/// target-decoy statistics the FDR estimate rests on.
+		/// target-decoy statistics the FDR estimate rests on. Each of the modified ions (peptide,
+		/// residue index, modification name) elutes after the three peptides with all its b and y ions.
 		/// </summary>
-		private static string RawText()
+		internal static string RawText(params Tuple<string, int, string>[] modified)
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
 			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
 				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
 			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			string[] ions = peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			PeptideModificationState[] mods = ions.Select(p => new PeptideModificationState(p.Length)).ToArray();
+			for (int i = 0; i < modified.Length; i++)
+			{
+				mods[peptides.Length + i].SetModificationAt(modified[i].Item2, Tables.Modifications[modified[i].Item3].Index);
+			}
+			double[] ionMasses = ions.Select((p, i) => AminoAcids.CalcMonoisotopicMass(p) + mods[i].GetDeltaMass()).ToArray();
+			int full = peptides.Length + modified.Length;
 			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
 			int scan = 1;
 			Random random = new Random(7);
@@ -153,7 +161,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(AminoAcids.CalcMonoisotopicMass(ions[i]), true);
+					double[][] pattern = MolUtil.GetAverageIsotopePattern(ionMasses[i], true);
 					for (int k = 0; k < pattern[0].Length && k < 5; k++)
 					{
 						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
@@ -173,7 +181,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double monoMz = AminoAcids.CalcMonoisotopicMass(ions[i]) / 2 + Molecule.massProton;
+					double monoMz = ionMasses[i] / 2 + Molecule.massProton;
 					sb.AppendLine("scan " + scan++ + " rt=" + (rt + 0.01).ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" +
 						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
 					sb.AppendLine("trailer Charge State:\t2");
@@ -181,19 +189,19 @@ namespace Tests.Pipeline
 					// The peptides' spectra hold all their b and y ions; the others a few of them amid
 					// noise.
 					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-						new PeptideModificationInfo(ions[i].Length), new PeptideModificationState(ions[i].Length), 2,
+						new PeptideModificationInfo(ions[i].Length), mods[i], 2,
 						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
 						false, new double[0], new char[0], null, null, null);
 					string[] labels = PeakAnnotation.ToStrings(annotation);
 					List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
 					for (int j = 0; j < masses.Length; j++)
 					{
-						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < peptides.Length || random.NextDouble() < 0.2))
+						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < full || random.NextDouble() < 0.2))
 						{
 							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
 						}
 					}
-					for (int j = 0; i >= peptides.Length && j < 20; j++)
+					for (int j = 0; i >= full && j < 20; j++)
 					{
 						fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
 					}

@@ -86,6 +86,11 @@ namespace MaxQuantPLibS.Work
             {
                 jobs.Add(new ReQuantifier(epar));
             }
+            // Predicted compositions are checked when the identifications are filtered.
+            if (mqpar.compositionPrediction == CompositionPredictionMode.Predict && !tims)
+            {
+                jobs.Add(new CompositionPredictionPredict(epar));
+            }
             jobs.Add(new IdentificationFilter(epar, tims));
             if (secpep)
             {
@@ -95,6 +100,30 @@ namespace MaxQuantPLibS.Work
             if (secpep)
             {
                 jobs.Add(new FdrFilterSp(epar));
+            }
+            // Searches on the filtered identifications: unidentified spectra and features as
+            // identified peptides with a mass shift, de novo sequences of all MS/MS.
+            if (mqpar.dependentPeptides && !tims)
+            {
+                jobs.Add(new DependentPeptide(epar));
+                jobs.Add(new DependentExtendedPeptide(epar));
+                jobs.Add(new DependentPeptideHistogram(epar));
+                jobs.Add(new DependentPeptidePep(epar));
+                jobs.Add(new DependentPeptideApplyFdr(epar));
+                jobs.Add(new DependentCalculator(epar));
+                jobs.Add(new DependentRequantification(epar));
+            }
+            if (mqpar.massDifferenceSearch && !tims)
+            {
+                jobs.Add(new MassDifferenceFinder(epar));
+            }
+            if (mqpar.deNovoSequencing && !tims)
+            {
+                jobs.Add(new DenovoSequencer(epar));
+            }
+            if (mqpar.compositionPrediction == CompositionPredictionMode.Train && !tims)
+            {
+                jobs.Add(new CompositionPredictionTrain(epar));
             }
             jobs.Add(new PrepareProteinAssembly(epar));
             jobs.Add(new ProteinAssembler(epar));

@@ -11,12 +11,13 @@ namespace Utils.Num.Clust
         /// than binSize fall into the same cluster. Values inside one of the windows
         /// [minMasses[k], maxMasses[k]] form one cluster per window, whatever their spacing.
         /// Returns the indices (into values) of each cluster's members, clusters in ascending
-        /// order of value. NaN values are left out.
+        /// order of value. NaN values and double.MaxValue (the callers' placeholder of an empty set)
+        /// are left out.
         /// </summary>
         public static int[][] Clustering(IList<double> values, double binSize, int nThreads, IList<double> minMasses,
             IList<double> maxMasses)
         {
-            var order = Enumerable.Range(0, values.Count).Where(i => !double.IsNaN(values[i]))
+            var order = Enumerable.Range(0, values.Count).Where(i => Math.Abs(values[i]) < double.MaxValue)
                 .OrderBy(i => values[i]).ToArray();
             var windowCount = minMasses == null || maxMasses == null ? 0 : Math.Min(minMasses.Count, maxMasses.Count);
             var result = new List<int[]>();
