@@ -437,7 +437,7 @@ namespace MaxQuantPLibS.Features {
 		private static int GetMaxIntensityIndex(Spectrum spectrum, int minInd, int maxInd) {
 			// After finding the highest point, a neighbour that is higher still moves the index
 			// uphill, so a flat-topped peak gives a stable index.
-			double maxIntensity = spectrum.GetIntensity(minInd);
+			float maxIntensity = spectrum.GetIntensity(minInd);
 			int maxIntensityInd = minInd;
 			for (int j = minInd + 1; j <= maxInd; j++) {
 				if (spectrum.GetIntensity(j).CompareTo(maxIntensity) > 0) {
