@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BaseLibS.Mol;
+using BaseLibS.Param;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
@@ -81,6 +82,15 @@ namespace Tests.Pipeline
 		/// </summary>
 		internal static string Run(string folder, ITestOutputHelper output, Action<MaxQuantParams> setUp, params string[] rawTexts)
 		{
+			return Run(folder, output, null, setUp, rawTexts);
+		}
+
+		/// <summary>
+		/// As above, with the global parameter page changed by setGlobal before it is read, as a user
+		/// changes it.
+		/// </summary>
+		internal static string Run(string folder, ITestOutputHelper output, Action<Parameters> setGlobal, Action<MaxQuantParams> setUp, params string[] rawTexts)
+		{
 			string[] names = rawTexts.Select((r, i) => i == 0 ? "tiny" : "tiny" + i).ToArray();
 			for (int i = 0; i < rawTexts.Length; i++)
 			{
@@ -96,10 +106,12 @@ namespace Tests.Pipeline
 			window.BasicParams.Fractions = names.Select(n => short.MaxValue).ToArray();
 			window.BasicParams.Ptms = names.Select(n => false).ToArray();
 			window.BasicParams.ParamGroupIndices = names.Select(n => 0).ToArray();
-			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
+			Parameters global = window.GetGlobalParameters();
+			setGlobal?.Invoke(global);
+			window.UpdateParameters(global, new[] {window.GetGroupParams(window.GetGroupParameters())});
 			// The accession between the bars is the protein's identifier.
 			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
-			setUp(window.Params);
+			setUp?.Invoke(window.Params);
 			string parameterFile = Path.Combine(folder, "mqpar.xml");
 			window.SaveParameters(parameterFile);
 
@@ -141,16 +153,25 @@ namespace Tests.Pipeline
 		/// few of these peptides' b and y ions amid random peaks. Their chance hits give the
 		/// target-decoy statistics the FDR estimate rests on. The mods (fixed modifications, e.g.
 		/// isobaric ones) shift all precursor and fragment masses; the reporter peaks (m/z and
-		/// intensity) are added to every MS2 scan of the three peptides.
+		/// intensity) are added to every MS2 scan of the three peptides. Each of the modified ions
+		/// (peptide, residue index, modification name) elutes after the three peptides with all its b
+		/// and y ions.
 		/// </summary>
-		internal static string RawText(Modification[] mods = null, double[][] reporters = null)
+		internal static string RawText(Modification[] mods = null, double[][] reporters = null, params Tuple<string, int, string>[] modified)
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
 			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
 				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
 			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			string[] ions = peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			PeptideModificationState[] states = ions.Select(p => new PeptideModificationState(p.Length)).ToArray();
+			for (int i = 0; i < modified.Length; i++)
+			{
+				states[peptides.Length + i].SetModificationAt(modified[i].Item2, Tables.Modifications[modified[i].Item3].Index);
+			}
+			double[] ionMasses = ions.Select((p, i) => Mass(p, mods) + states[i].GetDeltaMass()).ToArray();
+			int full = peptides.Length + modified.Length;
 			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
 			int scan = 1;
 			Random random = new Random(7);
@@ -168,7 +189,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(Mass(ions[i], mods), true);
+					double[][] pattern = MolUtil.GetAverageIsotopePattern(ionMasses[i], true);
 					for (int k = 0; k < pattern[0].Length && k < 5; k++)
 					{
 						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
@@ -188,7 +209,7 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double monoMz = Mass(ions[i], mods) / 2 + Molecule.massProton;
+					double monoMz = ionMasses[i] / 2 + Molecule.massProton;
 					sb.AppendLine("scan " + scan++ + " rt=" + (rt + 0.01).ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" +
 						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
 					sb.AppendLine("trailer Charge State:\t2");
@@ -197,14 +218,14 @@ namespace Tests.Pipeline
 					// noise.
 					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
 						mods == null ? new PeptideModificationInfo(ions[i].Length) : new PeptideModificationInfo(mods, ions[i], false, false),
-						new PeptideModificationState(ions[i].Length), 2,
+						states[i], 2,
 						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
 						false, new double[0], new char[0], null, null, null);
 					string[] labels = PeakAnnotation.ToStrings(annotation);
 					List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
 					for (int j = 0; j < masses.Length; j++)
 					{
-						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < peptides.Length || random.NextDouble() < 0.2))
+						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < full || random.NextDouble() < 0.2))
 						{
 							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
 						}
@@ -213,7 +234,7 @@ namespace Tests.Pipeline
 					{
 						fragments.Add(Tuple.Create(reporters[0][j], reporters[1][j]));
 					}
-					for (int j = 0; i >= peptides.Length && j < 20; j++)
+					for (int j = 0; i >= full && j < 20; j++)
 					{
 						fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
 					}

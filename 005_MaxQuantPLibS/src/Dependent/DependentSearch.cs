@@ -704,7 +704,7 @@ namespace MaxQuantPLibS.Dependent
 		{
 			foreach (var massList in ReadMassLists(combinedFolder, "matchesFilePosU", Suffix.tmpMassLists + "_unidentified"))
 				yield return massList;
-			foreach (var massList in ReadMassLists(combinedFolder, "matchesFilePos", Suffix.tmpMassLists))
+			foreach (var massList in ReadMassLists(combinedFolder, Suffix.matchesFilePos, Suffix.tmpMassLists))
 				yield return massList;
 		}
 
