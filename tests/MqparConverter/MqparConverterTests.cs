@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Xml.Linq;
+using BaseLibS.Mol;
+using BaseLibS.Param;
+using MaxQuantPLibS.Basic;
+using MsLib.Data.Protein;
 using Xunit;
 
 namespace Tests.MqparConverter {
@@ -31,6 +35,25 @@ namespace Tests.MqparConverter {
 			Assert.Equal("2", root.Element("numThreads").Value);
 			Assert.Equal("FTMS", root.Element("msmsParamsArray").Element("msmsParams").Element("Name").Value);
 			Assert.Equal("2.0.0.0", root.Element("maxQuantVersion").Value);
+		}
+
+		[Fact]
+		public void FileSavedFromThePanelsPassesTestAndConvertKeepsItsValues() {
+			// The window's panels with a FASTA file added as a new grid row holds it.
+			WorkflowModel window = new WorkflowModel();
+			Parameters global = window.GetGlobalParameters();
+			global.GetParam<string[][]>("Fasta files").Value = new[] {new FastaFileInfo("/db/human.fasta").ToStringArray()};
+			window.UpdateParameters(global, new[] {window.GetGroupParams(window.GetGroupParameters())});
+			window.Params.quantMode = QuantMode.UniquePeptides;
+			window.Params.includeContamiants = false;
+			string file = Path.Combine(dir, "mqpar.xml");
+			window.SaveParameters(file);
+			Assert.Equal(0, Run("test", file));
+			Assert.Equal(0, Run("convert", file, file));
+			MaxQuantParams read = MaxQuantParams.Read(file);
+			Assert.Equal(QuantMode.UniquePeptides, read.quantMode);
+			Assert.False(read.includeContamiants);
+			Assert.Equal(FastaFileInfo.defaultIdentifierParseRule, read.fastaFiles[0].identifierParseRule);
 		}
 
 		[Fact]

@@ -1249,9 +1249,10 @@ namespace MaxQuantLib.Forms
                     FormData.parameterGroupIndex = gind;
                     AddToMainPanel(FormData.groupParameterPanels[FormData.parameterGroupIndex][FormData.groupHeadingsIndex]);
                 };
-            // Creating a button always makes gind the current parameterGroupIndex, even when the
-            // button is created unchecked.
-            FormData.parameterGroupIndex = gind;
+            if (selected)
+            {
+                FormData.parameterGroupIndex = gind;
+            }
             return b;
         }
 

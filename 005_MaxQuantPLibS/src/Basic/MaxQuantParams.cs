@@ -289,10 +289,12 @@ namespace MaxQuantPLibS.Basic {
         /// Serialized through the int property CompositionPrediction, which is what the descriptor
         /// table names.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public CompositionPredictionMode compositionPrediction;
         /// <summary>
         /// Serialized through the int property QuantMode, which is what the descriptor table names.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public QuantMode quantMode;
         public string[] massDifferenceMods;
         public int mainSearchMaxCombinations = 400;
@@ -333,6 +335,7 @@ namespace MaxQuantPLibS.Basic {
         /// <summary>
         /// Serialized as text through the VariationMode string property.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public MsLib.Search.VariationMode variationMode = MsLib.Search.VariationMode.None;
         public bool useSeriesReporters;
 
@@ -406,11 +409,13 @@ namespace MaxQuantPLibS.Basic {
             }
         }
 
+        [System.Xml.Serialization.XmlElement("compositionPrediction")]
         public int CompositionPrediction {
             get { return (int)compositionPrediction; }
             set { compositionPrediction = (CompositionPredictionMode)value; }
         }
 
+        [System.Xml.Serialization.XmlElement("quantMode")]
         public int QuantMode {
             get { return (int)quantMode; }
             set { quantMode = (QuantMode)value; }
@@ -419,6 +424,7 @@ namespace MaxQuantPLibS.Basic {
         /// <summary>
         /// Maps between the enum and its text form through AndromedaParams in both directions.
         /// </summary>
+        [System.Xml.Serialization.XmlElement("variationMode")]
         public string VariationMode {
             get { return AndromedaParams.VariationModeStringFromEnum(variationMode); }
             set { variationMode = AndromedaParams.StringToVariationMode(value); }

@@ -105,7 +105,7 @@ namespace MaxQuantPLibS.Basic {
         private static string ToText(object v) {
             switch (v) {
                 case null: return "";
-                case bool b: return b ? "True" : "False";
+                case bool b: return b ? "true" : "false";
                 case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
                 default: return v.ToString();

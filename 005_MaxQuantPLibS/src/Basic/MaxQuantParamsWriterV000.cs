@@ -19,7 +19,7 @@ namespace MaxQuantPLibS.Basic{
         /// </summary>
         public override void Write(string filePath){
             using (StreamWriter writer = new StreamWriter(filePath)){
-                writer.WriteLine(@"<?xml version=""1.0"" encoding=""utf - 8""?>");
+                writer.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
                 writer.WriteLine(@"<MaxQuantParams xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">");
 
                 foreach (InputParameter param in mqpar.vals){
