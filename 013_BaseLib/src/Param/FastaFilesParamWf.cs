@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using BaseLibS.Mol;
 using BaseLibS.Param;
 
 namespace BaseLib.Param {
@@ -16,8 +17,6 @@ namespace BaseLib.Param {
         public FastaFilesParamWf(string name, string[][] value) : base(name, value) { }
 
         public override float Height => 200;
-
-        private int ColumnCount => Math.Max(1, Value.Length == 0 ? 1 : Value.Max(x => x.Length));
 
         public override void SetValueFromControl() {
             if (grid == null) {
@@ -42,9 +41,8 @@ namespace BaseLib.Param {
                 return;
             }
             grid.Rows.Clear();
-            grid.ColumnCount = Math.Max(grid.ColumnCount, ColumnCount);
             foreach (string[] row in Value) {
-                grid.Rows.Add(row.Cast<object>().ToArray());
+                grid.Rows.Add(new FastaFileInfo(row).ToStringArray().Cast<object>().ToArray());
             }
         }
 
@@ -53,7 +51,12 @@ namespace BaseLib.Param {
                 Dock = DockStyle.Fill, AllowUserToAddRows = false, RowHeadersVisible = false,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect
             };
-            grid.ColumnCount = ColumnCount;
+            // One column per field of a FastaFileInfo, named after it.
+            List<BaseLibS.Util.InputParameter> fields = new FastaFileInfo().vals;
+            grid.ColumnCount = fields.Count;
+            for (int i = 1; i < fields.Count; i++) {
+                grid.Columns[i].HeaderText = fields[i].Name;
+            }
             grid.Columns[0].HeaderText = "Fasta file";
             grid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             UpdateControlFromValue();
@@ -63,12 +66,7 @@ namespace BaseLib.Param {
                 OpenFileDialog dialog = new OpenFileDialog {Multiselect = true, Filter = "Fasta file (*.fasta)|*.fasta;*.fas;*.fa|All files (*.*)|*.*"};
                 if (dialog.ShowDialog() == DialogResult.OK) {
                     foreach (string f in dialog.FileNames) {
-                        object[] row = new object[grid.ColumnCount];
-                        row[0] = f;
-                        for (int i = 1; i < row.Length; i++) {
-                            row[i] = "";
-                        }
-                        grid.Rows.Add(row);
+                        grid.Rows.Add(new FastaFileInfo(f).ToStringArray().Cast<object>().ToArray());
                     }
                 }
             };
