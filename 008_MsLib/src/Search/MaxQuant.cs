@@ -141,8 +141,7 @@ namespace MsLib.Search
         private static SortKeyMass[] GetOrder(MzMl mzml)
         {
             var aar = new List<SortKeyMass>();
-            // The upper bound is exclusive, so the last spectrum number is not read.
-            for (var scanNum = mzml.GetFirstSpectrumNumber(); scanNum < mzml.GetLastSpectrumNumber(); scanNum++)
+            for (var scanNum = mzml.GetFirstSpectrumNumber(); scanNum <= mzml.GetLastSpectrumNumber(); scanNum++)
             {
                 var scanHeader = mzml.GetScanHeader(scanNum);
 
