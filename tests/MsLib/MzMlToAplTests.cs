@@ -25,8 +25,7 @@ namespace Tests.MsLib
 				"</binaryDataArrayList></spectrum>";
 		}
 
-		[Fact]
-		public void Ms2SpectraOfMzMlBecomeAplPeakLists()
+		private static string MzMlText()
 		{
 			const string precursor = "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon>" +
 				"<cvParam accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"445.12\"/>" +
@@ -37,8 +36,14 @@ namespace Tests.MsLib
 				Spectrum(1, 1, "", new[] {445.12, 446.12}, new[] {1000.0, 500.0}) +
 				Spectrum(2, 2, precursor, new[] {175.119, 288.203, 401.287}, new[] {30.0, 20.0, 10.0}) +
 				"</spectrumList></run></mzML>";
+			return xml;
+		}
+
+		[Fact]
+		public void Ms2SpectraOfMzMlBecomeAplPeakLists()
+		{
 			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mzML");
-			File.WriteAllText(file, xml);
+			File.WriteAllText(file, MzMlText());
 			try
 			{
 				MzMl mzml = new MzMl(file);
@@ -62,6 +67,36 @@ namespace Tests.MsLib
 			finally
 			{
 				File.Delete(file);
+			}
+		}
+
+		/// <summary>
+		/// The stand-alone search converts an mzML input to an apl beside it, down to its last
+		/// spectrum (here the only MS/MS one), and searches it.
+		/// </summary>
+		[Fact]
+		public void StandaloneSearchConvertsTheLastSpectrumOfMzMl()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			try
+			{
+				List<string> files = new List<string> {Path.Combine(dir, "b.mzML")};
+				File.WriteAllText(files[0], MzMlText());
+				File.WriteAllText(Path.Combine(dir, "db.fasta"), ">P1\nMSAGLDEVIKVDEYLTNAQPSGWK\n");
+				string par = Path.Combine(dir, "search.par");
+				File.WriteAllText(par, "fasta file=" + Path.Combine(dir, "db.fasta") + "\nfasta file pg=\nenzymes=Trypsin/P\nenzyme mode=specific\n" +
+					"fixed modifications=\nvariable modifications=\npeptide mass tolerance=4.5\npeptide mass tolerance unit=ppm\n" +
+					"fragment mass tolerance=20\nfragment mass tolerance unit=ppm\nfragmentation type=HCD\nnumber of candidates=10\nmax peptide mass=4600\ndecoy mode=reverse\ninclude contaminants=false\n");
+				new SearchFileStandalone().Start(1, files, new[] {par}, null, false, 0, null, null, false);
+				Assert.Equal(Path.Combine(dir, "b.mzML.apl"), files[0]);
+				List<AplEntry> entries = new List<AplEntry>();
+				new AplParser(entries.Add).Parse(files[0]);
+				Assert.Equal(445.12, Assert.Single(entries).Mz);
+				Assert.True(File.Exists(Path.Combine(dir, "b.mzML.res")));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
 			}
 		}
 	}

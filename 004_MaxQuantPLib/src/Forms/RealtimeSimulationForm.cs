@@ -194,13 +194,21 @@ namespace MaxQuantPLib.Forms
             }
             double[] masses = null;
             double[] intensities = null;
-            rawFileLayer.GetMs1SpectrumArray(ms1Index, true, ref masses, ref intensities);
+            // The analyzer centroids profile spectra: the scan's profile, or else its centroids
+            // with a zero point between neighbours, so that each stays a peak of its own.
+            bool profile = rawFileLayer.HasMs1Profile(ms1Index);
+            rawFileLayer.GetMs1SpectrumArray(ms1Index, !profile, ref masses, ref intensities);
             int n = masses?.Length ?? 0;
-            double[,] spec = new double[2, n];
+            int step = profile ? 1 : 2;
+            double[,] spec = new double[2, Math.Max(0, step * n - step + 1)];
             for (int i = 0; i < n; i++)
             {
-                spec[0, i] = masses[i];
-                spec[1, i] = intensities[i];
+                spec[0, step * i] = masses[i];
+                spec[1, step * i] = intensities[i];
+                if (!profile && i + 1 < n)
+                {
+                    spec[0, 2 * i + 1] = (masses[i] + masses[i + 1]) / 2;
+                }
             }
             double rt = rawFileLayer.GetMs1Time(ms1Index);
             double injectionTime = rawFileLayer.Ms1IonInjectionTimes != null && ms1Index < rawFileLayer.Ms1IonInjectionTimes.Length
