@@ -59,6 +59,7 @@ namespace BaseLib.Param {
             }
             grid.Columns[0].HeaderText = "Fasta file";
             grid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            grid.Columns[0].MinimumWidth = 200;
             UpdateControlFromValue();
             Button add = new Button {Text = "Add file", Dock = DockStyle.Top};
             Button remove = new Button {Text = "Remove", Dock = DockStyle.Top};
