@@ -25,7 +25,7 @@ namespace Tests.Pipeline
 	/// FASTA database; the workflow model makes the steps from it, and they run one after another as
 	/// the window's Start button runs them.
 	/// </summary>
-	public class WorkflowRunTests : IDisposable
+	public partial class WorkflowRunTests : IDisposable
 	{
 		private const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
 		private static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
@@ -47,44 +47,12 @@ namespace Tests.Pipeline
 		[Fact]
 		public void WorkflowIdentifiesTheProteinAndItsPeptides()
 		{
-			string raw = Path.Combine(folder, "tiny.raw");
-			File.WriteAllText(raw, RawText());
-			string fasta = Path.Combine(folder, "tiny.fasta");
-			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
+			WorkflowModel window = Window(StandInRun.RawText(peptides, otherProtein), ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
 				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
-			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
-			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = new[] {raw};
-			window.BasicParams.Experiments = new[] {"tiny"};
-			window.BasicParams.Fractions = new[] {short.MaxValue};
-			window.BasicParams.Ptms = new[] {false};
-			window.BasicParams.ParamGroupIndices = new[] {0};
-			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
-			// The accession between the bars is the protein's identifier.
-			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
 			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
 			// theoretical peptides, uncalibrated.
 			window.Params.ibaq = true;
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
-			window.SaveParameters(parameterFile);
-
-			// Loaded into a new window's model and run the way its Start button runs it: the local
-			// session makes the jobs and runs them one after another in the background.
-			WorkflowModel model = new WorkflowModel();
-			model.LoadParameters(parameterFile);
-			ServerSessionProxy session = new ServerSessionProxy();
-			session.Init(model, false);
-			List<WorkDispatcher> jobs = session.GetJobs();
-			session.StartProcessing(0, jobs.Count - 1);
-			DateTime end = DateTime.Now.AddSeconds(120);
-			while (session.IsProcessing && DateTime.Now < end)
-			{
-				Thread.Sleep(100);
-			}
-			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
-			string message = session.PollMessage();
-			Assert.True(message == null, message);
-			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+			Run(window);
 
 			string txt = Path.Combine(folder, "combined", "txt");
 			string[] evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
@@ -111,99 +79,58 @@ namespace Tests.Pipeline
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
+		/// <summary>
+		/// The parameters as the window makes them: the panels' defaults, the raw file, the database.
+		/// </summary>
+		private WorkflowModel Window(string rawText, string fastaText)
+		{
+			string raw = Path.Combine(folder, "tiny.raw");
+			File.WriteAllText(raw, rawText);
+			string fasta = Path.Combine(folder, "tiny.fasta");
+			File.WriteAllText(fasta, fastaText);
+			WorkflowModel window = new WorkflowModel();
+			window.BasicParams.FilePaths = new[] {raw};
+			window.BasicParams.Experiments = new[] {"tiny"};
+			window.BasicParams.Fractions = new[] {short.MaxValue};
+			window.BasicParams.Ptms = new[] {false};
+			window.BasicParams.ParamGroupIndices = new[] {0};
+			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
+			// The accession between the bars is the protein's identifier.
+			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
+			return window;
+		}
+
+		/// <summary>
+		/// Saved, loaded into a new window's model and run the way its Start button runs it: the local
+		/// session makes the jobs and runs them one after another in the background.
+		/// </summary>
+		private void Run(WorkflowModel window)
+		{
+			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			window.SaveParameters(parameterFile);
+			WorkflowModel model = new WorkflowModel();
+			model.LoadParameters(parameterFile);
+			ServerSessionProxy session = new ServerSessionProxy();
+			session.Init(model, false);
+			List<WorkDispatcher> jobs = session.GetJobs();
+			session.StartProcessing(0, jobs.Count - 1);
+			DateTime end = DateTime.Now.AddSeconds(120);
+			while (session.IsProcessing && DateTime.Now < end)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
+			string message = session.PollMessage();
+			Assert.True(message == null, message);
+			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+		}
+
 		private static string[] Column(string file, string name)
 		{
 			string[] lines = File.ReadAllLines(file);
 			int col = Array.IndexOf(lines[0].Split('\t'), name);
 			Assert.True(col >= 0, name + " is no column of " + file);
 			return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
-		}
-
-		/// <summary>
-		/// The ions of the run, each eluting 0.25 min after the one before as a doubly charged ion with
-		/// its averagine isotope pattern in the MS1 scans (0.05 min apart), and with three MS2 scans
-		/// around its apex. The MS2 scans of the three peptides hold their b and y ions. Like real runs
-		/// the file also has MS2 scans that explain nothing: their precursors have the masses of
-		/// tryptic peptides of the second protein and of the reversed ones, their fragments are a
-		/// few of these peptides' b and y ions amid random peaks. Their chance hits give the
-		/// target-decoy statistics the FDR estimate rests on.
-		/// </summary>
-		private static string RawText()
-		{
-			StringBuilder sb = new StringBuilder();
-			CultureInfo inv = CultureInfo.InvariantCulture;
-			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
-				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
-			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			string[] ions = peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
-			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
-			int scan = 1;
-			Random random = new Random(7);
-			for (int s = 0; apex.Last() + 0.5 > 10 + 0.05 * s; s++)
-			{
-				double rt = 10 + 0.05 * s;
-				int ms1 = scan++;
-				sb.AppendLine("scan " + ms1 + " rt=" + rt.ToString(inv) + " ms=1 low=300 high=1600");
-				sb.AppendLine("trailer FT Resolution:\t60000");
-				List<Tuple<double, double>> peaks = new List<Tuple<double, double>>();
-				for (int i = 0; i < ions.Length; i++)
-				{
-					double h = 1e7 * Math.Exp(-Math.Pow((rt - apex[i]) / 0.08, 2) / 2);
-					if (h < 1e4)
-					{
-						continue;
-					}
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(AminoAcids.CalcMonoisotopicMass(ions[i]), true);
-					for (int k = 0; k < pattern[0].Length && k < 5; k++)
-					{
-						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
-					}
-				}
-				for (int k = 0; k < 20; k++)
-				{
-					peaks.Add(Tuple.Create(350 + 1200 * random.NextDouble(), 2e3 + 3e3 * random.NextDouble()));
-				}
-				foreach (Tuple<double, double> p in peaks.OrderBy(p => p.Item1))
-				{
-					sb.AppendLine(p.Item1.ToString("F5", inv) + " " + p.Item2.ToString("F1", inv));
-				}
-				for (int i = 0; i < ions.Length; i++)
-				{
-					if (Math.Abs(rt - apex[i]) > 0.06)
-					{
-						continue;
-					}
-					double monoMz = AminoAcids.CalcMonoisotopicMass(ions[i]) / 2 + Molecule.massProton;
-					sb.AppendLine("scan " + scan++ + " rt=" + (rt + 0.01).ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" +
-						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
-					sb.AppendLine("trailer Charge State:\t2");
-					sb.AppendLine("trailer Monoisotopic M/Z:\t" + monoMz.ToString("F5", inv));
-					// The peptides' spectra hold all their b and y ions; the others a few of them amid
-					// noise.
-					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-						new PeptideModificationInfo(ions[i].Length), new PeptideModificationState(ions[i].Length), 2,
-						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
-						false, new double[0], new char[0], null, null, null);
-					string[] labels = PeakAnnotation.ToStrings(annotation);
-					List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
-					for (int j = 0; j < masses.Length; j++)
-					{
-						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < peptides.Length || random.NextDouble() < 0.2))
-						{
-							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
-						}
-					}
-					for (int j = 0; i >= peptides.Length && j < 20; j++)
-					{
-						fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
-					}
-					foreach (Tuple<double, double> p in fragments.OrderBy(p => p.Item1))
-					{
-						sb.AppendLine(p.Item1.ToString("F5", inv) + " " + p.Item2.ToString("F1", inv));
-					}
-				}
-			}
-			return sb.ToString();
 		}
 	}
 }

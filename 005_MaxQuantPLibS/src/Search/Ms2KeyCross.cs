@@ -63,8 +63,11 @@ namespace MaxQuantPLibS.Search {
 
         public static byte GetIdentificationClass(CrosslinkIdentificationType type) {
             switch (type) {
-                // All inter-link types share class 0 and all intra-link types share class 1; any
-                // other type throws.
+                // All inter-link types share class 0 and all intra-link types share class 1, as do
+                // the hit types of the FDR (linked pairs; single peptides with or without links).
+                case CrosslinkIdentificationType.protein:
+                case CrosslinkIdentificationType.interProtein:
+                case CrosslinkIdentificationType.intraProtein:
                 case CrosslinkIdentificationType.InterLinks:
                     return 0;
                 case CrosslinkIdentificationType.InterDeadOnePep1:
@@ -73,6 +76,10 @@ namespace MaxQuantPLibS.Search {
                     return 0;
                 case CrosslinkIdentificationType.InterDeadTwoPeps:
                     return 0;
+                case CrosslinkIdentificationType.single:
+                case CrosslinkIdentificationType.monolink:
+                case CrosslinkIdentificationType.looplink:
+                case CrosslinkIdentificationType.monoAndLooplink:
                 case CrosslinkIdentificationType.IntraLinks:
                     return 1;
                 case CrosslinkIdentificationType.IntraDeadOnePep1:

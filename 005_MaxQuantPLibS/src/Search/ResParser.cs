@@ -461,6 +461,8 @@ namespace MaxQuantPLibS.Search
             ProteinSet proteinSet)
         {
             var queries = new List<AndromedaQueryStandard>();
+            // The header's first line is AllIonFrag, its second the fixed modifications.
+            reader.ReadLine();
             string line = reader.ReadLine();
             string ms1Reps = line.Substring(line.IndexOf('=') + 1).Trim();
             string[] ms1RepNames = ms1Reps.Length > 0 ? ms1Reps.Split(',') : new string[0];

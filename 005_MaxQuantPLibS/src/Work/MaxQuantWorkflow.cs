@@ -99,6 +99,18 @@ namespace MaxQuantPLibS.Work
             jobs.Add(new PrepareProteinAssembly(epar));
             jobs.Add(new ProteinAssembler(epar));
             jobs.Add(new FinishProteinAssembly(epar));
+            // The cross-link search: its database is built from the peptides and protein groups
+            // identified above; its hits go to the crosslinkMsms table.
+            if (mqpar.HasCrosslink)
+            {
+                jobs.Add(new PrepareCrosslinkSearch(epar, searchFolder));
+                jobs.Add(new CombineFilesCrosslink(epar));
+                jobs.Add(new CombinedSearcherCrosslink(epar, searchFolder));
+                jobs.Add(new ResultsReaderCross(epar));
+                jobs.Add(new ResultsReaderCrossFinish(epar));
+                jobs.Add(new IdentificationFilterXl(epar));
+                jobs.Add(new FdrFilterXl(epar));
+            }
             if (mqpar.HasLfq)
             {
                 for (int i = 0; i < mqpar.LfqGroupCount; i++)

@@ -1,8 +1,9 @@
 namespace BaseLibS.Mol {
     // A cross-linking reagent with two reactive ends, each with its own residue specificity and
     // protein-terminus reactivity. LinkedComposition is what the bridge adds between two
-    // peptides; a dead-end link on one peptide is hydrolysed (SaturatedComposition = linked +
-    // H2O) or stays as the bare bridge (UnsaturatedComposition).
+    // peptides. A saturated link has both ends bound to residues (two sites, between or within
+    // peptides: SaturatedComposition, the bridge); an unsaturated one has one end bound and the
+    // other hydrolysed (a dead end on one site: UnsaturatedComposition = linked + H2O).
     public class CrossLinker {
         public string Name { get; }
         public string Specificity1 { get; }

@@ -77,16 +77,16 @@ namespace BaseLibS.Mol {
 
         private static CrossLinker[] CreateCrossLinkers() {
             return new[] {
-                new CrossLinker("DSS", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
-                    "C(8) H(10) O(2)"),
-                new CrossLinker("BS3", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(12) O(3)",
-                    "C(8) H(10) O(2)"),
-                new CrossLinker("DSSO", "KSTY", true, false, "KSTY", true, false, "C(6) H(6) O(3) S", "C(6) H(8) O(4) S",
-                    "C(6) H(6) O(3) S", "C(3) H(2) O", "C(3) H(4) O(2) S"),
+                new CrossLinker("DSS", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(10) O(2)",
+                    "C(8) H(12) O(3)"),
+                new CrossLinker("BS3", "KSTY", true, false, "KSTY", true, false, "C(8) H(10) O(2)", "C(8) H(10) O(2)",
+                    "C(8) H(12) O(3)"),
+                new CrossLinker("DSSO", "KSTY", true, false, "KSTY", true, false, "C(6) H(6) O(3) S", "C(6) H(6) O(3) S",
+                    "C(6) H(8) O(4) S", "C(3) H(2) O", "C(3) H(4) O(2) S"),
                 new CrossLinker("DSBU", "KSTY", true, false, "KSTY", true, false, "C(9) H(14) N(2) O(3)",
-                    "C(9) H(16) N(2) O(4)", "C(9) H(14) N(2) O(3)", "C(4) H(7) N O", "C(5) H(5) N O(2)"),
-                new CrossLinker("PhoX", "K", true, false, "K", true, false, "C(8) H(3) O(5) P", "C(8) H(5) O(6) P",
-                    "C(8) H(3) O(5) P"),
+                    "C(9) H(14) N(2) O(3)", "C(9) H(16) N(2) O(4)", "C(4) H(7) N O", "C(5) H(5) N O(2)"),
+                new CrossLinker("PhoX", "K", true, false, "K", true, false, "C(8) H(3) O(5) P", "C(8) H(3) O(5) P",
+                    "C(8) H(5) O(6) P"),
             };
         }
 
