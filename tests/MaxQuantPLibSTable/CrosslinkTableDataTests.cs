@@ -28,15 +28,15 @@ namespace Tests.MaxQuantPLibSTable
 		}
 
 		// The link pattern text the cross-link table splits into its five columns: sites (0 =
-		// N-terminus, residue i = i + 1) become 0-based peptide positions, empty fields are "-".
+		// N-terminus, residue i = i + 1) are the positions the table reads, empty fields are "-".
 		[Fact]
 		public void LinkPatternTextGivesPeptidePositionsPerField()
 		{
 			LinkPatternResult pattern = new LinkPatternResult(new[] {Tuple.Create(3, 1)}, null, null, null, new[] {0});
 			LinkPatternData data = new LinkPatternData(pattern, 5, 4);
-			Assert.Equal("2:0;\t-\t-\t-\t0;", data.ToString());
+			Assert.Equal("3:1;\t-\t-\t-\t0;", data.ToString());
 			LinkPatternData back = LinkPatternData.Parse(data.ToString());
-			Assert.Equal("2:0;", back.InterLinks);
+			Assert.Equal("3:1;", back.InterLinks);
 			Assert.Equal("-", back.DeadEnds1);
 			Assert.Equal("0;", back.DeadEnds2);
 		}

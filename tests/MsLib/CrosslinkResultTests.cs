@@ -53,7 +53,7 @@ namespace Tests.MsLib
 			AndromedaPeptide peptide = new AndromedaPeptide(line, null);
 			Assert.Equal(new[] {10, 7}, new[] {peptide.Peptide1.Nmatches, peptide.Peptide2.Nmatches});
 			Assert.True(peptide.Peptide1.PartialScore > 0 && peptide.Peptide2.PartialScore > 0, line);
-			Assert.Equal("5:5;", peptide.LinkPatternData.InterLinks);
+			Assert.Equal("6:6;", peptide.LinkPatternData.InterLinks);
 		}
 	}
 }

@@ -9,8 +9,9 @@ namespace MsLib.Search
 	/// The cross-link pattern of an identified candidate in text form, as written to the cross-link
 	/// tables: links between the peptides ("i:j;" per link, i on peptide 1, j on peptide 2), links
 	/// within peptide 1 and within peptide 2 ("i:j;" per link) and dead-end (unsaturated) links on
-	/// peptide 1 and peptide 2 ("i;" per site). Positions are 0-based peptide positions; a field
-	/// without links is "-". ToString joins the five fields with tabs in that order.
+	/// peptide 1 and peptide 2 ("i;" per site). Positions are 1-based residue positions, 0 the
+	/// N-terminus (which the cross-link table puts on residue 1); a field without links is "-".
+	/// ToString joins the five fields with tabs in that order.
 	/// </summary>
 	public class LinkPatternData
 	{
@@ -32,7 +33,7 @@ namespace MsLib.Search
 
 		/// <summary>
 		/// The text form of a link pattern. Its sites (0 = N-terminus, residue i = i + 1, length + 1 =
-		/// C-terminus) become peptide positions, the termini lying on the first and last residue.
+		/// C-terminus) are the positions, the C-terminus lying on the last residue.
 		/// </summary>
 		public LinkPatternData(LinkPatternResult pattern, int length1, int length2) : this(
 			Links(pattern.interLinks, length1, length2), Links(pattern.intraLinks1, length1, length1),
@@ -46,7 +47,7 @@ namespace MsLib.Search
 
 		private static string Norm(string s) => string.IsNullOrEmpty(s) ? none : s;
 
-		private static int Position(int site, int length) => Math.Max(0, Math.Min(length - 1, site - 1));
+		private static int Position(int site, int length) => Math.Min(length, site);
 
 		private static string Links(IEnumerable<Tuple<int, int>> links, int length1, int length2)
 		{
