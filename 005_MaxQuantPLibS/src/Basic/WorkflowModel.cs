@@ -103,8 +103,31 @@ namespace MaxQuantPLibS.Basic {
         public void UpdateParameters(Parameters globalParameters, BasicGroupParams[] groupParams) {
             WorkflowModelGlobalParams.UpdateParameters(globalParameters, Params);
             if (groupParams != null && groupParams.Length > 0) {
+                GroupParams[] before = Params.groups ?? new GroupParams[0];
                 Params.groups = groupParams.Select(g => g as GroupParams ?? new GroupParams()).ToArray();
+                // The crosslink settings have panels only in Special builds; elsewhere each group keeps
+                // those it had (e.g. from the parameter file).
+                for (int i = 0; Utils.BuildType.versionType != Utils.VersionType.Special && i < Math.Min(before.Length, Params.groups.Length); i++) {
+                    KeepCrosslinkSettings(before[i], Params.groups[i]);
+                }
             }
+        }
+
+        private static void KeepCrosslinkSettings(GroupParams from, GroupParams to) {
+            to.crosslinkSearch = from.crosslinkSearch;
+            to.crossLinker = from.crossLinker;
+            to.crosslinkMode = from.crosslinkMode;
+            to.minPepLenXl = from.minPepLenXl;
+            to.minPairedPepLenXl = from.minPairedPepLenXl;
+            to.minMatchXl = from.minMatchXl;
+            to.crosslinkOnlyIntraProtein = from.crosslinkOnlyIntraProtein;
+            to.crosslinkMaxMonoUnsaturated = from.crosslinkMaxMonoUnsaturated;
+            to.crosslinkMaxMonoSaturated = from.crosslinkMaxMonoSaturated;
+            to.crosslinkMaxDiUnsaturated = from.crosslinkMaxDiUnsaturated;
+            to.crosslinkMaxDiSaturated = from.crosslinkMaxDiSaturated;
+            to.crosslinkUseSeparateFasta = from.crosslinkUseSeparateFasta;
+            to.crosslinkFastaFiles = from.crosslinkFastaFiles;
+            to.crosslinkCleaveModifications = from.crosslinkCleaveModifications;
         }
 
         // ---- the session's side
