@@ -42,7 +42,7 @@ namespace Tests.Pipeline
 				MultiChoiceParam mods = (MultiChoiceParam)massDiff.GetSubParameters().GetParam<int[]>("Modifications");
 				mods.Value = new[] {mods.Values.IndexOf("Phospho (STY)")};
 				global.GetParamWithSubParams<bool>("De-novo sequencing").Value = true;
-			}, null, WorkflowRunTests.RawText(null, null, Tuple.Create(basePeptide, 7, "Phospho (STY)")));
+			}, null, WorkflowRunTests.RawText(null, null, null, Tuple.Create(basePeptide, 7, "Phospho (STY)")));
 			// Dependent peptides: the phosphopeptide's feature as its base peptide shifted by the
 			// mass of HPO3, named by the cluster of that mass.
 			string[] baseSequences = WorkflowRunTests.Column(Path.Combine(txt, "dependentPeptides.txt"), "Base peptide sequence");

@@ -26,7 +26,7 @@ namespace Tests.Pipeline
 	/// FASTA database; the workflow model makes the steps from it, and they run one after another as
 	/// the window's Start button runs them.
 	/// </summary>
-	public class WorkflowRunTests : IDisposable
+	public partial class WorkflowRunTests : IDisposable
 	{
 		internal const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
 		internal static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
@@ -96,9 +96,13 @@ namespace Tests.Pipeline
 			{
 				File.WriteAllText(Path.Combine(folder, names[i] + ".raw"), rawTexts[i]);
 			}
+			// The two proteins, unless the test wrote a database of its own.
 			string fasta = Path.Combine(folder, "tiny.fasta");
-			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
-				">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
+			if (!File.Exists(fasta))
+			{
+				File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
+					">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
+			}
 			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
 			WorkflowModel window = new WorkflowModel();
 			window.BasicParams.FilePaths = names.Select(n => Path.Combine(folder, n + ".raw")).ToArray();
@@ -155,23 +159,29 @@ namespace Tests.Pipeline
 		/// isobaric ones) shift all precursor and fragment masses; the reporter peaks (m/z and
 		/// intensity) are added to every MS2 scan of the three peptides. Each of the modified ions
 		/// (peptide, residue index, modification name) elutes after the three peptides with all its b
-		/// and y ions.
+		/// and y ions, then each extra ion (mass, charge and the fragment m/z values its MS2 scans
+		/// hold, e.g. of cross-linked peptides).
 		/// </summary>
-		internal static string RawText(Modification[] mods = null, double[][] reporters = null, params Tuple<string, int, string>[] modified)
+		internal static string RawText(Modification[] mods = null, double[][] reporters = null, Tuple<double, int, double[]>[] extra = null,
+			params Tuple<string, int, string>[] modified)
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
 			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
 				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
 			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
-			PeptideModificationState[] states = ions.Select(p => new PeptideModificationState(p.Length)).ToArray();
+			extra = extra ?? new Tuple<double, int, double[]>[0];
+			int first = peptides.Length + modified.Length;
+			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(extra.Select(e => (string)null))
+				.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			PeptideModificationState[] states = ions.Select(p => new PeptideModificationState(p?.Length ?? 0)).ToArray();
 			for (int i = 0; i < modified.Length; i++)
 			{
 				states[peptides.Length + i].SetModificationAt(modified[i].Item2, Tables.Modifications[modified[i].Item3].Index);
 			}
-			double[] ionMasses = ions.Select((p, i) => Mass(p, mods) + states[i].GetDeltaMass()).ToArray();
-			int full = peptides.Length + modified.Length;
+			double[] ionMasses = ions.Select((p, i) => p == null ? extra[i - first].Item1 : Mass(p, mods) + states[i].GetDeltaMass()).ToArray();
+			int[] charges = ions.Select((p, i) => p == null ? extra[i - first].Item2 : 2).ToArray();
+			int full = first + extra.Length;
 			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
 			int scan = 1;
 			Random random = new Random(7);
@@ -192,7 +202,7 @@ namespace Tests.Pipeline
 					double[][] pattern = MolUtil.GetAverageIsotopePattern(ionMasses[i], true);
 					for (int k = 0; k < pattern[0].Length && k < 5; k++)
 					{
-						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
+						peaks.Add(Tuple.Create(pattern[0][k] / charges[i] + Molecule.massProton, h * pattern[1][k]));
 					}
 				}
 				for (int k = 0; k < 20; k++)
@@ -209,25 +219,32 @@ namespace Tests.Pipeline
 					{
 						continue;
 					}
-					double monoMz = ionMasses[i] / 2 + Molecule.massProton;
+					double monoMz = ionMasses[i] / charges[i] + Molecule.massProton;
 					sb.AppendLine("scan " + scan++ + " rt=" + (rt + 0.01).ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" +
 						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
-					sb.AppendLine("trailer Charge State:\t2");
+					sb.AppendLine("trailer Charge State:\t" + charges[i]);
 					sb.AppendLine("trailer Monoisotopic M/Z:\t" + monoMz.ToString("F5", inv));
-					// The peptides' spectra hold all their b and y ions; the others a few of them amid
-					// noise.
-					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-						mods == null ? new PeptideModificationInfo(ions[i].Length) : new PeptideModificationInfo(mods, ions[i], false, false),
-						states[i], 2,
-						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
-						false, new double[0], new char[0], null, null, null);
-					string[] labels = PeakAnnotation.ToStrings(annotation);
 					List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
-					for (int j = 0; j < masses.Length; j++)
+					if (ions[i] == null)
 					{
-						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < full || random.NextDouble() < 0.2))
+						fragments.AddRange(extra[i - first].Item3.Select(m => Tuple.Create(m, 1e5 * (0.5 + random.NextDouble()))));
+					}
+					else
+					{
+						// The peptides' spectra hold all their b and y ions; the others a few of them amid
+						// noise.
+						double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
+							mods == null ? new PeptideModificationInfo(ions[i].Length) : new PeptideModificationInfo(mods, ions[i], false, false),
+							states[i], 2,
+							out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
+							false, new double[0], new char[0], null, null, null);
+						string[] labels = PeakAnnotation.ToStrings(annotation);
+						for (int j = 0; j < masses.Length; j++)
 						{
-							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
+							if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < full || random.NextDouble() < 0.2))
+							{
+								fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
+							}
 						}
 					}
 					for (int j = 0; reporters != null && i < peptides.Length && j < reporters[0].Length; j++)

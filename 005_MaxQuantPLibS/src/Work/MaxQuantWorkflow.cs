@@ -182,6 +182,18 @@ namespace MaxQuantPLibS.Work
                 jobs.Add(new UPeptideAssembler(epar));
             }
             jobs.Add(new FinishProteinAssembly(epar));
+            // The cross-link search: its database is built from the peptides and protein groups
+            // identified above; its hits go to the crosslinkMsms table.
+            if (mqpar.HasCrosslink)
+            {
+                jobs.Add(new PrepareCrosslinkSearch(epar, searchFolder));
+                jobs.Add(new CombineFilesCrosslink(epar));
+                jobs.Add(new CombinedSearcherCrosslink(epar, searchFolder));
+                jobs.Add(new ResultsReaderCross(epar));
+                jobs.Add(new ResultsReaderCrossFinish(epar));
+                jobs.Add(new IdentificationFilterXl(epar));
+                jobs.Add(new FdrFilterXl(epar));
+            }
             // The identifications of each run are pruned to the peptides that survived the protein
             // assembly's filtering.
             if (mqpar.dependentPeptides)
