@@ -281,7 +281,8 @@ namespace PluginRawBrukerTdf {
                 resolution = double.NaN,
                 analyzer = MsmsMassAnalyzerEnum.tof,
                 ms2FragType = isMsms ? FragmentationTypeEnum.cid : FragmentationTypeEnum.none,
-                ionInjectionTime = 1
+                ionInjectionTime = 1,
+                numIms = data.frameNumScans[ind]
             };
             if (isMsms) {
                 int[] pasef = data.GetPasefIndices(scanNumber);
@@ -294,6 +295,16 @@ namespace PluginRawBrukerTdf {
                 }
             }
             return info;
+        }
+
+        public override int PasefMsmsCount => Data.pasefFrameMsMsInfos.Length;
+
+        public override PasefFrameMsMsInfo GetPasefMsmsInfo(int index) {
+            return Data.pasefFrameMsMsInfos[index];
+        }
+
+        public override PasefPrecursorInfo GetPasefPrecursorInfo(int precursorId) {
+            return Data.GetPrecursor(precursorId);
         }
 
         public override void Dispose() {

@@ -1002,7 +1002,7 @@ namespace MaxQuantPLibS.Features
 
             int numSlices = (numIms + imsStep - 1)/imsStep;
             var write = FileUtils.GetBinaryWriter(basePath + ".peaks");
-            var writeInd = FileUtils.GetBinaryWriter(basePath + ".peaksi");
+            var writeInd = FileUtils.GetBinaryWriter(basePath + Suffix.peaksI);
             int numPeaks = 0;
             // This placeholder count is rewritten after the loop once the number of peaks is
             // known.

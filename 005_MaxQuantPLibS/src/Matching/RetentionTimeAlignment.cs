@@ -5,6 +5,7 @@ using BaseLibS.Util;
 using MaxQuantLibS.Data;
 using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data;
+using MaxQuantPLibS.Data.RunTypes;
 using System;
 using System.Collections.Generic;
 
@@ -30,13 +31,12 @@ namespace MaxQuantPLibS.Matching
         {
             var mqpar = MaxQuantParams.Read(mqparFile);
             var deltaRt = mqpar.alignmentTimeWindow;
-            var rawFiles = mqpar.FilePaths;
-            var nraw = rawFiles.Length;
-            var times = RtAlignImpl(rawFiles, deltaRt, nThreads);
+            var nraw = mqpar.FileCount;
+            var times = RtAlignImpl(mqpar, deltaRt, nThreads);
             for (var i = 0; i < nraw; i++)
             {
-                var pl = new Run(rawFiles[i]).GetPosLayer();
-                var plist = pl.PeakListLayer;
+                var pl = GetLayer(mqpar, i);
+                var plist = pl.GenericPeakListLayer;
                 plist.SetCalibratedRt(times[i]);
                 // Releases each run's calibrated times as soon as they are written, so only one
                 // run's data is held at a time.
@@ -50,12 +50,12 @@ namespace MaxQuantPLibS.Matching
 
         /// <summary>
         /// Loads the sorted and thinned multiplet data of every run in parallel, one array per run,
-        /// indexed like rawFiles.
+        /// indexed like the parameter file's raw files.
         /// </summary>
-        private static void PrecalcData(IList<string> rawFiles, out double[][] ms1Rts, out double[][] masses, out int[][] charges, out double[][] massErrors, out double[][] times, int nthreads)
+        private static void PrecalcData(MaxQuantParams mqpar, out double[][] ms1Rts, out double[][] masses, out int[][] charges, out double[][] massErrors, out double[][] times, int nthreads)
         {
-            var nraw = rawFiles.Count;
-            var count = GetTotalCount(rawFiles);
+            var nraw = mqpar.FileCount;
+            var count = GetTotalCount(mqpar);
             var nreduce = 1;
             if (count > maxCount)
                 nreduce = (int) Math.Ceiling((double) count/maxCount);
@@ -64,7 +64,7 @@ namespace MaxQuantPLibS.Matching
             var chargesT = new int[nraw][];
             var massErrorsT = new double[nraw][];
             var timesT = new double[nraw][];
-            var thd = new ThreadDistributor(nthreads, nraw, i => PrecalcData(i, rawFiles, nreduce, out ms1RtsT[i], out massesT[i], out chargesT[i], out massErrorsT[i], out timesT[i]));
+            var thd = new ThreadDistributor(nthreads, nraw, i => PrecalcData(i, mqpar, nreduce, out ms1RtsT[i], out massesT[i], out chargesT[i], out massErrorsT[i], out timesT[i]));
             thd.Start();
             ms1Rts = ms1RtsT;
             masses = massesT;
@@ -77,10 +77,10 @@ namespace MaxQuantPLibS.Matching
         /// Fills the arrays for run i. All four multiplet arrays stay index-aligned and sorted by
         /// ascending mass, which the range searches in the match methods require.
         /// </summary>
-        private static void PrecalcData(int i, IList<string> rawFiles, int nreduce, out double[] ms1Rt, out double[] masses, out int[] charges, out double[] massErrors, out double[] times)
+        private static void PrecalcData(int i, MaxQuantParams mqpar, int nreduce, out double[] ms1Rt, out double[] masses, out int[] charges, out double[] massErrors, out double[] times)
         {
-            var pl = new Run(rawFiles[i]).GetPosLayer();
-            var plist = pl.PeakListLayer;
+            var pl = GetLayer(mqpar, i);
+            var plist = pl.GenericPeakListLayer;
             ms1Rt = pl.Ms1Rt;
             var nmultipletsR = plist.MultipletCount;
             masses = new double[nmultipletsR];
@@ -121,14 +121,14 @@ namespace MaxQuantPLibS.Matching
         /// clusters. The left side is shifted onto the right side, and the merged feature list is
         /// stored for later nodes.
         /// </summary>
-        private static double[][] RtAlignImpl(IList<string> rawFiles, double deltaRt, int nThreads)
+        private static double[][] RtAlignImpl(MaxQuantParams mqpar, double deltaRt, int nThreads)
         {
             double[][] ms1Rts;
             double[][] masses;
             int[][] charges;
             double[][] massErrors;
             double[][] times;
-            PrecalcData(rawFiles, out ms1Rts, out masses, out charges, out massErrors, out times, nThreads);
+            PrecalcData(mqpar, out ms1Rts, out masses, out charges, out massErrors, out times, nThreads);
             // 7.5 is the mass window passed as maxError to the match counting; deltaRt is the time
             // tolerance.
             var dist = CalcDistanceMatrix(masses, charges, massErrors, times, 7.5, deltaRt, nThreads);
@@ -136,7 +136,7 @@ namespace MaxQuantPLibS.Matching
             // The nodes come back in merge order, and node i may refer to the result of an earlier
             // node, so the loop below must run in that order.
             var nodes = hCluster.TreeCluster(new DoubleMatrixIndexer(dist), HierarchicalClusterLinkage.Average, false, false, Math.Min(nThreads, 2), node => { });
-            var nraw = rawFiles.Count;
+            var nraw = mqpar.FileCount;
             var tMasses = new double[nraw - 1][];
             var tCharges = new int[nraw - 1][];
             var tMassErrors = new double[nraw - 1][];
@@ -236,20 +236,28 @@ namespace MaxQuantPLibS.Matching
         /// <summary>
         /// Opens every run once only to sum its multiplet count.
         /// </summary>
-        private static long GetTotalCount(IList<string> rawFiles)
+        private static long GetTotalCount(MaxQuantParams mqpar)
         {
-            var nraw = rawFiles.Count;
+            var nraw = mqpar.FileCount;
             long count = 0;
             for (var i = 0; i < nraw; i++)
             {
-                var run = new Run(rawFiles[i]);
-                var pl = run.GetPosLayer();
-                var plist = pl.PeakListLayer;
+                var pl = GetLayer(mqpar, i);
+                var plist = pl.GenericPeakListLayer;
                 var nmultipletsR = plist.MultipletCount;
                 count += nmultipletsR;
                 pl.Dispose();
             }
             return count;
+        }
+
+        /// <summary>
+        /// The positive layer of run i; TIMS-DDA runs keep their peak lists in the TIMS layout.
+        /// </summary>
+        private static GenericRunLayer GetLayer(MaxQuantParams mqpar, int i)
+        {
+            return Equals(mqpar.GetGroupParamsForFile(i).lcmsRunType, LcmsRunTypes.timsDda)
+                ? new TimsRun(mqpar.FilePaths[i]).GetPosLayerGeneric() : new Run(mqpar.FilePaths[i]).GetPosLayer();
         }
 
         #endregion

@@ -132,6 +132,7 @@ namespace MsLib.Raw
 			Ms1ElapsedTimes = ms1Infos.Select(s => (double)s.elapsedTime).ToArray();
 			Ms1Resolution = ms1Infos.Select(s => s.resolution).ToArray();
 			Ms1IsSim = ms1Infos.Select(s => s.isSim).ToArray();
+			Ms1MaxNumIms = ms1Infos.Select(s => s.numIms).DefaultIfEmpty(1).Max();
 			ms1HasProfile = ms1Infos.Select(s => s.hasProfile).ToArray();
 			Ms1ResolutionValues = Ms1Resolution.Where(r => !double.IsNaN(r)).Distinct().OrderBy(r => r).ToArray();
 			List<double[]> ranges = new List<double[]>();
@@ -220,7 +221,7 @@ namespace MsLib.Raw
 		/// <summary>
 		/// Number of ion-mobility steps per MS1 frame; 1 for files without ion mobility.
 		/// </summary>
-		public int Ms1MaxNumIms => 1;
+		public int Ms1MaxNumIms { get; private set; }
 		public int Ms1MassRangeCount => ms1MassRanges.Length;
 
 		public double GetMs1Time(int ms1Ind) => Ms1Rt[ms1Ind];

@@ -35,5 +35,9 @@ namespace MsLib.Raw
 		public double emIntenseComp = double.NaN;
 		public double rawOvFtT = double.NaN;
 		public float agcFill = float.NaN;
+		/// <summary>
+		/// Number of ion-mobility steps of the scan (frame); 1 without ion mobility.
+		/// </summary>
+		public int numIms = 1;
 	}
 }

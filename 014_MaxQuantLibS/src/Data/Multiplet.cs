@@ -26,6 +26,7 @@ namespace MaxQuantLibS.Data {
         public double MassError { get; set; } = double.NaN;
         public double UncalibratedMass { get; set; } = double.NaN;
         public float Resolution { get; set; } = float.NaN;
+        /// <summary>The m/z of the highest peak of each label state; NaN until measured.</summary>
         public double[] HighestPeakMzs { get; set; } = new double[0];
         public int Npoints { get; set; }
         public int Niso { get; set; }
@@ -51,6 +52,7 @@ namespace MaxQuantLibS.Data {
             MassDiffs = massDiffs;
             AaCounts = aaCounts;
             Intensities = new float[n];
+            HighestPeakMzs = BaseLibS.Num.ArrayUtils.FillArray(double.NaN, n);
             int npairs = n * (n - 1) / 2;
             Ratios = new float[npairs];
             NormalizedRatios = new float[npairs];

@@ -232,18 +232,20 @@ namespace MaxQuantLibS.Data {
         /// <summary>
         /// The centroids of a spectrum (peaks sorted by m/z) within [minMz, maxMz] (NaN: no
         /// limit). Centroid data (or useCentroids) give one centroid per peak, its bounds the
-        /// centroid half width (ppm or Da) on either side. Profile data are centroided unless
-        /// the approach is None (then each point is a centroid): each local maximum with the
-        /// points down to the neighbouring minima is a peak, centred by a Gaussian through the
-        /// top three points, with its apex intensity and width at half maximum.
+        /// centroid half width (ppm or Da) on either side. Profile data are centroided: each
+        /// local maximum with the points down to the neighbouring minima is a peak, centred by a
+        /// Gaussian through the top three points (approach None: the intensity-weighted mean of
+        /// its points), with its apex intensity and width at half maximum.
         /// </summary>
         public static CentroidList DetectPeaks(MsInstrument.CentroidApproach centroidApproach, Spectrum spectrum,
             double minMz, double maxMz, SignalType signalType, bool useCentroids, double centroidHalfWidth,
             bool centroidHalfWidthInPpm) {
             double[] m = spectrum.masses;
             float[] y = spectrum.intensities;
-            if (signalType == SignalType.Profile && !useCentroids && centroidApproach != MsInstrument.CentroidApproach.None) {
-                return Limit(CentroidProfile(m, y, CentroidPosition.Gaussian, 0), minMz, maxMz);
+            if (signalType == SignalType.Profile && !useCentroids) {
+                CentroidPosition position = centroidApproach == MsInstrument.CentroidApproach.None
+                    ? CentroidPosition.WeightedMean : CentroidPosition.Gaussian;
+                return Limit(CentroidProfile(m, y, position, 0), minMz, maxMz);
             }
             int n = m.Length;
             double[] c = new double[n], lo = new double[n], hi = new double[n], inten = new double[n], w = new double[n];
