@@ -27,9 +27,9 @@ namespace Tests.Pipeline
 	/// </summary>
 	public class WorkflowRunTests : IDisposable
 	{
-		private const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
-		private static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
-		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
+		internal const string protein = "MSAGLDEVIKVDEYLTNAQPSGWKEVNLLSDIFAGHPRTGLEAYVSDNFKLAGTEYHDQSVR";
+		internal static readonly string[] peptides = {"VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK"};
+		internal const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
 		private readonly ITestOutputHelper output;
 
@@ -68,23 +68,7 @@ namespace Tests.Pipeline
 			string parameterFile = Path.Combine(folder, "mqpar.xml");
 			window.SaveParameters(parameterFile);
 
-			// Loaded into a new window's model and run the way its Start button runs it: the local
-			// session makes the jobs and runs them one after another in the background.
-			WorkflowModel model = new WorkflowModel();
-			model.LoadParameters(parameterFile);
-			ServerSessionProxy session = new ServerSessionProxy();
-			session.Init(model, false);
-			List<WorkDispatcher> jobs = session.GetJobs();
-			session.StartProcessing(0, jobs.Count - 1);
-			DateTime end = DateTime.Now.AddSeconds(120);
-			while (session.IsProcessing && DateTime.Now < end)
-			{
-				Thread.Sleep(100);
-			}
-			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
-			string message = session.PollMessage();
-			Assert.True(message == null, message);
-			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
+			output.WriteLine(Run(parameterFile));
 
 			string txt = Path.Combine(folder, "combined", "txt");
 			string[] evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
@@ -111,12 +95,74 @@ namespace Tests.Pipeline
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
 		}
 
-		private static string[] Column(string file, string name)
+		/// <summary>
+		/// Loads the parameter file into a new window's model and runs it the way its Start button
+		/// runs it: the local session makes the jobs and runs them one after another in the
+		/// background. Returns the titles of the jobs.
+		/// </summary>
+		internal static string Run(string parameterFile)
+		{
+			WorkflowModel model = new WorkflowModel();
+			model.LoadParameters(parameterFile);
+			ServerSessionProxy session = new ServerSessionProxy();
+			session.Init(model, false);
+			List<WorkDispatcher> jobs = session.GetJobs();
+			session.StartProcessing(0, jobs.Count - 1);
+			DateTime end = DateTime.Now.AddSeconds(120);
+			while (session.IsProcessing && DateTime.Now < end)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
+			string message = session.PollMessage();
+			Assert.True(message == null, message);
+			return string.Join("\n", jobs.Select(j => j.Title));
+		}
+
+		internal static string[] Column(string file, string name)
 		{
 			string[] lines = File.ReadAllLines(file);
 			int col = Array.IndexOf(lines[0].Split('\t'), name);
 			Assert.True(col >= 0, name + " is no column of " + file);
 			return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
+		}
+
+		/// <summary>
+		/// The three peptides, then tryptic peptides of the second protein each followed by its
+		/// reversed sequence.
+		/// </summary>
+		internal static string[] Ions()
+		{
+			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
+				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
+			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
+			return peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+		}
+
+		/// <summary>
+		/// The (m/z, intensity) peaks of an MS2 spectrum of the doubly charged ion, ordered by m/z:
+		/// all its b and y ions, or (all false) a few of them amid noise.
+		/// </summary>
+		internal static List<Tuple<double, double>> Fragments(string ion, bool all, Random random)
+		{
+			double[] masses = FragmentationType.hcd.GetQueryMasses(ion, null, null, null, null,
+				new PeptideModificationInfo(ion.Length), new PeptideModificationState(ion.Length), 2,
+				out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
+				false, new double[0], new char[0], null, null, null);
+			string[] labels = PeakAnnotation.ToStrings(annotation);
+			List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
+			for (int j = 0; j < masses.Length; j++)
+			{
+				if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (all || random.NextDouble() < 0.2))
+				{
+					fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
+				}
+			}
+			for (int j = 0; !all && j < 20; j++)
+			{
+				fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
+			}
+			return fragments.OrderBy(p => p.Item1).ToList();
 		}
 
 		/// <summary>
@@ -132,10 +178,7 @@ namespace Tests.Pipeline
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
-			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
-				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
-			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			string[] ions = peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+			string[] ions = Ions();
 			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
 			int scan = 1;
 			Random random = new Random(7);
@@ -178,26 +221,7 @@ namespace Tests.Pipeline
 						monoMz.ToString("F5", inv) + " parent=" + ms1 + " low=100 high=2000");
 					sb.AppendLine("trailer Charge State:\t2");
 					sb.AppendLine("trailer Monoisotopic M/Z:\t" + monoMz.ToString("F5", inv));
-					// The peptides' spectra hold all their b and y ions; the others a few of them amid
-					// noise.
-					double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-						new PeptideModificationInfo(ions[i].Length), new PeptideModificationState(ions[i].Length), 2,
-						out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
-						false, new double[0], new char[0], null, null, null);
-					string[] labels = PeakAnnotation.ToStrings(annotation);
-					List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
-					for (int j = 0; j < masses.Length; j++)
-					{
-						if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < peptides.Length || random.NextDouble() < 0.2))
-						{
-							fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
-						}
-					}
-					for (int j = 0; i >= peptides.Length && j < 20; j++)
-					{
-						fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
-					}
-					foreach (Tuple<double, double> p in fragments.OrderBy(p => p.Item1))
+					foreach (Tuple<double, double> p in Fragments(ions[i], i < peptides.Length, random))
 					{
 						sb.AppendLine(p.Item1.ToString("F5", inv) + " " + p.Item2.ToString("F1", inv));
 					}

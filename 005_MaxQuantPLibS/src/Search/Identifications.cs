@@ -460,6 +460,15 @@ namespace MaxQuantPLibS.Search {
                         double[] nc = ncQuantResult.GetAt(multipletId);
                         ncIntens = nc == null ? null : Array.ConvertAll(nc, x => (float) x);
                     }
+                    // TIMS runs: the evidence also carries the ion mobility indices of the feature.
+                    if (peakList is PeakListLayerTims tims) {
+                        tims.GetImsInd(multipletId, out int imsInd, out int imsIndMin, out int imsIndMax);
+                        return new TimsMultipletMsmsEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId),
+                            (float) peakList.GetCalibratedRtFromRt(m.RetentionTime), m.RetentionTime, m.RetentionTimeMin,
+                            m.RetentionTimeMax, m.Ratios, m.Shifts, m.NormalizedRatios, m.Intensities, m.IntensityCorrection, m.Mass,
+                            m.UncalibratedMass, m.Resolution, m.HighestPeakMzs, m.Npoints, m.Niso, m.Nscans, ncIntens, imsInd,
+                            imsIndMin, imsIndMax);
+                    }
                     return new MultipletMsmsEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId),
                         (float) peakList.GetCalibratedRtFromRt(m.RetentionTime), m.RetentionTime, m.RetentionTimeMin,
                         m.RetentionTimeMax, m.Ratios, m.Shifts, m.NormalizedRatios, m.Intensities, m.IntensityCorrection, m.Mass,
