@@ -118,9 +118,17 @@ namespace Tests.Pipeline
 			setUp?.Invoke(window.Params);
 			string parameterFile = Path.Combine(folder, "mqpar.xml");
 			window.SaveParameters(parameterFile);
+			output.WriteLine(Run(parameterFile));
+			return Path.Combine(folder, "combined", "txt");
+		}
 
-			// Loaded into a new window's model and run the way its Start button runs it: the local
-			// session makes the jobs and runs them one after another in the background.
+		/// <summary>
+		/// Loads the parameter file into a new window's model and runs it the way its Start button
+		/// runs it: the local session makes the jobs and runs them one after another in the
+		/// background. Returns the titles of the jobs.
+		/// </summary>
+		internal static string Run(string parameterFile)
+		{
 			WorkflowModel model = new WorkflowModel();
 			model.LoadParameters(parameterFile);
 			ServerSessionProxy session = new ServerSessionProxy();
@@ -135,9 +143,7 @@ namespace Tests.Pipeline
 			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
 			string message = session.PollMessage();
 			Assert.True(message == null, message);
-			output.WriteLine(string.Join("\n", jobs.Select(j => j.Title)));
-
-			return Path.Combine(folder, "combined", "txt");
+			return string.Join("\n", jobs.Select(j => j.Title));
 		}
 
 		internal static string[] Column(string file, string name)
@@ -167,13 +173,8 @@ namespace Tests.Pipeline
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
-			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
-				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
-			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
-			extra = extra ?? new Tuple<double, int, double[]>[0];
-			int first = peptides.Length + modified.Length;
 			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(extra.Select(e => (string)null))
-				.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+				.Concat(Ions().Skip(peptides.Length)).ToArray();
 			PeptideModificationState[] states = ions.Select(p => new PeptideModificationState(p?.Length ?? 0)).ToArray();
 			for (int i = 0; i < modified.Length; i++)
 			{
@@ -231,29 +232,11 @@ namespace Tests.Pipeline
 					}
 					else
 					{
-						// The peptides' spectra hold all their b and y ions; the others a few of them amid
-						// noise.
-						double[] masses = FragmentationType.hcd.GetQueryMasses(ions[i], null, null, null, null,
-							mods == null ? new PeptideModificationInfo(ions[i].Length) : new PeptideModificationInfo(mods, ions[i], false, false),
-							states[i], 2,
-							out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
-							false, new double[0], new char[0], null, null, null);
-						string[] labels = PeakAnnotation.ToStrings(annotation);
-						for (int j = 0; j < masses.Length; j++)
-						{
-							if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (i < full || random.NextDouble() < 0.2))
-							{
-								fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
-							}
-						}
+						fragments.AddRange(Fragments(ions[i], i < full, random, mods, states[i]));
 					}
 					for (int j = 0; reporters != null && i < peptides.Length && j < reporters[0].Length; j++)
 					{
 						fragments.Add(Tuple.Create(reporters[0][j], reporters[1][j]));
-					}
-					for (int j = 0; i >= full && j < 20; j++)
-					{
-						fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
 					}
 					foreach (Tuple<double, double> p in fragments.OrderBy(p => p.Item1))
 					{
@@ -262,6 +245,47 @@ namespace Tests.Pipeline
 				}
 			}
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// The three peptides, then tryptic peptides of the second protein each followed by its
+		/// reversed sequence.
+		/// </summary>
+		internal static string[] Ions()
+		{
+			string[] others = Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<Match>().Select(m => m.Value)
+				.Where(p => p.Length >= 8 && p.Length <= 20).Take(8).ToArray();
+			string[] reversed = others.Select(p => new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1]).ToArray();
+			return peptides.Concat(others.Zip(reversed, (a, b) => new[] {a, b}).SelectMany(x => x)).ToArray();
+		}
+
+		/// <summary>
+		/// The (m/z, intensity) peaks of an MS2 spectrum of the doubly charged ion (with the fixed
+		/// mods and the modification state): all its b and y ions, or (all false) a few of them amid
+		/// noise.
+		/// </summary>
+		internal static List<Tuple<double, double>> Fragments(string ion, bool all, Random random, Modification[] mods = null,
+			PeptideModificationState state = null)
+		{
+			double[] masses = FragmentationType.hcd.GetQueryMasses(ion, null, null, null, null,
+				mods == null ? new PeptideModificationInfo(ion.Length) : new PeptideModificationInfo(mods, ion, false, false),
+				state ?? new PeptideModificationState(ion.Length), 2,
+				out PeakAnnotation[] annotation, out short[] _, false, out short[] _, out short[] _, false, false, false, false, false,
+				false, new double[0], new char[0], null, null, null);
+			string[] labels = PeakAnnotation.ToStrings(annotation);
+			List<Tuple<double, double>> fragments = new List<Tuple<double, double>>();
+			for (int j = 0; j < masses.Length; j++)
+			{
+				if ((labels[j].StartsWith("b") || labels[j].StartsWith("y")) && (all || random.NextDouble() < 0.2))
+				{
+					fragments.Add(Tuple.Create(masses[j], (labels[j].StartsWith("y") ? 2e5 : 1e5) * (0.5 + random.NextDouble())));
+				}
+			}
+			for (int j = 0; !all && j < 20; j++)
+			{
+				fragments.Add(Tuple.Create(150 + 1200 * random.NextDouble(), 1e5 * (0.5 + random.NextDouble())));
+			}
+			return fragments.OrderBy(p => p.Item1).ToList();
 		}
 
 		private static double Mass(string sequence, Modification[] labels)
