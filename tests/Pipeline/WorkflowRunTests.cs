@@ -173,6 +173,8 @@ namespace Tests.Pipeline
 		{
 			StringBuilder sb = new StringBuilder();
 			CultureInfo inv = CultureInfo.InvariantCulture;
+			extra = extra ?? new Tuple<double, int, double[]>[0];
+			int first = peptides.Length + modified.Length;
 			string[] ions = peptides.Concat(modified.Select(m => m.Item1)).Concat(extra.Select(e => (string)null))
 				.Concat(Ions().Skip(peptides.Length)).ToArray();
 			PeptideModificationState[] states = ions.Select(p => new PeptideModificationState(p?.Length ?? 0)).ToArray();
