@@ -10,6 +10,7 @@ using BaseLibS.Mol;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
+using MaxQuantPLibS.Data;
 using MsLib.Annot;
 using MsLib.Fragment;
 using MsLib.Util;
@@ -65,7 +66,7 @@ namespace Tests.Pipeline
 			// iBAQ with the shipped (empty) list of standard proteins: intensity over the number of
 			// theoretical peptides, uncalibrated.
 			window.Params.ibaq = true;
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			string parameterFile = Path.Combine(folder, "parameters.xml");
 			window.SaveParameters(parameterFile);
 
 			// Loaded into a new window's model and run the way its Start button runs it: the local
@@ -109,6 +110,13 @@ namespace Tests.Pipeline
 			double ibaq = double.Parse(Column(Path.Combine(txt, "proteinGroups.txt"), "iBAQ")[group], CultureInfo.InvariantCulture);
 			Assert.True(intensity > 0);
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
+
+			// The viewer's side: the run's parameters beside the combined folder, the tables' rows from
+			// their serialization files.
+			CombinedData combined = new CombinedData(Path.Combine(folder, "combined"));
+			Assert.True(combined.GetMqParams()?.ibaq, "The viewer finds no parameters of the run.");
+			Assert.Contains("P0TST1", combined.GetProteinGroupTableRow(group));
+			Assert.Contains(peptides[0], combined.MsmsTableFilePos.SelectMany((_, i) => combined.GetMsmsTableRow(i)));
 		}
 
 		private static string[] Column(string file, string name)

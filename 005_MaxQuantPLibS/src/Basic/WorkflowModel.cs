@@ -110,7 +110,8 @@ namespace MaxQuantPLibS.Basic {
         // ---- the session's side
 
         /// <summary>
-        /// Writes the parameters into the combined folder (made if needed) and returns the steps that
+        /// Writes the parameters beside the combined folder (made if needed), where the viewer's
+        /// combined data reads them, and returns the steps that
         /// analyse them, with the proc folder for the steps' progress messages.
         /// </summary>
         public List<WorkDispatcher> CreateJobs() {
@@ -120,7 +121,7 @@ namespace MaxQuantPLibS.Basic {
             }
             Directory.CreateDirectory(mqpar.CombinedFolder);
             Directory.CreateDirectory(mqpar.ProcessFolder);
-            string parameterFile = Path.Combine(mqpar.CombinedFolder, parameterFileName);
+            string parameterFile = Path.Combine(Path.GetDirectoryName(mqpar.CombinedFolder), parameterFileName);
             mqpar.Write(parameterFile, ProgramVersion);
             ExecutionParams epar = new ExecutionParams(Math.Max(1, mqpar.NumThreads), mqpar.FilePaths,
                 mqpar.ProcessFolder, mqpar.CombinedFolder, parameterFile, mqpar.CalculationType, mqpar.UseDotNetCore);

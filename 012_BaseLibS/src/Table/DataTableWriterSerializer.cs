@@ -3,15 +3,16 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
-using BaseLibS.Util;
 
 namespace BaseLibS.Table {
 	/// <summary>
 	/// A table that is not held in memory: each added row is written at once as one tab-separated
-	/// line to the text file and, in binary form, to the serialization file. The start position of
-	/// each row in the serialization file is recorded (<see cref="GetFilePos"/>), so that single rows
-	/// can be read back later with <see cref="ReadRow(string, long)"/>.
+	/// line to the text file and, as an object array serialized with a <see cref="BinaryFormatter"/>, to
+	/// the serialization file. The start position of each row in the serialization file is recorded
+	/// (<see cref="GetFilePos"/>), so that single rows can be read back later by seeking there and
+	/// deserializing one object array.
 	/// </summary>
 	public class DataTableWriterSerializer : TableModelBase, IDataTable, IDisposable {
 		private readonly string filenameTxt;
@@ -19,7 +20,8 @@ namespace BaseLibS.Table {
 		private readonly bool verboseColumnHeaders;
 		private readonly bool omitHeader;
 		private StreamWriter txtWriter;
-		private BinaryWriter serWriter;
+		private FileStream serWriter;
+		private readonly BinaryFormatter formatter = new BinaryFormatter();
 		private readonly List<long> filePos = new List<long>();
 		private long rowCount;
 
@@ -38,8 +40,7 @@ namespace BaseLibS.Table {
 			txtWriter = new StreamWriter(new FileStream(filenameTxt, this.append ? FileMode.Append : FileMode.Create,
 				FileAccess.Write), new UTF8Encoding(false));
 			if (writeSer && !string.IsNullOrEmpty(filenameSer)) {
-				serWriter = new BinaryWriter(new FileStream(filenameSer, append ? FileMode.Append : FileMode.Create,
-					FileAccess.Write));
+				serWriter = new FileStream(filenameSer, append ? FileMode.Append : FileMode.Create, FileAccess.Write);
 			}
 		}
 
@@ -66,9 +67,10 @@ namespace BaseLibS.Table {
 			}
 			txtWriter.WriteLine(line.ToString());
 			if (serWriter != null) {
-				serWriter.Flush();
-				filePos.Add(serWriter.BaseStream.Position);
-				WriteRow(serWriter, items, ColumnCount);
+				filePos.Add(serWriter.Position);
+				object[] values = new object[ColumnCount];
+				Array.Copy(items, values, Math.Min(items.Length, values.Length));
+				formatter.Serialize(serWriter, values);
 			}
 			rowCount++;
 		}
@@ -147,111 +149,6 @@ namespace BaseLibS.Table {
 				return "-Infinity";
 			}
 			return d.ToString(CultureInfo.InvariantCulture);
-		}
-
-		private enum EntryKind : byte { Null, String, Int, Long, Double, Float, Bool, StringArray, IntArray, DoubleArray }
-
-		public static void WriteRow(BinaryWriter writer, object[] items, int ncolumns) {
-			writer.Write(ncolumns);
-			for (int i = 0; i < ncolumns; i++) {
-				object value = i < items.Length ? items[i] : null;
-				switch (value) {
-					case null:
-						writer.Write((byte) EntryKind.Null);
-						break;
-					case int x:
-						writer.Write((byte) EntryKind.Int);
-						writer.Write(x);
-						break;
-					case long x:
-						writer.Write((byte) EntryKind.Long);
-						writer.Write(x);
-						break;
-					case double x:
-						writer.Write((byte) EntryKind.Double);
-						writer.Write(x);
-						break;
-					case float x:
-						writer.Write((byte) EntryKind.Float);
-						writer.Write(x);
-						break;
-					case bool x:
-						writer.Write((byte) EntryKind.Bool);
-						writer.Write(x);
-						break;
-					case string[] x:
-						writer.Write((byte) EntryKind.StringArray);
-						FileUtils.Write(x, writer);
-						break;
-					case int[] x:
-						writer.Write((byte) EntryKind.IntArray);
-						FileUtils.Write(x, writer);
-						break;
-					case double[] x:
-						writer.Write((byte) EntryKind.DoubleArray);
-						FileUtils.Write(x, writer);
-						break;
-					case string x:
-						writer.Write((byte) EntryKind.String);
-						writer.Write(x);
-						break;
-					default:
-						writer.Write((byte) EntryKind.String);
-						writer.Write(ToText(value));
-						break;
-				}
-			}
-		}
-
-		public static object[] ReadRow(BinaryReader reader) {
-			int n = reader.ReadInt32();
-			object[] result = new object[n];
-			for (int i = 0; i < n; i++) {
-				switch ((EntryKind) reader.ReadByte()) {
-					case EntryKind.Null:
-						break;
-					case EntryKind.String:
-						result[i] = reader.ReadString();
-						break;
-					case EntryKind.Int:
-						result[i] = reader.ReadInt32();
-						break;
-					case EntryKind.Long:
-						result[i] = reader.ReadInt64();
-						break;
-					case EntryKind.Double:
-						result[i] = reader.ReadDouble();
-						break;
-					case EntryKind.Float:
-						result[i] = reader.ReadSingle();
-						break;
-					case EntryKind.Bool:
-						result[i] = reader.ReadBoolean();
-						break;
-					case EntryKind.StringArray:
-						result[i] = FileUtils.ReadStringArray(reader);
-						break;
-					case EntryKind.IntArray:
-						result[i] = FileUtils.ReadInt32Array(reader);
-						break;
-					case EntryKind.DoubleArray:
-						result[i] = FileUtils.ReadDoubleArray(reader);
-						break;
-					default:
-						throw new InvalidDataException("Unknown entry kind in serialized row.");
-				}
-			}
-			return result;
-		}
-
-		/// <summary>
-		/// Reads the row that starts at the given position (one of <see cref="GetFilePos"/>) of a serialization file.
-		/// </summary>
-		public static object[] ReadRow(string filenameSer, long pos) {
-			using (BinaryReader reader = new BinaryReader(File.OpenRead(filenameSer))) {
-				reader.BaseStream.Seek(pos, SeekOrigin.Begin);
-				return ReadRow(reader);
-			}
 		}
 	}
 }
