@@ -11,7 +11,7 @@ namespace MaxQuantLib.Forms {
     /// </summary>
     public static class ViewerFormUtils {
         /// <summary>
-        /// Colour of the overlay points (loaded mass/time lists) and of the MS/MS precursor marks.
+        /// Colour of the overlay points (loaded mass/time lists).
         /// </summary>
         public static Color2 pointColor = Color2.FromArgb(255, 0, 0);
         /// <summary>
@@ -22,7 +22,8 @@ namespace MaxQuantLib.Forms {
         /// <summary>
         /// Paints the grid of values (values[row, column]: rows along time from the bottom up, columns along m/z) with the
         /// colours of getColor, the grid and zero lines at the given tics, the overlay points (masses and
-        /// times) and, on the main (non-overview) MS map, the MS/MS precursor positions of the selected run.
+        /// times) and, on the main (non-overview) MS map, what the session paints for the selected run (its
+        /// features and MS/MS precursors).
         /// </summary>
         public static Bitmap2 PaintOnBackBuffer(int width, int height, double[,] values, double[][] xTics,
             double[][] yTics, GridType horizontalGrid, GridType verticalGrid, Color2 horizontalGridColor,
@@ -78,19 +79,13 @@ namespace MaxQuantLib.Forms {
                     PaintPoint(bm, modelToViewX(masses[k], width), modelToViewY(times[k], height), size, pointColor1);
                 }
             }
-            if (!overview && serverSession != null && selectedFileIndex >= 0 && peakLineWidth > 0 &&
+            if (!overview && serverSession != null && selectedFileIndex >= 0 &&
                 (visibleData == VisibleData.MS1 || visibleData == VisibleData.Ms || visibleData == VisibleData.MsHeatMap ||
                  visibleData == VisibleData.ms) &&
                 serverSession.IsInitialized()) {
-                List<int> ms2 = serverSession.GetMs2InRectangle(selectedFileIndex, positive, zoomXMin, zoomXMax, zoomYMin,
-                    zoomYMax, 0);
-                if (ms2 != null) {
-                    foreach (int k in ms2) {
-                        int x = modelToViewX(serverSession.GetMs2Mz(selectedFileIndex, positive, k), width);
-                        int y = modelToViewY(serverSession.GetMs2Rt(selectedFileIndex, positive, k), height);
-                        PaintCross(bm, x, y, 1 + peakLineWidth, pointColor1);
-                    }
-                }
+                serverSession.PaintSpecifics(bm, width, height, zoomXMin, zoomXMax, zoomYMin, zoomYMax, recalTimes,
+                    recalMasses, selectedFileIndex, peakLineWidth, positive, iresolution, visibleData, zIndMin, zIndMax,
+                    resolution, diaInd);
             }
             return bm;
         }
@@ -129,22 +124,6 @@ namespace MaxQuantLib.Forms {
             int xs = Math.Max(0, x0);
             int ys = Math.Max(0, y0);
             bm.FillRectangle(color, xs, ys, Math.Min(bm.Width, x0 + size) - xs, Math.Min(bm.Height, y0 + size) - ys);
-        }
-
-        private static void PaintCross(Bitmap2 bm, int x, int y, int r, Color2 color) {
-            if (x < -r || y < -r || x >= bm.Width + r || y >= bm.Height + r) {
-                return;
-            }
-            for (int d = -r; d <= r; d++) {
-                SetSafe(bm, x + d, y, color);
-                SetSafe(bm, x, y + d, color);
-            }
-        }
-
-        private static void SetSafe(Bitmap2 bm, int x, int y, Color2 color) {
-            if (x >= 0 && y >= 0 && x < bm.Width && y < bm.Height) {
-                bm.SetPixel(x, y, color);
-            }
         }
     }
 }

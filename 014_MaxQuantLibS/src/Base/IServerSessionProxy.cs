@@ -57,6 +57,10 @@ namespace MaxQuantLibS.Base {
             double imsIndMax, bool horizontal, double zoomMin, double zoomMax, double resolution);
         Bitmap2 PaintRealTimePeaks(RealTimePeak[] peaks, int coloring, int width, int height, double zoomXMin,
             double zoomXMax, double zoomYMin, double zoomYMax, int fileIndex, bool positive);
+        Bitmap2 PaintSpecifics(Bitmap2 bitmap, int width, int height, double zoomXMin, double zoomXMax,
+            double zoomYMin, double zoomYMax, bool recalTimes, bool recalMasses, int fileIndex, int lineWidth,
+            bool positive, int iresolution, VisibleData visibleData, double imsIndMin, double imsIndMax,
+            double resolution, int diaInd);
 
         // viewer: scans
         int GetMs1ScanNumber(int fileIndex, bool positive, int ms1Index);

@@ -241,6 +241,21 @@ namespace MaxQuantLibS.Base {
             return best;
         }
 
+        /// <summary>
+        /// Draws onto the map of a run what its results mark there: the detected features (as the
+        /// peak show and colour modes choose) and the MS/MS precursors.
+        /// </summary>
+        public Bitmap2 PaintSpecifics(Bitmap2 bitmap, int width, int height, double zoomXMin, double zoomXMax,
+            double zoomYMin, double zoomYMax, bool recalTimes, bool recalMasses, int fileIndex, int lineWidth,
+            bool positive, int iresolution, VisibleData visibleData, double imsIndMin, double imsIndMax,
+            double resolution, int diaInd) {
+            return IsInitialized()
+                ? heatMapData.PaintSpecifics(bitmap, width, height, zoomXMin, zoomXMax, zoomYMin, zoomYMax, recalTimes,
+                    recalMasses, fileIndex, lineWidth, positive, iresolution, ToData(visibleData), imsIndMin, imsIndMax,
+                    resolution, diaInd)
+                : bitmap;
+        }
+
         /// <summary>Draws the trails of the real-time peaks (m/z against the times of their MS1 scans).</summary>
         public Bitmap2 PaintRealTimePeaks(RealTimePeak[] peaks, int coloring, int width, int height, double zoomXMin,
             double zoomXMax, double zoomYMin, double zoomYMax, int fileIndex, bool positive) {

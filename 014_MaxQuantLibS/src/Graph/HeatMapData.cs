@@ -33,7 +33,7 @@ namespace MaxQuantLibS.Graph {
         public bool ShowOnlySelectedMsms { get; set; }
 
         public ShowPeakMode GetShowPeakMode(VisibleData visibleData) {
-            return showPeakModes.TryGetValue(visibleData, out ShowPeakMode m) ? m : ShowPeakMode.all;
+            return showPeakModes.TryGetValue(visibleData, out ShowPeakMode m) ? m : ShowPeakMode.nothing;
         }
 
         public void SetShowPeakMode(ShowPeakMode mode, VisibleData visibleData) {
@@ -41,7 +41,7 @@ namespace MaxQuantLibS.Graph {
         }
 
         public PeakColorMode GetPeakColorMode(VisibleData visibleData) {
-            return peakColorModes.TryGetValue(visibleData, out PeakColorMode m) ? m : PeakColorMode.isotopePattern;
+            return peakColorModes.TryGetValue(visibleData, out PeakColorMode m) ? m : PeakColorMode.multiplet;
         }
 
         public void SetPeakColorMode(PeakColorMode mode, VisibleData visibleData) {
@@ -156,11 +156,14 @@ namespace MaxQuantLibS.Graph {
 
         private static readonly int[] msmsSymbolX = { -2, -1, 0, 1, 2, 0, 0, 0, 0 };
         private static readonly int[] msmsSymbolY = { 0, 0, 0, 0, 0, -2, -1, 1, 2 };
+        private static readonly int[] identifiedMsmsSymbolX = { -3, -3, -3, -3, -3, -3, -3, -2, -1, 0, 1, 2, 3, 3, 3, 3, 3, 3, 3, 2, 1, 0, -1, -2 };
+        private static readonly int[] identifiedMsmsSymbolY = { -3, -2, -1, 0, 1, 2, 3, 3, 3, 3, 3, 3, 3, 2, 1, 0, -1, -2, -3, -3, -3, -3, -3, -3 };
 
         /// <summary>
-        /// Marks each MS/MS scan of the run inside the zoom window with a small cross at its
-        /// precursor m/z (shifted by ms2PrecShift) and retention time; selected scans in red,
-        /// the others in blue, and only the selected ones when ShowOnlySelectedMsms is set.
+        /// Marks each MS/MS scan of the run inside the zoom window at its precursor m/z (shifted by
+        /// ms2PrecShift) and retention time: a square where the scan was identified, else a small
+        /// cross; selected scans in red, the others in blue, and only the selected ones when
+        /// ShowOnlySelectedMsms is set.
         /// </summary>
         public void PaintMsms(Bitmap2 bitmap, int width, int height, double zoomXMin, double zoomXMax,
             double zoomYMin, double zoomYMax, bool recalTimes, int fileIndex, bool positive, double ms2PrecShift) {
@@ -182,8 +185,10 @@ namespace MaxQuantLibS.Graph {
                 if (mz < zoomXMin || mz > zoomXMax || rt < zoomYMin || rt > zoomYMax) {
                     continue;
                 }
+                bool identified = MsmsFound(fileIndex, layer.Ms2ScanNumbers[i]);
                 bitmap.DrawPath(isSelected ? Color2.Red : Color2.Blue, ModelToViewX(mz, width, zoomXMin, zoomXMax),
-                    ModelToViewY(rt, height, zoomYMin, zoomYMax), msmsSymbolX, msmsSymbolY);
+                    ModelToViewY(rt, height, zoomYMin, zoomYMax), identified ? identifiedMsmsSymbolX : msmsSymbolX,
+                    identified ? identifiedMsmsSymbolY : msmsSymbolY);
             }
         }
 
