@@ -225,7 +225,7 @@ namespace MaxQuantLibS.Base {
                 AddColumn("Running time", 90, ColumnType.Text, "How long the step ran");
             }
 
-            public bool ShowAll { get; set; } = true;
+            public bool ShowAll { get; set; }
 
             public void SetJobs(List<WorkDispatcher> range) {
                 lock (locker) {
