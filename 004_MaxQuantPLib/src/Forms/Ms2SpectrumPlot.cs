@@ -462,6 +462,8 @@ namespace MaxQuantPLib.Forms
             // Reads LeftAxis.ZoomMin and ZoomMax back, so it has to run after the axis updates
             // above.
             UpdateYSize(ymin, ymax, LeftAxis.ZoomMin, LeftAxis.ZoomMax);
+            LeftAxis.Invalidate();
+            RightAxis.Invalidate();
         }
 
         internal void AdjustXAxis()
@@ -471,6 +473,7 @@ namespace MaxQuantPLib.Forms
             UpdateTotalAxis(AxisPositioning.Bottom, xMin, xMax);
             UpdateZoomAxis(AxisPositioning.Bottom, xMin, xMax);
             UpdateZoomAxis(AxisPositioning.Top, xMin, xMax);
+            bottomAxis?.Invalidate();
         }
 
         /// <summary>

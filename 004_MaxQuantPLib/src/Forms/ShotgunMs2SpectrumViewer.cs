@@ -292,13 +292,19 @@ namespace MaxQuantPLib.Forms
         }
 
         /// <summary>
-        /// Layout is invalidated before the data, then the plot repaints with its children.
+        /// Layout is invalidated before the data, then the plot repaints with its children. The
+        /// spectrum panel, the header and the peptide plot sit deeper than the plot's direct
+        /// children, which are all that Invalidate(true) repaints under Mono, so they are
+        /// invalidated themselves.
         /// </summary>
         public void InvalidateData()
         {
             spectrumPanel.InvalidateLayout();
             spectrumPlot.InvalidateData();
             spectrumPlot.Invalidate(true);
+            spectrumPanel.Invalidate();
+            spectrumPlot.SpectrumHeader.Invalidate();
+            peptideControl1.peptidePlot.Invalidate();
         }
 
         /// <summary>
@@ -640,6 +646,9 @@ namespace MaxQuantPLib.Forms
         /// </summary>
         internal void ExportSpectrumImage(string filename, bool showDialog)
         {
+            // The spectrum of a new selection is fetched when the panel paints; the picture is
+            // painted header and sequence first, so the spectrum is fetched before.
+            spectrumPanel.RunGraphFactory();
             TableLayoutPanel layout = new TableLayoutPanel()
             {
                 RowCount = 2,

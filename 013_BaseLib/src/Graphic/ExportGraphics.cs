@@ -5,6 +5,10 @@ using System.IO;
 using System.Windows.Forms;
 using BaseLib.Forms.Base;
 using BaseLibS.Graph;
+using iTextSharp.text.pdf;
+using PdfDocument = iTextSharp.text.Document;
+using PdfImage = iTextSharp.text.Image;
+using PdfRectangle = iTextSharp.text.Rectangle;
 
 namespace BaseLib.Graphic {
     /// <summary>
@@ -75,7 +79,8 @@ namespace BaseLib.Graphic {
 
         /// <summary>
         /// Saves the control's image to the file name; with showDialog the user confirms or
-        /// changes the name first. A name without extension is saved as png.
+        /// changes the name first. A name without extension is saved as png, one ending in .pdf as
+        /// a PDF page.
         /// </summary>
         public static void ExportGraphic(Control control, string name, bool showDialog) {
             string fileName = string.IsNullOrEmpty(name) ? "image" : name;
@@ -93,8 +98,28 @@ namespace BaseLib.Graphic {
                 fileName += ".png";
             }
             using (Bitmap b = ToBitmap(control)) {
-                b.Save(fileName, GetFormat(fileName));
+                if (Path.GetExtension(fileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) {
+                    SavePdf(b, fileName);
+                } else {
+                    b.Save(fileName, GetFormat(fileName));
+                }
             }
+        }
+
+        /// <summary>
+        /// Writes the picture as a PDF of one page of its size (a pixel to a point).
+        /// </summary>
+        private static void SavePdf(Bitmap b, string fileName) {
+            PdfImage image;
+            using (MemoryStream png = new MemoryStream()) {
+                b.Save(png, ImageFormat.Png);
+                image = PdfImage.GetInstance(png.ToArray());
+            }
+            PdfDocument document = new PdfDocument(new PdfRectangle(b.Width, b.Height), 0, 0, 0, 0);
+            PdfWriter.GetInstance(document, new FileStream(fileName, FileMode.Create));
+            document.Open();
+            document.Add(image);
+            document.Close();
         }
 
         private static ImageFormat GetFormat(string fileName) {
