@@ -906,6 +906,8 @@ namespace MaxQuantLib.Forms {
         }
 
         private void StartRun(int first, int last) {
+            // The viewer lets go of the result files that the run writes anew.
+            ClearViewer();
             Runner.StartProcessing(first, last);
             Disable();
             MainForm?.SetProgressBar(true);

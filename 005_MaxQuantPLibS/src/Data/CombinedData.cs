@@ -2645,6 +2645,8 @@ namespace MaxQuantPLibS.Data
                 }
                 siteTableRowReader = null;
             }
+            Peptides?.CloseIo();
+            UnidentifiedPeptides?.CloseIo();
         }
 
         public object[] GetLibraryMatchTableRow(long row)
