@@ -11,6 +11,7 @@ using BaseLibS.Param;
 using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
+using MaxQuantPLibS.Data;
 using MsLib.Annot;
 using MsLib.Fragment;
 using MsLib.Util;
@@ -73,6 +74,13 @@ namespace Tests.Pipeline
 			double ibaq = double.Parse(Column(Path.Combine(txt, "proteinGroups.txt"), "iBAQ")[group], CultureInfo.InvariantCulture);
 			Assert.True(intensity > 0);
 			Assert.Equal(intensity / 5, ibaq, intensity * 1e-4);
+
+			// The viewer's side: the run's parameters beside the combined folder, the tables' rows from
+			// their serialization files.
+			CombinedData combined = new CombinedData(Path.Combine(folder, "combined"));
+			Assert.True(combined.GetMqParams()?.ibaq, "The viewer finds no parameters of the run.");
+			Assert.Contains("P0TST1", combined.GetProteinGroupTableRow(group));
+			Assert.Contains(peptides[0], combined.MsmsTableFilePos.SelectMany((_, i) => combined.GetMsmsTableRow(i)));
 		}
 
 		/// <summary>
@@ -116,7 +124,8 @@ namespace Tests.Pipeline
 			// The accession between the bars is the protein's identifier.
 			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
 			setUp?.Invoke(window.Params);
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			// Saved under a name of its own: the run writes its mqpar.xml beside the combined folder.
+			string parameterFile = Path.Combine(folder, "parameters.xml");
 			window.SaveParameters(parameterFile);
 			output.WriteLine(Run(parameterFile));
 			return Path.Combine(folder, "combined", "txt");
