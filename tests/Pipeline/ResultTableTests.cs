@@ -12,7 +12,7 @@ namespace Tests.Pipeline
 	public class ResultTableTests : IDisposable
 	{
 		private const string protein = "MADLSGEFTVPQHKYLGTNPEVASDWFRELQCAGNPYFVDTKGHVSEMLPTAYNDRAVTDLFQGNESWIPKNGSDR";
-		private const string otherProtein = "MKTAYIAKQRQISFVKSHFSRQLEERLGLIEVQAPILSRVGDGTQDNLSGAEKAVQVKVKALPDAQFEVVHSLAKWKRQTLGQHDFSAGEGLYTHMKALRPDEDRLSPLHSVYVDQWDWERVMGDGERQFSTLKSTVEAIWAGIKATEAAVSEEFGLAPFLPDQIHFVHSQELLSRYPDLDAKGRERAIAKDLGAVFLVGIGGKLSDGHRHDVRAPDYDDWSTPSELGHAGLNGDILVWNPVLEDAFELSSMGIRVDADTLKHQLALTGDEDRLELEWHQALLRGEMPQTIGGGIGQSRLTMLLLQLPHHIRMLLWQIDEAIR";
+		private const string otherProtein = WorkflowRunTests.otherProtein;
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "tables-" + Guid.NewGuid().ToString("N"));
 		private readonly string fasta;
 
@@ -38,10 +38,10 @@ namespace Tests.Pipeline
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
 			string msms = Path.Combine(txt, "msms.txt");
-			string[] sequences = StandInRun.Column(msms, "Sequence");
-			string[] matches = StandInRun.Column(msms, "Number of Matches");
+			string[] sequences = WorkflowRunTests.Column(msms, "Sequence");
+			string[] matches = WorkflowRunTests.Column(msms, "Number of Matches");
 			Assert.All(sequences.Select((s, i) => s == "YLGTNPEVASDWFR" ? matches[i] : "1"), m => Assert.NotEqual("0", m));
-			Assert.All(StandInRun.Column(msms, "Localization prob"), p => Assert.NotEqual("NaN", p));
+			Assert.All(WorkflowRunTests.Column(msms, "Localization prob"), p => Assert.NotEqual("NaN", p));
 			Assert.NotEmpty(File.ReadAllLines(Path.Combine(txt, "Oxidation (M)Sites.txt")).Skip(1));
 		}
 
@@ -60,8 +60,8 @@ namespace Tests.Pipeline
 			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);
 			string baf = StandInRun.Write(folder, "brukerA.d", "baf", StandInRun.Ions(Targets(), otherProtein), true);
 			string txt = StandInRun.Run(folder, new[] {agilent, baf}, fasta, w => w.Params.secondPeptide = true);
-			string[] files = StandInRun.Column(Path.Combine(txt, "evidence.txt"), "Raw file");
-			string[] sequences = StandInRun.Column(Path.Combine(txt, "evidence.txt"), "Sequence");
+			string[] files = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Raw file");
+			string[] sequences = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Sequence");
 			foreach (string file in new[] {"agilentA", "brukerA"})
 			{
 				Assert.Contains("YLGTNPEVASDWFR", sequences.Where((s, i) => files[i] == file));

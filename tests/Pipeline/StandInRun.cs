@@ -4,12 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using BaseLibS.Mol;
-using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
 using MsLib.Util;
-using Xunit;
 
 namespace Tests.Pipeline
 {
@@ -219,31 +216,10 @@ namespace Tests.Pipeline
 			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
 			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
 			setup?.Invoke(window);
-			string parameterFile = Path.Combine(folder, "mqpar.xml");
+			string parameterFile = Path.Combine(folder, "parameters.xml");
 			window.SaveParameters(parameterFile);
-			WorkflowModel model = new WorkflowModel();
-			model.LoadParameters(parameterFile);
-			ServerSessionProxy session = new ServerSessionProxy();
-			session.Init(model, false);
-			var jobs = session.GetJobs();
-			session.StartProcessing(0, jobs.Count - 1);
-			DateTime end = DateTime.Now.AddSeconds(120);
-			while (session.IsProcessing && DateTime.Now < end)
-			{
-				Thread.Sleep(100);
-			}
-			Assert.False(session.IsProcessing, "The run did not end within two minutes.");
-			string message = session.PollMessage();
-			Assert.True(message == null, message);
+			WorkflowRunTests.Run(parameterFile);
 			return Path.Combine(folder, "combined", "txt");
-		}
-
-		internal static string[] Column(string file, string name)
-		{
-			string[] lines = File.ReadAllLines(file);
-			int col = Array.IndexOf(lines[0].Split('\t'), name);
-			Assert.True(col >= 0, name + " is no column of " + file);
-			return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
 		}
 	}
 }
