@@ -72,6 +72,24 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void Top3IsTheMeanOfTheThreeMostIntensePeptides()
+		{
+			string txt = WorkflowRunTests.Run(folder, output, p => p.top3 = true, WorkflowRunTests.RawText());
+			string peptidesFile = Path.Combine(txt, "peptides.txt");
+			string[] sequences = WorkflowRunTests.Column(peptidesFile, "Sequence");
+			double mean = WorkflowRunTests.peptides.Average(p =>
+				double.Parse(WorkflowRunTests.Column(peptidesFile, "Intensity")[Array.IndexOf(sequences, p)], CultureInfo.InvariantCulture));
+			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
+			int group = Array.IndexOf(WorkflowRunTests.Column(proteinGroups, "Protein IDs"), "P0TST1");
+			Assert.True(mean > 0);
+			// Uncalibrated with the shipped (empty) list of standard proteins; one experiment, "tiny".
+			foreach (string column in new[] {"Top3", "Top3 tiny"})
+			{
+				Assert.Equal(mean, double.Parse(WorkflowRunTests.Column(proteinGroups, column)[group], CultureInfo.InvariantCulture), mean * 1e-4);
+			}
+		}
+
+		[Fact]
 		public void MatchingBetweenRunsWithFdrTransfersThePeptideWithoutMsms()
 		{
 			// The second run lacks the MS2 scans of the first peptide; matching between runs finds

@@ -30,8 +30,46 @@ namespace MaxQuantPLibS.Lfq
         /// </summary>
         public const bool enhanced = false;
 
+        /// <summary>
+        /// As Quantify, with the Top3 values (the mean of the three most intense peptides) of the
+        /// standard proteins fitted to their amounts. The Top3 columns read this fit from the
+        /// IbaqResult; with iBAQ on, that holds iBAQ's fit (AVALON reads it too), which is kept.
+        /// </summary>
         public static void QuantifyTop3(string mqparFile, string combinedFolder)
         {
+            var mqpar = MaxQuantParams.Read(mqparFile);
+            if (mqpar.ibaq)
+            {
+                return;
+            }
+            var cdata = new CombinedData(combinedFolder);
+            GetData(cdata, out var protIds, out var props, out var protGroupIds);
+            var experiments = mqpar.AllExperimentValues;
+            var top3 = new double[protIds.Length];
+            var top3Exps = experiments.Select(e => new double[protIds.Length]).ToArray();
+            for (var i = 0; i < protIds.Length; i++)
+            {
+                var protGroup = cdata.GetProteinGroupAt(protGroupIds[i]);
+                var peptideMap = protGroup.GetPeptideMap(cdata.GetPeptides());
+                // The per-label values are added together, as for iBAQ.
+                for (var which = 0; which < cdata.MaxMultiplicity; which++)
+                {
+                    top3[i] += protGroup.GetTop3(cdata, null, which, 1, 0, false, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+                    for (var j = 0; mqpar.HasExperiments && j < experiments.Length; j++)
+                    {
+                        top3Exps[j][i] += protGroup.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(experiments[j]), which, 1, 0, false, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+                    }
+                }
+            }
+            Fit(props, top3, out var a, out var b, mqpar.ibaqLogFit);
+            var dic = new Dictionary<string, double[]>();
+            for (var j = 0; mqpar.HasExperiments && j < experiments.Length; j++)
+            {
+                Fit(props, top3Exps[j], out var d, out var e, mqpar.ibaqLogFit);
+                dic.Add(experiments[j], new double[] { d, e });
+            }
+            cdata.IbaqResult = new IbaqResult(a, b, dic);
+            cdata.WriteIbaq();
         }
 
         public static void Quantify(string mqparFile, string combinedFolder)

@@ -1757,18 +1757,32 @@ namespace MaxQuantPLibS.Table
             DataRow2 row, IbaqResult ir, string exp,
             IDictionary<string, int> ePepCounts, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
+            double ii = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 0, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            double mi = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 1, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            double hi = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 2, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            MaxQuantUtils.SetDouble(row, "Top3 " + exp, ii + mi + hi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 L " + exp, ii, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 M " + exp, mi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 H " + exp, hi, 5);
         }
 
         private static void FillDoubletTop3(ProteinGroup group, IProteinQuantData cdata, MaxQuantParams mqpar, 
             DataRow2 row, IbaqResult ir, string exp,
             IDictionary<string, int> ePepCounts, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
+            double ii = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 0, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            double mi = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 1, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            MaxQuantUtils.SetDouble(row, "Top3 " + exp, ii + mi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 L " + exp, ii, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 H " + exp, mi, 5);
         }
 
         private static void FillSingletTop3(ProteinGroup group, IProteinQuantData cdata, MaxQuantParams mqpar, 
             DataRow2 row, IbaqResult ir, string exp,
             IDictionary<string, int> ePepCounts, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
+            double ii = group.GetTop3(cdata, mqpar.GetFileIndicesNoPtm(exp), 0, ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, true);
+            MaxQuantUtils.SetDouble(row, "Top3 " + exp, ii, 5);
         }
 
         /// <summary>
@@ -1802,12 +1816,26 @@ namespace MaxQuantPLibS.Table
         }
 
         private static void FillTripletTop3(ProteinGroup group, IProteinQuantData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap) {
+            double ii = group.GetTop3(cdata, null, 0, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            double mi = group.GetTop3(cdata, null, 1, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            double hi = group.GetTop3(cdata, null, 2, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            MaxQuantUtils.SetDouble(row, "Top3", ii + mi + hi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 L", ii, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 M", mi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 H", hi, 5);
         }
 
         private static void FillDoubletTop3(ProteinGroup group, IProteinQuantData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap) {
+            double ii = group.GetTop3(cdata, null, 0, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            double mi = group.GetTop3(cdata, null, 1, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            MaxQuantUtils.SetDouble(row, "Top3", ii + mi, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 L", ii, 5);
+            MaxQuantUtils.SetDouble(row, "Top3 H", mi, 5);
         }
 
         private static void FillSingletTop3(ProteinGroup group, IProteinQuantData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap) {
+            double ii = group.GetTop3(cdata, null, 0, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, peptideMap, false);
+            MaxQuantUtils.SetDouble(row, "Top3", ii, 5);
         }
 
         private static void FillAvalon(int pgindex, AvalonResult ir, DataRow2 row)

@@ -31,6 +31,21 @@ namespace MsLib.Data.Protein
                     peptideMap, enhanced);
         }
 
+        public double GetTop3(IProteinQuantData combinedData, HashSet<int> rawFileIndices, int which, double a, double b, bool logFit,
+            QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap,
+            bool restrictToFiles)
+        {
+            return restrictToFiles
+                ? ProteinRatiosAndSignificance.GetTop3(
+                    GetMultipletEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap),
+                    GetIsotopeMsmsEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap),
+                    which, a, b, logFit)
+                : ProteinRatiosAndSignificance.GetTop3(
+                    GetMultipletEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap),
+                    GetIsotopeMsmsEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap),
+                    which, a, b, logFit);
+        }
+
         public double[] GetNeucodeIntensities(IProteinQuantData combinedData, HashSet<int> rawFileIndices, int len, QuantMode quantMode,
             bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap,
             bool ratioBasedQuantification, bool stabilizeLargeRatios, int minRatioCount, bool restrictToFiles)

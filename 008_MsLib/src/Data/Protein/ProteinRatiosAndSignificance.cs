@@ -615,6 +615,23 @@ namespace MsLib.Data.Protein {
             }         
             return intens;
         }
+
+        /// <summary>
+        /// Top3 value: the intensities of label "which" summed per peptide sequence, the mean of the
+        /// three largest (of all when there are fewer), then passed through a*x+b like GetIbaq. For
+        /// example, peptides of 100, 200, 300 and 50 give 200 with a=1 and b=0.
+        /// </summary>
+        public static double GetTop3(IList<AbstractEvidence> multiEvidences, IList<AbstractEvidence> isoEvidences, int which, double a, double b, bool logFit) {
+            string[] sequences = multiEvidences.Concat(isoEvidences).Select(e => e.GetSequence()).Where(q => q != null).Distinct().ToArray();
+            double[] peptideIntens = sequences.Select(q => GetIntensity(multiEvidences.Where(e => e.GetSequence() == q).ToArray(),
+                isoEvidences.Where(e => e.GetSequence() == q).ToArray(), which)).Where(d => d > 0).ToArray();
+            if (peptideIntens.Length == 0) return 0;
+            double intens = peptideIntens.SubArray(peptideIntens.GetTopN(3)).Average();
+            if (logFit) intens = Math.Log(intens);
+            intens = a * intens + b;
+            if (logFit) intens = Math.Exp(intens);
+            return intens;
+        }
     }
 
 }
