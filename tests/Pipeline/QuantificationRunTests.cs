@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BaseLibS.Mol;
 using MsLib.Util;
+using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Data.RunTypes;
 using Xunit;
 using Xunit.Abstractions;
@@ -71,14 +72,32 @@ namespace Tests.Pipeline
 			}
 		}
 
+		/// <summary>
+		/// The five tryptic peptides of the first protein at heights 1:2:4:0.5:3 (StandInRun), run
+		/// with setUp; the folder of the result tables.
+		/// </summary>
+		private string FivePeptideRun(Action<MaxQuantParams> setUp)
+		{
+			string fasta = Path.Combine(folder, "tiny.fasta");
+			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n" +
+				">sp|P0TST2|TST2_HUMAN Test protein two\n" + WorkflowRunTests.otherProtein + "\n");
+			double[] heights = {1e7, 2e7, 4e7, 0.5e7, 3e7};
+			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", StandInRun.Ions(fivePeptides.Select((p, i) =>
+				StandInRun.Peptide(p, height: heights[i])), WorkflowRunTests.otherProtein), false);
+			return StandInRun.Run(folder, new[] {raw}, fasta, w => setUp(w.Params));
+		}
+
+		private static readonly string[] fivePeptides = {"MSAGLDEVIK", "VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK", "LAGTEYHDQSVR"};
+
 		[Fact]
 		public void Top3IsTheMeanOfTheThreeMostIntensePeptides()
 		{
-			string txt = WorkflowRunTests.Run(folder, output, p => p.top3 = true, WorkflowRunTests.RawText());
+			string txt = FivePeptideRun(p => p.top3 = true);
 			string peptidesFile = Path.Combine(txt, "peptides.txt");
 			string[] sequences = WorkflowRunTests.Column(peptidesFile, "Sequence");
-			double mean = WorkflowRunTests.peptides.Average(p =>
-				double.Parse(WorkflowRunTests.Column(peptidesFile, "Intensity")[Array.IndexOf(sequences, p)], CultureInfo.InvariantCulture));
+			string[] intensities = WorkflowRunTests.Column(peptidesFile, "Intensity");
+			// The peptides planted at heights 4, 3 and 2.
+			double mean = new[] {2, 4, 1}.Average(i => double.Parse(intensities[Array.IndexOf(sequences, fivePeptides[i])], CultureInfo.InvariantCulture));
 			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
 			int group = Array.IndexOf(WorkflowRunTests.Column(proteinGroups, "Protein IDs"), "P0TST1");
 			Assert.True(mean > 0);
@@ -87,6 +106,17 @@ namespace Tests.Pipeline
 			{
 				Assert.Equal(mean, double.Parse(WorkflowRunTests.Column(proteinGroups, column)[group], CultureInfo.InvariantCulture), mean * 1e-4);
 			}
+		}
+
+		[Fact]
+		public void AvalonGivesTheProteinWithFivePeptidesAllOfItsTotal()
+		{
+			// The model learns from the proteins with five peptides or more and scales the values of
+			// those with three or more to a total of 3e9: here the one protein.
+			string txt = FivePeptideRun(p => p.avalon = true);
+			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
+			int group = Array.IndexOf(WorkflowRunTests.Column(proteinGroups, "Protein IDs"), "P0TST1");
+			Assert.Equal(3e9, double.Parse(WorkflowRunTests.Column(proteinGroups, "AVALON")[group], CultureInfo.InvariantCulture), 1e3);
 		}
 
 		[Fact]

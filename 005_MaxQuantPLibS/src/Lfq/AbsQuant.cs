@@ -33,12 +33,13 @@ namespace MaxQuantPLibS.Lfq
         /// <summary>
         /// As Quantify, with the Top3 values (the mean of the three most intense peptides) of the
         /// standard proteins fitted to their amounts. The Top3 columns read this fit from the
-        /// IbaqResult; with iBAQ on, that holds iBAQ's fit (AVALON reads it too), which is kept.
+        /// IbaqResult; with iBAQ or AVALON on, the iBAQ step has written it (AVALON reads it for
+        /// its iBAQ values), and it is kept.
         /// </summary>
         public static void QuantifyTop3(string mqparFile, string combinedFolder)
         {
             var mqpar = MaxQuantParams.Read(mqparFile);
-            if (mqpar.ibaq)
+            if (mqpar.ibaq || mqpar.avalon)
             {
                 return;
             }

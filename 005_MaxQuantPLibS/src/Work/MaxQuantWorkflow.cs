@@ -211,7 +211,8 @@ namespace MaxQuantPLibS.Work
                     jobs.Add(new LfqCollect(epar, i, false));
                 }
             }
-            if (mqpar.ibaq)
+            // AVALON learns from the iBAQ values, with the fit that the iBAQ step writes.
+            if (mqpar.ibaq || mqpar.avalon)
             {
                 jobs.Add(new IbaqWorker(epar));
             }
