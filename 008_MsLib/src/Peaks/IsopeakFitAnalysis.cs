@@ -438,13 +438,13 @@ namespace MsLib.Peaks
             int maxIndPm = masses.Length - 1;
             int npointsPm = masses.Length;
 
-            double centerMassPm = FeatureCalc.CenterMass(0,
+            features.centerMassPm = FeatureCalc.CenterMass(0,
                 centerIndPm, maxIndPm,
                 spectrumPrecursor, npointsPm,
                 CentroidPosition.Gaussian, scanNumber);
-            features.centerMassPmRounded = Math.Round(centerMassPm, 2);
+            features.centerMassPmRounded = Math.Round(features.centerMassPm, 2);
 
-            features.massDeficitFeature = FeatureCalc.MassDeficit(centerMassPm);
+            features.massDeficitFeature = FeatureCalc.MassDeficit(features.centerMassPm);
 
             allValuesAreValid = features.IsValidH();
 

@@ -2,6 +2,7 @@ using System;
 using BaseLibS.Num.Vector;
 
 namespace NumPluginBase.Kernel {
+    [Serializable]
     public class PolynomialKernelFunction : IKernelFunction {
         public PolynomialKernelFunction(int degree, double gamma, double coef) {
             Degree = degree;

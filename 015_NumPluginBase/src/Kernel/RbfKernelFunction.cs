@@ -2,6 +2,7 @@ using System;
 using BaseLibS.Num.Vector;
 
 namespace NumPluginBase.Kernel {
+    [Serializable]
     public class RbfKernelFunction : IKernelFunction {
         public RbfKernelFunction(double gamma) {
             Gamma = gamma;

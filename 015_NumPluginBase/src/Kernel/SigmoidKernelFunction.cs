@@ -2,6 +2,7 @@ using System;
 using BaseLibS.Num.Vector;
 
 namespace NumPluginBase.Kernel {
+    [Serializable]
     public class SigmoidKernelFunction : IKernelFunction {
         public SigmoidKernelFunction(double gamma, double coef) {
             Gamma = gamma;
