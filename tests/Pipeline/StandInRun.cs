@@ -36,6 +36,7 @@ namespace Tests.Pipeline
 		internal class Ion
 		{
 			public double[] Residues;
+			public double[][] Pattern;
 			public double Height = 1e7;
 			public bool Target = true;
 		}
@@ -56,12 +57,16 @@ namespace Tests.Pipeline
 					residues.Add(aaMasses[aas.IndexOf(c)] + (heavy && c == 'K' ? 8.014199 : heavy && c == 'R' ? 10.008269 : 0));
 				}
 			}
-			return new Ion {Residues = residues.ToArray(), Target = target, Height = height};
+			// An unmodified light peptide has the isotope pattern of its composition, others averagine's.
+			double[][] d = heavy || sequence.Contains('+') ? null : MolUtil.GetPeptideMolecule(sequence).GetIsotopeDistribution(0.2);
+			double[][] pattern = d == null ? null : new[] {d[0], d[1].Select(x => x / d[1].Max()).ToArray()};
+			return new Ion {Residues = residues.ToArray(), Pattern = pattern, Target = target, Height = height};
 		}
 
 		/// <summary>
 		/// format: "thermo", "agilent" or "baf". With profile each peak is written as five profile
-		/// points (in BAF files on one m/z axis shared by all spectra, beside the line peaks).
+		/// points (in BAF files on one m/z axis shared by all spectra, beside the line peaks); in
+		/// Thermo files only the MS1 scans are profile scans, their peaks nine points between zeros.
 		/// </summary>
 		internal static string Write(string folder, string name, string format, IList<Ion> ions, bool profile)
 		{
@@ -81,7 +86,7 @@ namespace Tests.Pipeline
 				{
 					ms1 = s.Item1 == 1 ? n : ms1;
 					sb.AppendLine(s.Item1 == 1
-						? "scan " + n + " rt=" + s.Item2.ToString(inv) + " ms=1 low=300 high=1600\ntrailer FT Resolution:\t60000"
+						? "scan " + n + " rt=" + s.Item2.ToString(inv) + " ms=1 low=300 high=1600" + (profile ? " data=profile" : "") + "\ntrailer FT Resolution:\t60000"
 						: "scan " + n + " rt=" + s.Item2.ToString(inv) + " ms=2 activation=HCD energy=28 analyzer=FTMS precursor=" + mz +
 						  " parent=" + ms1 + " low=100 high=2000\ntrailer Charge State:\t2\ntrailer Monoisotopic M/Z:\t" + mz);
 				}
@@ -111,9 +116,10 @@ namespace Tests.Pipeline
 				}
 				foreach (Tuple<double, double> p in s.Item4)
 				{
-					foreach (double x in profile && axis == null ? Profile(p.Item1) : new[] {p.Item1})
+					bool thermo = format == "thermo";
+					foreach (double x in !profile || axis != null || thermo && s.Item1 > 1 ? new[] {p.Item1} : thermo ? Profile(p.Item1, 5, 1.5e-6) : Profile(p.Item1))
 					{
-						double h = p.Item2 * Math.Exp(-Math.Pow((x - p.Item1) / (p.Item1 * 3e-6), 2) / 2);
+						double h = thermo && Math.Abs(x - p.Item1) > p.Item1 * 7e-6 ? 0 : p.Item2 * Math.Exp(-Math.Pow((x - p.Item1) / (p.Item1 * 3e-6), 2) / 2);
 						sb.Append(x.ToString(axis == null && profile ? "F6" : "F5", inv)).Append(' ').AppendLine(h.ToString("F1", inv));
 					}
 				}
@@ -131,7 +137,8 @@ namespace Tests.Pipeline
 			return path;
 		}
 
-		private static double[] Profile(double mz) => new[] {-2, -1, 0, 1, 2}.Select(k => Math.Round(mz * (1 + k * 3e-6), 6)).ToArray();
+		private static double[] Profile(double mz, int n = 2, double step = 3e-6) =>
+			Enumerable.Range(-n, 2 * n + 1).Select(k => Math.Round(mz * (1 + k * step), 6)).ToArray();
 
 		/// <summary>
 		/// (MS level, retention time, precursor m/z, peaks) in acquisition order.
@@ -147,7 +154,7 @@ namespace Tests.Pipeline
 				for (int i = 0; i < ions.Count; i++)
 				{
 					double h = ions[i].Height * Math.Exp(-Math.Pow((rt - 10.5 - 0.25 * i) / 0.08, 2) / 2);
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(ions[i].Residues.Sum() + Molecule.massWater, true);
+					double[][] pattern = ions[i].Pattern ?? MolUtil.GetAverageIsotopePattern(ions[i].Residues.Sum() + Molecule.massWater, true);
 					for (int k = 0; h >= 1e4 && k < pattern[0].Length && k < 5; k++)
 					{
 						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
