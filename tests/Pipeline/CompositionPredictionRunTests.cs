@@ -14,8 +14,8 @@ namespace Tests.Pipeline
 	/// <summary>
 	/// Composition prediction run the way the Start button runs it, on a Thermo run whose MS1 scans
 	/// are profile scans holding each peptide's isotope pattern of its composition: the shipped
-	/// models (conf/isotopicFineStructure) predict the sulfur and oxygen counts of the identified
-	/// peptides, and the identifications that fit them pass the identification filter.
+	/// models (conf/isotopicFineStructure) predict the sulfur and hydrogen counts of the identified
+	/// peptides before the identification filter, which keeps them.
 	/// </summary>
 	public class CompositionPredictionRunTests : IDisposable
 	{
