@@ -6,7 +6,7 @@ namespace MsLib.Util
 	/// </summary>
 	public static class Suffix
 	{
-		public const string I = ".I";
+		public const string I = "I";
 		public const string If = ".If";
 		public const string analysisBaf = "analysis.baf";
 		public const string apar = ".apar";

@@ -40,6 +40,12 @@ namespace BaseLibS.Mol {
             ModificationType type = ModificationType.Standard) : this(name, composition, position, type,
             aas.Select(c => new ModificationSite(c)).ToArray()) { }
 
+        // A modification known by its mass alone (no composition).
+        public Modification(string name, double deltaMass, ModificationPosition position, string aas, ModificationType type) :
+            this(name, "", position, aas, type) {
+            DeltaMass = deltaMass;
+        }
+
         public string GetFormula() {
             return Composition;
         }

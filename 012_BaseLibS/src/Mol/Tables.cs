@@ -17,7 +17,7 @@ namespace BaseLibS.Mol {
         private static readonly NeutralLoss oxidationLoss = new NeutralLoss("CH4SO", "ox", "C H(4) O S");
 
         public static Modification[] ModificationList { get; private set; }
-        public static Dictionary<string, Modification> Modifications { get; private set; }
+        public static ModificationTable Modifications { get; private set; }
         public static Dictionary<string, Modification> IsobaricLabelModifications { get; private set; }
         public static Dictionary<string, Enzyme> Enzymes { get; private set; }
         public static Dictionary<string, CrossLinker> CrossLinkers { get; private set; }
@@ -40,7 +40,7 @@ namespace BaseLibS.Mol {
             CrossLinker[] crossLinkers = SearchTableFiles.Read(SearchTableFiles.crosslinks)
                 ?.Select(SearchTableFiles.ToCrossLinker).ToArray() ?? CreateCrossLinkers();
             ModificationList = mods;
-            Modifications = ByName(mods, m => m.Name);
+            Modifications = new ModificationTable(ByName(mods, m => m.Name));
             IsobaricLabelModifications = ByName(mods.Where(m => m.ModificationType == ModificationType.IsobaricLabel),
                 m => m.Name);
             Enzymes = ByName(enzymes, e => e.Name);
@@ -317,6 +317,40 @@ namespace BaseLibS.Mol {
                 return fastaFiles == null ? new string[0] : fastaFiles.Select(f =>
                     identifierParseRules.TryGetValue(f, out string r) ? r : FastaFileInfo.defaultIdentifierParseRule).ToArray();
             }
+        }
+    }
+
+    // The modifications by name. A NeuCode group's label of one mass group, "Mass:aa:mass:index"
+    // (GroupParams.GetLabels), is a label of that mass on that residue outside the table; its
+    // index counts down from 65534 (GroupParams.GetSpecialMods).
+    public class ModificationTable : Dictionary<string, Modification> {
+        private readonly Dictionary<string, Modification> massLabels = new Dictionary<string, Modification>();
+
+        public ModificationTable(IDictionary<string, Modification> mods) : base(mods) { }
+
+        public new Modification this[string name] => TryGetValue(name, out Modification mod) ? mod : base[name];
+
+        public new bool ContainsKey(string name) => TryGetValue(name, out Modification _);
+
+        public new bool TryGetValue(string name, out Modification mod) {
+            mod = null;
+            if (name == null || base.TryGetValue(name, out mod)) {
+                return mod != null;
+            }
+            string[] w = name.Split(':');
+            if (w.Length != 4 || w[0] != "Mass" || w[1].Length != 1 || !double.TryParse(w[2], out double mass) ||
+                !ushort.TryParse(w[3], out ushort index)) {
+                return false;
+            }
+            lock (massLabels) {
+                if (!massLabels.TryGetValue(name, out mod)) {
+                    mod = new Modification(name, mass, ModificationPosition.anywhere, w[1], ModificationType.NeuCodeLabel) {
+                        Index = (ushort)(65534 - index)
+                    };
+                    massLabels.Add(name, mod);
+                }
+            }
+            return true;
         }
     }
 }
