@@ -1089,6 +1089,19 @@ namespace MaxQuantPLibS.Data
             MultiIdentifications.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                 GenericPeakListLayer, RawFileLayer, MsmsData, peptides, peptideSequences, ReQuantResult,
                 NeucodeQuantResult, proteinSet, BasePath, topIntens, cachedAndomedaForMassAnalyzer);
+            // The deuterium content estimated from the isotope pattern of each identified
+            // multiplet (IsotopeCalc) goes to the peptide of its best MS/MS scan.
+            IsotopeCalculationResult.Read();
+            for (int i = 0; i < IsotopeCalculationResult.Count; i++)
+            {
+                IsotopeCalculationResult.GetAt(i, out int msmsIndex, out double fromMass, out double fromRatio);
+                AndromedaPeptide pep = GetPeptide(RawFileLayer.GetScanNumberFromMs2Index(msmsIndex));
+                int seqInd = pep == null ? -1 : Array.BinarySearch(peptideSequences, pep.Peptide1.Sequence);
+                if (seqInd >= 0)
+                {
+                    peptides[seqInd].SetDeuteriumFraction(fromMass, fromRatio);
+                }
+            }
             IsotopeIdentifications.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                 GenericPeakListLayer, RawFileLayer, MsmsData, peptides, peptideSequences, ReQuantResult, null,
                 proteinSet, BasePath, topIntens, cachedAndomedaForMassAnalyzer);

@@ -22,6 +22,38 @@ namespace MaxQuantPLibS.Features {
             this.deutRatio = deutRatio;
         }
 
+        public int Count => msmsIndices.Length;
+
+        /// <summary>
+        /// The MS/MS index and the two estimates of row i.
+        /// </summary>
+        public void GetAt(int i, out int msmsIndex, out double fromMass, out double fromRatio) {
+            msmsIndex = msmsIndices[i];
+            fromMass = deutMass[i];
+            fromRatio = deutRatio[i];
+        }
+
+        /// <summary>
+        /// Reads what Write wrote; a missing file (no isotope calculation for the run) leaves the
+        /// results empty.
+        /// </summary>
+        public void Read() {
+            if (!File.Exists(filePath)) {
+                return;
+            }
+            using (BinaryReader reader = FileUtils.GetBinaryReader(filePath)) {
+                int n = reader.ReadInt32();
+                msmsIndices = new int[n];
+                deutMass = new double[n];
+                deutRatio = new double[n];
+                for (int i = 0; i < n; i++) {
+                    msmsIndices[i] = reader.ReadInt32();
+                    deutMass[i] = reader.ReadDouble();
+                    deutRatio[i] = reader.ReadDouble();
+                }
+            }
+        }
+
         /// <summary>
         /// Layout: row count, then per row the MS/MS index and the two estimates.
         /// </summary>

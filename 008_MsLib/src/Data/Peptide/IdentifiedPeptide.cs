@@ -94,6 +94,7 @@ namespace MsLib.Data.Peptide {
             Id = reader.ReadInt32();
             Reverse = reader.ReadBoolean();
             Contaminant = reader.ReadBoolean();
+            SetDeuteriumFraction(reader.ReadDouble(), reader.ReadDouble());
         }
 
         /// <summary>
@@ -161,6 +162,8 @@ namespace MsLib.Data.Peptide {
             writer.Write(Id);
             writer.Write(Reverse);
             writer.Write(Contaminant);
+            writer.Write(DeuteriumFractionMass);
+            writer.Write(DeuteriumFractionRatio);
         }
 
         /// <summary>
