@@ -94,5 +94,62 @@ namespace Tests.Pipeline
 			// The error rates of the matches into the second run.
 			Assert.True(File.Exists(Path.Combine(folder, "tiny1", "p0", "tiny1" + Suffix.mbrFdr)));
 		}
+
+		[Fact]
+		public void IsotopeCalculationsGiveTheDeuteriumContentOfEachPeptide()
+		{
+			// The M+1/M ratio and spacing of each peptide's MS1 pattern give its deuterium content,
+			// on the grid the calculation searches (0 to 1.03 %).
+			string txt = WorkflowRunTests.Run(folder, output, p => p.isotopeCalc = true, WorkflowRunTests.RawText());
+			string file = Path.Combine(txt, "peptides.txt");
+			string[] sequences = WorkflowRunTests.Column(file, "Sequence");
+			foreach (string column in new[] {"Deuterium frac (mass)", "Deuterium frac (ratio)"})
+			{
+				string[] values = WorkflowRunTests.Column(file, column);
+				foreach (string p in WorkflowRunTests.peptides)
+				{
+					double d = double.Parse(values[Array.IndexOf(sequences, p)], CultureInfo.InvariantCulture);
+					Assert.InRange(d, 0, 0.0104);
+				}
+			}
+		}
+
+		[Fact(Skip = "NeuCode run stops after the search: the labelled hits (label index 65534) are read (idenMulti) but reach no table")]
+		public void NeucodeChannelsResolvedAtHighResolutionReachEvidenceAndProteinGroups()
+		{
+			// The lysines of each peptide carry the two NeuCode labels 36 mDa apart, 1:3; the MS1 scans
+			// resolve the pair, the features are found on them merged at 30 mDa.
+			string[] labels = {"Lys8-NeuCode-13C6-15N2", "Lys8-NeuCode-2H8"};
+			double[] dm = labels.Select(l => Tables.Modifications[l].DeltaMass).ToArray();
+			string fasta = Path.Combine(folder, "tiny.fasta");
+			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n");
+			StandInRun.Ion[] targets = WorkflowRunTests.peptides.Select(p => StandInRun.Peptide(p.Replace("K", "K+" + dm.Average().ToString("F6", CultureInfo.InvariantCulture)))).ToArray();
+			foreach (StandInRun.Ion ion in targets.Where((t, i) => WorkflowRunTests.peptides[i].EndsWith("K")))
+			{
+				ion.Channels = new[] {Tuple.Create(dm[0] - dm.Average(), 0.25), Tuple.Create(dm[1] - dm.Average(), 0.75)};
+			}
+			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", StandInRun.Ions(targets, WorkflowRunTests.otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			{
+				w.Params.groups[0].lcmsRunType = LcmsRunTypes.neuCode;
+				w.Params.groups[0].neucodeLabels = labels;
+				w.Params.groups[0].neucodeResolution = 30;
+				w.Params.groups[0].neucodeResolutionInMda = true;
+				w.Params.groups[0].neucodeMaxPpm = 3;
+			});
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = StandInRun.Column(evidence, "Sequence");
+			foreach (string p in WorkflowRunTests.peptides.Where(p => p.EndsWith("K")))
+			{
+				int row = Array.IndexOf(sequences, p);
+				Assert.True(row >= 0, p + " is not in evidence.txt");
+				double[] channel = labels.Select(l => double.Parse(StandInRun.Column(evidence, "Neucode " + l)[row], CultureInfo.InvariantCulture)).ToArray();
+				Assert.Equal(3, channel[1] / channel[0], 1);
+			}
+			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
+			int group = Array.IndexOf(StandInRun.Column(proteinGroups, "Protein IDs"), "P0TST1");
+			double[] protein = labels.Select(l => double.Parse(StandInRun.Column(proteinGroups, "Neucode " + l)[group], CultureInfo.InvariantCulture)).ToArray();
+			Assert.Equal(3, protein[1] / protein[0], 1);
+		}
 	}
 }

@@ -38,6 +38,8 @@ namespace Tests.Pipeline
 			public double[] Residues;
 			public double Height = 1e7;
 			public bool Target = true;
+			/// <summary>Co-eluting copies in the MS1 scans (mass shift, share of the height), e.g. NeuCode channels.</summary>
+			public Tuple<double, double>[] Channels = {Tuple.Create(0.0, 1.0)};
 		}
 
 		internal static Ion Peptide(string sequence, bool heavy = false, bool target = true, double height = 1e7)
@@ -147,10 +149,13 @@ namespace Tests.Pipeline
 				for (int i = 0; i < ions.Count; i++)
 				{
 					double h = ions[i].Height * Math.Exp(-Math.Pow((rt - 10.5 - 0.25 * i) / 0.08, 2) / 2);
-					double[][] pattern = MolUtil.GetAverageIsotopePattern(ions[i].Residues.Sum() + Molecule.massWater, true);
-					for (int k = 0; h >= 1e4 && k < pattern[0].Length && k < 5; k++)
+					foreach (Tuple<double, double> c in ions[i].Channels)
 					{
-						peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * pattern[1][k]));
+						double[][] pattern = MolUtil.GetAverageIsotopePattern(ions[i].Residues.Sum() + Molecule.massWater + c.Item1, true);
+						for (int k = 0; h >= 1e4 && k < pattern[0].Length && k < 5; k++)
+						{
+							peaks.Add(Tuple.Create(pattern[0][k] / 2 + Molecule.massProton, h * c.Item2 * pattern[1][k]));
+						}
 					}
 				}
 				for (int k = 0; k < 20; k++)
