@@ -42,7 +42,7 @@ namespace Tests.Pipeline
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo",
 				StandInRun.Ions(planted.Select(p => StandInRun.Peptide(p)), WorkflowRunTests.otherProtein), true);
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.compositionPrediction = CompositionPredictionMode.Predict);
-			Assert.All(planted, p => Assert.Contains(p, StandInRun.Column(Path.Combine(txt, "evidence.txt"), "Sequence")));
+			Assert.All(planted, p => Assert.Contains(p, WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Sequence")));
 			RunLayer layer = new Run(raw).GetPosLayer();
 			PeakListLayer peaks = layer.PeakListLayer;
 			CompositionInfo predicted = peaks.CompositionInfo;
