@@ -55,6 +55,24 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void UnpairedSilacPeptidesKeepTheirIntensityInTheirLabelChannel()
+		{
+			StandInRun.Ion[] targets = {StandInRun.Peptide("YLGTNPEVASDWFR", true), StandInRun.Peptide("AVTDLFQGNESWIPK")};
+			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			{
+				w.Params.groups[0].multiplicity = 2;
+				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
+			});
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = StandInRun.Column(evidence, "Sequence");
+			double[] light = StandInRun.Column(evidence, "Intensity L").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			double[] heavy = StandInRun.Column(evidence, "Intensity H").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			int h = Array.IndexOf(sequences, "YLGTNPEVASDWFR"), l = Array.IndexOf(sequences, "AVTDLFQGNESWIPK");
+			Assert.True(heavy[h] > 0 && light[h] == 0 && light[l] > 0 && heavy[l] == 0, string.Join(" ", light.Concat(heavy)));
+		}
+
+		[Fact]
 		public void AgilentAndBafProfileRunsAreIdentifiedWithSecondPeptides()
 		{
 			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);

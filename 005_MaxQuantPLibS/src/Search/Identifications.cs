@@ -459,6 +459,7 @@ namespace MaxQuantPLibS.Search {
                     evidence.AddMsmsHit(msmsHit);
                     ip.modifiedPeptides[modCount].Evidence.Add(evidence);
                 }
+                ((same ?? evidence) as IsotopeEvidence)?.UpdateIntensities(param.Multiplicity);
                 HashSet<int> groups = new HashSet<int>();
                 foreach (int protInd in pi[0].Peptide1.ProteinIndex) {
                     if (proteinIdToGroupIndex.TryGetValue(proteinSet.GetName(protInd), out int g)) {

@@ -190,10 +190,6 @@ namespace MsLib.Data.Evidence
 			return GetBestMsmsHit()?.Sequence;
 		}
 
-		public virtual void UpdateIntensities(byte multiplicity)
-		{
-		}
-
 		public virtual void Write(BinaryWriter writer)
 		{
 			writer.Write(Id);
