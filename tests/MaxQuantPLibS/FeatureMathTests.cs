@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using BaseLibS.Mol;
 using BaseLibS.Num;
+using MaxQuantPLibS.Data.Plist;
 using MaxQuantPLibS.Features;
 using Xunit;
 
@@ -47,6 +50,17 @@ namespace Tests.MaxQuantPLibS
 			Assert.Equal(4 / Math.Pow(10, 0.3), rnorm, 10);
 			ReQuantification.GetRatioNorm(4, 1e7, out rnorm, medians, new[] {0, 1}, 3);
 			Assert.Equal(4.0, rnorm);
+		}
+
+		[Fact]
+		public void RequantifiedRatioNormalizationReportsAMissingCurvesFile()
+		{
+			// A peak list whose normalization curves were never written: the step fails (and its error
+			// is reported) rather than keeping the ratio unnormalized.
+			var peakList = new PeakListLayer(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+			var normalize = typeof(ReQuantification).GetMethod("Normalize", BindingFlags.NonPublic | BindingFlags.Static);
+			var e = Assert.Throws<TargetInvocationException>(() => normalize.Invoke(null, new object[] {peakList, 2.0, 1e6, new[] {1, 0}, 3, 1, 0}));
+			Assert.IsAssignableFrom<IOException>(e.InnerException);
 		}
 	}
 }

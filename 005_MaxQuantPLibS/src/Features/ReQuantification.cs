@@ -278,7 +278,7 @@ namespace MaxQuantPLibS.Features
 
         /// <summary>
         /// The normalization curves of the peak list exist for the pairs 1/0, 2/0 and 2/1; other
-        /// pairs (and lists without curves) keep the ratio.
+        /// pairs (and label counts without a curve) keep the ratio.
         /// </summary>
         private static double Normalize(GenericPeakListLayer peakList, double ratio, double intensity, int[] counts,
             int maxLabeledAa, int i, int j)
@@ -287,27 +287,20 @@ namespace MaxQuantPLibS.Features
             {
                 return ratio;
             }
-            try
+            double rnorm = ratio;
+            if (i == 1 && j == 0)
             {
-                double rnorm = ratio;
-                if (i == 1 && j == 0)
-                {
-                    peakList.GetRatioNorm10(ratio, intensity, out rnorm, counts, maxLabeledAa);
-                }
-                else if (i == 2 && j == 0)
-                {
-                    peakList.GetRatioNorm20(ratio, intensity, out rnorm, counts, maxLabeledAa);
-                }
-                else if (i == 2 && j == 1)
-                {
-                    peakList.GetRatioNorm21(ratio, intensity, out rnorm, counts, maxLabeledAa);
-                }
-                return rnorm;
+                peakList.GetRatioNorm10(ratio, intensity, out rnorm, counts, maxLabeledAa);
             }
-            catch (IOException)
+            else if (i == 2 && j == 0)
             {
-                return ratio;
+                peakList.GetRatioNorm20(ratio, intensity, out rnorm, counts, maxLabeledAa);
             }
+            else if (i == 2 && j == 1)
+            {
+                peakList.GetRatioNorm21(ratio, intensity, out rnorm, counts, maxLabeledAa);
+            }
+            return rnorm;
         }
 
         /// <summary>
