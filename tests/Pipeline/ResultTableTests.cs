@@ -46,6 +46,20 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void PredictedFragmentIntensitiesLimitTheMatchedPeaks()
+		{
+			string predictions = Path.Combine(folder, "predicted.txt");
+			File.WriteAllLines(predictions, new[] {"Sequence\tCharge\tFragment\tIntensity"}
+				.Concat(Enumerable.Range(3, 8).Select(i => "YLGTNPEVASDWFR\t2\ty" + i + "\t1")));
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.intensityPredictionsFile = new[] {predictions});
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] matches = StandInRun.Column(msms, "Matches").Where((m, i) => StandInRun.Column(msms, "Sequence")[i] == "YLGTNPEVASDWFR").ToArray();
+			Assert.NotEmpty(matches);
+			Assert.All(matches, m => Assert.True(m.Split(';').All(f => f.StartsWith("y")) && m.Contains("y5"), m));
+		}
+
+		[Fact]
 		public void RunWithoutIdentificationsWritesItsTables()
 		{
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);

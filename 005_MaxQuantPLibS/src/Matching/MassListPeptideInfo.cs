@@ -258,22 +258,15 @@ namespace MaxQuantPLibS.Matching {
             // Only the score and modProb are used; the remaining out values are required by the
             // signature and discarded. The mutation flag is passed only when epsilonMutationScore
             // is set, otherwise 0.
-            bool consecutive = false;
-            int ncleave = enzymeMode == EnzymeMode.Specific && enzymes != null
-                ? MsLib.Data.Peptide.DigestionUtil.GetNcleave(enzymes, independentEnzymes, pep.Peptide1.Sequence, out consecutive) : 0;
-            double score = AndromedaScorePositioning.CalcAndromedaScore(ms2Tol, inPpm, topx, cachedAndromedaScore?.TopxWindow ?? 100,
+            return AndromedaScorePositioning.CalcAndromedaScore(ipm, ms2Tol, inPpm, topx, cachedAndromedaScore,
                 pep.Peptide1.Sequence, 
                 fixedModifications, variableModificationsList, vmCount, specMasses, 
-                Array.ConvertAll(specIntensities, x => (float)x), specWeights, specLabelState, specAacounts, null,
-                specCorrelation == null ? null : Array.ConvertAll(specCorrelation, x => (float)x), charge, 
+                specIntensities, specWeights, specLabelState, specAacounts, null, specCorrelation, charge, 
                 epsilonMutationScore ? pep.IsAlwaysMutated : (byte)0,
-                out lowMassAccuracy, out bestModState, out ntt, out float _, out annot, out float[] _, out float[] _, out double[] _, out float[] _,
-                out Dictionary<ushort, float[]> modProbF, out Dictionary<ushort, float[]> _, fragType, higherCharges,
-                includeWater, includeAmmonia, dependentLosses, lmodShifts, allIonFrag, mass, ncleave, consecutive, out matchCount, false, null,
-                out float _, out float _, modMasses, conflictingMods, nTermMod, cTermMod, out etdSeriesType, out ethcdSeriesType, connected,
-                (float)connectedScore0, (float)connectedScore1, (float)connectedScore2, etdIncludeB);
-            modProb = modProbF?.ToDictionary(kv => kv.Key, kv => Array.ConvertAll(kv.Value, x => (double)x));
-            return score;
+                out lowMassAccuracy, out bestModState, out ntt, out pep2, out annot, out sequenceProb, out summedProb, out summedProbCharge, out modProb, out otherModProb, fragType, higherCharges,
+                includeWater, includeAmmonia, dependentLosses, lmodShifts, allIonFrag, mass, out matchCount, out gaussMean, 
+                out gaussStddev, modMasses, conflictingMods, nTermMod, cTermMod, out etdSeriesType, out ethcdSeriesType, connected,
+                connectedScore0, connectedScore1, connectedScore2, etdIncludeB, topIntens);
         }
 
         public void Dispose() {

@@ -57,7 +57,8 @@ namespace MsLib.Search
             bool allIonFrag, double mass, int ncleave, bool consecutiveCleave, out int nloss, bool useCorrection, Func<double, int, int, bool, double> correction, out float intensityCoverage, out float peakCoverage,
     double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod,
             out Fragment.EtdSeriesType etdType, out Fragment.EthcdSeriesType ethcdType,
-            bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool etdIncludeB)
+            bool connected, float connectedScore0, float connectedScore1, float connectedScore2, bool etdIncludeB,
+            Predict.IntensityPredictionModel modelL = null, int[] topIntens = null)
         {
             // For an invalid sequence, every output is set to empty or unknown and the score is 0,
             // without enumerating any placements.
@@ -146,12 +147,17 @@ namespace MsLib.Search
                 Fragment.EtdSeriesType etdTypeTemp;
                 Fragment.EthcdSeriesType ethcdTypeTemp;
 
-                double x = ScoreMain(specMasses, specIntensities, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence, -1,
-                    pmf, tolerance, inPpm, charge, topx, combination, fragType, higherCharges, allIonFrag, lmodShifts, includeWater, includeAmmonia, dependentLosses,
-                    out annotationTemp, out intensitiesTemp, out massDiffsTemp, out mtemp, out corrtemp, hasNeutralLosses,
-                    hasSecondNeutralLoss, null, mass, combination.CountNonlabel, ncleave, consecutiveCleave, out nlosstemp, useCorrection, correction, out lintensityCoverage, out lpeakCoverage,
-                    fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, out etdTypeTemp, out ethcdTypeTemp,
-                    specialMods, connected, connectedScore0, connectedScore1, connectedScore2, etdIncludeB, topXWindow);
+                if (!ScorePredicted(modelL, topIntens, specMasses, specIntensities, specTopx, specIsSinglyCharged, sequence, pmf, tolerance, inPpm, charge, topx,
+                    combination, fragType, hasNeutralLosses, hasSecondNeutralLoss, higherCharges, includeWater, includeAmmonia, dependentLosses, allIonFrag,
+                    fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, specialMods, mass, ncleave, consecutiveCleave, useCorrection, correction, topXWindow,
+                    out double x, out annotationTemp, out intensitiesTemp, out massDiffsTemp, out mtemp, out corrtemp, out nlosstemp, out lintensityCoverage,
+                    out lpeakCoverage, out etdTypeTemp, out ethcdTypeTemp))
+                    x = ScoreMain(specMasses, specIntensities, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, sequence, -1,
+                        pmf, tolerance, inPpm, charge, topx, combination, fragType, higherCharges, allIonFrag, lmodShifts, includeWater, includeAmmonia, dependentLosses,
+                        out annotationTemp, out intensitiesTemp, out massDiffsTemp, out mtemp, out corrtemp, hasNeutralLosses,
+                        hasSecondNeutralLoss, null, mass, combination.CountNonlabel, ncleave, consecutiveCleave, out nlosstemp, useCorrection, correction, out lintensityCoverage, out lpeakCoverage,
+                        fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, out etdTypeTemp, out ethcdTypeTemp,
+                        specialMods, connected, connectedScore0, connectedScore1, connectedScore2, etdIncludeB, topXWindow);
                 var v = combination.Modifications;
                 // Maps each score onto a linear likelihood-like weight of 10^((x-100)/10). For
                 // example, x = 100 gives 1 and x = 110 gives 10. The 100 offset keeps typical

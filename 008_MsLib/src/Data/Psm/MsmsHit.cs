@@ -215,9 +215,10 @@ namespace MsLib.Data.Psm
 		/// and the true modifications of the best, DeltaScore to the best candidate of another
 		/// sequence, the matched peaks, localization probabilities and score differences per
 		/// modification type, coverages and the series type. topx peaks are kept per window of
-		/// cachedScore.TopxWindow; enzymes give the missed cleavages of specific digestion.
-		/// modelL and topIntens are accepted for the intensity-prediction variant of the score
-		/// and are not used by this scorer.
+		/// cachedScore.TopxWindow; enzymes give the missed cleavages of specific digestion. Where
+		/// modelL predicts the fragment intensities of a candidate, only the fragments predicted to
+		/// be seen are matched (those of charges outside topIntens, the model's fragment charges,
+		/// all).
 		/// </summary>
 		public void CalcAndromedaScore(IntensityPredictionModel modelL, double tolerance, bool inPpm, int topx,
 			ICachedAndromedaScore cachedScore, string[] fixedModifications, double[] specMasses, double[] specIntensities,
@@ -260,7 +261,7 @@ namespace MsLib.Data.Psm
 					dependentLosses, null, false, candidate.Mass, ncleave, consecutive, out int nloss, false, null,
 					out float intensityCoverage, out float peakCoverage, conflictingMasses, conflictingAas, nterm, cterm,
 					out EtdSeriesType etdType, out EthcdSeriesType _, connected, (float) connectedScore0,
-					(float) connectedScore1, (float) connectedScore2, etdIncludeB);
+					(float) connectedScore1, (float) connectedScore2, etdIncludeB, modelL, topIntens);
 				scored.Add(new Tuple<double, AndromedaPeptide, PeptideModificationState>(score, candidate, mods));
 				if (score <= bestScore)
 				{
