@@ -46,12 +46,44 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void PredictedFragmentIntensitiesLimitTheMatchedPeaks()
+		{
+			string predictions = Path.Combine(folder, "predicted.txt");
+			File.WriteAllLines(predictions, new[] {"Sequence\tCharge\tFragment\tIntensity"}
+				.Concat(Enumerable.Range(3, 8).Select(i => "YLGTNPEVASDWFR\t2\ty" + i + "\t1")));
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.intensityPredictionsFile = new[] {predictions});
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] matches = StandInRun.Column(msms, "Matches").Where((m, i) => StandInRun.Column(msms, "Sequence")[i] == "YLGTNPEVASDWFR").ToArray();
+			Assert.NotEmpty(matches);
+			Assert.All(matches, m => Assert.True(m.Split(';').All(f => f.StartsWith("y")) && m.Contains("y5"), m));
+		}
+
+		[Fact]
 		public void RunWithoutIdentificationsWritesItsTables()
 		{
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
 			File.WriteAllText(fasta, ">sp|P0TST9|TST9_TEST Unrelated\nMWKQSTGGLHPVNNEFIQCTRAAAWDEYSGLPNHMK\n");
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
 			Assert.True(File.Exists(Path.Combine(txt, "msScans.txt")));
+		}
+
+		[Fact]
+		public void UnpairedSilacPeptidesKeepTheirIntensityInTheirLabelChannel()
+		{
+			StandInRun.Ion[] targets = {StandInRun.Peptide("YLGTNPEVASDWFR", true), StandInRun.Peptide("AVTDLFQGNESWIPK")};
+			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			{
+				w.Params.groups[0].multiplicity = 2;
+				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
+			});
+			string evidence = Path.Combine(txt, "evidence.txt");
+			string[] sequences = StandInRun.Column(evidence, "Sequence");
+			double[] light = StandInRun.Column(evidence, "Intensity L").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			double[] heavy = StandInRun.Column(evidence, "Intensity H").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			int h = Array.IndexOf(sequences, "YLGTNPEVASDWFR"), l = Array.IndexOf(sequences, "AVTDLFQGNESWIPK");
+			Assert.True(heavy[h] > 0 && light[h] == 0 && light[l] > 0 && heavy[l] == 0, string.Join(" ", light.Concat(heavy)));
 		}
 
 		[Fact]
