@@ -54,7 +54,7 @@ namespace Tests.Pipeline
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.intensityPredictionsFile = new[] {predictions});
 			string msms = Path.Combine(txt, "msms.txt");
-			string[] matches = StandInRun.Column(msms, "Matches").Where((m, i) => StandInRun.Column(msms, "Sequence")[i] == "YLGTNPEVASDWFR").ToArray();
+			string[] matches = WorkflowRunTests.Column(msms, "Matches").Where((m, i) => WorkflowRunTests.Column(msms, "Sequence")[i] == "YLGTNPEVASDWFR").ToArray();
 			Assert.NotEmpty(matches);
 			Assert.All(matches, m => Assert.True(m.Split(';').All(f => f.StartsWith("y")) && m.Contains("y5"), m));
 		}
@@ -79,9 +79,9 @@ namespace Tests.Pipeline
 				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
 			});
 			string evidence = Path.Combine(txt, "evidence.txt");
-			string[] sequences = StandInRun.Column(evidence, "Sequence");
-			double[] light = StandInRun.Column(evidence, "Intensity L").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-			double[] heavy = StandInRun.Column(evidence, "Intensity H").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
+			double[] light = WorkflowRunTests.Column(evidence, "Intensity L").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			double[] heavy = WorkflowRunTests.Column(evidence, "Intensity H").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
 			int h = Array.IndexOf(sequences, "YLGTNPEVASDWFR"), l = Array.IndexOf(sequences, "AVTDLFQGNESWIPK");
 			Assert.True(heavy[h] > 0 && light[h] == 0 && light[l] > 0 && heavy[l] == 0, string.Join(" ", light.Concat(heavy)));
 		}
