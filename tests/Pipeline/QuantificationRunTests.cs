@@ -162,15 +162,17 @@ namespace Tests.Pipeline
 			}
 		}
 
-		[Fact(Skip = "NeuCode run stops after the search: the labelled hits (label index 65534) are read (idenMulti) but reach no table")]
+		[Fact]
 		public void NeucodeChannelsResolvedAtHighResolutionReachEvidenceAndProteinGroups()
 		{
 			// The lysines of each peptide carry the two NeuCode labels 36 mDa apart, 1:3; the MS1 scans
-			// resolve the pair, the features are found on them merged at 30 mDa.
+			// resolve the pair, the features are found on them merged at 30 mDa. The second protein's
+			// peptides (the decoy ions) give the target-decoy statistics.
 			string[] labels = {"Lys8-NeuCode-13C6-15N2", "Lys8-NeuCode-2H8"};
 			double[] dm = labels.Select(l => Tables.Modifications[l].DeltaMass).ToArray();
 			string fasta = Path.Combine(folder, "tiny.fasta");
-			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n");
+			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n" +
+				">sp|P0TST2|TST2_HUMAN Test protein two\n" + WorkflowRunTests.otherProtein + "\n");
 			StandInRun.Ion[] targets = WorkflowRunTests.peptides.Select(p => StandInRun.Peptide(p.Replace("K", "K+" + dm.Average().ToString("F6", CultureInfo.InvariantCulture)))).ToArray();
 			foreach (StandInRun.Ion ion in targets.Where((t, i) => WorkflowRunTests.peptides[i].EndsWith("K")))
 			{

@@ -182,7 +182,7 @@ namespace MsLib.Search
 		public double GetSecondDimension() => Math.Log(Peptide1.Sequence.Length + (Peptide2?.Sequence.Length ?? 0));
 
 		/// <summary>
-		/// True when every modification is a known one placed where it may sit: residue
+		/// True when every modification of the table is placed where it may sit: residue
 		/// modifications on a residue of their sites, terminal ones at the terminus.
 		/// </summary>
 		public bool ValidModifications() => ValidModifications(Peptide1) && (Peptide2 == null || ValidModifications(Peptide2));
@@ -199,7 +199,8 @@ namespace MsLib.Search
 				}
 				if (m >= Tables.ModificationList.Length)
 				{
-					return false;
+					// A label past the table (a NeuCode group's mass label, GroupParams.GetSpecialMods).
+					continue;
 				}
 				Modification mod = Tables.ModificationList[m];
 				if (!mod.HasAa(p.Sequence[i]) ||

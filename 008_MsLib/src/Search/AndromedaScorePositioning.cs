@@ -213,7 +213,7 @@ namespace MsLib.Search
             modScoreDiffs = new Dictionary<ushort, float[]>();
             foreach (var mod in modMass)
             {
-                var m1 = Tables.ModificationList[mod];
+                var m1 = specialMods.ContainsKey(mod) ? specialMods[mod] : new Modification2(Tables.ModificationList[mod]);
                 modScoreDiffs.Add(mod, new float[mods.Length]);
                 // The loop runs over the sequence length, while the arrays were sized from the
                 // modification array. The two match because the state is built with

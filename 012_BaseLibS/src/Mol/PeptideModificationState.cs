@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace BaseLibS.Mol {
     // The modifications of one peptide: one entry per residue plus the two termini. Entries are
-    // indices into Tables.ModificationList; ushort.MaxValue means unmodified.
+    // indices into Tables.ModificationList (or labels past it); ushort.MaxValue means unmodified.
     public class PeptideModificationState : IEquatable<PeptideModificationState> {
         public const ushort unmodified = ushort.MaxValue;
         public ushort[] Modifications { get; private set; }
@@ -69,7 +69,7 @@ namespace BaseLibS.Mol {
         // Number of modified positions, termini included.
         public int Count => All().Count();
 
-        public int CountNonlabel => All().Count(m => m >= Tables.ModificationList.Length || !Tables.ModificationList[m].IsLabel);
+        public int CountNonlabel => All().Count(m => !IsLabel(m));
 
         public double GetDeltaMass() {
             double m = 0;
@@ -115,7 +115,7 @@ namespace BaseLibS.Mol {
             PeptideModificationState result = Clone();
             for (int i = 0; i < result.Modifications.Length; i++) {
                 ushort m = result.Modifications[i];
-                if (!Keep(m) || (sequence != null && i < sequence.Length &&
+                if (!Keep(m) || (sequence != null && i < sequence.Length && m < Tables.ModificationList.Length &&
                                  Tables.ModificationList[m].IsInternal && !ActsOn(Tables.ModificationList[m], sequence[i]))) {
                     result.Modifications[i] = unmodified;
                 }
@@ -150,8 +150,9 @@ namespace BaseLibS.Mol {
                    Str(CTermModification);
         }
 
+        // Indices past the table are the NeuCode groups' mass labels (GroupParams.GetSpecialMods).
         private static bool IsLabel(ushort m) {
-            return m != unmodified && m < Tables.ModificationList.Length && Tables.ModificationList[m].IsLabel;
+            return m != unmodified && (m >= Tables.ModificationList.Length || Tables.ModificationList[m].IsLabel);
         }
 
         // The residue modifications in reverse order (for the reversed sequence); the termini stay.
