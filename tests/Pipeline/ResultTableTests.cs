@@ -69,21 +69,29 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
-		public void UnpairedSilacPeptidesKeepTheirIntensityInTheirLabelChannel()
+		public void SilacPairsCarryTheirRatioAndUnpairedPeptidesTheirLabelChannel()
 		{
-			StandInRun.Ion[] targets = {StandInRun.Peptide("YLGTNPEVASDWFR", true), StandInRun.Peptide("AVTDLFQGNESWIPK")};
+			// Two light + heavy pairs (Lys8, Arg10), H/L = 0.5, and two unpaired peptides; no decoy forms a pair.
+			StandInRun.Ion[] targets = {StandInRun.Peptide("YLGTNPEVASDWFR", true), StandInRun.Peptide("AVTDLFQGNESWIPK"),
+				StandInRun.Peptide("MADLSGEFTVPQHK"), StandInRun.Peptide("GHVSEMLPTAYNDR")};
+			targets[2].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(8.014199, 0.5)};
+			targets[3].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(10.008269, 0.5)};
 			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
 			{
 				w.Params.groups[0].multiplicity = 2;
+				w.Params.groups[0].maxLabeledAa = 3; // the panel's default for multiplicity 2
 				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
 			});
 			string evidence = Path.Combine(txt, "evidence.txt");
-			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
-			double[] light = WorkflowRunTests.Column(evidence, "Intensity L").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-			double[] heavy = WorkflowRunTests.Column(evidence, "Intensity H").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-			int h = Array.IndexOf(sequences, "YLGTNPEVASDWFR"), l = Array.IndexOf(sequences, "AVTDLFQGNESWIPK");
-			Assert.True(heavy[h] > 0 && light[h] == 0 && light[l] > 0 && heavy[l] == 0, string.Join(" ", light.Concat(heavy)));
+			double Value(string file, string column, string key, string row) => double.Parse(WorkflowRunTests.Column(file, column)
+				[Array.IndexOf(WorkflowRunTests.Column(file, key), row)], CultureInfo.InvariantCulture);
+			double[] unpaired = {Value(evidence, "Intensity H", "Sequence", "YLGTNPEVASDWFR"), Value(evidence, "Intensity L", "Sequence", "YLGTNPEVASDWFR"),
+				Value(evidence, "Intensity L", "Sequence", "AVTDLFQGNESWIPK"), Value(evidence, "Intensity H", "Sequence", "AVTDLFQGNESWIPK")};
+			Assert.True(unpaired[0] > 0 && unpaired[1] == 0 && unpaired[2] > 0 && unpaired[3] == 0, string.Join(" ", unpaired));
+			Assert.Equal(0.5, Value(evidence, "Ratio H/L", "Sequence", "MADLSGEFTVPQHK"), 1);
+			Assert.Equal(0.5, Value(evidence, "Ratio H/L", "Sequence", "GHVSEMLPTAYNDR"), 1);
+			Assert.Equal(0.5, Value(Path.Combine(txt, "proteinGroups.txt"), "Ratio H/L", "Protein IDs", "Q9WBT1"), 1);
 		}
 
 		[Fact]
