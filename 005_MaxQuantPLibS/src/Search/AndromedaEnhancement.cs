@@ -321,9 +321,8 @@ namespace MaxQuantPLibS.Search
 
         /// <summary>
         /// Replaces each hit's PEP with the value of the fitted 2D model at the hit's score, or its
-        /// delta score, and the log of its peptide length; a model without decoy or target hits
-        /// (not valid, e.g. SILAC pairs with no decoy pairs) gives 1. Each key must have been seen
-        /// while collecting data, otherwise the dictionary lookup throws.
+        /// delta score, and the log of its peptide length. Each key must have been seen while
+        /// collecting data, otherwise the dictionary lookup throws.
         /// </summary>
         private static void SetPep(MsLib.Raw.RawFileLayer rfl, Identifications identifications,
             IDictionary<Ms2Key, BaseLibS.Num.BayesianInversion2D> inversions, bool useDeltaScore, bool isTims)
@@ -350,7 +349,7 @@ namespace MaxQuantPLibS.Search
                 var inv = inversions[ms2key];
                 // The second coordinate is the log of the sequence length, the same transform used
                 // when the data was collected. Change both places together.
-                pep.Pep = !inv.IsValid() ? 1 : inv.GetValue(useDeltaScore ? identifications.GetDeltaScore(i) : pep.Score,
+                pep.Pep = inv.GetValue(useDeltaScore ? identifications.GetDeltaScore(i) : pep.Score,
                     Math.Log(pep.Peptide1.Sequence.Length));
             }
             identifications.Write();

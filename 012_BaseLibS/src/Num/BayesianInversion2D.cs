@@ -126,8 +126,12 @@ namespace BaseLibS.Num {
         private double GridY(int j) => minY + (maxY - minY) * j / (gridSize - 1);
 
         /// <summary>The posterior error probability at (x, y), by bilinear interpolation on the grid; outside
-        /// the range of the data the nearest border value.</summary>
+        /// the range of the data the nearest border value; 1 for a model without target or decoy data
+        /// (not valid).</summary>
         public double GetValue(double x, double y) {
+            if (!valid) {
+                return 1;
+            }
             double fx = Math.Max(0, Math.Min(gridSize - 1, (x - minX) / (maxX - minX) * (gridSize - 1)));
             double fy = Math.Max(0, Math.Min(gridSize - 1, (y - minY) / (maxY - minY) * (gridSize - 1)));
             if (double.IsNaN(fx) || double.IsNaN(fy)) {
