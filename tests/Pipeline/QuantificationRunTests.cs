@@ -39,7 +39,8 @@ namespace Tests.Pipeline
 			// reporter ions with intensities 1:2:...:6.
 			string[] channels = {"126", "127", "128", "129", "130", "131"};
 			string[] labels = channels.SelectMany(c => new[] {"TMT6plex-Nter" + c, "TMT6plex-Lys" + c}).ToArray();
-			double[] mz = channels.Select(c => Tables.Modifications["TMT6plex-Lys" + c].Sites[0].diagnostic_collection[0].Mass + Molecule.massProton).ToArray();
+			// The reporter ions at their true m/z.
+			double[] mz = {126.127726, 127.124761, 128.134436, 129.131471, 130.141145, 131.138180};
 			double[] intensity = mz.Select((m, i) => 1e4 * (i + 1)).ToArray();
 			string raw = WorkflowRunTests.RawText(Tables.ToModifications(labels.Take(2)), new[] {mz, intensity});
 			string txt = WorkflowRunTests.Run(folder, output, p =>
@@ -51,6 +52,10 @@ namespace Tests.Pipeline
 			string evidence = Path.Combine(txt, "evidence.txt");
 			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");
 			string[] msmsCounts = WorkflowRunTests.Column(evidence, "MS/MS count");
+			string[] massErrors = WorkflowRunTests.Column(evidence, "Mass error [ppm]");
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] msmsSequences = WorkflowRunTests.Column(msms, "Sequence");
+			string[] matches = WorkflowRunTests.Column(msms, "Number of Matches");
 			string proteinGroups = Path.Combine(txt, "proteinGroups.txt");
 			int group = Array.IndexOf(WorkflowRunTests.Column(proteinGroups, "Protein IDs"), "P0TST1");
 			double scans = 0;
@@ -59,6 +64,10 @@ namespace Tests.Pipeline
 				int row = Array.IndexOf(sequences, p);
 				Assert.True(row >= 0, p + " is not in evidence.txt");
 				scans += double.Parse(msmsCounts[row], CultureInfo.InvariantCulture);
+				// The precursor with its labels, and each of its planted b (from b2) and y ions matched
+				// with the labels the search used.
+				Assert.InRange(double.Parse(massErrors[row], CultureInfo.InvariantCulture), -5, 5);
+				Assert.All(msmsSequences.Select((q, i) => q == p ? matches[i] : null).Where(m => m != null), m => Assert.Equal(2 * p.Length - 3, int.Parse(m)));
 				for (int i = 0; i < channels.Length; i++)
 				{
 					double reporter = double.Parse(WorkflowRunTests.Column(evidence, "Reporter intensity " + i)[row], CultureInfo.InvariantCulture);

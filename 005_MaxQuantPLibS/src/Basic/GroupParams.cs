@@ -1525,6 +1525,15 @@ namespace MaxQuantPLibS.Basic
         }
 
         /// <summary>
+        /// The fixed modifications the search uses: in reporter-ion runs with the lightest isobaric
+        /// labels added.
+        /// </summary>
+        public string[] GetSearchFixedModifications()
+        {
+            return IsReporterIon() ? ArrayUtils.Concat(fixedModifications, Modification.ToStrings(GetLightestReporterMods())) : fixedModifications;
+        }
+
+        /// <summary>
         /// True if any residue that carries a label can also take a variable or multi-modification.
         /// </summary>
         public bool LabelsAndVarModsOverlap() 

@@ -398,10 +398,10 @@ namespace MaxQuantPLibS.Table
 
                 var c = evidence.Charge;
                 row["Charge"] = c;
-                // The peptide mass is the monoisotopic mass of the sequence with the raw file's
-                // group fixed modifications, plus the mass shift of the variable modifications on
-                // this modified peptide.
-                var mass = AminoAcids.CalcMonoisotopicMass(peptide.Sequence, groupParams.fixedModifications) + modPep.DeltaMass;
+                // The peptide mass is the monoisotopic mass of the sequence with the fixed
+                // modifications the raw file's group was searched with (isobaric labels included),
+                // plus the mass shift of the variable modifications on this modified peptide.
+                var mass = AminoAcids.CalcMonoisotopicMass(peptide.Sequence, groupParams.GetSearchFixedModifications()) + modPep.DeltaMass;
                 // Neutral mass to m/z by adding one proton mass per charge. Example: a mass of
                 // 1000.0 at charge 2 gives 500.0 plus one proton mass. A zero charge would divide
                 // by zero.

@@ -310,7 +310,7 @@ namespace MaxQuantPLibS.Table {
                     precursorMz = ms2Info.Mz;
                 }
                 
-                var seqMods = groupParams.fixedModifications;
+                var seqMods = groupParams.GetSearchFixedModifications();
                 // Theoretical neutral mass: the sequence with fixed modifications plus the
                 // variable-modification delta. The label shift is added below if a labeling state
                 // is known.

@@ -118,9 +118,10 @@ namespace MsLib.Fragment
 					m[i] += ModMass(fixedMods != null && i < fixedMods.Length ? fixedMods.GetModificationAt(i) : PeptideModificationState.unmodified, specialMods);
 				}
 			}
-			ntermDelta = (fixedNtermMod?.DeltaMass ?? 0) + ModMass(fixedMods?.NTermModification ?? PeptideModificationState.unmodified, specialMods) +
+			// A terminal fixed modification given on its own stands for the one that fixedMods holds.
+			ntermDelta = (fixedNtermMod?.DeltaMass ?? ModMass(fixedMods?.NTermModification ?? PeptideModificationState.unmodified, specialMods)) +
 				ModMass(varMods?.NTermModification ?? PeptideModificationState.unmodified, specialMods);
-			ctermDelta = (fixedCtermMod?.DeltaMass ?? 0) + ModMass(fixedMods?.CTermModification ?? PeptideModificationState.unmodified, specialMods) +
+			ctermDelta = (fixedCtermMod?.DeltaMass ?? ModMass(fixedMods?.CTermModification ?? PeptideModificationState.unmodified, specialMods)) +
 				ModMass(varMods?.CTermModification ?? PeptideModificationState.unmodified, specialMods);
 			return m;
 		}
@@ -495,9 +496,10 @@ namespace MsLib.Fragment
 					}
 					foreach (DiagnosticPeak peak in site.diagnostic_collection)
 					{
-						if (!m.Contains(peak.Mass))
+						double mz = peak.Mass + Molecule.massProton;
+						if (!m.Contains(mz))
 						{
-							m.Add(peak.Mass);
+							m.Add(mz);
 							a.Add(new DiagnosticPeakAnnotation(peak.ShortName ?? peak.Name, mod, sequence[i]));
 						}
 					}

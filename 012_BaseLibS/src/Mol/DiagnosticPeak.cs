@@ -1,6 +1,6 @@
 namespace BaseLibS.Mol {
     // A fragment ion that indicates a modification (an immonium or reporter ion). Mass is the
-    // m/z of the singly protonated ion, i.e. the neutral composition mass plus a proton.
+    // neutral mass of the composition; the singly protonated ion is one proton heavier.
     public class DiagnosticPeak {
         public string Name { get; }
         public string ShortName { get; }
@@ -11,7 +11,7 @@ namespace BaseLibS.Mol {
             Name = name;
             ShortName = shortName;
             Composition = composition;
-            Mass = ChemElements.GetMassFromComposition(composition) + Molecule.massProton;
+            Mass = ChemElements.GetMassFromComposition(composition);
         }
     }
 }
