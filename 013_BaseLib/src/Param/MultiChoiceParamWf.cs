@@ -6,7 +6,8 @@ using BaseLibS.Param;
 
 namespace BaseLib.Param {
     /// <summary>
-    /// A list of check boxes, one per choice.
+    /// A list of check boxes, one per choice. Its context menu offers the named presets, each of
+    /// which checks its items (and only those).
     /// </summary>
     [Serializable]
     public class MultiChoiceParamWf : MultiChoiceParam {
@@ -39,6 +40,16 @@ namespace BaseLib.Param {
             control = new CheckedListBox {CheckOnClick = true, IntegralHeight = false};
             control.Items.AddRange(Values.Cast<object>().ToArray());
             UpdateControlFromValue();
+            if (DefaultSelectorNames.Count > 0) {
+                ContextMenuStrip menu = new ContextMenuStrip();
+                foreach (string name in DefaultSelectorNames) {
+                    menu.Items.Add(name, null, (sender, args) => {
+                        SelectDefault(name);
+                        UpdateControlFromValue();
+                    });
+                }
+                control.ContextMenuStrip = menu;
+            }
             return control;
         }
     }
