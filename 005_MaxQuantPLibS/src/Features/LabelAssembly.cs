@@ -772,9 +772,9 @@ namespace MaxQuantPLibS.Features {
         /// multiplet indices, the ratios of the states (pairs i &gt; j: state i over state j) and
         /// their normalisation: for each label pair and each combination of labelled residue
         /// counts (key ReQuantification.GetMedianKey(counts, maxLabeledAa + 1)) the running
-        /// median of the log10 ratio over log10 intensity (getIntensity, 20 bins of equal size)
-        /// is the ratio that counts as 1; these medians are handed to the setters (pairs 1/0,
-        /// 2/0, 2/1).
+        /// median of the log10 ratio over log10 intensity (getIntensity, at most 20 bins of equal
+        /// size, each of at least 10 pairs) is the ratio that counts as 1; these medians are handed
+        /// to the setters (pairs 1/0, 2/0, 2/1).
         /// </summary>
         public static void CalcMultipletProperties2(int count, Func<int, Multiplet> getMultiplet,
             Func<int, double> getIntensity, Func<int, IsotopeCluster> getIsotopeCluster,
@@ -842,13 +842,14 @@ namespace MaxQuantPLibS.Features {
         }
 
         /// <summary>
-        /// Median of y in nbins bins of (nearly) equal count along x, as a linear function of the
-        /// bins' median x (constant for a single bin).
+        /// Median of y in at most nbins bins of (nearly) equal count along x, each of at least 10
+        /// points (a single bin of all points when there are fewer than 20), as a linear function
+        /// of the bins' median x (constant for a single bin).
         /// </summary>
         public static LinearInterpolator RunningMedian(IList<double> x, IList<double> y, int nbins) {
             int n = x.Count;
             int[] o = x.Order();
-            nbins = Math.Max(1, Math.Min(nbins, n));
+            nbins = Math.Max(1, Math.Min(nbins, n / 10));
             List<double> bx = new List<double>();
             List<double> by = new List<double>();
             for (int b = 0; b < nbins; b++) {
