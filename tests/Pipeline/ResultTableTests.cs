@@ -95,6 +95,34 @@ namespace Tests.Pipeline
 		}
 
 		[Fact]
+		public void SilacRatiosOfASmallRunAreNormalizedByTheMedianOfItsPairs()
+		{
+			// Two lysine pairs of Q9WBT1 at H/L 0.5 and two of Q9WBT3 at H/L 2.0: the median of the run's ratios is 1.
+			File.AppendAllText(fasta, ">sp|Q9WBT3|WBT3_TEST Workbench test protein three\nSPLWQNFDHYGTEAVKDLGEYTPSFANWQHVKGR\n");
+			string[] sequences = {"MADLSGEFTVPQHK", "SPLWQNFDHYGTEAVK", "AVTDLFQGNESWIPK", "DLGEYTPSFANWQHVK"};
+			StandInRun.Ion[] targets = sequences.Select(s => StandInRun.Peptide(s)).ToArray();
+			for (int i = 0; i < targets.Length; i++)
+			{
+				targets[i].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(8.014199, i % 2 == 0 ? 0.5 : 2.0)};
+			}
+			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
+			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			{
+				w.Params.groups[0].multiplicity = 2;
+				w.Params.groups[0].maxLabeledAa = 3;
+				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
+			});
+			double Value(string file, string key, string row) => double.Parse(WorkflowRunTests.Column(file, "Ratio H/L normalized")
+				[Array.IndexOf(WorkflowRunTests.Column(file, key), row)], CultureInfo.InvariantCulture);
+			for (int i = 0; i < targets.Length; i++)
+			{
+				Assert.Equal(i % 2 == 0 ? 0.5 : 2.0, Value(Path.Combine(txt, "evidence.txt"), "Sequence", sequences[i]), 1);
+			}
+			Assert.Equal(0.5, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT1"), 1);
+			Assert.Equal(2.0, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT3"), 1);
+		}
+
+		[Fact]
 		public void AgilentAndBafProfileRunsAreIdentifiedWithSecondPeptides()
 		{
 			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);
