@@ -97,13 +97,14 @@ namespace Tests.Pipeline
 		[Fact]
 		public void SilacRatiosOfASmallRunAreNormalizedByTheMedianOfItsPairs()
 		{
-			// Two lysine pairs of Q9WBT1 at H/L 0.5 and two of Q9WBT3 at H/L 2.0: the median of the run's ratios is 1.
-			File.AppendAllText(fasta, ">sp|Q9WBT3|WBT3_TEST Workbench test protein three\nSPLWQNFDHYGTEAVKDLGEYTPSFANWQHVKGR\n");
-			string[] sequences = {"MADLSGEFTVPQHK", "SPLWQNFDHYGTEAVK", "AVTDLFQGNESWIPK", "DLGEYTPSFANWQHVK"};
+			// Q9WBT1's lysine and arginine pairs at H/L 0.5, two lysine pairs of Q9WBT3 at 2.0: the run's median
+			// ratio is 0.5.
+			File.AppendAllText(fasta, ">sp|Q9WBT3|WBT3_TEST Workbench test protein three\nSPLWQNFDHYGTEAVKELVNPAGFQDSIYTKGR\n");
+			string[] sequences = {"MADLSGEFTVPQHK", "GHVSEMLPTAYNDR", "AVTDLFQGNESWIPK", "SPLWQNFDHYGTEAVK", "ELVNPAGFQDSIYTK"};
 			StandInRun.Ion[] targets = sequences.Select(s => StandInRun.Peptide(s)).ToArray();
 			for (int i = 0; i < targets.Length; i++)
 			{
-				targets[i].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(8.014199, i % 2 == 0 ? 0.5 : 2.0)};
+				targets[i].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(i == 1 ? 10.008269 : 8.014199, i < 3 ? 0.5 : 2.0)};
 			}
 			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
 			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
@@ -116,10 +117,10 @@ namespace Tests.Pipeline
 				[Array.IndexOf(WorkflowRunTests.Column(file, key), row)], CultureInfo.InvariantCulture);
 			for (int i = 0; i < targets.Length; i++)
 			{
-				Assert.Equal(i % 2 == 0 ? 0.5 : 2.0, Value(Path.Combine(txt, "evidence.txt"), "Sequence", sequences[i]), 1);
+				Assert.Equal(i < 3 ? 1.0 : 4.0, Value(Path.Combine(txt, "evidence.txt"), "Sequence", sequences[i]), 1);
 			}
-			Assert.Equal(0.5, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT1"), 1);
-			Assert.Equal(2.0, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT3"), 1);
+			Assert.Equal(1.0, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT1"), 1);
+			Assert.Equal(4.0, Value(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs", "Q9WBT3"), 1);
 		}
 
 		[Fact]

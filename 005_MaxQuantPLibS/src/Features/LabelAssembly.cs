@@ -773,8 +773,9 @@ namespace MaxQuantPLibS.Features {
         /// their normalisation: for each label pair and each combination of labelled residue
         /// counts (key ReQuantification.GetMedianKey(counts, maxLabeledAa + 1)) the running
         /// median of the log10 ratio over log10 intensity (getIntensity, at most 20 bins of equal
-        /// size, each of at least 10 pairs) is the ratio that counts as 1; these medians are handed
-        /// to the setters (pairs 1/0, 2/0, 2/1).
+        /// size, each of at least 10 pairs; counts with fewer pairs take the curve of all the run's
+        /// pairs) is the ratio that counts as 1; these medians are handed to the setters (pairs
+        /// 1/0, 2/0, 2/1).
         /// </summary>
         public static void CalcMultipletProperties2(int count, Func<int, Multiplet> getMultiplet,
             Func<int, double> getIntensity, Func<int, IsotopeCluster> getIsotopeCluster,
@@ -813,18 +814,22 @@ namespace MaxQuantPLibS.Features {
                     continue;
                 }
                 int pairIndex = Multiplet.PairIndex(statePairs[p][0], statePairs[p][1]);
-                foreach (int key in keys.Distinct()) {
+                LinearInterpolator run = null;
+                foreach (int key in keys.Distinct().Prepend(-1)) {
                     List<double> x = new List<double>();
                     List<double> y = new List<double>();
                     for (int i = 0; i < count; i++) {
                         float r = getMultiplet(i).Ratios[pairIndex];
-                        if (keys[i] == key && r > 0 && !float.IsNaN(r) && !float.IsInfinity(r)) {
+                        if ((key < 0 || keys[i] == key) && r > 0 && !float.IsNaN(r) && !float.IsInfinity(r)) {
                             x.Add(logIntens[i]);
                             y.Add(Math.Log10(r));
                         }
                     }
-                    if (x.Count > 0) {
-                        medians[p].Add(key, RunningMedian(x, y, 20));
+                    // Key -1 is all pairs of the run: the curve of counts with fewer pairs than a bin holds.
+                    if (key < 0) {
+                        run = x.Count > 0 ? RunningMedian(x, y, 20) : null;
+                    } else if (x.Count > 0) {
+                        medians[p].Add(key, x.Count >= minPairsPerBin ? RunningMedian(x, y, 20) : run);
                     }
                 }
                 for (int i = 0; i < count; i++) {
@@ -841,6 +846,8 @@ namespace MaxQuantPLibS.Features {
             writeQuartiles();
         }
 
+        private const int minPairsPerBin = 10;
+
         /// <summary>
         /// Median of y in at most nbins bins of (nearly) equal count along x, each of at least 10
         /// points (a single bin of all points when there are fewer than 20), as a linear function
@@ -849,7 +856,7 @@ namespace MaxQuantPLibS.Features {
         public static LinearInterpolator RunningMedian(IList<double> x, IList<double> y, int nbins) {
             int n = x.Count;
             int[] o = x.Order();
-            nbins = Math.Max(1, Math.Min(nbins, n / 10));
+            nbins = Math.Max(1, Math.Min(nbins, n / minPairsPerBin));
             List<double> bx = new List<double>();
             List<double> by = new List<double>();
             for (int b = 0; b < nbins; b++) {
