@@ -177,7 +177,7 @@ namespace Tests.Pipeline
 			// The lysines of each peptide carry the two NeuCode labels 36 mDa apart, 1:3; the MS1 scans
 			// resolve the pair, the features are found on them merged at 30 mDa. The second protein's
 			// peptides (the decoy ions) give the target-decoy statistics.
-			string[] labels = {"Lys8-NeuCode-13C6-15N2", "Lys8-NeuCode-2H8"};
+			string[] labels = {"K6020", "K0800"};
 			double[] dm = labels.Select(l => Tables.Modifications[l].DeltaMass).ToArray();
 			string fasta = Path.Combine(folder, "tiny.fasta");
 			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n" +

@@ -151,9 +151,18 @@ namespace BaseLibS.Mol {
                 new Modification("DimethLys8", "Cx(2) Hx(6) H(-2)", anywhere, "K", ModificationType.Label),
                 new Modification("DimethNter8", "Cx(2) Hx(6) H(-2)", anyNterm, "-", ModificationType.Label),
 
-                // NeuCode lysines: same nominal mass, mass defects 36 mDa apart.
-                new Modification("Lys8-NeuCode-13C6-15N2", "Cx(6) Nx(2) C(-6) N(-2)", anywhere, "K", ModificationType.NeuCodeLabel),
-                new Modification("Lys8-NeuCode-2H8", "Hx(8) H(-8)", anywhere, "K", ModificationType.NeuCodeLabel),
+                // NeuCode lysines, named by their numbers of 13C, 2H, 15N and 18O atoms: those of one
+                // nominal mass (+4, +8, +12) lie some mDa apart (K6020 and K0800 36 mDa).
+                new Modification("K2020", "Cx(2) Nx(2) C(-2) N(-2)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K0400", "Hx(4) H(-4)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K6020", "Cx(6) Nx(2) C(-6) N(-2)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K5210", "Cx(5) Hx(2) Nx C(-5) H(-2) N(-1)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K3410", "Cx(3) Hx(4) Nx C(-3) H(-4) N(-1)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K4400", "Cx(4) Hx(4) C(-4) H(-4)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K0800", "Hx(8) H(-8)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K6420", "Cx(6) Hx(4) Nx(2) C(-6) H(-4) N(-2)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K1920", "Cx Hx(9) Nx(2) C(-1) H(-9) N(-2)", anywhere, "K", ModificationType.NeuCodeLabel),
+                new Modification("K3900", "Cx(3) Hx(9) C(-3) H(-9)", anywhere, "K", ModificationType.NeuCodeLabel),
 
                 // Fragments of MS-cleavable cross-linkers left on a peptide.
                 new Modification("DSSO-alkene (K)", "C(3) H(2) O", anywhere, "K", ModificationType.CleavedCrosslink),
