@@ -1022,14 +1022,9 @@ namespace MaxQuantPLibS.Basic
                 maxPeptideMass = Math.Min(4000, maxPeptideMass);
             }
 
-            string[] fixedModifications = this.fixedModifications;
             // In reporter-ion runs, the lightest isobaric label set is added as fixed
             // modifications, so label errors surface here as exceptions.
-            if (IsReporterIon())
-            {
-                string[] reporterProps = Modification.ToStrings(GetLightestReporterMods());
-                fixedModifications = ArrayUtils.Concat(fixedModifications, reporterProps);
-            }
+            string[] fixedModifications = GetSearchFixedModifications();
 
             DecoyMode decoyMode = mqpar.DecoyMode;
             if (firstSearch)

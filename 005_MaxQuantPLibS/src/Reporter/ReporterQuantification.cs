@@ -69,12 +69,7 @@ namespace MaxQuantPLibS.Reporter {
 
             // When the run is a reporter-ion run, the lightest reporter modifications count as
             // fixed so that the fragment series below carry the label mass.
-            string[] fixedMods = param.fixedModifications;
-            if (param.IsReporterIon())
-            {
-                string[] lrmods = Modification.ToStrings(param.GetLightestReporterMods());
-                fixedMods = ArrayUtils.Concat(fixedMods, lrmods);
-            }
+            string[] fixedMods = param.GetSearchFixedModifications();
 
             if (param.lcmsRunType.Equals(LcmsRunTypes.reporterIonMs2))
             {
