@@ -629,6 +629,18 @@ namespace MaxQuantPLibS.Basic {
         }
 
         /// <summary>
+        /// The fixed modifications each group with raw files was searched with
+        /// (GroupParams.GetSearchFixedModifications), by group index; null for groups without files.
+        /// </summary>
+        public string[][] GetSearchFixedModifications() {
+            string[][] result = new string[groups.Length][];
+            foreach (int g in ParamGroupIndices.Distinct()) {
+                result[g] = groups[g].GetSearchFixedModifications();
+            }
+            return result;
+        }
+
+        /// <summary>
         /// The mass shift per residue of the fixed modifications all groups share (none when the
         /// groups differ).
         /// </summary>

@@ -288,6 +288,7 @@ namespace MaxQuantPLibS.Table
             var allAas = combinedData.AllAas;
             var internalModifications = combinedData.GetInternalModifications();
             var internalModificationIds = Tables.ToModificationIds(internalModifications);
+            var searchFixedModifications = mqpar.GetSearchFixedModifications();
             for (int i = 0; i < combinedData.EvidenceCount; i++)
             {
                 var row = table.NewRow();
@@ -401,7 +402,7 @@ namespace MaxQuantPLibS.Table
                 // The peptide mass is the monoisotopic mass of the sequence with the fixed
                 // modifications the raw file's group was searched with (isobaric labels included),
                 // plus the mass shift of the variable modifications on this modified peptide.
-                var mass = AminoAcids.CalcMonoisotopicMass(peptide.Sequence, groupParams.GetSearchFixedModifications()) + modPep.DeltaMass;
+                var mass = AminoAcids.CalcMonoisotopicMass(peptide.Sequence, searchFixedModifications[mqpar.ParamGroupIndices[evidence.RawFileIndex]]) + modPep.DeltaMass;
                 // Neutral mass to m/z by adding one proton mass per charge. Example: a mass of
                 // 1000.0 at charge 2 gives 500.0 plus one proton mass. A zero charge would divide
                 // by zero.

@@ -241,6 +241,7 @@ namespace MaxQuantPLibS.Table {
             table.Clear();
             bool hasGeneNames = combinedData.HasGeneNames;
             bool hasProteinNames = combinedData.HasProteinNames;
+            string[][] searchFixedModifications = mqpar.GetSearchFixedModifications();
             for (int i = 0; i < combinedData.MsmsHitCount; i++) {
                 var row = table.NewRow();
                 MsmsHit ms2Info = combinedData.GetMsmsHitAt(i, out AbstractEvidence ev,
@@ -310,7 +311,7 @@ namespace MaxQuantPLibS.Table {
                     precursorMz = ms2Info.Mz;
                 }
                 
-                var seqMods = groupParams.GetSearchFixedModifications();
+                var seqMods = searchFixedModifications[mqpar.ParamGroupIndices[ms2Info.RawFileIndex]];
                 // Theoretical neutral mass: the sequence with fixed modifications plus the
                 // variable-modification delta. The label shift is added below if a labeling state
                 // is known.
