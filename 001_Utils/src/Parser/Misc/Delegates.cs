@@ -1,3 +1,5 @@
+using Utils.Parsing.Misc;
+
 namespace Utils.Parser.Misc
 {
 	/// <summary>
@@ -6,4 +8,16 @@ namespace Utils.Parser.Misc
 	/// </summary>
 	public delegate bool HandleFastaEntry(string header, string sequence);
 
+	/// <summary>
+	/// Level: a
+	/// </summary>
+	public delegate void HandleDsspEntry(DsspEntry entry);
+	/// <summary>
+	/// Level: a
+	/// </summary>
+	public delegate void HandleEmblEntry(EmblEntry entry);
+	/// <summary>
+	/// Level: a
+	/// </summary>
+	public delegate void HandlePfamEntry(PfamEntry entry);
 }
