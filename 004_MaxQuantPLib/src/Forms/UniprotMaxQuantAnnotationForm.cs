@@ -453,6 +453,9 @@ namespace MaxQuantPLib.Forms
                 sw.WriteLine(sb.ToString());
             }
             sw.Close();
+            tableView1.TableModel = CreateTable();
+            FillTable((IDataTable) tableView1.TableModel);
+            SetDefaultSelection();
         }
 
         private void SelectFolderButton_OnClick(object sender, EventArgs e)
