@@ -178,15 +178,15 @@ namespace BaseLibS.Mol {
                 }
                 ChemElement e = ChemElements.Elements[i];
                 double[] em = e.Masses;
-                if (i == shiftedElement) {
-                    em = em.Select(x => x + shift).ToArray();
-                }
                 if (n < 0) {
                     offset += n * em[0];
                     continue;
                 }
                 double[] pm = em;
                 double[] pp = e.Composition;
+                if (i == shiftedElement) {
+                    pp = new[] {pp[0] - shift, pp[1] + shift};
+                }
                 // Repeated squaring of the single-atom distribution.
                 double[] rm = {0.0};
                 double[] rp = {1.0};
@@ -207,7 +207,7 @@ namespace BaseLibS.Mol {
             return new[] {masses, probs};
         }
 
-        // As GetIsotopeDistribution, with the deuterium isotope mass of hydrogen moved by shift.
+        // As GetIsotopeDistribution, with shift moved from the abundance of 1H to that of deuterium.
         public double[][] GetIsotopeDistributionAlteredDeuterium(double shift, double resolution) {
             return GetIsotopeDistribution(resolution, ChemElements.IndexOf("H"), shift);
         }
