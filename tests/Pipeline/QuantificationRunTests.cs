@@ -82,17 +82,17 @@ namespace Tests.Pipeline
 		}
 
 		/// <summary>
-		/// The five tryptic peptides of the first protein at heights 1:2:4:0.5:3 (StandInRun), run
-		/// with setUp; the folder of the result tables.
+		/// The five tryptic peptides of the first protein at heights 1:2:4:0.5:3 (StandInRun), in
+		/// profile MS1 scans when profile, run with setUp; the folder of the result tables.
 		/// </summary>
-		private string FivePeptideRun(Action<MaxQuantParams> setUp)
+		private string FivePeptideRun(Action<MaxQuantParams> setUp, bool profile = false)
 		{
 			string fasta = Path.Combine(folder, "tiny.fasta");
 			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n" +
 				">sp|P0TST2|TST2_HUMAN Test protein two\n" + WorkflowRunTests.otherProtein + "\n");
 			double[] heights = {1e7, 2e7, 4e7, 0.5e7, 3e7};
 			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", StandInRun.Ions(fivePeptides.Select((p, i) =>
-				StandInRun.Peptide(p, height: heights[i])), WorkflowRunTests.otherProtein), false);
+				StandInRun.Peptide(p, height: heights[i])), WorkflowRunTests.otherProtein), profile);
 			return StandInRun.Run(folder, new[] {raw}, fasta, w => setUp(w.Params));
 		}
 
@@ -155,18 +155,19 @@ namespace Tests.Pipeline
 		[Fact]
 		public void IsotopeCalculationsGiveTheDeuteriumContentOfEachPeptide()
 		{
-			// The M+1/M ratio and spacing of each peptide's MS1 pattern give its deuterium content,
-			// on the grid the calculation searches (0 to 1.03 %).
-			string txt = WorkflowRunTests.Run(folder, output, p => p.isotopeCalc = true, WorkflowRunTests.RawText());
+			// Each peptide's MS1 pattern is that of its composition with hydrogen's natural deuterium
+			// (0.0115 %), none added: its M+1/M ratio and spacing give that content, on the grid the
+			// calculation searches (0 to 1.03 %).
+			string txt = FivePeptideRun(p => p.isotopeCalc = true, true);
 			string file = Path.Combine(txt, "peptides.txt");
 			string[] sequences = WorkflowRunTests.Column(file, "Sequence");
 			foreach (string column in new[] {"Deuterium frac (mass)", "Deuterium frac (ratio)"})
 			{
 				string[] values = WorkflowRunTests.Column(file, column);
-				foreach (string p in WorkflowRunTests.peptides)
+				foreach (string p in fivePeptides)
 				{
 					double d = double.Parse(values[Array.IndexOf(sequences, p)], CultureInfo.InvariantCulture);
-					Assert.InRange(d, 0, 0.0104);
+					Assert.Equal(0.000115, d, 1e-5);
 				}
 			}
 		}
