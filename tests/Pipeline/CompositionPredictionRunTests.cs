@@ -40,8 +40,8 @@ namespace Tests.Pipeline
 			File.WriteAllText(fasta, ">sp|Q9WBT1|WBT1_TEST Workbench test protein one\n" + protein + "\n" +
 				">sp|P0TST2|TST2_HUMAN Test protein two\n" + WorkflowRunTests.otherProtein + "\n");
 			string raw = StandInRun.Write(folder, "runA.raw", "thermo",
-				StandInRun.Ions(planted.Select(p => StandInRun.Peptide(p)), WorkflowRunTests.otherProtein), true);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.compositionPrediction = CompositionPredictionMode.Predict);
+				planted.Select(p => StandInRun.Peptide(p)), true);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p => p.compositionPrediction = CompositionPredictionMode.Predict);
 			Assert.All(planted, p => Assert.Contains(p, WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Sequence")));
 			RunLayer layer = new Run(raw).GetPosLayer();
 			PeakListLayer peaks = layer.PeakListLayer;

@@ -91,9 +91,9 @@ namespace Tests.Pipeline
 			File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + WorkflowRunTests.protein + "\n" +
 				">sp|P0TST2|TST2_HUMAN Test protein two\n" + WorkflowRunTests.otherProtein + "\n");
 			double[] heights = {1e7, 2e7, 4e7, 0.5e7, 3e7};
-			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", StandInRun.Ions(fivePeptides.Select((p, i) =>
-				StandInRun.Peptide(p, height: heights[i])), WorkflowRunTests.otherProtein), profile);
-			return StandInRun.Run(folder, new[] {raw}, fasta, w => setUp(w.Params));
+			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", fivePeptides.Select((p, i) =>
+				StandInRun.Peptide(p, height: heights[i])), profile);
+			return WorkflowRunTests.Run(folder, new[] {raw}, fasta, setUp);
 		}
 
 		private static readonly string[] fivePeptides = {"MSAGLDEVIK", "VDEYLTNAQPSGWK", "EVNLLSDIFAGHPR", "TGLEAYVSDNFK", "LAGTEYHDQSVR"};
@@ -188,14 +188,14 @@ namespace Tests.Pipeline
 			{
 				ion.Channels = new[] {Tuple.Create(dm[0] - dm.Average(), 0.25), Tuple.Create(dm[1] - dm.Average(), 0.75)};
 			}
-			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", StandInRun.Ions(targets, WorkflowRunTests.otherProtein), false);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			string raw = StandInRun.Write(folder, "tiny.raw", "thermo", targets, false);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p =>
 			{
-				w.Params.groups[0].lcmsRunType = LcmsRunTypes.neuCode;
-				w.Params.groups[0].neucodeLabels = labels;
-				w.Params.groups[0].neucodeResolution = 30;
-				w.Params.groups[0].neucodeResolutionInMda = true;
-				w.Params.groups[0].neucodeMaxPpm = 3;
+				p.groups[0].lcmsRunType = LcmsRunTypes.neuCode;
+				p.groups[0].neucodeLabels = labels;
+				p.groups[0].neucodeResolution = 30;
+				p.groups[0].neucodeResolutionInMda = true;
+				p.groups[0].neucodeMaxPpm = 3;
 			});
 			string evidence = Path.Combine(txt, "evidence.txt");
 			string[] sequences = WorkflowRunTests.Column(evidence, "Sequence");

@@ -35,8 +35,8 @@ namespace Tests.Pipeline
 		[Fact]
 		public void MsmsHitsCarryTheirMatchedPeaksAndLocalization()
 		{
-			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", Targets(), false);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, null);
 			string msms = Path.Combine(txt, "msms.txt");
 			string[] sequences = WorkflowRunTests.Column(msms, "Sequence");
 			string[] matches = WorkflowRunTests.Column(msms, "Number of Matches");
@@ -51,8 +51,8 @@ namespace Tests.Pipeline
 			string predictions = Path.Combine(folder, "predicted.txt");
 			File.WriteAllLines(predictions, new[] {"Sequence\tCharge\tFragment\tIntensity"}
 				.Concat(Enumerable.Range(3, 8).Select(i => "YLGTNPEVASDWFR\t2\ty" + i + "\t1")));
-			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w => w.Params.intensityPredictionsFile = new[] {predictions});
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", Targets(), false);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p => p.intensityPredictionsFile = new[] {predictions});
 			string msms = Path.Combine(txt, "msms.txt");
 			string[] matches = WorkflowRunTests.Column(msms, "Matches").Where((m, i) => WorkflowRunTests.Column(msms, "Sequence")[i] == "YLGTNPEVASDWFR").ToArray();
 			Assert.NotEmpty(matches);
@@ -62,9 +62,9 @@ namespace Tests.Pipeline
 		[Fact]
 		public void RunWithoutIdentificationsWritesItsTables()
 		{
-			string raw = StandInRun.Write(folder, "runA.raw", "thermo", StandInRun.Ions(Targets(), otherProtein), false);
+			string raw = StandInRun.Write(folder, "runA.raw", "thermo", Targets(), false);
 			File.WriteAllText(fasta, ">sp|P0TST9|TST9_TEST Unrelated\nMWKQSTGGLHPVNNEFIQCTRAAAWDEYSGLPNHMK\n");
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, null);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, null);
 			Assert.True(File.Exists(Path.Combine(txt, "msScans.txt")));
 		}
 
@@ -76,12 +76,12 @@ namespace Tests.Pipeline
 				StandInRun.Peptide("MADLSGEFTVPQHK"), StandInRun.Peptide("GHVSEMLPTAYNDR")};
 			targets[2].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(8.014199, 0.5)};
 			targets[3].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(10.008269, 0.5)};
-			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			string raw = StandInRun.Write(folder, "silac.raw", "thermo", targets, false);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p =>
 			{
-				w.Params.groups[0].multiplicity = 2;
-				w.Params.groups[0].maxLabeledAa = 3; // the panel's default for multiplicity 2
-				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
+				p.groups[0].multiplicity = 2;
+				p.groups[0].maxLabeledAa = 3; // the panel's default for multiplicity 2
+				p.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
 			});
 			string evidence = Path.Combine(txt, "evidence.txt");
 			double Value(string file, string column, string key, string row) => double.Parse(WorkflowRunTests.Column(file, column)
@@ -106,12 +106,12 @@ namespace Tests.Pipeline
 			{
 				targets[i].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(i == 1 ? 10.008269 : 8.014199, i < 3 ? 0.5 : 2.0)};
 			}
-			string raw = StandInRun.Write(folder, "silac.raw", "thermo", StandInRun.Ions(targets, otherProtein), false);
-			string txt = StandInRun.Run(folder, new[] {raw}, fasta, w =>
+			string raw = StandInRun.Write(folder, "silac.raw", "thermo", targets, false);
+			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p =>
 			{
-				w.Params.groups[0].multiplicity = 2;
-				w.Params.groups[0].maxLabeledAa = 3;
-				w.Params.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
+				p.groups[0].multiplicity = 2;
+				p.groups[0].maxLabeledAa = 3;
+				p.groups[0].labelMods = new[] {"", "Arg10;Lys8"};
 			});
 			double Value(string file, string key, string row) => double.Parse(WorkflowRunTests.Column(file, "Ratio H/L normalized")
 				[Array.IndexOf(WorkflowRunTests.Column(file, key), row)], CultureInfo.InvariantCulture);
@@ -126,9 +126,9 @@ namespace Tests.Pipeline
 		[Fact]
 		public void AgilentAndBafProfileRunsAreIdentifiedWithSecondPeptides()
 		{
-			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", StandInRun.Ions(Targets(), otherProtein), true);
-			string baf = StandInRun.Write(folder, "brukerA.d", "baf", StandInRun.Ions(Targets(), otherProtein), true);
-			string txt = StandInRun.Run(folder, new[] {agilent, baf}, fasta, w => w.Params.secondPeptide = true);
+			string agilent = StandInRun.Write(folder, "agilentA.d", "agilent", Targets(), true);
+			string baf = StandInRun.Write(folder, "brukerA.d", "baf", Targets(), true);
+			string txt = WorkflowRunTests.Run(folder, new[] {agilent, baf}, fasta, p => p.secondPeptide = true);
 			string[] files = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Raw file");
 			string[] sequences = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Sequence");
 			foreach (string file in new[] {"agilentA", "brukerA"})

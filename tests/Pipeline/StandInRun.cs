@@ -5,14 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BaseLibS.Mol;
-using MaxQuantPLibS.Basic;
 using MsLib.Util;
 
 namespace Tests.Pipeline
 {
 	/// <summary>
-	/// Stand-in runs of given peptides in the Thermo, Agilent and Bruker BAF text formats, and the
-	/// workflow run on them the way the Start button runs it. Each ion elutes 0.25 min after the one
+	/// Stand-in runs of given peptides in the Thermo, Agilent and Bruker BAF text formats, which
+	/// WorkflowRunTests.Run runs the way the Start button runs it. Each ion elutes 0.25 min after the one
 	/// before as a doubly charged ion with its averagine isotope pattern in the MS1 scans (0.05 min
 	/// apart) and has three MS2 scans around its apex with its b and y ions; a decoy ion's MS2 scans
 	/// hold a few of them amid random peaks.
@@ -63,12 +62,15 @@ namespace Tests.Pipeline
 		}
 
 		/// <summary>
-		/// format: "thermo", "agilent" or "baf". With profile each peak is written as five profile
-		/// points (in BAF files on one m/z axis shared by all spectra, beside the line peaks); in
-		/// Thermo files only the MS1 scans are profile scans, their peaks nine points between zeros.
+		/// The target ions, then the decoy ions of <see cref="WorkflowRunTests.Ions"/> (the second
+		/// protein's peptides and their reverses). format: "thermo", "agilent" or "baf". With profile
+		/// each peak is written as five profile points (in BAF files on one m/z axis shared by all
+		/// spectra, beside the line peaks); in Thermo files only the MS1 scans are profile scans, their
+		/// peaks nine points between zeros.
 		/// </summary>
-		internal static string Write(string folder, string name, string format, IList<Ion> ions, bool profile)
+		internal static string Write(string folder, string name, string format, IEnumerable<Ion> targets, bool profile)
 		{
+			List<Ion> ions = targets.Concat(WorkflowRunTests.Ions().Skip(WorkflowRunTests.peptides.Length).Select(p => Peptide(p, target: false))).ToList();
 			List<Tuple<int, double, double, List<Tuple<double, double>>>> scans = Scans(ions);
 			StringBuilder sb = new StringBuilder();
 			string path = Path.Combine(folder, name);
@@ -194,44 +196,6 @@ namespace Tests.Pipeline
 				}
 			}
 			return scans;
-		}
-
-		/// <summary>
-		/// The target ions (peptides) and, after them, the decoy ions: the tryptic peptides of
-		/// otherProtein of 8 to 20 residues (at most eight), each followed by its reverse.
-		/// </summary>
-		internal static List<Ion> Ions(IEnumerable<Ion> targets, string otherProtein)
-		{
-			List<Ion> ions = targets.ToList();
-			foreach (string p in System.Text.RegularExpressions.Regex.Matches(otherProtein, "[^KR]*[KR]").Cast<System.Text.RegularExpressions.Match>()
-				.Select(m => m.Value).Where(p => p.Length >= 8 && p.Length <= 20).Take(8))
-			{
-				ions.Add(Peptide(p, target: false));
-				ions.Add(Peptide(new string(p.Substring(0, p.Length - 1).Reverse().ToArray()) + p[p.Length - 1], target: false));
-			}
-			return ions;
-		}
-
-		/// <summary>
-		/// Runs the workflow on the raw files with the FASTA file (accession between the bars) as
-		/// the window's Start button does, after setup has changed the parameters; the folder of
-		/// the result tables.
-		/// </summary>
-		internal static string Run(string folder, string[] raws, string fasta, Action<WorkflowModel> setup)
-		{
-			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = raws;
-			window.BasicParams.Experiments = raws.Select(Path.GetFileNameWithoutExtension).ToArray();
-			window.BasicParams.Fractions = raws.Select(r => short.MaxValue).ToArray();
-			window.BasicParams.Ptms = raws.Select(r => false).ToArray();
-			window.BasicParams.ParamGroupIndices = raws.Select(r => 0).ToArray();
-			window.UpdateParameters(window.GetGlobalParameters(), new[] {window.GetGroupParams(window.GetGroupParameters())});
-			window.Params.fastaFiles = new[] {new FastaFileInfo(fasta) {identifierParseRule = ">.*\\|(.*)\\|"}};
-			setup?.Invoke(window);
-			string parameterFile = Path.Combine(folder, "parameters.xml");
-			window.SaveParameters(parameterFile);
-			WorkflowRunTests.Run(parameterFile);
-			return Path.Combine(folder, "combined", "txt");
 		}
 	}
 }

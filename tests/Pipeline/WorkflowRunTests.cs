@@ -111,13 +111,23 @@ namespace Tests.Pipeline
 				File.WriteAllText(fasta, ">sp|P0TST1|TST1_HUMAN Test protein one\n" + protein + "\n" +
 					">sp|P0TST2|TST2_HUMAN Test protein two\n" + otherProtein + "\n");
 			}
-			// The parameters as the window makes them: the panels' defaults, the raw file, the database.
+			return Run(folder, names.Select(n => Path.Combine(folder, n + ".raw")).ToArray(), fasta, setUp, output, setGlobal);
+		}
+
+		/// <summary>
+		/// Runs the raw files (or .d folders; each its own experiment, named after it) with the FASTA
+		/// file as above; the folder of the result tables.
+		/// </summary>
+		internal static string Run(string folder, string[] raws, string fasta, Action<MaxQuantParams> setUp, ITestOutputHelper output = null,
+			Action<Parameters> setGlobal = null)
+		{
+			// The parameters as the window makes them: the panels' defaults, the raw files, the database.
 			WorkflowModel window = new WorkflowModel();
-			window.BasicParams.FilePaths = names.Select(n => Path.Combine(folder, n + ".raw")).ToArray();
-			window.BasicParams.Experiments = names;
-			window.BasicParams.Fractions = names.Select(n => short.MaxValue).ToArray();
-			window.BasicParams.Ptms = names.Select(n => false).ToArray();
-			window.BasicParams.ParamGroupIndices = names.Select(n => 0).ToArray();
+			window.BasicParams.FilePaths = raws;
+			window.BasicParams.Experiments = raws.Select(Path.GetFileNameWithoutExtension).ToArray();
+			window.BasicParams.Fractions = raws.Select(r => short.MaxValue).ToArray();
+			window.BasicParams.Ptms = raws.Select(r => false).ToArray();
+			window.BasicParams.ParamGroupIndices = raws.Select(r => 0).ToArray();
 			Parameters global = window.GetGlobalParameters();
 			setGlobal?.Invoke(global);
 			window.UpdateParameters(global, new[] {window.GetGroupParams(window.GetGroupParameters())});
@@ -127,7 +137,8 @@ namespace Tests.Pipeline
 			// Saved under a name of its own: the run writes its mqpar.xml beside the combined folder.
 			string parameterFile = Path.Combine(folder, "parameters.xml");
 			window.SaveParameters(parameterFile);
-			output.WriteLine(Run(parameterFile));
+			string jobs = Run(parameterFile);
+			output?.WriteLine(jobs);
 			return Path.Combine(folder, "combined", "txt");
 		}
 
