@@ -214,6 +214,16 @@ namespace PluginRawBrukerTdf {
                     pos += 2 * npeaks;
                 }
             }
+            // The library serves only the indices with signal; in a profile spectrum the indices
+            // next to each run of them are zero, so that the run ends there.
+            foreach (uint index in new List<uint>(sum.Keys)) {
+                if (!readCentroids && index > 0 && !sum.ContainsKey(index - 1)) {
+                    sum[index - 1] = 0;
+                }
+                if (!readCentroids && !sum.ContainsKey(index + 1)) {
+                    sum[index + 1] = 0;
+                }
+            }
             double[] indices = new double[sum.Count];
             double[] mz = new double[sum.Count];
             float[] ints = new float[sum.Count];
