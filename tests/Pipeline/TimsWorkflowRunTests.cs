@@ -69,6 +69,10 @@ namespace Tests.Pipeline
 			string[] evidence = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Sequence");
 			string[] ims = WorkflowRunTests.Column(Path.Combine(txt, "evidence.txt"), "Ion mobility index");
 			string[] peptideSequences = WorkflowRunTests.Column(Path.Combine(txt, "peptides.txt"), "Sequence");
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] psms = WorkflowRunTests.Column(msms, "Sequence");
+			double[] scores = WorkflowRunTests.Column(msms, "Score").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			int[] matches = WorkflowRunTests.Column(msms, "Number of Matches").Select(int.Parse).ToArray();
 			for (int i = 0; i < WorkflowRunTests.peptides.Length; i++)
 			{
 				string p = WorkflowRunTests.peptides[i];
@@ -76,7 +80,13 @@ namespace Tests.Pipeline
 				Assert.True(row >= 0, p + " is not in evidence.txt");
 				Assert.InRange(double.Parse(ims[row], CultureInfo.InvariantCulture), mobility[i] - 3, mobility[i] + 3);
 				Assert.Contains(p, peptideSequences);
+				// The search's match on the summed PASEF spectra, as a Thermo run of the same
+				// fragments scores it (179 to 202 with 21 to 25 matched fragments).
+				int psm = Array.IndexOf(psms, p);
+				Assert.True(scores[psm] > 150 && matches[psm] > 20, p + ": score " + scores[psm] + ", " + matches[psm] + " matches");
 			}
+			// No PSM of the table without a matched fragment.
+			Assert.DoesNotContain(Enumerable.Range(0, psms.Length), j => scores[j] == 0 && matches[j] == 0);
 			Assert.Contains("P0TST1", WorkflowRunTests.Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs"));
 		}
 
@@ -92,7 +102,11 @@ namespace Tests.Pipeline
 			double[] apex = ions.Select((p, i) => 10.5 + 0.25 * i).ToArray();
 			int[] mobility = ions.Select((p, i) => 12 + 5 * i % 24).ToArray();
 			StringBuilder bin = new StringBuilder("calibration " + c0.ToString(inv) + " " + c1.ToString(inv) + "\n");
-			StringBuilder sql = new StringBuilder();
+			// The rows of the SQLite tables: table name, then the values.
+			List<object[]> rows = new List<object[]>
+			{
+				new object[] {"GlobalMetadata", "MzAcqRangeLower", "100"}, new object[] {"GlobalMetadata", "MzAcqRangeUpper", "1700"}
+			};
 			Random random = new Random(7);
 			int frame = 1;
 			int precursor = 1;
@@ -100,7 +114,7 @@ namespace Tests.Pipeline
 			{
 				double rt = 10 + 0.05 * s;
 				int ms1 = frame++;
-				sql.Append($"INSERT INTO Frames VALUES ({ms1}, {(rt * 60).ToString(inv)}, '+', 0, {numScans}, 0, 0);");
+				rows.Add(new object[] {"Frames", ms1, rt * 60, "+", 0, numScans, 0, 0});
 				bin.AppendLine("frame " + ms1 + " scans=" + numScans);
 				for (int i = 0; i < ions.Length; i++)
 				{
@@ -121,15 +135,13 @@ namespace Tests.Pipeline
 					continue;
 				}
 				int ms2 = frame++;
-				sql.Append($"INSERT INTO Frames VALUES ({ms2}, {((rt + 0.01) * 60).ToString(inv)}, '+', 8, {numScans}, 0, 0);");
+				rows.Add(new object[] {"Frames", ms2, (rt + 0.01) * 60, "+", 8, numScans, 0, 0});
 				bin.AppendLine("frame " + ms2 + " scans=" + numScans);
 				foreach (int i in selected)
 				{
 					double monoMz = AminoAcids.CalcMonoisotopicMass(ions[i]) / 2 + Molecule.massProton;
-					sql.Append($"INSERT INTO Precursors VALUES ({precursor}, {monoMz.ToString(inv)}, {monoMz.ToString(inv)}, " +
-						$"{monoMz.ToString(inv)}, 2, {mobility[i]}, 1e5, {ms1});");
-					sql.Append($"INSERT INTO PasefFrameMsMsInfo VALUES ({ms2}, {mobility[i] - 5}, {mobility[i] + 6}, " +
-						$"{monoMz.ToString(inv)}, 2, 30, {precursor++});");
+					rows.Add(new object[] {"Precursors", precursor, monoMz, monoMz, monoMz, 2, mobility[i], 1e5, ms1});
+					rows.Add(new object[] {"PasefFrameMsMsInfo", ms2, mobility[i] - 5, mobility[i] + 6, monoMz, 2, 30, precursor++});
 					foreach (Tuple<double, double> f in WorkflowRunTests.Fragments(ions[i], i < WorkflowRunTests.peptides.Length, random))
 					{
 						Peak(bin, f.Item1, f.Item2 / 100, mobility[i], mobility[i] - 5, mobility[i] + 6, 3);
@@ -144,13 +156,24 @@ namespace Tests.Pipeline
 					"CREATE TABLE Frames (Id INTEGER PRIMARY KEY, Time REAL, Polarity TEXT, MsMsType INTEGER, NumScans INTEGER, " +
 					"MaxIntensity INTEGER, SummedIntensities INTEGER);" +
 					"CREATE TABLE GlobalMetadata (Key TEXT PRIMARY KEY, Value TEXT);" +
-					"INSERT INTO GlobalMetadata VALUES ('MzAcqRangeLower', '100'), ('MzAcqRangeUpper', '1700');" +
 					"CREATE TABLE Precursors (Id INTEGER PRIMARY KEY, LargestPeakMz REAL, AverageMz REAL, MonoisotopicMz REAL, " +
 					"Charge INTEGER, ScanNumber REAL, Intensity REAL, Parent INTEGER);" +
 					"CREATE TABLE PasefFrameMsMsInfo (Frame INTEGER, ScanNumBegin INTEGER, ScanNumEnd INTEGER, IsolationMz REAL, " +
-					"IsolationWidth REAL, CollisionEnergy REAL, Precursor INTEGER);" + sql, conn))
+					"IsolationWidth REAL, CollisionEnergy REAL, Precursor INTEGER);", conn))
 				{
 					cmd.ExecuteNonQuery();
+				}
+				foreach (object[] row in rows)
+				{
+					using (SQLiteCommand cmd = new SQLiteCommand("INSERT INTO " + row[0] + " VALUES (" +
+						string.Join(", ", row.Skip(1).Select((v, k) => "@" + k)) + ")", conn))
+					{
+						for (int k = 1; k < row.Length; k++)
+						{
+							cmd.Parameters.AddWithValue("@" + (k - 1), row[k]);
+						}
+						cmd.ExecuteNonQuery();
+					}
 				}
 			}
 			return mobility;
