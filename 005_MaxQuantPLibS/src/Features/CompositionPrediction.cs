@@ -507,7 +507,7 @@ namespace MaxQuantPLibS.Features {
 					while (spectrum.GetIntensity(j) < spectrum.GetIntensity(j + 1))
 						j++;
 					maxIndices.Add(j);
-					while (spectrum.GetIntensity(j) > spectrum.GetIntensity(j + 1) && j < maxInd)
+					while (j < maxInd && spectrum.GetIntensity(j) > spectrum.GetIntensity(j + 1))
 						j++;
 					minIndices.Add(j);
 					// Three minima mean at least two maxima inside the range.
