@@ -275,7 +275,7 @@ namespace MsLib.Peaks
         }
 
         /// <summary>
-        /// The +1 block here uses heightPm1, skewnessPm1 and kurtosisPm1, unlike GetStringO.
+        /// The same features in the same order as GetStringO, the oxygen rows the model was trained on.
         /// </summary>
         public BaseVector GetSvmInputO()
         {
@@ -288,9 +288,9 @@ namespace MsLib.Peaks
                 kurtosisPmNorm,
                 centerMassPm1Norm,
                 stddevPm1Norm,
-                heightPm1Norm,
-                skewnessPm1Norm,
-                kurtosisPm1Norm,
+                dHeightPm1Norm,
+                dSkewnessPm1Norm,
+                dKurtosisPm1Norm,
                 centerMassPm2Norm,
                 stddevPm2Norm,
                 heightPm2Norm,
