@@ -266,7 +266,11 @@ namespace MsLib.Peaks
                         }
                         int refAtomCount = Convert.ToInt32(fields[indexElementRef]);
 
-
+                        // Predicted counts with fewer than minimalDataPointsForPi rows have no interval.
+                        if (!pi.ContainsKey(predAtomCount))
+                        {
+                            continue;
+                        }
                         //Prediction interval boundaries
                         int l = pi[predAtomCount].Item1;
                         int u = pi[predAtomCount].Item2;
