@@ -216,12 +216,14 @@ namespace PluginRawBrukerTdf {
             }
             // The library serves only the indices with signal; in a profile spectrum the indices
             // next to each run of them are zero, so that the run ends there.
-            foreach (uint index in new List<uint>(sum.Keys)) {
-                if (!readCentroids && index > 0 && !sum.ContainsKey(index - 1)) {
-                    sum[index - 1] = 0;
-                }
-                if (!readCentroids && !sum.ContainsKey(index + 1)) {
-                    sum[index + 1] = 0;
+            if (!readCentroids) {
+                foreach (uint index in new List<uint>(sum.Keys)) {
+                    if (index > 0 && !sum.ContainsKey(index - 1)) {
+                        sum[index - 1] = 0;
+                    }
+                    if (!sum.ContainsKey(index + 1)) {
+                        sum[index + 1] = 0;
+                    }
                 }
             }
             double[] indices = new double[sum.Count];
