@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using BaseLibS.Mol;
 using Xunit;
 
 namespace Tests.Pipeline
@@ -73,8 +74,8 @@ namespace Tests.Pipeline
 		{
 			// Two light + heavy pairs (Lys8, Arg10), H/L = 0.5, and two unpaired peptides; no decoy forms a pair.
 			StandInRun.Ion[] targets = {StandInRun.Peptide("YLGTNPEVASDWFR", true), StandInRun.Peptide("AVTDLFQGNESWIPK"),
-				StandInRun.Peptide("MADLSGEFTVPQHK"), StandInRun.Peptide("GHVSEMLPTAYNDR")};
-			targets[2].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(8.014199, 0.5)};
+				StandInRun.Peptide("MADLSGEFTVPQHK", true), StandInRun.Peptide("GHVSEMLPTAYNDR")};
+			targets[2].Channels = new[] {Tuple.Create(-8.014199, 1.0), Tuple.Create(0.0, 0.5)}; // MS/MS of the heavy partner
 			targets[3].Channels = new[] {Tuple.Create(0.0, 1.0), Tuple.Create(10.008269, 0.5)};
 			string raw = StandInRun.Write(folder, "silac.raw", "thermo", targets, false);
 			string txt = WorkflowRunTests.Run(folder, new[] {raw}, fasta, p =>
@@ -92,6 +93,17 @@ namespace Tests.Pipeline
 			Assert.Equal(0.5, Value(evidence, "Ratio H/L", "Sequence", "MADLSGEFTVPQHK"), 1);
 			Assert.Equal(0.5, Value(evidence, "Ratio H/L", "Sequence", "GHVSEMLPTAYNDR"), 1);
 			Assert.Equal(0.5, Value(Path.Combine(txt, "proteinGroups.txt"), "Ratio H/L", "Protein IDs", "Q9WBT1"), 1);
+			// The heavy peptides' MS/MS scans: heavy state and mass, scored with their labels (y ions carry them).
+			string msms = Path.Combine(txt, "msms.txt");
+			string[] sequences = WorkflowRunTests.Column(msms, "Sequence");
+			foreach (int t in new[] {0, 2})
+			{
+				int[] rows = Enumerable.Range(0, sequences.Length).Where(i => sequences[i] == (t == 0 ? "YLGTNPEVASDWFR" : "MADLSGEFTVPQHK")).ToArray();
+				Assert.NotEmpty(rows);
+				Assert.All(rows, i => Assert.Equal("1", WorkflowRunTests.Column(msms, "Labeling State")[i]));
+				Assert.All(rows, i => Assert.Equal(targets[t].Residues.Sum() + Molecule.massWater, double.Parse(WorkflowRunTests.Column(msms, "Mass")[i], CultureInfo.InvariantCulture), 3));
+				Assert.All(rows, i => Assert.Contains("y", WorkflowRunTests.Column(msms, "Matches")[i]));
+			}
 		}
 
 		[Fact]

@@ -381,7 +381,6 @@ namespace MaxQuantPLibS.Search {
             if (rqr != null && !rqr.Read()) {
                 rqr = null;
             }
-            string[] searchFixedModifications = param.GetSearchFixedModifications();
             for (int i = 0; i < peptides.Length; i++) {
                 AndromedaPeptide[] pi = peptides[i];
                 int seqInd = Array.BinarySearch(peptideSequences, pi[0].Peptide1.Sequence);
@@ -434,7 +433,7 @@ namespace MaxQuantPLibS.Search {
                     cachedAndromedaScoresForMassAnalyzer[spectrum.massAnalyzer] = cas;
                 }
                 msmsHit.CalcAndromedaScore(ipm, settings.MatchTolerance, settings.MatchToleranceInPpm, settings.Topx, cas,
-                    searchFixedModifications, spectrum.masses, spectrum.intensities, fragType, settings.HigherCharges,
+                    Array.ConvertAll(GetFixedModifications(i), m => m.Name), spectrum.masses, spectrum.intensities, fragType, settings.HigherCharges,
                     settings.IncludeWater, settings.IncludeAmmonia, settings.DependentLosses, Tables.ToEnzymes(param.enzymes),
                     param.enzymeMode, mqpar.independentEnzymes, 3, param.GetSpecialMods(), mqpar.connected,
                     mqpar.connectedScore0, mqpar.connectedScore1, mqpar.connectedScore2, mqpar.etdIncludeB, topIntens);

@@ -303,25 +303,30 @@ namespace MsLib.Search
 
 		/// <summary>
 		/// The label state (index into labels, labels[state] = the label modification names of
-		/// the state) whose labels the peptide carries on all its residues of aas, or -1.
+		/// the state) whose labels the peptide carries on all its residues of aas, or -1. Labels
+		/// among fixedMods (those a heavy query was searched with) sit on every residue they name.
 		/// </summary>
-		public int CalcLabelIndex(char[] aas, byte multiplicity, string[][] labels)
+		public int CalcLabelIndex(char[] aas, byte multiplicity, string[][] labels, IEnumerable<Modification> fixedMods = null)
 		{
 			string seq = Peptide1.Sequence;
 			PeptideModificationState mods = Peptide1.Modifications;
-			for (int s = 0; s < multiplicity && s < labels.Length; s++)
+			Dictionary<char, string> LabelOfAa(IEnumerable<Modification> labelMods)
 			{
-				Dictionary<char, string> labelOfAa = new Dictionary<char, string>();
-				foreach (string name in labels[s] ?? new string[0])
+				Dictionary<char, string> result = new Dictionary<char, string>();
+				foreach (Modification mod in labelMods)
 				{
-					if (name != null && Tables.Modifications.TryGetValue(name, out Modification mod))
+					for (int k = 0; k < mod.AaCount; k++)
 					{
-						for (int k = 0; k < mod.AaCount; k++)
-						{
-							labelOfAa[mod.GetAaAt(k)] = name;
-						}
+						result[mod.GetAaAt(k)] = mod.Name;
 					}
 				}
+				return result;
+			}
+			Dictionary<char, string> fixedLabelOfAa = LabelOfAa((fixedMods ?? new Modification[0]).Where(m => m.IsLabel));
+			for (int s = 0; s < multiplicity && s < labels.Length; s++)
+			{
+				Dictionary<char, string> labelOfAa = LabelOfAa(Tables.FromStrings((labels[s] ?? new string[0])
+					.Where(name => name != null && Tables.Modifications.ContainsKey(name))));
 				bool fits = true;
 				for (int i = 0; i < seq.Length && i < mods.Length && fits; i++)
 				{
@@ -332,7 +337,7 @@ namespace MsLib.Search
 					ushort m = mods.GetModificationAt(i);
 					string found = m < Tables.ModificationList.Length && Tables.ModificationList[m].IsLabel
 						? Tables.ModificationList[m].Name
-						: null;
+						: fixedLabelOfAa.TryGetValue(seq[i], out string fixedLabel) ? fixedLabel : null;
 					labelOfAa.TryGetValue(seq[i], out string expected);
 					fits = found == expected;
 				}

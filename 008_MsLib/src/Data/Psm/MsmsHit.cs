@@ -135,8 +135,9 @@ namespace MsLib.Data.Psm
 		/// The hit of a spectrum from its candidate peptides (best first): sequence, charge,
 		/// score and true modifications from the best one, the delta score to the best candidate
 		/// of another sequence (its score if there is none), and the label state that the
-		/// labels (labels[state]) of the best candidate give. fixedModifications are the fixed
-		/// modification indices (ushort[]) or names (string[]) of the peptide's parameter group.
+		/// labels (labels[state]) of the best candidate and the labels among fixedModifications give.
+		/// fixedModifications are the fixed modification indices (ushort[]) or names (string[]) the
+		/// query was searched with (a heavy query's include its labels).
 		/// </summary>
 		public MsmsHit(AndromedaPeptide[] peptides, int scanNumber, int scanEventNumber, int rawFileIndex, QueryType type,
 			int evidenceId, double retentionTime, double mz, double monoisotopicMz, object fixedModifications,
@@ -179,12 +180,15 @@ namespace MsLib.Data.Psm
 			scoresArray = peptides.Select(p => p.Score).ToArray();
 			AndromedaPeptide other = peptides.FirstOrDefault(p => p.Peptide1.Sequence != Sequence);
 			DeltaScore = other == null ? Score : Score - other.Score;
-			// The label state of the hit: 0 without labels, -1 where the sequence fits none.
+			// The label state of the hit: 0 without labels, -1 where the sequence fits none; fixed
+			// labels of the query count as the peptide's.
 			int state = 0;
 			if (multiplicity > 1 && labels != null)
 			{
 				char[] aas = AminoAcids.GetSingleLetters(MolUtil.CalcAllAas(labels));
-				state = best.CalcLabelIndex(aas, (byte) multiplicity, labels);
+				state = best.CalcLabelIndex(aas, (byte) multiplicity, labels, fixedModifications is ushort[] indices
+					? indices.FromIndices()
+					: Tables.FromStrings(((string[]) fixedModifications ?? new string[0]).Where(Tables.Modifications.ContainsKey)));
 			}
 			MultipletIndexArray = new[] {state < 0 ? -1 : state};
 		}
