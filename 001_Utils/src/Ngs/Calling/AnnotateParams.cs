@@ -89,6 +89,7 @@ namespace Utils.Ngs.Calling
 					MinTotalDepth = reader.ReadElementContentAsInt("minTotalDepth", "");
 					MinAltDepth = reader.ReadElementContentAsInt("minAltDepth", "");
 					MinAltFrequency = reader.ReadElementContentAsDouble("minAltFrequency", "");
+					reader.ReadEndElement();
 					break;
 				case CallingParams.XmlName:
 					var callingParams = new CallingParams();
