@@ -115,6 +115,8 @@ namespace Utils.Ngs.Calling
 			MinBaseQuality = (byte) reader.ReadElementContentAsInt("minBaseQuality", "");
 			MinAlignmentQuality = (byte) reader.ReadElementContentAsInt("minAlignmentQuality", "");
 			ParseAsSingleEndReads = reader.ReadElementContentAsBoolean("parseAsSingleEndReads", "");
+
+			reader.ReadEndElement();
 		}
 
 		/// <summary>
