@@ -170,7 +170,7 @@ namespace Utils.Num {
                 }
                 u[n] = 0.0;
                 u[n - 1] = u[n - 1] / v[n - 1, 0];
-                for (int l = nm2 - 1; l >= 0; l--) {
+                for (int l = nm2 - 1; l >= 1; l--) {
                     u[l] = u[l] / v[l, 0] - u[l + 1] * v[l, 1] - u[l + 2] * v[l, 2];
                 }
             }
