@@ -275,7 +275,7 @@ namespace Utils.Parser.Bgzf
             if (count <= avail)
             {
                 Array.Copy(_dcmpBuffer, _offset.Uoffset, buffer, offset, count);
-                _offset.Uoffset += (ushort)count;
+                _offset.Uoffset += count;
                 return count;
             }
 
@@ -312,7 +312,11 @@ namespace Utils.Parser.Bgzf
             // Only the bytes of this one block are handed to GZipStream.
             using (var ms = new MemoryStream(cmp, 0, rl, false))
             using (var gs = new GZipStream(ms, CompressionMode.Decompress))
-                length = gs.Read(dcmp, 0, isize);
+            {
+                int n;
+                while (length < isize && (n = gs.Read(dcmp, length, isize - length)) > 0)
+                    length += n;
+            }
 
 
             // Returns the compressed block length, which the callers add to Coffset to find the
@@ -352,6 +356,7 @@ namespace Utils.Parser.Bgzf
                     Array.Copy(buffer, offset, _dcmpBuffer, _offset.Uoffset, avail);
                     _offset.Coffset += Compress(_baseStream, _cmpBuffer, _dcmpBuffer, _compressionLevel,
                         _dcmpBuffer.Length);
+                    _offset.Uoffset = 0;
                     // At least one more full buffer is left in the input, so keep copying and
                     // compressing whole buffers.
                     if (count - write - _dcmpBuffer.Length >= 0)
@@ -372,7 +377,7 @@ namespace Utils.Parser.Bgzf
             else
             {
                 Array.Copy(buffer, offset, _dcmpBuffer, _offset.Uoffset, count);
-                _offset.Uoffset += (ushort)count;
+                _offset.Uoffset += count;
             }
         }
 
@@ -479,14 +484,21 @@ namespace Utils.Parser.Bgzf
 
         #region Seek
 
-        public override long Seek(long offset, SeekOrigin origin) => CanSeek ? _baseStream.Seek(offset, origin) : 0;
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            if (!CanSeek) return 0;
+            var target = origin == SeekOrigin.Begin ? offset
+                : origin == SeekOrigin.Current ? _offset.Coffset + offset
+                : _baseStream.Length + offset;
+            return Seek(new Offset(target, 0)).Coffset;
+        }
 
         public Offset Seek(Offset offset)
         {
             if (!CanRead) return _offset;
             // Re-read the block only when the target lies in a different one; seeking inside the
             // current block just moves Uoffset.
-            if (offset.Coffset != _offset.Coffset)
+            if (offset.Coffset != _offset.Coffset || _count0 == 0)
             {
                 _offset.Coffset = offset.Coffset;
                 if (_baseStream.Seek(offset.Coffset, SeekOrigin.Begin) != offset.Coffset)
