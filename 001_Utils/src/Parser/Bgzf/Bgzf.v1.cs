@@ -52,7 +52,7 @@ namespace Utils.Parser.Bgzf {
 			Threads = threads ?? new NumThreads(1);
 			_container = new Container(MaxChunk / MaxBlockSize, MaxBlockSize);
 
-			Decompress(BaseStream, _container, Threads.Threads);
+			if (BaseStream.CanRead) Decompress(BaseStream, _container, Threads.Threads);
 		}
 
 		public byte[] Read(int count) {
@@ -120,8 +120,11 @@ namespace Utils.Parser.Bgzf {
 
 		private static int DecompressImpl(byte[] cmpSource, int cmpSourceStart, byte[] decmpDestination, int decmpDestinationStart, int cmpSourceCount) {
 			using (var ms = new MemoryStream(cmpSource, cmpSourceStart, cmpSourceCount, false))
-			using (var gzs = new GZipStream(ms, CompressionMode.Decompress))
-				return gzs.Read(decmpDestination, decmpDestinationStart, decmpDestination.Length);
+			using (var gzs = new GZipStream(ms, CompressionMode.Decompress)) {
+				int n, rv = 0;
+				while ((n = gzs.Read(decmpDestination, decmpDestinationStart + rv, decmpDestination.Length - rv)) > 0) rv += n;
+				return rv;
+			}
 		}
 
 		private static void Compress(Stream s, Container c, NumThreads threads) {
@@ -166,7 +169,7 @@ namespace Utils.Parser.Bgzf {
 					rv += diff;
 					Array.Copy(buffer, offset + rv - diff, _container.DecmpArray[_container.CurrentBlock], _container.DecmpBlocks[_container.CurrentBlock].To, diff);
 					_container.DecmpBlocks[_container.CurrentBlock].To += diff;
-					if (++_container.CurrentBlock == _container.MaxBlock) {
+					if (++_container.CurrentBlock == _container.CmpBlocks.Length) {
 						Compress(BaseStream, _container, Threads);
 						_container.CurrentBlock = 0;
 					}
@@ -189,12 +192,16 @@ namespace Utils.Parser.Bgzf {
 		}
 
 		public override void Flush() {
+			if (BaseStream.CanWrite && _container.DecmpBlocks[_container.CurrentBlock].To > 0) ++_container.CurrentBlock;
 			Compress(BaseStream, _container, Threads);
+			if (BaseStream.CanWrite) _container.CurrentBlock = 0;
 			BaseStream.Flush();
 		}
 
 		public override long Seek(long offset, SeekOrigin origin) {
-			return BaseStream.Seek(offset, origin);
+			var rv = BaseStream.Seek(offset, origin);
+			if (BaseStream.CanRead) Decompress(BaseStream, _container, Threads.Threads);
+			return rv;
 		}
 
 		public long Seek(Offset offset, SeekOrigin origin) {
@@ -206,7 +213,7 @@ namespace Utils.Parser.Bgzf {
 		}
 
 		public Offset Offset() {
-			return new Offset(BaseStream.Position << 16, (ushort)_container.DecmpBlocks[_container.CurrentBlock].To);
+			return new Offset((BaseStream.CanRead ? _container.CmpBlocks[_container.CurrentBlock].Offset : BaseStream.Position) << 16, (ushort)_container.DecmpBlocks[_container.CurrentBlock].To);
 		}
 
 		public new void Dispose() {
@@ -304,15 +311,16 @@ namespace Utils.Parser.Bgzf {
 		public string ReadLine() {
 			var data = new List<byte>();
 			var b = new byte[1];
-			Read(b, 0, 1);
-			while (b[0] != '\n') {
+			var n = Read(b, 0, 1);
+			while (n > 0 && b[0] != '\n') {
 				data.Add(b[0]);
-				Read(b, 0, 1);
+				n = Read(b, 0, 1);
 			}
 			return Encoding.UTF8.GetString(data.ToArray());
 		}
 
 		public override int Read(byte[] buffer, int offset, int count) {
+			if (_isEof) return 0;
 			_diff = _currentBunch.UnCompressedBlocks.Blocks[_currentBunch.UnCompressedBlocks.CurColumn].DecmpLen -
 					_currentBunch.UnCompressedBlocks.RowFrom - 1;
 			if (count > _diff) {
@@ -332,7 +340,7 @@ namespace Utils.Parser.Bgzf {
 						// copy the left 20 bytes to index 0 and get MaxChunkPerQuery-Sized bytes of gz blocks from pos
 						Array.Copy(_currentBunch.CmpArray, _truncatedBlock.Start, _currentBunch.CmpArray, 0,
 							_truncatedBlock.Length);
-						GetChunkMemory(_fs, ref _currentBunch, ref _truncatedBlock, _maxChunkPerQuery);
+						GetChunkMemory(_fs, ref _currentBunch, ref _truncatedBlock, _currentBunch.CmpArray.Length);
 						// Decompress all allocated blocks, start with index 0
 						DeCompress(_currentBunch, _threads);
 						// Reset to index 0
@@ -364,7 +372,7 @@ namespace Utils.Parser.Bgzf {
 						_currentBunch.UnCompressedBlocks.RowFrom ==
 						1);
 
-			return 1;
+			return count;
 		}
 
 		/// <summary>
@@ -447,8 +455,9 @@ namespace Utils.Parser.Bgzf {
 						using (var ms = new MemoryStream(m.CmpArray, m.UnCompressedBlocks.Blocks[col].Start,
 							m.UnCompressedBlocks.Blocks[col].Length, false)) {
 							using (var gzs = new GZipStream(ms, CompressionMode.Decompress, false)) {
-								gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], 0,
-									m.UnCompressedBlocks.Blocks[col].DecmpLen);
+								int n, read = 0;
+								while ((n = gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], read,
+									m.UnCompressedBlocks.Blocks[col].DecmpLen - read)) > 0) read += n;
 							}
 						}
 						col += threads.Threads;
@@ -470,8 +479,9 @@ namespace Utils.Parser.Bgzf {
 				using (var ms = new MemoryStream(m.CmpArray, m.UnCompressedBlocks.Blocks[col].Start,
 					m.UnCompressedBlocks.Blocks[col].Length, false)) {
 					using (var gzs = new GZipStream(ms, CompressionMode.Decompress, false)) {
-						gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], 0,
-							m.UnCompressedBlocks.Blocks[col].DecmpLen);
+						int n, read = 0;
+						while ((n = gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], read,
+							m.UnCompressedBlocks.Blocks[col].DecmpLen - read)) > 0) read += n;
 					}
 				}
 				col += step;
@@ -512,7 +522,7 @@ namespace Utils.Parser.Bgzf {
 					throw new ArgumentOutOfRangeException("origin", origin, null);
 			}
 			_truncatedBlock = new Block1(0, 0, 0L, 0);
-			GetChunkMemory(_fs, ref _currentBunch, ref _truncatedBlock, _maxChunkPerQuery);
+			GetChunkMemory(_fs, ref _currentBunch, ref _truncatedBlock, _currentBunch.CmpArray.Length);
 			DeCompress(_currentBunch, _threads);
 			return 0;
 		}
