@@ -116,7 +116,7 @@ namespace Utils.Parser.Bgzf
 
         public ReferenceIndex Finish()
         {
-            if (_largestBinSeen == 0)
+            if (Bins.Count == 0)
             {
                 // No bins were recorded, so the linear index is written empty.
                 Array.Resize(ref _linearIndexArray, 0);
