@@ -40,6 +40,7 @@ namespace Utils.Parser.Bgzf
             {1,"SAM"},
             {2,"VCF"},
             {16,"BED"},
+            {0x10000,"BED"},
         };
     }
 
