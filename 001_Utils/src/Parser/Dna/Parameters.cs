@@ -96,7 +96,7 @@ namespace Utils.Parser.Dna
                 bw.Write(i);
             }
             // The size is 4 + 4 + 256 plus B2C.Length, which assumes one byte per written char.
-            return 260 + B2C.Length;
+            return 264 + B2C.Length;
         }
     }
 }
