@@ -55,7 +55,7 @@ namespace Utils.Parser.FastQ
 
         public double Char2Prob(char c)
         {
-            return Qphred2Prob(Char2Qphred(c));
+            return 1 - 1 / (1 + Math.Pow(10, -(c - Diff) / 10d));
         }
     }
 }
