@@ -319,9 +319,9 @@ namespace Utils.Parser.Genome
 
         private static void RezipFastaFile(IEnumerable<string> filePaths)
         {
-            // The seed is fixed, so every call tries the same series of temporary folder names.
+            // The seed differs per call, so concurrent calls try different temporary folder names.
             // GetNextAvailableSubFolder skips any name that already exists.
-            var rand = new Random(7);
+            var rand = new Random(Guid.NewGuid().GetHashCode());
             foreach (var filePath in filePaths)
             {
                 try
