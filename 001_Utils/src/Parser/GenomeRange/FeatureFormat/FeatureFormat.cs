@@ -50,7 +50,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
             _score = float.MaxValue;
             // Only the first character is checked, so any score column starting with '.' counts as
             // missing; an empty column throws IndexOutOfRange.
-            if (lineArr[5][0] != '.' && !float.TryParse(lineArr[5], out _score))
+            if (lineArr[5][0] != '.' && !float.TryParse(lineArr[5], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _score))
             {
                 throw new Exception("Expect number (or '.'), but found '" + lineArr[5] + "' in line '" + string.Join("\t", lineArr) + "'.");
             }
