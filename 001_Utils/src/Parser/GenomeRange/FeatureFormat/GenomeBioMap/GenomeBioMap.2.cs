@@ -284,7 +284,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
                         {
                             if (arrIntL[i] == arrIntR[j])
                             {
-                                arrBool[i] &= Genes[chr.GeneIds[arrIntL[i]]].ProteinSpliceGraph.Add(alignment.SeqR, specificity, includeUncertainRead);
+                                arrBool[i] &= Genes[chr.GeneIds[arrIntL[i]]].ProteinSpliceGraph != null && Genes[chr.GeneIds[arrIntL[i]]].ProteinSpliceGraph.Add(alignment.SeqR, specificity, includeUncertainRead);
                                 i++; j++;
                             }
                             else if (arrIntL[i] < arrIntR[j])
