@@ -80,14 +80,14 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
         public int Length { get; }
 
         /// <summary>
-        /// Any name containing "M" counts, so the first two checks are already covered by the last.
+        /// Names containing "MT" or "MITO" count, as does the bare name "M" (from "chrM").
         /// </summary>
         public bool IsMitochondrial
         {
             get
             {
                 var reval = Name.Contains("MT") || Name.Contains("MITO");
-                return reval || Name.Contains("M");
+                return reval || Name == "M";
             }
         }
         public Cluster[] TranscriptsClusters => _transcriptsClusters;
@@ -173,9 +173,10 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
                 {
                     GeneTranscriptStarts[i] = gene.TranscriptStart;
                     GeneTranscriptEnds[i] = gene.TranscriptEnd;
-                    // A protein start of 0 marks a gene with no coding range, which is left out of
+                    GeneOrients[i] = gene.Orientation;
+                    // A gene with no protein splice graph has no coding range and is left out of
                     // the protein arrays.
-                    if (gene.ProteinStart != 0)
+                    if (gene.ProteinSpliceGraph != null)
                     {
                         tss.Add(gene.ProteinStart);
                         tes.Add(gene.ProteinEnd);
