@@ -24,6 +24,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
             baseStream.Read(sig, 0, MagicSet.Gzip.Length);
             if (MagicSet.Gzip.SequenceEqual(sig))
             {
+                baseStream.Seek(0, SeekOrigin.Begin);
                 using (var gzip = new GZipStream(baseStream, CompressionMode.Decompress))
                 using (var reader = new StreamReader(gzip))
                 {
@@ -168,7 +169,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
             _value = (FeatureEnum) reader.ReadByte();
         }
 
-        public new string ToString()
+        public override string ToString()
         {
             return StringFeatureEnum[(int)Value];
         }
