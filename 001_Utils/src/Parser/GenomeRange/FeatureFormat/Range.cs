@@ -20,11 +20,11 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
         }
 
         /// <summary>
-        /// Both ends take the low 32 bits of x, giving an empty range.
+        /// Start takes the high 32 bits of x and End the low 32, the inverse of GetLong.
         /// </summary>
         public Range(long x)
         {
-            Start = (uint) x;
+            Start = (uint) (x >> 32);
             End = (uint) x;
         }
 
