@@ -421,20 +421,20 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
 
         /// <summary>
         /// Per-isoform coverage along its own path: node counts added, counts of the edges between
-        /// consecutive used nodes subtracted. The guard on last being nonzero also skips the edge
-        /// into a path that starts at node 0.
+        /// consecutive used nodes subtracted. The guard on last skips only the first used node,
+        /// which has no incoming edge on the path.
         /// </summary>
         public double[] GetEachCoverage(int fileCounter)
         {
             double[] result = new double[Names.Length];
             for (int j = 0; j < Names.Length; j++)
             {
-                int last = 0;
+                int last = -1;
                 for (int i = 0; i < Nodes.Length; i++)
                 {
                     if (Topology[i, j])
                     {
-                        if (last != 0)
+                        if (last != -1)
                             result[j] -= Orient ? Edges[Nodes[last].NodeToId2EdgeId[i]].Score[fileCounter]
                                                 : Edges[Nodes[i].NodeToId2EdgeId[last]].Score[fileCounter];
                         last = i;
@@ -505,6 +505,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
             else
             {
                 int last;
+                HashSet<ulong> mate = new HashSet<ulong>();
                 switch (strandSpecificity)
                 {
                     case StrandSpecificityEnum.NotStranded:
@@ -516,13 +517,14 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                             return;
                         }
 
-                        Add0(alignment.SeqR, true, ref result);
-                        Add0(alignment.SeqR, false, ref result);
-                        if (last == result.Count)
+                        Add0(alignment.SeqR, true, ref mate);
+                        Add0(alignment.SeqR, false, ref mate);
+                        if (mate.Count == 0)
                         {
                             return;
                         }
 
+                        result.UnionWith(mate);
                         break;
                     case StrandSpecificityEnum.StrandedForward:
                         Add0(alignment.SeqL, false, ref result);
@@ -532,12 +534,13 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                             return;
                         }
 
-                        Add0(alignment.SeqR, true, ref result);
-                        if (last == result.Count)
+                        Add0(alignment.SeqR, true, ref mate);
+                        if (mate.Count == 0)
                         {
                             return;
                         }
 
+                        result.UnionWith(mate);
                         break;
                     case StrandSpecificityEnum.StrandedReverse:
                         Add0(alignment.SeqL, true, ref result);
@@ -547,12 +550,13 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                             return;
                         }
 
-                        Add0(alignment.SeqR, false, ref result);
-                        if (last == result.Count)
+                        Add0(alignment.SeqR, false, ref mate);
+                        if (mate.Count == 0)
                         {
                             return;
                         }
 
+                        result.UnionWith(mate);
                         break;
                 }
             }
@@ -769,6 +773,8 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                         return;
                     case 0:
                         j++;
+                        if (c.Types.Length == j)
+                            tmpResult.Add(((ulong)i << 32) | uint.MaxValue);
                         if (c.Types.Length == j || !Nodes[i].Distance2EdgeId.ContainsKey((uint)c.Values[j]))
                         {
                             return;
