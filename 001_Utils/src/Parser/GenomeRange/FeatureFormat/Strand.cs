@@ -36,7 +36,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
             }
         }
 
-        public string ToString()
+        public override string ToString()
         {
             return StrandEnumToString[(int)Value];
         }
