@@ -202,9 +202,8 @@ namespace Utils.Parser.GenomeRange.OldGff {
 
 		public bool IsMitochondrial {
 			get {
-				// Any id containing 'M', such as "CHROM1", counts; the "MT" and "MITO" checks are
-				// already covered by the 'M' one.
-				return Id.ToUpper().Contains("MT") || Id.ToUpper().Contains("MITO") || Id.ToUpper().Contains("M");
+				// Ids containing "MT" or "MITO" count, as do the bare names "M" and "CHRM".
+				return Id.ToUpper().Contains("MT") || Id.ToUpper().Contains("MITO") || Id.ToUpper() == "M" || Id.ToUpper() == "CHRM";
 			}
 		}
 
