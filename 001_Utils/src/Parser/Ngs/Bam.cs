@@ -152,7 +152,12 @@ namespace Utils.Parser.Ngs {
                         if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments)) continue;
                         // A left half whose mate never arrived is dropped at flush, not emitted.
                         // Unpaired reads (Pnext -1) are always emitted.
-                        if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null) continue;
+                        if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null) {
+                            if (alignments.Count != 1) {
+                                alignments.RemoveAt(0);
+                            }
+                            continue;
+                        }
                         yield return alignments[0];
                         if (alignments.Count != 1) {
                             alignments.RemoveAt(0);
@@ -214,7 +219,7 @@ namespace Utils.Parser.Ngs {
                                     while (readsBufferQueue.Any() && readsBufferDict.TryGetValue(readsBufferQueue.Peek(), out queuedAlignments)) {
                                         isAdded = true;
                                         for (var j = 0; j < queuedAlignments.Count; j++) {
-                                            if ((queuedAlignments[j].SeqL.Pnext == -1 || queuedAlignments[j].SeqR != null) && queuedAlignments[j].SeqL.Pnext == read.Pos && queuedAlignments[j].SeqL.Pos == read.Pnext) {
+                                            if (queuedAlignments[j].SeqL.Pnext == -1 || queuedAlignments[j].SeqR != null) {
                                                 isAdded = false;
                                                 yield return queuedAlignments[j];
                                                 if (queuedAlignments.Count != 1) {
@@ -228,6 +233,7 @@ namespace Utils.Parser.Ngs {
                                         }
                                         if (isAdded) break;
                                     }
+                                    isAdded = true;
                                     break;
                                 }
                             }
@@ -251,7 +257,12 @@ namespace Utils.Parser.Ngs {
             // End of stream flushes what remains under the same rules as a change of reference.
             while (readsBufferQueue.Any()) {
                 if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments)) continue;
-                if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null) continue;
+                if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null) {
+                    if (alignments.Count != 1) {
+                        alignments.RemoveAt(0);
+                    }
+                    continue;
+                }
                 yield return alignments[0];
                 if (alignments.Count != 1) {
                     alignments.RemoveAt(0);
