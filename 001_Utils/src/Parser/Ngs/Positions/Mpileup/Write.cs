@@ -71,7 +71,8 @@ namespace Utils.Parser.Ngs.Positions.Mpileup {
 	}
 	public class SimplePosition : Position {
 		public override void AddSingle(char c, char q) {
-			// Appends no quality, so single bases do not raise Coverage.
+			// Appends the quality, so each single base raises Coverage.
+			QualityBases.Append(q);
 			SequenceBases.Append(c);
 		}
 		public override void AddIn(string s,  char q) {
