@@ -138,7 +138,7 @@ namespace Utils.Parser.Ngs.Positions
                 {
                     // Uses string length, which matches the UTF-8 byte count only for single-byte
                     // characters such as ACGTN.
-                    size += 1 + _ins.Sum(x => x.Value.Length + 1) + 2 * _ins.Count;
+                    size += 1 + _ins.Sum(x => Math.Min(x.Value.Length, 255) + 1) + 2 * _ins.Count;
                 }
                 if (_del.Count != 0)
                 {
@@ -169,8 +169,10 @@ namespace Utils.Parser.Ngs.Positions
                 bw.Write((Byte)_ins.Count);
                 foreach (var str in _ins)
                 {
-                    bw.Write((Byte)str.Value.Length);
-                    bw.Write(Encoding.UTF8.GetBytes(str.Value));
+                    var bytes = Encoding.UTF8.GetBytes(str.Value);
+                    var len = Math.Min(bytes.Length, 255);
+                    bw.Write((Byte)len);
+                    bw.Write(bytes, 0, len);
                     bw.Write(BitConverter.GetBytes(str.Count));
                 }
             }
