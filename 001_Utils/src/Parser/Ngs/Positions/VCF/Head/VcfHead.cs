@@ -133,10 +133,10 @@ namespace Utils.Parser.Ngs.Positions.VCF.Head
 
         private static Dictionary<string, string> FieldToDict(string fieldDescription)
         {
-            // Only key=alnum or key="quoted" pairs are kept. The quoted match is greedy, so it
+            // Only key=alnum (dots allowed) or key="quoted" pairs are kept. The quoted match is greedy, so it
             // runs to the last quote on the line. Splitting at every "=" cuts off any value text
             // after a second "=", and a repeated key throws.
-            return Regex.Matches(fieldDescription, "[A-z]+=[A-z0-9]+|[A-z]+=\".*\"").Cast<Match>().Select(m => m.Value).ToArray().Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
+            return Regex.Matches(fieldDescription, "[A-z]+=[A-z0-9.]+|[A-z]+=\".*\"").Cast<Match>().Select(m => m.Value).ToArray().Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
         }
     }
 }
