@@ -17,7 +17,8 @@ namespace Utils.Parser.Ngs.Positions.VCF
         private BgzfStream1 _bgzf;
 
         /// <summary>
-        /// The contig map falls back to the index's map when the header declares no contigs.
+        /// The contig map falls back to the index's map when the header declares no contigs and
+        /// the handle was given an index.
         /// </summary>
         public VcfHead Head
         {
@@ -27,7 +28,7 @@ namespace Utils.Parser.Ngs.Positions.VCF
                 {
                     GetHead();
                 }
-                if (_head != null && _head.RefName2Id.Count == 0)
+                if (_head != null && _head.RefName2Id.Count == 0 && _index != null)
                 {
                     _head.RefName2Id = _index.RefName2Id;
                 }
