@@ -57,8 +57,7 @@ namespace Utils.Parser.Ngs.Positions.VCF
         /// <summary>
         /// A multi-allelic ALT is split: this record takes the first allele and its ID gets the
         /// suffix _allele, while copies of the line for the other alleles go into buffer to be
-        /// parsed later. The copies use textual Replace on the whole line, so an ID or ALT text
-        /// that also appears in another column is replaced there as well.
+        /// parsed later. The copies replace only the ID and ALT columns of the line.
         /// </summary>
         public VcfRecord(string line, List<string> buffer = null)
         {
@@ -72,7 +71,7 @@ namespace Utils.Parser.Ngs.Positions.VCF
                 string[] vars = splitLine[4].Split(',');
                 if (buffer != null)
                     for (int i = 1; i < vars.Length; i++)
-                        buffer.Add(line.Replace(splitLine[2], $"{splitLine[2]}_{vars[i]}").Replace(splitLine[4], vars[i]));
+                        buffer.Add(string.Join("\t", splitLine.Select((s, j) => j == 2 ? $"{splitLine[2]}_{vars[i]}" : j == 4 ? vars[i] : s)));
                 this.Id = $"{splitLine[2]}_{vars[0]}";
                 this.Alt = vars[0];
             }
@@ -90,8 +89,9 @@ namespace Utils.Parser.Ngs.Positions.VCF
                 // Write undoes this swap when it sees the marker.
                 if (Ref.Length > Alt.Length)
                 {
-                    Ref = splitLine[4];
-                    Alt = $"^{splitLine[3]}";
+                    var alt = Alt;
+                    Alt = $"^{Ref}";
+                    Ref = alt;
                 }
                 // A "." quality becomes 0. Values outside 0..255 or with a fraction throw.
                 this.Qual = splitLine[5] == "." ? (byte)0 : Convert.ToByte(splitLine[5]);
