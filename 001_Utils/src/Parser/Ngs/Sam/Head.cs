@@ -41,7 +41,7 @@ namespace Utils.Parser.Ngs.Sam
             string line;
             List<string> headList = new List<string>();
 
-            while ((line = streamReader.ReadLine()) != null && line.StartsWith("@", StringComparison.OrdinalIgnoreCase))
+            while (streamReader.Peek() == '@' && (line = streamReader.ReadLine()) != null)
             {
                 headList.Add(line);
             }
@@ -84,8 +84,6 @@ namespace Utils.Parser.Ngs.Sam
             }
 
             ReferenceSequences = new List<ReferenceSequenceInfo>();
-            Comments = new List<string>();
-            RecordFields = new List<RecordField>();
             Id2RefName = new Dictionary<int, string>();
             RefName2Id = new Dictionary<string, int>();
 
@@ -108,7 +106,7 @@ namespace Utils.Parser.Ngs.Sam
 
                 ReferenceSequences.Add(new ReferenceSequenceInfo(rName, refLength));
                 rName = global::Utils.Parser.FastA.Utils.ParseName(rName);
-                if (rName.Contains("MT") || rName.Contains("MITO") || rName.Contains("M"))
+                if (rName.Contains("MT") || rName.Contains("MITO") || rName == "M")
                 {
                     MitoId = i;
                 }
@@ -280,7 +278,7 @@ namespace Utils.Parser.Ngs.Sam
                     }
                 }
 
-                if (names[i].Contains("MT") || names[i].Contains("MITO") || names[i].Contains("M"))
+                if (names[i].Contains("MT") || names[i].Contains("MITO") || names[i] == "M")
                 {
                     MitoId = i;
                 }
