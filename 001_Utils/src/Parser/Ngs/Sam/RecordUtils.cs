@@ -169,10 +169,13 @@ namespace Utils.Parser.Ngs.Sam
         {
             var s = new StringBuilder();
 
+            if (cigar.Types.Length == 0)
+                return "*";
+
             int i = 0;
             for (; i < cigar.Types.Length - 1; i++)
             {
-                s.Append(string.Format("{0}{1}|", cigar.Values[i], cigar.Types[i]));
+                s.Append(string.Format("{0}{1}", cigar.Values[i], cigar.Types[i]));
             }
 
             s.Append(string.Format("{0}{1}", cigar.Values[i], cigar.Types[i]));
@@ -258,7 +261,9 @@ namespace Utils.Parser.Ngs.Sam
                     throw new InvalidDataException(string.Format("Block size {0} exceeds the remaining stream length.", size));
                 var blockBytes = new byte[size + 4];
                 Array.Copy(hold, blockBytes, 4);
-                stream.Read(blockBytes, 4, blockBytes.Length - 4);
+                int read = 4, n;
+                while (read < blockBytes.Length && (n = stream.Read(blockBytes, read, blockBytes.Length - read)) > 0)
+                    read += n;
                 yield return blockBytes;
             }
         }
