@@ -65,13 +65,13 @@ namespace Tests.Utils
             var rec = new Record1(("read1\t99\t2\t100\t60\t5M2I10M3D6M\t2\t300\t250\t" + seq + "\t" + new string('I', seq.Length)).Split('\t'),
                 head.RefName2Id);
             Assert.Equal(1, rec.RefId);
-            Assert.Equal(100, rec.Pos);
+            Assert.Equal(99, rec.Pos);
             Assert.Equal(60, rec.Mapq);
-            Assert.Equal(300, rec.Pnext);
+            Assert.Equal(299, rec.Pnext);
             Assert.Equal(250, rec.Tlen);
             Assert.True(RecordUtils.CheckFlag(rec.Flag, SamFlagEnum.PairedRead));
             // 5M 10M 3D 6M cover 24 reference bases; the insertion covers none.
-            Assert.Equal(124, rec.PosEnd);
+            Assert.Equal(123, rec.PosEnd);
             Assert.Equal(seq.Length, rec.ReadLen);
             // The bases are packed two per byte in SAM's 4-bit code and read back as the caller does.
             Assert.Equal(seq, new string(rec.GetBitArray16().ToArray()));

@@ -231,7 +231,7 @@ namespace Utils.Parser.Ngs.Sam
 		{ //qname + OptionalField = block - 32 - CigarByte.Length*4 - seq.Length - qual.Length
 			Qname = Encoding.UTF8.GetString(b, 36, (int)(BitConverter.ToUInt32(b, 12) & 0xff) - 1);
 			var l = 36 + 1 + CigarB.Length + Qname.Length + Seq.Length + Qual.Length;
-			var lOpt = (long)BitConverter.ToInt32(b, 0) - l;
+			var lOpt = (long)BitConverter.ToInt32(b, 0) + 4 - l;
 			if (lOpt < 0 || l + lOpt > b.Length)
 				throw new Exception("BAM: Invalid block size");
 			OptionalField = new byte[(int)lOpt];
@@ -373,8 +373,8 @@ namespace Utils.Parser.Ngs.Sam
 
 		public Record3(string[] tokens, Dictionary<string, int> refName2Id) : base(tokens, refName2Id)
 		{
-			Rnext = refName2Id[tokens[6]];
-			Pnext = int.Parse(tokens[7]);
+			Rnext = tokens[6] == "=" ? RefId : refName2Id[tokens[6]];
+			Pnext = int.Parse(tokens[7]) - 1;
 			Tlen = int.Parse(tokens[8]);
 			Mapq = (byte)int.Parse(tokens[4]);
 			HashQname = 0;
@@ -405,7 +405,7 @@ namespace Utils.Parser.Ngs.Sam
 		public Record4(string[] tokens, Dictionary<string, int> refName2Id)
 		{
 			RefId = refName2Id[tokens[2]];
-			Pos = int.Parse(tokens[3]);
+			Pos = int.Parse(tokens[3]) - 1;
 		}
 	}
 }
