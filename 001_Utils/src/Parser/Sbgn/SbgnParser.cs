@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml;
 using System.IO.Compression;
 using System.Linq;
+using System.Globalization;
 
 namespace Utils.Parser.Sbgn
 {
@@ -170,10 +171,10 @@ namespace Utils.Parser.Sbgn
                                             // 14, "12.6" gives 13.
                                             model.Glyphs.Last().Bbox = new Bbox()
                                             {
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"])),
-                                                Width = Convert.ToInt32(double.Parse(attrs["w"])),
-                                                Height = Convert.ToInt32(double.Parse(attrs["h"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture)),
+                                                Width = Convert.ToInt32(double.Parse(attrs["w"], CultureInfo.InvariantCulture)),
+                                                Height = Convert.ToInt32(double.Parse(attrs["h"], CultureInfo.InvariantCulture))
                                             };
                                             break;
                                         case "glyph":
@@ -197,8 +198,8 @@ namespace Utils.Parser.Sbgn
                                             var port = new Port()
                                             {
                                                 Id = attrs["id"],
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture))
                                             };
                                             model.Glyphs.Last().Ports.Add(port);
                                             break;
@@ -217,15 +218,15 @@ namespace Utils.Parser.Sbgn
                                         case "start":
                                             model.Arcs.Last().Start = new Point()
                                             {
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture))
                                             };
                                             break;
                                         case "end":
                                             model.Arcs.Last().End = new Point()
                                             {
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture))
                                             };
                                             break;
                                         default: throw new Exception("Unknown qName at depth 3: " + qName);
@@ -247,10 +248,10 @@ namespace Utils.Parser.Sbgn
                                         case "bbox":
                                             var bbox = new Bbox()
                                             {
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"])),
-                                                Width = Convert.ToInt32(double.Parse(attrs["w"])),
-                                                Height = Convert.ToInt32(double.Parse(attrs["h"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture)),
+                                                Width = Convert.ToInt32(double.Parse(attrs["w"], CultureInfo.InvariantCulture)),
+                                                Height = Convert.ToInt32(double.Parse(attrs["h"], CultureInfo.InvariantCulture))
                                             };
                                             // False only after a top-level label, whose own bbox
                                             // sits at this depth.
@@ -306,10 +307,10 @@ namespace Utils.Parser.Sbgn
                                         case "bbox":
                                             var bbox = new Bbox()
                                             {
-                                                X = Convert.ToInt32(double.Parse(attrs["x"])),
-                                                Y = Convert.ToInt32(double.Parse(attrs["y"])),
-                                                Width = Convert.ToInt32(double.Parse(attrs["w"])),
-                                                Height = Convert.ToInt32(double.Parse(attrs["h"]))
+                                                X = Convert.ToInt32(double.Parse(attrs["x"], CultureInfo.InvariantCulture)),
+                                                Y = Convert.ToInt32(double.Parse(attrs["y"], CultureInfo.InvariantCulture)),
+                                                Width = Convert.ToInt32(double.Parse(attrs["w"], CultureInfo.InvariantCulture)),
+                                                Height = Convert.ToInt32(double.Parse(attrs["h"], CultureInfo.InvariantCulture))
                                             };
                                             model.Glyphs.Last().InternalGlyphs.Last().InternalGlyphs.Last().Bbox = bbox;
                                             break;
