@@ -88,9 +88,9 @@ namespace Utils.Parsing.Dna {
             }
             if (j != 0) list.Add(tmp);
             _array = list.ToArray();
-            // For example, 33 symbols make 3 words with j=1, giving 2*16+1. Empty input would give
-            // -16.
-            _length = ((_array.Length - 1) << 4) + j;
+            // For example, 33 symbols make 3 words with j=1, giving 2*16+1. Empty input gives
+            // 0.
+            _length = j == 0 ? (long)_array.Length << 4 : (((long)_array.Length - 1) << 4) + j;
         }
 
         public long Write(BinaryWriter bw) => BitArrayUtils.Write(bw, _param, _length, _array);
