@@ -83,7 +83,7 @@ namespace Utils.Parsing.Dna {
             if (j != 0) list.Add(tmp);
             _array = list.ToArray();
             // For example, 65 symbols make 3 words with j=1, giving 2*32+1.
-            _length = ((_array.Length - 1) << 5) + j;
+            _length = j == 0 ? (long)_array.Length << 5 : ((_array.Length - 1) << 5) + j;
         }
 
         public long Write(BinaryWriter bw) => BitArrayUtils.Write(bw, _param, _length, _array);
