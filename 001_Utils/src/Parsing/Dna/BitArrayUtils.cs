@@ -43,6 +43,8 @@ namespace Utils.Parsing.Dna {
         public static long Write(BinaryWriter bw, Parameters p, IEnumerable<char> s) {
             bw.Write(p.Id);
             var offset = bw.BaseStream.Position;
+            bw.Write(0L);
+            bw.Write(0);
 
             var blocks = 0;
             var tmp = 0UL;
