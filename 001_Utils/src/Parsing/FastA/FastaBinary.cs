@@ -77,7 +77,7 @@ namespace Utils.Parsing.FastA {
                 indexes[i].Offset = offset;
                 // Each block holds a 16-byte header plus 8 bytes per word. For example, length 100
                 // with Y=32 gives 4 words, so 48 bytes.
-                offset += (((ba[i].Length - 1) / p.Y + 1) << 3) + 16;
+                offset += (((ba[i].Length + p.Y - 1) / p.Y) << 3) + 16;
             }
 
             fastaBinary.Write(MagicSet.FastaBinary, 0, MagicSet.FastaBinary.Length);
