@@ -27,6 +27,6 @@ namespace Utils.Parsing.FastQ {
         /// </summary>
         public int Prob2Qphred(double prob) => (int)(-10 * Math.Log10(prob / (1 - prob)));
         public char Prob2Char(double prob) => Qphred2Char(Prob2Qphred(prob));
-        public double Char2Prob(char c) => Qphred2Prob(Char2Qphred(c));
+        public double Char2Prob(char c) => 1 - 1 / (1 + Math.Pow(10, -(double)(c - Diff) / 10));
     }
 }
