@@ -119,9 +119,16 @@ namespace Utils.Parsing.Ngs
 					while (readsBufferQueue.Any())
 					{
 						List<Alignment<TRecordFormat>> alignments;
-						if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments)
-						    || alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null)
+						if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments))
 						{
+							continue;
+						}
+						if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null)
+						{
+							if (alignments.Count != 1)
+							{
+								alignments.RemoveAt(0);
+							}
 							continue;
 						}
 						yield return alignments[0];
@@ -213,9 +220,7 @@ namespace Utils.Parsing.Ngs
 								isAdded = true;
 								for (i = 0; i < nextAlignments.Count; i++)
 								{
-									if ((nextAlignments[i].SeqL.Pnext != -1 && nextAlignments[i].SeqR == null)
-									    || nextAlignments[i].SeqL.Pnext != read.Pos
-									    || nextAlignments[i].SeqL.Pos != read.Pnext)
+									if (nextAlignments[i].SeqL.Pnext != -1 && nextAlignments[i].SeqR == null)
 									{
 										continue;
 									}
@@ -237,6 +242,7 @@ namespace Utils.Parsing.Ngs
 									break;
 								}
 							}
+							isAdded = true;
 							break;
 						}
 
@@ -266,9 +272,16 @@ namespace Utils.Parsing.Ngs
 			while (readsBufferQueue.Any())
 			{
 				List<Alignment<TRecordFormat>> alignments;
-				if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments)
-				    || alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null)
+				if (!readsBufferDict.TryGetValue(readsBufferQueue.Dequeue(), out alignments))
 				{
+					continue;
+				}
+				if (alignments[0].SeqL.Pnext != -1 && alignments[0].SeqR == null)
+				{
+					if (alignments.Count != 1)
+					{
+						alignments.RemoveAt(0);
+					}
 					continue;
 				}
 				yield return alignments[0];
