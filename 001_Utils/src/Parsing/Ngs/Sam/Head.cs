@@ -33,7 +33,7 @@ namespace Utils.Parsing.Ngs.Sam
         public Head(StreamReader streamReader) : this() {
             String line;
             List<String> tokens = new List<String>();
-            while ((line = streamReader.ReadLine())!=null && line.StartsWith("@",StringComparison.OrdinalIgnoreCase))
+            while (streamReader.Peek() == '@' && (line = streamReader.ReadLine())!=null)
                 tokens.Add(line);
             Read(tokens);
         }
@@ -57,8 +57,6 @@ namespace Utils.Parsing.Ngs.Sam
             if (count == 0) return;
 
             ReferenceSequences = new List<ReferenceSequenceInfo>();
-            Comments = new List<String>();
-            RecordFields = new List<RecordField>();
             Id2RefName = new Dictionary<int, String>();
             RefName2Id = new Dictionary<string, int>();
             
@@ -75,7 +73,7 @@ namespace Utils.Parsing.Ngs.Sam
                 uint lenght = (uint)BitConverter.ToInt32(buffer, 0);
                 ReferenceSequences.Add(new ReferenceSequenceInfo(name, lenght));
                 name = global::Utils.Parsing.FastA.Utils.ParseName(name);
-                if (name.Contains("MT") || name.Contains("MITO") || name.Contains("M"))
+                if (name.Contains("MT") || name.Contains("MITO") || name == "M")
                     MitoId = i;
                 Id2RefName.Add(i, name);
                 RefName2Id.Add(name, i);
@@ -181,7 +179,7 @@ namespace Utils.Parsing.Ngs.Sam
                         names[i] = names[i].Substring(3);
                 }
 
-                if (names[i].Contains("MT") || names[i].Contains("MITO") || names[i].Contains("M"))
+                if (names[i].Contains("MT") || names[i].Contains("MITO") || names[i] == "M")
                     MitoId = i;
                 Id2RefName.Add(i, names[i]);
                 RefName2Id.Add(names[i], i);
