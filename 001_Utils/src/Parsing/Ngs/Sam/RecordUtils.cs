@@ -108,15 +108,17 @@ namespace Utils.Parsing.Ngs.Sam {
                 sb.Append(string.Format("{0}", f.Write()));
             }
 
-            return sb.ToString().Substring(0, sb.Length - 1);
+            return sb.Length == 0 ? string.Empty : sb.ToString().Substring(0, sb.Length - 1);
         }
 
         public static string WriteCigar(Cigar cigar) {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            if (cigar.Types.Length == 0)
+                return "*";
             int i = 0;
 
             for (; i < cigar.Types.Length - 1; ++i) {
-                sb.Append(string.Format("{0}{1}|", cigar.Values[i], cigar.Types[i]));
+                sb.Append(string.Format("{0}{1}", cigar.Values[i], cigar.Types[i]));
             }
             sb.Append(string.Format("{0}{1}", cigar.Values[i], cigar.Types[i]));
             return sb.ToString();
@@ -184,7 +186,13 @@ namespace Utils.Parsing.Ngs.Sam {
                     throw new System.IO.InvalidDataException(String.Format("Block size {0} exceeds the remaining stream length.", size));
                 byte[] block = new byte[size + 4];
                 Array.Copy(buffer, block, 4);
-                stream.Read(block, 4, block.Length - 4);
+                int filled = 4;
+                while (filled < block.Length) {
+                    int n = stream.Read(block, filled, block.Length - filled);
+                    if (n <= 0)
+                        break;
+                    filled += n;
+                }
                 yield return block;
             }
         }
