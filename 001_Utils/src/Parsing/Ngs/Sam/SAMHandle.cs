@@ -17,7 +17,7 @@ namespace Utils.Parsing.Ngs.Sam
 
         public SAMHandle(string samFile)
         {
-            using (var sr = new StreamReader(new FileStream(samFile, FileMode.Open)))
+            using (var sr = new StreamReader(new FileStream(samFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 string line;
                 var tokens = new List<string>();
