@@ -451,14 +451,14 @@ namespace MaxQuantLib.Forms
         public double GetTotalMinX()
         {
             if (bottomAxis != null)
-                return bottomAxis.ZoomMin;
-            return topAxis != null ? topAxis.ZoomMin : Double.NaN;
+                return bottomAxis.TotalMin;
+            return topAxis != null ? topAxis.TotalMin : Double.NaN;
         }
         public double GetTotalMaxX()
         {
             if (bottomAxis != null)
-                return bottomAxis.ZoomMax;
-            return topAxis != null ? topAxis.ZoomMax : Double.NaN;
+                return bottomAxis.TotalMax;
+            return topAxis != null ? topAxis.TotalMax : Double.NaN;
         }
 
 
