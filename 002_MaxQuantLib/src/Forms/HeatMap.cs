@@ -409,18 +409,19 @@ namespace MaxQuantLib.Forms
                         valuesBuffer[ViewerControl.ServerSession.GetRawFilePath(ViewerControl.SelectedFileIndex)] = values;
                     }
                 }                
-                if (values != null)
+                var grid = values;
+                if (grid != null)
                 {
                     // Row and column sums of the grid. These become the marginal projections shown
                     // beside the map.
-                    var t1 = new double[values.GetLength(0)];
-                    var t2 = new double[values.GetLength(1)];
-                    for (var x = 0; x < values.GetLength(0); x++)
+                    var t1 = new double[grid.GetLength(0)];
+                    var t2 = new double[grid.GetLength(1)];
+                    for (var x = 0; x < grid.GetLength(0); x++)
                     {
-                        for (var y = 0; y < values.GetLength(1); y++)
+                        for (var y = 0; y < grid.GetLength(1); y++)
                         {
-                            t1[x] += values[x, y];
-                            t2[y] += values[x, y];
+                            t1[x] += grid[x, y];
+                            t2[y] += grid[x, y];
                         }
                     }
                     heatMapViewer.SetProjections(t1, t2);
@@ -790,8 +791,8 @@ namespace MaxQuantLib.Forms
                 // candidates, so index i refers to the same candidate.
                 var xMin = ViewToModelX(e.X - 5, e.Width);
                 var xMax = ViewToModelX(e.X + 5, e.Width);
-                var yMax = ViewToModelY(e.Y + 5, e.Height);
-                var yMin = ViewToModelY(e.Y - 5, e.Height);
+                var yMax = ViewToModelY(e.Y - 5, e.Height);
+                var yMin = ViewToModelY(e.Y + 5, e.Height);
                 var toolTipText = "";
                 for (var i = 0; i < mzSeq.Count && i < rtSeq.Count; i++)
                 {
