@@ -76,7 +76,7 @@ namespace MaxQuantLib.Forms
 	                int zInd = 0;
 	                Invoke(new Action(() =>
 	                {
-	                    zInd = !hasIonMobility ? -1 : frameIndsMin[(int) msmsSlider.Value - 1];
+	                    zInd = !hasIonMobility ? -1 : frameIndsMin[(int) Math.Round(msmsSlider.Value) - 1];
 	                }));
 	                return zInd;
 	            }
@@ -96,7 +96,7 @@ namespace MaxQuantLib.Forms
 	                int zInd = 0;
 	                Invoke(new Action(() =>
 	                {
-	                    zInd = !hasIonMobility ? -1 : frameIndsMax[(int) msmsSlider.Value - 1];
+	                    zInd = !hasIonMobility ? -1 : frameIndsMax[(int) Math.Round(msmsSlider.Value) - 1];
 	                }));
                     return zInd;
 	            }
@@ -154,7 +154,7 @@ namespace MaxQuantLib.Forms
 		    }
             frameNumberTextBox.Text = "" + frameIndsMin[index];
             precursorMzTextBox.Text = "" + precursorMzs[index];
-		    Refresh();
+		    Refresh1();
 		}
 
 	    /// <summary>
