@@ -319,6 +319,7 @@ namespace MaxQuantLib.Forms
                     {
                         vecY.RemoveAt(mouseOverIndex);
                         vecX.RemoveAt(mouseOverIndex);
+                        mouseOverIndex = -1;
                         mouseDragIndex = -1;
                         Invalidate();
                         ViewerControl.MassTracesChanged();
