@@ -244,7 +244,7 @@ namespace MaxQuantLib.Forms
                 FormData.qcTabIndex = cnt;
             }
 
-            groupSpecificCommands.Pack(2, 25, SfX);
+            groupSpecificCommands?.Pack(2, 25, SfX);
 
 
             SetTitle();
@@ -411,7 +411,7 @@ namespace MaxQuantLib.Forms
             string s;
             // The title has the form "session - server title - raw file", for example "Session1 -
             // title - run.raw". The file part is added only when a viewer file is open.
-            if (FormData.viewerControl != null && tabControl1.SelectedIndex == 4 &&
+            if (FormData.viewerControl != null && tabControl1.SelectedIndex == FormData.viewerTabIndex &&
                 !string.IsNullOrEmpty(FormData.viewerControl.currentFilename))
             {
                 s = FormData.FileName + " - " + FormData.serverSessionProxy.GetTitle() + " - " +
@@ -1000,7 +1000,7 @@ namespace MaxQuantLib.Forms
             var mod = FormData.LoadParams(filename);
             if (!mod)
                 return;
-            if (tabControl1.SelectedIndex == 4)
+            if (FormData.viewerControl != null && tabControl1.SelectedIndex == FormData.viewerTabIndex)
             {
                 LoadIntoViewer();
             }
@@ -1423,7 +1423,7 @@ namespace MaxQuantLib.Forms
                 if (!loadModified)
                     return;
             }
-            if (GetSelectedTab() == 4)
+            if (FormData.viewerControl != null && GetSelectedTab() == FormData.viewerTabIndex)
             {
                 LoadIntoViewer();
             }
