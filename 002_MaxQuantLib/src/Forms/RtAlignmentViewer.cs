@@ -367,16 +367,16 @@ namespace MaxQuantLib.Forms {
 
         public double GetTotalMinX() {
             if (bottomAxis != null) {
-                return bottomAxis.ZoomMin;
+                return bottomAxis.TotalMin;
             }
-            return topAxis?.ZoomMin ?? double.NaN;
+            return topAxis?.TotalMin ?? double.NaN;
         }
 
         public double GetTotalMaxX() {
             if (bottomAxis != null) {
-                return bottomAxis.ZoomMax;
+                return bottomAxis.TotalMax;
             }
-            return topAxis != null ? topAxis.ZoomMax : double.NaN;
+            return topAxis != null ? topAxis.TotalMax : double.NaN;
         }
 
         /// <summary>
