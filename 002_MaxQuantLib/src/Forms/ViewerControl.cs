@@ -820,14 +820,16 @@ namespace MaxQuantLib.Forms {
             // A non-empty combined folder returned here is loaded on its own thread, after the raw
             // files are queued.
             string combinedFolder = serverSession.InitCombinedData(fileNames);
-            foreach (string rawPath in fileNames) {
-                loadQueue.Enqueue(rawPath);
-            }
-            // Only one loader thread runs at a time. A running loader also drains the paths just
-            // queued, because it loops until the queue is empty.
-            if (loadMapThread == null || !loadMapThread.IsAlive) {
-                loadMapThread = new Thread(WorkOnLoadQueue);
-                loadMapThread.Start();
+            lock (loadQueue) {
+                foreach (string rawPath in fileNames) {
+                    loadQueue.Enqueue(rawPath);
+                }
+                // Only one loader thread runs at a time. A running loader also drains the paths just
+                // queued, because it loops until the queue is empty.
+                if (loadMapThread == null || !loadMapThread.IsAlive) {
+                    loadMapThread = new Thread(WorkOnLoadQueue);
+                    loadMapThread.Start();
+                }
             }
             if (loadResultThread == null || !loadResultThread.IsAlive) {
                 if (!string.IsNullOrEmpty(combinedFolder)) {
@@ -946,8 +948,15 @@ namespace MaxQuantLib.Forms {
                 mainWindow.SetWaitCursor();
                 Enabled = false;
             }));
-            while (loadQueue.Count > 0) {
-                string rawPath = loadQueue.Dequeue();
+            while (true) {
+                string rawPath;
+                lock (loadQueue) {
+                    if (loadQueue.Count == 0) {
+                        loadMapThread = null;
+                        break;
+                    }
+                    rawPath = loadQueue.Dequeue();
+                }
                 if (!allRawFilePaths.Contains(rawPath)) {
                     allRawFilePaths.Add(rawPath);
                     if (rawFileTable == null) {
@@ -1110,7 +1119,7 @@ namespace MaxQuantLib.Forms {
         }
 
         private void Ms1SelectionChanged() {
-            HeatMapViewerMs.timeInfoStrip?.Invalidate();
+            HeatMapViewerMs?.timeInfoStrip?.Invalidate();
             if (ms1SpectrumViewer != null) {
                 ms1SpectrumViewer.InvalidateData();
                 ms1SpectrumViewer.Invalidate(true);
@@ -1123,7 +1132,7 @@ namespace MaxQuantLib.Forms {
 
 
         private void IsoClusterSelectionChanged() {
-            HeatMapViewerMs.timeInfoStrip?.Invalidate();
+            HeatMapViewerMs?.timeInfoStrip?.Invalidate();
             if (ms1SpectrumViewer != null) {
                 ms1SpectrumViewer.InvalidateData();
                 ms1SpectrumViewer.Invalidate(true);
@@ -1529,7 +1538,7 @@ namespace MaxQuantLib.Forms {
                 Image = Resources.pdf_icon_small,
                 ToolTipText = Resources.ViewerControl_CreateChromatogramViewerTabPage_Export_graphics
             };
-            exportGraphicsButton.Click += delegate { HeatMapViewerMs.SaveAs(); };
+            exportGraphicsButton.Click += delegate { HeatMapViewerMsms.SaveAs(); };
             ToolStrip toolStrip = new ToolStrip();
             diaBox = CreateDiaDropDown();
             toolStrip.Items.Add(diaBox);
