@@ -257,6 +257,9 @@ namespace MaxQuantLib.Sequence {
         /// This depends on track count and cell height and must be rerun whenever either changes.
         /// </summary>
         private void CalcProteinGroupStarts() {
+            if (GroupIndices == null) {
+                return;
+            }
             ProteinGroupStarts = new int[GroupIndices.Length];
             for (int i = 1; i < ProteinGroupStarts.Length; i++) {
                 int trackCount = TrackCount;
