@@ -14,7 +14,7 @@ namespace MaxQuantLibS.Masses
         /// </summary>
         internal static void InitCompositions(Dictionary<int, SmallMoleculeCluster[]> result)
         {
-        result.Add(71, new SmallMoleculeCluster[1] { new SmallMoleculeCluster(new string[]{"H11C4N","H11C3CxN", "H11Cx3CN"}, new int[]{1}) });
+        result.Add(71, new SmallMoleculeCluster[1] { new SmallMoleculeCluster(new string[]{"H9C4N","H9C3CxN", "H9Cx3CN"}, new int[]{1}) });
         result.Add(73, new SmallMoleculeCluster[1] { new SmallMoleculeCluster(new string[]{"H3CN3O", "H3CxN3Ox"}, new int[]{-1}) });
         result.Add(74, new SmallMoleculeCluster[2] { new SmallMoleculeCluster("H6C2ON2", new int[]{1}), new SmallMoleculeCluster(new string[]{"H2CN2O2", "H2CN2OOx"}, new int[]{-1}) });
         result.Add(75, new SmallMoleculeCluster[2] { new SmallMoleculeCluster(new string[]{"H5C2NO2","H5CCxNO2", "H5C2NOOx"}, new int[]{1}), new SmallMoleculeCluster("H9C3NO", new int[]{1}) });
