@@ -21,9 +21,9 @@ namespace MaxQuantLibS.Masses
             // swaps one K for Kx and keeps the rest of the formula the same.
             result.Add(322, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H34C20O3", new[] { 1 }), new SmallMoleculeCluster("H38C21O2", new[] { 1 }), new SmallMoleculeCluster(new[] { "C3O9NaK3H2", "C3O9NaK2KxH2" }, new[] { -1, 1 }) });
             result.Add(323, new SmallMoleculeCluster[] { new SmallMoleculeCluster(new[] { "H21C12NO9", "H21C11CxNO9", "H21C12NO8Ox" }, new[] { 1 }) });
-            result.Add(324, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H28C17O4N2", new[] { -1 }), new SmallMoleculeCluster("H28C22O2", new[] { 1 }), new SmallMoleculeCluster("H38C20O3", new[] { 1 }), new SmallMoleculeCluster("H40C21O2", new[] { 1 }) });
+            result.Add(324, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H28C17O4N2", new[] { -1 }), new SmallMoleculeCluster("H28C22O2", new[] { 1 }), new SmallMoleculeCluster("H40C21O2", new[] { 1 }) });
             result.Add(325, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H47C22N", new[] { 1 }), new SmallMoleculeCluster(new[] { "H35C19NO3", "H35C18CxNO3", "H35C17Cx2NO3" }, new[] { 1 }) });
-            result.Add(326, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H26C17O6", new[] { 1 }), new SmallMoleculeCluster("H30C22O2", new[] { 1 }), new SmallMoleculeCluster(new[] { "H42C21O2", "H42C20CxO2" }, new[] { 1 }), new SmallMoleculeCluster(new[] { "H42C20ON2", "H42C19CxON2" }, new[] { 1 }), new SmallMoleculeCluster("H30C18O3S", new[] { -1 }) });
+            result.Add(326, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H26C17O6", new[] { 1 }), new SmallMoleculeCluster("H30C22O2", new[] { 1 }), new SmallMoleculeCluster("H38C20O3", new[] { 1 }), new SmallMoleculeCluster(new[] { "H42C21O2", "H42C20CxO2" }, new[] { 1 }), new SmallMoleculeCluster(new[] { "H42C20ON2", "H42C19CxON2" }, new[] { 1 }), new SmallMoleculeCluster("H30C18O3S", new[] { -1 }) });
             // Polarity array { -1, 1 } means the ion is seen in both negative and positive mode,
             // while { 1 } or { -1 } restricts it to one mode.
             result.Add(328, new SmallMoleculeCluster[] { new SmallMoleculeCluster("H36C19O4", new[] { -1, 1 }), new SmallMoleculeCluster(new[] { "C3O9Na3K2H", "C3O9Na3KKxH" }, new[] { -1, 1 }) });
