@@ -154,6 +154,7 @@ namespace MaxQuantPLib.AndromedaConf {
 			removeButton.Click += delegate {
 				var table = (DataTable2)mainTableView.TableModel;
 				table.RemoveRows(mainTableView.GetSelectedRows());
+				mainTableView.SetSelectedRows(new int[0]);
 				// Raising the selection event refreshes the row buttons and the side panel for the
 				// rows that are now gone.
 				mainTableView.FireSelectionChange();
