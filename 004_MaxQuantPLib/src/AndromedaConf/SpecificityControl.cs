@@ -375,6 +375,14 @@ namespace MaxQuantPLib.AndromedaConf
         }
 
         /// <summary>
+        /// Text fields are written between commas, so a field holding a comma cannot be read back.
+        /// </summary>
+        private static bool IsStorableField(string s)
+        {
+            return s == null || s.IndexOf(',') < 0;
+        }
+
+        /// <summary>
         /// M + H+ is the neutral mass plus Molecule.massProton; a neutral mass of 100 is stored as
         /// 100 + massProton.
         /// </summary>
@@ -668,7 +676,7 @@ namespace MaxQuantPLib.AndromedaConf
             Point pos = editNameLossButton.PointToScreen(new Point(0, 0));
             editQueryForm.Top = pos.Y + 24;
             editQueryForm.Left = pos.X - editQueryForm.Width + 23;
-            if (editQueryForm.ShowDialog() == DialogResult.OK)
+            if (editQueryForm.ShowDialog() == DialogResult.OK && IsStorableField(editQueryForm.Value))
             {
                 nl.SetEntry(sel, "Name", editQueryForm.Value);
             }
@@ -692,7 +700,7 @@ namespace MaxQuantPLib.AndromedaConf
             Point pos = editShortNameLossButton.PointToScreen(new Point(0, 0));
             editQueryForm.Top = pos.Y + 24;
             editQueryForm.Left = pos.X - editQueryForm.Width + 23;
-            if (editQueryForm.ShowDialog() == DialogResult.OK)
+            if (editQueryForm.ShowDialog() == DialogResult.OK && IsStorableField(editQueryForm.Value))
             {
                 nl.SetEntry(sel, "Short name", editQueryForm.Value);
             }
@@ -932,7 +940,7 @@ namespace MaxQuantPLib.AndromedaConf
             Point pos = editNameDiagButton.PointToScreen(new Point(0, 0));
             editQueryForm.Top = pos.Y + 24;
             editQueryForm.Left = pos.X - editQueryForm.Width + 23;
-            if (editQueryForm.ShowDialog() == DialogResult.OK)
+            if (editQueryForm.ShowDialog() == DialogResult.OK && IsStorableField(editQueryForm.Value))
             {
                 dp.SetEntry(sel, "Name", editQueryForm.Value);
             }
@@ -956,7 +964,7 @@ namespace MaxQuantPLib.AndromedaConf
             Point pos = editShortNameDiagButton.PointToScreen(new Point(0, 0));
             editQueryForm.Top = pos.Y + 24;
             editQueryForm.Left = pos.X - editQueryForm.Width + 23;
-            if (editQueryForm.ShowDialog() == DialogResult.OK)
+            if (editQueryForm.ShowDialog() == DialogResult.OK && IsStorableField(editQueryForm.Value))
             {
                 dp.SetEntry(sel, "Short name", editQueryForm.Value);
             }
