@@ -20,7 +20,7 @@ namespace MaxQuantPLib.Forms
     {
         private NumericAxisView bottomAxis;
         private readonly BasicControl leftAxisControl;
-        private readonly BasicControl bottomAxisControl;
+        private BasicControl bottomAxisControl;
         internal ShotgunMs2SpectrumViewer shotgunMs2SpectrumViewer;
         private bool logarithmic;
 
@@ -90,7 +90,15 @@ namespace MaxQuantPLib.Forms
             get => bottomAxis;
             set { 
                 tableLayoutPanel1.Controls.Remove(bottomAxisControl);
+                if (bottomAxis != null) bottomAxis.OnZoomChange -= UpdateZoomTop;
                 bottomAxis = value;
+                if (value != null)
+                {
+                    bottomAxis.OnZoomChange += UpdateZoomTop;
+                    bottomAxisControl.DoubleClick -= BottomAxisOnDoubleClick;
+                    bottomAxisControl = BasicControl.CreateControl(value);
+                    bottomAxisControl.DoubleClick += BottomAxisOnDoubleClick;
+                }
                 // Row 2 is the 35-pixel bottom-axis row; a height of zero collapses it when there
                 // is no bottom axis.
                 if (value == null) tableLayoutPanel1.RowStyles[2].Height = 0;
