@@ -165,12 +165,19 @@ namespace MaxQuantPLib.Forms
             _workThread = new Thread(()=>
             {
     
-                Calling.Extract(path);
-                Calling.Merge(path);
-                Calling.Annotate(path);
-                MessageBox.Show("Mutation extraction: done.");
+                try
+                {
+                    Calling.Extract(path);
+                    Calling.Merge(path);
+                    Calling.Annotate(path);
+                    MessageBox.Show("Mutation extraction: done.");
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    MessageBox.Show("Mutation extraction failed: " + ex.Message);
+                }
                 // This re-enables Start without checking IsCompleted again.
-                Enable();
+                BeginInvoke((Action)Enable);
 
             });
           
