@@ -1828,7 +1828,7 @@ namespace MaxQuantPLib.Forms
                 }
                 int ind = Convert.ToInt32(value);
 
-                value = msmsTableModel.GetEntry(row, "Raw file");
+                value = allPeptidesTableModel.GetEntry(row, "Raw file");
                 if (value == null || value is DBNull)
                 {
                     continue;
