@@ -407,6 +407,8 @@ namespace MaxQuantPLib.Forms
                 selectedSpecies[i] = (string) model.GetEntry(rows[i], speciesC);
             }
             Array.Sort(selectedSpecies);
+            accessionForPfam.Clear();
+            pfamPositionMap.Clear();
             // The order of passes matters: the first Uniprot pass fills accessionForPfam, the Pfam
             // pass keeps only those accessions, and the second pass reads pfamPositionMap. Running
             // the Pfam parse first would leave the Pfam column empty.
@@ -436,6 +438,7 @@ namespace MaxQuantPLib.Forms
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return;
             }
             var speciesNames = ArrayUtils.UniqueValuesSorted(ArrayUtils.Concat(spCount.Keys.ToArray(), trCount.Keys.ToArray()));
             var speciesFile = FileUtils.executablePath + Path.DirectorySeparatorChar + "conf" + Path.DirectorySeparatorChar + "uniprotSpecies.txt";
