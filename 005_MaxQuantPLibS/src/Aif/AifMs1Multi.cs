@@ -88,7 +88,7 @@ namespace MaxQuantPLibS.Aif
             }
             // mpep holds the top candidate after the optional retention-time filter. It stays null
             // when nothing survives, and GetMatchedMz then returns no matches.
-            mpep = bestInd.Length == 0 ? null : dmps[bestInd[0]];
+            mpep = scores.Length == 0 ? null : dmps[bestInd[0]];
 
             var score = 0f;
             var deltaScore = 0f;
