@@ -218,7 +218,7 @@ namespace MaxQuantPLibS.Aif
                 // Assumes at least one query mass exists. An empty array would leave no valid
                 // index to compare against.
                 int queIndex = ArrayUtils.ClosestIndex(queryMasses, specMasses[i]);
-                if (!tol.Matches(specMasses[i], queryMasses[queIndex]))
+                if (tol.Matches(specMasses[i], queryMasses[queIndex]))
                 {
                     matches.Add(i);
                 }
@@ -284,7 +284,7 @@ namespace MaxQuantPLibS.Aif
             bool[] processed = new bool[ms1Sils.Count];
             int n = 0;
             int m = 0;
-            for (int i = 0; i < ms1Sils.Count; i++)
+            for (int i = 0; i < processed.Length; i++)
             {
                 // Groups are taken greedily, best score first. The processed flags keep a group
                 // from being picked twice.
@@ -438,7 +438,7 @@ namespace MaxQuantPLibS.Aif
             Enzyme[] enzymes = Tables.ToEnzymes(sp.Enzymes);
             EnzymeMode enzymeMode = sp.EnzymeModeEnum;
             bool[] processed = new bool[ms1Sils.Count];
-            for (int i = 0; i < ms1Sils.Count; i++)
+            for (int i = 0; i < processed.Length; i++)
             {
                 int ind = IterativeAif.GetBestInd2(ms1Sils, processed, useDeltaScore);
                 processed[ind] = true;
