@@ -185,7 +185,7 @@ namespace MaxQuantPLibS.Basic{
             }
             else if (item.Type == typeof(double)){
                 System.Reflection.FieldInfo fvg = o.GetType().GetField(item.VariableName);
-                double x = double.Parse(s);
+                double x = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                 // The clamp keeps the stored value within ±1.7958954417274534e+308, so a parsed
                 // infinity is stored as that bound. NaN passes through Math.Min and Math.Max
                 // unchanged.
