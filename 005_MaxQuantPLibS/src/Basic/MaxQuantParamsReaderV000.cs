@@ -153,7 +153,7 @@ namespace MaxQuantPLibS.Basic{
             else if (inMsmsParamsArray){
                 EndElementFss(qName);
             }
-            else if (currentItem.IsArray){
+            else if (currentItem != null && currentItem.IsArray){
                 currentArray.Add(buffer.ToString());
                 buffer.Clear();
             }
@@ -251,6 +251,9 @@ namespace MaxQuantPLibS.Basic{
             }
             else if (currentItem != null && currentItem.IsArray){
                 currentArray.Add(buffer.ToString());
+                buffer.Clear();
+            }
+            else if (currentItem == null){
                 buffer.Clear();
             }
         }
