@@ -452,7 +452,7 @@ namespace MaxQuantPLibS.Basic
                 out groupParams.complementaryReporterType);
             groupParams.isobaricLabels = isobaricLabels;
             groupParams.neucodeLabels = GetNeucodeLabelModifications(parameters);
-            groupParams.SetMatchType(GetMatchType(parameters.GetParam<int>("Match type").Value));
+            groupParams.SetMatchType(GetMatchType(parameters.GetParam<int>("Match type").Value2));
             // One label row per multiplicity channel. Run types without MS1 labels report
             // multiplicity 1 and an empty row.
             string[][] labelArr = new string[groupParams.multiplicity][];
@@ -567,11 +567,11 @@ namespace MaxQuantPLibS.Basic
             SetLfqMode(groupParams.lfqMode, parameters);
             if (groupParams.lfqMode != LfqMode.None)
             {
+                SetFastLfq(groupParams.fastLfq, parameters);
                 SetLfqAverageNumberOfNeighbors(groupParams.lfqAvEdgesPerNode, parameters);
                 SetLfqMaxFeatures(groupParams.lfqMaxFeatures, parameters);
                 SetLfqMinNumberOfNeighbors(groupParams.lfqMinEdgesPerNode, parameters);
                 SetLfqSkipNorm(groupParams.lfqSkipNorm, parameters);
-                SetFastLfq(groupParams.fastLfq, parameters);
                 SetLfqMinRatioCount(groupParams.lfqMinRatioCount, parameters);
             }
             if (groupParams.lcmsRunType is ReporterIon)
@@ -635,15 +635,16 @@ namespace MaxQuantPLibS.Basic
                 parameters.GetParam<bool>("Crosslink search").Value = groupParams.crosslinkSearch;
                 parameters.GetParam<int>("Linker").StringValue = groupParams.crossLinker;
                 SetCrossLinkingMode(groupParams.CrosslinkMode, parameters);
+                SetCrossLinkerUseSeparateFasta(groupParams.crosslinkUseSeparateFasta, parameters);
                 SetCrossLinkerFasta(groupParams.crosslinkFastaFiles, parameters);
-                parameters.GetParam<int>("Max. mono-peptide unsaturated links").Value = groupParams.crosslinkMaxMonoUnsaturated;
-                parameters.GetParam<int>("Max. mono-peptide unsaturated links").Value = groupParams.crosslinkMaxMonoUnsaturated;
+                parameters.GetParam<int>("Min. matches").Value = groupParams.minMatchXl;
+                parameters.GetParam<int>("Min. length of a peptide sequence").Value = groupParams.minPepLenXl;
+                parameters.GetParam<int>("Min. length for a paired-peptide sequence").Value = groupParams.minPairedPepLenXl;
                 parameters.GetParam<bool>("Only intra protein").Value = groupParams.crosslinkOnlyIntraProtein;
                 parameters.GetParam<int>("Max. mono-peptide unsaturated links").Value = groupParams.crosslinkMaxMonoUnsaturated;
                 parameters.GetParam<int>("Max. mono-peptide saturated links").Value = groupParams.crosslinkMaxMonoSaturated;
                 parameters.GetParam<int>("Max. di-peptide unsaturated links").Value = groupParams.crosslinkMaxDiUnsaturated;
                 parameters.GetParam<int>("Max. di-peptide saturated links").Value = groupParams.crosslinkMaxDiSaturated;
-                SetCrossLinkerUseSeparateFasta(groupParams.crosslinkUseSeparateFasta, parameters);
             }
             // Refreshes every control from the values written above. Some setters do not refresh
             // their own control.
