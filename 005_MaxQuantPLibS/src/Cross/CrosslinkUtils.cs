@@ -707,7 +707,10 @@ namespace MaxQuantPLibS.Cross
                     continue;
                 }
                 ps.AddCrosslinkPair(dp, peptide2, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity1, specificity2);
-                ps.AddCrosslinkPair(dp, peptide2, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity1, specificity2);
+                if (!specificity1.SetEquals(specificity2))
+                {
+                    ps.AddCrosslinkPair(peptide2, dp, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity1, specificity2);
+                }
             }
         }
 
