@@ -2726,7 +2726,8 @@ namespace MaxQuantPLibS.Data
             }
             try
             {
-                return GetModifiedPeptideAt(evidenceToModpepCross1[index]).Evidence[evidenceToModpepIevidenceCross1[index]];
+                int modpepId = evidenceToModpepCross1[index];
+                return GetPeptideAt(modpepToPepCross1[modpepId]).ModifcationSpecificPeptides[modpepToPepImodpepCross1[modpepId]].Evidence[evidenceToModpepIevidenceCross1[index]];
 
             }
             catch (Exception)
