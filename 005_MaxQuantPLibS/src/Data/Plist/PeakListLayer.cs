@@ -78,7 +78,7 @@ namespace MaxQuantPLibS.Data.Plist {
 		}
 
 		public IsotopeCluster GetIsotopeClusterDia(int isoIndex, int diaIndex) {
-			if (!isotopeClustersDia.ContainsKey(diaIndex)) {
+			if (isotopeClustersDia == null || !isotopeClustersDia.ContainsKey(diaIndex)) {
 				ReadIsotopeClustersDia(diaIndex);
 			}
 			return isoIndex < 0 ? null : isotopeClustersDia[diaIndex][isoIndex];
@@ -582,8 +582,10 @@ namespace MaxQuantPLibS.Data.Plist {
 		public void CalcCalibrationMatrix(double[,] a, double[] b, bool[] valid) {
 			if (dataReader == null) {
 				InitReader();
+			} else {
+				dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
 			}
-			// Records are read sequentially from the reader's current position, PeakCount times.
+			// Records are read sequentially from the start of the file, PeakCount times.
 			for (int i = 0; i < PeakCount; i++) {
 				var p = new Peak(dataReader);
 				p.CalcCalibrationMatrix(a, b, valid);
@@ -601,6 +603,8 @@ namespace MaxQuantPLibS.Data.Plist {
 			var writer = FileUtils.GetBinaryWriter(tmpName);
 			if (dataReader == null) {
 				InitReader();
+			} else {
+				dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
 			}
 			// Peaks are read in file order, one record after another, and written in the same
 			// order. This keeps FilePos offsets aligned as long as record sizes are unchanged.
