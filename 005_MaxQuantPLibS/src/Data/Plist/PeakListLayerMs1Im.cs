@@ -17,6 +17,7 @@ namespace MaxQuantPLibS.Data.Plist
         private readonly int frameInd;
         private readonly int imsStep;
         private readonly List<int> peakInds = new List<int>();
+        private readonly System.Func<int, int, bool> spansFrame;
 
         public PeakListLayerMs1Im(PeakListLayerTims peakList, int frameIndMin, int frameIndMax, double resolution, double minMz, double maxMz, double minIm, double maxIm, IList<double> ms1Rts,
             IList<int> ms1ScanNumbers, int imsStep)
@@ -24,6 +25,7 @@ namespace MaxQuantPLibS.Data.Plist
             this.peakList = peakList;
             this.imsStep = imsStep;
             RawLayerMs1TimsWindowSummedFrames.Prepare(ms1ScanNumbers, ms1Rts, out var ms1ImsMinFrameInds, out var ms1ImsMaxFrameInds, out var ms1TimsXDotTheta);
+            spansFrame = (minInd, maxInd) => ms1ImsMinFrameInds[minInd] <= frameInd && ms1ImsMaxFrameInds[maxInd] >= frameInd;
             // The view uses the midpoint frame, rounded down by truncation. For example, frames 10
             // to 15 give 12.
             frameInd = (int) ((frameIndMin + frameIndMax) * 0.5);
@@ -126,7 +128,7 @@ namespace MaxQuantPLibS.Data.Plist
             var sliceFwhm = new List<double>(); // list of FWHMs for each mobility frame slice
             var sliceIsSatellite = new List<bool>(); // list of satellite flags for each mobility frame slice
             var timsPeak = peakList.GetPeak(peakInds[i]);
-            if (timsPeak.MinFrameInd > frameInd || timsPeak.MaxFrameInd < frameInd) return null;
+            if (!spansFrame(timsPeak.MinFrameInd, timsPeak.MaxFrameInd)) return null;
             for (var dim2Ind = 0; dim2Ind < timsPeak.SliceInds.Count; dim2Ind++)
             {
                 var sliceInd = timsPeak.SliceInds[dim2Ind];
