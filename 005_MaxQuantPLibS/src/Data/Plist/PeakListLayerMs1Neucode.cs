@@ -233,7 +233,17 @@ namespace MaxQuantPLibS.Data.Plist
                 this.IsotopeClusterCount,
                 GetIsotopeCluster,
                 Intensities,
-                x => this.peakList.GetPeaks(x));
+                GetPeaks);
+        }
+
+        private Dictionary<int, GenericPeak> GetPeaks(HashSet<int> indices)
+        {
+            Dictionary<int, GenericPeak> result = new Dictionary<int, GenericPeak>();
+            foreach (int i in indices)
+            {
+                result.Add(i, GetPeak(i));
+            }
+            return result;
         }
 
         public void CreateIsotopeClusters(IList<int[]> clusterInd, IList<byte> clusterCharges)
