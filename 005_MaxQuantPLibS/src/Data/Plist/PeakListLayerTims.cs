@@ -482,6 +482,7 @@ namespace MaxQuantPLibS.Data.Plist
             {
                 InitReader();
             }
+            dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             for (int i = 0; i < PeakCount; i++)
             {
                 TimsPeak timsPeak = new TimsPeak(dataReader);
