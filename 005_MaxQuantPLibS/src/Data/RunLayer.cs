@@ -182,9 +182,8 @@ namespace MaxQuantPLibS.Data
 					continue;
 				}
 				var isoCluster = PeakListLayer.GetIsotopeCluster(isoInd);
-				// Hits are taken from IsotopeIdentifications although scan numbers and flags come
-				// from IsotopeIdentificationsCross, so both must share scan order.
-				AndromedaPeptide[] andrpeps = IsotopeIdentifications.GetPeptidesAt(i);
+				// Hits, scan numbers and flags all come from IsotopeIdentificationsCross.
+				AndromedaPeptide[] andrpeps = IsotopeIdentificationsCross.GetPeptidesAt(i);
 				List<AndromedaPeptide> newPeps = new List<AndromedaPeptide>();
 				isoCluster.MassError = GetMassErrorEstimate(
 										new[] { isoInd },
@@ -208,11 +207,11 @@ namespace MaxQuantPLibS.Data
 					if (fits && ap.MinCountCross >= minMatchXl)
 						newPeps.Add(ap);
 					// hsi is set only when the top-ranked hit fails the mass filter; the flags
-					// then describe the best surviving hit. If no hit survives, newPeps[0] throws.
+					// then describe the best surviving hit. If no hit survives, the flags are kept.
 					if (!fits && j == 0 && ap.MinCountCross >= minMatchXl)
 						hsi = true;
 				}
-				if (hsi)
+				if (hsi && newPeps.Count > 0)
 				{
 					highestScoringCorrect[i] = newPeps[0].IsForward(proteinSet);
 					highestScoringHalfDecoy[i] = newPeps[0].IsHalfDecoy(proteinSet);
@@ -367,8 +366,8 @@ namespace MaxQuantPLibS.Data
 				for (int j = 0; j < ic.Count; j++)
 				{
 					// Isotope positions below the monoisotopic peak, where start plus j is
-					// negative, are skipped.
-					if (j + isotopePatternStart[i] < 0)
+					// negative, are skipped unless every position of the cluster is negative.
+					if (j + isotopePatternStart[i] < 0 && ic.Count + isotopePatternStart[i] > 0)
 						continue;
 					isoPeakIndices.Add(ic.Members[j]);
 				}
