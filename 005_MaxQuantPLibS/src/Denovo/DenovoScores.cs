@@ -408,10 +408,10 @@ namespace MaxQuantPLibS.Denovo
             // distinguish between unconditional mods (Cterm) and AA-residue-dependent mods (rest)
             foreach (var mod in mods)
             {
-                // A modification can be both terminal and residue-specific. It is then added to
-                // the unconditional list and again under each of its residues, so such a residue
-                // gets two entries with the same mass.
-                if (mod.IsCterminal)
+                // A modification can be both terminal and residue-specific. It is then listed
+                // only under each of its residues, not in the unconditional list. A '-' site
+                // stands for any residue.
+                if (mod.IsCterminal && (mod.AaCount == 0 || mod.HasAa('-')))
                     uncondMods.Add(mod);
                 for (var i = 0; i < mod.AaCount; i++)
                 {
@@ -437,8 +437,8 @@ namespace MaxQuantPLibS.Denovo
             foreach (var mod in mods)
             {
                 // As at the C-terminal side, a modification that is both N-terminal and
-                // residue-specific produces duplicate entries for its residues.
-                if (mod.IsNterminal)
+                // residue-specific is listed only under its residues.
+                if (mod.IsNterminal && (mod.AaCount == 0 || mod.HasAa('-')))
                     uncondMods.Add(mod);
                 for (var i = 0; i < mod.AaCount; i++)
                 {
