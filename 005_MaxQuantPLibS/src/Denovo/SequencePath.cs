@@ -408,12 +408,11 @@ namespace MaxQuantPLibS.Denovo
                         }
                     }
                 }
-                // The start penalty is log10(2·n) for choosing one of n pairs in either order. For
-                // example, 3 pairs give log10(6) ≈ 0.78, and the pair is resolved only if the peak
-                // intensity exceeds that.
-                if (maxInt - Math.Log10(2 * lett.Length) > 0)
+                // Resolving a two-step exchanges one two-step score for two one-step scores.
+                // The matched peak's intensity is added on top.
+                if (maxInt > 0)
                 {
-                    cscore += maxInt - Math.Log10(2 * lett.Length);
+                    cscore += 2 * ds.oneStepScore - ds.twoStepScore + maxInt;
                     // The residue whose mass hit a peak is stored as aaind2. The other residue of
                     // the pair is stored as aaind1.
                     resolvedTwoStepStart = new ResolvedTwoStep(lett[maxj][1 - maxk], lett[maxj][maxk], maxInd);
