@@ -1011,10 +1011,13 @@ namespace MaxQuantPLibS.Dependent
                             {
                                 elongationInfo = protSequence[i - 1] + elongationInfo;
                             }
-                            elongations.Add(modScanNumber[ind], elongationInfo);
-                            // For example, a match at 10 that extends to i=8 adds 2 residues.
-                            deltaLength.Add(modScanNumber[ind], matchIndex - i);
-                            return true;
+                            if (!elongations.ContainsKey(modScanNumber[ind]) && !deltaLength.ContainsKey(modScanNumber[ind]))
+                            {
+                                elongations.Add(modScanNumber[ind], elongationInfo);
+                                // For example, a match at 10 that extends to i=8 adds 2 residues.
+                                deltaLength.Add(modScanNumber[ind], matchIndex - i);
+                                return true;
+                            }
                         }
                         if (deltaMass > targetErr + 0.1)
                         {
@@ -1047,11 +1050,14 @@ namespace MaxQuantPLibS.Dependent
                             {
                                 elongationInfo += protSequence[i + 1];
                             }
-                            elongations.Add(modScanNumber[ind], elongationInfo);
-                            // For example, a 6-residue peptide at 10 that extends to i=17 has a
-                            // new length of 8, which adds 2 residues.
-                            deltaLength.Add(modScanNumber[ind], i - matchIndex - pepSequence.Length + 1);
-                            return true;
+                            if (!elongations.ContainsKey(modScanNumber[ind]) && !deltaLength.ContainsKey(modScanNumber[ind]))
+                            {
+                                elongations.Add(modScanNumber[ind], elongationInfo);
+                                // For example, a 6-residue peptide at 10 that extends to i=17 has a
+                                // new length of 8, which adds 2 residues.
+                                deltaLength.Add(modScanNumber[ind], i - matchIndex - pepSequence.Length + 1);
+                                return true;
+                            }
                         }
                         if (deltaMass > targetErr + 0.1)
                         {
