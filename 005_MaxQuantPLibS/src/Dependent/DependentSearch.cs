@@ -473,9 +473,9 @@ namespace MaxQuantPLibS.Dependent
 				}
 			}
 
-			// Max throws if no prefix meets the threshold. The threshold is the largest PEP whose
+			// If no prefix meets the threshold, nothing passes. The threshold is the largest PEP whose
 			// prefix FDR passes, and it need not be the last one.
-			var pepThreshold = listValidPepThreshold.ToArray().Max();
+			var pepThreshold = listValidPepThreshold.Count > 0 ? listValidPepThreshold.ToArray().Max() : double.NegativeInfinity;
 
 			var t2 = new ThreadDistributor(nThreads, rawFiles.Count, i => FilterFdrAndPep(rawFiles[i], fdrThreshold, pepThreshold));
 			t2.Start();
@@ -848,6 +848,7 @@ namespace MaxQuantPLibS.Dependent
 							allFixedModifications = run1.IsotopeIdentifications.FixedModifications[baseIndex];
 						}
 					}
+					run1.Dispose();
 					if (baseAndromedaPeptide != null)
 					{
 						correct.Add(decoy);
@@ -974,6 +975,7 @@ namespace MaxQuantPLibS.Dependent
 								allFixedModifications = run1.IsotopeIdentifications.FixedModifications[baseIndex];
 							}
 						}
+						run1.Dispose();
 						if (baseAndromedaPeptide != null)
 						{
 							correct.Add(decoy1);
@@ -1200,8 +1202,7 @@ namespace MaxQuantPLibS.Dependent
 			for (int i = 0; i < massesArray.Length; i++)
 			{
 				// Fragments that depend on another fragment are skipped unless that fragment was
-				// recorded as used. Nothing is ever added to dependentUsed here, so dependent
-				// fragments are always skipped when dependentArray is given.
+				// recorded as used, which happens when it matches a peak.
 				if (dependentArray != null && dependentArray[i] >= 0 && !dependentUsed.Contains(dependentArray[i]))
 				{
 					continue;
@@ -1227,6 +1228,7 @@ namespace MaxQuantPLibS.Dependent
 					{
 						countMatches[j]++;
 					}
+					dependentUsed.Add(i);
 
 					if (descriptionsArray != null)
 					{
