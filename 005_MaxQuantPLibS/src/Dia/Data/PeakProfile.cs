@@ -188,8 +188,8 @@ namespace MaxQuantPLibS.Dia.Data
     /// mz.
     /// </summary>
     static int BestMatch((double mz, int scanInd, double[] profile)[] profiles, (double mz, int scanInd, double[] profile) profile, double tolPpm, double corrThreshold, out double correlation) {
-      // The tolerance scales as tolPpm*mz*1e-5. Example: tolPpm 10 at mz 500 gives ±0.05.
-      var mzTol=tolPpm*profile.mz*1e-5;
+      // The tolerance scales as tolPpm*mz*1e-6. Example: tolPpm 10 at mz 500 gives ±0.005.
+      var mzTol=tolPpm*profile.mz*1e-6;
       var minMz=profile.mz-mzTol;
       var maxMz=profile.mz+mzTol;
       // Only mz is compared, so the scan index and profile fields of the search keys are unused
