@@ -94,6 +94,11 @@ namespace MaxQuantPLibS.Dia.Lib
                                 extU.Add(t);
                             }
                         }
+                        else
+                        {
+                            pool.Free(candQ);
+                            pool.Free(subgQ);
+                        }
                     }
 
                     continue;
