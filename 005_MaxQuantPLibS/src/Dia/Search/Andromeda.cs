@@ -73,10 +73,10 @@ namespace MaxQuantPLibS.Dia.Search
             _allVmods = _hasAddVmods
                 ? ArrayUtils.Concat(_varMods, Tables.FromStrings(sp.AdditionalVariableModifications))
                 : null;
-            // Built from _varMods only, not _allVmods, so the dependent modifications here match
-            // _dependentModifications.
+            // Built from _allVmods, so the dependent modifications here include the additional
+            // variable modifications.
             _allDependentModifications = _hasAddVmods
-                ? AndromedaAnalysis.CreateDependentMods(_labelMods, _varMods)
+                ? AndromedaAnalysis.CreateDependentMods(_labelMods, _allVmods)
                 : (null, false);
         }
 
