@@ -107,6 +107,9 @@ namespace MaxQuantPLibS.Features {
                 CompositionInfo compInfo, int ind) {
 			Dictionary<int, Tuple<double[], double[]>[]> data = GetPeakData(peakList, c, spectrumCache, rawFile, charge, "S");
 			int scanIndex = GetBestScanIndex(data);
+			if (scanIndex < 0) {
+				return;
+			}
 			Tuple<double[], double[]>[] peaks = data[scanIndex];
 			Spectrum[] spectra = new Spectrum[peaks.Length];
 			for (int i = 0; i < spectra.Length; i++) {
@@ -151,6 +154,9 @@ namespace MaxQuantPLibS.Features {
                 CompositionInfo compInfo, int ind) {
 			Dictionary<int, Tuple<double[], double[]>[]> data = GetPeakData(peakList, c, spectrumCache, rawFile, charge, "O");
 			int scanIndex = GetBestScanIndex(data);
+			if (scanIndex < 0) {
+				return;
+			}
 			Tuple<double[], double[]>[] peaks = data[scanIndex];
 			Spectrum[] spectra = new Spectrum[peaks.Length];
 			for (int i = 0; i < spectra.Length; i++) {
@@ -184,6 +190,9 @@ namespace MaxQuantPLibS.Features {
                 CompositionInfo compInfo, int ind) {
 			Dictionary<int, Tuple<double[], double[]>[]> data = GetPeakData(peakList, c, spectrumCache, rawFile, charge, "H");
 			int scanIndex = GetBestScanIndex(data);
+			if (scanIndex < 0) {
+				return;
+			}
 			Tuple<double[], double[]>[] peaks = data[scanIndex];
 			Spectrum[] spectra = new Spectrum[peaks.Length];
 			for (int i = 0; i < spectra.Length; i++) {
