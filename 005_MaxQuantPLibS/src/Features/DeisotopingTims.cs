@@ -669,7 +669,7 @@ namespace MaxQuantPLibS.Features
                         int tims = peak.SliceInds[pki];
                         for (int peakInd = 0; peakInd < pk.Count; peakInd++)
                         {
-                            ptsCounted += pk.Count;
+                            ptsCounted++;
                             double orig = pk.OrigIntensityProfile[peakInd];
                             int scanInd = pk.ScanIndices[peakInd];
                             double time = ms1Rt[scanInd];
