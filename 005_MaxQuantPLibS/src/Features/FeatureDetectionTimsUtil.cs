@@ -150,8 +150,8 @@ namespace MaxQuantPLibS.Features
                     Spectrum s = rawFile.GetMs2Spectrum(frameStart, frameEnd,
                         (int) Math.Round(ic.IonMobilityIndFwhmMin), (int) Math.Round(ic.IonMobilityIndFwhmMax), false,
                         resolution, double.NaN, double.NaN);
-                    // This indexes the MS2 fragmentation types with the cluster index i.
-                    bool cidpqd = rawFile.ms2FragmentationTypes[i] == FragmentationTypeEnum.Cid;
+                    // This indexes the MS2 fragmentation types with the first MS2 index of the range.
+                    bool cidpqd = rawFile.ms2FragmentationTypes[frameStart] == FragmentationTypeEnum.Cid;
                     var spec = MsmsFileWriting.ProcessMsmsSpectrum(charge, mzCharge, removePrecursor, ftd, s.Masses, s.Intensities,
                         CentroidApproach.None, SignalType.Profile, 3, false, massAnalyzer.Name, ft.Name, cidpqd, null, ComplementaryReporterType.None, mqpar.complementaryIonPpm);
                     spec.RemoveBelow(10);
