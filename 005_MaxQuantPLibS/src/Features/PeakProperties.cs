@@ -260,7 +260,7 @@ namespace MaxQuantPLibS.Features
                 peakList.PrecursorApexOffsets[j] = expInd - apexInd;
                 // Scan index of the apex, found by moving the same number of scans back from
                 // ms1Ind.
-                var apexScanInd = ms1Ind + (expInd - apexInd);
+                var apexScanInd = ms1Ind - (expInd - apexInd);
                 if (apexScanInd >= rawFileLayer.Ms1Rt.Length || apexScanInd < 0)
                 {
                     peakList.PrecursorApexOffsetsTime[j] = double.NaN;
@@ -349,7 +349,6 @@ namespace MaxQuantPLibS.Features
                 var totalMeasuredIntensity = intensity.Sum();
                 var totalBasePeakIntensity = intensity.Max();
                 var isoPeakIndex = peakList.GetIsotopeIndexForMsmsScanNumber(msmsScanNumber);
-                var thisIsoPeak = peakList.GetIsotopeCluster(isoPeakIndex);
                 if (isoPeakIndex == -1)
                 {
                     peakList.IntensityFractionsWindow[j] = double.NaN;
@@ -357,6 +356,7 @@ namespace MaxQuantPLibS.Features
                     peakList.BasePeakFractions[j] = double.NaN;
                     continue;
                 }
+                var thisIsoPeak = peakList.GetIsotopeCluster(isoPeakIndex);
                 var winMinMz = rawFile.GetMs2IsolationMin(j);
                 var winMaxMz = rawFile.GetMs2IsolationMax(j);
                 var winMinInd = massToCharge.CeilIndex(winMinMz);
