@@ -173,10 +173,15 @@ namespace MaxQuantPLibS.Features
 
         public void Add(Dictionary<int, double[][]> ratioInfoIn, Dictionary<int, double[]> intensityInfoIn)
         {
-            // If the file does not exist, both dictionaries stay null and the loops below throw.
+            // If the file does not exist, the merge starts from empty dictionaries.
             if (ratioInfo == null)
             {
                 Read();
+            }
+            if (ratioInfo == null)
+            {
+                ratioInfo = new Dictionary<int, double[][]>();
+                intensityInfo = new Dictionary<int, double[]>();
             }
             foreach (KeyValuePair<int, double[][]> kvp in ratioInfoIn)
             {
