@@ -367,10 +367,10 @@ namespace MaxQuantPLibS.Lfq
                     double logInt = features[index][peptideInd].Item2;
 
 
-                    for (int i = 0; i < feat.Length; i++)
+                    for (int i = 0; i < nparam; i++)
                     {
                         // Only the first nparam entries have parameters; the trailing
-                        // sequence-length feature indexes past the parameter array.
+                        // sequence-length feature is not used.
                         logInt += feat[i]*parameters[i];
                     }
 
