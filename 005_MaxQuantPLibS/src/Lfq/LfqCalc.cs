@@ -662,8 +662,8 @@ namespace MaxQuantPLibS.Lfq
                 for (var ie = 0; ie < nexp; ie++)
                 {
                     var concEvs = ArrayUtils.Concat(ArrayUtils.SubArray(ev, rawFileIndices[ie]));
-                    var temp = new int[concEvs.Length];
-                    for (var jj = 0; jj < temp.Length; jj++)
+                    var temp = new List<int>();
+                    for (var jj = 0; jj < concEvs.Length; jj++)
                     {
                         var ji = concEvs[jj].GetIntensitySum();
                         var rawFileId = Array.BinarySearch(fileInds, concEvs[jj].RawFileIndex);
@@ -674,11 +674,11 @@ namespace MaxQuantPLibS.Lfq
                         {
                             continue;
                         }
-                        temp[jj] = intensities1.Count;
+                        temp.Add(intensities1.Count);
                         intensities1.Add(ji);
                         rawFileIds1.Add(rawFileId);
                     }
-                    indices[ip, ie] = temp;
+                    indices[ip, ie] = temp.ToArray();
                 }
             }
             var combinations = gparams.lfqMinEdgesPerNode;
