@@ -74,7 +74,7 @@ namespace MaxQuantPLibS.Lfq
                 var bestPgIds = site.ProtGroupIds.ToArray();
                 var bestPgInd = SelectProteinGroup(bestPgIds, lfqResult);
                 var peptideMap = LfqCalc.GetPeptideMap(site, cdata);
-                if (site.BestLocEvidenceIndex < 0)
+                if (site.BestLocEvidenceIndex < 0 || bestPgInd < 0)
                 {
                     continue;
                 }
