@@ -688,6 +688,7 @@ namespace MaxQuantPLibS.Matching
                 var pepInfo = new MassListPeptideInfo(reader);
                 result.Add(index, pepInfo);
             }
+            reader.Close();
             return result;
         }
     }
