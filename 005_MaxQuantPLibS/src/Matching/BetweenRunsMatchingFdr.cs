@@ -230,7 +230,7 @@ namespace MaxQuantPLibS.Matching
 			{
 				double tLo = ts[tInds[i]];
 				double tHi = ts[tInds[i + nGroup - 1]];
-				bool isD = tInds[i + nGroup / 2] < tInds.Length / 2;
+				bool isD = i + nGroup / 2 < tInds.Length / 2;
 				for (int j = 0; j < n; j = (int)Math.Min(j + nStep, n - nGroup))
 				{
 					double lnIni = lnis[lnInds[j]];
@@ -248,6 +248,7 @@ namespace MaxQuantPLibS.Matching
 					// Windows with fewer than binSize/2.5 points in both ranges are skipped.
 					if (sel.Count < binSize / 2.5)
 					{
+						if (j == n - nGroup) break;
 						continue;
 					}
 					double[] dtls = ArrayUtils.SubArray(dts, sel);
