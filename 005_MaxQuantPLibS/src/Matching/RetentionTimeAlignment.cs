@@ -185,7 +185,7 @@ namespace MaxQuantPLibS.Matching
                     var sig12 = massErr1[index1]*massErr1[index1];
                     var sig22 = massErr2[index2]*massErr2[index2];
                     tMasses1[j] = (masses1[index1]*sig22 + masses2[index2]*sig12)/(sig12 + sig22);
-                    tMassErrs1[j] = (sig12*sig22)/(sig12 + sig22);
+                    tMassErrs1[j] = Math.Sqrt((sig12*sig22)/(sig12 + sig22));
                     // The left time is shifted first so both times are on the right side's scale
                     // before averaging.
                     tTimes1[j] = (Apply(tl, delta, time1[index1]) + time2[index2])*0.5;
