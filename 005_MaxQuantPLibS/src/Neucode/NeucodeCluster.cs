@@ -298,19 +298,18 @@ namespace MaxQuantPLibS.Neucode{
         }
 
         private static bool LineSegmentIntersectsRay(double p1X, double p1Y, double p2X, double p2Y) { // the tested point is at the origin
-            // Both endpoints strictly on one side of the x-axis cannot cross it; an endpoint
-            // exactly on the axis passes this test.
-            if (p1Y * p2Y > 0) return false;
+            // Both endpoints on one side of the x-axis cannot cross it; an endpoint exactly on
+            // the axis counts as below it, so a shared vertex is counted once.
+            if ((p1Y > 0) == (p2Y > 0)) return false;
             if (p1X < 0 && p2X < 0) return false; // both end points are left of the origin
-            // A horizontal edge on the axis gives 0/0 here, so the result is NaN and the
-            // comparison returns false.
+            // A horizontal edge never reaches this point, so the divisor is non-zero.
             var intersectX = p1X - p1Y * (p2X - p1X) / (p2Y - p1Y); // extending the line until it meets the x-axis
             return intersectX > 0;
         }
 
         /// <summary>
-        /// Tests where segment p crosses the infinite line through q, by the parameter t along q;
-        /// p's own parameter is not bounded.
+        /// Tests whether segment p crosses segment q, by the parameter t along q and the
+        /// parameter s along p.
         /// </summary>
         private static bool LineSegmentsIntersect(double p1X, double p1Y, double p2X, double p2Y, double q1X, double q1Y, double q2X, double q2Y) {
             const double eps = 1E-10;
@@ -325,7 +324,8 @@ namespace MaxQuantPLibS.Neucode{
             // Parallel segments count as intersecting only when collinear within eps.
             if (Math.Abs(poc) < eps) return Math.Abs(num) < eps; // parallel
             var t = num / poc;
-            return t > -eps && t < 1.0 + eps;
+            var s = (-shqY * shpqX + shqX * shpqY) / poc;
+            return t > -eps && t < 1.0 + eps && s > -eps && s < 1.0 + eps;
         }
     }
 }
