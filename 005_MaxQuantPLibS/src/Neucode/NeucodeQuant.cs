@@ -136,8 +136,8 @@ namespace MaxQuantPLibS.Neucode {
             return mode == NeucodeIntensityMode.MaximumLikelihood ? GetValidIsotopesMax(sums) : GetValidIsotopes(sums, dm);
         }
         /// <summary>
-        /// Chooses the single isotope with the most positive channel sums; when several tie, MaxInd
-        /// over the tied counts returns the first tied index.
+        /// Chooses the single isotope with the most positive channel sums; when several tie, the
+        /// tied isotope with the largest intensity total is chosen.
         /// </summary>
         private static int[] GetValidIsotopesMax(double[,][] sums) {
             var large = new int[sums.GetLength(0)];
@@ -155,7 +155,7 @@ namespace MaxQuantPLibS.Neucode {
             var indices = large.MaxInds();
             if (indices.Length == 1) return new[] {indices[0]};
             large = large.SubArray(indices);
-            return new[] { indices[large.MaxInd()] };
+            return new[] { indices[sm.SubArray(indices).MaxInd()] };
         }
         /// <summary>
         /// An isotope is excluded when, for some channel, it lacks signal while other isotopes have
