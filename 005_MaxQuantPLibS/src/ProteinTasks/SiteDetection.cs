@@ -456,6 +456,7 @@ namespace MaxQuantPLibS.ProteinTasks
                 // Sites with a NaN score are neither counted nor returned.
                 if (double.IsNaN(scores[pepArr[i]]))
                 {
+                    fdr[i] = double.NaN;
                     continue;
                 }
                 if (reverse[pepArr[i]])
