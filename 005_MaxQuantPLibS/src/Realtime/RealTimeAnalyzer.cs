@@ -1066,10 +1066,14 @@ namespace MaxQuantPLibS.Realtime
                     }
                     double tcMz = topmost.MzCentroid[tcInd];
                     int ind = current.GetClosestIndex(tcMz);
-                    // GetClosestIndex is read before the -1 check below. The check has to stay in
-                    // place, because a -1 result would index before the start of MzCentroid.
+                    // The -1 check has to come before MzCentroid is read, because a -1 result
+                    // would index before the start of MzCentroid.
+                    if (ind == -1)
+                    {
+                        continue;
+                    }
                     double cMz = current.MzCentroid[ind];
-                    if (ind == -1 || !MassMatch(tcMz, cMz, massMatchPpm))
+                    if (!MassMatch(tcMz, cMz, massMatchPpm))
                     {
                         continue;
                     }
@@ -1608,7 +1612,7 @@ namespace MaxQuantPLibS.Realtime
                     intensities[i] = integrationResults[j].GetIntensity(i);
                 }
                 LabelAssembly.Interpolate(ref indices, ref intensities);
-                for (int i = 0; i < inds[j].Length; i++)
+                for (int i = 0; i < indices.Length; i++)
                 {
                     profile[indices[i] - minIndex + 1] += intensities[i];
                 }
