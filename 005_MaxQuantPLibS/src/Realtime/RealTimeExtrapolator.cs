@@ -193,6 +193,7 @@ namespace MaxQuantPLibS.Realtime
                     {
                         // not enough points. throw away everything
                         StartNew();
+                        matches.RemoveAt(matches.Count - 1);
                         // After StartNew, timeStart is NaN, so this call takes the first-point
                         // branch and does not recurse again.
                         AddPoint(queryTime, templateTime);
@@ -212,6 +213,7 @@ namespace MaxQuantPLibS.Realtime
                 {
                     //start all over again since there was a gap in time
                     StartNew();
+                    matches.RemoveAt(matches.Count - 1);
                     // A gap of more than one bin also resets everything, and the point starts a
                     // new bin 0.
                     AddPoint(queryTime, templateTime);
