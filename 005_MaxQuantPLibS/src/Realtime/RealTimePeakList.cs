@@ -66,6 +66,7 @@ namespace MaxQuantPLibS.Realtime
                 maxTime.Add(Parser.Double(split[11]));
                 maxIntensity.Add(Parser.Double(split[12]));
                 isoPatternPos.Add(int.Parse(split[13]));
+                sequenceCount.Add(0);
                 // A row with only 14 columns gets uid -1.
                 if (split.Length > 14)
                     uid.Add(int.Parse(split[14]));
@@ -117,8 +118,12 @@ namespace MaxQuantPLibS.Realtime
                 return;
             // Every per-peak list must be reordered with the same order array, or rows would mix
             // values from different peaks. isoIndices and aaCounts are per cluster and are not
-            // reordered.
+            // reordered, but the row indices held in isoIndices are remapped to the new rows.
             var order = ArrayUtils.Order(monoisotopicMzs.ToArray());
+            var newPos = new int[order.Length];
+            for (var i = 0; i < order.Length; i++) newPos[order[i]] = i;
+            foreach (var inds in isoIndices)
+                for (var j = 0; j < inds.Length; j++) inds[j] = newPos[inds[j]];
             mzs = ArrayUtils.SubList(mzs, order);
             monoisotopicMzs = ArrayUtils.SubList(monoisotopicMzs, order);
             mzerr = ArrayUtils.SubList(mzerr, order);
@@ -290,7 +295,7 @@ namespace MaxQuantPLibS.Realtime
             sequenced.Add(peak.Sequenced);
             marked.Add(peak.Marked);
             sequenceCount.Add(peak.SequenceCount);
-            msmsScanId.Add(peak.Uid);
+            msmsScanId.Add(peak.MsmsScanNumber);
             startTime.Add(times[peak.FirstScanIndex]);
             endTime.Add(times[peak.LastScanIndex]);
             maxTime.Add(maxTimeIndex);
