@@ -979,10 +979,10 @@ namespace MaxQuantPLibS.Search
             double foundHalfDecoy = 0.0;
             double countrev = 0.0;
             var pepThresholdCandidates = new List<double>();
-            for (int i = 0; i < order.Length - 1; i++)
+            for (int i = 0; i < order.Length; i++)
             {
                 int id = order[i];
-                int iNext = order[i + 1];
+                int iNext = (i < order.Length - 1 ? order[i + 1] : -1);
                 if (corrs[id]) found++;
                 if (halfdecoys[id]) foundHalfDecoy++;
                 countrev = 1 + i - found;
@@ -1001,7 +1001,7 @@ namespace MaxQuantPLibS.Search
                 // Counts run in ascending PEP order, so each candidate is the PEP of a prefix
                 // whose false count is within psmFdr of the correct count. Example: psmFdr 0.01
                 // with 200 correct allows up to 2 false.
-                if (countrev <= psmFdr * found)
+                if ((iNext < 0 || peps[iNext] != peps[id]) && countrev <= psmFdr * found)
                 {
                     pepThresholdCandidates.Add(peps[id]);
                 }
@@ -1018,9 +1018,9 @@ namespace MaxQuantPLibS.Search
             var rl = new Run(filename).GetPosLayer();
             PepThresholdsCross fileThresholds;
             fileNamesAndThresholds.TryGetValue(filename, out fileThresholds);
-            // With per-file thresholds, a file missing from the dictionary yields null here;
-            // per-file use is on through PerFileThresholdingCross.
-            ApplyReverseHitThreshold(rl.GetIdentificationsCross(queryType), usePerFileThreshold ? fileThresholds : globalThreshold);
+            // With per-file thresholds, a file missing from the dictionary falls back to the
+            // global thresholds; per-file use is on through PerFileThresholdingCross.
+            ApplyReverseHitThreshold(rl.GetIdentificationsCross(queryType), usePerFileThreshold && fileThresholds != null ? fileThresholds : globalThreshold);
             rl.Dispose();
         }
 
