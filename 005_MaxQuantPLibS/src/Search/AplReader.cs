@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace MaxQuantPLibS.Search
 {
     /// <summary>
-    /// Reads a peak-list file block by block. The stream is never closed by this class.
+    /// Reads a peak-list file block by block. The stream is closed once the end of the file is reached or reading fails.
     /// </summary>
     public class AplReader
     {
@@ -22,13 +22,25 @@ namespace MaxQuantPLibS.Search
         /// </summary>
         public String[] GetNextBlock()
         {
+            if (reader == null) return null;
             List<String> lines = new List<string>();
             String line;
-            while ((line = reader.ReadLine()) != null)
+            try
             {
-                lines.Add(line);
-                if (line.StartsWith("peaklist end")) return lines.ToArray();
+                while ((line = reader.ReadLine()) != null)
+                {
+                    lines.Add(line);
+                    if (line.StartsWith("peaklist end")) return lines.ToArray();
+                }
             }
+            catch
+            {
+                reader.Dispose();
+                reader = null;
+                throw;
+            }
+            reader.Dispose();
+            reader = null;
             return null;
         }
 
