@@ -660,6 +660,7 @@ namespace MaxQuantPLibS.Search
         internal void DeepDispose()
         {
             this.scanNumbers = null;
+            this.multipletIndices = null;
             if (this.peptides != null)
             {
                 for (int index = 0; index < this.peptides.Length; index++)
