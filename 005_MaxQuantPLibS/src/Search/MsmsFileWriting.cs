@@ -432,9 +432,9 @@ namespace MaxQuantPLibS.Search
                 // The stacked peak takes the mass of the last index, which is the complement
                 // match, and is given charge 1.
                 stackedMasses.Add(masses[ms[ms.Length - 1]]);
-                // The intensities were zeroed above, so this sum is 0. Stacked peaks therefore
-                // carry no intensity.
-                stackedIntens.Add(ArrayUtils.Sum(intensities.SubArray(ms)));
+                // The intensities are summed from the original spectrum, since the working copy
+                // was zeroed above.
+                stackedIntens.Add(ArrayUtils.Sum(spectrum1.intensities.SubArray(ms)));
             }
             var singleMasses = new List<double>();
             var singleIntens = new List<double>();
@@ -1089,6 +1089,12 @@ namespace MaxQuantPLibS.Search
                     continue;
                 }
                 rawFile.GetMs3SpectrumArray(k.Ind, readCentroids, ref masses, ref intens);
+                if (masses == null || intens == null)
+                {
+                    // no peaks read, mark as empty spectrum to indicate no need to try again
+                    specCache.Add(k.Ind, new MsmsSpectrum(new double[0], new double[0], new int[0], "", ""));
+                    continue;
+                }
                 var ma = MsmsMassAnalyzer.FromEnum(rawFile.GetMs3MassAnalyzer(k.Ind));
                 var ft = FragmentationType.FromEnum(rawFile.GetMs3FragmentationType(k.Ind));
                 MsmsSpectrum spectrum = new MsmsSpectrum(masses, intens, ArrayUtils.FillArray(-1, masses.Length), ma.Name, ft.Name);
