@@ -122,7 +122,7 @@ namespace MaxQuantPLibS.Search {
             // exception: all in one file (for Fusion, etc.)
             if (map.Count == 1) {
                 return new Dictionary<string, int[]> {
-                    {"", ArrayUtils.ConsecutiveInts(0, n)}
+                    {"", map.Values.First().ToArray()}
                 };
             }
 
