@@ -28,6 +28,9 @@ namespace MaxQuantPLibS.Search {
             var toBeMerged = GetToBeMerged(modCounts);
             // calc pep limits
             pepLimits = new Dictionary<Tuple<ModificationKey, short, short, byte, bool>, double>();
+            if (modCounts.Count == 0) {
+                return;
+            }
             foreach (var kvp in modCounts) {
                 var key = kvp.Key;
                 if (!toBeMerged.Contains(key)) {
