@@ -29,9 +29,14 @@ namespace MaxQuantPLibS.Search {
                 }
                 pepLimits[modificationKey] = CalcLimit(peps, correct, halfdecoy, modificationKeys, modificationKey);
             }
-            var mergedLimit = CalcLimitMerged(peps, correct, halfdecoy, modificationKeys, toBeMerged);
-            foreach (Tuple<short, short> key in toBeMerged) {
-                pepLimits[key] = mergedLimit;
+            if (toBeMerged.Count > 0) {
+                var mergedLimit = CalcLimitMerged(peps, correct, halfdecoy, modificationKeys, toBeMerged);
+                foreach (Tuple<short, short> key in toBeMerged) {
+                    pepLimits[key] = mergedLimit;
+                }
+            }
+            if (pepLimits.Count == 0) {
+                return;
             }
             // Limits are normalised by the smallest one, e.g. limits 0.02 and 0.05 become 1 and
             // 2.5.
