@@ -70,13 +70,14 @@ namespace MaxQuantPLibS.Search {
         }
 
         /// <summary>
-        /// The part count here is the number of secpep apl files, so it must match how many parts
-        /// the secpep parse step wrote.
+        /// The part count here is the number of secpep result splits, recomputed as in the secpep
+        /// parse step, so it matches how many parts that step wrote.
         /// </summary>
         public static void FinishSearchEngineResultsSp(string mqparFile, string combinedFolder, int index) {
             var mqpar = MaxQuantParams.Read(mqparFile);
             AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out var apls, out var seppepFNames);
-            var nfiles = apls.Count;
+            var resFilesSp = SecondPeptide.ToResFiles(apls.ToArray());
+            var nfiles = resFilesSp.Split(ResParser.nsplit).Length;
             var rawFile = mqpar.FilePaths[index];
             CollectFilesSp(rawFile, nfiles);
         }
