@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 
 namespace MaxQuantPLibS.Search
@@ -57,7 +58,7 @@ namespace MaxQuantPLibS.Search
                 while ((line = sr.ReadLine()) != null)
                 {
                     lineArr = line.Split('\t');
-                    this.tbl_relevantSpectra.Rows.Add(lineArr[3], int.Parse(lineArr[4]), double.Parse(lineArr[8]), lineArr[11], lineArr[12]);
+                    this.tbl_relevantSpectra.Rows.Add(lineArr[3], int.Parse(lineArr[4]), double.Parse(lineArr[8], CultureInfo.InvariantCulture), lineArr[11], lineArr[12]);
                         
                 }
             }
