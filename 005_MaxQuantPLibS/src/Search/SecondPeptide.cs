@@ -194,7 +194,7 @@ namespace MaxQuantPLibS.Search
             var posLayer = run.GetPosLayer();
             // Other run types produce no files at all. This check runs before any writer is
             // opened.
-            if (!group.lcmsRunType.Equals(RunTypes.LcmsRunTypes.standard)) { return; }
+            if (!group.lcmsRunType.Equals(RunTypes.LcmsRunTypes.standard)) { run.DeepDispose(); return; }
             ProteinSet proteinSet = mqpar.GetProteinSet();
             var fragSettings = mqpar.msmsParams;
             var rawFileLayer = posLayer.RawFileLayer;
