@@ -116,6 +116,8 @@ namespace MaxQuantPLibS.Search
                 && ArrayUtils.EqualArrays(other.fixedModifications, fixedModifications)
                 && other.minPepLenNoEnzyme == minPepLenNoEnzyme
                 && other.maxPepLenNoEnzyme == maxPepLenNoEnzyme
+                && other.variationMode == variationMode
+                && string.Equals(other.variationParseRule, variationParseRule)
                 && other.disableMd5 == disableMd5;
         }
 
