@@ -49,7 +49,7 @@ namespace MaxQuantPLibS.Table
                 "The number of MS scans that the 3d peaks of this peptide feature are overlapping with.");
             table.AddColumn("Number of isotopic peaks", 70, BaseLibS.Table.ColumnType.Integer,
                 "The number of isotopic peaks contained in this peptide feature.");
-            table.AddColumn("Isotope correlation", 70, BaseLibS.Table.ColumnType.Integer);
+            table.AddColumn("Isotope correlation", 70, BaseLibS.Table.ColumnType.Double);
             table.AddColumn("Mass fractional part", 70, BaseLibS.Table.ColumnType.Double,
                 "The values after the radix point (ie value - floor(value)).");
             table.AddColumn("Mass deficit", 70, BaseLibS.Table.ColumnType.Double,
