@@ -66,7 +66,7 @@ namespace MaxQuantPLibS.Table
             // the same condition.
             if (!DoesKeepOnlyTargets)
             {
-                table.AddColumn("Decoy", 80, ColumnType.Integer, "Decoy information");
+                table.AddColumn("Decoy", 80, ColumnType.String, "Decoy information");
             }
             table.AddColumn("Proteins1", 100, ColumnType.Sequence, "The identifiers of the proteins the identified peptide 1 is associated with.");
             table.AddColumn("Proteins2", 100, ColumnType.Sequence, "The identifiers of the proteins the identified peptide 2 is associated with.");
@@ -272,7 +272,7 @@ namespace MaxQuantPLibS.Table
                     }
                     else if (!DoesKeepOnlyTargets)
                     {
-                        dataRow["Decoy"] = isDecoy1 ? "Decoy" : "Target";
+                        dataRow["Decoy"] = isDecoy1 ? "reverse" : "forward";
                     }
                 
                     dataRow["CrosslinkingType"] = GetCrosslinkingType(bestPeptide.IsDipeptide,
