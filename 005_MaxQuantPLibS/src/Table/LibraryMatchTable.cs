@@ -108,7 +108,7 @@ namespace MaxQuantPLibS.Table
                 if (lmd.labelPartnerMultipletInd[i] >= 0)
                 {
                     row["m/z (label)"] = lmd.labelPartnerMultipletMz[i];
-                    row["m/z (label) error [mDa]"] = (lmd.labelPartnerMultipletMz[i] - mzd) / 1000.0;
+                    row["m/z (label) error [mDa]"] = (lmd.labelPartnerMultipletMz[i] - (mzm + mzd)) * 1000.0;
                     row["Retention time (label)"] = lmd.labelPartnerMultipletRt[i];
                     row["Retention time difference (label)"] = lmd.labelPartnerMultipletRt[i] - rtm;
                 }
