@@ -27,13 +27,13 @@ namespace MaxQuantPLibS.Table
         }
 
         /// <summary>
-        /// All three columns are declared FormattedDouble, but they receive string values.
+        /// All three columns are declared Text, and they receive string values.
         /// </summary>
         public static void CreateColumns(DataTableWriterSerializer table, CombinedData combinedData, MaxQuantParams mqpar)
         {
-            table.AddColumn("MTD", 60, ColumnType.FormattedDouble);
-            table.AddColumn("Key", 60, ColumnType.FormattedDouble);
-            table.AddColumn("Value", 60, ColumnType.FormattedDouble);
+            table.AddColumn("MTD", 60, ColumnType.Text);
+            table.AddColumn("Key", 60, ColumnType.Text);
+            table.AddColumn("Value", 60, ColumnType.Text);
         }
 
         /// <summary>
