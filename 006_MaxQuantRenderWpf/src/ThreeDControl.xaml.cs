@@ -183,8 +183,13 @@ namespace MaxQuantRenderWpf {
 				return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, System.IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 			} catch (System.ComponentModel.Win32Exception ) {
 				return null;
+			} finally {
+				DeleteObject(hBitmap);
 			}
 		}
+
+		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(System.IntPtr hObject);
 
 		/// <summary>
 		/// Adds one grid cell as two triangles, then adds the same four corners again with the
