@@ -49,6 +49,7 @@ namespace MsLib.Data.ModPep {
             indexLengths = FileUtils.ReadInt64Array(reader);
             indexLengthFloors = FileUtils.ReadInt64Array(reader);
             masses = FileUtils.ReadDoubleArray(reader);
+            reader.Close();
         }
 
         public void Write() {
@@ -323,14 +324,23 @@ namespace MsLib.Data.ModPep {
         internal DatabaseModifiedPeptidePair Next() {
             // Returns null once all Count records have been read.
             if (position >= Count) return null;
-            position++;
-            long i = position / binSize;
-            int index = ArrayUtils.FloorIndex(indexLengthFloors, i);
+            long p = position;
+            int index = GetFileIndex(p);
             if (index != fileIndex) {
                 Reset(index);
                 fileIndex = index;
             }
+            position = p + 1;
             return DatabaseModifiedPeptidePair.Read(dataReaders[fileIndex]);
+        }
+
+        private int GetFileIndex(long p) {
+            int f = 0;
+            while (f < counts.Length - 1 && p >= counts[f]) {
+                p -= counts[f];
+                f++;
+            }
+            return f;
         }
 
         internal bool HasNext() {
@@ -343,22 +353,22 @@ namespace MsLib.Data.ModPep {
         /// moves back within the current file.
         /// </summary>
         internal void MoveToMass(double mass) {
-            long i = position / binSize;
+            long i = indexLengthFloors[fileIndex] + (position - counts.Take(fileIndex).Sum()) / binSize;
             while (i < masses.Length - 1 && masses[i] < mass) {
                 i++;
             }
             i--;
             if (i < 0) { i = 0; }
             int index = ArrayUtils.FloorIndex(indexLengthFloors, i);
+            long si = i - indexLengthFloors[index];
+            long start = counts.Take(index).Sum() + si * binSize;
             if (index != fileIndex) {
                 Reset(index);
                 fileIndex = index;
-                long si = i - indexLengthFloors[fileIndex];
                 dataReaders[fileIndex].BaseStream.Seek(GetFilePointer(si), SeekOrigin.Begin);
-                position = i * binSize;
-            } else if (i * binSize > position && i * binSize - position > 100) {
-                position = i * binSize;
-                long si = i - indexLengthFloors[fileIndex];
+                position = start;
+            } else if (start > position && start - position > 100) {
+                position = start;
                 dataReaders[fileIndex].BaseStream.Seek(GetFilePointer(si), SeekOrigin.Begin);
             }
         }
