@@ -237,9 +237,8 @@ namespace MsLib.Data.Peptide {
             // Sorting puts the additional modification arrays into a fixed order before the path
             // is derived, so the same settings given in another order reach the same cache folder.
             // Array.Sort works on the caller's arrays in place. It sorts jagged arrays by
-            // comparing the inner arrays, which only works if no more than one element needs
-            // comparing.
-            if (hasAddtlVarMods) { Array.Sort(addtlVarMods); Array.Sort(addtlVarModProteins); }
+            // comparing the inner arrays element by element.
+            if (hasAddtlVarMods) { Array.Sort(addtlVarMods, CompareStringArrays); Array.Sort(addtlVarModProteins, CompareStringArrays); }
             string modPeptidesPath = GetModPeptidePath(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5);
             LockFile lockFile = new LockFile(modPeptidesPath);
             lockFile.Lock();
@@ -285,6 +284,15 @@ namespace MsLib.Data.Peptide {
 
         public string GetModPeptidePath(string[] fastaFiles, string[] fastaFilesPg, DecoyStrategy decoyStrategy, bool includeContaminants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, int maxMissedCleavages, string[] fixedMods, string[] varMods, string[] multiMods, string[][] labelMods, bool hasAddtlVarMods, string[][] addtlVarMods, string[][] addtlVarModProteins, double maxPeptideMass, int minPepLenNoEnzyme, int maxPepLenNoEnzyme, VariationMode variationMode, string variationParseRule, bool disableMd5) {
             return Encode(PeptideUtil.GetModPeptideString(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5));
+        }
+
+        private static int CompareStringArrays(string[] a, string[] b) {
+            int n = Math.Min(a.Length, b.Length);
+            for (int i = 0; i < n; i++) {
+                int c = string.CompareOrdinal(a[i], b[i]);
+                if (c != 0) return c;
+            }
+            return a.Length.CompareTo(b.Length);
         }
 
         private string Encode(string x) {
