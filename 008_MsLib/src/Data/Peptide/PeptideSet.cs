@@ -75,6 +75,7 @@ namespace MsLib.Data.Peptide
                 filePointers[i] = br.ReadInt64();
                 entryIndex[i] = br.ReadInt64();
             }
+            br.Close();
         }
 
         private string PeptideFile
