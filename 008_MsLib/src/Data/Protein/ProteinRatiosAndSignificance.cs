@@ -347,9 +347,10 @@ namespace MsLib.Data.Protein {
         }
 
         /// <summary>
-        /// The ratio-based flags are accepted but the plain summed intensities are always returned.
+        /// Returns ratio-based intensities when ratioBasedQuantification is set, otherwise the plain summed intensities.
         /// </summary>
         public static double[] GetNeucodeIntensities(MultipletEvidence[] me, int len, bool ratioBasedQuantification, bool stabilizeLargeRatios, int minRatioCount) {
+            if (ratioBasedQuantification) return CalcNeucodeIntensitesRatioBased(me, len, stabilizeLargeRatios, minRatioCount);
             return CalcNeucodeIntensities(me, len, minRatioCount);
         }
 
