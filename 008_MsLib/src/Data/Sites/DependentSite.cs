@@ -1392,8 +1392,8 @@ namespace MsLib.Data.Sites
                 IdentifiedPeptide pep = peptideMap[pepId];
                 string seq2 = pep.Sequence;
                 int pos2 = seq.IndexOf(seq2, System.StringComparison.InvariantCulture);
-                int pos3 = pos2 + seq.Length - 1;
-                if (pos2 > e)
+                int pos3 = pos2 + seq2.Length - 1;
+                if (pos2 < 0 || pos2 > e)
                 {
                     continue;
                 }
