@@ -40,6 +40,11 @@ namespace MsLib.Fragment
 		    Array.Copy(diagnosticMasses, masses, count);
 		    Array.Copy(diagnosticAnnot, annotation, count);
 		    Array.Copy(diagnosticDependent, dependent, count);
+		    if (calcNeighbors)
+		    {
+		        Array.Copy(diagnosticLeft, left, count);
+		        Array.Copy(diagnosticRight, right, count);
+		    }
 
 		    Array.Copy(extraMasses, 0, masses, count, extraCount);
 		    Array.Copy(extra, 0, annotation, count, extraCount);
