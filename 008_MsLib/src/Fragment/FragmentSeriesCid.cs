@@ -42,6 +42,10 @@ namespace MsLib.Fragment{
 			Array.Copy(dm, masses, mm);
 			Array.Copy(an, annotation, mm);
 			Array.Copy(de, dependent, mm);
+			if (calcNeighbors) {
+				Array.Copy(ler, left, mm);
+				Array.Copy(rir, right, mm);
+			}
 			Array.Copy(diagMasses, 0, masses, mm, n3);
 			Array.Copy(diagAnnotation, 0, annotation, mm, n3);
 			// Diagnostic ions have no parent peak and no neighbours, so all three links are -1.
@@ -190,9 +194,9 @@ namespace MsLib.Fragment{
 			if (includeWater) {
 				bWaterLossInd = FragmentSeries.GetNtermWaterLossInd(sequence);
 				for (int i = startBInd; i < bSeries.Length; i++) {
-					// Here i is compared with the loss index directly; ntermInds is not applied on
-					// this path.
-					if (bWaterLossInd >= 0 && i >= bWaterLossInd) {
+					// With ntermInds given, i is mapped back to the residue position before
+					// comparing with the loss index.
+					if (bWaterLossInd >= 0 && ((ntermInds == null) ? i : ntermInds[i]) >= bWaterLossInd) {
 						masses[resInd] = bSeries[i] - Molecule.massWater;
                         // Parent of a b loss peak is the b ion at the same i; b ions were written
                         // contiguously from startInd, so its result index is startInd + i -
@@ -210,7 +214,7 @@ namespace MsLib.Fragment{
 			if (includeAmmonia) {
 				bAmmoniaLossInd = FragmentSeries.GetNtermNh3LossInd(sequence);
 				for (int i = startBInd; i < bSeries.Length; i++) {
-					if (bAmmoniaLossInd >= 0 && i >= bAmmoniaLossInd) {
+					if (bAmmoniaLossInd >= 0 && ((ntermInds == null) ? i : ntermInds[i]) >= bAmmoniaLossInd) {
 						masses[resInd] = bSeries[i] - Molecule.massAmmonia;
                         dependents[resInd] = (short)(dependentLosses ? startInd + i - startBInd : -1);
 						if (calcNeighbors) {
@@ -380,8 +384,8 @@ namespace MsLib.Fragment{
 			if (includeWater) {
 				bWaterLossInd = FragmentSeries.GetNtermWaterLossInd(sequence);
 				for (int i = startBInd; i < bSeries.Length; i++) {
-					// Unlike the non-annotated path, the position is mapped through ntermInds
-					// before the loss test, so the two paths can differ when ntermInds is given.
+					// As in the non-annotated path, the position is mapped through ntermInds
+					// before the loss test.
 					if (bWaterLossInd >= 0 && ((ntermInds == null) ? i : ntermInds[i]) >= bWaterLossInd) {
 						masses[resInd] = bSeries[i] - Molecule.massWater;
                         annotations[resInd] = (i >= 200) ? null : FragmentSeries.bSeriesWater[(ntermInds == null) ? i : ntermInds[i]];
