@@ -59,13 +59,12 @@ namespace MsLib.Fragment {
 						rights.Add((short)((i == cSeries.Length - 1) ? -1 : lefts.Count));
 					}
 				}
-                // The z series are computed from the sequence rather than from ctermInds, but
-                // annotation lookup still maps through ctermInds when it is given; the returned
-                // annotations are not used.
+                // The z series are computed from the sequence rather than from ctermInds, so they
+                // take their annotations from the returned arrays.
                 double[] zDotSeries = FragmentSeries.GetZDotSeries(sequence, fixedMods, varMods, out PeakAnnotation[] zDotAnnote, specialMods);
                 for (int i = 0; i < zDotSeries.Length; i++) {
 					queryMasses.Add(zDotSeries[i]);
-					annot.Add((i >= 200) ? null : FragmentSeries.zDotSeriesAnnot[(ctermInds == null) ? i : ctermInds[i]]);
+					annot.Add((i >= 200) ? null : zDotAnnote[i]);
 					if (calcNeighbors) {
 						lefts.Add((short)((i == 0) ? -1 : lefts.Count - 1));
 						rights.Add((short)((i == zDotSeries.Length - 1) ? -1 : lefts.Count));
@@ -74,7 +73,7 @@ namespace MsLib.Fragment {
                 double[] zPrimeSeries = FragmentSeries.GetZPrimeSeries(sequence, fixedMods, varMods, out PeakAnnotation[] zPrimeAnnote, specialMods);
                 for (int i = 0; i < zPrimeSeries.Length; i++) {
 					queryMasses.Add(zPrimeSeries[i]);
-					annot.Add((i >= 200) ? null : FragmentSeries.zPrimeSeriesAnnot[(ctermInds == null) ? i : ctermInds[i]]);
+					annot.Add((i >= 200) ? null : zPrimeAnnote[i]);
 					if (calcNeighbors) {
 						lefts.Add((short)((i == 0) ? -1 : lefts.Count - 1));
 						rights.Add((short)((i == zPrimeSeries.Length - 1) ? -1 : lefts.Count));
@@ -94,7 +93,7 @@ namespace MsLib.Fragment {
                 double[] cpSeries = FragmentSeries.GetCpSeries(sequence, fixedMods, varMods, out PeakAnnotation[] cpAnnote, specialMods);
                 for (int i = 0; i < cpSeries.Length; i++) {
 					queryMasses.Add(cpSeries[i]);
-					annot.Add((i >= 200) ? null : FragmentSeries.cpSeriesAnnot[(ntermInds == null) ? i : ntermInds[i]]);
+					annot.Add((i >= 200) ? null : cpAnnote[i]);
 					if (calcNeighbors) {
 						lefts.Add((short)((i == 0) ? -1 : lefts.Count - 1));
 						rights.Add((short)((i == cpSeries.Length - 1) ? -1 : lefts.Count));
