@@ -96,6 +96,10 @@ namespace MsLib.Peaks
         /// <returns></returns>
         public static double EstimateN(double[] x, double[] y, int ic)
         {
+            if (y.Any(v => v <= 0))
+            {
+                return EstimateWeightedMean(x, y);
+            }
             var SM = x[ic];
             for (var i = 0; i < y.Length; i++)
             {
