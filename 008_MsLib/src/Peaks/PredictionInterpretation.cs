@@ -29,8 +29,8 @@ namespace MsLib.Peaks
         /// </summary>
         public static int GetElementCount(string peptideSeq, string identifiedInRawFile, float prediction, int charge, string element, int resolution)
         {
-            // If the peptide is not found in the feature file, -1 stays here and is passed on as
-            // the center mass.
+            // If the peptide is not found in the feature file, -1 stays here and -1 is returned
+            // as the atom count.
             double centerMass = -1;
             int centerMassInd = -1;
 
@@ -56,7 +56,7 @@ namespace MsLib.Peaks
             Dictionary<String, Tuple<double, double>> minMaxDict = Normalization.GetFeaturesMinMaxDict(charge, element, resolution);
 
             //open the data file
-            StreamReader fileIn = new StreamReader(identifiedInRawFile + "_" + element + "_charge2.features.txt");
+            StreamReader fileIn = new StreamReader(identifiedInRawFile + "_" + element + "_charge" + charge + ".features.txt");
             // Header lines start with "seq" and are skipped. Every other line is taken as data.
             Regex comments = new Regex("^seq.*");
             String line = null;
@@ -77,6 +77,11 @@ namespace MsLib.Peaks
                 }
             }
             fileIn.Close();
+
+            if (centerMass < 0)
+            {
+                return -1;
+            }
 
             // The prediction is in normalized units. This maps it back to the range of the
             // "#element/mass center pm" feature.
