@@ -25,6 +25,7 @@ namespace MsLib.Raw
 		}
 
 		readonly Dictionary<int, Spectrum> map = new Dictionary<int, Spectrum>();
+		bool mapCentroids;
 
 		public int Count { get { return rawFile.Ms1MaxNumIms; } }
 		public int MassRangeCount { get { return 1; } }
@@ -46,14 +47,15 @@ namespace MsLib.Raw
 			else
 			{
 
-				// The cache is keyed only by index, so a hit returns the spectrum in whatever
-				// centroid mode its block was loaded with.
-				if (!map.ContainsKey(j))
+				// The cache holds one centroid mode at a time; a request in another mode
+				// reloads the block.
+				if (!map.ContainsKey(j) || mapCentroids != readCentroids)
 				{
 					// On a miss the whole cache is discarded and refilled with up to 200 spectra
 					// from j forward, e.g. j=150 with Count=300 loads 150..299. Moving backward by
 					// one index therefore reloads a full block.
 					map.Clear();
+					mapCentroids = readCentroids;
 					var end = Math.Min(j + capacity, Count);
 					for (int jj = j; jj < end; jj++)
 					{
@@ -111,6 +113,7 @@ namespace MsLib.Raw
 		}
 
 		readonly Dictionary<int, Spectrum> map = new Dictionary<int, Spectrum>();
+		bool mapCentroids;
 
 		public int Count { get { return rawFile.Ms1MaxNumIms; } }
 		public int MassRangeCount { get { return rawFile.Ms1MassRangeCount; } }
@@ -131,9 +134,10 @@ namespace MsLib.Raw
             else
             {
 
-                if (!map.ContainsKey(j))
+                if (!map.ContainsKey(j) || mapCentroids != readCentroids)
                 {
                     map.Clear();
+                    mapCentroids = readCentroids;
                     var end = Math.Min(j + capacity, Count);
                     for (int jj = j; jj < end; jj++)
                     {
