@@ -216,7 +216,7 @@ namespace MsLib.Search
                 if (hasAddVmods)
                 {
                     allVmods2 = ArrayUtils.Concat(allVmods, Tables.FromStrings(sp.AdditionalVariableModifications));
-                    allDependentMods = CreateDependentMods(lMods, allVmods, out hasAllDependentMods);
+                    allDependentMods = CreateDependentMods(lMods, allVmods2, out hasAllDependentMods);
                 }
 
                 var peptideCache = new ThreadSafeCache<MassListKey, MassListValue> { MaxEntries = sp.CacheSize };
