@@ -925,7 +925,7 @@ namespace MsLib.Search {
             theorMasses[i] = ret.mass;
             peptideIndices[i] = dmp.peptideIndex;
 
-            if (!IsValid(sequences1[i], aa, aac) || !IsValid(sequences2[i], aa, aac)) {
+            if (!IsValid(sequences1[i], aa, aac) || (sequences2[i] != null && !IsValid(sequences2[i], aa, aac))) {
                 scores[i] = -1;
             }
             else {
