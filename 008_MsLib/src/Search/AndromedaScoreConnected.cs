@@ -222,14 +222,14 @@ namespace MsLib.Search
             {
                 prob = 0;
                 k1 = (int)Math.Floor(k);
-                for (int i = k1; i <= n; i++)
+                for (int i = k1 + 1; i <= n; i++)
                 {
                     prob += Math.Exp(-AndromedaScorePositioning.LnProb(n, i, logP, logQ));
                 }
-                // The fractional part of k adds that share of the term at floor(k) on top of the
-                // sum. So k = 3.4 weights the i = 3 term by 1.4 instead of 1, which makes the
+                // The term at floor(k) is weighted by one minus the fractional part of k. So
+                // k = 3.4 weights the i = 3 term by 0.6 instead of 1, which makes the
                 // score vary smoothly with fractional connection weights.
-                prob += (k - k1) * Math.Exp(-AndromedaScorePositioning.LnProb(n, k1, logP, logQ));
+                prob += (k1 + 1 - k) * Math.Exp(-AndromedaScorePositioning.LnProb(n, k1, logP, logQ));
                 prob = -Math.Log(prob);
             }
             return 10 * prob / AndromedaScorePositioning.log10;
