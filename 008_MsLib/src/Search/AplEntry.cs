@@ -117,6 +117,9 @@ public class AplEntry {
     public void WriteBlockAif(TextWriter writer) {
         writer.WriteLine("peaklist start");
         writer.WriteLine("mz=" + Mz);
+        if (!string.IsNullOrEmpty(Fragmentation)) {
+            writer.WriteLine("fragmentation=" + Fragmentation);
+        }
         writer.WriteLine("charge=" + PrecursorCharge + "+");
         writer.WriteLine("aacounts=" + Aacount);
         writer.WriteLine("header=" + Title);
