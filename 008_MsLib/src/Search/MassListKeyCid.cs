@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 
@@ -68,7 +69,7 @@ namespace MsLib.Search
             if (ReferenceEquals(this, other))
                 return true;
             // A non-null fixedMassesAas is compared element by element, not by reference.
-            return other.peptideIndex == peptideIndex && (other.encodedMods == null && encodedMods == null || Equals(other.encodedMods, encodedMods)) &&
+            return other.peptideIndex == peptideIndex && (other.encodedMods == null && encodedMods == null || other.encodedMods != null && encodedMods != null && other.encodedMods.SequenceEqual(encodedMods)) &&
                    other.higherCharges == higherCharges &&
                    other.neutralLoss == neutralLoss &&
                    other.secondLoss == secondLoss &&
@@ -87,7 +88,9 @@ namespace MsLib.Search
                 unchecked
                 {
                     int hashCode = peptideIndex.GetHashCode();
-                    hashCode = (hashCode * 397) ^ (encodedMods?.GetHashCode() ?? 0);
+                    if (encodedMods != null)
+                        foreach (var mod in encodedMods)
+                            hashCode = (hashCode * 397) ^ mod.GetHashCode();
                     hashCode = (hashCode * 397) ^ higherCharges.GetHashCode();
                     hashCode = (hashCode * 397) ^ neutralLoss.GetHashCode();
                     hashCode = (hashCode * 397) ^ secondLoss.GetHashCode();
