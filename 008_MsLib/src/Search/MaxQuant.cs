@@ -113,27 +113,29 @@ namespace MsLib.Search
             var outFileName = mzmlFile + ".apl";
             var basename = Path.GetFileName(mzmlFile);
 
-            var sw = new StreamWriter(outFileName);
-            var g_buffer = new AplBuffer();
-
-            var order = GetOrder(mzml);
-            for (var i = 0; i < order.Length; i++)
+            using (var sw = new StreamWriter(outFileName))
             {
-                var k = order[i];
-                // Precursor is always written as 0.
-                var head = "RawFile: " + basename + " Index: " + k.Ind + " Precursor: " + 0;
-                var spectrum = mzml.GetSpectrumFromScanNum(k.Ind);
-                AplParser.WriteBlock(g_buffer, k.Mz, k.FragType, k.Charge, head, spectrum.Masses, spectrum.Intensities);
+                var g_buffer = new AplBuffer();
 
-                // Flushes the buffer every 1000 blocks to bound memory, plus once at the end for
-                // the rest.
-                if (i % 1000 == 0 && i > 0)
+                var order = GetOrder(mzml);
+                for (var i = 0; i < order.Length; i++)
                 {
-                    g_buffer.Flush(sw);
+                    var k = order[i];
+                    // Precursor is always written as 0.
+                    var head = "RawFile: " + basename + " Index: " + k.Ind + " Precursor: " + 0;
+                    var spectrum = mzml.GetSpectrumFromScanNum(k.Ind);
+                    AplParser.WriteBlock(g_buffer, k.Mz, k.FragType, k.Charge, head, spectrum.Masses, spectrum.Intensities);
+
+                    // Flushes the buffer every 1000 blocks to bound memory, plus once at the end for
+                    // the rest.
+                    if (i % 1000 == 0 && i > 0)
+                    {
+                        g_buffer.Flush(sw);
+                    }
                 }
+                g_buffer.Flush(sw);
+                sw.Flush();
             }
-            g_buffer.Flush(sw);
-            sw.Flush();
 
             return outFileName;
         }
