@@ -32,7 +32,8 @@ namespace MsLib.Search
         {
             var rt = GetModifiedPeptide(p, dmp, useModHash, varMods, labelMods, hasDependentMods, dependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);
             if (rt != null) return rt;
-            if (hasAddVmods) return GetModifiedPeptide(p, dmp, useModHash, allVmods, labelMods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);
+            if (hasAddVmods) rt = GetModifiedPeptide(p, dmp, useModHash, allVmods, labelMods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);
+            if (rt != null) return rt;
             throw new Exception("Modification reconstruction did not prove to be successful from a given ModifiedPeptide and the sequence it was pointing to.");
         }
 
