@@ -413,9 +413,16 @@ namespace PluginRawThermo2 {
         private void GetMs3ParentMz(int scanNumber, out double mz1, out double mz2) {
             var scanEvent = rawFile.GetScanEventForScanNumber(scanNumber);
             var reaction = scanEvent.GetReaction(0);
-            // Follows the dependent-scan chain twice from this scan, taking the first entry each
-            // time: the first step gives the MS2 precursor m/z, the second the MS1 one.
+            // When this scan has dependents, follows the dependent-scan chain twice, taking the first
+            // entry each time: the first step gives the MS2 precursor m/z, the second the MS1 one.
+            // Otherwise the precursor masses come from this scan's own reactions.
             var dependent = rawFile.GetScanDependents(scanNumber, 3);
+            if (dependent == null || dependent.ScanDependentDetailArray == null ||
+                dependent.ScanDependentDetailArray.Length == 0) {
+                mz1 = reaction.PrecursorMass;
+                mz2 = scanEvent.GetReaction(1).PrecursorMass;
+                return;
+            }
             var scanDependentDetails = dependent.ScanDependentDetailArray[0];
             mz2 = scanDependentDetails.PrecursorMassArray[0];
             var scanDependentDetails1 = scanDependentDetails.ScanIndex;
