@@ -85,7 +85,7 @@ namespace Utils.Parsing.Dna {
             }
             // Counts the 4-byte id, 4-byte length and 256-byte C2B table, plus the chars at one
             // byte each.
-            return 260 + B2C.Length;
+            return 264 + B2C.Length;
         }
     }
 }
