@@ -493,16 +493,16 @@ namespace MaxQuantLib.Forms {
         }
         public double GetTotalMinX() {
             if (bottomAxis != null)
-                return bottomAxis.ZoomMin;
+                return bottomAxis.TotalMin;
             if (topAxis != null)
-                return topAxis.ZoomMin;
+                return topAxis.TotalMin;
             return double.NaN;
         }
         public double GetTotalMaxX() {
             if (bottomAxis != null)
-                return bottomAxis.ZoomMax;
+                return bottomAxis.TotalMax;
             if (topAxis != null)
-                return topAxis.ZoomMax;
+                return topAxis.TotalMax;
             return double.NaN;
         }
 
