@@ -45,5 +45,29 @@ namespace Tests.MaxQuantLibS
             Assert.All(negCharges, z => Assert.Equal(-1, z));
             Assert.True(mzs.Zip(mzs.Skip(1), (a, b) => a <= b).All(x => x));
         }
+
+        /// <summary>
+        /// The main formula of each cluster has the nominal mass it is listed under: C4H9N at 71,
+        /// C2H4NPS at 105, C9H13N3O5 at 243, C11H24O6 at 252, C20H38O3 at 326, C27H50O2 at 406
+        /// and C22H43NO6 at 417.
+        /// </summary>
+        [Theory]
+        [InlineData(71)]
+        [InlineData(104)]
+        [InlineData(105)]
+        [InlineData(243)]
+        [InlineData(252)]
+        [InlineData(324)]
+        [InlineData(326)]
+        [InlineData(406)]
+        [InlineData(417)]
+        public void MainCompositionsHaveTheirListedNominalMass(int nominalMass)
+        {
+            foreach (SmallMoleculeCluster cluster in SmallMolecules.GetClusters(nominalMass))
+            {
+                double mass = new BaseLibS.Mol.Molecule(cluster.MainComposition).MonoIsotopicMass;
+                Assert.True((int)System.Math.Round(mass) == nominalMass, cluster.MainComposition + " has mass " + mass);
+            }
+        }
     }
 }
