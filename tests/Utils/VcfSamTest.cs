@@ -1,5 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using Utils.Parser;
+using Utils.Parser.Bgzf;
+using Utils.Parser.Ngs;
 using Utils.Parser.Ngs.Positions.VCF;
 using Utils.Parser.Ngs.Positions.VCF.Head;
 using Utils.Parser.Ngs.Sam;
@@ -79,6 +86,78 @@ namespace Tests.Utils
             Assert.True(RecordUtils.TryGetQnameId("M1:3:17", out int id));
             Assert.Equal(3 << 16 | 17, id);
             Assert.False(RecordUtils.TryGetQnameId(":17", out id));
+        }
+
+        /// <summary>
+        /// A header read from a SAM stream leaves the first alignment line to the caller, and a
+        /// mate on the same reference ('=') takes the read's own reference, its position 0-based.
+        /// </summary>
+        [Fact]
+        public void SamStreamHeaderLeavesFirstRecordAndSameReferenceMateIsParsed()
+        {
+            var sr = new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(
+                "@HD\tVN:1.6\n@SQ\tSN:1\tLN:5000\nr1\t99\t1\t100\t60\t4M\t=\t200\t104\tACGT\tIIII\n")));
+            var head = new Head(sr);
+            var rec = new Record1(sr.ReadLine().Split('\t'), head.RefName2Id);
+            Assert.Equal(0, rec.Rnext);
+            Assert.Equal(199, rec.Pnext);
+        }
+
+        private static byte[] BamRecord(string name, int pos, int pnext)
+        {
+            var ms = new MemoryStream();
+            var bw = new BinaryWriter(ms);
+            bw.Write(0);
+            bw.Write(0); // refID
+            bw.Write(pos);
+            bw.Write((byte)(name.Length + 1));
+            bw.Write((byte)60); // mapq
+            bw.Write((ushort)0); // bin
+            bw.Write((ushort)1); // n_cigar_op
+            bw.Write((ushort)(pos < pnext ? 99 : 147));
+            bw.Write(4); // l_seq
+            bw.Write(0); // next_refID
+            bw.Write(pnext);
+            bw.Write(pos < pnext ? pnext - pos + 4 : pnext - pos - 4);
+            bw.Write(Encoding.ASCII.GetBytes(name + "\0"));
+            bw.Write(4 << 4); // 4M
+            bw.Write(new byte[] { 0x12, 0x48 }); // ACGT
+            bw.Write(new byte[] { 30, 30, 30, 30 });
+            var b = ms.ToArray();
+            BitConverter.GetBytes(b.Length - 4).CopyTo(b, 0);
+            return b;
+        }
+
+        /// <summary>
+        /// A read name whose first alignment's mate is not in the file (its left half stays
+        /// alone) still gives its later, complete pair when the buffered reads are flushed.
+        /// </summary>
+        [Fact]
+        public void BamPairAfterUnmatchedAlignmentOfSameNameIsKept()
+        {
+            var file = new MemoryStream();
+            using (var bgzf = new BgzfStream(file, CompressionMode.Compress, CompressionLevel.Optimal, true))
+            using (var bw = new BinaryWriter(bgzf))
+            {
+                var text = Encoding.ASCII.GetBytes("@HD\tVN:1.6\tSO:coordinate\n@SQ\tSN:1\tLN:5000\n");
+                bw.Write(MagicSet.Bam);
+                bw.Write(text.Length);
+                bw.Write(text);
+                bw.Write(1);
+                bw.Write(2);
+                bw.Write(Encoding.ASCII.GetBytes("1\0"));
+                bw.Write(5000);
+                bw.Write(BamRecord("y", 50, 900));
+                bw.Write(BamRecord("x", 100, 500));
+                bw.Write(BamRecord("x", 200, 300));
+                bw.Write(BamRecord("x", 300, 200));
+            }
+            using (var bam = new Bam(new BgzfStream(new MemoryStream(file.ToArray()), CompressionMode.Decompress)))
+            {
+                var pair = Assert.Single(bam.GetAlignment(b => new Record1(b)).ToList());
+                Assert.Equal(200, pair.SeqL.Pos);
+                Assert.Equal(300, pair.SeqR.Pos);
+            }
         }
     }
 }
