@@ -40,7 +40,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
         /// in that order from 0.
         /// </summary>
         private static readonly string[] StringValues = { ".", "0", "1", "2" };
-        public string ToString() => StringValues[(int) Value];
+        public override string ToString() => StringValues[(int) Value];
 
         public void Write(BinaryWriter stream)
         {
