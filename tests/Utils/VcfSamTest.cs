@@ -51,6 +51,24 @@ namespace Tests.Utils
         }
 
         /// <summary>
+        /// A multi-allelic line with the usual missing ID '.' queues its further allele with only
+        /// the ID and ALT columns changed; an allele shorter than REF is stored swapped.
+        /// </summary>
+        [Fact]
+        public void MultiAllelicLineWithMissingIdKeepsOtherColumns()
+        {
+            var buffer = new List<string>();
+            var rec = new VcfRecord("1\t100\t.\tAC\tA,ACC\t50\tPASS\tAF=0.25,0.75;DP=12", buffer);
+            Assert.Equal("A", rec.Ref);
+            Assert.Equal("^AC", rec.Alt);
+            Assert.Equal("0.25,0.75", rec.InfoDict["AF"]);
+            var second = new VcfRecord(Assert.Single(buffer));
+            Assert.Equal("ACC", second.Alt);
+            Assert.Equal(50, second.Qual);
+            Assert.Equal("0.25,0.75", second.InfoDict["AF"]);
+        }
+
+        /// <summary>
         /// A SAM header gives reference ids (without a "chr" prefix), and a record's fields give
         /// its reference, position, flag, mapping quality, from the CIGAR its end, and its bases.
         /// </summary>
