@@ -1486,11 +1486,9 @@ namespace MsLib.Data.Sites
                 IdentifiedPeptide ibp = peptideMap[id];
                 string sequence = ibp.Sequence;
                 int startInd = seq.IndexOf(sequence, StringComparison.InvariantCulture);
-                // The end index is built from the protein length, not the peptide length, so it is
-                // always at least startInd and the endInd < start test only drops peptides that
-                // were not found in the protein (startInd of -1) when the protein is short enough.
-                int endInd = startInd + seq.Length - 1;
-                if (startInd > end)
+                // Peptides not found in the protein (startInd of -1) are skipped.
+                int endInd = startInd + sequence.Length - 1;
+                if (startInd < 0 || startInd > end)
                 {
                     continue;
                 }
