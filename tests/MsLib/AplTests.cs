@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using MsLib.Search;
 using Xunit;
@@ -24,6 +25,29 @@ namespace Tests.MsLib
 				Assert.Equal("RawFile: a Index: 9 Precursor: 0", entries[1].Title);
 				Assert.Equal(new[] {1}, entries[1].Weights);
 				Assert.Equal(new[] {"K1"}, entries[1].Aacounts);
+			}
+		}
+
+		[Fact]
+		public void SortingByMassKeepsTheFragmentationOfEachEntry()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			try
+			{
+				string inFile = Path.Combine(dir, "in.apl");
+				File.WriteAllText(inFile, "peaklist start\nmz=700.5\nfragmentation=CID\ncharge=2+\nheader=RawFile: a Index: 9 Precursor: 0\n" +
+					"300.3\t10\t1\t2\t0.5\tK1\npeaklist end\n\n" +
+					"peaklist start\nmz=500.25\nfragmentation=HCD\ncharge=2+\nheader=RawFile: a Index: 7 Precursor: 0\n" +
+					"150.1\t20\t1\t0\t0.5\tK1\npeaklist end\n");
+				AplParser.SortByMass(inFile, inFile + "_");
+				var entries = new System.Collections.Generic.List<AplEntry>();
+				new AplParser(entries.Add).Parse(inFile + "_");
+				Assert.Equal(new[] {"HCD", "CID"}, entries.Select(e => e.Fragmentation));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
 			}
 		}
 	}
