@@ -42,5 +42,16 @@ namespace Tests.MsLib
 			Assert.True(good > 50, "score of the matching spectrum: " + good);
 			Assert.Equal(0, bad);
 		}
+
+		[Fact]
+		public void ConnectedScoreRisesSteadilyWithFractionalConnectionWeight()
+		{
+			// Partial connection scores give fractional matched counts; 3.5 matched peaks must
+			// score between 3 and 4 matched peaks out of 20.
+			double s3 = AndromedaScoreConnected.ScoreFunc(20, 3f, 6, 1000, 0, 0, false, false, null, 100);
+			double s35 = AndromedaScoreConnected.ScoreFunc(20, 3.5f, 6, 1000, 0, 0, false, false, null, 100);
+			double s4 = AndromedaScoreConnected.ScoreFunc(20, 4f, 6, 1000, 0, 0, false, false, null, 100);
+			Assert.True(s3 < s35 && s35 < s4, s3 + " " + s35 + " " + s4);
+		}
 	}
 }
