@@ -146,7 +146,7 @@ namespace MaxQuantPLibS.Basic{
             else if (inMsmsParamsArray){
                 EndElementFss(qName);
             }
-            else if (currentItem.IsArray){
+            else if (currentItem != null && currentItem.IsArray){
                 currentArray.Add(buffer.ToString());
                 buffer.Clear();
             }
