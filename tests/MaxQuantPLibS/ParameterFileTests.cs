@@ -54,6 +54,39 @@ namespace Tests.MaxQuantPLibS
 			}
 		}
 
+		// A file written by a newer version: an unknown setting with child elements at the top level
+		// and an unknown group setting with text are skipped, and the known values around them are
+		// read as stored. Read on a machine whose locale writes decimal commas.
+		[Fact]
+		public void NewerFileWithUnknownSettingsReadsOnDecimalCommaLocale()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "mqpar_" + Guid.NewGuid().ToString("N") + ".xml");
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			try
+			{
+				MaxQuantParams mqpar = new MaxQuantParams();
+				mqpar.pvalThres = 0.0125;
+				mqpar.numThreads = 3;
+				mqpar.groups = new[] {new GroupParams {maxCharge = 5}};
+				mqpar.Write(file, new Version(2, 0, 1, 0));
+				string xml = File.ReadAllText(file);
+				xml = xml.Replace("<numThreads>", "<newSettingList>\n      <string>a</string>\n   </newSettingList>\n   <numThreads>");
+				xml = xml.Replace("<maxCharge>", "<newGroupSetting>fast</newGroupSetting>\n         <maxCharge>");
+				File.WriteAllText(file, xml);
+
+				System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+				MaxQuantParams read = MaxQuantParams.Read(file);
+				Assert.Equal(0.0125, read.pvalThres);
+				Assert.Equal(3, read.numThreads);
+				Assert.Equal(5, read.groups[0].maxCharge);
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+				File.Delete(file);
+			}
+		}
+
 		[Fact]
 		public void OldFormatListsFastaFilesAsPathsWithDefaultParseRules()
 		{
