@@ -88,6 +88,11 @@ namespace Tests.Pipeline
 			// No PSM of the table without a matched fragment.
 			Assert.DoesNotContain(Enumerable.Range(0, psms.Length), j => scores[j] == 0 && matches[j] == 0);
 			Assert.Contains("P0TST1", WorkflowRunTests.Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs"));
+			// A feature's data points are (MS1 frame, mobility scan) points of its isotopic peaks: an
+			// ion is written in the 11 frames within 0.3 min of its apex (height 1e3 and more), over 17
+			// mobility scans, with at most 5 isotopic peaks.
+			int[] points = WorkflowRunTests.Column(Path.Combine(txt, "allPeptides.txt"), "Number of data points").Select(int.Parse).ToArray();
+			Assert.All(points, n => Assert.InRange(n, 1, 11 * 17 * 5));
 		}
 
 		/// <summary>
