@@ -59,5 +59,32 @@ namespace Tests.Pipeline
 			}
 			Assert.All(errors, e => Assert.True(Math.Abs(e) < 20, e + " ppm"));
 		}
+
+		/// <summary>
+		/// Without a label column the label partner is sought at the feature's own m/z, so the
+		/// partner is the feature itself and its error from the expected position is nil.
+		/// </summary>
+		[Fact]
+		public void LibraryMatchLabelErrorIsFromTheExpectedPartnerPosition()
+		{
+			CultureInfo inv = CultureInfo.InvariantCulture;
+			double mz = AminoAcids.CalcMonoisotopicMass(WorkflowRunTests.peptides[0]) / 2 + Molecule.massProton;
+			string library = Path.Combine(folder, "library.txt");
+			File.WriteAllLines(library, new[] {"precursor_mz\tMS2 retention time\tprecursor_charge\trun_name", mz.ToString("F5", inv) + "\t10.5\t2\ttiny"});
+			string txt = WorkflowRunTests.Run(folder, output, p =>
+			{
+				p.groups[0].matchLibraryFromFile = true;
+				p.groups[0].libraryFile = library;
+				p.groups[0].matchLibraryMassTolPpm = 20;
+				p.groups[0].matchLibraryTimeTolMin = 1;
+				p.groups[0].matchLabelTimeTolMin = 1;
+			}, WorkflowRunTests.RawText());
+			string table = Path.Combine(txt, "libraryMatch.txt");
+			string[] labelMz = WorkflowRunTests.Column(table, "m/z (label)");
+			Assert.Single(labelMz);
+			Assert.Equal(WorkflowRunTests.Column(table, "m/z (feature)")[0], labelMz[0]);
+			double error = double.Parse(WorkflowRunTests.Column(table, "m/z (label) error [mDa]")[0], inv);
+			Assert.True(Math.Abs(error) < 1e-3, error + " mDa");
+		}
 	}
 }
