@@ -226,14 +226,14 @@ namespace Utils.Ngs.Calling
             var rc = chrSeq[position];
             // Positions whose reference base is N are never called.
             if (rc== 'N') return false;
-            var isCalable = false;
+            var isCallable = false;
             ushort[] fs;
             var totalDepth = new int[ps.MultiPosition.Length];
-            // By use, insert counts single bases per sample, delet counts inserted sequences, and
-            // deletCount counts deletion lengths. Only the base counts add to totalDepth.
-            var insert = new Dictionary<char, ushort[]>();
-            var delet = new Dictionary<string, ushort[]>();
-            var deletCount = new Dictionary<ushort, ushort[]>();
+            // Per-sample counts of each single base, inserted sequence and deletion length. Only
+            // the base counts add to totalDepth.
+            var baseCounts = new Dictionary<char, ushort[]>();
+            var insertCounts = new Dictionary<string, ushort[]>();
+            var deletionCounts = new Dictionary<ushort, ushort[]>();
             for (var q = 0; q < ps.MultiPosition.Length; q++)
             {
                 var p = ps.MultiPosition[q];
@@ -244,10 +244,10 @@ namespace Utils.Ngs.Calling
                 p.Get(out snps, out inserts, out deletes);
                 foreach (var c in snps)
                 {
-                    if (!insert.TryGetValue(c.Value, out fs))
+                    if (!baseCounts.TryGetValue(c.Value, out fs))
                     {
                         fs = new ushort[ps.MultiPosition.Length];
-                        insert.Add(c.Value, fs);
+                        baseCounts.Add(c.Value, fs);
                     }
                     totalDepth[q] += c.Count;
                     fs[q] = c.Count;
@@ -255,20 +255,20 @@ namespace Utils.Ngs.Calling
 
                 foreach (var c in inserts)
                 {
-                    if (!delet.TryGetValue(c.Value, out fs))
+                    if (!insertCounts.TryGetValue(c.Value, out fs))
                     {
                         fs = new ushort[ps.MultiPosition.Length];
-                        delet.Add(c.Value, fs);
+                        insertCounts.Add(c.Value, fs);
                     }
                     fs[q] = c.Count;
                 }
 
                 foreach (var c in deletes)
                 {
-                    if (!deletCount.TryGetValue(c.Value, out fs))
+                    if (!deletionCounts.TryGetValue(c.Value, out fs))
                     {
                         fs = new ushort[ps.MultiPosition.Length];
-                        deletCount.Add(c.Value, fs);
+                        deletionCounts.Add(c.Value, fs);
                     }
                     fs[q] = c.Count;
                 }
@@ -276,37 +276,37 @@ namespace Utils.Ngs.Calling
 
             // Samples that reach minTotalDepth. Only these can trigger a call, but every sample's
             // counts are kept in the variant.
-            var inlfu = new List<int>();
+            var qualifyingSamples = new List<int>();
             for (var i = 0; i < totalDepth.Length; i++)
                 if (totalDepth[i] >= minTotalDepth)
-                    inlfu.Add(i);
+                    qualifyingSamples.Add(i);
 
-            if (inlfu.Count == 0) return false;
+            if (qualifyingSamples.Count == 0) return false;
 
             // vs is cleared only past the early returns. Its contents are meaningful only when
             // true is returned.
             vs.Clear();
 
             // When no read shows the reference base, reference support is all zeros.
-            if (!insert.TryGetValue(rc, out fs)) fs = new ushort[ps.MultiPosition.Length];
+            if (!baseCounts.TryGetValue(rc, out fs)) fs = new ushort[ps.MultiPosition.Length];
 
-            foreach (var ins in insert)
+            foreach (var ins in baseCounts)
             {
                 if (ins.Key == rc) continue;
-                foreach (var i in inlfu)
+                foreach (var i in qualifyingSamples)
                 {
                     // An allele is called once if any qualifying sample meets both the depth and
                     // the frequency thresholds. The negated >= also rejects a NaN ratio.
                     if (ins.Value[i] < minAltDepth || !((double)ins.Value[i] / totalDepth[i] >= minAltFreq)) continue;
                     vs.Add(new Variant(new StringBuilder(), chrName, position, rc.ToString(), ins.Key.ToString(), VariantType.Snp, new List<Variant5>(), fs, ins.Value));
-                    isCalable = true;
+                    isCallable = true;
                     break;
                 }
             }
 
-            foreach (var dlt in delet)
+            foreach (var dlt in insertCounts)
             {
-                foreach (var i in inlfu)
+                foreach (var i in qualifyingSamples)
                 {
                     if (dlt.Value[i] < minAltDepth || !((double)dlt.Value[i] / totalDepth[i] >= minAltFreq)) continue;
                     // Reference support for an indel is the sample's base depth minus its indel
@@ -315,14 +315,14 @@ namespace Utils.Ngs.Calling
                     for (var j = 0; j < ps.MultiPosition.Length; j++)
                         dltPins[j] = (ushort)(totalDepth[j] - dlt.Value[j]);
                     vs.Add(new Variant(new StringBuilder(), chrName, position, rc.ToString(), dlt.Key, VariantType.Ins, new List<Variant5>(), dltPins, dlt.Value));
-                    isCalable = true;
+                    isCallable = true;
                     break;
                 }
             }
 
-            foreach (var dlt in deletCount)
+            foreach (var dlt in deletionCounts)
             {
-                foreach (var i in inlfu)
+                foreach (var i in qualifyingSamples)
                 {
                     if (dlt.Value[i] < minAltDepth || !((double)dlt.Value[i] / totalDepth[i] >= minAltFreq)) continue;
                     var dltPins = new ushort[ps.MultiPosition.Length];
@@ -338,11 +338,11 @@ namespace Utils.Ngs.Calling
                         s[k++] = c;
 
                     vs.Add(new Variant(new StringBuilder(), chrName, position, new string(s), rc.ToString(), VariantType.Del, new List<Variant5>(), dltPins, dlt.Value));
-                    isCalable = true;
+                    isCallable = true;
                     break;
                 }
             }
-            return isCalable;
+            return isCallable;
         }
 
         static VariantClass AnnotateCodingMutation(Variant v, CodingSequenceContainer p)
