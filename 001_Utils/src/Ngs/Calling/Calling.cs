@@ -124,11 +124,11 @@ namespace Utils.Ngs.Calling
                                 if (p.ExonStart <= pr.Coordinate && pr.Coordinate < p.ExonEnd)
                                     foreach (var v in vars)
                                     {
-                                        var proteinVarien = AnnotateProteinCodingMutation(v, p);
-                                        if (proteinVarien.VarClass == VariantClass.None) continue;
-                                        v.Variants.Add(new Variant5(proteinVarien.VarClass, new Variant0(p.Transcript.GeneId, p.Transcript.TranscriptId,
-                                            new Variant6(p.Transcript.ProteintId, proteinVarien.Variant))));
-                                        p.Transcript.Variants.Add(new Variant4(v.Id, v.VarType, proteinVarien));
+                                        var proteinVariant = AnnotateProteinCodingMutation(v, p);
+                                        if (proteinVariant.VarClass == VariantClass.None) continue;
+                                        v.Variants.Add(new Variant5(proteinVariant.VarClass, new Variant0(p.Transcript.GeneId, p.Transcript.TranscriptId,
+                                            new Variant6(p.Transcript.ProteintId, proteinVariant.Variant))));
+                                        p.Transcript.Variants.Add(new Variant4(v.Id, v.VarType, proteinVariant));
                                     }
 
                             foreach (var t in transcripts)
