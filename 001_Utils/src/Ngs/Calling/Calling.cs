@@ -887,7 +887,7 @@ namespace Utils.Ngs.Calling
                         // indexes holds one pair per merged chromosome: slot 2i for file0 and 2i +
                         // 1 for file1. int.MinValue marks a file that lacks the chromosome.
                         var k = i << 1;
-                        var mmmIdBytes = BitConverter.GetBytes(i);
+                        var chrIdBytes = BitConverter.GetBytes(i);
                         if (indexes[k] == int.MinValue)
                         {
                             var chr1 = chrs1[indexes[k + 1]];
@@ -899,7 +899,7 @@ namespace Utils.Ngs.Calling
                                 bgzfReader1.Read(recBytes, 0, 8);
                                 // Only the chromosome id is rewritten to the merged index. The
                                 // coordinate is kept.
-                                Array.Copy(mmmIdBytes, 0, recBytes, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes, 0, 4);
                                 bw.Write(recBytes);
                                 Merge(fileNames0.Length, br1, fileNames1.Length, bw);
                             }
@@ -913,7 +913,7 @@ namespace Utils.Ngs.Calling
                             {
                                 var recBytes = new byte[8];
                                 bgzfReader0.Read(recBytes, 0, 8);
-                                Array.Copy(mmmIdBytes, 0, recBytes, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes, 0, 4);
                                 bw.Write(recBytes);
                                 Merge(br0, fileNames0.Length, fileNames1.Length, bw);
                             }
@@ -951,13 +951,13 @@ namespace Utils.Ngs.Calling
         /// </summary>
         static int Merge(BinaryReader br0, ChrInfo chr0, string[] fns0, BinaryReader br1, ChrInfo chr1, string[] fns1, BinaryWriter bw, int i)
         {
-            var mmmIdBytes = BitConverter.GetBytes(i);
+            var chrIdBytes = BitConverter.GetBytes(i);
             var recBytes0 = new byte[8];
             br0.Read(recBytes0, 0, 8);
-            Array.Copy(mmmIdBytes, 0, recBytes0, 0, 4);
+            Array.Copy(chrIdBytes, 0, recBytes0, 0, 4);
             var recBytes1 = new byte[8];
             br1.Read(recBytes1, 0, 8);
-            Array.Copy(mmmIdBytes, 0, recBytes1, 0, 4);
+            Array.Copy(chrIdBytes, 0, recBytes1, 0, 4);
             var recCount = 0;
             // Both counts are nonzero whenever MergeHeaders paired the chromosome, because it
             // drops empty entries.
@@ -982,14 +982,14 @@ namespace Utils.Ngs.Calling
                                     while (--chr1.Count != 0)
                                     {
                                         br1.Read(recBytes1, 0, 8);
-                                        Array.Copy(mmmIdBytes, 0, recBytes1, 0, 4);
+                                        Array.Copy(chrIdBytes, 0, recBytes1, 0, 4);
                                         bw.Write(recBytes1);
                                         Merge(fns0.Length, br1, fns1.Length, bw);
                                     }
                                     return recCount;
                                 }
                                 br0.Read(recBytes0, 0, 8);
-                                Array.Copy(mmmIdBytes, 0, recBytes0, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes0, 0, 4);
                             }
                             break;
                         case 0:
@@ -1004,14 +1004,14 @@ namespace Utils.Ngs.Calling
                                     while (--chr1.Count != 0)
                                     {
                                         br1.Read(recBytes1, 0, 8);
-                                        Array.Copy(mmmIdBytes, 0, recBytes1, 0, 4);
+                                        Array.Copy(chrIdBytes, 0, recBytes1, 0, 4);
                                         bw.Write(recBytes1);
                                         Merge(fns0.Length, br1, fns1.Length, bw);
                                     }
                                     return recCount;
                                 }
                                 br0.Read(recBytes0, 0, 8);
-                                Array.Copy(mmmIdBytes, 0, recBytes0, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes0, 0, 4);
                                 if (--chr1.Count == 0)
                                 {
                                     // File1 is exhausted after the joint record. The already-read
@@ -1022,14 +1022,14 @@ namespace Utils.Ngs.Calling
                                     while (--chr0.Count != 0)
                                     {
                                         br0.Read(recBytes0, 0, 8);
-                                        Array.Copy(mmmIdBytes, 0, recBytes0, 0, 4);
+                                        Array.Copy(chrIdBytes, 0, recBytes0, 0, 4);
                                         bw.Write(recBytes0);
                                         Merge(br0, fns0.Length, fns1.Length, bw);
                                     }
                                     return recCount;
                                 }
                                 br1.Read(recBytes1, 0, 8);
-                                Array.Copy(mmmIdBytes, 0, recBytes1, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes1, 0, 4);
                             }
                             break;
                         case 1:
@@ -1044,14 +1044,14 @@ namespace Utils.Ngs.Calling
                                     while (--chr0.Count != 0)
                                     {
                                         br0.Read(recBytes0, 0, 8);
-                                        Array.Copy(mmmIdBytes, 0, recBytes0, 0, 4);
+                                        Array.Copy(chrIdBytes, 0, recBytes0, 0, 4);
                                         bw.Write(recBytes0);
                                         Merge(br0, fns0.Length, fns1.Length, bw);
                                     }
                                     return recCount;
                                 }
                                 br1.Read(recBytes1, 0, 8);
-                                Array.Copy(mmmIdBytes, 0, recBytes1, 0, 4);
+                                Array.Copy(chrIdBytes, 0, recBytes1, 0, 4);
                             }
                             break;
                     }
