@@ -127,7 +127,7 @@ namespace Utils.Ngs.Calling
                                         var proteinVariant = AnnotateProteinCodingMutation(v, p);
                                         if (proteinVariant.VarClass == VariantClass.None) continue;
                                         v.Variants.Add(new Variant5(proteinVariant.VarClass, new Variant0(p.Transcript.GeneId, p.Transcript.TranscriptId,
-                                            new Variant6(p.Transcript.ProteintId, proteinVariant.Variant))));
+                                            new Variant6(p.Transcript.ProteinId, proteinVariant.Variant))));
                                         p.Transcript.Variants.Add(new Variant4(v.Id, v.VarType, proteinVariant));
                                     }
 

@@ -158,9 +158,9 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
     /// </summary>
     public class Transcript0
     {
-        public string Id => ProteintId == "" ? TranscriptId : $"{TranscriptId}:{ProteintId}";
+        public string Id => ProteinId == "" ? TranscriptId : $"{TranscriptId}:{ProteinId}";
         public string TranscriptId { get; }
-        public string ProteintId { get; }
+        public string ProteinId { get; }
         public string GeneId { get; }
         public string GeneName { get; }
         public string GeneSource { get; }
@@ -169,10 +169,10 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
         public BioTypeEnum TranscriptBioType { get; }
         public TagEnum[] TranscriptTags { get; }
         public List<Variant4> Variants { get; }
-        public Transcript0(string transcriptId, string proteintId, string geneId, string geneName, string geneSource, bool orient, BioTypeEnum geneBioTypeEnum, BioTypeEnum transcriptBioTypeEnum, TagEnum[] transcriptTagEnums)
+        public Transcript0(string transcriptId, string proteinId, string geneId, string geneName, string geneSource, bool orient, BioTypeEnum geneBioTypeEnum, BioTypeEnum transcriptBioTypeEnum, TagEnum[] transcriptTagEnums)
         {
             TranscriptId = transcriptId;
-            ProteintId = proteintId;
+            ProteinId = proteinId;
             GeneId = geneId;
             GeneName = geneName;
             GeneSource = geneSource;
@@ -194,7 +194,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
         /// </summary>
         public new string ToString()
         {
-            return $"{TranscriptId}\t{ProteintId}\t{GeneId}\t{GeneName}\t{GeneSource}\t{GeneBioType}\t{Orient}\t{TranscriptBioType}\t" +
+            return $"{TranscriptId}\t{ProteinId}\t{GeneId}\t{GeneName}\t{GeneSource}\t{GeneBioType}\t{Orient}\t{TranscriptBioType}\t" +
                 $"{String.Join(";",TranscriptTags.Select(v => v.ToString()).ToList())}\t" +
                 $"{String.Join(";", Variants.Select(v => v.ToString()).ToList())}";
         }

@@ -15,9 +15,9 @@ namespace Utils.Parsing.GenomeRange.FeatureFormat.GenomeBioMap
         /// An empty protein id gives the bare transcript id. Otherwise the two are joined by a
         /// colon, for example "T1:P1".
         /// </summary>
-        public string Id => ProteintId == "" ? TranscriptId : $"{TranscriptId}:{ProteintId}";
+        public string Id => ProteinId == "" ? TranscriptId : $"{TranscriptId}:{ProteinId}";
         public string TranscriptId { get; }
-        public string ProteintId { get; }
+        public string ProteinId { get; }
         public string GeneId { get; }
         public string GeneName { get; }
         public string GeneSource { get; }
@@ -27,9 +27,9 @@ namespace Utils.Parsing.GenomeRange.FeatureFormat.GenomeBioMap
         public TagEnum[] TranscriptTags { get; }
 
         
-        public Transcript0(string transcriptId, string proteintId, string geneId, string geneName, string geneSource, bool orient, BioTypeEnum geneBioTypeEnum, BioTypeEnum transcriptBioTypeEnum, TagEnum[] transcriptTagEnums) {
+        public Transcript0(string transcriptId, string proteinId, string geneId, string geneName, string geneSource, bool orient, BioTypeEnum geneBioTypeEnum, BioTypeEnum transcriptBioTypeEnum, TagEnum[] transcriptTagEnums) {
             TranscriptId = transcriptId;
-            ProteintId = proteintId;
+            ProteinId = proteinId;
             GeneId = geneId;
             GeneName = geneName;
             GeneSource = geneSource;
@@ -53,7 +53,7 @@ namespace Utils.Parsing.GenomeRange.FeatureFormat.GenomeBioMap
         /// reaches Object.ToString. TranscriptTags must not be null.
         /// </summary>
         public new string ToString()
-            => string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t", TranscriptId, ProteintId, GeneId, GeneName, GeneSource, GeneBioType, Orient, TranscriptBioType)
+            => string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t", TranscriptId, ProteinId, GeneId, GeneName, GeneSource, GeneBioType, Orient, TranscriptBioType)
                + string.Format("{0}\t", string.Join(";",TranscriptTags.Select(v => v.ToString()).ToList()))
                + string.Format("{0}", string.Join(";", Variants.Select(v=>v.ToString()).ToList()));
     }
