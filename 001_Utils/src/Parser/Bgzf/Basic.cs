@@ -163,14 +163,14 @@ namespace Utils.Parser.Bgzf
             ref byte[] compressArray,
             int start,
             int count,
-            ref byte[] deCompressAray,
+            ref byte[] deCompressArray,
             int len,
             System.Threading.ManualResetEventSlim setter)
         {
             CompressArray = compressArray;
             Start = start;
             Count = count;
-            DeCompressArray = deCompressAray;
+            DeCompressArray = deCompressArray;
             Length = len;
             Setter = setter;
         }
