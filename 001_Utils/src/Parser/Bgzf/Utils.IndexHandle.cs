@@ -150,10 +150,10 @@ namespace Utils.Parser.Bgzf
                         for (var k = 0; k < nextFilePoint; k++)
                         {
                             _readStream.Read(_buffer, 0, 16);
-                            var chusi = BitConverter.ToUInt64(_buffer, 0);
-                            var sai = BitConverter.ToUInt64(_buffer, 8);
+                            var chunkStart = BitConverter.ToUInt64(_buffer, 0);
+                            var chunkEnd = BitConverter.ToUInt64(_buffer, 8);
 
-                            bin.Chunks.Add(new Chunk(chusi, sai));
+                            bin.Chunks.Add(new Chunk(chunkStart, chunkEnd));
                         }
 
                         //辞書形式で保存
