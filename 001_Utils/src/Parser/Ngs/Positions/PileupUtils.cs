@@ -9,7 +9,7 @@ namespace Utils.Parser.Ngs.Positions
             List<Element<char>> valuesCLst = new List<Element<char>>();
             List<Element<string>> valuesSLst = new List<Element<string>>();
             List<Element<ushort>> valuesULst = new List<Element<ushort>>();
-            int ormPosition;
+            int lengthEnd;
             for (int i = 0; i < s.Length; )
             {
                 if (System.Char.IsLetter(s[i]))
@@ -32,10 +32,10 @@ namespace Utils.Parser.Ngs.Positions
                 {
                     if (s[i++] == '+')
                     {
-                        ormPosition = i + 1;
-                        while (ormPosition < s.Length && char.IsDigit(s[ormPosition])) ormPosition++;
-                        var temp = s.Substring(ormPosition, System.Convert.ToUInt16(s.Substring(i, ormPosition - i)));
-                        i = ormPosition + temp.Length;
+                        lengthEnd = i + 1;
+                        while (lengthEnd < s.Length && char.IsDigit(s[lengthEnd])) lengthEnd++;
+                        var temp = s.Substring(lengthEnd, System.Convert.ToUInt16(s.Substring(i, lengthEnd - i)));
+                        i = lengthEnd + temp.Length;
                         bool foundInsertion = false;
                         foreach (var item in valuesSLst)
                         {
@@ -50,10 +50,10 @@ namespace Utils.Parser.Ngs.Positions
                             valuesSLst.Add(new Element<string> { Value = temp, Count = 1 });
                         continue;
                     }
-                    ormPosition = i + 1;
-                    while (ormPosition < s.Length && char.IsDigit(s[ormPosition])) ormPosition++;
-                    var number = System.Convert.ToUInt16(s.Substring(i, ormPosition - i));
-                    i = ormPosition;
+                    lengthEnd = i + 1;
+                    while (lengthEnd < s.Length && char.IsDigit(s[lengthEnd])) lengthEnd++;
+                    var number = System.Convert.ToUInt16(s.Substring(i, lengthEnd - i));
+                    i = lengthEnd;
                     bool foundDeletion = false;
                     foreach (var item in valuesULst)
                     {
@@ -76,7 +76,7 @@ namespace Utils.Parser.Ngs.Positions
         public static void Get(string s, out Element<char>[] values)
         {
             List<Element<char>> valueList = new List<Element<char>>();
-            int ormPosition;
+            int lengthEnd;
             for (int i = 0; i < s.Length; )
             {
                 if (System.Char.IsLetter(s[i]))
@@ -99,10 +99,10 @@ namespace Utils.Parser.Ngs.Positions
                 {
                     if (s[i++] == '+')
                     {
-                        ormPosition = i + 1;
-                        while (ormPosition < s.Length && char.IsDigit(s[ormPosition])) ormPosition++;
-                        ormPosition += System.Convert.ToUInt16(s.Substring(i, ormPosition - i));
-                        i = ormPosition;
+                        lengthEnd = i + 1;
+                        while (lengthEnd < s.Length && char.IsDigit(s[lengthEnd])) lengthEnd++;
+                        lengthEnd += System.Convert.ToUInt16(s.Substring(i, lengthEnd - i));
+                        i = lengthEnd;
                         continue;
                     }
                     while (++i < s.Length && char.IsDigit(s[i]))
@@ -116,15 +116,15 @@ namespace Utils.Parser.Ngs.Positions
         public static void Get(string s, out Element<ushort>[] values)
         {
             List<Element<ushort>> valuesList = new List<Element<ushort>>();
-            int ormPosition;
+            int lengthEnd;
             for (int i = 0; i < s.Length; )
             {
                 if (s[i++] == '-')
                 {
-                    ormPosition = i + 1;
-                    while (ormPosition < s.Length && char.IsDigit(s[ormPosition])) ormPosition++;
-                    var number = System.Convert.ToUInt16(s.Substring(i, ormPosition - i));
-                    i = ormPosition;
+                    lengthEnd = i + 1;
+                    while (lengthEnd < s.Length && char.IsDigit(s[lengthEnd])) lengthEnd++;
+                    var number = System.Convert.ToUInt16(s.Substring(i, lengthEnd - i));
+                    i = lengthEnd;
                     bool found = false;
                     foreach (var item in valuesList)
                     {
@@ -145,15 +145,15 @@ namespace Utils.Parser.Ngs.Positions
         public static void Get(string s, out Element<string>[] values)
         {
             List<Element<string>> valuesList = new List<Element<string>>();
-            int ormPosition;
+            int lengthEnd;
             for (int i = 0; i < s.Length; )
             {
                 if (s[i++] == '+')
                 {
-                    ormPosition = i + 1;
-                    while (ormPosition < s.Length && char.IsDigit(s[ormPosition])) ormPosition++;
-                    var temp = s.Substring(ormPosition, System.Convert.ToUInt16(s.Substring(i, ormPosition - i)));
-                    i = ormPosition+temp.Length;
+                    lengthEnd = i + 1;
+                    while (lengthEnd < s.Length && char.IsDigit(s[lengthEnd])) lengthEnd++;
+                    var temp = s.Substring(lengthEnd, System.Convert.ToUInt16(s.Substring(i, lengthEnd - i)));
+                    i = lengthEnd+temp.Length;
                     bool found = false;
                     foreach (var item in valuesList)
                     {
