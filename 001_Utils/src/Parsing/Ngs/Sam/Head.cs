@@ -70,8 +70,8 @@ namespace Utils.Parsing.Ngs.Sam
                 string name = Encoding.UTF8.GetString(s);
                 name = name.Substring(0, name.Length - 1);
                 bs.Read(buffer, 0, 4);
-                uint lenght = (uint)BitConverter.ToInt32(buffer, 0);
-                ReferenceSequences.Add(new ReferenceSequenceInfo(name, lenght));
+                uint length = (uint)BitConverter.ToInt32(buffer, 0);
+                ReferenceSequences.Add(new ReferenceSequenceInfo(name, length));
                 name = global::Utils.Parsing.FastA.Utils.ParseName(name);
                 if (name.Contains("MT") || name.Contains("MITO") || name == "M")
                     MitoId = i;
