@@ -22,7 +22,7 @@ namespace MqparConverter
             {
                 // Only the root and the children of msmsParamsArray are flattened; deeper elements
                 // keep their attributes.
-                ConvertAllAtributesToElements(rootElement);
+                ConvertAllAttributesToElements(rootElement);
             }
 
             string version = Assembly.GetAssembly(typeof(MaxQuantParams)).GetName().Version.ToString();
@@ -35,7 +35,7 @@ namespace MqparConverter
         /// Expects a msmsParamsArray element under the root; without it Element returns null and
         /// the loop throws.
         /// </summary>
-        public static void ConvertAllAtributesToElements(XElement root)
+        public static void ConvertAllAttributesToElements(XElement root)
         {
             // root element
             AttributesToElements(root);
