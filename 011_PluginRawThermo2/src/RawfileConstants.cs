@@ -38,7 +38,7 @@ namespace PluginRawThermo2 {
         public static readonly string STATUS_LBL_CAPILLARY_TEMP = "Capillary Temp (C):";
         public static readonly string STATUS_LBL_VOLTAGE = "Source Voltage (kV):";
         public static readonly string STATUS_LBL_CURRENT = "Source Current (uA):";
-        public static readonly string STATUS_LBL_VACCUM_OK = "Vacuum OK:";
+        public static readonly string STATUS_LBL_VACUUM_OK = "Vacuum OK:";
 
         public static readonly string TRAILER_LBL_BASE_PEAK_INTENSITY = "Base Peak Intensity:";
         public static readonly string TRAILER_LBL_IONINJECTTIME = "Ion Injection Time (ms):";
