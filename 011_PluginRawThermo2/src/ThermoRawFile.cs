@@ -22,8 +22,7 @@ namespace PluginRawThermo2 {
         protected override float MaximumIntensity {
             get {
                 if (!preInitialized) { PreInit(); }
-                var i = GetMaxIntegratedIntensity();
-                return (float) i;
+                return (float) GetMaxIntegratedIntensity();
             }
         }
 
@@ -242,8 +241,7 @@ namespace PluginRawThermo2 {
 
         private float GetRt(int scanNumber) {
             if (!preInitialized) { PreInit(); }
-            var rt = rawFile.RetentionTimeFromScanNumber(scanNumber);
-            return (float) rt;
+            return (float) rawFile.RetentionTimeFromScanNumber(scanNumber);
         }
 
         private float GetTic(int scanNumber) {
