@@ -61,12 +61,10 @@ namespace PluginRawThermo2 {
         /// makes of null.
         /// </summary>
         public static object GetValue(Dictionary<string, string> dictionary, string key, Type type) {
-            object value = null;
             if (dictionary.ContainsKey(key)) {
                 // A present key whose text does not parse as type makes Convert.ChangeType throw;
                 // only absence falls through to the defaults.
-                value = Convert.ChangeType(dictionary[key], type);
-                return value;
+                return Convert.ChangeType(dictionary[key], type);
             }
 
             // Try again with a removed ":" and removed whitespace
@@ -74,8 +72,7 @@ namespace PluginRawThermo2 {
             // Second try uses the label without colons and surrounding spaces, so "Charge State:"
             // also finds a key stored as "Charge State".
             if (dictionary.ContainsKey(key)) {
-                value = Convert.ChangeType(dictionary[key], type);
-                return value;
+                return Convert.ChangeType(dictionary[key], type);
             }
 
             // Value is nonexistent; return NaN if floating point, min if int, or null
