@@ -423,8 +423,8 @@ namespace PluginRawThermo2 {
             }
             var scanDependentDetails = dependent.ScanDependentDetailArray[0];
             mz2 = scanDependentDetails.PrecursorMassArray[0];
-            var scanDependentDetails1 = scanDependentDetails.ScanIndex;
-            var dependent1 = rawFile.GetScanDependents(scanDependentDetails1, 3);
+            var dependentScanIndex = scanDependentDetails.ScanIndex;
+            var dependent1 = rawFile.GetScanDependents(dependentScanIndex, 3);
             var scanDependentDetail = dependent1.ScanDependentDetailArray[0];
             mz1 = scanDependentDetail.PrecursorMassArray[0];
         }
