@@ -284,8 +284,6 @@ namespace PluginRawBruker2
                         // An acquisition key missing from the map throws here, including keys
                         // whose row was skipped for a null id or polarity.
                         int polarity = keyIndexMap[accKey].polarity;
-                        int scanMode = keyIndexMap[accKey].scanMode;
-                        int acquisitionMode = keyIndexMap[accKey].acquisitionMode;
                         int accMsLevel = keyIndexMap[accKey].msLevel;
                         // Any nonzero MsLevel value is treated as MS/MS; only 0 maps to MS1.
                         MsLevel thisMsLevel = accMsLevel == 0 ? MsLevel.ms : MsLevel.msn;
