@@ -1,459 +1,497 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using Utils.Parser.GenomeRange.FeatureFormat.EnsembleAttributes;
 using Utils.Parser.Ngs.Sam;
 
 namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
 {
     /// <summary>
-    /// A coding range with its reading frame and an optional id that defaults to empty.
+    /// Annotation map keyed by identifier: chromosomes by name, genes, transcripts and proteins by
+    /// id. Built from annotation records or loaded from the binary form written by Write.
     /// </summary>
-    public class Cds : Range
+    public class GenomeBioMap : ISavable, IDisposable
     {
-        public Frame Frame { get; }
+        public Dictionary<string, Chromosome> Chromosomes { get; }
 
-        public string Id { get; }
-        
-        public Cds(uint start, uint end, Frame frame, string id="")
-            : base(start, end)
-        {
-            Frame = frame;
-            Id = id;
-        }
-        public Cds(BinaryReader reader)
-            : base(reader)
-        {
-            Frame = new Frame(reader);
-            Id = reader.ReadString();
-        }
-
+        public Dictionary<string, Gene> Genes { get; }
+        public Dictionary<string, Transcript> Transcripts { get; }
+        public Dictionary<string, Protein> Proteins { get; }
         /// <summary>
-        /// Base range first, then frame, then id; this order must match the reader constructor.
+        /// Expects records grouped by gene and by chromosome, with each gene's header record
+        /// arriving before its exon and CDS lines. A gene id seen a second time does not start a
+        /// new gene, so its later lines join whatever gene is current.
         /// </summary>
-        public void Write(BinaryWriter writer)
+        public GenomeBioMap(IEnumerable<GtfRecord> records)
         {
-            base.Write(writer);
-            Frame.Write(writer);
-            writer.Write(Id);
-        }
-    }
-    public class Exon : Range
-    {
-        public string ExonId { get; }
-        
-        public Exon(uint start, uint end, string exonId)
-            : base(start, end)
-        {
-            ExonId = exonId;
-        }
-        public Exon(BinaryReader reader)
-        : base(reader)
-        {
-            ExonId = reader.ReadString();
-        }
-
-        public void Write(BinaryWriter writer)
-        {
-            base.Write(writer);
-            writer.Write(ExonId);
-        }
-    }
-    /// <summary>
-    /// The per-gene arrays are parallel and indexed by gene. The protein arrays hold only genes
-    /// that have a protein range.
-    /// </summary>
-    public class Chromosome : ISavable
-    {
-        public string Name { get; }
-        public string[] GeneIds { get; }
-        public uint[] GeneTranscriptStarts { get; }
-        public uint[] GeneTranscriptEnds { get; }
-        public string[] GeneProteinIds { get; }
-        public uint[] GeneProteinStarts { get; }
-        public uint[] GeneProteinEnds { get; } //End is inlcusive.
-        public bool[] GeneOrients { get; }
-        public string[] RegulatoryRegionIds { get; }
-        private readonly Cluster[] _transcriptsClusters;
-        private readonly Cluster[] _proteinsClusters;
-
-        public int Length { get; }
-
-        /// <summary>
-        /// Names containing "MT" or "MITO" count, as does the bare name "M" (from "chrM").
-        /// </summary>
-        public bool IsMitochondrial
-        {
-            get
-            {
-                var reval = Name.Contains("MT") || Name.Contains("MITO");
-                return reval || Name == "M";
-            }
-        }
-        public Cluster[] TranscriptsClusters => _transcriptsClusters;
-        public Cluster[] ProteinsClusters => _proteinsClusters;
-
-        /// <summary>
-        /// Breaks the start/end arrays into overlap clusters. Cluster detection assumes the starts
-        /// are sorted in ascending order.
-        /// </summary>
-        private void ChromosomeInit(out Cluster[] transcriptsClusters, out Cluster[] proteinsClusters)
-        {
-            var index = 0;
-            var ts = new List<GenomeRange.FeatureFormat.GenomeBioMap.Cluster>();
-            while (index != GeneTranscriptStarts.Length)
-            {
-                ts.Add(new Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap.Cluster(ref index, GeneTranscriptStarts, GeneTranscriptEnds));
-            }
-            transcriptsClusters = ts.ToArray();
-            index = 0;
-            var ps = new List<GenomeRange.FeatureFormat.GenomeBioMap.Cluster>();
-            while (index != GeneProteinStarts.Length)
-            {
-                ps.Add(new Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap.Cluster(ref index, GeneProteinStarts, GeneProteinEnds));
-            }
-            proteinsClusters = ps.ToArray();
-        }
-        /// <summary>
-        /// The length defaults to int.MaxValue when it is not known.
-        /// </summary>
-        public Chromosome(string name, string[] geneIds, uint[] geneTranscriptStarts, uint[] geneTranscriptEnds, string[] geneProteinIds, uint[] geneProteinStarts, uint[] geneProteinEnds, bool[] geneOrients, string[] regulatoryRegionIds, int length=int.MaxValue)
-        {
-            Name = FastA.Utils.ParseName(name);
-            GeneIds = geneIds;
-            GeneTranscriptStarts = geneTranscriptStarts;
-            GeneTranscriptEnds = geneTranscriptEnds;
-            GeneProteinIds = geneProteinIds;
-            GeneProteinStarts = geneProteinStarts;
-            GeneProteinEnds = geneProteinEnds;
-            GeneOrients = geneOrients;
-            RegulatoryRegionIds = regulatoryRegionIds;
-            Length = length;
-            ChromosomeInit(out _transcriptsClusters, out _proteinsClusters);
-        }
-
-        /// <summary>
-        /// Transform ChromosomeMaker(a middle object) to Chromosome object.
-        /// </summary>
-        /// <param name="tmp"></param>
-        public Chromosome(ChromosomeMaker tmp)
-        {
-            // Unlike the other constructor, this one never sets GeneProteinIds, so it stays null.
-            Name = FastA.Utils.ParseName(tmp.Name);
-            GeneIds = tmp.GeneIds.ToArray();
-            GeneTranscriptStarts = tmp.GeneTranscriptStarts.ToArray();
-            GeneTranscriptEnds = tmp.GeneTranscriptEnds.ToArray();
-            GeneProteinStarts = tmp.GeneProteinStarts.ToArray();
-            GeneProteinEnds = tmp.GeneProteinEnds.ToArray();
-            GeneOrients = tmp.GeneOrients.ToArray();
-            RegulatoryRegionIds = tmp.RegulatoryRegionIds.ToArray();
-            Length = tmp.Length;
-            ChromosomeInit(out _transcriptsClusters, out _proteinsClusters);
-        }
-
-        /// <summary>
-        /// Only gene ids are stored on disk; their coordinates come from the already-loaded genes,
-        /// so Genes must be read before Chromosomes.
-        /// </summary>
-        public Chromosome(BinaryReader reader, Dictionary<string, Gene> genes)
-        {
-            Name = reader.ReadString();
-            var len = reader.ReadInt32();
-            GeneIds = new string[len];
-            GeneTranscriptStarts = new uint[len];
-            GeneTranscriptEnds = new uint[len];
-            GeneOrients = new bool[len];
-            var tss = new List<uint>();
-            var tes = new List<uint>();
-            for (var i = 0; i < len; ++i)
-            {
-                GeneIds[i] = reader.ReadString();
-                Gene gene;
-                if (genes.TryGetValue(GeneIds[i], out gene))
+            Chromosomes = new Dictionary<string, Chromosome>();
+            Genes = new Dictionary<string, Gene>();
+            Transcripts = new Dictionary<string, Transcript>();
+            Proteins = new Dictionary<string, Protein>();
+            // Per-gene and per-chromosome scratch collections; the public dictionaries only
+            // receive finished entries.
+            var proteins = new Dictionary<string, Protein>();
+            var transcripts = new Dictionary<string, Transcript>();
+            var genes = new Dictionary<string, Gene>();
+            var gene = new TmpGene();
+            // "1rhc" marks that no chromosome has started yet, so the first gene record does not
+            // flush an empty gene or chromosome.
+            ChromosomeMaker chromosome = new ChromosomeMaker("1rhc", int.MaxValue);
+            foreach (GtfRecord rec in records)
+            { // It has been sorted in FeatureType enumeration order
+                List<string> tmpStringL;
+                // A record carrying an unseen gene_id closes the previous gene before starting a
+                // new one; records without gene_id fall through to the feature switch below and
+                // attach to the current gene.
+                if (rec.Attributes.TryGetValue("gene_id", out tmpStringL) && !Genes.ContainsKey(tmpStringL.First()))
                 {
-                    GeneTranscriptStarts[i] = gene.TranscriptStart;
-                    GeneTranscriptEnds[i] = gene.TranscriptEnd;
-                    GeneOrients[i] = gene.Orientation;
-                    // A gene with no protein splice graph has no coding range and is left out of
-                    // the protein arrays.
-                    if (gene.ProteinSpliceGraph != null)
+                    if (chromosome.Name != rec.Chr)
                     {
-                        tss.Add(gene.ProteinStart);
-                        tes.Add(gene.ProteinEnd);
+                        // On a chromosome change the previous gene is finished and its whole
+                        // chromosome is built, then the gene list is reset for the new chromosome.
+                        if (chromosome.Name != "1rhc")
+                        {
+                            GenomeBioMap0(gene, transcripts, proteins);
+                            GenomeBioMap1(genes, gene, transcripts, proteins, chromosome);
+                            genes = new Dictionary<string, Gene>();
+                        }
+                        chromosome = new ChromosomeMaker(rec.Chr, int.MaxValue);
                     }
+                    else
+                    {
+                        GenomeBioMap0(gene, transcripts, proteins);
+                        genes.Add(gene.GeneMaker.Id,
+                            new Gene(gene.GeneMaker, new SpliceGraph(transcripts, gene.GeneMaker.Orientation),
+                                proteins.Count == 0 ? null : new SpliceGraph(proteins, gene.GeneMaker.Orientation)));
+                    }
+                    proteins = new Dictionary<string, Protein>();
+                    transcripts = new Dictionary<string, Transcript>();
+                    // Reserves the id with a null value so repeated lines of this gene are
+                    // recognised; GenomeBioMap1 later replaces it with the built Gene.
+                    Genes.Add(tmpStringL.First(), null);
+                    // Biotype falls back from gene_biotype to gene_type and then to Null; a
+                    // missing name or source becomes "".
+                    gene.Clear(new GeneMaker(rec.Chr, rec.Strand.IsPositive, tmpStringL.First(),
+                        rec.Attributes.TryGetValue("gene_biotype", out tmpStringL) || rec.Attributes.TryGetValue("gene_type", out tmpStringL) ? new BioType(tmpStringL.First()).Value : BioTypeEnum.Unknown,
+                        rec.Attributes.TryGetValue("gene_name", out tmpStringL) ? tmpStringL.First() : "",
+                        rec.Attributes.TryGetValue("gene_source", out tmpStringL) ? tmpStringL.First() : ""));
                 }
-                else
+                switch (rec.Feature.Value)
                 {
-                    // A gene id missing from the dictionary means the chromosome and gene sections
-                    // do not match.
-                    throw new Exception("Wrong genome annotation binary File.");
+                    case FeatureEnum.Cds:
+                        gene.AddCds(rec);
+                        break;
+                    case FeatureEnum.Exon:
+                        gene.AddExon(rec);
+                        break;
                 }
             }
-            GeneProteinStarts = tss.ToArray();
-            GeneProteinEnds = tes.ToArray();
-            len = reader.ReadInt32();
-            RegulatoryRegionIds = new string[len];
-            for (var i = 0; i < len; ++i)
-            {
-                RegulatoryRegionIds[i] = reader.ReadString();
-            }
-            Length = reader.ReadInt32();
-            ChromosomeInit(out _transcriptsClusters, out _proteinsClusters);
+            // Flushes the last gene and chromosome, which no later record triggers. With an empty
+            // record sequence this still runs on the placeholder state.
+            GenomeBioMap0(gene, transcripts, proteins);
+            GenomeBioMap1(genes, gene, transcripts, proteins, chromosome);
         }
 
         /// <summary>
-        /// Coordinates are not written; the BinaryReader constructor rebuilds them from the gene
-        /// dictionary.
+        /// Turns the current gene's makers into Protein and Transcript objects, links ids in
+        /// ascending id order and registers them in the public dictionaries. Proteins go first
+        /// because their ids must be added to the TranscriptMaker before Transcript copies
+        /// ProteinIds.
         /// </summary>
-        public void Write(BinaryWriter writer)
+        private void GenomeBioMap0(TmpGene gene, Dictionary<string, Transcript> transcripts,
+            Dictionary<string, Protein> proteins)
         {
-            writer.Write(Name);
-            writer.Write(GeneIds.Length);
-            for (var i = 0; i < GeneIds.Length; ++i)
+            foreach (ProteinMaker protein in gene.Proteins.Values)
             {
-                writer.Write(GeneIds[i]);
+                proteins.Add(protein.Id, new Protein(protein));
             }
-            writer.Write(RegulatoryRegionIds.Length);
-            for (var i = 0; i < RegulatoryRegionIds.Length; ++i)
+            foreach (var protein in proteins.OrderBy(j => j.Key))
             {
-                writer.Write(RegulatoryRegionIds[i]);
+                // Throws KeyNotFoundException if a CDS names a transcript_id that has no exon
+                // lines in this gene.
+                gene.Transcripts[protein.Value.TranscriptId].ProteinIds.Add(protein.Key);
+                gene.GeneMaker.ProteinIds.Add(protein.Key);
+                Proteins.Add(protein.Key, protein.Value);
             }
-            writer.Write(Length);
+
+            foreach (TranscriptMaker transcript in gene.Transcripts.Values)
+            {
+                transcripts.Add(transcript.Id, new Transcript(transcript));
+            }
+            foreach (var transcript in transcripts.OrderBy(j => j.Key))
+            {
+                gene.GeneMaker.TranscriptIds.Add(transcript.Key);
+                Transcripts.Add(transcript.Key, transcript.Value);
+            }
         }
-    }
-    /// <summary>
-    /// A run of consecutive indices [From, To) whose ranges overlap. IndexRightMax points at the
-    /// range that reaches furthest right.
-    /// </summary>
-    public class Cluster
-    {
-        public int From { get; }
-        public int To { get; }
-        public int IndexRightMax { get; }
 
         /// <summary>
-        /// Moves start past the cluster, so repeated calls cover the whole array. Example: starts
-        /// {1,5,20}, ends {10,8,30} give [0,2), then [2,3).
+        /// Adds the current gene, then fills the chromosome's parallel gene arrays sorted by
+        /// transcript start, which the range lookup in GetRoughGeneList depends on.
         /// </summary>
-        public Cluster(ref int start, uint[] starts, uint[] ends)
+        private void GenomeBioMap1(Dictionary<string, Gene> genes, TmpGene gene, Dictionary<string, Transcript> transcripts, Dictionary<string, Protein> proteins, ChromosomeMaker chromosome)
         {
-            From = start;
-            IndexRightMax = start; //store the index which the end is bigger than any end before start.
-            //When next start is smaller than end[IndexRightMax], then the start is in the range of the Cluster.
-            while (starts.Length != ++start && starts[start] < ends[IndexRightMax])
+            genes.Add(gene.GeneMaker.Id, new Gene(gene.GeneMaker, new SpliceGraph(transcripts, gene.GeneMaker.Orientation), proteins.Count == 0 ? null : new SpliceGraph(proteins, gene.GeneMaker.Orientation)));
+            foreach (var g in genes.OrderBy(j => j.Value.TranscriptStart))
             {
-                if (ends[IndexRightMax] < ends[start])
+                chromosome.GeneIds.Add(g.Key);
+                chromosome.GeneTranscriptStarts.Add(g.Value.TranscriptStart);
+                chromosome.GeneTranscriptEnds.Add(g.Value.TranscriptEnd);
+                chromosome.GeneProteinStarts.Add(g.Value.ProteinStart);
+                chromosome.GeneProteinEnds.Add(g.Value.ProteinEnd);
+                chromosome.GeneOrients.Add(g.Value.Orientation);
+                Genes[g.Key] = g.Value;
+            }
+
+            Chromosome c = new Chromosome(chromosome);
+            // A chromosome name met again in a later, separate block keeps only its first entry;
+            // later genes still land in Genes.
+            if (!Chromosomes.ContainsKey(c.Name))
+                Chromosomes.Add(c.Name, c);
+        }
+
+        /// <summary>
+        /// Accepts a plain or gzip-compressed stream, detected from the leading bytes, which must
+        /// then begin with the GenomeBioMap magic. The stream must be seekable and is closed when
+        /// reading ends.
+        /// </summary>
+        public GenomeBioMap(Stream baseStream)
+        {
+            Dictionary<string, Chromosome> chromosomes = new Dictionary<string, Chromosome>();
+            Dictionary<string, Gene> genes = new Dictionary<string, Gene>();
+            Dictionary<string, Transcript> transcripts = new Dictionary<string, Transcript>();
+            Dictionary<string, Protein> proteins = new Dictionary<string, Protein>();
+
+            var magic = new byte[MagicSet.Gzip.Length];
+            baseStream.Read(magic, 0, MagicSet.Gzip.Length);
+            // Rewinds so the gzip reader, or the plain magic check, starts from byte zero.
+            baseStream.Seek(0, SeekOrigin.Begin);
+            var gz = magic.SequenceEqual(MagicSet.Gzip);
+            if (gz)
+            {
+                using (var gzStream = new GZipStream(baseStream, CompressionMode.Decompress, false))
                 {
-                    IndexRightMax = start;
+                    magic = new byte[MagicSet.GenomeBioMap.Length];
+                    gzStream.Read(magic, 0, MagicSet.GenomeBioMap.Length);
+                    if (magic.SequenceEqual(MagicSet.GenomeBioMap))
+                    {
+                        using (var format = new BinaryReader(gzStream))
+                            GenomeBioMap0(format, ref chromosomes, ref genes, ref transcripts, ref proteins);
+                    }
+                    else { throw new Exception("It's not binary BioMap File"); }
                 }
-            }
-            To = start;
-        }
-    }
-
-    /// <summary>
-    /// A growable builder that is filled during parsing and then frozen into a Chromosome.
-    /// </summary>
-    public class ChromosomeMaker
-    {
-        public string Name { get; }
-        public int Length { get; }
-        public readonly List<string> GeneIds = new List<string>();
-        public readonly List<uint> GeneTranscriptStarts = new List<uint>();
-        public readonly List<uint> GeneTranscriptEnds = new List<uint>();
-        public readonly List<uint> GeneProteinStarts = new List<uint>();
-        public readonly List<uint> GeneProteinEnds = new List<uint>(); //End is inlcusive.
-        public readonly List<bool> GeneOrients = new List<bool>();
-        public readonly List<string> RegulatoryRegionIds = new List<string>();
-        
-        public ChromosomeMaker(string name, int length=int.MaxValue)
-        {
-            Name = name;
-            Length = length;
-        }
-    }
-    public class Gene
-    {
-        public string Chr { get; }
-        public string Coordinate => $"{Chr}:{TranscriptStart}-{TranscriptEnd}:{(Orientation ? '+' : '-')}";
-        public bool Orientation { get; }
-        public string Id { get; }
-        public string Name { get; }
-        public string GeneSource { get; }
-        public string[] TranscriptIds { get; }
-        public string[] ProteinIds { get; }
-        public BioTypeEnum BioType { get; }
-        
-        public uint TranscriptStart => TranscriptSpliceGraph.Start;
-        public uint TranscriptEnd => TranscriptSpliceGraph.End;
-        /// <summary>
-        /// With no coding graph this falls back to the transcript bounds, so a non-coding gene
-        /// reports its transcript span here.
-        /// </summary>
-        public uint ProteinStart => ProteinSpliceGraph?.Start ?? TranscriptSpliceGraph.Start;
-        public uint ProteinEnd => ProteinSpliceGraph?.End ?? TranscriptSpliceGraph.End;
-        public SpliceGraph TranscriptSpliceGraph { get; }
-        public SpliceGraph ProteinSpliceGraph { get; }
-
-        public float[] Score { get; set; }
-
-        public Gene(string chr, bool orient, string id, string[] transcriptIds, string[] proteinIds,
-            SpliceGraph transcriptSpliceGraph, SpliceGraph proteinSpliceGraph, BioTypeEnum bioType, string name, string geneSource)
-        {
-            Chr = chr;
-            Orientation = orient;
-            Id = id;
-            ProteinIds = proteinIds;
-            TranscriptIds = transcriptIds;
-            TranscriptSpliceGraph = transcriptSpliceGraph;
-            ProteinSpliceGraph = proteinSpliceGraph;
-            BioType = bioType;
-            Name = name;
-            GeneSource = geneSource;
-        }
-
-        /// <summary>
-        /// Transform a middle object generated by the parse process to a efficient object. 
-        /// </summary>
-        /// <param name="tmp"></param>
-        public Gene(GeneMaker tmp, SpliceGraph transcriptSpliceGraph, SpliceGraph proteinSpliceGraph)
-        {
-            Chr = tmp.Chr;
-            Orientation = tmp.Orientation;
-            Id = tmp.Id;
-            TranscriptIds = tmp.TranscriptIds.ToArray();
-            ProteinIds = tmp.ProteinIds.ToArray();
-            TranscriptSpliceGraph = transcriptSpliceGraph;
-            ProteinSpliceGraph = proteinSpliceGraph;
-            BioType = tmp.BioType;
-            Name = tmp.Name;
-            GeneSource = tmp.GeneSource;
-        }
-        public Gene(BinaryReader reader)
-        {
-            Chr = reader.ReadString();
-            Orientation = reader.ReadBoolean();
-            Id = reader.ReadString();
-            
-            var len = reader.ReadInt32();
-            TranscriptIds = new string[len];
-            for (var i = 0; i < len; ++i)
-            {
-                TranscriptIds[i] = reader.ReadString();
-            }
-            len = reader.ReadInt32();
-            ProteinIds = new string[len];
-            for (var i = 0; i < len; ++i)
-            {
-                ProteinIds[i] = reader.ReadString();
-            }
-            TranscriptSpliceGraph = new SpliceGraph(reader);
-            // A flag byte comes before the optional protein graph; false means null.
-            ProteinSpliceGraph = reader.ReadBoolean() ? new SpliceGraph(reader) : null;
-            // The biotype is stored here as a four-byte int, not as the single byte that
-            // BioType.Write uses.
-            BioType = (BioTypeEnum) reader.ReadInt32();
-            Name = reader.ReadString();
-            GeneSource = reader.ReadString();
-        }
-
-        public void Write(BinaryWriter writer)
-        {
-            writer.Write(Chr);
-            writer.Write(Orientation);
-            writer.Write(Id);
-            writer.Write(TranscriptIds.Length);
-            for (var i = 0; i < TranscriptIds.Length; ++i)
-            {
-                writer.Write(TranscriptIds[i]);
-            }
-            writer.Write(ProteinIds.Length);
-            for (var i = 0; i < ProteinIds.Length; ++i)
-            {
-                writer.Write(ProteinIds[i]);
-            }
-            TranscriptSpliceGraph.Write(writer);
-            if (ProteinSpliceGraph == null)
-            {
-                writer.Write(false);
             }
             else
             {
-                writer.Write(true);
-                ProteinSpliceGraph.Write(writer);
+                // Reuses the gzip-sized buffer, so this relies on both magic sequences having the
+                // same length.
+                baseStream.Read(magic, 0, MagicSet.GenomeBioMap.Length);
+                if (magic.SequenceEqual(MagicSet.GenomeBioMap))
+                {
+                    using (var format = new BinaryReader(baseStream))
+                        GenomeBioMap0(format, ref chromosomes, ref genes, ref transcripts, ref proteins);
+                }
+                else { throw new Exception("It's not binary BioMap File"); }
             }
-            writer.Write((int)BioType);
-            writer.Write(Name);
-            writer.Write(GeneSource);
+
+            Chromosomes = chromosomes;
+            Genes = genes;
+            Transcripts = transcripts;
+            Proteins = proteins;
         }
 
         /// <summary>
-        /// Any feature other than Cds or Exon, or a missing graph, yields 0.
+        /// Section order is proteins, transcripts, genes, chromosomes, matching Write; chromosomes
+        /// come last because they resolve their genes from geneD.
         /// </summary>
-        public double GetFullCoverage(int i, FeatureEnum feature)
+        private static void GenomeBioMap0(BinaryReader reader, ref Dictionary<string, Chromosome> chrD, ref Dictionary<string, Gene> geneD, ref Dictionary<string, Transcript> trD, ref Dictionary<string, Protein> prD)
         {
-            if (feature == FeatureEnum.Cds && ProteinSpliceGraph != null)
+            int i3 = reader.ReadInt32();
+            for (int u3 = 0; u3 < i3; u3++)
             {
-                return ProteinSpliceGraph.GetFullCoverage(i);
+                var item = new Protein(reader);
+                prD.Add(item.Id, item);
             }
-            if (feature == FeatureEnum.Exon && TranscriptSpliceGraph != null)
+            i3 = reader.ReadInt32();
+            for (int u3 = 0; u3 < i3; u3++)
             {
-                return TranscriptSpliceGraph.GetFullCoverage(i);
+                var item = new Transcript(reader);
+                trD.Add(item.Id, item);
             }
-            return 0;
+            i3 = reader.ReadInt32();
+            for (int u3 = 0; u3 < i3; u3++)
+            {
+                var item = new Gene(reader);
+                geneD.Add(item.Id, item);
+            }
+            i3 = reader.ReadInt32();
+            for (int u3 = 0; u3 < i3; u3++)
+            {
+                var item = new Chromosome(reader, geneD);
+                chrD.Add(item.Name, item);
+            }
         }
 
         /// <summary>
-        /// Returns null in the same cases in which GetFullCoverage returns 0.
+        /// Writes only the magic and sections; any gzip wrapping belongs to the caller's stream.
         /// </summary>
-        public double[] GetEachCoverage(int i, FeatureEnum feature)
+        public void Write(BinaryWriter writer)
         {
-            if (feature == FeatureEnum.Cds && ProteinSpliceGraph != null)
-            {
-                return ProteinSpliceGraph.GetEachCoverage(i);
-            }
-            if (feature == FeatureEnum.Exon && TranscriptSpliceGraph != null)
-            {
-                return TranscriptSpliceGraph.GetEachCoverage(i);
-            }
-            return null;
+            writer.Write(MagicSet.GenomeBioMap);
+            writer.Write(Proteins.Count);
+            foreach (var item in Proteins.Values)
+                item.Write(writer);
+            writer.Write(Transcripts.Count);
+            foreach (var item in Transcripts.Values)
+                item.Write(writer);
+            writer.Write(Genes.Count);
+            foreach (var item in Genes.Values)
+                item.Write(writer);
+            writer.Write(Chromosomes.Count);
+            foreach (var item in Chromosomes.Values)
+                item.Write(writer);
         }
 
-        public void Add(Alignment<Record2> alignment, FeatureEnum feature, StrandSpecificityEnum specificity, int i)
+        /// <summary>
+        /// Counts a read, or read pair, for fileIndex only when exactly one gene accepts it;
+        /// returns false on zero or several matches. curGeneCluster only moves forward, so
+        /// alignments must arrive sorted by position per chromosome. The buffers are reused between
+        /// calls and may be reallocated.
+        /// </summary>
+        public bool Add2Gene(Alignment<Record2> alignment, FeatureEnum feature, StrandSpecificityEnum specificity, Chromosome chr, int fileIndex, ref int curGeneCluster, ref int[] arrIntL, ref int[] arrIntR, ref bool[] arrBool, bool includeUncertainRead)
         {
-            if (feature == FeatureEnum.Cds)
+            if (GetRoughGeneList(alignment.SeqL, ref curGeneCluster, chr, ref arrIntL) == 0) return false;
+            // arrBool needs one slot per candidate; arrIntL holds an extra -1 terminator.
+            if ((arrIntL.Length) > (arrBool.Length + 1))
             {
+                arrBool = new bool[arrIntL.Length - 1];
             }
-            if (feature == FeatureEnum.Exon)
+            Add2Gene0(arrIntL, specificity, alignment.SeqL, chr, Genes, feature, includeUncertainRead, ref arrBool);
+            // For a pair a gene survives only if both mates overlap it and both are accepted. Both
+            // candidate lists are ascending, so a merge walk matches them.
+            if (alignment.SeqR != null)
             {
+                // Uses a copy of the cluster index so the mate does not advance the shared
+                // position.
+                GetRoughGeneList(alignment.SeqR, curGeneCluster, chr, ref arrIntR);
+                int i = 0, j = 0;
+                switch (feature)
+                {
+                    case FeatureEnum.Cds:
+                        while (arrIntL[i] != -1 && arrIntR[j] != -1)
+                        {
+                            if (arrIntL[i] == arrIntR[j])
+                            {
+                                arrBool[i] &= Genes[chr.GeneIds[arrIntL[i]]].ProteinSpliceGraph != null && Genes[chr.GeneIds[arrIntL[i]]].ProteinSpliceGraph.Add(alignment.SeqR, specificity, includeUncertainRead);
+                                i++; j++;
+                            }
+                            else if (arrIntL[i] < arrIntR[j])
+                            {
+                                arrBool[i] = false;
+                                i++;
+                            }
+                            else
+                                j++;
+
+                        }
+                        break;
+                    case FeatureEnum.Exon:
+                        while (arrIntL[i] != -1 && arrIntR[j] != -1)
+                        {
+                            if (arrIntL[i] == arrIntR[j])
+                            {
+                                arrBool[i] &= Genes[chr.GeneIds[arrIntL[i]]].TranscriptSpliceGraph.Add(alignment.SeqR, specificity, includeUncertainRead);
+                                i++; j++;
+                            }
+                            else if (arrIntL[i] < arrIntR[j])
+                            {
+                                arrBool[i] = false;
+                                i++;
+                            }
+                            else
+                                j++;
+                        }
+                        break;
+                }
+                // Left-mate candidates left unmatched after the merge have no mate in that gene
+                // and are rejected.
+                while (arrIntL[i] != -1)
+                {
+                    arrBool[i] = false;
+                    i++;
+                }
             }
+            int index = 0; int retIndex = -1;
+            while (arrIntL[index] != -1)
+            {
+                if (arrBool[index])
+                {
+                    if (retIndex != -1)
+                        return false;
+                    retIndex = index;
+                }
+                index++;
+            }
+            if (retIndex == -1) return false;
+            Genes[chr.GeneIds[arrIntL[retIndex]]].Score[fileIndex]++;
+            return true;
+        }
+
+        /// <summary>
+        /// Tests one read against every candidate gene, writing accept flags in candidate order.
+        /// For CDS, genes without a protein graph are rejected.
+        /// </summary>
+        private static void Add2Gene0(int[] roughGeneArr, StrandSpecificityEnum specificity, Record2 rec, Chromosome chr, Dictionary<string, Gene> genes, FeatureEnum feature, bool includeUncertainRead, ref bool[] arrBool)
+        {
+            int index = 0;
+            switch (feature)
+            {
+                case FeatureEnum.Cds:
+                    while (roughGeneArr[index] != -1)
+                    {
+                        arrBool[index] = genes[chr.GeneIds[roughGeneArr[index]]].ProteinSpliceGraph != null && genes[chr.GeneIds[roughGeneArr[index]]].ProteinSpliceGraph.Add(rec, specificity, includeUncertainRead);
+                        index++;
+                    }
+                    break;
+                case FeatureEnum.Exon:
+                    while (roughGeneArr[index] != -1)
+                    {
+                        arrBool[index] = genes[chr.GeneIds[roughGeneArr[index]]].TranscriptSpliceGraph.Add(rec, specificity, includeUncertainRead);
+                        index++;
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Lookup without moving the caller's cluster position.
+        /// </summary>
+        static int GetRoughGeneList(Record2 record, int indexGenesCluster, Chromosome chr, ref int[] arr)
+        {
+            return GetRoughGeneList(record, ref indexGenesCluster, chr, ref arr);
+        }
+
+        /// <summary>
+        /// Writes ascending indexes of genes whose transcript span overlaps the read into arr, ends
+        /// with -1 and returns the count. Skips clusters that end before the read, so reads must
+        /// come in position order.
+        /// </summary>
+        static int GetRoughGeneList(Record2 record, ref int indexGenesCluster, Chromosome chr, ref int[] arr)
+        {
+            int index = 0;
+            // move cluster
+            while (indexGenesCluster != chr.TranscriptsClusters.Length && record.Pos > chr.GeneTranscriptEnds[chr.TranscriptsClusters[indexGenesCluster].IndexRightMax])
+                indexGenesCluster++;
+            // fill genelist
+            if (indexGenesCluster != chr.TranscriptsClusters.Length)
+            {
+                for (int index0 = chr.TranscriptsClusters[indexGenesCluster].From;
+                     index0 < chr.TranscriptsClusters[indexGenesCluster].To;
+                     index0++)
+                {
+                    if (chr.GeneTranscriptStarts[index0] < record.PosEnd && record.Pos < chr.GeneTranscriptEnds[index0])
+                    {
+                        arr[index] = index0;
+                        index++;
+                        // Keeps a slot free for the -1 terminator; grows to the cluster size plus
+                        // one.
+                        if (index == arr.Length)
+                        {
+                            var arrNew = new int[chr.TranscriptsClusters[indexGenesCluster].To - chr.TranscriptsClusters[indexGenesCluster].From + 1];
+                            Array.Copy(arr, 0, arrNew, 0, arr.Length);
+                            arr = arrNew;
+                        }
+                    }
+                }
+            }
+            Array.Sort(arr, 0, index);
+            arr[index] = -1;
+            return index;
+        }
+
+        public void Dispose()
+        {
+            Chromosomes.Clear();
+            Genes.Clear();
+            Transcripts.Clear();
+            Proteins.Clear();
         }
     }
 
     /// <summary>
-    /// A mutable builder for Gene; the id lists grow during parsing and are copied into arrays
-    /// later.
+    /// Builder for the gene currently being read: its maker plus transcripts and proteins by id.
     /// </summary>
-    public class GeneMaker
+    class TmpGene
     {
-        public string Chr { get; }
-        public bool Orientation { get; }
-        public string Id { get; }
-        public BioTypeEnum BioType { get; }
-        public string Name { get; }
-        public string GeneSource { get; }
-        
-        public readonly List<string> TranscriptIds = new List<string>();
-        public readonly List<string> ProteinIds = new List<string>();
+        public GeneMaker GeneMaker;
+        public Dictionary<string, TranscriptMaker> Transcripts = new Dictionary<string, TranscriptMaker>();
+        public Dictionary<string, ProteinMaker> Proteins = new Dictionary<string, ProteinMaker>();
+        private List<string> _tmpStringL;
+        private List<string> _tmpString0;
+        private string _tmpString;
 
-        public GeneMaker(string chr, bool orient,string id, BioTypeEnum bioType, string name, string geneSource)
+        /// <summary>
+        /// An exon without transcript_id throws. Biotype, name and tags come from the first exon
+        /// line of each transcript.
+        /// </summary>
+        public void AddExon(GtfRecord rec)
         {
-            Chr = chr;
-            Orientation = orient;
-            Id = id;
-            BioType = bioType;
-            Name = name;
-            GeneSource = geneSource;
+            if (!rec.Attributes.TryGetValue("transcript_id", out _tmpStringL))
+            {
+                throw new Exception("Exon line doesn'T contain 'transcript_id' key in attribute column");
+            }
+            _tmpString = _tmpStringL.First();
+            if (!Transcripts.ContainsKey(_tmpString))
+            {
+                Transcripts.Add(_tmpString, new TranscriptMaker(_tmpString, GeneMaker.Id, rec.Attributes.TryGetValue("transcript_biotype", out _tmpStringL) ? new BioType(_tmpStringL.First()).Value : BioTypeEnum.Unknown, rec.Attributes.TryGetValue("transcript_name", out _tmpStringL) ? _tmpStringL.First() : ""));
+                if (rec.Attributes.TryGetValue(nameof(Utils.Parser.GenomeRange.FeatureFormat.EnsembleAttributes.Tag).ToLower(), out _tmpStringL))
+                {
+                    foreach (var v2 in _tmpStringL)
+                    {
+                        Transcripts[_tmpString].Tags.Add(new Tag(v2).Value);
+                    }
+                }
+            }
+            Transcripts[_tmpString].Exons.Add(new Exon(rec.Start, rec.End, rec.Attributes.TryGetValue("exon_id", out _tmpStringL) ? _tmpStringL.First() : ""));
+        }
+
+        /// <summary>
+        /// Keys the protein by protein_id, or by transcript_id when absent, so CDS lines without
+        /// protein ids still group per transcript.
+        /// </summary>
+        public void AddCds(GtfRecord rec)
+        {
+            if (rec.Attributes.TryGetValue("protein_id", out _tmpStringL) || rec.Attributes.TryGetValue("transcript_id", out _tmpStringL))
+            {
+                _tmpString = _tmpStringL.First();
+                if (!Proteins.ContainsKey(_tmpString))
+                {
+                    Proteins.Add(_tmpString, new ProteinMaker(_tmpString, rec.Attributes.TryGetValue("transcript_id", out _tmpString0) ? _tmpString0.First() : ""));
+                }
+                Proteins[_tmpString].Cdss.Add(new Cds(rec.Start,
+                    rec.End,
+                    rec.Frame,
+                    rec.Attributes.TryGetValue("ccds_id",
+                        out _tmpStringL)
+                        ? _tmpStringL.First()
+                        : ""));
+            }
+            else
+            {
+                throw new Exception("CDS line doesn'T contain 'protein_id' or 'transcript_id' key in attribute column");
+            }
+        }
+
+        /// <summary>
+        /// Starts a new gene with fresh collections; earlier dictionaries stay as they are.
+        /// </summary>
+        public void Clear(GeneMaker tmp)
+        {
+            GeneMaker = tmp;
+            Transcripts = new Dictionary<string, TranscriptMaker>();
+            Proteins = new Dictionary<string, ProteinMaker>();
         }
     }
 }
