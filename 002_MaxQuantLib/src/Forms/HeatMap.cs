@@ -1161,7 +1161,7 @@ namespace MaxQuantLib.Forms
             }
             else
             {
-                var masss = new List<double>();
+                var masses = new List<double>();
                 var times = new List<double>();
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -1169,13 +1169,13 @@ namespace MaxQuantLib.Forms
                     // Every data row must have both columns. A short row throws instead of being
                     // skipped.
                     var mass = Parser.Double(entries1[ms1MassIndex]);
-                    masss.Add(mass);
+                    masses.Add(mass);
                     var time = Parser.Double(entries1[ms1MassTimeIndex]);
                     times.Add(time);
                 }
-                if (masss.Count > 0)
+                if (masses.Count > 0)
                 {
-                    AddPoints(masss, times);
+                    AddPoints(masses, times);
                 }
             }
             reader.Close();
