@@ -966,12 +966,12 @@ namespace MaxQuantLib.Forms
                 {
                     // After raw files are added, the groups FormData reports as removed are taken
                     // away before the new ones are added.
-                    var tmpTuple = FormData.SetGroups();
-                    foreach (var ind in tmpTuple.Item1)
+                    var change = FormData.SetGroups();
+                    foreach (var ind in change.Item1)
                     {
                         RemoveGroup(ind);
                     }
-                    foreach (var ind in tmpTuple.Item2)
+                    foreach (var ind in change.Item2)
                     {
                         AddGroup(ind, null);
                     }
