@@ -83,9 +83,9 @@ namespace MaxQuantLib {
 
             // The form gets the same server proxy as Init, whether it is an in-process object or a
             // remote proxy.
-            var form1 = (MaxQuantMainForm)Activator.CreateInstance(mainFormType, wmodel, server, clientModel, mode, disableMap);
-            form1.Icon = clientModel.GetIcon();
-            return form1;
+            var mainForm = (MaxQuantMainForm)Activator.CreateInstance(mainFormType, wmodel, server, clientModel, mode, disableMap);
+            mainForm.Icon = clientModel.GetIcon();
+            return mainForm;
         }
     }
 }
