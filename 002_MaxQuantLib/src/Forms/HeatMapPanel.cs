@@ -636,7 +636,7 @@ namespace MaxQuantLib.Forms
             heatMap.YTics = leftAxis.GetTics(leftAxisControl.Width, leftAxisControl.Height);
             rightAxis.Invalidate();
         }
-        private void UpdateZoomRight(object sourcex, double min, double max)
+        private void UpdateZoomRight(object source, double min, double max)
         {
             leftAxis.ZoomMin = min;
             leftAxis.ZoomMax = max;
