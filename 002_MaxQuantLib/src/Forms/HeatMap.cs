@@ -610,7 +610,7 @@ namespace MaxQuantLib.Forms
             // its scale.
             var xoffset = (int)Math.Round((zoomXMin - TotalXMin) / (TotalXMax - TotalXMin) * currentWinWidth);
             var yoffset = (int)Math.Round((TotalYMax - zoomYMax) / (TotalYMax - TotalYMin) * currentWinWidth);
-            var screenSize = new RectangleI2((int)xoffset, yoffset, width, height);
+            var screenSize = new RectangleI2(xoffset, yoffset, width, height);
             // Ratio of the vertical full-range extent to the horizontal one, in pixels. The
             // overview painter uses it to turn the square full-range image back into the data's
             // aspect.
@@ -1031,7 +1031,7 @@ namespace MaxQuantLib.Forms
             var curOverSize = new SizeI2(currentWinWidth, currentWinWidth);
             var xoffset = (int)Math.Round((zoomXMin - TotalXMin) / (TotalXMax - TotalXMin) * currentWinWidth);
             var yoffset = (int)Math.Round((TotalYMax - zoomYMax) / (TotalYMax - TotalYMin) * currentWinWidth);
-            var curScreenSize = new RectangleI2((int)xoffset, yoffset, width, height);
+            var curScreenSize = new RectangleI2(xoffset, yoffset, width, height);
             var scale = (TotalYMax - TotalYMin) / (ZoomYMax - ZoomYMin) * height / ((TotalXMax - TotalXMin) / (ZoomXMax - ZoomXMin) * width);
 
             var screenWin = GraphUtil.CalcWin(overviewSize, curOverSize, curScreenSize, 1, (float) scale);

@@ -539,7 +539,7 @@ namespace MaxQuantLib.Forms {
         /// </summary>
         public Color2 LineColor {
             get {
-                return ((Color2)bottomAxis.ForeColor);
+                return bottomAxis.ForeColor;
             }
             set {
                 if(topAxis != null) topAxis.ForeColor = value;
