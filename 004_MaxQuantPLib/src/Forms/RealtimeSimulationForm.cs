@@ -179,7 +179,7 @@ namespace MaxQuantPLib.Forms
                     return;
                 }
                 run = new Run(path);
-                rawFileLayer = ((GenericRunLayer)run.GetLayer(viewer.Positive)).RawFileLayer;
+                rawFileLayer = run.GetLayer(viewer.Positive).RawFileLayer;
             }
             if (analyzer == null)
             {

@@ -1559,7 +1559,7 @@ namespace MaxQuantPLib.Forms
                     int ind = toSelect[rf][j];
                     // "Scan index" is a position in the layer's MS2 scan-number array. Index 5,
                     // for example, maps to Ms2ScanNumbers[5].
-                    int scanNumber = ((GenericRunLayer)posFiles).RawFileLayer.Ms2ScanNumbers[ind];
+                    int scanNumber = posFiles.RawFileLayer.Ms2ScanNumbers[ind];
                     byte charge;
                     double mz;
                     byte precursorType;
@@ -1567,7 +1567,7 @@ namespace MaxQuantPLib.Forms
                     posFiles.GetPrecursorInfo(out charge, out mz, out precursorType, scanNumber, mqpar.ms2PrecursorShift);
                     // The fragmentation type is looked up by MS2 index, which is converted back
                     // from the scan number.
-                    FragmentationTypeEnum fragType = ((GenericRunLayer)posFiles).RawFileLayer.GetMs2FragmentationType(((GenericRunLayer)posFiles).RawFileLayer.GetMs2IndexFromScanNumber(scanNumber));
+                    FragmentationTypeEnum fragType = posFiles.RawFileLayer.GetMs2FragmentationType(posFiles.RawFileLayer.GetMs2IndexFromScanNumber(scanNumber));
                     string precString;
                     // Only precursor types 0, 1 and 2 are recognized. Any other value throws and
                     // ends the export with the file partly written.
@@ -1594,7 +1594,7 @@ namespace MaxQuantPLib.Forms
                     // splitting on commas and parsing back gives the same double.
                     selectedMs2Scans[key].Add(String.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", scanNumber, 0, precString, mz, charge, fragType, i));
                 }
-                ((GenericRunLayer)posFiles).Dispose();
+                posFiles.Dispose();
             }
             int count = 0;
             foreach (List<string> l in selectedMs2Scans.Values)
@@ -1619,7 +1619,7 @@ namespace MaxQuantPLib.Forms
                     string title = $"RawFile: {Path.GetFileNameWithoutExtension(rawFile)} Index: {scanNumber} Precursor: 0 {precString}";
                     AplParser.WriteBlock(writer, mz, fragType, z, title, ms2spec.masses, ms2spec.intensities);
                     ms2spec.Dispose();
-                    ((GenericRunLayer)run).Dispose();
+                    run.Dispose();
                     count++;
                 }
                 // Output is flushed and memory collected after each mass group, to bound memory
@@ -1635,7 +1635,7 @@ namespace MaxQuantPLib.Forms
 
         public MsmsSpectrum GetMsmsPeakList(RunLayer run, int scanNumber)
         {
-            return Ms2SpectrumPlot.GetFilteredMs2Spectrum(scanNumber, ((GenericRunLayer)run).MsmsData);
+            return Ms2SpectrumPlot.GetFilteredMs2Spectrum(scanNumber, run.MsmsData);
         }
 
         private void CopyPeakList(Dictionary<string, List<int>> toSelect)
@@ -1647,7 +1647,7 @@ namespace MaxQuantPLib.Forms
                 // Only the first index of the first raw file is copied. The "exactly one" check at
                 // the call site counts raw files, so several rows from one file pass it.
                 int ind = toSelect[rawFile][0];
-                int scanNumber = ((GenericRunLayer)posFiles).RawFileLayer.Ms2ScanNumbers[ind];
+                int scanNumber = posFiles.RawFileLayer.Ms2ScanNumbers[ind];
                 MsmsSpectrum ms2spec = GetMsmsPeakList(posFiles, scanNumber);
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < ms2spec.Count; i++)
