@@ -173,7 +173,7 @@ namespace MaxQuantPLib.AndromedaConf {
 					// The array is cloned so that the copy does not share its values array with
 					// the source row.
 					row.ItemArray = (object[])table.GetRow(i).ItemArray.Clone();
-					((object[])row.ItemArray)[0] = "Copy of " + ((object[])row.ItemArray)[0];
+					row.ItemArray[0] = "Copy of " + row.ItemArray[0];
 					row["Creation date"] = DateTime.Now;
 					row["Last modified"] = DateTime.Now;
 					row["User"] = Environment.UserName;

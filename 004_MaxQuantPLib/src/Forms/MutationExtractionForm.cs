@@ -141,7 +141,7 @@ namespace MaxQuantPLib.Forms
         {
             // The arguments are passed by position, so their order must match the CallingParams
             // constructor. The byte casts take values that the controls allow up to 256.
-            return new CallingParams((string[]) GetFilesListView(), SeqFileTextBox.Text, AnnotationTextBox.Text,
+            return new CallingParams(GetFilesListView(), SeqFileTextBox.Text, AnnotationTextBox.Text,
                 VariantAnnotationFileTextBox.Text, TemporaryDirectoryTextBox.Text, FinalDirectoryTextBox.Text,
                 (int)NumberOfThreadNumericUpDown.Value, (int)MinTotalDepthNumericUpDown.Value, (int)MinAlternativeDepthNumericUpDown.Value,
                 (double)MinAltFreqNumericUpDown.Value, (byte)MinBaseNumericUpDown.Value, (byte)MinAlignmentQualityNumericUpDown.Value,
