@@ -1436,8 +1436,7 @@ namespace MaxQuantLib.Forms
             // Linear map from m/z to pixel column. ZoomXMin maps to 0 and ZoomXMax maps to width,
             // one past the last column. With a 400 to 800 zoom and width 400, m/z 500 maps to
             // column 100.
-            var x = (int)Math.Round((m - ZoomXMin) / (ZoomXMax - ZoomXMin) * width);
-            return x;
+            return (int)Math.Round((m - ZoomXMin) / (ZoomXMax - ZoomXMin) * width);
         }
 
         private int ModelToViewY(double t, int height)

@@ -223,8 +223,7 @@ namespace MaxQuantPLib.AndromedaConf
             {
                 return null;
             }
-            var aa = (string) aaTable.GetEntry(row, "AA");
-            return aa;
+            return (string) aaTable.GetEntry(row, "AA");
         }
 
         /// <summary>
@@ -285,8 +284,7 @@ namespace MaxQuantPLib.AndromedaConf
                 }
                 // With no residues the result is an empty string, which the setter reads back as
                 // no residues.
-                string value = StringUtils.Concat(",", blocks);
-                return value;
+                return StringUtils.Concat(",", blocks);
             }
             // Setting replaces the whole configuration. The residue table and both per-residue
             // dictionaries are cleared first, so nothing from the previous value survives. Masses

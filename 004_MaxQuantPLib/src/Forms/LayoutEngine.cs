@@ -247,8 +247,7 @@ namespace MaxQuantPLib.Forms
             var y = p1.Y - p2.Y;
             // Horizontal displacement counts double, favouring upward moves: shifting 10 sideways
             // scores 20, shifting 10 up scores 10.
-            var dist = 2 * Math.Abs(x) + Math.Abs(y);
-            return dist;
+            return 2 * Math.Abs(x) + Math.Abs(y);
         }
         private bool Intersect(Rectangle2 a, out Rectangle2 b)
         {

@@ -168,23 +168,19 @@ namespace MaxQuantPLib.Forms
 
         private ToolStrip GetMzRangeButtons()
         {
-            ToolStrip toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
         private ToolStrip GetParametersButtons()
         {
-            ToolStrip toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
         private ToolStrip GetSummaryButtons()
         {
-            ToolStrip toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
         private ToolStrip GetMatchedFeaturesButtons()
         {
-            ToolStrip toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
         
         private ToolStrip GetAllFeaturesButtons()
