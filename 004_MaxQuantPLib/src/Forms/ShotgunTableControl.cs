@@ -929,7 +929,7 @@ namespace MaxQuantPLib.Forms
             var bestLocItem = new ToolStripMenuItem { Text = "Best localized" };
             // The three menu items are kept mutually exclusive by hand. FireSelectionChange
             // re-runs the site handler so the new mode applies to the current selection at once.
-            noneItem.Click += (obj1, obj2) =>
+            noneItem.Click += (sender, args) =>
                                   {
                                       dropDownButton.Text = "None";
                                       noneItem.Checked = true;
@@ -938,7 +938,7 @@ namespace MaxQuantPLib.Forms
                                       showMsmsFromSite[siteIndex] = ShowMsmsFromSite.None;
                                       siteViews[siteIndex].FireSelectionChange();
                                   };
-            bestIdItem.Click += (obj1, obj2) =>
+            bestIdItem.Click += (sender, args) =>
                                     {
                                         dropDownButton.Text = "Best identified";
                                         noneItem.Checked = false;
@@ -948,7 +948,7 @@ namespace MaxQuantPLib.Forms
                                         siteViews[siteIndex].FireSelectionChange();
 
                                     };
-            bestLocItem.Click += (obj1, obj2) =>
+            bestLocItem.Click += (sender, args) =>
                                     {
                                         dropDownButton.Text = "Best localized";
                                         noneItem.Checked = false;
