@@ -136,15 +136,15 @@ namespace MaxQuantPLib.Forms
 
         private void PrepareButtons()
         {
-            GetProteinGroupButtons();
+            AddProteinGroupButtons();
 
-            GetPeptidesButtons();
+            AddPeptidesButtons();
 
-            GetModificationSpecificButtons();
+            AddModificationSpecificButtons();
 
-            GetEvidenceButtons();
+            AddEvidenceButtons();
 
-            GetMsmsButtons();
+            AddMsmsButtons();
         }
 
         private TabControl toplevelTabControl;
@@ -159,11 +159,11 @@ namespace MaxQuantPLib.Forms
         public void AddModButtons()
         {
             string[] mods = ViewerMainPanel.ServerSession.GetInternalModifications();
-            GetProteinGroupButtonsMod(mods);
-            GetPeptidesButtonsMod(mods);
-            GetModificationSpecificButtonsMod(mods);
-            GetEvidenceButtonsMod(mods);
-            GetMsmsButtonsMod(mods);
+            AddProteinGroupButtonsMod(mods);
+            AddPeptidesButtonsMod(mods);
+            AddModificationSpecificButtonsMod(mods);
+            AddEvidenceButtonsMod(mods);
+            AddMsmsButtonsMod(mods);
         }
 
         private ToolStrip GetMzRangeButtons()
@@ -210,7 +210,7 @@ namespace MaxQuantPLib.Forms
             return toolStrip;
         }
 
-        private void GetMsmsButtons()
+        private void AddMsmsButtons()
         {
             // Show Ms/Ms
             var msmsButton = new ToolStripButton { Width = 150, Height = 22, BackColor = MaxQuantUtil.unselectedColor, CheckOnClick = true, Text = "Display selected spectrum" };
@@ -274,7 +274,7 @@ namespace MaxQuantPLib.Forms
 
         }
 
-        private void GetMsmsButtonsMod(IList<string> mods)
+        private void AddMsmsButtonsMod(IList<string> mods)
         {
             if (mods != null)
             {
@@ -293,7 +293,7 @@ namespace MaxQuantPLib.Forms
             }
         }
 
-        private void GetEvidenceButtons()
+        private void AddEvidenceButtons()
         {
             // Show Ms/Ms
             var msmsButton = new ToolStripButton { Width = 150, Height = 22, BackColor = MaxQuantUtil.unselectedColor, CheckOnClick = true, Text = "Display best spectrum" };
@@ -367,7 +367,7 @@ namespace MaxQuantPLib.Forms
             evidenceToolStrip.Items.Add(showBestInMsms);
         }
 
-        private void GetEvidenceButtonsMod(IList<string> mods)
+        private void AddEvidenceButtonsMod(IList<string> mods)
         {
             if (mods != null)
             {
@@ -383,7 +383,7 @@ namespace MaxQuantPLib.Forms
             }
         }
 
-        private void GetModificationSpecificButtons()
+        private void AddModificationSpecificButtons()
         {
             // Show Ms/Ms
             var msmsButton = new ToolStripButton { Width = 150, Height = 22, BackColor = MaxQuantUtil.unselectedColor, CheckOnClick = true, Text = "Display best spectrum" };
@@ -433,7 +433,7 @@ namespace MaxQuantPLib.Forms
             modificationSpecificToolStrip.Items.Add(showBestInMsms);
         }
 
-        private void GetModificationSpecificButtonsMod(IList<string> mods)
+        private void AddModificationSpecificButtonsMod(IList<string> mods)
         {
             if (mods != null)
             {
@@ -449,7 +449,7 @@ namespace MaxQuantPLib.Forms
             }
         }
 
-        private void GetPeptidesButtons()
+        private void AddPeptidesButtons()
         {
             // Show Ms/Ms
             var msmsButton = new ToolStripButton { Width = 150, Height = 22, BackColor = MaxQuantUtil.unselectedColor, CheckOnClick = true, Text = "Display best spectrum" };
@@ -500,7 +500,7 @@ namespace MaxQuantPLib.Forms
             peptidesToolStrip.Items.Add(showBestInMsms);
         }
 
-        private void GetPeptidesButtonsMod(IList<string> mods)
+        private void AddPeptidesButtonsMod(IList<string> mods)
         {
             if (mods != null)
             {
@@ -601,7 +601,7 @@ namespace MaxQuantPLib.Forms
         }
 
 
-        private void GetProteinGroupButtons()
+        private void AddProteinGroupButtons()
         {
             // Show protein sequences
             var showProteinSequencesButton = new ToolStripButton { Width = 150, Height = 22, BackColor = MaxQuantUtil.unselectedColor, CheckOnClick = true, Text = "Show protein sequences" };
@@ -659,7 +659,7 @@ namespace MaxQuantPLib.Forms
             proteinGroupToolStrip.Items.Add(showBestInMsms);
         }
 
-        private void GetProteinGroupButtonsMod(IList<string> mods)
+        private void AddProteinGroupButtonsMod(IList<string> mods)
         {
             if (mods != null)
             {
