@@ -108,7 +108,7 @@ namespace MaxQuantLib.Forms {
         void ReadFromFileButton_OnClick();
         void MessageErrorDispatched(string text);
         void MessageDispatched(string text);
-        bool MessageYesNo(string text, string text2);
+        bool MessageYesNo(string text, string caption);
         void StartPerformanceTable();
         void StartCheckDoneThread();
         void StartCheckMessageThread();

@@ -100,8 +100,8 @@ namespace MaxQuantLib.Forms {
             OnUi(() => MessageBox.Show(Window, text, "Information", MessageBoxButtons.OK, MessageBoxIcon.Information));
         }
 
-        public bool MessageYesNo(string text, string text2) {
-            return MessageBox.Show(Window, text, text2, MessageBoxButtons.YesNo, MessageBoxIcon.Question) ==
+        public bool MessageYesNo(string text, string caption) {
+            return MessageBox.Show(Window, text, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) ==
                    DialogResult.Yes;
         }
 
