@@ -1844,7 +1844,7 @@ namespace MaxQuantPLibS.Data
             for (int i = 0; i < peptides.Count; i++)
             {
                 IdentifiedPeptide ip = peptides.Get(i);
-                foreach (ModificationSpecificPeptide imod in ip.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide imod in ip.ModificationSpecificPeptides)
                 {
                     foreach (AbstractEvidence ae in imod.Evidence)
                     {
@@ -2672,7 +2672,7 @@ namespace MaxQuantPLibS.Data
                 ReadPeptideIndex();
             }
             peptide = GetPeptideAt(modpepToPep[index]);
-            return peptide.ModifcationSpecificPeptides[modpepToPepImodpep[index]];
+            return peptide.ModificationSpecificPeptides[modpepToPepImodpep[index]];
         }
 
         public ModificationSpecificPeptide GetModifiedPeptideAt(int index, IDictionary<int, IdentifiedPeptide> peptideMap)
@@ -2681,7 +2681,7 @@ namespace MaxQuantPLibS.Data
             {
                 ReadPeptideIndex();
             }
-            return peptideMap[modpepToPep[index]].ModifcationSpecificPeptides[modpepToPepImodpep[index]];
+            return peptideMap[modpepToPep[index]].ModificationSpecificPeptides[modpepToPepImodpep[index]];
         }
 
         public AbstractEvidence GetEvidenceAt(int index, IDictionary<int, IdentifiedPeptide> peptideMap)
@@ -2727,7 +2727,7 @@ namespace MaxQuantPLibS.Data
             try
             {
                 int modpepId = evidenceToModpepCross1[index];
-                return GetPeptideAt(modpepToPepCross1[modpepId]).ModifcationSpecificPeptides[modpepToPepImodpepCross1[modpepId]].Evidence[evidenceToModpepIevidenceCross1[index]];
+                return GetPeptideAt(modpepToPepCross1[modpepId]).ModificationSpecificPeptides[modpepToPepImodpepCross1[modpepId]].Evidence[evidenceToModpepIevidenceCross1[index]];
 
             }
             catch (Exception)

@@ -1725,7 +1725,7 @@ namespace MaxQuantPLibS.Lfq
             ICollection<int> fileIndices, bool restrictProteinQuantification)
         {
             var result = new List<MultipletEvidence>();
-            foreach (ModificationSpecificPeptide ip in peptide.ModifcationSpecificPeptides)
+            foreach (ModificationSpecificPeptide ip in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(ip.Counts.ModificationTypes))
                 {
@@ -1746,7 +1746,7 @@ namespace MaxQuantPLibS.Lfq
             ICollection<int> fileIndices, bool restrictProteinQuantification)
         {
             var result = new List<IsotopeMsmsEvidence>();
-            foreach (ModificationSpecificPeptide ip in peptide.ModifcationSpecificPeptides)
+            foreach (ModificationSpecificPeptide ip in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(ip.Counts.ModificationTypes))
                 {
@@ -1768,7 +1768,7 @@ namespace MaxQuantPLibS.Lfq
     bool restrictProteinQuantification)
         {
             var result = new List<MultipletEvidence>();
-            foreach (ModificationSpecificPeptide ip in peptide.ModifcationSpecificPeptides)
+            foreach (ModificationSpecificPeptide ip in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(ip.Counts.ModificationTypes))
                 {

@@ -451,7 +451,7 @@ namespace MaxQuantPLibS.ProteinTasks
                 // reassigned in nested order.
                 if (peptide.ProteinGroupIds.Length == 0) continue;
                 peptide.Id = peptideIds.Count;
-                var modPeps = peptide.ModifcationSpecificPeptides;
+                var modPeps = peptide.ModificationSpecificPeptides;
                 for (int j = 0; j < modPeps.Length; j++)
                 {
                     var modPep = modPeps[j];
@@ -1087,7 +1087,7 @@ namespace MaxQuantPLibS.ProteinTasks
                 peptide.Reverse = reverse;
                 peptide.Contaminant = contaminant;
 
-                var modPeps = peptide.ModifcationSpecificPeptides;
+                var modPeps = peptide.ModificationSpecificPeptides;
                 for (int j = 0; j < modPeps.Length; j++)
                 {
                     var modPep = modPeps[j];

@@ -246,7 +246,7 @@ namespace MaxQuantPLibS.ProteinTasks
             {
                 // peptideMap must contain every peptide id of the site.
                 var peptide = peptideMap[pepIds[index]];
-                foreach (var modPep in peptide.ModifcationSpecificPeptides)
+                foreach (var modPep in peptide.ModificationSpecificPeptides)
                 {
                     var gln = modPep.Counts.GetModificationCount(modIndex);
                     if (gln < nmod) continue;

@@ -1219,7 +1219,7 @@ namespace MaxQuantPLibS.Table
         internal static IsotopeMsmsEvidence[] GetIsotopeMsmsEvidenceRestricted(IdentifiedPeptide peptide, CombinedData combinedData, bool restrictProteinQuantification)
         {
             var list = new List<IsotopeMsmsEvidence>();
-            foreach (var mpep in peptide.ModifcationSpecificPeptides)
+            foreach (var mpep in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(mpep.Counts.ModificationTypes))
                     continue;
@@ -1267,7 +1267,7 @@ namespace MaxQuantPLibS.Table
         internal static MultipletEvidence[] GetMultipletEvidenceRestricted(IdentifiedPeptide peptide, CombinedData combinedData, ICollection<int> fileIndices, bool restrictProteinQuantification)
         {
             var list = new List<MultipletEvidence>();
-            foreach (var mpep in peptide.ModifcationSpecificPeptides)
+            foreach (var mpep in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(mpep.Counts.ModificationTypes))
                     continue;
@@ -1286,7 +1286,7 @@ namespace MaxQuantPLibS.Table
         internal static IMsmsEvidence[] GetMsmsEvidenceRestricted(IdentifiedPeptide peptide, CombinedData combinedData, ICollection<int> fileIndices, bool restrictProteinQuantification)
         {
             var list = new List<IMsmsEvidence>();
-            foreach (var mpep in peptide.ModifcationSpecificPeptides)
+            foreach (var mpep in peptide.ModificationSpecificPeptides)
             {
                 if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(mpep.Counts.ModificationTypes))
                     continue;

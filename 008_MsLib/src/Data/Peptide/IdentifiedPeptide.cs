@@ -172,7 +172,7 @@ namespace MsLib.Data.Peptide {
         public AbstractEvidence[] Evidence {
             get {
                 var list = new List<AbstractEvidence>();
-                foreach (var modPep in ModifcationSpecificPeptides) {
+                foreach (var modPep in ModificationSpecificPeptides) {
                     foreach (var msmsEvidence in modPep.Evidence) {
                         list.Add(msmsEvidence);
                     }
@@ -196,7 +196,7 @@ namespace MsLib.Data.Peptide {
 
         internal MultipletEvidence[] GetMultipletEvidence() {
             var list = new List<MultipletEvidence>();
-            foreach (var modPep in ModifcationSpecificPeptides) {
+            foreach (var modPep in ModificationSpecificPeptides) {
                 foreach (var ev in modPep.MultipletEvidence) {
                     list.Add(ev);
                 }
@@ -209,7 +209,7 @@ namespace MsLib.Data.Peptide {
         /// </summary>
         private AbstractEvidence[] GetMsmsPlusSecpepEvidence(ICollection<int> fileIndices) {
             var list = new List<AbstractEvidence>();
-            foreach (var modPep in ModifcationSpecificPeptides) {
+            foreach (var modPep in ModificationSpecificPeptides) {
                 foreach (var psmEv in modPep.MsmsEvidence) {
                     var msmsEvidence = (AbstractEvidence)psmEv;
                     if (fileIndices == null || fileIndices.Contains(msmsEvidence.RawFileIndex)) {
@@ -238,7 +238,7 @@ namespace MsLib.Data.Peptide {
             return list.ToArray();
         }
 
-        public ModificationSpecificPeptide[] ModifcationSpecificPeptides => modifiedPeptides.Values.ToArray();
+        public ModificationSpecificPeptide[] ModificationSpecificPeptides => modifiedPeptides.Values.ToArray();
 
         /// <summary>
         /// Returns -1 for an enzyme set that was not given at construction.
@@ -252,7 +252,7 @@ namespace MsLib.Data.Peptide {
 
         public int[] ModifiedPeptideIds {
             get {
-                var peptides = ModifcationSpecificPeptides;
+                var peptides = ModificationSpecificPeptides;
                 var result = new int[peptides.Length];
                 for (var i = 0; i < result.Length; i++) {
                     result[i] = peptides[i].Id;
@@ -265,7 +265,7 @@ namespace MsLib.Data.Peptide {
                 var set = new List<int>();
                 // Ids are sorted but not deduplicated, so a hit listed by two evidences appears
                 // twice.
-                foreach (var ev in ModifcationSpecificPeptides.SelectMany(w => w.Evidence)) {
+                foreach (var ev in ModificationSpecificPeptides.SelectMany(w => w.Evidence)) {
                     set.AddRange(ev.MsmsHitIds);
                 }
                 set.Sort();
@@ -277,7 +277,7 @@ namespace MsLib.Data.Peptide {
         public int[] Charges {
             get {
                 var set = new List<int>();
-                foreach (var modPep in ModifcationSpecificPeptides) {
+                foreach (var modPep in ModificationSpecificPeptides) {
                     set.AddRange(modPep.Charges);
                 }
                 var result = ArrayUtils.UniqueValues(set);
@@ -335,7 +335,7 @@ namespace MsLib.Data.Peptide {
         /// </summary>
         public double GetPep() {
             double result = double.MaxValue;
-            foreach (var evidence in ModifcationSpecificPeptides) {
+            foreach (var evidence in ModificationSpecificPeptides) {
                 var pep = evidence.GetPep();
                 if (pep < result) {
                     result = pep;
@@ -348,7 +348,7 @@ namespace MsLib.Data.Peptide {
         /// </summary>
         public double GetScore() {
             double result = double.MinValue;
-            foreach (var evidence in ModifcationSpecificPeptides) {
+            foreach (var evidence in ModificationSpecificPeptides) {
                 var score = evidence.GetBestScore();
                 if (score > result) {
                     result = score;

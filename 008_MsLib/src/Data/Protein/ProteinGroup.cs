@@ -386,7 +386,7 @@ namespace MsLib.Data.Protein
                     // restrictProteinQuantification is true, so without restriction no peptide is
                     // skipped here.
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -402,7 +402,7 @@ namespace MsLib.Data.Protein
 
                 // This is the second pass over the same forms. It filters per modified form, which
                 // is the only filtering that remains when counterparts are used.
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {
@@ -434,7 +434,7 @@ namespace MsLib.Data.Protein
                 if (!useCounterparts)
                 {
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -448,7 +448,7 @@ namespace MsLib.Data.Protein
                     if (good) continue;
                 }
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {
@@ -480,7 +480,7 @@ namespace MsLib.Data.Protein
                 if (!useCounterparts)
                 {
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -495,7 +495,7 @@ namespace MsLib.Data.Protein
                     if (good) continue;
                 }
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {
@@ -544,7 +544,7 @@ namespace MsLib.Data.Protein
                 if (!useCounterparts)
                 {
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -558,7 +558,7 @@ namespace MsLib.Data.Protein
                     if (good) continue;
                 }
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {
@@ -596,7 +596,7 @@ namespace MsLib.Data.Protein
                 if (!useCounterparts)
                 {
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -610,7 +610,7 @@ namespace MsLib.Data.Protein
                     if (good) continue;
                 }
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {
@@ -647,7 +647,7 @@ namespace MsLib.Data.Protein
                 var peptide = peptides[i];
                 if (quantMode == QuantMode.Unique && !peptide.UniqueGroup) continue;
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     foreach (var e in modPeptide.MsmsEvidence)
                     {
@@ -680,7 +680,7 @@ namespace MsLib.Data.Protein
             var peptides = SubArray(PeptideIds, peptideMap);
             foreach (var pep in
                 from peptide in peptides
-                from modPeptide in peptide.ModifcationSpecificPeptides
+                from modPeptide in peptide.ModificationSpecificPeptides
                 from e in modPeptide.Evidence
                 let rawFileInd = e.RawFileIndex
                 where fileIndices.Contains(rawFileInd)
@@ -708,7 +708,7 @@ namespace MsLib.Data.Protein
                 if (!useCounterparts)
                 {
                     var good = false;
-                    foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                    foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                     {
                         if (restrictProteinQuantification)
                         {
@@ -722,7 +722,7 @@ namespace MsLib.Data.Protein
                     if (good) continue;
                 }
 
-                foreach (var modPeptide in peptide.ModifcationSpecificPeptides)
+                foreach (var modPeptide in peptide.ModificationSpecificPeptides)
                 {
                     if (restrictProteinQuantification)
                     {

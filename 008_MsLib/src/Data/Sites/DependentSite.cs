@@ -306,7 +306,7 @@ namespace MsLib.Data.Sites
             foreach (int pepId in PepIds)
             {
                 IdentifiedPeptide pep = peptideMap[pepId];
-                foreach (ModificationSpecificPeptide modPep in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide modPep in pep.ModificationSpecificPeptides)
                 {
                     if (modPep.HasModification(umod))
                     {
@@ -323,7 +323,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide pep = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide modPep in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide modPep in pep.ModificationSpecificPeptides)
                 {
                     if (modPep.GetModCount(umod) == modCount)
                     {
@@ -373,7 +373,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide pep = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide modPep in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide modPep in pep.ModificationSpecificPeptides)
                 {
                     if (modPep.GetModCount(umod) == modCount)
                     {
@@ -432,7 +432,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide pep = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide modPep in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide modPep in pep.ModificationSpecificPeptides)
                 {
                     if (modPep.GetModCount(umod) >= modCount)
                     {
@@ -477,7 +477,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide pep = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide modPep in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide modPep in pep.ModificationSpecificPeptides)
                 {
                     if (modPep.HasModification(umod))
                     {
@@ -1401,7 +1401,7 @@ namespace MsLib.Data.Sites
                 {
                     continue;
                 }
-                foreach (ModificationSpecificPeptide mp in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mp in pep.ModificationSpecificPeptides)
                 {
                     foreach (AbstractEvidence evidence in mp.Evidence)
                     {
@@ -1453,7 +1453,7 @@ namespace MsLib.Data.Sites
             {
                 IdentifiedPeptide pep = peptideMap[PepIds[i]];
                 int pos = PosWithinPep[i];
-                foreach (ModificationSpecificPeptide mp in pep.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mp in pep.ModificationSpecificPeptides)
                 {
                     foreach (AbstractEvidence evidence in mp.Evidence)
                     {

@@ -321,7 +321,7 @@ namespace MsLib.Data.Sites
             foreach (int pepid in PepIds)
             {
                 IdentifiedPeptide bp = peptideMap[pepid];
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     if (mbp.HasModification(umod))
                     {
@@ -352,7 +352,7 @@ namespace MsLib.Data.Sites
                 {
                     continue;
                 }
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     if (siteProp != null && !siteProp.Counts.Equals(mbp.Counts))
                     {
@@ -487,7 +487,7 @@ namespace MsLib.Data.Sites
                 {
                     continue;
                 }
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     if (siteProp != null && !siteProp.Counts.Equals(mbp.Counts))
                     {
@@ -549,7 +549,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide bp = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     int c = mbp.GetModCount(umod);
                     if (c == modCount)
@@ -612,7 +612,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide bp = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     int c = mbp.GetModCount(umod);
                     if (c >= modCount)
@@ -675,7 +675,7 @@ namespace MsLib.Data.Sites
             for (int i = 0; i < PepIds.Count; i++)
             {
                 IdentifiedPeptide bp = peptideMap[PepIds[i]];
-                foreach (ModificationSpecificPeptide mbp in bp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in bp.ModificationSpecificPeptides)
                 {
                     if (mbp.HasModification(umod))
                     {
@@ -1496,7 +1496,7 @@ namespace MsLib.Data.Sites
                 {
                     continue;
                 }
-                foreach (ModificationSpecificPeptide mbp in ibp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in ibp.ModificationSpecificPeptides)
                 {
                     foreach (AbstractEvidence e in mbp.Evidence)
                     {
@@ -1554,7 +1554,7 @@ namespace MsLib.Data.Sites
             {
                 IdentifiedPeptide ibp = peptideMap[PepIds[i]];
                 int pos = PosWithinPep[i];
-                foreach (ModificationSpecificPeptide mbp in ibp.ModifcationSpecificPeptides)
+                foreach (ModificationSpecificPeptide mbp in ibp.ModificationSpecificPeptides)
                 {
                     foreach (AbstractEvidence e in mbp.Evidence)
                     {
