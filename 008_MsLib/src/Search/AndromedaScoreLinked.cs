@@ -527,27 +527,27 @@ namespace MsLib.Search
             Dictionary<ushort, Modification2> specialMods, double topxWindow)
         {
             short[] dependentSeq1, annotSeq1, annotSeq12;
-            double[] masseSeq1;
+            double[] massSeq1;
             int c11 = fragType.GetQueryMassesNoAnnot(sequence1, ntermFragInds1, ctermFragInds1, ntermFragMass1, ctermFragMass1,
-                fixedMods1, varMods1, charge, out masseSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, false, false, higherCharges,
+                fixedMods1, varMods1, charge, out massSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, false, false, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
 
             short[] dependentSeq21, annotSeq21, dependentSeq22;
-            double[] masseSeq2;
+            double[] massSeq2;
             int c12 = fragType.GetQueryMassesNoAnnot(sequence2, ntermFragInds2, ctermFragInds2, ntermFragMass2, ctermFragMass2,
-                fixedMods2, varMods2, charge, out masseSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, false, false, higherCharges,
+                fixedMods2, varMods2, charge, out massSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, false, false, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
 
-            short[] dependendSeq;
+            short[] dependent;
             double[] masses;
             // Both peptides' fragments are merged into one list, so a peak explained by both
             // peptides is counted only once.
-            var massesCount = Join(masseSeq1, dependentSeq1, c11, masseSeq2, dependentSeq21, c12,
-                out masses, out dependendSeq);
+            var massesCount = Join(massSeq1, dependentSeq1, c11, massSeq2, dependentSeq21, c12,
+                out masses, out dependent);
             int[] binInds = MassListValue.CalcBinInds(masses, massesCount, isPpm, f);
-            var score = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependendSeq, nspec, specMasses, specTopx, used, tolerance,
+            var score = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependent, nspec, specMasses, specTopx, used, tolerance,
                 isPpm, topx, ks, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topxWindow);
 
             if (!hasNeutralLosses)
@@ -555,31 +555,31 @@ namespace MsLib.Search
                 return score;
             }
             c11 = fragType.GetQueryMassesNoAnnot(sequence1, ntermFragInds1, ctermFragInds1, ntermFragMass1, ctermFragMass1,
-                fixedMods1, varMods1, charge, out masseSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, true, false, higherCharges,
+                fixedMods1, varMods1, charge, out massSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, true, false, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
             c12 = fragType.GetQueryMassesNoAnnot(sequence2, ntermFragInds2, ctermFragInds2, ntermFragMass2, ctermFragMass2,
-                fixedMods2, varMods2, charge, out masseSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, true, false, higherCharges,
+                fixedMods2, varMods2, charge, out massSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, true, false, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
-            massesCount = Join(masseSeq1, dependentSeq1, c11, masseSeq2, dependentSeq21, c12,
-                out masses, out dependendSeq);
+            massesCount = Join(massSeq1, dependentSeq1, c11, massSeq2, dependentSeq21, c12,
+                out masses, out dependent);
             binInds = MassListValue.CalcBinInds(masses, massesCount, isPpm, f);
-            var score2 = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependendSeq, nspec, specMasses, specTopx, used, tolerance,
+            var score2 = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependent, nspec, specMasses, specTopx, used, tolerance,
                 isPpm, topx, ks, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topxWindow);
 
             c11 = fragType.GetQueryMassesNoAnnot(sequence1, ntermFragInds1, ctermFragInds1, ntermFragMass1, ctermFragMass1,
-                fixedMods1, varMods1, charge, out masseSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, true, true, higherCharges,
+                fixedMods1, varMods1, charge, out massSeq1, out dependentSeq1, false, out annotSeq1, out annotSeq12, true, true, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
             c12 = fragType.GetQueryMassesNoAnnot(sequence2, ntermFragInds2, ctermFragInds2, ntermFragMass2, ctermFragMass2,
-                fixedMods2, varMods2, charge, out masseSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, true, true, higherCharges,
+                fixedMods2, varMods2, charge, out massSeq2, out dependentSeq21, false, out annotSeq21, out dependentSeq22, true, true, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, specialMods);
-            massesCount = Join(masseSeq1, dependentSeq1, c11, masseSeq2, dependentSeq21, c12,
-                out masses, out dependendSeq);
+            massesCount = Join(massSeq1, dependentSeq1, c11, massSeq2, dependentSeq21, c12,
+                out masses, out dependent);
             binInds = MassListValue.CalcBinInds(masses, massesCount, isPpm, f);
-            var score3 = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependendSeq, nspec, specMasses, specTopx, used, tolerance,
+            var score3 = AndromedaScore.ScoreQSearchEngineM(massesCount, masses, dependent, nspec, specMasses, specTopx, used, tolerance,
                 isPpm, topx, ks, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topxWindow);
 
             if (score >= score2 && score >= score3)
@@ -931,11 +931,11 @@ namespace MsLib.Search
                 fixedMods2, varMods2, charge, out massSeq2, out dependentSeq21, false, out annotSeq21, out annotSeq22, false, false, higherCharges,
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, type, specialMods);
 
-            short[] dependendSeq;
+            short[] dependent;
             double[] masses;
-            var lenCount = Join(massSeq, dependentSeq, c11, massSeq2, dependentSeq21, c12, out masses, out dependendSeq);
+            var lenCount = Join(massSeq, dependentSeq, c11, massSeq2, dependentSeq21, c12, out masses, out dependent);
             int[] binInds = MassListValue.CalcBinInds(masses, lenCount, isPpm, f);
-            var score = AndromedaScore.ScoreQSearchEngineM(lenCount, masses, dependendSeq, nspec, specMasses, specTopx, used, 
+            var score = AndromedaScore.ScoreQSearchEngineM(lenCount, masses, dependent, nspec, specMasses, specTopx, used, 
                 tolerance, isPpm, topx, ks, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topxWindow);
             return score;
         }
@@ -1180,7 +1180,7 @@ namespace MsLib.Search
             return p;
         }
 
-        private static void GetRemainingInds(IEnumerable<Tuple<int, int>> interLinkss, int sum1, int sum2,
+        private static void GetRemainingInds(IEnumerable<Tuple<int, int>> interLinks, int sum1, int sum2,
             out int[] remInds1, out int[] remInds2)
         {
             var rest1 = new HashSet<int>();
@@ -1193,7 +1193,7 @@ namespace MsLib.Search
             {
                 rest2.Add(i);
             }
-            foreach (var ints in interLinkss)
+            foreach (var ints in interLinks)
             {
                 rest1.Remove(ints.Item1);
                 rest2.Remove(ints.Item2);
