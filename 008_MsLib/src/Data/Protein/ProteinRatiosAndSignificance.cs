@@ -350,7 +350,7 @@ namespace MsLib.Data.Protein {
         /// Returns ratio-based intensities when ratioBasedQuantification is set, otherwise the plain summed intensities.
         /// </summary>
         public static double[] GetNeucodeIntensities(MultipletEvidence[] me, int len, bool ratioBasedQuantification, bool stabilizeLargeRatios, int minRatioCount) {
-            if (ratioBasedQuantification) return CalcNeucodeIntensitesRatioBased(me, len, stabilizeLargeRatios, minRatioCount);
+            if (ratioBasedQuantification) return CalcNeucodeIntensitiesRatioBased(me, len, stabilizeLargeRatios, minRatioCount);
             return CalcNeucodeIntensities(me, len, minRatioCount);
         }
 
@@ -372,7 +372,7 @@ namespace MsLib.Data.Protein {
             return intens;
         }
 
-        private static double[] CalcNeucodeIntensitesRatioBased(MultipletEvidence[] me, int len, bool stabilizeLargeRatios, int minRatioCount) {
+        private static double[] CalcNeucodeIntensitiesRatioBased(MultipletEvidence[] me, int len, bool stabilizeLargeRatios, int minRatioCount) {
             double[] intens = CalcNeucodeIntensities(me, len, 1);
             List<double>[][] v = GetValues(me, len);
             double[][] lratios = GetRatios(v, minRatioCount);
