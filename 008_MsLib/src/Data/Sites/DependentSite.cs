@@ -1797,7 +1797,7 @@ namespace MsLib.Data.Sites
         /// </summary>
         public int[] GetModCounts(string mod, Dictionary<int, IdentifiedPeptide> peptideMap)
         {
-            HashSet<int> hell = new HashSet<int>();
+            HashSet<int> modCountSet = new HashSet<int>();
             AbstractEvidence[] evs = GetEvidenceGe(intensityLocThres, 1, peptideMap);
             foreach (AbstractEvidence ev in evs)
             {
@@ -1808,11 +1808,11 @@ namespace MsLib.Data.Sites
                 }
                 // The set keeps one entry per count, so two evidences with the same count add it
                 // once.
-                hell.Add(m.GetModCount(mod));
+                modCountSet.Add(m.GetModCount(mod));
             }
-            int[] ell = hell.ToArray();
-            Array.Sort(ell);
-            return ell;
+            int[] modCounts = modCountSet.ToArray();
+            Array.Sort(modCounts);
+            return modCounts;
         }
     }
 }
