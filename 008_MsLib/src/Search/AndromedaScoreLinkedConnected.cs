@@ -453,9 +453,9 @@ namespace MsLib.Search
             short[] annot, isDependent, isLeftOfLink;
             var massesLen = Join(masses1, annot1, isDependent1, isLeftOfLink1, masses1Len, masses2, annot2, isDependent2, isLeftOfLink2, masses2Len,
                 out masses, out annot, out isDependent, out isLeftOfLink);
-            var dependentBites = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
+            var binInds = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
             var regular = AndromedaScoreConnected.ScoreQSearchEngineM(massesLen, masses, annot, isDependent, isLeftOfLink, nspec, specMasses, specTopx, used,
-                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, dependentBites,
+                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds,
                 connectedScore0, connectedScore1, connectedScore2, topxWindow);
             // Without neutral-loss modifications only the plain ion series is scored. Otherwise
             // two more passes are run with the loss flags set, and the best of the three scores is
@@ -474,9 +474,9 @@ namespace MsLib.Search
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, specialMods);
             massesLen = Join(masses1, annot1, isDependent1, isLeftOfLink1, masses1Len, masses2, annot2, isDependent2, isLeftOfLink2, masses2Len,
                 out masses, out annot, out isDependent, out isLeftOfLink);
-            dependentBites = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
+            binInds = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
             var nterm = AndromedaScoreConnected.ScoreQSearchEngineM(massesLen, masses, annot, isDependent, isLeftOfLink, nspec, specMasses, specTopx, used,
-                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, dependentBites,
+                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds,
                 connectedScore0, connectedScore1, connectedScore2, topxWindow);
             masses1Len = fragType.GetQueryMassesNoAnnot(sequence1,
                 ntermFragInds1, ctermFragInds1, ntermFragMass1, ctermFragMass1,
@@ -490,9 +490,9 @@ namespace MsLib.Search
                 includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, specialMods);
             massesLen = Join(masses1, annot1, isDependent1, isLeftOfLink1, masses1Len, masses2, annot2, isDependent2, isLeftOfLink2, masses2Len,
                 out masses, out annot, out isDependent, out isLeftOfLink);
-            dependentBites = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
+            binInds = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
             var cterm = AndromedaScoreConnected.ScoreQSearchEngineM(massesLen, masses, annot, isDependent, isLeftOfLink, nspec, specMasses, specTopx, used,
-                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, dependentBites,
+                tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds,
                 connectedScore0, connectedScore1, connectedScore2, topxWindow);
             // Returns the largest of regular, nterm and cterm; on ties, regular is preferred
             // first, then nterm.
@@ -600,10 +600,10 @@ namespace MsLib.Search
             short[] annot, isDependent, isLeftOfLink;
             var massesLen = Join(masses1, annot1, isDependent1, isLeftOfLink1, masses1Len, masses2, annot2, isDependent2, isLeftOfLink2, masses2Len,
                 out masses, out annot, out isDependent, out isLeftOfLink);
-            var dependentBites = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
+            var binInds = MassListValue.CalcBinInds(masses, massesLen, isPpm, f);
             return AndromedaScoreConnected.ScoreQSearchEngineM(massesLen, masses, annot, isDependent, isLeftOfLink,
                 nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods,
-                ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, dependentBites,
+                ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds,
                 connectedScore0, connectedScore1, connectedScore2, topxWindow);
         }
 
