@@ -1356,10 +1356,10 @@ namespace MsLib.Search {
             int[][] indices = GetAllCombinations(posCount);
 
             List<MsLib.Data.ModPep.ModifiedPeptide> peps = new List<MsLib.Data.ModPep.ModifiedPeptide>();
-            foreach (int[] indice in indices) {
-                BaseLibS.Mol.Modification2[] mods = new BaseLibS.Mol.Modification2[indice.Length];
+            foreach (int[] combination in indices) {
+                BaseLibS.Mol.Modification2[] mods = new BaseLibS.Mol.Modification2[combination.Length];
                 for (int j = 0; j < mods.Length; j++) {
-                    mods[j] = posToMods[posArray[j]][indice[j]];
+                    mods[j] = posToMods[posArray[j]][combination[j]];
                 }
                 // Each variant starts from a fresh copy so the combinations do not share
                 // modifications or mass.
