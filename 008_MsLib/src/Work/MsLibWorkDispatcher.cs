@@ -40,8 +40,7 @@ namespace MsLib.Work
 
         protected override object[] GetArguments(int taskIndex)
         {
-            object[] parameters = {taskIndex, folder};
-            return parameters;
+            return new object[] {taskIndex, folder};
         }
 
         protected override int Id
@@ -88,8 +87,7 @@ namespace MsLib.Work
 
         protected override object[] GetArguments(int taskIndex)
         {
-            object[] parameters = { names1[taskIndex], names2[taskIndex], folder, taskIndex, prefix};
-            return parameters;
+            return new object[] { names1[taskIndex], names2[taskIndex], folder, taskIndex, prefix};
         }
 
         protected override int Id
@@ -132,8 +130,7 @@ namespace MsLib.Work
 
         protected override object[] GetArguments(int taskIndex)
         {
-            object[] parameters = { names1[taskIndex], names2[taskIndex], folder, taskIndex };
-            return parameters;
+            return new object[] { names1[taskIndex], names2[taskIndex], folder, taskIndex };
         }
 
         protected override int Id
@@ -237,8 +234,7 @@ namespace MsLib.Work
 
         protected override object[] GetArguments(int taskIndex)
         {
-            object[] parameters = {folder, startInds[taskIndex], endInds[taskIndex], taskIndex, externalCalculations};
-            return parameters;
+            return new object[] {folder, startInds[taskIndex], endInds[taskIndex], taskIndex, externalCalculations};
         }
 
         protected override int Id
@@ -289,10 +285,9 @@ namespace MsLib.Work
             // The fourth value is 100 times the task index modulo nThreads. With 4 threads, task 6
             // gets 200. The value stays between 0 and 100×(nThreads−1), and nThreads of zero makes
             // the modulo throw. The fifth value is always false.
-            object[] paramters = {
+            return new object[] {
                 folder, parFiles[taskIndex], msmFiles[taskIndex], 100*(taskIndex%nThreads), false, externalCalculations
             };
-            return paramters;
         }
 
         protected override int Id
