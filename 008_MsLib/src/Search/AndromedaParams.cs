@@ -957,8 +957,7 @@ namespace MsLib.Search
         {
             // With all ion fragmentation on, the result is an empty array. Otherwise it is the
             // stored array itself, not a copy.
-            string[][] res = AllIonFragmentation ? new string[0][] : LabelModifications;
-            return res;
+            return AllIonFragmentation ? new string[0][] : LabelModifications;
         }
         /// <summary>
         /// Label modifications.

@@ -335,8 +335,7 @@ namespace MsLib.Search {
 
                 binInds = MassListValue.CalcBinInds(massesArray1, massArray1Len, isPpm, f);
             }
-            double s = ScoreQSearchEngineM(massArray1Len, massesArray1, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topXWindow);
-            return s;
+            return ScoreQSearchEngineM(massArray1Len, massesArray1, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topXWindow);
         }
 
         /// <summary>
@@ -405,8 +404,7 @@ namespace MsLib.Search {
 
                 binInds = MassListValue.CalcBinInds(massesArray1, massesArray1Len, isPpm, f);
             }
-            double score = ScoreQSearchEngineM(massesArray1Len, massesArray1, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topXWindow);
-            return score;
+            return ScoreQSearchEngineM(massesArray1Len, massesArray1, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, binInds, topXWindow);
         }
 
         /// <summary>

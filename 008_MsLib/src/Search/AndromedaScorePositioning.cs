@@ -1326,8 +1326,7 @@ namespace MsLib.Search
 
             // log10 is the natural log of 10, so this step turns a natural log into 10·log10,
             // giving a Phred-like scale.
-            double score = 10 * p1 / log10;
-            return score;
+            return 10 * p1 / log10;
         }
 
         /// <summary>

@@ -32,8 +32,7 @@ namespace MsLib.Search
         {
             // Builds the pair straight from p without comparing against dmp or applying
             // modifications.
-            var item = new ModifiedPeptidePair(p);
-            return item;
+            return new ModifiedPeptidePair(p);
         }
     }
 }
