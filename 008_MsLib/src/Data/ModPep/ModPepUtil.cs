@@ -605,8 +605,7 @@ namespace MsLib.Data.ModPep {
             bool disableMd5;
             ReadParametersPeptideSet(folder, out searchFolder, out fastaFiles, out fastaFilesPg, out decoyMode, out specialAas, out includeContaminants, out enzymes, out enzymeMode, out independentEnzymes, out maxMissedCleavages, out fixedMods, out minPepLenNoEnzyme, out maxPepLenNoEnzyme, out nCores, out infoFolder, out variationMode, out variationParseRule, out disableMd5);
             PeptideListController controller = new PeptideListController(searchFolder);
-            PeptideSet peptideSet = controller.GetPeptideSet(searchFolder, fastaFiles, fastaFilesPg, ProteinUtil.GetDecoyStrategy(decoyMode, specialAas), includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, minPepLenNoEnzyme, maxPepLenNoEnzyme, nCores, infoFolder, externalCalculations, variationMode, variationParseRule, disableMd5);
-            return peptideSet;
+            return controller.GetPeptideSet(searchFolder, fastaFiles, fastaFilesPg, ProteinUtil.GetDecoyStrategy(decoyMode, specialAas), includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, minPepLenNoEnzyme, maxPepLenNoEnzyme, nCores, infoFolder, externalCalculations, variationMode, variationParseRule, disableMd5);
         }
 
         public static void WriteFileNames(string folder, int index, ModifiedPeptideSetCreator modifiedPeptideSet) {

@@ -290,8 +290,7 @@ namespace MsLib.Data.ModPep
                         ++count;
                     }
                 }
-                float rt = sum / count;
-                return rt;
+                return sum / count;
             }
         }
 
@@ -318,8 +317,7 @@ namespace MsLib.Data.ModPep
                         ++count;
                     }
                 }
-                float rt = sum / count;
-                return rt;
+                return sum / count;
             }
         }
 

@@ -269,8 +269,7 @@ namespace MsLib.Data.Peptide {
                     set.AddRange(ev.MsmsHitIds);
                 }
                 set.Sort();
-                var result = set.ToArray();
-                return result;
+                return set.ToArray();
             }
         }
 
@@ -280,8 +279,7 @@ namespace MsLib.Data.Peptide {
                 foreach (var modPep in ModificationSpecificPeptides) {
                     set.AddRange(modPep.Charges);
                 }
-                var result = ArrayUtils.UniqueValues(set);
-                return result;
+                return ArrayUtils.UniqueValues(set);
             }
         }
 

@@ -548,8 +548,7 @@ namespace MsLib.Data.Peptide
             if (position >= Count)
                 return null;
             position++;
-            var p = DatabasePeptidePair.Read(dataReader);
-            return p;
+            return DatabasePeptidePair.Read(dataReader);
         }
 
         public long Position

@@ -379,8 +379,7 @@ namespace MsLib.Data.Protein {
 
             int[] block = GetQuantificationBlock(lratios, intens);
 
-            double[] resIntensities = CalcResultIntensitiesWeights(block, len, lratios, intens);
-            return resIntensities;
+            return CalcResultIntensitiesWeights(block, len, lratios, intens);
         }
 
         /// <summary>
