@@ -168,8 +168,7 @@ namespace MsLib.Peaks
         {
             double m2 = CentralMoment(spectrum,2,centerMass);
             double m3 = CentralMoment(spectrum,3,centerMass);
-            double s = m3 / Math.Pow(m2, 1.5);
-            return s;
+            return m3 / Math.Pow(m2, 1.5);
         }
 
         /// <summary>
@@ -183,8 +182,7 @@ namespace MsLib.Peaks
             double m2 = CentralMoment(spectrum, 2, centerMass);
             double m4 = CentralMoment(spectrum, 4, centerMass);
             // Subtracts 3, so a Gaussian gives 0 (excess kurtosis).
-            double k = (m4) / Math.Pow(m2, 2) - 3;
-            return k;
+            return (m4) / Math.Pow(m2, 2) - 3;
         }
 
         /// <summary>
