@@ -27,8 +27,8 @@ namespace MsLib.Search
         /// </summary>
         public const int maxRescoringCombinations = 100000;
 
-        private const double minM = (double)800;
-        private const double maxM = (double)1600;
+        private const double minM = 800;
+        private const double maxM = 1600;
 
         /// <summary>
         /// Sets the minimum number of peaks per window, falling linearly from 4 at 800 Da to 1 at
@@ -41,7 +41,7 @@ namespace MsLib.Search
 
             if (mass >= maxM) return 1;
 
-            return (int)Math.Round((double)4 - (mass - minM) / minM * (double)3);
+            return (int)Math.Round(4 - (mass - minM) / minM * 3);
         }
 
         private static readonly object locker = new object();
