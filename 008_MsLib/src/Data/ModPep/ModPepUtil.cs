@@ -20,7 +20,7 @@ namespace MsLib.Data.ModPep {
         private const int maxPep = 4000000;
         private const int reductionFact = 10;
 
-        private const long maxSize = (long)30000000000;
+        private const long maxSize = 30000000000;
 
         /// <summary>
         /// Reads the per-worker mass-bin file lists, groups the bins so each group stays near
