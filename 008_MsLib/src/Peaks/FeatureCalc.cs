@@ -226,9 +226,9 @@ namespace MsLib.Peaks
         public static double PeakFactorProportion(float intensity1, float intensity2, float intensity3)
         {
             var intensityPmMass1 = intensity1;
-            var intensityPmmass2 = (intensity2 / intensityPmMass1) * 100;
+            var intensityPmMass2 = (intensity2 / intensityPmMass1) * 100;
             var intensityPmMass3 = (intensity3 / intensityPmMass1) * 100;
-            var peakFactorProportion = Convert.ToDouble(intensityPmMass3 / intensityPmmass2);
+            var peakFactorProportion = Convert.ToDouble(intensityPmMass3 / intensityPmMass2);
             return peakFactorProportion;
         }
 
