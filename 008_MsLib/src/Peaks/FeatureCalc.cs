@@ -228,8 +228,7 @@ namespace MsLib.Peaks
             var intensityPmMass1 = intensity1;
             var intensityPmMass2 = (intensity2 / intensityPmMass1) * 100;
             var intensityPmMass3 = (intensity3 / intensityPmMass1) * 100;
-            var peakFactorProportion = Convert.ToDouble(intensityPmMass3 / intensityPmMass2);
-            return peakFactorProportion;
+            return Convert.ToDouble(intensityPmMass3 / intensityPmMass2);
         }
 
     }
