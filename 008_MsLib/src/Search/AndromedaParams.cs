@@ -480,7 +480,7 @@ namespace MsLib.Search
             // Closing the StreamReader also closes the FileStream it wraps.
             var fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
             var reader = new StreamReader(fs);
-            GetSearchEngineParams(reader);
+            ReadSearchEngineParams(reader);
             reader.Close();
         }
 
@@ -490,7 +490,7 @@ namespace MsLib.Search
         /// <param name="reader">Text reader.</param>
         public AndromedaParams(TextReader reader)
         {
-            GetSearchEngineParams(reader);
+            ReadSearchEngineParams(reader);
         }
 
         /// <summary>
@@ -498,7 +498,7 @@ namespace MsLib.Search
         /// them. Any other member that has no key stays at its type default (0, false or null). If
         /// a key appears more than once, the last line wins.
         /// </summary>
-        private void GetSearchEngineParams(TextReader reader)
+        private void ReadSearchEngineParams(TextReader reader)
         {
             LabelModifications = new string[0][];
             HigherCharges = true;
