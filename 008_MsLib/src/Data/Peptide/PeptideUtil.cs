@@ -326,12 +326,10 @@ namespace MsLib.Data.Peptide
                 // gets written into the parameter file.
                 multiMods = new string[0];
             }
-            var tmpFolder = folder;
-            WriteTmpParametersPep(tmpFolder + Path.DirectorySeparatorChar + "tmpParametersPep", fixedMods, nCores, searchFolder, infoFolder,
+            WriteTmpParametersPep(folder + Path.DirectorySeparatorChar + "tmpParametersPep", fixedMods, nCores, searchFolder, infoFolder,
                 fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, minPepLenNoEnzyme, maxPepLenNoEnzyme,
                 variationMode, variationParseRule, discardMd5);
-            var tmpFolderModPep = folder;
-            WriteTmpParametersModPep(tmpFolderModPep + Path.DirectorySeparatorChar + "tmpParametersModPep", variableMods, multiMods, labelMods, maxMods, maxPepMass,
+            WriteTmpParametersModPep(folder + Path.DirectorySeparatorChar + "tmpParametersModPep", variableMods, multiMods, labelMods, maxMods, maxPepMass,
                 hasAddtlVarMods, addtlVarMods, addtlVarModProteins, fixedMods, searchFolder, fastaFiles, fastaFilesPg,
                 decoyStrategy, includeContaminants, discardMd5);
             var npep = GetNpep(searchFolder, infoFolder, fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, minPepLenNoEnzyme, maxPepLenNoEnzyme, externalCalculations, variationMode, variationParseRule, nCores, discardMd5);
@@ -346,8 +344,8 @@ namespace MsLib.Data.Peptide
             ArrayUtils.Revert(endInds);
             var wd = new ModifyPeptides(infoFolder, startInds, endInds, folder, externalCalculations, nCores);
             wd.Start();
-            File.Delete(tmpFolder + Path.DirectorySeparatorChar + "tmpParametersPep");
-            File.Delete(tmpFolderModPep + Path.DirectorySeparatorChar + "tmpParametersModPep");
+            File.Delete(folder + Path.DirectorySeparatorChar + "tmpParametersPep");
+            File.Delete(folder + Path.DirectorySeparatorChar + "tmpParametersModPep");
             var tempFileNames = ModPepUtil.ReduceTmpFilesBins(nCores, nVarMods, infoFolder, externalCalculations, folder);
 
             var mps = new ModifiedPeptideSet(folder);
