@@ -559,7 +559,7 @@ namespace MaxQuantPLibS.Features
         /// </summary>
         private static int[] FindMatchingMsms(RawFileLayer rawFile, string basePath)
         {
-            GetPrecusrsorMzs(rawFile, out var mzs0, out var widths0, out var rts0, out var inds0);
+            GetPrecursorMzs(rawFile, out var mzs0, out var widths0, out var rts0, out var inds0);
             var order = mzs0.Order();
             mzs0 = mzs0.SubArray(order);
             widths0 = widths0.SubArray(order);
@@ -615,7 +615,7 @@ namespace MaxQuantPLibS.Features
         /// indices. This needs at least one MS2 scan. A parent m/z that comes back after a change
         /// starts a new group.
         /// </summary>
-        private static void GetPrecusrsorMzs(RawFileLayer rawFile, out double[] mzsOut, out double[] widthsOut, out double[] rtsOut, out int[][] indsOut)
+        private static void GetPrecursorMzs(RawFileLayer rawFile, out double[] mzsOut, out double[] widthsOut, out double[] rtsOut, out int[][] indsOut)
         {
             var mzs = new List<double>();
             var widths = new List<double>();
