@@ -213,14 +213,14 @@ namespace MaxQuantPLibS.Lfq
                 error = double.NaN;
                 return double.NaN;
             }
-            return CallcOccis(occs.ToArray(), errs.ToArray(), out error);
+            return CalcOccs(occs.ToArray(), errs.ToArray(), out error);
         }
 
         /// <summary>
         /// Combines log estimates as a mean weighted by 1/err and returns it exponentiated; with
         /// errs 1 and 1 the error is sqrt(2) / 2 = 0.71.
         /// </summary>
-        private static double CallcOccis(IList<double> occs, IList<double> errs, out double error)
+        private static double CalcOccs(IList<double> occs, IList<double> errs, out double error)
         {
             // A single estimate keeps its own error instead of the sqrt(n) formula.
             if (occs.Count == 1)
