@@ -350,7 +350,7 @@ namespace MaxQuantPLibS.Features
                     IsotopeCluster ic = peakList.GetIsotopeCluster(isoInd);
                     double err = RunLayer.GetMassErrorEstimate(new[] {isoInd}, new[] {ic.IsotopePatternStart},
                         new double[1], peakList.IsotopeClusters, new PeakListLayerMs1(peakList));
-                    AndromedaPeptide ap = iden.GetBestAndromedePeptide(i);
+                    AndromedaPeptide ap = iden.GetBestAndromedaPeptide(i);
                     if (!(err > 0) || double.IsNaN(ap.DeltaMass))
                     {
                         continue;

@@ -229,7 +229,7 @@ namespace MaxQuantPLibS.Search
             {
                 var isCorr = identifications.IsHighestScoringCorrect(i);
                 double pScore = useDeltaScore ? identifications.GetDeltaScore(i) : identifications.GetHighestScore(i);
-                var peptide = identifications.GetBestAndromedePeptide(i);
+                var peptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(peptide, crosslinkIdType);
                 if (!isSame) continue;
                 var ppmdist = peptide.GetSecondDimension();
@@ -403,7 +403,7 @@ namespace MaxQuantPLibS.Search
             IdentificationsCross identifications = rl.GetIdentificationsCross(type);            
             for (int i = 0; i < identifications.Count; i++)
             {
-                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(andromedaPeptide, crosslinkIdentificationType);
                 if (!isSame) continue;
                 double oldPep = andromedaPeptide.Pep;
@@ -552,7 +552,7 @@ namespace MaxQuantPLibS.Search
             int n = identifications.Count;
             for (int i = 0; i < n; i++)
             {
-                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(andromedaPeptide, crosslinkIdentificationType);
                 if (!isSame) continue;
                 bool isCorr = identifications.IsHighestScoringCorrect(i);
@@ -621,7 +621,7 @@ namespace MaxQuantPLibS.Search
             var enzymes = Tables.ToEnzymes(gp.enzymes);
             for (int i = 0; i < n; i++)
             {
-                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(andromedaPeptide, crosslinkIdentificationType);
                 if (!isSame) continue;
                 // The check sits after the type filter, so a non-specific enzyme only throws once
@@ -687,7 +687,7 @@ namespace MaxQuantPLibS.Search
             {
                 bool isCorr = identifications.IsHighestScoringCorrect(i);
                 double pScore = useDeltaScore ? identifications.GetDeltaScore(i) : identifications.GetHighestScore(i);
-                var peptide = identifications.GetBestAndromedePeptide(i);                                                
+                var peptide = identifications.GetBestAndromedaPeptide(i);                                                
                 var isSame = IsSameCrosslinkIdentificationType(peptide, crosslinkIdentificationType);                
                 if (!isSame) continue;
 
@@ -721,7 +721,7 @@ namespace MaxQuantPLibS.Search
         {            
             for (var i = 0; i < identifications.Count; i++)
             {
-                AndromedaPeptide peptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide peptide = identifications.GetBestAndromedaPeptide(i);
                 int scan = identifications.ScanNumbers[i];
                 int ms2Index = rfl.GetMs2IndexFromScanNumber(scan);
                 if (ms2Index < 0) continue;
@@ -784,7 +784,7 @@ namespace MaxQuantPLibS.Search
             count = 0.0;
             for (int i = 0; i < n; i++)
             {
-                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(andromedaPeptide, crosslinkIdentificationType);
                 if (!isSame) continue;
                 double pep = andromedaPeptide.Pep;
@@ -966,7 +966,7 @@ namespace MaxQuantPLibS.Search
             var halfdecoys = new List<bool>();
             for (int i = 0; i < n; i++)
             {
-                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide andromedaPeptide = identifications.GetBestAndromedaPeptide(i);
                 var isSame = IsSameCrosslinkIdentificationType(andromedaPeptide, crosslinkIdentificationType);
                 if (!isSame) continue;
                 peps.Add(andromedaPeptide.Pep);
@@ -1029,7 +1029,7 @@ namespace MaxQuantPLibS.Search
             List<int> idsForRemoval = new List<int>();
             for (int i = 0; i < identifications.Count; i++)
             {
-                AndromedaPeptide peptide = identifications.GetBestAndromedePeptide(i);
+                AndromedaPeptide peptide = identifications.GetBestAndromedaPeptide(i);
                 // Identifications with NaN or infinite PEP are never added to the extracted set.
                 if (double.IsNaN(peptide.Pep) || double.IsInfinity(peptide.Pep)) continue;
                 // Identifications at or below their category's threshold are collected; a category

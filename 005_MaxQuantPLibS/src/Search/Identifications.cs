@@ -143,7 +143,7 @@ namespace MaxQuantPLibS.Search {
             return ind < 0 ? null : GetPeptidesAt(ind);
         }
 
-        public AndromedaPeptide GetBestAndromedePeptide(int index) {
+        public AndromedaPeptide GetBestAndromedaPeptide(int index) {
             return GetPeptidesAt(index)[0];
         }
 

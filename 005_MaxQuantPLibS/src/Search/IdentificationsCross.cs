@@ -101,7 +101,7 @@ namespace MaxQuantPLibS.Search
 			return -1;
 		}
 
-		internal AndromedaPeptide GetBestAndromedePeptide(int index)
+		internal AndromedaPeptide GetBestAndromedaPeptide(int index)
 		{
 			if (peptides == null)
 			{

@@ -146,7 +146,7 @@ namespace MaxQuantPLibS.Table
 
             for (int i = 0; i < ids.Count; i++)
             {
-                var bestPeptide = ids.GetBestAndromedePeptide(i);
+                var bestPeptide = ids.GetBestAndromedaPeptide(i);
                 bool isForward = bestPeptide.IsForward(proteinSet);
                 // This evaluates as (isForward && DoesKeepOnlyTargets) || !DoesKeepOnlyTargets, so
                 // every identification is written unless only targets are kept.
