@@ -1082,13 +1082,13 @@ namespace MaxQuantPLibS.Data
             ProteinSet proteinSet, GroupParams groupParams,
             MaxQuantParams mqpar,
             int[] topIntens,
-            IDictionary<string, ICachedAndromedaScore> cachedAndomedaForMassAnalyzer)
+            IDictionary<string, ICachedAndromedaScore> cachedAndromedaForMassAnalyzer)
         {
 
             NeucodeQuantResult.Read();
             MultiIdentifications.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                 GenericPeakListLayer, RawFileLayer, MsmsData, peptides, peptideSequences, ReQuantResult,
-                NeucodeQuantResult, proteinSet, BasePath, topIntens, cachedAndomedaForMassAnalyzer);
+                NeucodeQuantResult, proteinSet, BasePath, topIntens, cachedAndromedaForMassAnalyzer);
             // The deuterium content estimated from the isotope pattern of each identified
             // multiplet (IsotopeCalc) goes to the peptide of its best MS/MS scan.
             IsotopeCalculationResult.Read();
@@ -1104,16 +1104,16 @@ namespace MaxQuantPLibS.Data
             }
             IsotopeIdentifications.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                 GenericPeakListLayer, RawFileLayer, MsmsData, peptides, peptideSequences, ReQuantResult, null,
-                proteinSet, BasePath, topIntens, cachedAndomedaForMassAnalyzer);
+                proteinSet, BasePath, topIntens, cachedAndromedaForMassAnalyzer);
             PeakIdentifications.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                 GenericPeakListLayer, RawFileLayer, MsmsData, peptides, peptideSequences, ReQuantResult, null,
-                proteinSet, BasePath, topIntens, cachedAndomedaForMassAnalyzer);
+                proteinSet, BasePath, topIntens, cachedAndromedaForMassAnalyzer);
             bool shouldIterateSecpep = mqpar.secondPeptide && !Object.Equals(groupParams.lcmsRunType, LcmsRunTypes.timsDda);
             if (shouldIterateSecpep)
             {
                 MultiIdentificationsSp.ProcessPeptides(ipm, mqpar, fileIndex, proteinIdToGroupIndex,
                     GenericPeakListLayer, RawFileLayer, this, MsmsData, peptides, peptideSequences, ReQuantResult,
-                    NeucodeQuantResult, proteinSet, topIntens, cachedAndomedaForMassAnalyzer);
+                    NeucodeQuantResult, proteinSet, topIntens, cachedAndromedaForMassAnalyzer);
             }
 
             if (groupParams.lcmsRunType is DiaRunType)

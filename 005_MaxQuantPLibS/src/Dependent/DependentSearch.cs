@@ -682,18 +682,18 @@ namespace MaxQuantPLibS.Dependent
 			var msLists = new List<double[][]>();
 			var peptideAnnotations = new List<PeakAnnotation[]>();
 			var sequences = new List<string>();
-			var cachedAndromedatFdrCalcForMassAnalyzers = new ConcurrentDictionary<string, ICachedAndromedaScore>();
+			var cachedAndromedaFdrCalcForMassAnalyzers = new ConcurrentDictionary<string, ICachedAndromedaScore>();
 
 			// The base file's own spectra are collected before those of the other files. The
 			// indices in the shared lists follow that order.
-			GetIdentifiedPeptideSpectra(fileIndex, mqpar, proteinSet, true, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedatFdrCalcForMassAnalyzers);
+			GetIdentifiedPeptideSpectra(fileIndex, mqpar, proteinSet, true, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedaFdrCalcForMassAnalyzers);
 			foreach (var otherFileIndex in others)
 			{
-				GetIdentifiedPeptideSpectra(otherFileIndex, mqpar, proteinSet, true, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedatFdrCalcForMassAnalyzers);
+				GetIdentifiedPeptideSpectra(otherFileIndex, mqpar, proteinSet, true, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedaFdrCalcForMassAnalyzers);
 			}
 
-			var allDependentPeptidesFromMulti = SearchMulti(run, proteinSet, mqpar, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedatFdrCalcForMassAnalyzers);
-			var allDependentPeptidesFromIso = SearchIso(run, proteinSet, mqpar, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedatFdrCalcForMassAnalyzers);
+			var allDependentPeptidesFromMulti = SearchMulti(run, proteinSet, mqpar, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedaFdrCalcForMassAnalyzers);
+			var allDependentPeptidesFromIso = SearchIso(run, proteinSet, mqpar, indices, fileIndices, charges, masses, times, msLists, peptideAnnotations, sequences, cachedAndromedaFdrCalcForMassAnalyzers);
 
 			// The tuple holds the isotope results first and the multiplet results second.
 			// FindDependentPeptides relies on that order.
