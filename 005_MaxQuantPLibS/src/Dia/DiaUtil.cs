@@ -137,7 +137,7 @@ namespace MaxQuantPLibS.Dia
             clusters = ClusterTags(clusters, fragments);
             // Tag clusters are joined to each other first, so singletons are attached against the
             // profiles of the already-joined groups.
-            clusters = ClusterTagsAndSingleons(clusters, singletons, fragments);
+            clusters = ClusterTagsAndSingletons(clusters, singletons, fragments);
             return GetSpectra(clusters, fragments);
 
         }
@@ -166,7 +166,7 @@ namespace MaxQuantPLibS.Dia
         /// node index cl.Length + j so both kinds share one graph. Unlinked tag clusters are kept,
         /// while unlinked singletons are discarded.
         /// </summary>
-        private static int[][] ClusterTagsAndSingleons(int[][] cl, int[] singletons, DiaFragmentPeak[] peaks)
+        private static int[][] ClusterTagsAndSingletons(int[][] cl, int[] singletons, DiaFragmentPeak[] peaks)
         {
             float[][] mergedProfiles = new float[cl.Length][];
             int[] mergedStarts = new int[cl.Length];
