@@ -610,7 +610,7 @@ namespace MaxQuantPLibS.Search
             td1.Start();          
         }
 
-        private static void PrepareOrCorrectPeps(QueryType type, ICollection<bool> correcty, ICollection<bool> halfdecoyy, ICollection<double> peps,
+        private static void PrepareOrCorrectPeps(QueryType type, ICollection<bool> correcty, ICollection<bool> halfdecoys, ICollection<double> peps,
             ICollection<Tuple<short, short>> nMissedcleavagesCharge, PepCorrectionCombinedXl pc, bool isFillingPeps, GroupParams gp,
             bool independentEnzymes, string filename, CrosslinkIdentificationType crosslinkIdentificationType)
         {
@@ -639,7 +639,7 @@ namespace MaxQuantPLibS.Search
                     bool isCorr = identifications.IsHighestScoringCorrect(i);
                     correcty.Add(isCorr);
                     bool isHalfDecoy = identifications.IsHighestScoringHalfDecoy(i);
-                    halfdecoyy.Add(isHalfDecoy);
+                    halfdecoys.Add(isHalfDecoy);
                 }
                 else
                 {
