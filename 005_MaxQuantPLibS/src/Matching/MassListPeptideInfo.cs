@@ -172,7 +172,7 @@ namespace MaxQuantPLibS.Matching {
         /// </summary>
         private static double CalcDeltaScore(IntensityPredictionModel ipm, IList<AndromedaPeptide> pep, string sequence,
             double score, double ms2Tol, bool inPpm, int topx,
-            ICachedAndromedaScore topxWindow, string[] fixedModificatis,
+            ICachedAndromedaScore topxWindow, string[] fixedModificationNames,
             double[] specMasses, double[] specIntensities, int[] specLabelState,
             int[] specWeights, string[] specAacounts, double[] specCorrelation, int charge,
             FragmentationType fragType, bool higherCharges, bool allIonFrag, Dictionary<char, double>[] lmodShifts,
@@ -185,7 +185,7 @@ namespace MaxQuantPLibS.Matching {
                     double otherScore;
                     Dictionary<ushort, double[]> bla;
                     otherScore = CalcAndromedaScore(ipm, pep[i], ms2Tol, inPpm, topx,
-                        topxWindow, fixedModificatis, specMasses,
+                        topxWindow, fixedModificationNames, specMasses,
                         specIntensities, specLabelState, specWeights,
                         specAacounts, specCorrelation, charge, out bla, fragType,
                         higherCharges, allIonFrag, lmodShifts, includeWater, includeAmmonia, dependentLosses, mass,
@@ -198,7 +198,7 @@ namespace MaxQuantPLibS.Matching {
         }
 
         internal static double CalcAndromedaScore(IntensityPredictionModel ipm, AndromedaPeptide pep, double ms2Tol, bool inPpm, int topx, 
-            ICachedAndromedaScore cachedAndromedaScore, string[] fixedModificatis, 
+            ICachedAndromedaScore cachedAndromedaScore, string[] fixedModificationNames, 
             double[] specMasses, double[] specIntensities, int[] specLabelState, 
             int[] specWeights, string[] specAacounts, double[] specCorrelation, int charge, 
             out Dictionary<ushort, double[]> modProb, FragmentationType fragType, bool higherCharges, bool allIonFrag, 
@@ -209,7 +209,7 @@ namespace MaxQuantPLibS.Matching {
             // Copied so label-dependent modifications can be appended without altering the
             // caller's array.
             List<string> fixedModificationsList = new List<string>();
-            foreach (string ffm in fixedModificatis) {
+            foreach (string ffm in fixedModificationNames) {
                 fixedModificationsList.Add(ffm);
             }
             var labelMods = pep.Peptide1.Modifications.GetLabelModifications(fixedMods, pep.Peptide1.Sequence);
