@@ -1000,14 +1000,14 @@ namespace MaxQuantPLibS.Basic
                 ms2ToleranceInDa = firstSearchTol;
             }
 
-            bool ms2TolerenaceInPpm = searchTolInPpm;
+            bool ms2ToleranceInPpm = searchTolInPpm;
             // For NeuCode runs, the MS2 tolerance is forced to 100 ppm in both searches and
             // overrides the tolerance chosen above. Despite its name, ms2ToleranceInDa is read as
             // ppm whenever the ppm flag is true.
             if (Equals(lcmsRunType, LcmsRunTypes.neuCode))
             {
                 ms2ToleranceInDa = 100;
-                ms2TolerenaceInPpm = true;
+                ms2ToleranceInPpm = true;
             }
 
             int numPeaks = mqpar.mainSearchMaxCombinations;
@@ -1051,7 +1051,7 @@ namespace MaxQuantPLibS.Basic
                 mqpar.includeContamiants,
                 mqpar.SpecialAas,
                 ms2ToleranceInDa, 
-                ms2TolerenaceInPpm,
+                ms2ToleranceInPpm,
                 numPeaks, 
                 hasAdditionalVariableModifications && !firstSearch,
                 firstSearch ? new string[0][] : additionalVariableModifications,
