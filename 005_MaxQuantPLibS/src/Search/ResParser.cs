@@ -286,9 +286,9 @@ namespace MaxQuantPLibS.Search
         {
             var queries = new List<AndromedaQuerySp>();
             // Queries from all result files are joined in the order of resFiles.
-            foreach (var andromedaQuerieses in resFiles.Select(resFile => ParseResSp(resFile, minPepLen, proteinSet)))
+            foreach (var fileQueries in resFiles.Select(resFile => ParseResSp(resFile, minPepLen, proteinSet)))
             {
-                queries.AddRange(andromedaQuerieses);
+                queries.AddRange(fileQueries);
             }
             var ret = queries.ToArray();
             return ret;
