@@ -133,8 +133,8 @@ namespace MaxQuantPLibS.Matching
         {
             var filePaths = mqpar.FilePaths;
             short[] preFractions = null;
-            bool hasFractios = mqpar.HasFractions;
-            if (hasFractios)
+            bool hasFractions = mqpar.HasFractions;
+            if (hasFractions)
             {
                 preFractions = new short[fileInds.Count];
                 for (int i = 0; i < fileInds.Count; i++)
@@ -150,7 +150,7 @@ namespace MaxQuantPLibS.Matching
                 // this block.
                 if (AllMaxVal(preFractions))
                 {
-                    hasFractios = false;
+                    hasFractions = false;
                     preFractions = null;
                 }
             }
@@ -236,7 +236,7 @@ namespace MaxQuantPLibS.Matching
                             // file, so a group already joined in this pass is skipped.
                             if (usedOld[oldMassInd]) continue;
                             var massList = result[oldMassInd];
-                            if (hasFractios && !massList.MatchesSlice(slice)) continue;
+                            if (hasFractions && !massList.MatchesSlice(slice)) continue;
                             // Within the matching window a candidate may take the multiplet.
                             // Between that window and the wider FDR window it is only recorded
                             // through AddFdr and never merged.
@@ -283,14 +283,14 @@ namespace MaxQuantPLibS.Matching
                         {
                             int bestCand = GetBest(candidatesFdr, result, calibTime, seqHash);
                             result[bestCand].AddFdr(mass, massErr, calibTime, fileInds[fileInFile], multipletInFile, seqHash, slice,
-                                hasFractios);
+                                hasFractions);
                         }
                     }
                     else
                     {
                         int best = GetBest(candidatesDigest, result, calibTime, seqHash);
                         bool added = result[best].Add(mass, massErr, calibTime, fileInds[fileInFile], multipletInFile, seqHash, slice,
-                            hasFractios);
+                            hasFractions);
                         usedOld[best] = true;
                         // When Add refuses the multiplet it becomes a new group, but the refused
                         // group stays marked as used for the rest of this file.
