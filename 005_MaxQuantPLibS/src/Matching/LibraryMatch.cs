@@ -348,7 +348,7 @@ namespace MaxQuantPLibS.Matching
 
 		private void FindMatchesCh(int ch, PeakListLayer pll, double matchMassTolPpm, double matchTimeTolMin, double matchTimeTolLabelMin)
 		{
-			GetMultipletMzRt(ch, pll, out double[] multMzs, out double[] multRts, out double[] multIntensities, out int[] multpletInds);
+			GetMultipletMzRt(ch, pll, out double[] multMzs, out double[] multRts, out double[] multIntensities, out int[] multipletInds);
 			for (int i = 0; i < mzs.Count; i++)
 			{
 				if (chs[i] != ch) continue;
@@ -356,7 +356,7 @@ namespace MaxQuantPLibS.Matching
 				double rt = rts[i];
 				int ind = SearchFor(mz, rt, multMzs, multRts, matchMassTolPpm, matchTimeTolMin);
 				if (ind < 0) continue;
-				multipletMatchInd[i] = multpletInds[ind];
+				multipletMatchInd[i] = multipletInds[ind];
 				multipletMatchRt[i] = multRts[ind];
 				multipletMatchMz[i] = multMzs[ind];
 				multipletMatchIntensities[i] = multIntensities[ind];
@@ -365,7 +365,7 @@ namespace MaxQuantPLibS.Matching
 				// by charge, near the matched retention time and with its own time tolerance.
 				int partnerInd = SearchFor(multipletMatchMz[i] + labelMassDiffs[i] / chs[i], multipletMatchRt[i], multMzs, multRts, matchMassTolPpm, matchTimeTolLabelMin);
 				if (partnerInd < 0) continue;
-				labelPartnerMultipletInd[i] = multpletInds[partnerInd];
+				labelPartnerMultipletInd[i] = multipletInds[partnerInd];
 				labelPartnerMultipletRt[i] = multRts[partnerInd];
 				labelPartnerMultipletMz[i] = multMzs[partnerInd];
 				labelPartnerMultipletIntensities[i] = multIntensities[partnerInd];
