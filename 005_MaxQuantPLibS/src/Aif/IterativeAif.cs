@@ -56,9 +56,9 @@ namespace MaxQuantPLibS.Aif {
             sp2.SetForAllIonFragmentation(msmsTol, "ppm", topx, topxWindow);
             bool inPpm = param.recalibrationInPpm;
             string searchFolder = mqpar.GetSearchFolder();
-            PeptideListController controler = new PeptideListController(searchFolder);
+            PeptideListController controller = new PeptideListController(searchFolder);
             ProteinSet proteinSet; PeptideSet peptideSet; ModifiedPeptideSet modPeptideSet;
-            controler.GetData(out proteinSet, out peptideSet, out modPeptideSet, sp3, 1, searchFolder,
+            controller.GetData(out proteinSet, out peptideSet, out modPeptideSet, sp3, 1, searchFolder,
                 BuildType.externalCalculations);
             Modification2[][] lmods = sp3.GetLabelModifications2();
             Modification2[][][] dependentMods = null;
