@@ -64,13 +64,13 @@ namespace MaxQuantPLibS.Search {
         private static Tuple<ModificationKey, short, short, byte, bool> GetLargestGroup(Dictionary<Tuple<ModificationKey, short, short, byte, bool>, int> modCounts) {
             int maxK = -1;
             Tuple<ModificationKey, short, short, byte, bool> maxModKey = null;
-            foreach (Tuple<ModificationKey, short, short, byte, bool> indeces in modCounts.Keys) {
+            foreach (Tuple<ModificationKey, short, short, byte, bool> modKey in modCounts.Keys) {
                 // The comparison is strict, so on a tie the first type found keeps its place.
-                if (modCounts[indeces] <= maxK) {
+                if (modCounts[modKey] <= maxK) {
                     continue;
                 }
-                maxK = modCounts[indeces];
-                maxModKey = indeces;
+                maxK = modCounts[modKey];
+                maxModKey = modKey;
             }
             return maxModKey;
         }
@@ -78,9 +78,9 @@ namespace MaxQuantPLibS.Search {
 
         private static HashSet<Tuple<ModificationKey, short, short, byte, bool>> GetToBeMerged(Dictionary<Tuple<ModificationKey, short, short, byte, bool>, int> modCounts) {
             var toBeMerged = new HashSet<Tuple<ModificationKey, short, short, byte, bool>>();
-            foreach (Tuple<ModificationKey, short, short, byte, bool> indeces in modCounts.Keys) {
-                if (modCounts[indeces] < minCounts) {
-                    toBeMerged.Add(indeces);
+            foreach (Tuple<ModificationKey, short, short, byte, bool> modKey in modCounts.Keys) {
+                if (modCounts[modKey] < minCounts) {
+                    toBeMerged.Add(modKey);
                 }
             }
             int nAll = 0;
@@ -116,11 +116,11 @@ namespace MaxQuantPLibS.Search {
 
         private static Dictionary<Tuple<ModificationKey, short, short, byte, bool>, int> CalcMods(IEnumerable<Tuple<ModificationKey, short, short, byte, bool>> modificationKeys) {
             Dictionary<Tuple<ModificationKey, short, short, byte, bool>, int> modCounts = new Dictionary<Tuple<ModificationKey, short, short, byte, bool>, int>();
-            foreach (Tuple<ModificationKey, short, short, byte, bool> modficationIndeces in modificationKeys) {
-                if (!modCounts.ContainsKey(modficationIndeces)) {
-                    modCounts.Add(modficationIndeces, 0);
+            foreach (Tuple<ModificationKey, short, short, byte, bool> modKey in modificationKeys) {
+                if (!modCounts.ContainsKey(modKey)) {
+                    modCounts.Add(modKey, 0);
                 }
-                modCounts[modficationIndeces]++;
+                modCounts[modKey]++;
             }
             return modCounts;
         }
