@@ -284,10 +284,10 @@ namespace MaxQuantPLibS.Table
                     
 
                     PeakAnnotation[] pas;
-                    bool[] isfromSecondSeqq;
+                    bool[] isFromSecondSeq;
                     double[] intensities;
                     var matchedMasses = GetAnnotation(gp,seq1,seq2,fragType, bestPeptide, fss, charge, msmsData,
-                        scanNumber, out pas, out isfromSecondSeqq, out intensities);
+                        scanNumber, out pas, out isFromSecondSeq, out intensities);
                     string[] peakAnnotations = PeakAnnotation.ToStrings(pas);
 
                     // seq2 is never null here, because it falls back to "-". So the alpha/beta
@@ -297,7 +297,7 @@ namespace MaxQuantPLibS.Table
                     {
                         for (int j = 0; j < peakAnnotations.Length; j++)
                         {
-                            peakAnnotations[j] = isfromSecondSeqq[j] ? "beta-" + peakAnnotations[j] : "alpha-" + peakAnnotations[j];
+                            peakAnnotations[j] = isFromSecondSeq[j] ? "beta-" + peakAnnotations[j] : "alpha-" + peakAnnotations[j];
                         }
                     }
                     
