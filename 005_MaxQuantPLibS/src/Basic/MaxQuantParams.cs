@@ -403,8 +403,8 @@ namespace MaxQuantPLibS.Basic {
         public FragmentSpectrumSettings[] MsmsParamsArray {
             get { return msmsParams.Values.ToArray(); }
             set {
-                foreach (var fragmentSpectrumSettingse in value) {
-                    msmsParams.Add(fragmentSpectrumSettingse.Name, fragmentSpectrumSettingse);
+                foreach (var fragmentSpectrumSettings in value) {
+                    msmsParams.Add(fragmentSpectrumSettings.Name, fragmentSpectrumSettings);
                 }
             }
         }
