@@ -626,20 +626,20 @@ namespace MaxQuantPLibS.Dependent
 		/// </summary>
 		private static bool MissingSupport(IEnumerable<bool> correct)
 		{
-			bool hasNully = false;
-			bool hasSax = false;
+			bool hasFalse = false;
+			bool hasTrue = false;
 			foreach (bool b in correct)
 			{
 				if (b)
 				{
-					hasSax = true;
+					hasTrue = true;
 				}
 				else
 				{
-					hasNully = true;
+					hasFalse = true;
 				}
 
-				bool both = hasNully && hasSax;
+				bool both = hasFalse && hasTrue;
 				if (both)
 				{
 					return false;
