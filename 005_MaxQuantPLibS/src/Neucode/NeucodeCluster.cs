@@ -146,12 +146,12 @@ namespace MaxQuantPLibS.Neucode{
             maxMhigh = ArrayUtils.SubArray(maxMhigh, ordHigh);
             meanMhigh = ArrayUtils.SubArray(meanMhigh, ordHigh);
 
-            var getMord = ArrayUtils.Order(minMzNeucode);
+            var order = ArrayUtils.Order(minMzNeucode);
 
-            minTimesNeucode = ArrayUtils.SubArray(minTimesNeucode, getMord);
-            maxTimesNeucode = ArrayUtils.SubArray(maxTimesNeucode, getMord);
-            minMzNeucode = ArrayUtils.SubArray(minMzNeucode, getMord);
-            maxMzNeucode = ArrayUtils.SubArray(maxMzNeucode, getMord);
+            minTimesNeucode = ArrayUtils.SubArray(minTimesNeucode, order);
+            maxTimesNeucode = ArrayUtils.SubArray(maxTimesNeucode, order);
+            minMzNeucode = ArrayUtils.SubArray(minMzNeucode, order);
+            maxMzNeucode = ArrayUtils.SubArray(maxMzNeucode, order);
             // The window is widened by the largest high-peak m/z width near the low peak's m/z, so
             // a high peak whose centre lies outside the low range but whose extent overlaps it is
             // still examined.
@@ -179,7 +179,7 @@ namespace MaxQuantPLibS.Neucode{
                     if (ok) continue;
                     // Indices are translated back from sorted order to original peak indices,
                     // which are the keys used by the caches and the neighbour list.
-                    var indLow = getMord[i];
+                    var indLow = order[i];
                     var indHigh = ordHigh[j];
                     double[] pXlow, pYlow;
                     GetPolygonLow(indLow, pl, rfLow, out pXlow, out pYlow, polyCacheLow);
