@@ -670,8 +670,8 @@ namespace MaxQuantPLibS.Table {
           ProteinGroup proteinGroup = combinedData.GetProteinGroupAt(pgids[j]);
           scores[j] = -proteinGroup.PeptideIds.Length;
         }
-        int[] ordre = ArrayUtils.Order(scores);
-        pgids = ArrayUtils.SubArray(pgids, ordre);
+        int[] order = ArrayUtils.Order(scores);
+        pgids = ArrayUtils.SubArray(pgids, order);
 
         row["id"] = i;
         // This column takes ProteinGroupIds in its stored order. The sorted pgids only feed the
