@@ -323,16 +323,16 @@ namespace MaxQuantPLibS.Table {
       if (exp == null) {
         // For the null experiment, all raw files are used. For a named experiment, only that
         // experiment's file indices are passed.
-        double[] intees = peptide.GetNeucodeIntensities(cdata, labels.Length, mqpar.neucodeRatioBasedQuantification,
+        double[] intens = peptide.GetNeucodeIntensities(cdata, labels.Length, mqpar.neucodeRatioBasedQuantification,
           mqpar.neucodeStabilizeLargeRatios, 1);
         for (int i = 0; i < labels.Length; i++) {
-          MaxQuantUtils.SetDouble(row, "Neucode " + labels[i], intees[i], 5);
+          MaxQuantUtils.SetDouble(row, "Neucode " + labels[i], intens[i], 5);
         }
       } else {
-        double[] intees = peptide.GetNeucodeIntensities(cdata, mqpar.GetFileIndices(exp), labels.Length,
+        double[] intens = peptide.GetNeucodeIntensities(cdata, mqpar.GetFileIndices(exp), labels.Length,
           mqpar.neucodeRatioBasedQuantification, mqpar.neucodeStabilizeLargeRatios, 1);
         for (int i = 0; i < labels.Length; i++) {
-          MaxQuantUtils.SetDouble(row, "Neucode " + labels[i] + " " + exp, intees[i], 5);
+          MaxQuantUtils.SetDouble(row, "Neucode " + labels[i] + " " + exp, intens[i], 5);
         }
       }
     }
