@@ -2220,7 +2220,7 @@ out double[] highestPeakMzs) {
         internal int[] GetNextPeakInds(ref int cacheEnd, int maxPeaks) {
             var cache = new List<int>();
             while (cache.Count < maxPeaks && cacheEnd < MultipletCount) {
-                int[] cur = GetPeakIndis(cacheEnd);
+                int[] cur = GetPeakInds(cacheEnd);
                 // Only whole multiplets are taken, so no multiplet ever has part of its peaks
                 // outside the cache. Loading stops at the first multiplet that would exceed
                 // maxPeaks.
@@ -2236,7 +2236,7 @@ out double[] highestPeakMzs) {
             cache.Sort();
             return cache.ToArray();
         }
-        private int[] GetPeakIndis(int ind) {
+        private int[] GetPeakInds(int ind) {
             var result = new List<int>();
             Multiplet sciii = GetMultiplet(ind);
             IsotopeCluster[] ics = sciii.IsotopeClusterIndices.Select(GetGenericIsotopeCluster).ToArray();
