@@ -19,7 +19,7 @@ namespace MaxQuantPLibS.Work
 
         /// <summary>
         /// Returns a worker for a task with a given index.
-        /// The indices are taks* members of MaxQuantWorkDispoatcher
+        /// The indices are task* members of MaxQuantWorkDispatcher
         /// </summary>
         /// <param name="taskType"></param>
         /// <returns></returns>
