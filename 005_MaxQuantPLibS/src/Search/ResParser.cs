@@ -290,8 +290,7 @@ namespace MaxQuantPLibS.Search
             {
                 queries.AddRange(fileQueries);
             }
-            var ret = queries.ToArray();
-            return ret;
+            return queries.ToArray();
         }
 
         public static AndromedaQuerySp[] ParseResSp(string resFile, int minPepLen,
