@@ -27,8 +27,7 @@ namespace MaxQuantPLibS.Dia.Lib
                 dictionary[mass] = aa.Letter;
             }
 
-            var result = dictionary.Select(kv => (kv.Value, kv.Key)).ToArray();
-            return result;
+            return dictionary.Select(kv => (kv.Value, kv.Key)).ToArray();
         }
 
         public static IEnumerable<(int[] vertices, string sequence)> FindPaths(
