@@ -131,8 +131,7 @@ namespace MaxQuantPLibS.Data
 
         internal MultipletEvidence[] GetMultipletEvidence()
         {
-            MultipletEvidence[] result = Evidence.ToArray();
-            return result;
+            return Evidence.ToArray();
         }
 
         /// <summary>
@@ -141,8 +140,7 @@ namespace MaxQuantPLibS.Data
         /// </summary>
         internal MultipletEvidence[] GetMultipletEvidenceRestricted(CombinedData combinedData, MaxQuantParams mqpar)
         {
-            MultipletEvidence[] result = Evidence.ToArray();
-            return result;
+            return Evidence.ToArray();
         }
 
         internal MultipletEvidence[] GetMultipletEvidenceRestricted(CombinedData combinedData, ICollection<int> fileIndices, MaxQuantParams mqpar)
