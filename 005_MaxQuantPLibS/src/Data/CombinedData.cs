@@ -2522,8 +2522,7 @@ namespace MaxQuantPLibS.Data
             {
                 hash.Add(protId2Pg[proteinId]);
             }
-            int[] ret = hash.ToArray();
-            return ret;
+            return hash.ToArray();
         }
 
         private void CreateProtId2Pg()
