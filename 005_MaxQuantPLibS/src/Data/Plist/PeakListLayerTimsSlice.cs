@@ -73,8 +73,7 @@ namespace MaxQuantPLibS.Data.Plist
             InitReader();
             // FilePos[ind] must be a byte offset in the data file where a peak record begins.
             dataReader.BaseStream.Seek(FilePos[ind], SeekOrigin.Begin);
-            var peak = new Peak(dataReader);
-            return peak;
+            return new Peak(dataReader);
         }
 
         /// <summary>
@@ -83,8 +82,7 @@ namespace MaxQuantPLibS.Data.Plist
         /// </summary>
         public Peak NextPeak()
         {
-            var peak = new Peak(dataReader);
-            return peak;
+            return new Peak(dataReader);
         }
     }
 }
