@@ -1512,8 +1512,7 @@ namespace MaxQuantPLibS.Data.Plist {
                 return -1;
             if (!(msmsScanNumberToPeakIndex.ContainsKey(scanNumber)))
                 return -1;
-            int value = msmsScanNumberToPeakIndex[scanNumber];
-            return value;
+            return msmsScanNumberToPeakIndex[scanNumber];
         }
         public void SetRawInfo(int[] ms2ScanNumbersIn, double[] ms1RtIn, double[] ms2RtIn) {
             Ms2ScanNumbers = ms2ScanNumbersIn;
