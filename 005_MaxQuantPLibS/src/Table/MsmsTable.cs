@@ -229,8 +229,7 @@ namespace MaxQuantPLibS.Table {
                 }
             }
             diagAa = list2.ToArray();
-            var array = list.ToArray();
-            return array;
+            return list.ToArray();
         }
 
         /// <summary>
