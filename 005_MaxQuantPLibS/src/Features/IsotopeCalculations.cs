@@ -171,8 +171,7 @@ namespace MaxQuantPLibS.Features
             var y1 = y[ind - 1];
             var y2 = y[ind];
             var coef = (x2 - x1)/(y2 - y1);
-            var ret = x1 + (yw - y1)*coef;
-            return ret;
+            return x1 + (yw - y1)*coef;
         }
     }
 }
