@@ -1389,8 +1389,7 @@ namespace MaxQuantPLibS.Dependent
 			};
 			int[] specTopx = AndromedaScorePositioning.CalcSpecTopx(specMasses, specIntensities, cachedAndromedaScore.TopxWindow);
 			var fixedModifications = new PeptideModificationInfo(fixedMods, sequence, false, false);
-			var result = GetAnnotations(sequence, specMasses, specIntensities, specTopx, fixedModifications, tolerance, inPpm, charge, ftd.Topx, modifiedPeptide1.modifications, fragType, higherCharges, ftd.IncludeWater, ftd.IncludeAmmonia, ftd.DependentLosses, mass, specialMods, cachedAndromedaScore);
-			return result;
+			return GetAnnotations(sequence, specMasses, specIntensities, specTopx, fixedModifications, tolerance, inPpm, charge, ftd.Topx, modifiedPeptide1.modifications, fragType, higherCharges, ftd.IncludeWater, ftd.IncludeAmmonia, ftd.DependentLosses, mass, specialMods, cachedAndromedaScore);
 		}
 
 		private static PeakAnnotation[] GetAnnotations(string sequence, double[] specMasses, double[] specIntensities, int[] specTopx, PeptideModificationInfo fixedModifications, double tolerance, bool inPpm, int charge, int topx, PeptideModificationState modifications, FragmentationType fragType, bool higherCharges, bool includeWater, bool includeAmmonia, bool dependentLosses, double mass, Dictionary<ushort, Modification2> specialMods, ICachedAndromedaScore cachedAndromedaScore)
