@@ -2237,8 +2237,8 @@ out double[] highestPeakMzs) {
         }
         private int[] GetPeakInds(int ind) {
             var result = new List<int>();
-            Multiplet sciii = GetMultiplet(ind);
-            IsotopeCluster[] ics = sciii.IsotopeClusterIndices.Select(GetGenericIsotopeCluster).ToArray();
+            Multiplet multiplet = GetMultiplet(ind);
+            IsotopeCluster[] ics = multiplet.IsotopeClusterIndices.Select(GetGenericIsotopeCluster).ToArray();
             foreach (IsotopeCluster iscl in ics) {
                 result.AddRange(iscl.Members);
             }
