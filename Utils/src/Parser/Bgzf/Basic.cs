@@ -292,6 +292,18 @@ namespace Utils.Parser.Bgzf
             return avail + ((_count == 0) ? 0 : ReadImpl(buffer, offset + avail, count - avail));
         }
 
+        /// <summary>
+        /// Reads until count bytes are in or the stream ends, since one Read of a GZipStream may
+        /// return fewer bytes than a block holds. Returns the number of bytes read.
+        /// </summary>
+        internal static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
+        {
+            int n, read = 0;
+            while (read < count && (n = stream.Read(buffer, offset + read, count - read)) > 0)
+                read += n;
+            return read;
+        }
+
         private static long Decompress(Stream bs, byte[] cmp, byte[] dcmp, out int length)
         {
             length = 0;
@@ -312,11 +324,7 @@ namespace Utils.Parser.Bgzf
             // Only the bytes of this one block are handed to GZipStream.
             using (var ms = new MemoryStream(cmp, 0, rl, false))
             using (var gs = new GZipStream(ms, CompressionMode.Decompress))
-            {
-                int n;
-                while (length < isize && (n = gs.Read(dcmp, length, isize - length)) > 0)
-                    length += n;
-            }
+                length = ReadFully(gs, dcmp, 0, isize);
 
 
             // Returns the compressed block length, which the callers add to Coffset to find the

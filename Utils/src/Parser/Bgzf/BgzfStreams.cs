@@ -120,11 +120,8 @@ namespace Utils.Parser.Bgzf {
 
 		private static int DecompressImpl(byte[] cmpSource, int cmpSourceStart, byte[] decmpDestination, int decmpDestinationStart, int cmpSourceCount) {
 			using (var ms = new MemoryStream(cmpSource, cmpSourceStart, cmpSourceCount, false))
-			using (var gzs = new GZipStream(ms, CompressionMode.Decompress)) {
-				int n, rv = 0;
-				while ((n = gzs.Read(decmpDestination, decmpDestinationStart + rv, decmpDestination.Length - rv)) > 0) rv += n;
-				return rv;
-			}
+			using (var gzs = new GZipStream(ms, CompressionMode.Decompress))
+				return BgzfStream.ReadFully(gzs, decmpDestination, decmpDestinationStart, decmpDestination.Length);
 		}
 
 		private static void Compress(Stream s, Container c, NumThreads threads) {
@@ -455,9 +452,8 @@ namespace Utils.Parser.Bgzf {
 						using (var ms = new MemoryStream(m.CmpArray, m.UnCompressedBlocks.Blocks[col].Start,
 							m.UnCompressedBlocks.Blocks[col].Length, false)) {
 							using (var gzs = new GZipStream(ms, CompressionMode.Decompress, false)) {
-								int n, read = 0;
-								while ((n = gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], read,
-									m.UnCompressedBlocks.Blocks[col].DecmpLen - read)) > 0) read += n;
+								BgzfStream.ReadFully(gzs, m.UnCompressedBlocks.UnCompressArray[col], 0,
+									m.UnCompressedBlocks.Blocks[col].DecmpLen);
 							}
 						}
 						col += threads.Threads;
@@ -479,9 +475,8 @@ namespace Utils.Parser.Bgzf {
 				using (var ms = new MemoryStream(m.CmpArray, m.UnCompressedBlocks.Blocks[col].Start,
 					m.UnCompressedBlocks.Blocks[col].Length, false)) {
 					using (var gzs = new GZipStream(ms, CompressionMode.Decompress, false)) {
-						int n, read = 0;
-						while ((n = gzs.Read(m.UnCompressedBlocks.UnCompressArray[col], read,
-							m.UnCompressedBlocks.Blocks[col].DecmpLen - read)) > 0) read += n;
+						BgzfStream.ReadFully(gzs, m.UnCompressedBlocks.UnCompressArray[col], 0,
+							m.UnCompressedBlocks.Blocks[col].DecmpLen);
 					}
 				}
 				col += step;

@@ -261,9 +261,7 @@ namespace Utils.Parser.Ngs.Sam
                     throw new InvalidDataException(string.Format("Block size {0} exceeds the remaining stream length.", size));
                 var blockBytes = new byte[size + 4];
                 Array.Copy(hold, blockBytes, 4);
-                int read = 4, n;
-                while (read < blockBytes.Length && (n = stream.Read(blockBytes, read, blockBytes.Length - read)) > 0)
-                    read += n;
+                BgzfStream.ReadFully(stream, blockBytes, 4, size);
                 yield return blockBytes;
             }
         }
