@@ -17,22 +17,22 @@ namespace MaxQuantPLibS.Data.Plist
         private readonly int frameInd;
         private readonly int imsStep;
         private readonly List<int> peakInds = new List<int>();
-        private readonly System.Func<int, int, bool> spansFrame;
+        private readonly int[] ms1ImsMinFrameInds;
+        private readonly int[] ms1ImsMaxFrameInds;
 
         public PeakListLayerMs1Im(PeakListLayerTims peakList, int frameIndMin, int frameIndMax, double resolution, double minMz, double maxMz, double minIm, double maxIm, IList<double> ms1Rts,
             IList<int> ms1ScanNumbers, int imsStep)
         {
             this.peakList = peakList;
             this.imsStep = imsStep;
-            RawLayerMs1TimsWindowSummedFrames.Prepare(ms1ScanNumbers, ms1Rts, out var ms1ImsMinFrameInds, out var ms1ImsMaxFrameInds, out var ms1TimsXDotTheta);
-            spansFrame = (minInd, maxInd) => ms1ImsMinFrameInds[minInd] <= frameInd && ms1ImsMaxFrameInds[maxInd] >= frameInd;
+            RawLayerMs1TimsWindowSummedFrames.Prepare(ms1ScanNumbers, ms1Rts, out ms1ImsMinFrameInds, out ms1ImsMaxFrameInds, out var ms1TimsXDotTheta);
             // The view uses the midpoint frame, rounded down by truncation. For example, frames 10
             // to 15 give 12.
             frameInd = (int) ((frameIndMin + frameIndMax) * 0.5);
             for (var i = 0; i < peakList.Count; i++)
             {
                 // This skips peaks whose mapped frame range does not contain the chosen frame.
-                if (ms1ImsMinFrameInds[peakList.MinFrameInds[i]] > frameInd || ms1ImsMaxFrameInds[peakList.MaxFrameInds[i]] < frameInd)
+                if (!SpansFrame(peakList.MinFrameInds[i], peakList.MaxFrameInds[i]))
                 {
                     continue;
                 }
@@ -43,6 +43,11 @@ namespace MaxQuantPLibS.Data.Plist
                 if (centerMz < minMz - massErr || centerMz > maxMz + massErr) continue;
                 peakInds.Add(i);
             }
+        }
+
+        private bool SpansFrame(int minFrameInd, int maxFrameInd)
+        {
+            return ms1ImsMinFrameInds[minFrameInd] <= frameInd && ms1ImsMaxFrameInds[maxFrameInd] >= frameInd;
         }
 
         /// <summary>
@@ -128,7 +133,7 @@ namespace MaxQuantPLibS.Data.Plist
             var sliceFwhm = new List<double>(); // list of FWHMs for each mobility frame slice
             var sliceIsSatellite = new List<bool>(); // list of satellite flags for each mobility frame slice
             var timsPeak = peakList.GetPeak(peakInds[i]);
-            if (!spansFrame(timsPeak.MinFrameInd, timsPeak.MaxFrameInd)) return null;
+            if (!SpansFrame(timsPeak.MinFrameInd, timsPeak.MaxFrameInd)) return null;
             for (var dim2Ind = 0; dim2Ind < timsPeak.SliceInds.Count; dim2Ind++)
             {
                 var sliceInd = timsPeak.SliceInds[dim2Ind];
