@@ -35,12 +35,10 @@ namespace MaxQuantPLibS.Search
             }
             catch
             {
-                reader.Dispose();
-                reader = null;
+                Dispose();
                 throw;
             }
-            reader.Dispose();
-            reader = null;
+            Dispose();
             return null;
         }
 
