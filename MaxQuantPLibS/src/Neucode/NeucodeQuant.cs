@@ -154,7 +154,6 @@ namespace MaxQuantPLibS.Neucode {
             }
             var indices = large.MaxInds();
             if (indices.Length == 1) return new[] {indices[0]};
-            large = large.SubArray(indices);
             return new[] { indices[sm.SubArray(indices).MaxInd()] };
         }
         /// <summary>
