@@ -63,10 +63,10 @@ namespace MaxQuantLibS.Masses
                 new SmallMoleculeCluster("H9C6N3",    new[] { -1,  1 }),
                 new SmallMoleculeCluster("H13C8N",    new[] {  1 }),
             });
-            // The first formula here repeats an element symbol (C4C2). It is stored as written, so
-            // any parser reading it must accept repeated symbols.
+            // The first formula here is H6C6N2O (listed at 122) with two of its carbons as Cx,
+            // which brings it to 124.
             result.Add(124, new[] { 
-                new SmallMoleculeCluster("H6C4C2N2O",    new[] { -1,  1 }),
+                new SmallMoleculeCluster("H6C4Cx2N2O",   new[] { -1,  1 }),
                 new SmallMoleculeCluster("H8C3OS2",      new[] { -1 }),
                 new SmallMoleculeCluster("H5C2O4P",      new[] {  1 }),
                 new SmallMoleculeCluster("H4C6O3",       new[] { -1 }),

@@ -55,6 +55,7 @@ namespace Tests.MaxQuantLibS
         [InlineData(71)]
         [InlineData(104)]
         [InlineData(105)]
+        [InlineData(124)]
         [InlineData(243)]
         [InlineData(252)]
         [InlineData(324)]
