@@ -56,6 +56,7 @@ namespace Tests.MaxQuantLibS
         [InlineData(104)]
         [InlineData(105)]
         [InlineData(124)]
+        [InlineData(210)]
         [InlineData(243)]
         [InlineData(252)]
         [InlineData(324)]
