@@ -57,6 +57,7 @@ namespace Tests.MaxQuantLibS
         [InlineData(105)]
         [InlineData(124)]
         [InlineData(210)]
+        [InlineData(222)]
         [InlineData(243)]
         [InlineData(252)]
         [InlineData(324)]
