@@ -60,6 +60,7 @@ namespace Tests.MaxQuantLibS
         [InlineData(222)]
         [InlineData(243)]
         [InlineData(252)]
+        [InlineData(255)]
         [InlineData(324)]
         [InlineData(326)]
         [InlineData(406)]
