@@ -206,8 +206,6 @@ namespace MsLib.Search
             for (int i = 0; i < modifications.Count; i++)
             {
                 bool incomplete2;
-                // A count of 0 for a modification yields no pairs from its step. The list passed
-                // on is then empty.
                 mods = ApplyVariableModificationFixedNumber(sequence1, sequence2, mods, modifications[i], counts[i], out incomplete2, Math.Max((int)(1.5 * limit), 5000));
                 if (incomplete2)
 				{
@@ -267,7 +265,7 @@ namespace MsLib.Search
             incomplete = false;
             if (n == 0)
 			{
-                return new Tuple<PeptideModificationState, PeptideModificationState>[] { };
+                return new[] { pms };
             }
 
             var pms1 = pms.Item1;
