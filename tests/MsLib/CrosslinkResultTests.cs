@@ -76,5 +76,15 @@ namespace Tests.MsLib
 			Assert.Equal(ScoreDssPair(typeof(AndromedaScoreLinked), new Modification2[0], new int[0], tail, out _),
 				ScoreDssPair(typeof(AndromedaScoreLinked), oxidation, new[] {0}, tail, out _));
 		}
+
+		// The same for the scorer of connected fragment series.
+		[Fact]
+		public void ConnectedScorerScoresModificationWithCountZeroLikeNoModification()
+		{
+			object[] tail = {0.5f, 0.5f, 0.5f, false, 100.0};
+			Modification2[] oxidation = {new Modification2("Oxidation (M)")};
+			Assert.Equal(ScoreDssPair(typeof(AndromedaScoreLinkedConnected), new Modification2[0], new int[0], tail, out _),
+				ScoreDssPair(typeof(AndromedaScoreLinkedConnected), oxidation, new[] {0}, tail, out _));
+		}
 	}
 }

@@ -170,8 +170,7 @@ namespace MsLib.Search
             string sequence1, string sequence2, IList<Modification2> modifications, IList<int> counts, out bool incomplete, int limit)
         {
             incomplete = false;
-            // The search starts from a single pair with no modifications. Any modification type
-            // whose count is 0 returns no pairs, so the whole result becomes empty.
+            // The search starts from a single pair with no modifications.
             var result = new[] { new Tuple<PeptideModificationState, PeptideModificationState>(new PeptideModificationState(sequence1.Length), new PeptideModificationState(sequence2.Length)) };
             for (var i = 0; i < modifications.Count; i++)
             {
@@ -216,10 +215,9 @@ namespace MsLib.Search
         {
             var pos = mod.Position;
             incomplete = false;
-            // A count of 0 yields no placements at all rather than the unchanged input pair, which
-            // empties every downstream combination.
+            // A count of 0 leaves the input pair unchanged.
             if (n == 0)
-                return new Tuple<PeptideModificationState, PeptideModificationState>[0];
+                return new[] { pms };
 
             var peptide1 = pms.Item1;
             var peptide2 = pms.Item2;
