@@ -66,6 +66,18 @@ namespace Tests.MsLib
 			Assert.Equal("6:6;", peptide.LinkPatternData.InterLinks);
 		}
 
+		// Joining two fragment lists drops the list-2 copy of a mass both lists hold, also when list 2
+		// is not in ascending order.
+		[Fact]
+		public void JoinDropsTheSharedMassFromUnsortedSecondList()
+		{
+			MethodInfo join = typeof(AndromedaScoreLinked).GetMethod("Join", BindingFlags.Static | BindingFlags.NonPublic, null,
+				new[] {typeof(double[]), typeof(short[]), typeof(int), typeof(double[]), typeof(short[]), typeof(int), typeof(double[]).MakeByRefType(), typeof(short[]).MakeByRefType()}, null);
+			object[] args = {new[] {100.0, 300.0}, new short[] {-1, -1}, 2, new[] {300.0, 400.0, 200.0}, new short[] {-1, -1, -1}, 3, null, null};
+			join.Invoke(null, args);
+			Assert.Equal(new[] {100.0, 300.0, 400.0, 200.0}, (double[])args[6]);
+		}
+
 		// A variable modification listed with count 0 leaves the pair as it is: the score is that of
 		// the pair scored without it.
 		[Fact]

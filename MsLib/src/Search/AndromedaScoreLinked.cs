@@ -820,10 +820,9 @@ namespace MsLib.Search
             {
                 m1 = matches1.ToArray();
                 m2 = new int[matches2.Count];
-                var inverseMap = ArrayUtils.InverseMap(order);
                 for (int i = 0; i < m2.Length; i++)
                 {
-                    m2[i] = inverseMap[matches2[i]];
+                    m2[i] = order[matches2[i]];
                 }
             }
         }
