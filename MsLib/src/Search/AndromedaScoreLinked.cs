@@ -300,6 +300,7 @@ namespace MsLib.Search
                     }
                     return res.ToArray();
                 }
+                return new Tuple<PeptideModificationState, PeptideModificationState>[0];
             }
             // A C-terminal modification with any count other than 1 or 2 gives no states.
             if (pos == ModificationPosition.anyCterm || pos == ModificationPosition.proteinCterm)      

@@ -223,9 +223,7 @@ namespace MsLib.Search
             var peptide2 = pms.Item2;
             // ushort.MaxValue marks a terminus that is still free. With n = 2 the modification
             // goes on both peptides' termini; with n = 1 it goes on either free one. Any other n,
-            // or a count that the free termini cannot hold, falls through. For N-terminal
-            // positions that fall-through reaches the residue-site search below, while C-terminal
-            // positions return empty.
+            // or a count that the free termini cannot hold, returns empty.
             if ((pos == ModificationPosition.NTermProtein) || (pos == ModificationPosition.NTermPeptide))
             {
                 if (n == 2 && peptide1.NTermModification == ushort.MaxValue && peptide2.NTermModification == ushort.MaxValue)
@@ -253,6 +251,7 @@ namespace MsLib.Search
                     }
                     return result.ToArray();
                 }
+                return new Tuple<PeptideModificationState, PeptideModificationState>[0];
             }
             if ((pos == ModificationPosition.CTermProtein) || (pos == ModificationPosition.CTermPeptide))
             {
