@@ -1682,8 +1682,8 @@ namespace MsLib.Search
             bool lincomplete;
             for (int i = 0; i < modifications.Length; i++)
             {
-                // counts must be at least as long as modifications. A count of 0 yields no
-                // placements at all for that step, not the unchanged input.
+                // counts must be at least as long as modifications. A count of 0 leaves the
+                // placements unchanged.
                 peptides = ApplyVariableModificationFixedNumber(sequence, peptides, modifications[i], counts[i], out lincomplete, 2*limit);
                 if (lincomplete)
                     incomplete = true;
@@ -1726,7 +1726,7 @@ namespace MsLib.Search
             var position = mod.Position;
             incomplete = false;
             if (n == 0)
-                return new PeptideModificationState[0];
+                return new[] { peptide };
             // A terminal modification can be applied only once, and only if that terminus is still
             // free. Any other count yields nothing.
             if ((position == ModificationPosition.ProtNTerm) ||
