@@ -1275,9 +1275,10 @@ namespace MsLib.Search
                 scoreFuncValues = new double[np, np][];
             if (scoreFuncValues[n, k] == null || scoreFuncValues[n, k].Length < topx)
             {
-                scoreFuncValues[n, k] = new double[topx];
+                var row = new double[topx];
                 for (int i = 0; i < topx; i++)
-                    scoreFuncValues[n, k][i] = ScoreFuncImpl(n, k, i + 1, topxWindow);
+                    row[i] = ScoreFuncImpl(n, k, i + 1, topxWindow);
+                scoreFuncValues[n, k] = row;
             }
         }
 
