@@ -1,4 +1,5 @@
 using System.Linq;
+using BaseLibS.Data;
 using BaseLibS.Mol;
 using MsLib.Fragment;
 using MsLib.Search;
@@ -12,8 +13,10 @@ namespace Tests.MsLib
 		private const bool isPpm = true;
 
 		// The first-commit scorer on a centroid spectrum given by its masses (equal intensities),
-		// with the variable modifications and their counts to place, if any.
-		private static double Score(string sequence, double[] masses, Modification2[] variableMods = null, int[] modCount = null)
+		// with the variable modifications and their counts to place, if any, the fragmentation
+		// (HCD if none) and the cache of theoretical mass lists, if any.
+		private static double Score(string sequence, double[] masses, Modification2[] variableMods = null, int[] modCount = null,
+			FragmentationType fragType = null, ICache<MassListKey, MassListValue> cache = null)
 		{
 			float[] intensities = Enumerable.Repeat(100f, masses.Length).ToArray();
 			int[] specTopx = AndromedaScorePositioning.CalcSpecTopx(masses, intensities, 100);
@@ -21,8 +24,8 @@ namespace Tests.MsLib
 			double mass = AminoAcids.CalcMonoisotopicMass(sequence);
 			return AndromedaScore.CalcAndromedaScore(tolerance, isPpm, 12, 100, sequence, 0, new Modification2[0],
 				variableMods ?? new Modification2[0], modCount ?? new int[0], masses, specTopx, null, null, null, null, null, 2,
-				out PeptideModificationState _, FragmentationType.hcd, false, false, null, false, false, false, 100,
-				null, mass, 0, false, false, null, new double[0], new char[0], null, null, bins, f, false, 0, 0, 0,
+				out PeptideModificationState _, fragType ?? FragmentationType.hcd, false, false, null, false, false, false, 100,
+				cache, mass, 0, false, false, null, new double[0], new char[0], null, null, bins, f, false, 0, 0, 0,
 				false, false);
 		}
 
@@ -58,6 +61,16 @@ namespace Tests.MsLib
 			double[] matching = Matching(sequence);
 			double score = Score(sequence, matching, Modification2.FromStrings(new[] {"Oxidation (M)"}), new[] {0});
 			Assert.Equal(Score(sequence, matching), score);
+		}
+
+		[Fact]
+		public void EtdScoreWithAMassListCacheEqualsTheScoreWithout()
+		{
+			// The b and y ions: the series types with y ions match, the c/z-only type does not.
+			const string sequence = "ELVISLIVESK";
+			double[] matching = Matching(sequence);
+			double cached = Score(sequence, matching, fragType: FragmentationType.etd, cache: new Cache<MassListKey, MassListValue>());
+			Assert.Equal(Score(sequence, matching, fragType: FragmentationType.etd), cached);
 		}
 
 		[Fact]

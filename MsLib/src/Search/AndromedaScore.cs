@@ -365,8 +365,7 @@ namespace MsLib.Search {
         }
 
         /// <summary>
-        /// Same cache-then-score pattern as the CID version, for one ETD series type. The cache key
-        /// does not include the series type.
+        /// Same cache-then-score pattern as the CID version, for one ETD series type.
         /// </summary>
         private static double ScoreSearchEngineEtd(int nspec, double[] specMasses, int[] specTopx, bool[] used, float[] k, string sequence, long peptideIndex, PeptideModificationInfo fixedMods, double tolerance, bool isPpm, int charge, int topx, PeptideModificationState varMods, bool higherCharges, bool includeWater, bool includeAmmonia, bool dependentLosses, ICache<MassListKey, MassListValue> massListCache, double mass, int nmods, int ncleave, bool consecutiveCleave, bool useCorrection, Func<double, int, int, bool, double> correction, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod, bool[] bins, int nbins, double f, EtdSeriesType type, Dictionary<ushort, Modification2> specialMods, bool cacheBinInds, double topXWindow) {
             short[] dependent;
@@ -376,7 +375,7 @@ namespace MsLib.Search {
             int[] binInds;
             int massesArray1Len;
             if (massListCache != null) {
-                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, type);
                 lock (locker) {
                     if (massListCache.ContainsKey(key)) {
                         MassListValue val = massListCache[key];
@@ -531,7 +530,7 @@ namespace MsLib.Search {
             PeakAnnotation[] annotsArray1;
             double[] massesArray1;
             if (massListCache != null) {
-                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, EtdSeriesType.RestrictedPlusY);
                 if (massListCache.ContainsKey(key)) {
                     MassListValue val = massListCache[key];
                     annotsArray1 = val.PeakAnnotations;
@@ -560,7 +559,7 @@ namespace MsLib.Search {
             }
 
             if (massListCache != null) {
-                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, EtdSeriesType.RestrictedPlusY);
                 if (massListCache.ContainsKey(key)) {
                     MassListValue val = massListCache[key];
                     annotsArray1 = val.PeakAnnotations;
@@ -586,7 +585,7 @@ namespace MsLib.Search {
             double s1 = ScoreFSearchEngineM(massesArray1, annotsArray1, dependentArray1, null, null, labelIndices, nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, tolerance, isPpm, topx, k, n, sequence, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, topXWindow);
 
             if (massListCache != null) {
-                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, EtdSeriesType.RestrictedPlusY);
                 if (massListCache.ContainsKey(key)) {
                     MassListValue val = massListCache[key];
                     annotsArray1 = val.PeakAnnotations;

@@ -116,7 +116,7 @@ namespace MsLib.Search
             {
                 // Unlike the CID key, this key has no loss flags, because the ETD fragment call
                 // below always passes false for both losses.
-                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, type);
                 lock (locker)
                 {
                     if (massListCache.ContainsKey(key))

@@ -1068,10 +1068,7 @@ namespace MsLib.Search
             short[] dependent, oriIsotope;
             if (massListCache != null)
             {
-                // The series type is not part of the key. Different series for the same peptide
-                // and placement must therefore rely on MassListKeyEtd telling them apart, or not
-                // share a cache.
-                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, type);
                 if (massListCache.ContainsKey(key))
                 {
                     var value = massListCache[key];
@@ -1132,7 +1129,7 @@ namespace MsLib.Search
             short[] dependent, oriIsotope;
             if (massListCache != null)
             {
-                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas);
+                var key = new MassListKeyEtd(peptideIndex, varMods, higherCharges, fixedMassesAas, type);
                 if (massListCache.ContainsKey(key))
                 {
                     var value = massListCache[key];

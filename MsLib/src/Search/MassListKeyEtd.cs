@@ -1,17 +1,22 @@
 using System.Collections.Generic;
 using BaseLibS.Mol;
 using BaseLibS.Num;
+using MsLib.Fragment;
 
 namespace MsLib.Search
 {
 	/// <summary>
-	/// Key of an ETD fragment mass list; unlike the CID key it has no neutral-loss options.
+	/// Key of an ETD fragment mass list of one series type; unlike the CID key it has no
+	/// neutral-loss options.
 	/// </summary>
 	internal class MassListKeyEtd : MassListKey
 	{
-		internal MassListKeyEtd(long peptideIndex, PeptideModificationState varMods, bool higherCharges, char[] fixedMassesAas)
+		private readonly EtdSeriesType type;
+
+		internal MassListKeyEtd(long peptideIndex, PeptideModificationState varMods, bool higherCharges, char[] fixedMassesAas, EtdSeriesType type)
 		{
 			this.peptideIndex = peptideIndex;
+			this.type = type;
 			this.higherCharges = higherCharges;
 			this.fixedMassesAas = fixedMassesAas;
 			nTermModification = varMods.NTermModification;
@@ -41,7 +46,7 @@ namespace MsLib.Search
 				return true;
 			}
 			return obj is MassListKeyEtd other && other.GetType() == typeof(MassListKeyEtd) &&
-				other.peptideIndex == peptideIndex && other.higherCharges == higherCharges &&
+				other.peptideIndex == peptideIndex && other.higherCharges == higherCharges && other.type == type &&
 				ArrayUtils.EqualArrays(other.encodedMods, encodedMods) &&
 				ArrayUtils.EqualArrays(other.fixedMassesAas, fixedMassesAas) &&
 				other.nTermModification == nTermModification && other.cTermModification == cTermModification;
@@ -62,6 +67,7 @@ namespace MsLib.Search
 						}
 					}
 					h = (h * 397) ^ higherCharges.GetHashCode();
+					h = (h * 397) ^ (int)type;
 					h = (h * 397) ^ nTermModification;
 					h = (h * 397) ^ cTermModification;
 					if (fixedMassesAas != null)
