@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using MsLib.Fragment;
 using MsLib.Search;
 using Xunit;
 
@@ -44,6 +45,32 @@ namespace Tests.MsLib
 				var entries = new System.Collections.Generic.List<AplEntry>();
 				new AplParser(entries.Add).Parse(inFile + "_");
 				Assert.Equal(new[] {"HCD", "CID"}, entries.Select(e => e.Fragmentation));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
+		[Fact]
+		public void SortingByMassKeepsThePeaksOfTwoColumnPeakLists()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			try
+			{
+				// Peak lists as WriteBlock writes them: mass and intensity only.
+				string inFile = Path.Combine(dir, "in.apl");
+				using (StreamWriter writer = new StreamWriter(inFile))
+				{
+					AplParser.WriteBlock(writer, 700.5, FragmentationTypeEnum.Cid, 2, "RawFile: a Index: 9 Precursor: 0", new[] {300.3}, new[] {10f});
+					AplParser.WriteBlock(writer, 500.25, FragmentationTypeEnum.Hcd, 2, "RawFile: a Index: 7 Precursor: 0", new[] {150.1}, new[] {20f});
+				}
+				AplParser.SortByMass(inFile, inFile + "_");
+				var entries = new System.Collections.Generic.List<AplEntry>();
+				new AplParser(entries.Add).Parse(inFile + "_");
+				Assert.Equal(new[] {7, 9}, entries.Select(e => e.Index));
+				Assert.Equal(new[] {20f, 10f}, entries.Select(e => e.Intensities.Single()));
 			}
 			finally
 			{

@@ -78,8 +78,7 @@ public class AplEntry {
     }
 
     /// <summary>
-    /// Fills only mass and intensity, so entries built this way cannot be written with
-    /// WriteBlockAif, which reads all six per-peak lists.
+    /// Fills only mass and intensity; WriteBlockAif then writes two-column peak rows.
     /// </summary>
     public void Add(double mass, double intens) {
         masses.Add(mass);
@@ -124,7 +123,7 @@ public class AplEntry {
         writer.WriteLine("aacounts=" + Aacount);
         writer.WriteLine("header=" + Title);
         for (int ii = 0; ii < masses.Count; ++ii) {
-            writer.WriteLine(NumUtils.RoundSignificantDigits(masses[ii], 8) + "\t" + intensities[ii] + "\t" + weights[ii] + "\t" + silInds[ii] + "\t" + correlation[ii] + "\t" + aacounts[ii]);
+            writer.WriteLine(NumUtils.RoundSignificantDigits(masses[ii], 8) + "\t" + intensities[ii] + (weights.Count == 0 ? "" : "\t" + weights[ii] + "\t" + silInds[ii] + "\t" + correlation[ii] + "\t" + aacounts[ii]));
         }
         writer.WriteLine("peaklist end");
         writer.WriteLine();
