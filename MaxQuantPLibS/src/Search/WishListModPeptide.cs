@@ -114,7 +114,7 @@ namespace MaxQuantPLibS.Search
             return plc.GetModPeptidePath(fastaFiles, fastaFilesPg, decoyStrategy, includeContamiants, enzymes,
                 enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, variableMods, multiMods, labelMods,
                 hasAddtlVarMods, addtlVarMods, addtlVarModProteins,
-                maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5);
+                maxPeptideMass, maxNmods, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5);
         }
     }
 }

@@ -226,8 +226,7 @@ namespace MsLib.Data.Peptide {
         }
 
         /// <summary>
-        /// Returns the modified peptide set for these settings. Note that the settings string does
-        /// not take maxNmods, so sets built with different maxNmods share one folder.
+        /// Returns the modified peptide set for these settings.
         /// </summary>
         public ModifiedPeptideSet GetModPeptideSet(string searchFolder, string[] fastaFiles, string[] fastaFilesPg, DecoyStrategy decoyStrategy, bool includeContaminants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, int maxMissedCleavages, string[] fixedMods, string[] varMods, string[] multiMods, string[][] labelMods, bool hasAddtlVarMods, string[][] addtlVarMods, string[][] addtlVarModProteins, double maxPeptideMass, int maxNmods, int minPepLenNoEnzyme, int maxPepLenNoEnzyme, string tmpFolder, int nCores, string infoFolder, bool externalCalculations, VariationMode variationMode, string variationParseRule, bool disableMd5) {
             // A null list becomes an empty array so that the path string and the modification step
@@ -239,7 +238,7 @@ namespace MsLib.Data.Peptide {
             // Array.Sort works on the caller's arrays in place. It sorts jagged arrays by
             // comparing the inner arrays element by element.
             if (hasAddtlVarMods) { Array.Sort(addtlVarMods, CompareStringArrays); Array.Sort(addtlVarModProteins, CompareStringArrays); }
-            string modPeptidesPath = GetModPeptidePath(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5);
+            string modPeptidesPath = GetModPeptidePath(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, maxNmods, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5);
             LockFile lockFile = new LockFile(modPeptidesPath);
             lockFile.Lock();
             try {
@@ -282,8 +281,8 @@ namespace MsLib.Data.Peptide {
             }
         }
 
-        public string GetModPeptidePath(string[] fastaFiles, string[] fastaFilesPg, DecoyStrategy decoyStrategy, bool includeContaminants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, int maxMissedCleavages, string[] fixedMods, string[] varMods, string[] multiMods, string[][] labelMods, bool hasAddtlVarMods, string[][] addtlVarMods, string[][] addtlVarModProteins, double maxPeptideMass, int minPepLenNoEnzyme, int maxPepLenNoEnzyme, VariationMode variationMode, string variationParseRule, bool disableMd5) {
-            return Encode(PeptideUtil.GetModPeptideString(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5));
+        public string GetModPeptidePath(string[] fastaFiles, string[] fastaFilesPg, DecoyStrategy decoyStrategy, bool includeContaminants, string[] enzymes, EnzymeMode enzymeMode, bool independentEnzymes, int maxMissedCleavages, string[] fixedMods, string[] varMods, string[] multiMods, string[][] labelMods, bool hasAddtlVarMods, string[][] addtlVarMods, string[][] addtlVarModProteins, double maxPeptideMass, int maxNmods, int minPepLenNoEnzyme, int maxPepLenNoEnzyme, VariationMode variationMode, string variationParseRule, bool disableMd5) {
+            return Encode(PeptideUtil.GetModPeptideString(fastaFiles, fastaFilesPg, decoyStrategy, includeContaminants, enzymes, enzymeMode, independentEnzymes, maxMissedCleavages, fixedMods, varMods, multiMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme, variationMode, variationParseRule, disableMd5) + maxNmods);
         }
 
         private static int CompareStringArrays(string[] a, string[] b) {
