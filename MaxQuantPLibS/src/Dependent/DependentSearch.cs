@@ -1010,6 +1010,7 @@ namespace MaxQuantPLibS.Dependent
 			bestScore = 0;
 			bestProfile = null;
 			int bestIndex = -1;
+			int bestWhich = which;
 			bestPosition = -1;
 			bestDeltaMass = double.NaN;
 
@@ -1023,6 +1024,7 @@ namespace MaxQuantPLibS.Dependent
 				double m1Score = -1;
 				double[] profile = null;
 				int position = -1;
+				int labelState = which;
 
 				// Candidates are considered only when the masses are within a factor of 1.8 of
 				// each other and the unknown is at most 800 Da lighter than the base. A base of
@@ -1052,10 +1054,7 @@ namespace MaxQuantPLibS.Dependent
 								profile = newProfile;
 								position = newPosition;
 								deltaMass = newDeltaMass;
-								// Once which has been set here, later candidates in the outer loop
-								// take the branch above with this label state instead of trying
-								// all of them again.
-								which = j;
+								labelState = j;
 							}
 						}
 					}
@@ -1067,9 +1066,11 @@ namespace MaxQuantPLibS.Dependent
 
 						bestPosition = position;
 						bestDeltaMass = deltaMass;
+						bestWhich = labelState;
 					}
 				}
 			}
+			which = bestWhich;
 			if (bestProfile != null)
 			{
 				// The normalisation is applied to the winning profile only. Losing profiles are
