@@ -90,8 +90,8 @@ namespace MaxQuantPLibS.Dia
             {
                 var slice = listValueTuple.Item1;
                 var list = listValueTuple.Item2;
-                // One result file per window, named by the window index, inside the combined
-                // andromeda folder.
+                // One result file per window, named by the raw file and the window index, inside
+                // the combined andromeda folder.
                 WriteResFile(andromedaFolder, Path.GetFileNameWithoutExtension(rawFilePath), slice, list, proteinSet);
             }
         }
@@ -329,8 +329,8 @@ namespace MaxQuantPLibS.Dia
             return refinedMatches;
         }
 
-        public static string ResFilePath(string andromedaFolder, int slice) =>
-            Path.Combine(andromedaFolder, $"slice_{slice}.res");
+        public static string ResFilePath(string andromedaFolder, string rawFile, int slice) =>
+            Path.Combine(andromedaFolder, $"{rawFile}_slice_{slice}.res");
 
         private static void WriteResFile(
             string folder, string rawFile, int slice,
@@ -338,8 +338,8 @@ namespace MaxQuantPLibS.Dia
                 match)> peptideMatches,
                 ProteinSet proteinSet)
         {
-            // An existing file for the same window is overwritten.
-            using (var writer = new StreamWriter(ResFilePath(folder, slice)))
+            // An existing file for the same raw file and window is overwritten.
+            using (var writer = new StreamWriter(ResFilePath(folder, rawFile, slice)))
             {
                 // The header line the parser reads first; DIA queries carry no fixed modifications.
                 writer.WriteLine("FixedMods=");

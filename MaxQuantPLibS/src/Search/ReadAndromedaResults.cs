@@ -265,7 +265,7 @@ namespace MaxQuantPLibS.Search {
             // One result file per DIA window; the window count comes from the raw file, so the
             // result files must have been written for the same ranges.
             for (int i = 0; i < diaFrameMins.Length; ++i) {
-                string path = DiaUtils.ResFilePath(resFilesFolder, i);
+                string path = DiaUtils.ResFilePath(resFilesFolder, Path.GetFileNameWithoutExtension(rawFilePath), i);
                 var nQueries = ResParser.ParseResDia(path, mqpar.minPepLen, proteinSet);
                 queries.AddRange(nQueries);
             }
