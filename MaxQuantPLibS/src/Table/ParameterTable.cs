@@ -211,7 +211,7 @@ namespace MaxQuantPLibS.Table
                         StringUtils.Concat(";", mqpar.fastaFilesProteogenomics));
                 }
                 Add(row, table, "RT shift", Parser.ToString(mqpar.rtShift));
-                Add(row, table, "Epsilon score for mutations", Parser.ToString(mqpar.fixedCombinedFolder));
+                Add(row, table, "Epsilon score for mutations", mqpar.epsilonMutationScore + "");
                 Add(row, table, "Evaluate variant peptides separately", mqpar.mutatedPeptidesSeparately + "");
                 Add(row, table, "Evaluate proteogenomic peptides separately",
                     mqpar.proteogenomicPeptidesSeparately + "");
