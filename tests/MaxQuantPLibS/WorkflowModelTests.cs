@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BaseLibS.Param;
+using BaseLibS.Util;
 using MaxQuantLibS.Base;
 using MaxQuantPLibS.Basic;
+using MaxQuantPLibS.Work;
 using Xunit;
 
 namespace Tests.MaxQuantPLibS
@@ -53,6 +57,21 @@ namespace Tests.MaxQuantPLibS
 			finally
 			{
 				File.Delete(file);
+			}
+		}
+
+		/// <summary>
+		/// The task process rebuilds the worker of each step from the step's id alone, so every step
+		/// must get its own kind of worker back.
+		/// </summary>
+		[Fact]
+		public void EveryStepIdRebuildsAWorkerOfThatStep()
+		{
+			MethodInfo getWorker = typeof(MaxQuantWorkDispatcherUtil).GetMethod("GetWorker", BindingFlags.NonPublic | BindingFlags.Static);
+			foreach (Type step in typeof(MaxQuantWorkDispatcher).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(MaxQuantWorkDispatcher)) && !t.IsAbstract))
+			{
+				var worker = (WorkDispatcher)Activator.CreateInstance(step, true);
+				Assert.Equal(step, getWorker.Invoke(null, new object[] {worker.TaskId}).GetType());
 			}
 		}
 	}

@@ -120,12 +120,13 @@ namespace MaxQuantPLibS.Work
         public const int taskFdrFilterXl = taskIdentificationFilterXl + 1; //90
         public const int taskIsotopeCalculations = taskFdrFilterXl + 1; //91
         public const int taskDiaPreparation = taskIsotopeCalculations + 1; //92
+        public const int taskFdrFilterDia = taskDiaPreparation + 1; //93
         /// <summary>
-        /// This is the highest number in use (93). A new step chained after it would get 94 and
+        /// This is the highest number in use (94). A new step chained after it would get 95 and
         /// needs its own case in GetWorker.
         /// </summary>
-        public const int taskFdrFilterDia = taskDiaPreparation + 1; //93
-        //last position: 93
+        public const int taskFinishReadingResultsDia = taskFdrFilterDia + 1; //94
+        //last position: 94
 
         protected MaxQuantWorkDispatcher() : this(0, 0, "", CalculationType.ExternalProcess, false)
         {

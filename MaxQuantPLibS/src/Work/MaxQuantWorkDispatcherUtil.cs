@@ -152,6 +152,8 @@ namespace MaxQuantPLibS.Work
                     return new FdrFilter();
                 case 93:
                     return new FdrFilterDia();
+                case 94:
+                    return new ResultsReaderDiaFinish();
                 case 90:
                     return new FdrFilterXl();
                 case 64:

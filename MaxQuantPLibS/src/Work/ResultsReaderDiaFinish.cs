@@ -26,11 +26,7 @@ namespace MaxQuantPLibS.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        /// <summary>
-        /// Shares number 54 with the non-DIA finish step, and GetWorker returns ResultsReaderFinish
-        /// for 54.
-        /// </summary>
-        protected override int Id => taskFinishReadingResults;
+        protected override int Id => taskFinishReadingResultsDia;
 
         protected override string MessagePrefix => "Finish search engine results (DIA)";
 
