@@ -42,5 +42,15 @@ namespace Tests.MaxQuantPLibS
 				File.Delete(file);
 			}
 		}
+
+		[Fact]
+		public void CrosslinkCovarianceOfAClassWithoutScoresIsThatOfNoSamples()
+		{
+			// Scores were collected for identification class 0 only.
+			var cc = new CovarianceCollectorCross();
+			cc.Add(80, 2.3, 0);
+			cc.Add(95, 2.6, 0);
+			Assert.Equal(new global::MaxQuantPLibS.Search.CovarianceCollector().GetCovariance(), cc.GetCovariance(1));
+		}
 	}
 }

@@ -36,8 +36,8 @@ namespace MaxQuantPLibS.Search {
         private void CalcCovariance(byte identificationClass) {
             List<double> _temp;
             scores.TryGetValue(identificationClass, out _temp);
-            // A class with no samples gets no cached entry, so the lookup below throws
-            // KeyNotFoundException for it.
+            // A class with no samples gets the covariance of no samples, as CovarianceCollector
+            // gives when it is empty.
             if (_temp != null) {
                 var temp = new double[_temp.Count, 2];
                 for (int i = 0; i < _temp.Count; i++) {
@@ -45,6 +45,8 @@ namespace MaxQuantPLibS.Search {
                     temp[i, 1] = seqLen[identificationClass][i];
                 }
                 covMatrix.Add(identificationClass, NumUtils.CalcCovariance(temp));
+            } else {
+                covMatrix.Add(identificationClass, NumUtils.CalcCovariance(new double[0, 2]));
             }
         }
 
