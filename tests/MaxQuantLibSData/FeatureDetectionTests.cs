@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BaseLibS.Mol;
 using MaxQuantLibS.Data;
+using MaxQuantPLibS.Data.Plist;
 using MsLib.Data.Features;
 using MsLib.Search;
 using MsLib.Util;
@@ -117,6 +118,15 @@ namespace Tests.MaxQuantLibSData
             Assert.Equal(500.0 * (1 - 10e-6), back.GetCalibCenterMz(0), 9);
             Assert.Equal(500.001 * (1 + 4e-6), back.GetCalibCenterMz(1), 9);
             Assert.Equal(500.0, back.GetCenterMz(0), 9);
+        }
+
+        /// <summary>A peak list with no multiplets in memory writes a multiplet file that reads back empty.</summary>
+        [Fact]
+        public void PeakListWithoutMultipletsWritesAnEmptyMultipletFile()
+        {
+            string basePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            new PeakListLayer(basePath).WriteMultiplets();
+            Assert.Empty(new PeakListLayer(basePath).Multiplets);
         }
 
         private class ThreeScans : IRawLayer

@@ -2276,7 +2276,7 @@ out double[] highestPeakMzs) {
         public void WriteMultiplets() {
             BinaryWriter write = FileUtils.GetBinaryWriter(multipletPath);
             // A null multiplet array is written as a file with zero entries.
-            if (Multiplets == null) {
+            if (multiplets == null) {
                 multiplets = new Multiplet[0];
             }
             write.Write(multiplets.Length);
