@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using BaseLibS.Mol;
 using MaxQuantLibS.Data;
 using MaxQuantLibS.Realtime;
+using MaxQuantPLibS.Realtime;
+using MsLib.Util;
 using Xunit;
 
 namespace Tests.MaxQuantLibS
@@ -45,6 +50,35 @@ namespace Tests.MaxQuantLibS
             Assert.Equal(new[] { 3, 5, 9 }, nl.GetClusterAt(9));
             Assert.True(nl.IsEmptyAt(5));
             Assert.Equal(new[] { new[] { 1, 2 } }, nl.GetAllClusters());
+        }
+
+        /// <summary>
+        /// In a duplex run (unlabelled and Lys8) the light and heavy forms of a peptide with one
+        /// lysine, co-eluting at charge 2, are offered as a labelled pair with one labelled lysine.
+        /// </summary>
+        [Fact]
+        public void DuplexAnalyzerPairsLightAndLys8Forms()
+        {
+            var analyzer = new IntensitySortedAnalyzer(2, new[] { "Lys8" }, new string[0]);
+            double light = 700.35, heavy = light + Tables.Modifications["Lys8"].DeltaMass / 2;
+            double[] pattern = MolUtil.GetAverageIsotopePattern(2 * light - 2 * Molecule.massProton, false)[1];
+            var candidates = new List<Candidate>();
+            for (int scan = 0; scan < 9; scan++)
+            {
+                double elution = Math.Exp(-(scan - 4) * (scan - 4) / 4.0);
+                double[,] spec = new double[2, 15];
+                for (int i = 0; i < 8; i++)
+                {
+                    spec[0, 2 * i] = (i < 4 ? light : heavy) + i % 4 * MolUtil.isotopePatternDiff / 2;
+                    spec[1, 2 * i] = 1e7 * elution * pattern[i % 4];
+                    if (i > 0)
+                    {
+                        spec[0, 2 * i - 1] = (spec[0, 2 * i - 2] + spec[0, 2 * i]) / 2;
+                    }
+                }
+                candidates.AddRange(analyzer.Next(spec, scan * 0.05));
+            }
+            Assert.Contains(candidates, c => c.Charge == 2 && c.AaCounts != null && c.AaCounts.SequenceEqual(new[] { 1 }));
         }
     }
 }

@@ -7,6 +7,7 @@ using MaxQuantLibS.Realtime;
 using System.Linq;
 using BaseLibS.Ms;
 using MaxQuantLibS.Data;
+using MaxQuantPLibS.Basic;
 using MaxQuantPLibS.Features;
 using MsLib.Data.Features;
 using MsLib.Search;
@@ -1254,7 +1255,7 @@ namespace MaxQuantPLibS.Realtime
                     LabelPair[][] charge2SilacRelations = new LabelPair[numCharges][];
                     allAas = MolUtil.CalcAllAas(new[] { labels1 });
                     char[] allSingleLetters = AminoAcids.GetSingleLetters(allAas);
-                    LabelCombinations labelCombinations = null;
+                    LabelCombinations labelCombinations = new LabelCombinations(new LabelModification[0], GetLmods(labels1), maxLabeledAa, allSingleLetters);
                     for (int i = 0; i < numCharges; i++)
                     {
                         charge2SilacRelations[i] = FindPairs(minCharge + i, labelCombinations);
@@ -1298,6 +1299,17 @@ namespace MaxQuantPLibS.Realtime
             // Runs for every multiplicity so that LabelIndex and SilacClusterIndex match the newly
             // built silacClusters.
             CalcSilacProperties();
+        }
+
+        /// <summary>
+        /// The label modifications of the given label names, made as GroupParams.GetLmods makes
+        /// them. The light state is unlabelled; labels1 and labels2 are the labelled states.
+        /// </summary>
+        private static LabelModification[] GetLmods(string[] labels)
+        {
+            return labels.Select(l => Tables.Modifications[l]).Select(mod => mod.IsInternal
+                ? (LabelModification)new AminoAcidLabel(mod.Name, mod.GetFormula(), mod.GetAaAt(0))
+                : new TerminalLabel(mod.Name, mod.GetFormula(), mod.IsNterminal)).ToArray();
         }
 
         private static RealTimeSilacCluster[] ExtractIsotopeCorrelation(
