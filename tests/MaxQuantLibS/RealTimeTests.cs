@@ -53,23 +53,27 @@ namespace Tests.MaxQuantLibS
         }
 
         /// <summary>
-        /// In a duplex run (unlabelled and Lys8) the light and heavy forms of a peptide with one
-        /// lysine, co-eluting at charge 2, are offered as a labelled pair with one labelled lysine.
+        /// In a duplex run (unlabelled and Lys8) or a triplex run (unlabelled, Lys4 and Lys8) the
+        /// labelled forms of a peptide with one lysine, co-eluting at charge 2, are offered as one
+        /// labelled cluster with one labelled lysine.
         /// </summary>
-        [Fact]
-        public void DuplexAnalyzerPairsLightAndLys8Forms()
+        [Theory]
+        [InlineData("Lys8")]
+        [InlineData("Lys4", "Lys8")]
+        public void AnalyzerGroupsTheLabelledFormsOfAPeptide(params string[] labels)
         {
-            var analyzer = new IntensitySortedAnalyzer(2, new[] { "Lys8" }, new string[0]);
-            double light = 700.35, heavy = light + Tables.Modifications["Lys8"].DeltaMass / 2;
+            var analyzer = new IntensitySortedAnalyzer((byte)(labels.Length + 1), new[] { labels[0] }, labels.Skip(1).ToArray());
+            double light = 700.35;
+            double[] monos = new[] { light }.Concat(labels.Select(l => light + Tables.Modifications[l].DeltaMass / 2)).ToArray();
             double[] pattern = MolUtil.GetAverageIsotopePattern(2 * light - 2 * Molecule.massProton, false)[1];
             var candidates = new List<Candidate>();
             for (int scan = 0; scan < 9; scan++)
             {
                 double elution = Math.Exp(-(scan - 4) * (scan - 4) / 4.0);
-                double[,] spec = new double[2, 15];
-                for (int i = 0; i < 8; i++)
+                double[,] spec = new double[2, 8 * monos.Length - 1];
+                for (int i = 0; i < 4 * monos.Length; i++)
                 {
-                    spec[0, 2 * i] = (i < 4 ? light : heavy) + i % 4 * MolUtil.isotopePatternDiff / 2;
+                    spec[0, 2 * i] = monos[i / 4] + i % 4 * MolUtil.isotopePatternDiff / 2;
                     spec[1, 2 * i] = 1e7 * elution * pattern[i % 4];
                     if (i > 0)
                     {

@@ -1331,9 +1331,9 @@ namespace MaxQuantPLibS.Realtime
             int numCharges = maxCharge - minCharge + 1;
             allAas = MolUtil.CalcAllAas(new[] { labels1, labels2 });
             char[] allSingleLetters = AminoAcids.GetSingleLetters(allAas);
-            LabelCombinations labelCombinations01 = null;
-            LabelCombinations labelCombinations02 = null;
-            LabelCombinations labelCombinations12 = null;
+            LabelCombinations labelCombinations01 = new LabelCombinations(new LabelModification[0], GetLmods(labels1), maxLabeledAa, allSingleLetters);
+            LabelCombinations labelCombinations02 = new LabelCombinations(new LabelModification[0], GetLmods(labels2), maxLabeledAa, allSingleLetters);
+            LabelCombinations labelCombinations12 = new LabelCombinations(GetLmods(labels1), GetLmods(labels2), maxLabeledAa, allSingleLetters);
             List<RealTimeSilacCluster> list = new List<RealTimeSilacCluster>();
             for (int i = 0; i < numCharges; i++)
             {
