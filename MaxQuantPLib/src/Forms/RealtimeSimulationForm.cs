@@ -133,7 +133,8 @@ namespace MaxQuantPLib.Forms
         private RealTimeAnalyzer CreateAnalyzer()
         {
             // The labels come from the first parameter group of the loaded results, where there is
-            // one with at least two label states; otherwise no SILAC partners are searched for.
+            // one with at least two label states; otherwise no SILAC partners are searched for. The
+            // analyzer takes the light state as unlabelled and labels1 as the labels of the next.
             string[] labels1 = new string[0];
             string[] labels2 = new string[0];
             byte multiplicity = 1;
@@ -141,7 +142,7 @@ namespace MaxQuantPLib.Forms
                 mqpar.groups.Length > 0 && mqpar.groups[0].Multiplicity >= 2)
             {
                 string[][] labels = mqpar.groups[0].GetLabels();
-                labels1 = labels[0];
+                labels1 = labels[1];
                 labels2 = labels[1];
                 multiplicity = 2;
             }
