@@ -55,14 +55,16 @@ namespace Tests.MaxQuantLibS
         /// <summary>
         /// In a duplex run (unlabelled and Lys8) or a triplex run (unlabelled, Lys4 and Lys8) the
         /// labelled forms of a peptide with one lysine, co-eluting at charge 2, are offered as one
-        /// labelled cluster with one labelled lysine.
+        /// labelled cluster with one labelled lysine, also by an analyzer that picks labelled pairs
+        /// only, when they are fewer than its top N.
         /// </summary>
         [Theory]
-        [InlineData("Lys8")]
-        [InlineData("Lys4", "Lys8")]
-        public void AnalyzerGroupsTheLabelledFormsOfAPeptide(params string[] labels)
+        [InlineData(typeof(IntensitySortedAnalyzer), "Lys8")]
+        [InlineData(typeof(IntensitySortedAnalyzer), "Lys4", "Lys8")]
+        [InlineData(typeof(SilacAnalyzer), "Lys8")]
+        public void AnalyzerGroupsTheLabelledFormsOfAPeptide(Type analyzerType, params string[] labels)
         {
-            var analyzer = new IntensitySortedAnalyzer((byte)(labels.Length + 1), new[] { labels[0] }, labels.Skip(1).ToArray());
+            var analyzer = (RealTimeAnalyzer)Activator.CreateInstance(analyzerType, (byte)(labels.Length + 1), new[] { labels[0] }, labels.Skip(1).ToArray());
             double light = 700.35;
             double[] monos = new[] { light }.Concat(labels.Select(l => light + Tables.Modifications[l].DeltaMass / 2)).ToArray();
             double[] pattern = MolUtil.GetAverageIsotopePattern(2 * light - 2 * Molecule.massProton, false)[1];

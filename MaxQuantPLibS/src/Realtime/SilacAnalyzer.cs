@@ -1,3 +1,4 @@
+using System;
 using BaseLibS.Num;
 using MaxQuantLibS.Realtime;
 
@@ -15,8 +16,8 @@ namespace MaxQuantPLibS.Realtime
             // Sorting must come before truncation so that the first topx entries are the best
             // ones. The clusters and peaks are reordered together, which keeps them aligned.
             SortCandidates(ref scs, ref pepsAll);
-            scs = ArrayUtils.SubArray(scs, topx);
-            var peps = ArrayUtils.SubArray(pepsAll, topx);
+            scs = ArrayUtils.SubArray(scs, Math.Min(topx, scs.Length));
+            var peps = ArrayUtils.SubArray(pepsAll, Math.Min(topx, pepsAll.Length));
             // Only the selected clusters are flagged.
             SetSequenced(scs);
             return peps;

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using BaseLibS.Graph;
 using BaseLibS.Num;
@@ -20,8 +21,8 @@ namespace MaxQuantPLibS.Realtime {
             // Candidates and their best peaks are sorted together so index i in both arrays keeps
             // referring to the same cluster.
             RealTimeAnalyzer.SortCandidates(ref sortedSilacs, ref silacpeaks);
-            sortedSilacs = ArrayUtils.SubArray(sortedSilacs, topx);
-            silacpeaks = ArrayUtils.SubArray(silacpeaks, topx);
+            sortedSilacs = ArrayUtils.SubArray(sortedSilacs, Math.Min(topx, sortedSilacs.Length));
+            silacpeaks = ArrayUtils.SubArray(silacpeaks, Math.Min(topx, silacpeaks.Length));
             // Only the clusters actually kept after truncation are marked, so leftovers stay
             // eligible for a later call.
             SetSequenced(sortedSilacs);
@@ -36,8 +37,8 @@ namespace MaxQuantPLibS.Realtime {
             // Always positive here, since the pair pass kept fewer than topx peaks. Example: topx
             // 10 with 7 pairs leaves 3.
             int topNeeded = topx - silacpeaks.Length;
-            sortedIsos = ArrayUtils.SubArray(sortedIsos, topNeeded);
-            isopeaks = ArrayUtils.SubArray(isopeaks, topNeeded);
+            sortedIsos = ArrayUtils.SubArray(sortedIsos, Math.Min(topNeeded, sortedIsos.Length));
+            isopeaks = ArrayUtils.SubArray(isopeaks, Math.Min(topNeeded, isopeaks.Length));
             SetSequenced(sortedIsos);
             return ArrayUtils.Concat(silacpeaks, isopeaks);
         }

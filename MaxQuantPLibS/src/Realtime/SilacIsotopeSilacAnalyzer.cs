@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using BaseLibS.Graph;
 using BaseLibS.Num;
@@ -21,8 +22,8 @@ namespace MaxQuantPLibS.Realtime {
             // Sorting both arrays in one call keeps each peak aligned with the cluster it came
             // from.
             RealTimeAnalyzer.SortCandidates(ref sortedSilacs, ref silacpeaks);
-            sortedSilacs = ArrayUtils.SubArray(sortedSilacs, topx);
-            silacpeaks = ArrayUtils.SubArray(silacpeaks, topx);
+            sortedSilacs = ArrayUtils.SubArray(sortedSilacs, Math.Min(topx, sortedSilacs.Length));
+            silacpeaks = ArrayUtils.SubArray(silacpeaks, Math.Min(topx, silacpeaks.Length));
             // Marks only the kept clusters so they are not picked again by the later passes or
             // later calls.
             SetSequenced(sortedSilacs);
@@ -33,8 +34,8 @@ namespace MaxQuantPLibS.Realtime {
             RealTimePeak[] isopeaks = GetBestPeaks(unSeqIsos, out sortedIsos);
             RealTimeAnalyzer.SortCandidates(ref sortedIsos, ref isopeaks);
             int topNeeded = topx - silacpeaks.Length;
-            sortedIsos = ArrayUtils.SubArray(sortedIsos, topNeeded);
-            isopeaks = ArrayUtils.SubArray(isopeaks, topNeeded);
+            sortedIsos = ArrayUtils.SubArray(sortedIsos, Math.Min(topNeeded, sortedIsos.Length));
+            isopeaks = ArrayUtils.SubArray(isopeaks, Math.Min(topNeeded, isopeaks.Length));
             SetSequenced(sortedIsos);
             // Stops once pairs and plain clusters together fill topx; the in-pair pass runs only
             // if slots are still empty.
@@ -47,8 +48,8 @@ namespace MaxQuantPLibS.Realtime {
             // Counts slots left after both earlier passes. Example: topx 10, 4 pairs and 3 isotope
             // clusters leave 3.
             topNeeded = topx - silacpeaks.Length - isopeaks.Length;
-            sortedIsos2 = ArrayUtils.SubArray(sortedIsos2, topNeeded);
-            isopeaks2 = ArrayUtils.SubArray(isopeaks2, topNeeded);
+            sortedIsos2 = ArrayUtils.SubArray(sortedIsos2, Math.Min(topNeeded, sortedIsos2.Length));
+            isopeaks2 = ArrayUtils.SubArray(isopeaks2, Math.Min(topNeeded, isopeaks2.Length));
             SetSequenced(sortedIsos2);
             // Result order follows pass order: pairs first, then plain clusters, then clusters
             // from within pairs.
