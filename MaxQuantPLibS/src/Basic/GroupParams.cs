@@ -840,18 +840,28 @@ namespace MaxQuantPLibS.Basic
             for (int i = 0; i < labels.Length; i++)
             {
                 string[] split = labelMods[i].Length > 0 ? labelMods[i].Split(';') : new string[0];
-                labels[i] = new LabelModification[split.Length];
-                for (int j = 0; j < labels[i].Length; j++)
+                labels[i] = GetLmods(split);
+            }
+            return labels;
+        }
+
+        /// <summary>
+        /// The label modifications of the given label names: internal mods become amino-acid
+        /// labels and terminal mods become terminal labels.
+        /// </summary>
+        public static LabelModification[] GetLmods(string[] split)
+        {
+            LabelModification[] labels = new LabelModification[split.Length];
+            for (int j = 0; j < labels.Length; j++)
+            {
+                Modification mod = Tables.Modifications[split[j]];
+                if (mod.IsInternal)
                 {
-                    Modification mod = Tables.Modifications[split[j]];
-                    if (mod.IsInternal)
-                    {
-                        labels[i][j] = new AminoAcidLabel(mod.Name, mod.GetFormula(), mod.GetAaAt(0));
-                    }
-                    else
-                    {
-                        labels[i][j] = new TerminalLabel(mod.Name, mod.GetFormula(), mod.IsNterminal);
-                    }
+                    labels[j] = new AminoAcidLabel(mod.Name, mod.GetFormula(), mod.GetAaAt(0));
+                }
+                else
+                {
+                    labels[j] = new TerminalLabel(mod.Name, mod.GetFormula(), mod.IsNterminal);
                 }
             }
             return labels;

@@ -1255,7 +1255,7 @@ namespace MaxQuantPLibS.Realtime
                     LabelPair[][] charge2SilacRelations = new LabelPair[numCharges][];
                     allAas = MolUtil.CalcAllAas(new[] { labels1 });
                     char[] allSingleLetters = AminoAcids.GetSingleLetters(allAas);
-                    LabelCombinations labelCombinations = new LabelCombinations(new LabelModification[0], GetLmods(labels1), maxLabeledAa, allSingleLetters);
+                    LabelCombinations labelCombinations = new LabelCombinations(new LabelModification[0], GroupParams.GetLmods(labels1), maxLabeledAa, allSingleLetters);
                     for (int i = 0; i < numCharges; i++)
                     {
                         charge2SilacRelations[i] = FindPairs(minCharge + i, labelCombinations);
@@ -1301,17 +1301,6 @@ namespace MaxQuantPLibS.Realtime
             CalcSilacProperties();
         }
 
-        /// <summary>
-        /// The label modifications of the given label names, made as GroupParams.GetLmods makes
-        /// them. The light state is unlabelled; labels1 and labels2 are the labelled states.
-        /// </summary>
-        private static LabelModification[] GetLmods(string[] labels)
-        {
-            return labels.Select(l => Tables.Modifications[l]).Select(mod => mod.IsInternal
-                ? (LabelModification)new AminoAcidLabel(mod.Name, mod.GetFormula(), mod.GetAaAt(0))
-                : new TerminalLabel(mod.Name, mod.GetFormula(), mod.IsNterminal)).ToArray();
-        }
-
         private static RealTimeSilacCluster[] ExtractIsotopeCorrelation(
             IEnumerable<RealTimeSilacCluster> clusters, double threshold)
         {
@@ -1331,9 +1320,12 @@ namespace MaxQuantPLibS.Realtime
             int numCharges = maxCharge - minCharge + 1;
             allAas = MolUtil.CalcAllAas(new[] { labels1, labels2 });
             char[] allSingleLetters = AminoAcids.GetSingleLetters(allAas);
-            LabelCombinations labelCombinations01 = new LabelCombinations(new LabelModification[0], GetLmods(labels1), maxLabeledAa, allSingleLetters);
-            LabelCombinations labelCombinations02 = new LabelCombinations(new LabelModification[0], GetLmods(labels2), maxLabeledAa, allSingleLetters);
-            LabelCombinations labelCombinations12 = new LabelCombinations(GetLmods(labels1), GetLmods(labels2), maxLabeledAa, allSingleLetters);
+            // The light state is unlabelled; labels1 and labels2 are the two labelled states.
+            LabelModification[] lmods1 = GroupParams.GetLmods(labels1);
+            LabelModification[] lmods2 = GroupParams.GetLmods(labels2);
+            LabelCombinations labelCombinations01 = new LabelCombinations(new LabelModification[0], lmods1, maxLabeledAa, allSingleLetters);
+            LabelCombinations labelCombinations02 = new LabelCombinations(new LabelModification[0], lmods2, maxLabeledAa, allSingleLetters);
+            LabelCombinations labelCombinations12 = new LabelCombinations(lmods1, lmods2, maxLabeledAa, allSingleLetters);
             List<RealTimeSilacCluster> list = new List<RealTimeSilacCluster>();
             for (int i = 0; i < numCharges; i++)
             {
