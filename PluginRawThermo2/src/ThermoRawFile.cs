@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using MsLib.Analyzer;
 using MsLib.Fragment;
 using MsLib.Instrument;
@@ -179,13 +180,12 @@ namespace PluginRawThermo2 {
         private static int GetResolution(IList<string> labels, IList<string> values) {
             for (var i = 0; i < labels.Count; i++) {
                 if (labels[i].StartsWith("FT Resolution")) {
-                    // float.Parse uses the current culture, so a decimal separator other than the
-                    // trailer's can throw or misread values.
-                    return (int) Math.Round(float.Parse(values[i]));
+                    // Trailer numbers are parsed in the invariant culture, as the file writes them.
+                    return (int) Math.Round(float.Parse(values[i], CultureInfo.InvariantCulture));
                 }
 
                 if (labels[i].StartsWith("Orbitrap Resolution")) {
-                    return (int) Math.Round(float.Parse(values[i]));
+                    return (int) Math.Round(float.Parse(values[i], CultureInfo.InvariantCulture));
                 }
             }
 
@@ -288,7 +288,7 @@ namespace PluginRawThermo2 {
                     var ss = text.Split(';');
                     var l = new List<float>();
                     foreach (var s in ss) {
-                        if (!float.TryParse(s, out var x)) {
+                        if (!float.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var x)) {
                             x = float.NaN;
                         }
 
@@ -305,7 +305,7 @@ namespace PluginRawThermo2 {
 
             for (var i = 0; i < labels.Length; i++) {
                 if (labels[i].StartsWith("Ion Injection Time (ms)")) {
-                    return float.Parse(values[i]);
+                    return float.Parse(values[i], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -315,7 +315,7 @@ namespace PluginRawThermo2 {
         private static float GetElapsedScanTime(string[] labels, string[] values) {
             for (var i = 0; i < labels.Length; i++) {
                 if (labels[i].StartsWith("Elapsed Scan Time (sec)")) {
-                    return float.Parse(values[i]);
+                    return float.Parse(values[i], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -325,7 +325,7 @@ namespace PluginRawThermo2 {
         private static double GetMonoisotopicMz(string[] labels, string[] values) {
             for (var i = 0; i < labels.Length; i++) {
                 if (labels[i].StartsWith(RawfileConstants.TRAILER_LBL_MONOMZ)) {
-                    return double.Parse(values[i]);
+                    return double.Parse(values[i], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -335,7 +335,7 @@ namespace PluginRawThermo2 {
         private static double GetMs2IsolationWindow(string[] labels, string[] values) {
             for (var i = 0; i < labels.Length; i++) {
                 if (labels[i].StartsWith("MS2 Isolation Width")) {
-                    return double.Parse(values[i]);
+                    return double.Parse(values[i], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -457,20 +457,20 @@ namespace PluginRawThermo2 {
             out double rawOvFtT, out float agcFill) {
             var extra = GetTrailerExtraForScanNum(scanNumber);
             intenseCompFactor = extra.ContainsKey(RawfileConstants.TRAILER_LBL_INTENSE_COMP_FACTOR)
-                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_INTENSE_COMP_FACTOR])
+                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_INTENSE_COMP_FACTOR], CultureInfo.InvariantCulture)
                 : double.NaN;
             // CTCD Comp is preferred over EM Intens Comp when both are present, and both feed
             // emIntenseComp.
             emIntenseComp = extra.ContainsKey(RawfileConstants.TRAILER_LBL_CTCD_COMP)
-                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_CTCD_COMP])
+                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_CTCD_COMP], CultureInfo.InvariantCulture)
                 : extra.ContainsKey(RawfileConstants.TRAILER_LBL_EM_INTENSE_COMP)
-                    ? double.Parse(extra[RawfileConstants.TRAILER_LBL_EM_INTENSE_COMP])
+                    ? double.Parse(extra[RawfileConstants.TRAILER_LBL_EM_INTENSE_COMP], CultureInfo.InvariantCulture)
                     : double.NaN;
             rawOvFtT = extra.ContainsKey(RawfileConstants.TRAILER_LBL_RAW_OV_FT_T)
-                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_RAW_OV_FT_T])
+                ? double.Parse(extra[RawfileConstants.TRAILER_LBL_RAW_OV_FT_T], CultureInfo.InvariantCulture)
                 : double.NaN;
             agcFill = extra.ContainsKey(RawfileConstants.TRAILER_LBL_AGC_FILL)
-                ? float.Parse(extra[RawfileConstants.TRAILER_LBL_AGC_FILL])
+                ? float.Parse(extra[RawfileConstants.TRAILER_LBL_AGC_FILL], CultureInfo.InvariantCulture)
                 : float.NaN;
         }
 

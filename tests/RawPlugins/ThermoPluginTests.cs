@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using MaxQuantPLibS.Data.Files;
@@ -25,6 +26,26 @@ namespace Tests.RawPlugins
 				Assert.Equal(new[] {4000.0, 2500.0}, layer.Ms1Tic);
 				Assert.Equal(new[] {1.0f, 1.2f}, layer.Ms1Rt.Select(t => (float) t));
 				Assert.Equal(500.25, layer.Ms2Mz[0], 6);
+			}
+		}
+
+		[Fact]
+		public void ThermoPluginReadsTrailerNumbersInCommaDecimalCulture()
+		{
+			string path = Path.Combine(folder, "run2.raw");
+			File.WriteAllText(path, "scan 1 rt=1.0 ms=2 precursor=500.25\ntrailer Monoisotopic M/Z:\t500.2512\n150.1 50\n");
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using (RawFile raw = RawFileUtil.CreateRawFile(path))
+				{
+					Assert.Equal(500.2512, raw.GetScanInfo(1).ms2MonoMz, 6);
+				}
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
 			}
 		}
 	}
