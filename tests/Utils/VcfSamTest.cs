@@ -177,5 +177,21 @@ namespace Tests.Utils
                 Assert.Equal(300, pair.SeqR.Pos);
             }
         }
+
+        /// <summary>
+        /// A handle built from a SAM file holds its alignment lines as records, not only its header.
+        /// </summary>
+        [Fact]
+        public void SamHandleFromFileReadsRecords()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "@HD\tVN:1.6\tSO:coordinate\n@SQ\tSN:1\tLN:5000\n" +
+                "r1\t99\t1\t100\t60\t4M\t=\t200\t104\tACGT\tIIII\n" +
+                "r1\t147\t1\t200\t60\t4M\t=\t100\t-104\tTTGA\tIIII\n");
+            var sam = new SAMHandle(path);
+            File.Delete(path);
+            Assert.Equal(new[] { 99, 199 }, sam.Records.Select(r => r.Pos));
+            Assert.Equal("r1", sam.Records[1].Qname);
+        }
     }
 }

@@ -28,6 +28,11 @@ namespace Utils.Parser.Ngs.Sam
                 }
 
                 Head = new Head(headLines);
+                Records = new List<Record0>();
+                for (; line != null; line = streamReader.ReadLine())
+                {
+                    Records.Add(new Record0(line.Split('\t'), Head.RefName2Id));
+                }
             }
         }
 
@@ -44,6 +49,11 @@ namespace Utils.Parser.Ngs.Sam
                 }
                 
                 Head = new Head(headLines);
+                Records = new List<Record0>();
+                for (; line != null; line = streamReader.ReadLine())
+                {
+                    Records.Add(new Record0(line.Split('\t'), Head.RefName2Id));
+                }
             }
         }
 

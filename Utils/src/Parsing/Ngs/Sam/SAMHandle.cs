@@ -24,6 +24,9 @@ namespace Utils.Parsing.Ngs.Sam
                 while ((line = sr.ReadLine()) != null && line.StartsWith("@", StringComparison.OrdinalIgnoreCase))
                     tokens.Add(line);
                 Head = new Head(tokens);
+                Records = new List<Record0>();
+                for (; line != null; line = sr.ReadLine())
+                    Records.Add(new Record0(line.Split('\t'), Head.RefName2Id));
             }
         }
 
@@ -34,6 +37,9 @@ namespace Utils.Parsing.Ngs.Sam
                 while ((line = sr.ReadLine()) != null && line.StartsWith("@", StringComparison.OrdinalIgnoreCase))
                     tokens.Add(line);
                 Head = new Head(tokens);
+                Records = new List<Record0>();
+                for (; line != null; line = sr.ReadLine())
+                    Records.Add(new Record0(line.Split('\t'), Head.RefName2Id));
             }
         }
 
