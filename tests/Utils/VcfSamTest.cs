@@ -193,5 +193,16 @@ namespace Tests.Utils
             Assert.Equal(new[] { 99, 199 }, sam.Records.Select(r => r.Pos));
             Assert.Equal("r1", sam.Records[1].Qname);
         }
+
+        /// <summary>
+        /// An unplaced read ('*' as reference and as mate reference) takes -1 for both, as in BAM.
+        /// </summary>
+        [Fact]
+        public void SamRecordWithoutReferenceIsParsed()
+        {
+            var rec = new Record1("r2\t4\t*\t0\t0\t*\t*\t0\t0\tACGT\tIIII".Split('\t'), new Dictionary<string, int> { ["1"] = 0 });
+            Assert.Equal(-1, rec.RefId);
+            Assert.Equal(-1, rec.Rnext);
+        }
     }
 }

@@ -373,7 +373,7 @@ namespace Utils.Parser.Ngs.Sam
 
 		public Record3(string[] tokens, Dictionary<string, int> refName2Id) : base(tokens, refName2Id)
 		{
-			Rnext = tokens[6] == "=" ? RefId : refName2Id[tokens[6]];
+			Rnext = tokens[6] == "=" ? RefId : tokens[6] == "*" ? -1 : refName2Id[tokens[6]];
 			Pnext = int.Parse(tokens[7]) - 1;
 			Tlen = int.Parse(tokens[8]);
 			Mapq = (byte)int.Parse(tokens[4]);
@@ -404,7 +404,7 @@ namespace Utils.Parser.Ngs.Sam
 
 		public Record4(string[] tokens, Dictionary<string, int> refName2Id)
 		{
-			RefId = refName2Id[tokens[2]];
+			RefId = tokens[2] == "*" ? -1 : refName2Id[tokens[2]];
 			Pos = int.Parse(tokens[3]) - 1;
 		}
 	}
