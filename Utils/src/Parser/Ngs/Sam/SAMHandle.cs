@@ -17,7 +17,7 @@ namespace Utils.Parser.Ngs.Sam
 
         public SAMHandle(string samFile)
         {
-            using (var streamReader = new StreamReader(new FileStream(samFile, FileMode.Open)))
+            using (var streamReader = new StreamReader(new FileStream(samFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 string line;
                 var headLines = new List<string>();
