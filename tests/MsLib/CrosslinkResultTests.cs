@@ -78,6 +78,19 @@ namespace Tests.MsLib
 			Assert.Equal(new[] {100.0, 300.0, 400.0, 200.0}, (double[])args[6]);
 		}
 
+		// Joining the connected scorer's two y series keeps each peptide-2 ion linked to its own
+		// neighbours, shifted past peptide 1's ions.
+		[Fact]
+		public void ConnectedJoinKeepsTheNeighboursOfSecondPeptide()
+		{
+			MethodInfo join = typeof(AndromedaScoreLinkedConnected).GetMethod("Join", BindingFlags.Static | BindingFlags.NonPublic);
+			object[] args = {new[] {175.119, 262.151}, new short[] {-1, -1}, new short[] {-1, 0}, new short[] {1, -1}, 2,
+				new[] {175.119, 288.203, 387.271}, new short[] {-1, -1, -1}, new short[] {-1, 0, 1}, new short[] {1, 2, -1}, 3, null, null, null, null};
+			join.Invoke(null, args);
+			Assert.Equal(new short[] {-1, 0, -1, 2, 3}, (short[])args[12]);
+			Assert.Equal(new short[] {1, -1, 3, 4, -1}, (short[])args[13]);
+		}
+
 		// A variable modification listed with count 0 leaves the pair as it is: the score is that of
 		// the pair scored without it.
 		[Fact]

@@ -528,12 +528,12 @@ namespace MsLib.Search
                 // kept. A dropped target makes this lookup fail.
                 dependent[i + massesLen1] = d == -1 ? (short)-1 : (short)(newInds[d] + massesLen1);
                 var l = left2[isValid[i]];
-                // The left and right links are remapped through the dependency index d, not
-                // through l or r. A link is kept only when d itself survived the filtering;
-                // otherwise it becomes -1.
-                left[i + massesLen1] = l == -1 ? (short)-1 : (newInds.ContainsKey(d) ? (short)(newInds[d] + massesLen1) : (short)-1);
+                // The left and right neighbours are remapped through their own indices l and r. A
+                // link is kept only when its neighbour survived the filtering; otherwise it
+                // becomes -1.
+                left[i + massesLen1] = l == -1 ? (short)-1 : (newInds.ContainsKey(l) ? (short)(newInds[l] + massesLen1) : (short)-1);
                 var r = right2[isValid[i]];
-                right[i + massesLen1] = r == -1 ? (short)-1 : (newInds.ContainsKey(d) ? (short)(newInds[d] + massesLen1) : (short)-1);
+                right[i + massesLen1] = r == -1 ? (short)-1 : (newInds.ContainsKey(r) ? (short)(newInds[r] + massesLen1) : (short)-1);
             }
             // The returned length is the full merged array length, massesLen1 plus the kept count.
             // Callers pass it on as massesLen.
