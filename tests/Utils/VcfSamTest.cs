@@ -69,6 +69,17 @@ namespace Tests.Utils
         }
 
         /// <summary>
+        /// QUAL as variant callers write it, with a fraction and above 255, is read rounded and
+        /// capped at 255.
+        /// </summary>
+        [Fact]
+        public void FractionalAndLargeQualityIsRead()
+        {
+            Assert.Equal(47, new VcfRecord("1\t100\t.\tA\tG\t46.77\tPASS\tDP=9").Qual);
+            Assert.Equal(255, new VcfRecord("1\t200\t.\tC\tT\t1234.6\tPASS\tDP=40").Qual);
+        }
+
+        /// <summary>
         /// A SAM header gives reference ids (without a "chr" prefix), and a record's fields give
         /// its reference, position, flag, mapping quality, from the CIGAR its end, and its bases.
         /// </summary>

@@ -93,8 +93,8 @@ namespace Utils.Parser.Ngs.Positions.VCF
                     Alt = $"^{Ref}";
                     Ref = alt;
                 }
-                // A "." quality becomes 0. Values outside 0..255 or with a fraction throw.
-                this.Qual = splitLine[5] == "." ? (byte)0 : Convert.ToByte(splitLine[5]);
+                // A "." quality becomes 0. A fraction is rounded and values above 255 become 255.
+                this.Qual = splitLine[5] == "." ? (byte)0 : (byte)Math.Min(255, Math.Round(double.Parse(splitLine[5], CultureInfo.InvariantCulture)));
                 this.Filter = splitLine[6];
                 this.Info = splitLine[7];
             }
