@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Utils.Ngs.Calling;
 using Utils.Parser.Bgzf;
 using Utils.Parser.Ngs.Positions;
+using Utils.Parser.Ngs.Sam;
 using Xunit;
 
 namespace Tests.Utils
@@ -71,6 +73,18 @@ namespace Tests.Utils
                 "r2\t1\t209\tA\tC\tSnp\tRNA:g1:t1\t8\t6\t0\t4"
             }, Annotate(records, 8, 3, 0.2));
             Assert.Single(Annotate(records, 8, 3, 0.5));
+        }
+
+        /// <summary>
+        /// A read aligned with sequence-match and mismatch operations (2=1X2=) counts its five
+        /// bases at the five reference positions from its start, as 5M does.
+        /// </summary>
+        [Fact]
+        public void MatchAndMismatchCigarOperationsAreCounted()
+        {
+            var read = new Record1("r1\t0\t1\t100\t60\t2=1X2=\t=\t0\t0\tACTGA\tIIIII".Split('\t'), new Dictionary<string, int> { { "1", 0 } });
+            var records = Calling.Extract(new[] { read }, new ExtractSummary(), new SpileupPositions(), 0, 0, new[] { new ChrInfo("1", 0, 0) }, () => 0);
+            Assert.Equal(new[] { 99, 100, 101, 102, 103 }, records.Select(r => r.Coordinate));
         }
     }
 }

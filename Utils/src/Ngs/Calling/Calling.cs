@@ -759,6 +759,8 @@ namespace Utils.Ngs.Calling
             switch (t)
             {
                 case 'M':
+                case '=':
+                case 'X':
                     while (v != 0)
                     {
                         // A base counts only when its quality is strictly above minq.
@@ -786,13 +788,9 @@ namespace Utils.Ngs.Calling
                 case 'S':
                     lp += v;
                     break;
-                case '=':
-                    break;
                 case 'H':
                     break;
                 case 'P':
-                    break;
-                case 'X':
                     break;
             }
         }
@@ -802,6 +800,8 @@ namespace Utils.Ngs.Calling
             switch (t)
             {
                 case 'M':
+                case '=':
+                case 'X':
                     gp += v;
                     lp += v;
                     break;
@@ -813,13 +813,9 @@ namespace Utils.Ngs.Calling
                 case 'N':
                     gp += v;
                     break;
-                case '=':
-                    break;
                 case 'H':
                     break;
                 case 'P':
-                    break;
-                case 'X':
                     break;
             }
         }
