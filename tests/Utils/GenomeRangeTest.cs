@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using Utils.Parser.GenomeRange.FeatureFormat;
+using Utils.Parser.GenomeRange.FeatureFormat.EnsembleAttributes;
+using Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap;
 using Utils.Parser.Ngs.Sam;
 using Xunit;
 using Range = Utils.Parser.GenomeRange.FeatureFormat.Range;
@@ -53,7 +55,7 @@ namespace Tests.Utils
                 new Node(100, 150, 0, new Dictionary<uint, int> { { 0u, 0 } }, new Dictionary<int, int> { { 1, 0 } }, new Range[0], true),
                 new Node(150, 200, 1, new Dictionary<uint, int>(), new Dictionary<int, int>(), new Range[0], false)
             };
-            var graph = new SpliceGraph(nodes, new[] { new Edge(0, 0, 1) }, new[] { "t1" }, new[,] { { true }, { true } });
+            var graph = new SpliceGraph(nodes, new[] { new Edge(0, 0, 1) }, new[] { "t1" }, new[,] { { true }, { true } }, true);
             graph.InitScore(1);
             byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
             var pair = new Alignment<Record2>(new Record2(0, 100, 0, 100, 100, 60, 1, 99, cigar),
@@ -63,6 +65,22 @@ namespace Tests.Utils
             Assert.Equal(1, graph.Nodes[1].Score[0]);
             Assert.Equal(1, graph.Edges[0].Score[0]);
             Assert.Equal(1, graph.GetEachCoverage(0)[0]);
+        }
+
+        /// <summary>
+        /// A forward gene of one exon gives a one-node forward graph, so a forward read inside it
+        /// is taken under forward-stranded counting.
+        /// </summary>
+        [Fact]
+        public void SingleExonForwardGeneTakesForwardRead()
+        {
+            var transcripts = new Dictionary<string, Transcript>
+            {
+                { "t1", new Transcript("t1", "g1", new string[0], new[] { new Exon(1000, 2000, "e1") }, BioTypeEnum.ProteinCoding, "", new TagEnum[0]) }
+            };
+            var graph = new SpliceGraph(transcripts, true);
+            byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
+            Assert.True(graph.Add(new Record2(0, 1200, -1, -1, 0, 60, 1, 0, cigar), StrandSpecificityEnum.StrandedForward, false));
         }
     }
 }

@@ -22,16 +22,16 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
         public string[] Names { get; }
         public bool[,] Topology { get; }
         /// <summary>
-        /// Orientation is read back from where edges were stored: in forward graphs edges hang off
-        /// the upstream node, so node 0 has outgoing distances; in reverse graphs they hang off the
-        /// downstream node.
+        /// Orientation the graph was built in: in forward graphs edges hang off the upstream node,
+        /// in reverse graphs off the downstream node.
         /// </summary>
-        public bool Orient => Nodes[0].Distance2EdgeId.Count != 0; //don't make is it in constructor
+        public bool Orient { get; }
         private int[] _firstNodes;        
         public int[] FirstNodes { get; }
 
-        public SpliceGraph(Node[] nodes, Edge[] edges, string[] names, bool[,] topology)
+        public SpliceGraph(Node[] nodes, Edge[] edges, string[] names, bool[,] topology, bool orient)
         {
+            Orient = orient;
             Nodes = nodes;
             Start = Nodes[0].Start;
             End = Nodes[Nodes.Length - 1].End;
@@ -89,6 +89,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                 return;
             }
 
+            Orient = orient;
             Names = transcripts.Keys.ToArray();
             // Exons shared by several transcripts are keyed by GetLong so each distinct range
             // contributes its boundaries once.
@@ -134,6 +135,7 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                 return;
             }
 
+            Orient = orient;
             Names = proteins.Keys.ToArray();
             SortedDictionary<long, Range> uniqueExons = new SortedDictionary<long, Range>();
             foreach (Protein transcript in proteins.Values)
@@ -323,8 +325,9 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
         /// Field order must match Write exactly; Start and End are taken from the first and last
         /// node, so at least one node is required.
         /// </summary>
-        public SpliceGraph(BinaryReader reader)
+        public SpliceGraph(BinaryReader reader, bool orient)
         {
+            Orient = orient;
             int nodesLength = reader.ReadInt32();
             Nodes = new Node[nodesLength];
             for (int i = 0; i < nodesLength; i++)

@@ -347,9 +347,9 @@ namespace Utils.Parser.GenomeRange.FeatureFormat.GenomeBioMap
             {
                 ProteinIds[i] = reader.ReadString();
             }
-            TranscriptSpliceGraph = new SpliceGraph(reader);
+            TranscriptSpliceGraph = new SpliceGraph(reader, Orientation);
             // A flag byte comes before the optional protein graph; false means null.
-            ProteinSpliceGraph = reader.ReadBoolean() ? new SpliceGraph(reader) : null;
+            ProteinSpliceGraph = reader.ReadBoolean() ? new SpliceGraph(reader, Orientation) : null;
             // The biotype is stored here as a four-byte int, not as the single byte that
             // BioType.Write uses.
             BioType = (BioTypeEnum) reader.ReadInt32();
