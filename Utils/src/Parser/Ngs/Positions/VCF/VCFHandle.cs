@@ -96,9 +96,10 @@ namespace Utils.Parser.Ngs.Positions.VCF
         /// <returns>VcfRecords</returns>
         public IEnumerable<VcfRecord> GetVariant(string refSeqName)
         {
-            // Reads the whole contig, from 0 to its declared length. An unknown name throws here,
-            // before the range overload's own check is reached.
-            return GetVariant(refSeqName, 0, Convert.ToInt32(Head.Contigs[Head.RefName2Id[refSeqName]].Length));
+            // Reads the whole contig, from 0 to its declared length, or to the end when the header
+            // declares no contigs and the names come from the index. With declared contigs an
+            // unknown name throws here, before the range overload's own check is reached.
+            return GetVariant(refSeqName, 0, Head.Contigs.Count == 0 ? int.MaxValue : Convert.ToInt32(Head.Contigs[Head.RefName2Id[refSeqName]].Length));
         }
 
         public IEnumerable<VcfRecord> GetVariant(string refSeqName, int start, int end)
