@@ -82,5 +82,23 @@ namespace Tests.Utils
             byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
             Assert.True(graph.Add(new Record2(0, 1200, -1, -1, 0, 60, 1, 0, cigar), StrandSpecificityEnum.StrandedForward, false));
         }
+
+        /// <summary>
+        /// A forward-stranded pair on a forward gene, first mate forward and second mate reverse,
+        /// is taken as a whole, as each of its mates is on its own.
+        /// </summary>
+        [Fact]
+        public void StrandedPairOnForwardGeneIsTaken()
+        {
+            var transcripts = new Dictionary<string, Transcript>
+            {
+                { "t1", new Transcript("t1", "g1", new string[0], new[] { new Exon(1000, 2000, "e1") }, BioTypeEnum.ProteinCoding, "", new TagEnum[0]) }
+            };
+            var graph = new SpliceGraph(transcripts, true);
+            byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
+            var pair = new Alignment<Record2>(new Record2(0, 1200, 0, 1400, 300, 60, 1, 99, cigar),
+                new Record2(0, 1400, 0, 1200, -300, 60, 1, 147, cigar));
+            Assert.True(graph.Add(pair, StrandSpecificityEnum.StrandedForward, false));
+        }
     }
 }

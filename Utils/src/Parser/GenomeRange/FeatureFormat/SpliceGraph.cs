@@ -639,9 +639,9 @@ namespace Utils.Parser.GenomeRange.FeatureFormat
                     return (Add0(alignment.SeqL, true, includeBoundaryRead) || Add0(alignment.SeqL, false, includeBoundaryRead))
                     && (Add0(alignment.SeqR, true, includeBoundaryRead) || Add0(alignment.SeqR, false, includeBoundaryRead));
                 case StrandSpecificityEnum.StrandedForward:
-                    return Add0(alignment.SeqL, false, includeBoundaryRead) && Add0(alignment.SeqR, true, includeBoundaryRead);
+                    return Add0(alignment.SeqL, false, includeBoundaryRead) && Add0(alignment.SeqR, false, includeBoundaryRead);
                 case StrandSpecificityEnum.StrandedReverse:
-                    return Add0(alignment.SeqL, true, includeBoundaryRead) && Add0(alignment.SeqR, false, includeBoundaryRead);
+                    return Add0(alignment.SeqL, true, includeBoundaryRead) && Add0(alignment.SeqR, true, includeBoundaryRead);
                 default:
                     throw new ArgumentOutOfRangeException(nameof(strandSpecificity), strandSpecificity, null);
             }
