@@ -25,11 +25,11 @@ namespace Tests.Utils
             return p;
         }
 
-        private string[] Annotate(PositionRecord[] records, int minTotalDepth, int minAltDepth, double minAltFreq)
+        private string[] Annotate(PositionRecord[] records, int minTotalDepth, int minAltDepth, double minAltFreq, string gtf = null)
         {
             string Path1(string name) => Path.Combine(dir, name);
-            File.WriteAllText(Path1("genome.fa"), ">1\nAANCGTTAGC" + new string('A', 290) + "\n");
-            File.WriteAllText(Path1("genes.gtf"), "1\ttest\tgene\t201\t260\t.\t+\t.\tgene_id \"g1\"; gene_biotype \"lincRNA\";\n" +
+            File.WriteAllText(Path1("genome.fa"), ">1\nAANCGTTAGC" + new string('A', 197) + "TTA" + new string('A', 36) + "CAT" + new string('A', 51) + "\n");
+            File.WriteAllText(Path1("genes.gtf"), gtf ?? "1\ttest\tgene\t201\t260\t.\t+\t.\tgene_id \"g1\"; gene_biotype \"lincRNA\";\n" +
                 "1\ttest\ttranscript\t201\t260\t.\t+\t.\tgene_id \"g1\"; transcript_id \"t1\";\n" +
                 "1\ttest\texon\t201\t260\t.\t+\t.\tgene_id \"g1\"; transcript_id \"t1\";\n");
             // The position file as Extract/Merge write it: header, then the records of chromosome 1.
@@ -85,6 +85,27 @@ namespace Tests.Utils
             var read = new Record1("r1\t0\t1\t100\t60\t2=1X2=\t=\t0\t0\tACTGA\tIIIII".Split('\t'), new Dictionary<string, int> { { "1", 0 } });
             var records = Calling.Extract(new[] { read }, new ExtractSummary(), new SpileupPositions(), 0, 0, new[] { new ChrInfo("1", 0, 0) }, () => 0);
             Assert.Equal(new[] { 99, 100, 101, 102, 103 }, records.Select(r => r.Coordinate));
+        }
+
+        /// <summary>
+        /// On a reverse-strand gene whose CDS runs from the start codon CAT (ATG) at 247-249 down
+        /// to 211, after the stop codon TTA (TAA) at 208-210, a change in the start codon is a
+        /// start site change and one in the last codon before the stop is synonymous (TTT to TTC).
+        /// </summary>
+        [Fact]
+        public void ReverseStrandStartCodonIsAtCdsEnd()
+        {
+            const string a = "\tgene_id \"g1\"; transcript_id \"t1\";";
+            var records = new[]
+            {
+                new PositionRecord(0, 210, new IPosition[] { Pileup("AAAAAAAA"), Pileup("AAAAAGGGG") }),
+                new PositionRecord(0, 248, new IPosition[] { Pileup("TTTTTTTT"), Pileup("TTTTTCCCC") })
+            };
+            var lines = Annotate(records, 8, 3, 0.2, "1\ttest\tgene\t201\t260\t.\t-\t.\tgene_id \"g1\"; gene_biotype \"protein_coding\";\n" +
+                "1\ttest\ttranscript\t201\t260\t.\t-\t." + a + "\n1\ttest\texon\t201\t260\t.\t-\t." + a + "\n" +
+                "1\ttest\tCDS\t211\t249\t.\t-\t0" + a + " protein_id \"p1\";\n");
+            Assert.EndsWith("\tSynonymous:g1:t1:p1\t8\t5\t0\t4", lines[1]);
+            Assert.EndsWith("\tTranslationStartSite:g1:t1:p1:M1V\t8\t5\t0\t4", lines[2]);
         }
     }
 }

@@ -456,7 +456,7 @@ namespace Utils.Ngs.Calling
             var x1 = Aa.Codon2AaRevComp[new string(codon1)];
             codon1[k1 % 3] = v.Alt[0];
             var y1 = Aa.Codon2AaRevComp[new string(codon1)];
-            if (k1 < 3)
+            if (k1 >= p.CdsSequence.Length - 3)
                 return new Variant1(VariantClass.TranslationStartSite, new Variant2(0, x1.ToString(), y1.ToString()));
             else if (x1 != y1)
                 if (y1 == '*')
