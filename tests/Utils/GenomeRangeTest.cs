@@ -67,6 +67,13 @@ namespace Tests.Utils
             Assert.Equal(1, graph.GetEachCoverage(0)[0]);
         }
 
+        // The splice graph of a forward gene with one transcript of one exon, 1000-2000.
+        private static SpliceGraph SingleExonForwardGraph() =>
+            new SpliceGraph(new Dictionary<string, Transcript>
+            {
+                { "t1", new Transcript("t1", "g1", new string[0], new[] { new Exon(1000, 2000, "e1") }, BioTypeEnum.ProteinCoding, "", new TagEnum[0]) }
+            }, true);
+
         /// <summary>
         /// A forward gene of one exon gives a one-node forward graph, so a forward read inside it
         /// is taken under forward-stranded counting.
@@ -74,11 +81,7 @@ namespace Tests.Utils
         [Fact]
         public void SingleExonForwardGeneTakesForwardRead()
         {
-            var transcripts = new Dictionary<string, Transcript>
-            {
-                { "t1", new Transcript("t1", "g1", new string[0], new[] { new Exon(1000, 2000, "e1") }, BioTypeEnum.ProteinCoding, "", new TagEnum[0]) }
-            };
-            var graph = new SpliceGraph(transcripts, true);
+            var graph = SingleExonForwardGraph();
             byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
             Assert.True(graph.Add(new Record2(0, 1200, -1, -1, 0, 60, 1, 0, cigar), StrandSpecificityEnum.StrandedForward, false));
         }
@@ -90,11 +93,7 @@ namespace Tests.Utils
         [Fact]
         public void StrandedPairOnForwardGeneIsTaken()
         {
-            var transcripts = new Dictionary<string, Transcript>
-            {
-                { "t1", new Transcript("t1", "g1", new string[0], new[] { new Exon(1000, 2000, "e1") }, BioTypeEnum.ProteinCoding, "", new TagEnum[0]) }
-            };
-            var graph = new SpliceGraph(transcripts, true);
+            var graph = SingleExonForwardGraph();
             byte[] cigar = BitConverter.GetBytes((uint)(100 << 4)); // 100M
             var pair = new Alignment<Record2>(new Record2(0, 1200, 0, 1400, 300, 60, 1, 99, cigar),
                 new Record2(0, 1400, 0, 1200, -300, 60, 1, 147, cigar));
